@@ -1,0 +1,16 @@
+namespace RenlaBex;
+
+/// <summary>
+/// RowText prefers DisplayText; otherwise it builds "label:content", using SenderLabel or a label
+/// chosen by whether Direction is "admin", ignoring case.
+/// </summary>
+public sealed record ChatMessage(long Id, long UserId, string Direction, string Content, long CreatedAt, string SenderLabel, string DisplayText)
+{
+    public string RowText => string.IsNullOrWhiteSpace(DisplayText)
+        ? $"{(string.IsNullOrWhiteSpace(SenderLabel) ? (Direction.Equals("admin", StringComparison.OrdinalIgnoreCase) ? "管理1" : "我") : SenderLabel.Trim())}:{(Content ?? "").Trim()}"
+        : DisplayText.Trim();
+
+    public override string ToString() => RowText;
+}
+
+public sealed record ChatMessagesResult(IReadOnlyList<ChatMessage> Items, long LatestId);

@@ -1,0 +1,499 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO.Compression;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Diagnostics.CodeAnalysis;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.ML.OnnxRuntime;
+using Microsoft.ML.OnnxRuntime.Tensors;
+
+namespace RenlaBex
+{
+    public sealed partial class WinFormsMainForm : ThemedForm
+    {
+        private sealed partial class ol
+        {
+            internal async Task RunBatchAsync()
+            {
+                try
+                {
+                    // The pending batch is persisted before any download starts, so an interrupted
+                    // run can be found again afterwards.
+                    await fyp.SaveWaitingMusicBatchAsync(songs, qualityPreference, collection, batchId,
+                        batchCancellation.Token, wholeAlbum);
+                    om loop = new om();
+                    loop.fzh = this;
+                    for (loop.i = 0; loop.i < songs.Count; loop.i++)
+                    {
+                        oo entry = new oo();
+                        entry.fzi = loop;
+                        // Checked before each item so a cancel or close stops the batch at the
+                        // next song boundary.
+                        if (exitRequested || batchCancellation.IsCancellationRequested)
+                            break;
+                        MusicSong song = songs[entry.fzi.i];
+                        entry.title = MusicClient.MusicSongTitle(song);
+                        MusicQuality quality = MusicClient.SelectBatchMusicQuality(song, qualityPreference);
+                        // A song with no usable address for the chosen quality is recorded as a
+                        // failure without any network call and stays in failedSongs, so it is
+                        // offered for retry.
+                        if (string.IsNullOrWhiteSpace(MusicClient.MusicDownloadUrl(song, quality)))
+                        {
+                            failed++;
+                            failures.Add(new BatchDownloadFailure(entry.title, "没有可下载地址"));
+                            failedSongs.Add(song);
+                            continue;
+                        }
+                        currentBatchTitle = entry.title;
+                        entry.itemNumber = entry.fzi.i + 1;
+                        entry.qualityLabel = string.IsNullOrWhiteSpace(quality.Label) ? "默认品质" : quality.Label.Trim();
+                        // Overall percent is taken before this song starts: item 3 of 10 (i = 2)
+                        // gives 2 * 100 / 10 = 20. It is capped at 99 so the bar only reaches 100
+                        // when the summary is shown.
+                        int eta = songs.Count > 0 ? (int)Math.Max(0, Math.Min(99, (long)entry.fzi.i * 100 / songs.Count)) : 0;
+                        fyt("正在解析第 " + entry.itemNumber + "/" + songs.Count + " 首："
+                            + entry.title, eta, 0, 0, 0, 0);
+                        fyp.SetPassiveStatus("正在批量下载第 " + entry.itemNumber + " 首："
+                            + entry.title);
+                        var result = await fyp.DownloadMusicItemAsync(song, quality, entry.fzi.i, songs.Count,
+                            entry.fzj, batchCancellation.Token, collection, wholeAlbum, "", "");
+                        if (result.Success) success++;
+                        else if (IsCanceledDownloadResult(result) && exitRequested) break;
+                        else
+                        {
+                            failed++;
+                            failures.Add(new BatchDownloadFailure(result.Title,
+                                result.ErrorMessage));
+                            failedSongs.Add(song);
+                        }
+                    }
+                    // A cancel that landed between items leaves the loop without an exception, so
+                    // it is folded into exitRequested here to suppress the summary and retry
+                    // prompt.
+                    if (batchCancellation.IsCancellationRequested)
+                        exitRequested = true;
+                    if (!exitRequested)
+                    {
+                        summaryMessage = WinFormsMainForm.BuildMusicBatchDownloadSummary(songs.Count, success, failed);
+                        exitPromptVisible = false;
+                        continueButton.Visible = false;
+                        close.Text = "关闭";
+                        fyt(summaryMessage, 100, 0, 0, 0, 0);
+                        if (failures.Count > 0)
+                        {
+                            detail.Text = WinFormsMainForm.BuildBatchFailureDetail(failures);
+                            detail.AccessibleName = "批量下载失败明细：" + detail.Text;
+                        }
+                        fyp.Announce(summaryMessage);
+                    }
+                }
+                catch (OperationCanceledException) when (batchCancellation.IsCancellationRequested)
+                {
+                    exitRequested = true;
+                }
+                catch (Exception ex)
+                {
+                    // Skipping success plus failed-song count resumes at the song that threw,
+                    // assuming every earlier song landed in exactly one of those two tallies;
+                    // songs without a download URL also count in failedSongs, so the offset stays
+                    // aligned.
+                    var remaining = songs.Skip(success + failedSongs.Count).ToArray(); // 含当前正在下载的歌曲与剩余队列
+                    failures.AddRange(remaining.Select(song =>
+                        new BatchDownloadFailure(song.Name, ex.Message)));
+                    failedSongs.AddRange(remaining);
+                    // Everything not successful counts as failed here, overriding the running
+                    // tally so success + failed always equals songs.Count after an unexpected
+                    // error.
+                    failed = songs.Count - success;
+                }
+                finally
+                {
+                    // Only a cancelled batch is marked terminated; batches that finish or fail
+                    // keep their saved pending record.
+                    if (batchCancellation.IsCancellationRequested)
+                        await fyp.MarkPendingBatchTerminatedAsync(batchId);
+                    finished = true;
+                    fyp._downloadRunning = false;
+                    fyp.ClearActiveDownloadCancellation(batchCancellation);
+                    batchCancellation.Dispose();
+                    // Incomplete items are only reported when the user exited; otherwise every
+                    // song is already counted as success or failed.
+                    string text = WinFormsMainForm.BuildBatchDownloadResultMessage("歌曲",
+                        success, failed, exitRequested ? Math.Max(0, songs.Count - success - failed) : 0,
+                        WinFormsMainForm.FormatDownloadDuration(batchStartedAtMs), batchRoot, failures);
+                    Func<Task> retryFailed = failedSongs.Count > 0 ? fyy : null;
+                    // When the dialog is gone or was sent to the background, the result is queued
+                    // instead of shown, so it is not lost.
+                    if (!exitRequested && (backgrounded || progressDialog.IsDisposed))
+                        fyp.QueueBackgroundDownloadResult("批量下载结果", text,
+                            failed > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information, retryFailed);
+                    if (!progressDialog.IsDisposed)
+                    {
+                        exitPromptVisible = false;
+                        continueButton.Visible = false;
+                        close.Enabled = true;
+                        close.Text = "关闭";
+                        close.Focus();
+                        if (!exitRequested && !backgrounded)
+                        {
+                            // The result dialog decides whether failed items are retried, and the
+                            // progress dialog is closed only after that choice is made.
+                            retryFailedItems = fyp.ShowBatchDownloadResult(progressDialog, text, failedSongs.Count > 0);
+                            progressDialog.Close();
+                        }
+                    }
+                }
+            }
+        }
+
+        private sealed class om
+        {
+            public int i;
+            public WinFormsMainForm.ol fzh;
+        }
+
+        private sealed class oo
+        {
+            public int itemNumber;
+            public string title;
+            public string qualityLabel;
+            public WinFormsMainForm.om fzi;
+
+            internal void fzj(int percent, long downloaded, long total, long speed, long remaining)
+            {
+                // Progress callbacks can arrive from download threads, so the label and bar
+                // updates are marshalled onto the UI thread.
+                fzi.fzh.fyp.RunOnUi(() => {
+                    int itemProgress = Math.Max(0, Math.Min(100, percent));
+                    // Blends the finished songs with the current song's own progress: i = 2, 50%
+                    // through, 10 songs gives (200 + 50) / 10 = 25. The long cast keeps the
+                    // multiplication from overflowing, and the cap of 99 leaves 100 for
+                    // completion.
+                    int eta = fzi.fzh.songs.Count > 0
+                        ? (int)Math.Max(0, Math.Min(99, ((long)fzi.i * 100 + itemProgress) / fzi.fzh.songs.Count))
+                        : itemProgress;
+                    fzi.fzh.fyt(
+                        "正在下载第 " + itemNumber + "/" + fzi.fzh.songs.Count.ToString() + " 首："
+                        + title + "，" + qualityLabel, eta, downloaded, total, speed, remaining);
+                });
+            }
+        }
+
+        private sealed class oq
+        {
+            public int percent;
+            public long downloaded;
+            public long total;
+            public long speed;
+            public long remaining;
+            public WinFormsMainForm.oo fzk;
+
+            internal void fzl()
+            {
+                int itemProgress = Math.Max(0, Math.Min(100, percent));
+                int eta = fzk.fzi.fzh.songs.Count > 0
+                    ? (int)Math.Max(0, Math.Min(99,
+                        ((long)fzk.fzi.i * 100 + itemProgress) / fzk.fzi.fzh.songs.Count))
+                    : itemProgress;
+                fzk.fzi.fzh.fyt("正在下载第 " + fzk.itemNumber + "/" + fzk.fzi.fzh.songs.Count + " 首："
+                    + fzk.title + "，" + fzk.qualityLabel, eta, downloaded, total, speed, remaining);
+            }
+        }
+
+        private sealed class os
+        {
+            public Exception error;
+
+            internal BatchDownloadFailure fzm(MusicSong song) =>
+                new BatchDownloadFailure(song.Name, error.Message);
+        }
+
+        private sealed class ox
+        {
+            public WinFormsMainForm fzr;
+            public int generation;
+            public string owner;
+
+            /// <summary>
+            /// The clock load is stale once the app closes, the form is disposed, another login
+            /// bumps the generation, or the clock account changes.
+            /// </summary>
+            internal bool fzs() =>
+                !fzr._appClosing && !fzr.IsDisposed && generation ==
+                Volatile.Read(in fzr._accountLoginGeneration) && owner == fzr.ClockAccount;
+            internal void fzt(string text) => fzr.PrepareZheYinSpeech().Speak(text, true);
+            internal void fzu() => fzr.SyncClockAsync();
+            internal void fzv(object a, FormClosedEventArgs b) => fzr._clockTimer?.Dispose();
+        }
+
+        private sealed class oy
+        {
+            public Task retirement;
+            public SemaphoreSlim serial;
+            public AppSettings settings;
+            public ox fzw;
+            public Action<ClockTimerState> fzx;
+
+            internal async Task<ClockTimerStore> fzy()
+            {
+                // Waits for the previous store to retire before opening the same files, then
+                // serialises loads through the semaphore.
+                if (retirement != null) await retirement.ConfigureAwait(false);
+                await serial.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    return await Task.Run(fzz).ConfigureAwait(false);
+                }
+                finally
+                {
+                    serial.Release();
+                }
+            }
+
+            internal ClockTimerStore fzz()
+            {
+                // Validity is rechecked after each slow step, path lookup and recovery, so a load
+                // begun for an old account is abandoned instead of returned.
+                if (!fzw.fzs()) throw new OperationCanceledException();
+                bool migrate;
+                string path = fzw.fzr.ClockAccountPath(fzw.owner, out migrate);
+                if (!fzw.fzs()) throw new OperationCanceledException();
+                ClockTimerStore store = new ClockTimerStore(path);
+                // Interrupted timers are settled against the current wall clock before the
+                // snapshot is read.
+                store.RecoverInterrupted(DateTimeOffset.Now.ToUnixTimeMilliseconds());
+                if (!fzw.fzs()) throw new OperationCanceledException();
+                // Sync data is created only once; legacy clock settings are copied in first when
+                // the path lookup reports a migration.
+                if (store.Snapshot().Sync == null)
+                {
+                    if (migrate)
+                        store.Change(fzx ?? (fzx = gaa));
+                    store.InitializeSync();
+                }
+                return store;
+            }
+
+            internal void gaa(ClockTimerState m) => m.Clock = new JsonObject
+            {
+                ["scheme"] = settings.ClockAutomaticScheme,
+                ["start"] = settings.ClockStartHour,
+                ["end"] = settings.ClockEndHour,
+                ["twelve"] = settings.ClockTwelveHour
+            };
+        }
+
+        private sealed class oz
+        {
+            public ListBox list;
+            public List<string> sections;
+            public CommandKeyForm dialog;
+            public MusicSong item;
+            public WinFormsMainForm gab;
+            public string kind;
+
+            internal void gac(string label, string section)
+            {
+                list.Items.Add(label);
+                sections.Add(section);
+            }
+
+            internal async Task gad()
+            {
+                // Enter or a click with nothing selected is ignored; sections is indexed in step
+                // with the list items added by gac.
+                if (list.SelectedIndex < 0) return;
+                string section = sections[list.SelectedIndex];
+                dialog.Close();
+                // For this source the item opens its own album page directly instead of a section
+                // collection.
+                if (item.Source == "vbus")
+                    await gab.OpenMusicAlbumPageAsync(item, 1, true);
+                else
+                    await gab.OpenMusicAlbumPageAsync(MusicClient.CreateDetailCollection(item, kind, section), 1, true);
+            }
+
+            internal async void gae(object a, EventArgs b) => await gad();
+
+            internal async void gaf(object a, KeyEventArgs e)
+            {
+                if (e.KeyCode != Keys.Enter)
+                    return;
+                e.Handled = true;
+                await gad();
+            }
+
+            internal bool gag(Keys keys) =>
+                CloseMusicProfileOnBack(dialog, keys);
+            internal void gah(object a, EventArgs b) => list.Focus();
+        }
+
+        private sealed partial class pa
+        {
+            public WinFormsMainForm gai;
+            public int account;
+            public int page;
+            public SourceLine source;
+            public string title;
+            public string detailUrl;
+            public IReadOnlyList<(int Index, Episode Item)> items;
+            public CommandKeyForm progressDialog;
+            public Label state;
+            public ProgressBar progress;
+            public Label detail;
+            public bool finished;
+            public bool closeAllowed;
+            public bool exitRequested;
+            public CancellationTokenSource batchCancellation;
+            public int success;
+            public int failed;
+            public Button close;
+            public string batchId;
+            public EpisodeDownloadRequest[] downloadRequests;
+            public List<BatchDownloadFailure> failures;
+            public List<(int Index, Episode Item)> failedItems;
+            public string summaryMessage;
+            public long batchStartedAtMs;
+            public bool backgrounded;
+            public bool retryFailedItems;
+            public bool started;
+
+            /// <summary>
+            /// The batch may continue only while the same login, search request, source, title and
+            /// detail page are still current, and every queued episode still sits at its recorded
+            /// index.
+            /// </summary>
+            internal bool gal() =>
+                !gai._appClosing && !gai.IsDisposed && !gai.Disposing &&
+                account == Volatile.Read(in gai._accountLoginGeneration) && page == gai._videoSearchRequestId &&
+                ReferenceEquals(source, gai._currentSource) && title == gai._currentVideoTitle && detailUrl == gai._currentDetailUrl &&
+                source != null && items.All(item => item.Index >= 0 && item.Index < source.Episodes.Count &&
+                    source.Episodes[item.Index] == item.Item);
+
+            internal bool gam((int Index, Episode Item) item) =>
+                item.Index >= 0 && item.Index < source.Episodes.Count && source.Episodes[item.Index] == item.Item;
+
+            internal EpisodeDownloadRequest gan((int Index, Episode Item) item) =>
+                gai.BuildDownloadRequest(item.Item, item.Index);
+
+            internal void gao(string message, int percent, long downloaded, long total, long speed, long remaining)
+            {
+                // Percent is clamped to 0..100 because ProgressBar.Value throws outside its range.
+                int visible = Math.Max(0, Math.Min(100, percent));
+                // Progress can arrive after the dialog is closed, and touching its controls then
+                // would fail.
+                if (progressDialog.IsDisposed) return;
+                state.Text = message;
+                progress.Value = visible;
+                string transferText = total > 0 ? Utils.FormatBytes(downloaded) + " / " + Utils.FormatBytes(total)
+                    : downloaded > 0 ? Utils.FormatBytes(downloaded) : "";
+                string speedText = speed > 0 ? "，速度 " + Utils.FormatBytes(speed) + "/秒" : "";
+                string remainText = remaining > 0
+                    ? "，剩余约 " + TimeSpan.FromMilliseconds(remaining).ToString("mm\\:ss", CultureInfo.InvariantCulture) : "";
+                string detailed = visible + "%" + (transferText.Length > 0 ? "，" + transferText : "") + speedText + remainText;
+                detail.Text = detailed;
+                detail.AccessibleName = "下载明细：" + detailed;
+                progress.AccessibleName = "下载进度 " + visible + "%";
+            }
+
+            /// <summary>
+            /// Returns true so callers always close. A first call cancels the batch, reports
+            /// completed and incomplete counts aloud, and marks the pending batch terminated; later
+            /// calls do nothing more.
+            /// </summary>
+            internal bool gaq()
+            {
+                if (finished || closeAllowed) return true;
+                exitRequested = true;
+                closeAllowed = true;
+                batchCancellation.Cancel();
+                int incomplete = Math.Max(0, items.Count - success - failed);
+                string text = "已取消，完成" + success + "项，未完成" + incomplete + "项。";
+                state.Text = text;
+                detail.Text = text;
+                close.Text = "关闭";
+                close.Focus();
+                gai.Announce(text);
+                gai.MarkPendingBatchTerminatedAsync(batchId);
+                return true;
+            }
+
+            public Action gaj;
+
+            internal void gat(object a, EventArgs b) =>
+                gai.MoveDownloadToBackground(progressDialog, gaj ?? (gaj = gau));
+
+            internal void gau()
+            {
+                closeAllowed = true;
+                backgrounded = true;
+            }
+
+            internal void gav(object a, EventArgs b)
+            {
+                if (finished || gaq()) progressDialog.Close();
+            }
+
+            internal void gaw(object a, FormClosingEventArgs e)
+            {
+                if (!finished && !closeAllowed)
+                {
+                    // During application shutdown the batch is cancelled quietly, without the
+                    // cancel prompt or announcement.
+                    if (gai.IsApplicationShutdownClose(e.CloseReason))
+                    {
+                        exitRequested = true;
+                        closeAllowed = true;
+                        batchCancellation.Cancel();
+                        return;
+                    }
+                    // A user close cancels the batch first; the close goes ahead because the
+                    // cancel path always returns true.
+                    e.Cancel = !gaq();
+                }
+            }
+
+            internal bool gax(Keys keys)
+            {
+                if (keys != Keys.Escape) return false;
+                if (finished || gaq()) progressDialog.Close();
+                return true;
+            }
+
+            public Action gak;
+
+            internal void gay(object a, EventArgs b)
+            {
+                // Shown can fire more than once, and this guard starts the batch only once.
+                if (started) return;
+                started = true;
+                progressDialog.Activate();
+                progressDialog.Refresh();
+                // Starting through BeginInvoke lets the dialog finish painting and take focus
+                // before the work begins.
+                progressDialog.BeginInvoke(gak ?? (gak = gaz));
+            }
+
+            internal async void gaz()
+            {
+                // The short delay gives screen readers time to announce the new dialog before
+                // progress updates start.
+                await Task.Delay(100);
+                await gar();
+            }
+        }
+    }
+}

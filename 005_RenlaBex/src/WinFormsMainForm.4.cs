@@ -1,0 +1,23 @@
+using System.Drawing.Drawing2D;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using RenlaBex;
+using CancellationToken = System.Threading.CancellationToken;
+using TaskEnumerable = System.Linq.Enumerable;
+
+namespace RenlaBex;
+
+public sealed partial class WinFormsMainForm : ThemedForm
+{
+    /// <summary>
+    /// Parameterless constructor that opens the form with no data store; the cast picks the
+    /// LocalDataStore overload, so nothing is saved.
+    /// </summary>
+    public WinFormsMainForm() : this((LocalDataStore)null)
+    {
+    }
+}
