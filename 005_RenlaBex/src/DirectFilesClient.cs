@@ -76,7 +76,7 @@ namespace RenlaBex
                     using(HttpResponseMessage response=await client.SendAsync(
                             request,HttpCompletionOption.ResponseHeadersRead,source.Token))
                     {
-                        await using(Stream source2=await response.Content.ReadAsStreamAsync(source.Token))
+                        using(Stream source2=await response.Content.ReadAsStreamAsync(source.Token))
                         using(MemoryStream output=new MemoryStream())
                         {
                             byte[] bytes=new byte[16384];

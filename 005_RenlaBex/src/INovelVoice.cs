@@ -1,14 +1,14 @@
 namespace RenlaBex;
 
 /// <summary>
-/// Default members let simple voices take text in chunks of 400 and skip remainder and progress
-/// reporting.
+/// A voice takes text in chunks of ChunkLimit, says whether it needs the remainder, and reports
+/// progress through SetProgress (net48 has no default interface members).
 /// </summary>
 internal interface INovelVoice : IDisposable
 {
-    bool NeedsRemainder => false;
-    int ChunkLimit => 400;
-    void SetProgress(Action<int> progress) { }
+    bool NeedsRemainder { get; }
+    int ChunkLimit { get; }
+    void SetProgress(Action<int> progress);
     Task<bool> SpeakAsync(string text, string remainder, CancellationToken cancel);
     void Stop();
 }

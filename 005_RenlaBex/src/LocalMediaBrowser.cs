@@ -112,7 +112,7 @@ internal sealed class LocalMediaBrowser : UserControl
         string path;
         if (directory)
         {
-            using var dialog = new FolderBrowserDialog { Description = audio ? "添加音乐文件夹" : "添加视频文件夹", UseDescriptionForTitle = true };
+            using var dialog = new FolderBrowserDialog { Description = audio ? "添加音乐文件夹" : "添加视频文件夹" };
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             path = dialog.SelectedPath;
         }

@@ -232,7 +232,7 @@ internal sealed class OptionalComponentStore
         // The user's cancel callback is polled every 100 ms and turned into a token cancel,
         // because a network read blocked with no data would otherwise never reach the Check inside
         // the loop.
-        using var timer = new Timer(_ => { try { if (cancelledByUser?.Invoke() == true) deadline.Cancel(); } catch (ObjectDisposedException) { } }, null, 0, 100);
+        using var timer = new System.Threading.Timer(_ => { try { if (cancelledByUser?.Invoke() == true) deadline.Cancel(); } catch (ObjectDisposedException) { } }, null, 0, 100);
         using var client = new HttpClient(handler()) { Timeout = TimeSpan.FromMinutes(10) };
         using var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + name);
         request.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");

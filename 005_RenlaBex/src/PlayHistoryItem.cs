@@ -1,5 +1,4 @@
 using System.Text.Json;
-using RenlaBex.Controls;
 using Microsoft.Win32;
 using Timer = System.Windows.Forms.Timer;
 using WinFormsLabel = System.Windows.Forms.Label;

@@ -88,7 +88,7 @@ public static class TvTabPresentation
 
     public static IReadOnlyList<HaokanListItem> CategoryItems(LiveCatalog catalog)
     {
-        ArgumentNullException.ThrowIfNull(catalog);
+        if (catalog == null) throw new ArgumentNullException(nameof(catalog));
         return catalog.Categories.Select(category =>
         {
             var details = category.IsLocalRoot

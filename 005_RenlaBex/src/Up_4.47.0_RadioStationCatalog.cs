@@ -55,7 +55,7 @@ public static class RadioStationCatalog {
         // the first.
         lock (Gate) if (Cache.TryGetValue(name, out IReadOnlyList<RadioStation>? cached)) return cached;
         Block? block = Load().Blocks.FirstOrDefault(b => b.Category == name); if (block is null) return [];
-        string path = OptionalComponentStore.Current.EnsureFileAsync("radio", cancelled: cancelled, path: Path.Combine(directory, "radio_catalog.radiocat")).GetAwaiter().GetResult();
+        string path = OptionalComponentStore.Current.EnsureFileAsync("radio", cancelled: cancelled, legacy: Path.Combine(directory, "radio_catalog.radiocat")).GetAwaiter().GetResult();
         CheckSearchCancelled(cancelled);
         using FileStream stream = File.OpenRead(path);
         // This bounds check comes before the read, so a truncated file reports missing data
