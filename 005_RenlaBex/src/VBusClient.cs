@@ -40,14 +40,22 @@ public sealed class VBusClient
 		_cookies = new CookieContainer();
 		// This client has no cookie container, so form writes and uploads rely on the token field
 		// alone.
-		_writeHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.All }) { Timeout = TimeSpan.FromMinutes(30) };
+		_writeHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate }) { Timeout = TimeSpan.FromMinutes(30) };
 		_http = new HttpClient(new HttpClientHandler
 		{
 			AllowAutoRedirect = false,
-			AutomaticDecompression = DecompressionMethods.All,
+			AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
 			CookieContainer = _cookies
 		})
 		{ Timeout = TimeSpan.FromSeconds(45) };
+	}
+
+	/// <summary>Sends every request, reads and writes alike, through the given handler.</summary>
+	public VBusClient(HttpMessageHandler handler)
+	{
+		_cookies = new CookieContainer();
+		_writeHttp = new HttpClient(handler, false) { Timeout = TimeSpan.FromMinutes(30) };
+		_http = new HttpClient(handler, false) { Timeout = TimeSpan.FromSeconds(45) };
 	}
 
 	public async Task<IReadOnlyList<MusicSong>> SearchProgramsAsync(string keyword, int page, CancellationToken cancellationToken = default)
@@ -161,7 +169,7 @@ public sealed class VBusClient
 			throw new InvalidOperationException("声音巴士返回的数据过大");
 
 		var body = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-		await using var _ = body.ConfigureAwait(false);
+		using var _ = body; // net48's Stream has no DisposeAsync.
 		using var output = new MemoryStream();
 		var buffer = ArrayPool<byte>.Shared.Rent(81920);
 		try
@@ -1048,7 +1056,7 @@ public sealed class VBusClient
 			multipart.Add(new StringContent(value), key);
 		// The stream stays open until the request completes, and FileShare.Read still lets other
 		// readers open the file.
-		await using var uploadStream = file.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
+		using var uploadStream = file.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
 		ReportUploadProgress(uploadProgress, VBusUploadStage.Uploading, 0, 0, file.Length);
 		using var fileContent = new VBusProgressStreamContent(uploadStream, file.Length, uploadProgress, cancellationToken);
 		fileContent.Headers.ContentType = new MediaTypeHeaderValue(ContentTypeForAudioFile(file.Extension));
@@ -1310,7 +1318,7 @@ public sealed class VBusClient
 	{
 		var file = new FileInfo(filePath);
 		ValidateProgramUploadFile(file);
-		await using var stream = file.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
+		using var stream = file.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
 		var digest = await SHA1.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
 		try
 		{
@@ -1377,6 +1385,7 @@ public sealed class VBusClient
 		protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context)
 			=> CopyToTargetAsync(stream, _requestCancellationToken);
 
+#if NET5_0_OR_GREATER // net48's HttpContent has no such overload: only the one above runs there.
 		// Newer HttpClient transports use this overload. Respect both cancellation sources.
 		protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
 		{
@@ -1393,6 +1402,7 @@ public sealed class VBusClient
 			using var linkedCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _requestCancellationToken);
 			await CopyToTargetAsync(stream, linkedCancellation.Token).ConfigureAwait(false);
 		}
+#endif
 
 		protected override bool TryComputeLength(out long length)
 		{
