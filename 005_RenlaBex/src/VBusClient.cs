@@ -40,14 +40,33 @@ public sealed class VBusClient
 		_cookies = new CookieContainer();
 		// This client has no cookie container, so form writes and uploads rely on the token field
 		// alone.
-		_writeHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate }) { Timeout = TimeSpan.FromMinutes(30) };
-		_http = new HttpClient(new HttpClientHandler
+		_writeHttp = new HttpClient(RouteToService(new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate })) { Timeout = TimeSpan.FromMinutes(30) };
+		_http = new HttpClient(RouteToService(new HttpClientHandler
 		{
 			AllowAutoRedirect = false,
 			AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
 			CookieContainer = _cookies
-		})
+		}))
 		{ Timeout = TimeSpan.FromSeconds(45) };
+	}
+
+	/// <summary>
+	/// The environment variable RENLABEX_VBUS_URL (e.g. "https://127.0.0.1:8443") sends every
+	/// request to a stand-in at that origin, path and query kept. URLs are still built and checked
+	/// for vbus.cc. Unset, requests go to the real host.
+	/// </summary>
+	private static HttpMessageHandler RouteToService(HttpMessageHandler handler)
+		=> Environment.GetEnvironmentVariable("RENLABEX_VBUS_URL") is { Length: > 0 } origin
+			? new ServiceOriginHandler(new Uri(origin), handler)
+			: handler;
+
+	private sealed class ServiceOriginHandler(Uri origin, HttpMessageHandler inner) : DelegatingHandler(inner)
+	{
+		protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+		{
+			request.RequestUri = new Uri(origin, request.RequestUri!.PathAndQuery);
+			return base.SendAsync(request, cancellationToken);
+		}
 	}
 
 	/// <summary>Sends every request, reads and writes alike, through the given handler.</summary>
