@@ -4,9 +4,9 @@ namespace RenlaBex;
 /// Checks the skip-rule cache: one refresh at a time, a failed fetch keeps the rules, a refresh
 /// that began before an edit cannot undo it, and edits replace or remove the show's rule.
 /// </summary>
-internal static class PlaybackRuleCacheSelfCheck
+public static class PlaybackRuleCacheSelfCheck
 {
-    internal static bool Run()
+    public static bool Run()
     {
         bool passed = true;
         void Prove(string name, bool value) { Console.WriteLine($"{name}={value}"); passed &= value; }

@@ -4,9 +4,9 @@ namespace RenlaBex;
 /// Checks how skip rules treat the source of a video: the source named in the settings title,
 /// and one rule shared by the same show on different sites while a site's own rule stays first.
 /// </summary>
-internal static class PlaybackSkipSourceSelfCheck
+public static class PlaybackSkipSourceSelfCheck
 {
-    internal static bool Run()
+    public static bool Run()
     {
         bool passed = true;
         void Prove(string name, bool value) { Console.WriteLine($"{name}={value}"); passed &= value; }
