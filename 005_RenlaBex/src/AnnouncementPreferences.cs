@@ -23,7 +23,7 @@ internal static class AnnouncementPreferences
         // for other holders.
         var current = settings.SuppressedAnnouncementsByAccount is null
             ? new Dictionary<string, bool>()
-            : new Dictionary<string, bool>(settings.SuppressedAnnouncementsByAccount);
+            : settings.SuppressedAnnouncementsByAccount.ToDictionary(pair => pair.Key, pair => pair.Value);
         current[owner] = value;
         return settings with { SuppressedAnnouncementsByAccount = current };
     }
@@ -58,7 +58,7 @@ internal static class AnnouncementPreferences
         if (owner.Length == 0 || id <= 0) return settings;
         var current = settings.IgnoredAnnouncementIdsByAccount is null
             ? new Dictionary<string, IReadOnlyList<long>>()
-            : new Dictionary<string, IReadOnlyList<long>>(settings.IgnoredAnnouncementIdsByAccount);
+            : settings.IgnoredAnnouncementIdsByAccount.ToDictionary(pair => pair.Key, pair => pair.Value);
         current[owner] = IgnoredIds(settings, owner).Append(id).Distinct().ToArray();
         return settings with { IgnoredAnnouncementIdsByAccount = current };
     }

@@ -28,7 +28,7 @@ internal static class FavoriteCategoryPreference
         // Blank users, out-of-range values and unchanged values return the same settings instance.
         if (key.Length == 0 || value is < 0 or > 2 || Read(settings, username) == value) return settings;
         // The map is copied so the incoming settings stay unmodified.
-        var values = settings.FavoriteCategoriesByAccount == null ? new() : new Dictionary<string, int>(settings.FavoriteCategoriesByAccount);
+        var values = settings.FavoriteCategoriesByAccount == null ? new() : settings.FavoriteCategoriesByAccount.ToDictionary(pair => pair.Key, pair => pair.Value);
         values[key] = value;
         return settings with { FavoriteCategoriesByAccount = values };
     }

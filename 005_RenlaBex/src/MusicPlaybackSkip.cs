@@ -44,7 +44,7 @@ internal static class MusicPlaybackSkip
         if (key.Length == 0 || !Valid(openingMs, endingMs)) throw new ArgumentException("跳过时长无效");
         var values = settings.MusicPlaybackSkipRules is null
             ? new Dictionary<string, PlaybackSkipRule>()
-            : new Dictionary<string, PlaybackSkipRule>(settings.MusicPlaybackSkipRules);
+            : settings.MusicPlaybackSkipRules.ToDictionary(pair => pair.Key, pair => pair.Value);
         // A rule with both values at 0 removes the entry instead of storing a no-op.
         if (openingMs == 0 && endingMs == 0) values.Remove(key); else values[key] = new PlaybackSkipRule { OpeningMs = openingMs, EndingMs = endingMs };
         return settings with { MusicPlaybackSkipRules = values };
