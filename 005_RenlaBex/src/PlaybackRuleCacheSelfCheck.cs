@@ -4,7 +4,7 @@ namespace RenlaBex;
 /// Checks the skip-rule cache: one refresh at a time, a failed fetch keeps the rules, a refresh
 /// that began before an edit cannot undo it, and edits replace or remove the show's rule.
 /// </summary>
-public static class PlaybackRuleCacheSelfCheck
+internal static class PlaybackRuleCacheSelfCheck
 {
     public static bool Run()
     {

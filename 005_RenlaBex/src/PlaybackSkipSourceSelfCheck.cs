@@ -4,7 +4,7 @@ namespace RenlaBex;
 /// Checks how skip rules treat the source of a video: the source named in the settings title,
 /// and one rule shared by the same show on different sites while a site's own rule stays first.
 /// </summary>
-public static class PlaybackSkipSourceSelfCheck
+internal static class PlaybackSkipSourceSelfCheck
 {
     public static bool Run()
     {
