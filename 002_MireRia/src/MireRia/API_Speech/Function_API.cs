@@ -25,8 +25,10 @@ namespace MireRia.API_Speech
             {
                 switch (id)
                 {
+                    case "微软MicrosoftTTS":
+                        return new MicrosoftTTS();
                     // The engines over native libraries and the screen readers (讯飞AisoundTTS, VVTTS,
-                    // VocalizerTTS, 微软MicrosoftTTS, NVDA, 争渡ZDSR, 保益Boy, 之多云ZDCloud, Tolk) are added here.
+                    // VocalizerTTS, NVDA, 争渡ZDSR, 保益Boy, 之多云ZDCloud, Tolk) are added here.
                     default:
                         return null;
                 }
