@@ -70,7 +70,7 @@ public sealed class VBusClient
 	}
 
 	/// <summary>Sends every request, reads and writes alike, through the given handler.</summary>
-	public VBusClient(HttpMessageHandler handler)
+	internal VBusClient(HttpMessageHandler handler)
 	{
 		_cookies = new CookieContainer();
 		_writeHttp = new HttpClient(handler, false) { Timeout = TimeSpan.FromMinutes(30) };
