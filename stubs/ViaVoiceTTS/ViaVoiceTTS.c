@@ -138,7 +138,7 @@ int Initialize(const unsigned short *dllDirectory)
 {
     if (initialized) return AlreadyInitialized;
     if (dllDirectory != NULL && dllDirectory[0]) {
-        char *directory = espeakpcm_utf8(dllDirectory);
+        char *directory = hostlog_utf8(dllDirectory);
         struct stat info;
         int missing = directory == NULL || stat(directory, &info) != 0 || !S_ISDIR(info.st_mode);
         free(directory);
@@ -187,7 +187,7 @@ int SpeakAsync(const unsigned short *text)
     job *work = malloc(sizeof *work);
     if (work == NULL) return fail(SynthesisFailed, "out of memory");
     prepare(work);
-    work->text = espeakpcm_utf8(text);
+    work->text = hostlog_utf8(text);
     cancelled = 0;
     speaking = 1;
     if (work->text == NULL || pthread_create(&worker, NULL, speak_worker, work) != 0) {
@@ -213,7 +213,7 @@ int SynthesizeToFile(const unsigned short *text, const unsigned short *wavPath)
     if (text == NULL || wavPath == NULL) return fail(InvalidParameter, "no text or path");
     job work;
     prepare(&work);
-    char *path = espeakpcm_utf8(wavPath), *utf8 = espeakpcm_utf8(text);
+    char *path = hostlog_utf8(wavPath), *utf8 = hostlog_utf8(text);
     int opened = path != NULL && espeakpcm_wav_open(&work.wav, path, work.rate);
     int result = !opened ? fail(InvalidParameter, "cannot create the WAV file")
         : utf8 == NULL || espeakpcm_speak(utf8, &work.settings, to_file, &work) < 0 ? fail(SynthesisFailed, "espeak-ng synthesis failed")
@@ -233,7 +233,7 @@ int SynthesizeToBuffer(const unsigned short *text, void *buffer, int length, int
     prepare(&work);
     work.buffer = buffer;
     work.capacity = length;
-    char *utf8 = espeakpcm_utf8(text);
+    char *utf8 = hostlog_utf8(text);
     int spoken = utf8 == NULL ? -1 : espeakpcm_speak(utf8, &work.settings, to_buffer, &work);
     free(utf8);
     *written = work.written;

@@ -1,8 +1,9 @@
-/* Shared part of the speech engine stand-ins (ViaVoiceTTS, AISound, ve, VTTS) and of the audio
+/* Shared part of the speech engine stand-ins (ViaVoiceTTS, AISound, ve) and of the audio
  * device stand-ins (waveout, bass): text goes to Debian's libespeak-ng for real synthesis, and
- * "played" audio is paced at real time and written as a WAV file into $STUB_AUDIO_DIR (this
- * machine has no sound device; without the variable the audio is paced and dropped).
+ * "played" audio is paced at real time, written as a WAV file into $STUB_AUDIO_DIR when it is set,
+ * and played through paplay or aplay where a sound device exists (else dropped).
  * Header only: each stand-in includes it and links -lespeak-ng -lpthread. */
+#include "../hostlog/hostlog.h"
 #include <espeak-ng/speak_lib.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -19,7 +20,7 @@ typedef struct { short *samples; int count, capacity; } espeakpcm_buffer;
 static pthread_mutex_t espeakpcm_lock = PTHREAD_MUTEX_INITIALIZER;
 static int espeakpcm_rate;
 
-static int espeakpcm_collect(short *wav, int count, espeak_EVENT *events)
+static inline int espeakpcm_collect(short *wav, int count, espeak_EVENT *events)
 {
     espeakpcm_buffer *buffer = events->user_data;
     if (wav == NULL || count <= 0) return 0;
@@ -36,7 +37,7 @@ static int espeakpcm_collect(short *wav, int count, espeak_EVENT *events)
 }
 
 /* The sample rate of everything synthesized (22050 Hz), or 0 when espeak-ng cannot start. */
-static int espeakpcm_sample_rate(void)
+static inline int espeakpcm_sample_rate(void)
 {
     pthread_mutex_lock(&espeakpcm_lock);
     if (espeakpcm_rate <= 0) espeakpcm_rate = espeak_Initialize(AUDIO_OUTPUT_SYNCHRONOUS, 0, NULL, espeakINITIALIZE_DONT_EXIT);
@@ -46,7 +47,7 @@ static int espeakpcm_sample_rate(void)
 
 /* Length of the next piece: up to a sentence end (or 600 bytes at a character boundary), so that
  * long texts are spoken piece by piece instead of being synthesized whole first. */
-static int espeakpcm_piece(const char *text)
+static inline int espeakpcm_piece(const char *text)
 {
     int i = 0;
     while (text[i] && i < 600) {
@@ -63,7 +64,7 @@ static int espeakpcm_piece(const char *text)
 
 /* Synthesizes UTF-8 text with the settings and hands it to the sink piece by piece.
  * Returns 0 when all was spoken, 1 when the sink stopped it, -1 when espeak-ng failed. */
-static int espeakpcm_speak(const char *text, const espeakpcm_settings *settings, espeakpcm_sink sink, void *context)
+static inline int espeakpcm_speak(const char *text, const espeakpcm_settings *settings, espeakpcm_sink sink, void *context)
 {
     if (espeakpcm_sample_rate() == 0) return -1;
     int length = (int)strlen(text), offset = 0, result = 0;
@@ -93,30 +94,10 @@ static int espeakpcm_speak(const char *text, const espeakpcm_settings *settings,
     return result;
 }
 
-/* UTF-16 (what Windows' wchar_t strings carry) to a new UTF-8 string. */
-static char *espeakpcm_utf8(const unsigned short *text)
-{
-    int length = 0;
-    while (text[length]) length++;
-    char *result = malloc(length * 3 + 1), *out = result;
-    if (result == NULL) return NULL;
-    for (int i = 0; i < length; i++) {
-        unsigned int c = text[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < length && text[i + 1] >= 0xDC00 && text[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (text[++i] - 0xDC00);
-        if (c < 0x80) *out++ = c;
-        else if (c < 0x800) { *out++ = 0xC0 | c >> 6; *out++ = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { *out++ = 0xE0 | c >> 12; *out++ = 0x80 | (c >> 6 & 0x3F); *out++ = 0x80 | (c & 0x3F); }
-        else { *out++ = 0xF0 | c >> 18; *out++ = 0x80 | (c >> 12 & 0x3F); *out++ = 0x80 | (c >> 6 & 0x3F); *out++ = 0x80 | (c & 0x3F); }
-    }
-    *out = 0;
-    return result;
-}
-
 /* A 16-bit mono PCM WAV file written as it goes; the sizes are set when it is closed. */
-typedef struct { FILE *file; long samples; } espeakpcm_wav;
+typedef struct { FILE *file; long samples; FILE *player; } espeakpcm_wav;
 
-static void espeakpcm_wav_header(FILE *file, int rate, long samples)
+static inline void espeakpcm_wav_header(FILE *file, int rate, long samples)
 {
     unsigned int data = (unsigned int)(samples * 2), riff = data + 36, fmt = 16, byteRate = rate * 2;
     unsigned short format = 1, channels = 1, align = 2, bits = 16;
@@ -127,38 +108,50 @@ static void espeakpcm_wav_header(FILE *file, int rate, long samples)
     fwrite(&bits, 2, 1, file); fwrite("data", 1, 4, file); fwrite(&data, 4, 1, file);
 }
 
-static int espeakpcm_wav_open(espeakpcm_wav *wav, const char *path, int rate)
+static inline int espeakpcm_wav_open(espeakpcm_wav *wav, const char *path, int rate)
 {
     wav->samples = 0;
+    wav->player = NULL;
     wav->file = fopen(path, "wb");
     if (wav->file == NULL) return 0;
     espeakpcm_wav_header(wav->file, rate, 0);
     return 1;
 }
 
-static void espeakpcm_wav_write(espeakpcm_wav *wav, const short *samples, int count)
+static inline void espeakpcm_wav_write(espeakpcm_wav *wav, const short *samples, int count)
 {
+    if (wav->player != NULL) fwrite(samples, sizeof(short), count, wav->player);
     if (wav->file == NULL) return;
     fwrite(samples, sizeof(short), count, wav->file);
     wav->samples += count;
 }
 
-static void espeakpcm_wav_close(espeakpcm_wav *wav, int rate)
+static inline void espeakpcm_wav_close(espeakpcm_wav *wav, int rate)
 {
+    if (wav->player != NULL) pclose(wav->player);
+    wav->player = NULL;
     if (wav->file == NULL) return;
     espeakpcm_wav_header(wav->file, rate, wav->samples);
     fclose(wav->file);
     wav->file = NULL;
 }
 
-/* The sound device: opens $STUB_AUDIO_DIR/<name>-<pid>-<n>.wav for one stream of audio. */
-static void espeakpcm_device_open(espeakpcm_wav *wav, const char *name, int rate)
+/* The sound device for one stream of audio: paplay or aplay where a device exists, and the file
+ * $STUB_AUDIO_DIR/<name>-<pid>-<n>.wav. */
+static inline void espeakpcm_device_open(espeakpcm_wav *wav, const char *name, int rate)
 {
     static int sequence;
-    const char *directory = getenv("STUB_AUDIO_DIR");
+    const char *directory = getenv("STUB_AUDIO_DIR"), *runtime = getenv("XDG_RUNTIME_DIR");
     char path[4096];
     wav->file = NULL;
     wav->samples = 0;
+    snprintf(path, sizeof path, "%s/pulse/native", runtime != NULL ? runtime : "");
+    int pulse = getenv("PULSE_SERVER") != NULL || (runtime != NULL && access(path, F_OK) == 0);
+    if (pulse || access("/dev/snd", F_OK) == 0) {
+        snprintf(path, sizeof path, pulse ? "paplay --raw --format=s16le --channels=1 --rate=%d 2>/dev/null" : "aplay -q -t raw -f S16_LE -c 1 -r %d 2>/dev/null", rate);
+        wav->player = popen(path, "w");
+    }
+    else wav->player = NULL;
     if (directory == NULL || !*directory) return;
     snprintf(path, sizeof path, "%s/%s-%d-%d.wav", directory, name, (int)getpid(), __sync_add_and_fetch(&sequence, 1));
     espeakpcm_wav_open(wav, path, rate);
@@ -166,7 +159,7 @@ static void espeakpcm_device_open(espeakpcm_wav *wav, const char *name, int rate
 
 /* Plays samples on the device at real time in 10 ms slices, holding while *paused; returns 1 when
  * *cancel stopped it (the unplayed rest is dropped). */
-static int espeakpcm_device_play(espeakpcm_wav *wav, int rate, const short *samples, int count, volatile int *cancel, volatile int *paused)
+static inline int espeakpcm_device_play(espeakpcm_wav *wav, int rate, const short *samples, int count, volatile int *cancel, volatile int *paused)
 {
     int slice = rate / 100;
     for (int done = 0; done < count; ) {
@@ -178,5 +171,6 @@ static int espeakpcm_device_play(espeakpcm_wav *wav, int rate, const short *samp
         usleep((useconds_t)(size * 1000000LL / rate));
     }
     if (wav->file != NULL) fflush(wav->file);
+    if (wav->player != NULL) fflush(wav->player);
     return cancel != NULL && *cancel;
 }

@@ -27,8 +27,22 @@ namespace MireRia.API_Speech
                 {
                     case "微软MicrosoftTTS":
                         return new MicrosoftTTS();
-                    // The engines over native libraries and the screen readers (讯飞AisoundTTS, VVTTS,
-                    // VocalizerTTS, NVDA, 争渡ZDSR, 保益Boy, 之多云ZDCloud, Tolk) are added here.
+                    case "讯飞AisoundTTS":
+                        return new AisoundTTS();
+                    case "VVTTS":
+                        return new VVTTS();
+                    case "VocalizerTTS":
+                        return new VocalizerTTS();
+                    case "NVDA":
+                        return new NVDA();
+                    case "争渡ZDSR":
+                        return new ZDSR();
+                    case "保益Boy":
+                        return new Boy();
+                    case "之多云ZDCloud":
+                        return new ZDCloud();
+                    case "Tolk":
+                        return new Tolk();
                     default:
                         return null;
                 }
