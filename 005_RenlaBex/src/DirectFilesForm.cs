@@ -213,7 +213,7 @@ internal sealed class DirectFilesForm : ThemedForm
         if (picker.ShowDialog(this) != DialogResult.OK || !Current) return;
         await Work(async () =>
         {
-            await using var file = new FileStream(picker.FileName, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
+            using var file = new FileStream(picker.FileName, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true);
             // Checks against the remaining space from the last list before sending anything.
             if (file.Length > _remaining) throw new IOException("剩余空间不足。");
             long length = file.Length;

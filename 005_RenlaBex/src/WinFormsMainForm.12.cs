@@ -66,7 +66,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             if (historyClosed || dialog.IsDisposed || dialog.Disposing) return;
             records = _dataStore.LoadMusicSearchHistory();
-            history.SetItemsPreservingSelection(records);
+            DesktopListRefresh.UpdateRows(history, records);
         }
         void Submit()
         {

@@ -213,7 +213,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if (!dialog.IsDisposed && points.Enabled) points.Focus();
         };
         create.Click += (_, _) => dialog.Close();
-        dialog.CommandKeyPressed += keys => CloseDialogOnEscape(dialog, keys);
+        dialog.SetCommandKeyHandler(keys => CloseDialogOnEscape(dialog, keys));
         dialog.Controls.AddRange([info, admins, history, lookup, points, create]);
         dialog.AcceptButton = admins;
         dialog.CancelButton = create;
@@ -406,7 +406,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if (ShowManagerCredentialsDialog(dialog, found) == DialogResult.OK) dialog.Close();
         };
         create.Click += (_, _) => dialog.Close();
-        dialog.CommandKeyPressed += keys => CloseDialogOnEscape(dialog, keys);
+        dialog.SetCommandKeyHandler(keys => CloseDialogOnEscape(dialog, keys));
         dialog.Controls.AddRange([label, phone, lookup, result, info, new Label { Text = "开通时长", Left = 28, Top = 302, Width = 66, Height = 24, ForeColor = ThemeTextMuted }, duration, customDays, grant, cancelVip, delete, transfer, reset, devices, create]);
         dialog.AcceptButton = lookup;
         dialog.CancelButton = create;
