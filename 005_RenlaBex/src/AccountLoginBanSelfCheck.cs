@@ -35,7 +35,7 @@ internal static class AccountLoginBanSelfCheck
             form.PrepareForSmokeTest();
             var sessionField = typeof(WinFormsMainForm).GetField("_userSession", BindingFlags.Instance | BindingFlags.NonPublic)!;
             var handle = typeof(WinFormsMainForm).GetMethod("HandleAccountBan", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            var error = new PririRiaApiClient.ApiException(401, "account_banned", "管理员自定义第一行\n第二行完整提示。", 0L);
+            var error = new HaoZhuiApiClient.ApiException(401, "account_banned", "管理员自定义第一行\n第二行完整提示。", 0L);
             int notices = 0;
             bool testingLogin = false, submitted = false, sawLoginNotice = false, cancelLogin = false;
             var windows = new HashSet<nint>();
@@ -162,7 +162,7 @@ internal static class AccountLoginBanSelfCheck
                     // A login rejected for a banned account shows the notice
                     // and keeps the other session.
                     var loginHandler = new Handler("管理员自定义第一行\n第二行完整提示。");
-                    typeof(WinFormsMainForm).GetField("_apiClient", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, new PririRiaApiClient(loginHandler));
+                    typeof(WinFormsMainForm).GetField("_apiClient", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, new HaoZhuiApiClient(loginHandler));
                     testingLogin = true;
                     // Per-phase flags and seen handles are reset so that a new dialog is counted
                     // even if a handle is reused.
@@ -177,7 +177,7 @@ internal static class AccountLoginBanSelfCheck
                     // A ban reply that arrives after the login dialog was
                     // closed must not show a notice.
                     var delayedLogin = new Handler("管理员自定义第一行\n第二行完整提示。") { Pending = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously) };
-                    typeof(WinFormsMainForm).GetField("_apiClient", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, new PririRiaApiClient(delayedLogin));
+                    typeof(WinFormsMainForm).GetField("_apiClient", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, new HaoZhuiApiClient(delayedLogin));
                     testingLogin = true;
                     cancelLogin = true;
                     submitted = sawLoginNotice = false;
@@ -264,7 +264,7 @@ internal static class AccountLoginBanSelfCheck
     internal static async Task<bool> RunAsync()
     {
         var handler = new Handler("自定义登录提示\n请联系管理员。");
-        var api = new PririRiaApiClient(handler);
+        var api = new HaoZhuiApiClient(handler);
         var session = new UserSession("local-user", "用户", "local-access", "local-refresh", 1800000000, false, 0, "", false, "");
         int notices = 0;
         api.AccountBanned += (token, error) =>
@@ -276,7 +276,7 @@ internal static class AccountLoginBanSelfCheck
         {
             int before = handler.Calls;
             try { await request(); return false; }
-            catch (PririRiaApiClient.ApiException error)
+            catch (HaoZhuiApiClient.ApiException error)
             {
                 // The handler must be called exactly once per request, so a ban reply is never
                 // retried.

@@ -77,17 +77,14 @@ internal static class AccountSessionPolicy
         }
 
         // Only a chain with no API error or authentication failure reaches this pass. A
-        // HttpRequestException with no status code means no HTTP response arrived; one that
-        // carries a status is a server answer and is not retried.
+        // HttpRequestException means no HTTP response arrived: net48's carries no status code, and
+        // the client reports every server answer as ApiException, which is not retried.
         for (var current = error; current is not null; current = current.InnerException)
         {
             if (current is SocketException or
                 TimeoutException or
                 EndOfStreamException ||
-                    current is HttpRequestException
-                    {
-                        StatusCode: null
-                    } ||
+                    current is HttpRequestException ||
                     current is OperationCanceledException)
             {
                 return true;

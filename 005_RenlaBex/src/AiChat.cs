@@ -90,7 +90,7 @@ internal sealed class AiConversationListForm:ThemedForm{
  /// <summary>
  /// A banned-account error shows no status text here.
  /// </summary>
- void Failed(Exception error){if(error is PririRiaApiClient.ApiException{IsAccountBanned:true})return;_status.Text="操作未完成："+error.Message;}
+ void Failed(Exception error){if(error is HaoZhuiApiClient.ApiException{IsAccountBanned:true})return;_status.Text="操作未完成："+error.Message;}
  /// <summary>
  /// On first or refresh loads, the list is replaced. Loading older pages merges by id so a row
  /// repeated across pages appears only once. Sorting by descending id keeps newest first, and a

@@ -118,7 +118,7 @@ internal sealed class AiChatForm : ThemedForm
                 // conversation revision has changed, the merge would mix two histories, so it is
                 // reported as a 409 conflict.
                 if (older && page.Conversation.Revision != CloudConversation!.Revision)
-                    throw new PririRiaApiClient.ApiException(409, "conversation_changed", "会话已变化，请刷新记录后再操作。", 0);
+                    throw new HaoZhuiApiClient.ApiException(409, "conversation_changed", "会话已变化，请刷新记录后再操作。", 0);
                 AcceptCloudPage(page, older);
                 SetStatus(_paidStorageError);
             }
@@ -160,18 +160,18 @@ internal sealed class AiChatForm : ThemedForm
         // A banned account or a 404/409 marks the conversation not ready and drops the retry
         // snapshot. A retry after that would be sent against a revision that is gone. Any other
         // error keeps the draft and the retry.
-        if (error is PririRiaApiClient.ApiException { IsAccountBanned: true })
+        if (error is HaoZhuiApiClient.ApiException { IsAccountBanned: true })
         {
             _cloudReady = false;
             _cloudRetry = null;
             SetStatus("本次请求已停止。");
             return;
         }
-        if (error is PririRiaApiClient.ApiException { Code: 404 or 409 })
+        if (error is HaoZhuiApiClient.ApiException { Code: 404 or 409 })
         {
             _cloudReady = false;
             _cloudRetry = null;
-            SetStatus(error is PririRiaApiClient.ApiException { Code: 409 }
+            SetStatus(error is HaoZhuiApiClient.ApiException { Code: 409 }
                 ? "会话已在其他设备更新，请点击刷新记录后再操作。" : "此会话已不存在，请返回会话列表。");
             return;
         }
@@ -287,8 +287,8 @@ internal sealed class AiChatForm : ThemedForm
             // For other errors the outcome is unknown, so the history is reloaded to see whether
             // the server stored the message. CloudFailure runs again so the page rendering does
             // not hide the error.
-            if (error is PririRiaApiClient.ApiException { Code: 404 or 409 } or
-                PririRiaApiClient.ApiException { IsAccountBanned: true }) return;
+            if (error is HaoZhuiApiClient.ApiException { Code: 404 or 409 } or
+                HaoZhuiApiClient.ApiException { IsAccountBanned: true }) return;
             try
             {
                 var page = await _cloud.RequestAsync((s, ct) =>
@@ -633,7 +633,7 @@ internal sealed class AiChatForm : ThemedForm
             RenderMessages(false, removedRows);
             SetStatus("已收到回复。可在聊天记录中查看。");
         }
-        catch (PririRiaApiClient.ApiException ex) when (ex.IsAccountBanned)
+        catch (HaoZhuiApiClient.ApiException ex) when (ex.IsAccountBanned)
         {
             _retrySnapshot = null;
             if (IsCurrent(operation)) SetStatus("本次请求已停止。");
@@ -973,7 +973,7 @@ internal sealed class AiChatForm : ThemedForm
     private void PaidFailure(Exception error)
     {
         if (!PaidCurrent) return;
-        string text = error is PririRiaApiClient.ApiException { Error:
+        string text = error is HaoZhuiApiClient.ApiException { Error:
                 "paid_chat_disabled" or "paid_service_paused" or "paid_provider_unavailable" }
             ? "豆包收费聊天暂未开放或已暂停。原智谱模型仍可使用，已有积分和请求可继续核对。"
             : error is OperationCanceledException ? "连接等待已结束。" : error.Message;

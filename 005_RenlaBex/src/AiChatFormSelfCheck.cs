@@ -352,7 +352,7 @@ internal static class AiChatFormSelfCheck
                 // completes by hand.
                 delayed = null;
                 using (var banDialog = new AiChatForm((_, _) => Task.FromException<string>(
-                    new PririRiaApiClient.ApiException(401, "account_banned",
+                    new HaoZhuiApiClient.ApiException(401, "account_banned",
                         "仅主窗显示的限制提示"))))
                 {
                     banDialog.Show(owner);

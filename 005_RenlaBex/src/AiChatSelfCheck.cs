@@ -133,10 +133,10 @@ internal static class AiChatSelfCheck
         // The image sent ten turns earlier no longer counts as recent, so the model that needs an
         // image refuses until a new one is chosen.
         Check("aiExpired4vImageRequiresReselection", Failed(() => chat.BuildRequest("glm-4v-flash", "问", null, false)));
-        using (SocketsHttpHandler transport = PririRiaApiClient.CreateMusicRecognitionHandler())
-            Check("aiTransportRejectsRedirects", !transport.AllowAutoRedirect && transport.SslOptions.RemoteCertificateValidationCallback is { });
+        using (HttpClientHandler transport = HaoZhuiApiClient.CreateMusicRecognitionHandler())
+            Check("aiTransportRejectsRedirects", !transport.AllowAutoRedirect && transport.ServerCertificateCustomValidationCallback is { });
         Handler handler = new(), unused = new();
-        PririRiaApiClient api = new(unused, handler);
+        HaoZhuiApiClient api = new(unused, handler);
         // The "private-" values act as markers for checking that session data is never copied into
         // the request body.
         UserSession user = new("private-user", "private-nickname", "test-token", "private-refresh", 0, false, 0, "", false, "");
@@ -173,7 +173,7 @@ internal static class AiChatSelfCheck
             int calls = handler.Calls;
             bool rejected = false;
             try { await api.SendAiChatAsync(user, first, CancellationToken.None); }
-            catch (PririRiaApiClient.ApiException e) { rejected = e.Code == status && !e.Message.Contains("secret") && !e.Error.Contains("private"); }
+            catch (HaoZhuiApiClient.ApiException e) { rejected = e.Code == status && !e.Message.Contains("secret") && !e.Error.Contains("private"); }
             // Exactly one call per status shows there is no retry and no redirect follow. The
             // exception must not carry the server's message or error text.
             Check("aiSafeErrorNoRetry_" + status, rejected && handler.Calls == calls + 1);

@@ -24,24 +24,24 @@ internal sealed record AiConversationList(List<AiConversation> Items, long NextB
 
 internal sealed record AiConversationPage(AiConversation Conversation, List<AiConversationItem> Items, long NextBeforeId);
 
-internal sealed record AiConversationSend(string RequestId, long Revision, string Model, string Text, string? Image);
+internal sealed record AiConversationSend(string RequestId, long Revision, string Model, string Text, string? Image = null);
 
 internal sealed record AiConversationReply(AiConversation Conversation, AiConversationItem Item, string Content, string Model);
 
 internal sealed class AiConversationAccount
 {
-    private PririRiaApiClient _api;
+    private HaoZhuiApiClient _api;
     private Func<CancellationToken, Task<UserSession>> _getSession;
     private Func<bool> _isCurrent;
 
-    public AiConversationAccount(PririRiaApiClient api, Func<CancellationToken, Task<UserSession>> getSession, Func<bool> isCurrent)
+    public AiConversationAccount(HaoZhuiApiClient api, Func<CancellationToken, Task<UserSession>> getSession, Func<bool> isCurrent)
     {
         _api = api;
         _getSession = getSession;
         _isCurrent = isCurrent;
     }
 
-    internal PririRiaApiClient Api
+    internal HaoZhuiApiClient Api
     {
         get
         {

@@ -484,7 +484,7 @@ internal static class AiConversationsSelfCheck
             Calls++;
             // Strips the API base path so that LastPath can be compared as "/api/...". Requests
             // are assumed to go to this base.
-            LastPath = request.RequestUri!.AbsolutePath[new Uri("https://203.0.113.10/haozhui_api/public/index.php").AbsolutePath.Length..];
+            LastPath = request.RequestUri!.AbsolutePath[new Uri("https://203.0.113.10/pririria_api/public/index.php").AbsolutePath.Length..];
             LastQuery = request.RequestUri.Query;
             LastBody = request.Content == null ? "" : await request.Content.ReadAsStringAsync(cancellationToken);
             LastMethod = request.Method.Method;

@@ -1,3 +1,4 @@
+using System.Formats.Asn1;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
@@ -12,6 +13,17 @@ internal static class BusinessEndpoint
         "https://203.0.113.20/haozhui_api/public/index.php";
     internal const string PublicKeySha256 =
         "D75B663A7F1C8EA0D3458B0A1AC116D976DC3039E36D775FA35622CB0563850F";
+
+    /// <summary>
+    /// Scheme, host and port of the business server. The environment variable RENLABEX_BUSINESS_URL
+    /// (e.g. "http://127.0.0.1:8080") points it at a stand-in on this machine; the default is the
+    /// real host over https.
+    /// </summary>
+    internal static readonly Uri Origin = new(
+        Environment.GetEnvironmentVariable("RENLABEX_BUSINESS_URL") is { Length: > 0 } url ? url : "https://" + Host);
+
+    /// <summary>The origin as text without a trailing slash, e.g. "https://203.0.113.10".</summary>
+    internal static string OriginText => Origin.GetLeftPart(UriPartial.Authority);
 
     internal static string Normalize(string value)
     {
@@ -28,7 +40,7 @@ internal static class BusinessEndpoint
                     uri.AbsolutePath.StartsWith(root + "/", StringComparison.Ordinal)))
             return value;
         // Keeps path, query and fragment and always upgrades to https.
-        return "https://" + Host + uri.PathAndQuery + uri.Fragment;
+        return OriginText + uri.PathAndQuery + uri.Fragment;
     }
 
     internal static bool Validate(string host, X509Certificate certificate, SslPolicyErrors errors)
@@ -49,7 +61,25 @@ internal static class BusinessEndpoint
         using var cert = new X509Certificate2(certificate);
         return DateTime.UtcNow >= cert.NotBefore.ToUniversalTime() &&
             DateTime.UtcNow <= cert.NotAfter.ToUniversalTime() &&
-            Convert.ToHexString(System.Security.Cryptography.SHA256
-                .HashData(cert.PublicKey.ExportSubjectPublicKeyInfo())) == PublicKeySha256;
+            Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(SubjectPublicKeyInfo(cert.PublicKey))) == PublicKeySha256;
+    }
+
+    /// <summary>
+    /// The DER SubjectPublicKeyInfo of a key, as PublicKey.ExportSubjectPublicKeyInfo gives it on
+    /// newer frameworks (net48 lacks it): the algorithm identifier and the key as a bit string.
+    /// </summary>
+    private static byte[] SubjectPublicKeyInfo(PublicKey key)
+    {
+        var writer = new AsnWriter(AsnEncodingRules.DER);
+        using (writer.PushSequence())
+        {
+            using (writer.PushSequence())
+            {
+                writer.WriteObjectIdentifier(key.Oid.Value!);
+                if (key.EncodedParameters.RawData.Length > 0) writer.WriteEncodedValue(key.EncodedParameters.RawData);
+            }
+            writer.WriteBitString(key.EncodedKeyValue.RawData);
+        }
+        return writer.Encode();
     }
 }

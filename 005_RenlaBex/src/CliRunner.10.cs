@@ -670,7 +670,7 @@ public static partial class CliRunner
         var updateProbePath = Path.Combine(Path.GetTempPath(), "pririria_update_download_" + Guid.NewGuid().ToString("N") + ".json");
         try
         {
-            var client = new PririRiaApiClient();
+            var client = new HaoZhuiApiClient();
             var results = await client.SearchWithServerProxyAsync(keyword);
             Console.WriteLine("serverSearchCount=" + results.Count);
             if (results.Count > 0) Console.WriteLine("serverFirstTitle=" + results[0].Title);
@@ -678,7 +678,7 @@ public static partial class CliRunner
             Console.WriteLine("desktopLatest=" + (update == null ? "none" : update.VersionName + "/" + update.VersionCode));
             // This always downloads the first update-info URL, separate from the update lookup
             // above, to check that a raw file download works.
-            await client.DownloadFileAsync(PririRiaApiClient.DesktopUpdateInfoUrls[0], updateProbePath);
+            await client.DownloadFileAsync(HaoZhuiApiClient.DesktopUpdateInfoUrls[0], updateProbePath);
             var updateText = await File.ReadAllTextAsync(updateProbePath);
             using var updateProbe = JsonDocument.Parse(updateText);
             // The download only counts as working when the JSON has a non-blank versionName

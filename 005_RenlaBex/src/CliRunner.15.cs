@@ -13,7 +13,7 @@ public static partial class CliRunner
     {
         try
         {
-            var apiClient = new PririRiaApiClient();
+            var apiClient = new HaoZhuiApiClient();
             var client = new OnlineTvClient(apiClient);
             var sw = Stopwatch.StartNew();
             var catalog = await client.LoadCatalogAsync();

@@ -175,7 +175,7 @@ public static partial class CliRunner
     {
         string main = LoadWinFormsMainFormSource();
         string player = LoadWinFormsPlayerFormSource();
-        string client = LoadPririRiaApiClientSource();
+        string client = LoadHaoZhuiApiClientSource();
         // The skip-rule entry must be a command menu item whose enabled state comes from
         // CanConfigurePlaybackSkip, and it must no longer be added to the episode menu. The player
         // form reaches the same dialog through a callback that passes itself as the owner.
@@ -352,7 +352,7 @@ public static partial class CliRunner
     private static int RunPasswordRecoverySelfTest()
     {
         string main = LoadWinFormsMainFormSource();
-        string client = LoadPririRiaApiClientSource();
+        string client = LoadHaoZhuiApiClientSource();
         bool entry = main.Contains("Text = \"找回密码\"", StringComparison.Ordinal)
                      && main.Contains("ShowPasswordRecoveryDialogAsync", StringComparison.Ordinal);
         // The escaped pattern matches a six-digit verification code. Passwords must be 6 to 128

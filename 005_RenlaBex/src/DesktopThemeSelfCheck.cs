@@ -90,7 +90,7 @@ internal static class DesktopThemeSelfCheck
                 typeof(WinFormsMainForm).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(Form))).All(t => typeof(ThemedForm).IsAssignableFrom(t)));
 
             var account = new AiConversationAccount(
-                new PririRiaApiClient(),
+                new HaoZhuiApiClient(),
                 _ => Task.FromResult<UserSession?>(null),
                 () => false);
             using var chat = new AiChatForm((_, _) => throw new InvalidOperationException("No network"), null, null, null);

@@ -144,8 +144,8 @@ internal sealed class DoudizhuCoins(Func<string, CancellationToken, Task<string>
         {
             accepted = false,
             requestId,
-            retryable = error is not PririRiaApiClient.ApiException api || api.Code >= 500 || api.Code is 408 or 429,
-            reason = error is PririRiaApiClient.ApiException ? error.Message : "金币同步失败，请检查网络后重试",
+            retryable = error is not HaoZhuiApiClient.ApiException api || api.Code >= 500 || api.Code is 408 or 429,
+            reason = error is HaoZhuiApiClient.ApiException ? error.Message : "金币同步失败，请检查网络后重试",
         });
     }
 }

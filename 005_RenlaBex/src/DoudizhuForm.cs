@@ -430,7 +430,7 @@ internal sealed class DoudizhuForm : ThemedForm
             }
             catch (Exception error)
             {
-                if (!page.IsDisposed) content.Text = error is PririRiaApiClient.ApiException ? error.Message : "金币读取失败，请刷新重试。";
+                if (!page.IsDisposed) content.Text = error is HaoZhuiApiClient.ApiException ? error.Message : "金币读取失败，请刷新重试。";
             }
             finally { if (!page.IsDisposed) retry.Enabled = true; }
         }
@@ -551,9 +551,9 @@ internal sealed class DoudizhuForm : ThemedForm
             SetWindowPos(_gameWindow, IntPtr.Zero, 0, 0, Math.Max(1, _surface.Width), Math.Max(1, _surface.Height), 0x0010 | 0x0004 | 0x4000);
     }
 
-    internal static bool TerminalMoveAuth(Exception e) => e is PririRiaApiClient.ApiException { Code: 401 };
+    internal static bool TerminalMoveAuth(Exception e) => e is HaoZhuiApiClient.ApiException { Code: 401 };
 
-    internal static bool TerminalAuth(Exception e) => e is PririRiaApiClient.ApiException api && (api.Code == 401 || api.Code == 403);
+    internal static bool TerminalAuth(Exception e) => e is HaoZhuiApiClient.ApiException api && (api.Code == 401 || api.Code == 403);
 
     private async System.Threading.Tasks.Task CheckLoginAsync()
     {

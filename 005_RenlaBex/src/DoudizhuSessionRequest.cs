@@ -7,7 +7,7 @@ internal static class DoudizhuSessionRequest
     /// failures propagate unchanged.
     /// </summary>
     private static bool Renewable(Exception error) =>
-        error is PririRiaApiClient.ApiException api && api.Code == 401 &&
+        error is HaoZhuiApiClient.ApiException api && api.Code == 401 &&
         api.Error is "unauthorized" or "invalid_token";
 
     internal static async Task<T> RunAsync<T>(Func<bool> current, Func<CancellationToken, Task<UserSession>> fresh,

@@ -307,7 +307,7 @@ internal static class MenuBackNavigation
             e.SuppressKeyPress = true;
             // A synthetic WM_KEYDOWN for Escape (0x0100, key code 27) closes the menu through its
             // normal Escape handling.
-            Message close = Message.Create(menu.Handle, 0x0100, 27, IntPtr.Zero);
+            Message close = Message.Create(menu.Handle, 0x0100, (IntPtr)27, IntPtr.Zero);
             menu.PreProcessMessage(ref close);
         };
     }

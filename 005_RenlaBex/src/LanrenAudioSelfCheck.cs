@@ -21,7 +21,7 @@ internal static class LanrenAudioSelfCheck
         Expect(MusicClient.MusicSearchTypeValues("lanren").SequenceEqual(new[] { "radio", "album" }), "search tabs");
 
         using var handler = new Handler();
-        var api = new PririRiaApiClient(handler, null);
+        var api = new HaoZhuiApiClient(handler, null);
         var client = new MusicClient(api, null);
         foreach (var type in new[] { "radio", "album" })
         {

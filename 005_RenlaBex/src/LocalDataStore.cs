@@ -717,7 +717,7 @@ public sealed partial class LocalDataStore
 
     private static string SanitizeLogText(string text, int maxLen)
     {
-        var cleaned = PririRiaApiClient.RedactHongKongLiveLog(text ?? "")
+        var cleaned = HaoZhuiApiClient.RedactHongKongLiveLog(text ?? "")
             .Replace('\r', ' ')
             .Replace('\n', ' ')
             .Replace('\t', ' ');

@@ -60,7 +60,7 @@ internal static class LoginDeviceSelectionSelfCheck
         }
 
         var handler = new Handler();
-        var api = new PririRiaApiClient(handler, null);
+        var api = new HaoZhuiApiClient(handler, null);
         // A login without a chosen device must always surface as a device prompt, never as a
         // session, and must never send a commit.
         for (int i = 0; i < 30; i++)
@@ -74,7 +74,7 @@ internal static class LoginDeviceSelectionSelfCheck
         // Passing "main" must reach the handler as the loginDevice field. The handler then answers
         // 401, which must come back as ApiException.
         try { await api.LoginAsync("test-account", "synthetic-password", true, default, "main"); }
-        catch (PririRiaApiClient.ApiException denied) { Check(denied.Error == "bad_credentials", "final request still uses password authentication"); }
+        catch (HaoZhuiApiClient.ApiException denied) { Check(denied.Error == "bad_credentials", "final request still uses password authentication"); }
         Check(handler.CommitCount == 1 && handler.Selected == "main", "explicit main reaches server unchanged");
         using var cancelled = new CancellationTokenSource(); cancelled.Cancel();
         bool stopped = false; try { await api.LoginAsync("test-account", "synthetic-password", true, cancelled.Token, "secondary:d1"); }

@@ -210,7 +210,7 @@ internal sealed class ManagerPointsForm : ThemedForm
         catch (Exception exception)
         {
             if (!screen.IsDisposed) SetStatus(status,
-                exception is PririRiaApiClient.ApiException { Code: 404 or 503 }
+                exception is HaoZhuiApiClient.ApiException { Code: 404 or 503 }
                     ? "积分管理暂未开放或暂不可用。已提交的充值请稍后核对，勿重复充值。"
                     : "操作未完成，请核对账号、权限和金额；已提交的充值请原客服先核对结果，勿重复充值。");
         }

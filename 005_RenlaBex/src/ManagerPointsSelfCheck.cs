@@ -110,10 +110,10 @@ internal static class ManagerPointsSelfCheck
     static async Task Http()
     {
         using var ordinary = new Handler(); using var pinned = new Handler();
-        var api = new PririRiaApiClient(ordinary, pinned);
+        var api = new HaoZhuiApiClient(ordinary, pinned);
         var session = new UserSession("manager", "管理", "local-token", "", 0, false, 0, "", true, "");
-        using var policy = PririRiaApiClient.CreateMusicRecognitionHandler();
-        Check(!policy.AllowAutoRedirect && policy.SslOptions.RemoteCertificateValidationCallback != null, "pinnedNoRedirectPolicy");
+        using var policy = HaoZhuiApiClient.CreateMusicRecognitionHandler();
+        Check(!policy.AllowAutoRedirect && policy.ServerCertificateCustomValidationCallback != null, "pinnedNoRedirectPolicy");
         foreach (string action in new[] { "lookup", "preview", "confirm", "ledger", "recover" })
         {
             await api.ManagerPointsRequestAsync(session, action, new { ok = true }, default);

@@ -154,7 +154,7 @@ public sealed class MusicClient
         }
         return new[] { new MusicQuality("默认品质", MusicPlaybackUrl(song)) };
     }
-    private readonly PririRiaApiClient _apiClient;
+    private readonly HaoZhuiApiClient _apiClient;
     private readonly Func<VBusAccountSession?>? _vbusAccountSessionProvider;
     private readonly VBusClient _vbusClient;
     public const string ApiPath = "/v2/music/api/"; public const int SearchPageSize = 30;
@@ -168,7 +168,7 @@ public sealed class MusicClient
     public static readonly string[] BatchQualityPreferenceLabels = { "默认品质", "标准优先", "高品质优先", "无损优先", "最高可用品质" };
     public static readonly string[] MusicLoopModeValues = { LoopModeSequence, LoopModeList, LoopModeRandom, LoopModeSingle, LoopModeSingleStop, LoopModeReverse };
 
-    public MusicClient(PririRiaApiClient apiClient, Func<VBusAccountSession?>? vbusAccountSessionProvider = null)
+    public MusicClient(HaoZhuiApiClient apiClient, Func<VBusAccountSession?>? vbusAccountSessionProvider = null)
     {
         _apiClient = apiClient;
         _vbusClient = new VBusClient();

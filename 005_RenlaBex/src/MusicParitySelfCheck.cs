@@ -42,7 +42,7 @@ internal static class MusicParitySelfCheck
             // The handler returns a page that is already sliced by the server, with offset 2 and
             // played_offset 30, so the client must not skip into it a second time.
             var fanqieHandler = new Handler(_ => JsonSerializer.Serialize(new { success = true, data = JsonSerializer.Serialize(new { data = new[] { new { id = "31", name = "第31章", book_id = "book123", audio_url = "/v2/music/api/?type=fanqie_url&item_id=31&tab=听书" } }, offset = 2, played_offset = 30, total = 65 }) }));
-            var fanqieClient = new MusicClient(new PririRiaApiClient(fanqieHandler), null);
+            var fanqieClient = new MusicClient(new HaoZhuiApiClient(fanqieHandler), null);
             var fanqiePage = await fanqieClient.GetAlbumSongsAsync(MusicClient.CreateDetailCollection(fanqieAlbum, "radio"), 2);
             // Chapters inherit the book id as their AlbumId, so skip rules and playback stay
             // scoped to the book.
@@ -60,7 +60,7 @@ internal static class MusicParitySelfCheck
             // chapters.
             Require(tuuRecommendation.ResultType == "album" && !tuuRecommendation.Playable && MusicClient.IsTuuRecommendation(tuuRecommendation), "tuu-recommendation-is-collection");
             var tuuHandler = new Handler(_ => JsonSerializer.Serialize(new { success = true, data = JsonSerializer.Serialize(new { list = new[] { new { id = "31", album_id = "229", name = "第31集", audio_url = "/v2/music/api/?type=tuu_url&item_id=31&album_id=229" } }, pageIndex = 2, pageSize = 30, total = 31 }) }));
-            var tuuClient = new MusicClient(new PririRiaApiClient(tuuHandler), null);
+            var tuuClient = new MusicClient(new HaoZhuiApiClient(tuuHandler), null);
             var tuuPage = await tuuClient.GetAlbumSongsAsync(MusicClient.CreateDetailCollection(tuuAlbum, "radio"), 2);
             Require(tuuPage.Count == 1 && tuuPage[0].Id == "31" && tuuPage[0].AlbumId == "229", "tuu-page-two-not-sliced-twice");
             using (var body = JsonDocument.Parse(tuuHandler.Bodies.Single()))
@@ -94,7 +94,7 @@ internal static class MusicParitySelfCheck
                 // Query strings and userinfo both disqualify a program source URL.
                 Require(!VBusClient.IsProgramSourceUrl("https://vbus.cc/program/get-source/123?example=1") && !VBusClient.IsProgramSourceUrl("https://user@vbus.cc/program/get-source/123"), "vbus-credential-boundary");
                 var handler = new Handler(request => JsonSerializer.Serialize(new { success = true, source = "wyy", data = "[{\"id\":\"123\",\"name\":\"样本\"}]" }));
-                var api = new PririRiaApiClient(handler);
+                var api = new HaoZhuiApiClient(handler);
                 var client = new MusicClient(api, null);
                 var results = await client.SearchAsync("123", "wyy", "id");
                 Require(results.Count == 1 && results[0].ResultType == "song" && handler.Requests[0].Contains("/api/music/id?") && handler.Requests[0].Contains("ids=123"), "id-route");
@@ -105,7 +105,7 @@ internal static class MusicParitySelfCheck
                 catch (InvalidOperationException) { mismatchRejected = true; }
                 Require(mismatchRejected, "source-mismatch");
                 var userHandler = new Handler(_ => JsonSerializer.Serialize(new { success = true, source = "qmkg", data = JsonSerializer.Serialize(new { success = true, lane = "latest", source = "qmkg", kind = "user", id = "user123", section = "songs", page = 1, limit = 30, items = new[] { new { id = "work1", name = "真实作品" } } }) }));
-                var top = new MusicClient(new PririRiaApiClient(userHandler), null);
+                var top = new MusicClient(new HaoZhuiApiClient(userHandler), null);
                 var userDetail = MusicClient.CreateDetailCollection(new MusicSong { Source = "qmkg", ResultType = "user", Id = "user123", Name = "样本用户" }, "user");
                 var userWorks = await top.GetAlbumSongsAsync(userDetail, 1);
                 Require(userWorks.Count == 1 && userWorks[0].Name == "真实作品" && userHandler.Requests.Single().Contains("/api/music/detail?kind=user&section=songs") && userHandler.Requests.Single().Contains("id=user123"), "user-identity-detail");

@@ -28,14 +28,14 @@ internal static class MusicRecognitionSelfCheck
                     Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)) == expected,
                 ref passed);
         }
-        using (var messageHandler = PririRiaApiClient.CreateMusicRecognitionHandler())
+        using (var messageHandler = HaoZhuiApiClient.CreateMusicRecognitionHandler())
         {
             // The recognition handler must not follow redirects and must carry its own certificate
             // check, separate from the handler used for ordinary API calls.
             Require(
                 "recognitionTransportDisablesRedirects",
                 !messageHandler.AllowAutoRedirect &&
-                    messageHandler.SslOptions.RemoteCertificateValidationCallback is not null,
+                    messageHandler.ServerCertificateCustomValidationCallback is not null,
                 ref passed);
         }
         // The buffer has the 48,000-byte length the service contract expects, with one nonzero
@@ -47,7 +47,7 @@ internal static class MusicRecognitionSelfCheck
             Reply = """{"ok":true,"matched":true,"items":[{"id":"1334647784","source":"wyy","name":"天份","singer":"薛之谦","album":"怪咖"}]}"""
         };
         var normalHandler = new Handler();
-        var api = new PririRiaApiClient(normalHandler, handler);
+        var api = new HaoZhuiApiClient(normalHandler, handler);
         var result = await api.RecognizeMusicAsync(pcm);
         // Recognition traffic must go only through the second handler passed to the client; the
         // normal handler must see no calls.
@@ -76,7 +76,7 @@ internal static class MusicRecognitionSelfCheck
         // A 307 or 308 normally resends the body to the Location target; the call count must rise
         // by exactly one, so the client surfaces the status code instead of following the
         // redirect.
-        foreach (var redirectStatus in new[] { (int)HttpStatusCode.TemporaryRedirect, (int)HttpStatusCode.PermanentRedirect })
+        foreach (var redirectStatus in new[] { (int)HttpStatusCode.TemporaryRedirect, 308 })
         {
             handler.StatusCode = (HttpStatusCode)redirectStatus;
             handler.Reply = "{}";
@@ -86,7 +86,7 @@ internal static class MusicRecognitionSelfCheck
             {
                 await api.RecognizeMusicAsync(pcm);
             }
-            catch (PririRiaApiClient.ApiException exception)
+            catch (HaoZhuiApiClient.ApiException exception)
             {
                 blocked = exception.Code == redirectStatus;
             }
@@ -525,7 +525,7 @@ internal static class MusicRecognitionSelfCheck
             {
                 Content = new StringContent(Reply, Encoding.UTF8, "application/json"),
             };
-            if (StatusCode is HttpStatusCode.TemporaryRedirect or HttpStatusCode.PermanentRedirect)
+            if (StatusCode is HttpStatusCode.TemporaryRedirect or (HttpStatusCode)308)
             {
                 // The Location points to another host so that a client which followed redirects
                 // would be caught by the extra call.

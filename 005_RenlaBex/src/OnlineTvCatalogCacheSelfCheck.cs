@@ -178,24 +178,24 @@ public static class OnlineTvCatalogCacheSelfCheck
         // plain http, an added token, a host with extra labels, another host and the API host.
         var mediaUrl = "https://203.0.113.20/pririria_live/play/future_99/" + A + ".m3u8?p=" + B;
         Check("hongkong-media-dedicated-https-only",
-            PririRiaApiClient.IsHongKongLiveMediaUrl(mediaUrl) &&
-            !PririRiaApiClient.IsHongKongLiveMediaUrl(mediaUrl.Replace("https:", "http:")) &&
-            !PririRiaApiClient.IsHongKongLiveMediaUrl(mediaUrl + "&token=account") &&
-            !PririRiaApiClient.IsHongKongLiveMediaUrl(mediaUrl.Replace("203.0.113.20", "203.0.113.20.evil.test")) &&
-            !PririRiaApiClient.IsHongKongLiveMediaUrl(mediaUrl.Replace("203.0.113.20", "www.portal-mirror.example")) &&
-            !PririRiaApiClient.IsHongKongLiveMediaUrl(mediaUrl.Replace("203.0.113.20", "203.0.113.10")));
+            HaoZhuiApiClient.IsHongKongLiveMediaUrl(mediaUrl) &&
+            !HaoZhuiApiClient.IsHongKongLiveMediaUrl(mediaUrl.Replace("https:", "http:")) &&
+            !HaoZhuiApiClient.IsHongKongLiveMediaUrl(mediaUrl + "&token=account") &&
+            !HaoZhuiApiClient.IsHongKongLiveMediaUrl(mediaUrl.Replace("203.0.113.20", "203.0.113.20.evil.test")) &&
+            !HaoZhuiApiClient.IsHongKongLiveMediaUrl(mediaUrl.Replace("203.0.113.20", "www.portal-mirror.example")) &&
+            !HaoZhuiApiClient.IsHongKongLiveMediaUrl(mediaUrl.Replace("203.0.113.20", "203.0.113.10")));
         Check("hongkong-permit-redacted-from-diagnostics",
-            !PririRiaApiClient.RedactHongKongLiveLog(mediaUrl).Contains(B));
+            !HaoZhuiApiClient.RedactHongKongLiveLog(mediaUrl).Contains(B));
         // This id has 64 characters and ends in a different character, so a resolver that trims
         // even one character fails.
         var everyIdCharacter = new string('a', 63) + "f";
         Check("hongkong-resolve-preserves-all-64-line-id-characters",
-            PririRiaApiClient.LiveCatalogLineId(everyIdCharacter + ".m3u8") == everyIdCharacter);
+            HaoZhuiApiClient.LiveCatalogLineId(everyIdCharacter + ".m3u8") == everyIdCharacter);
         var truncatedRejected = false;
         try
         {
             // An id of 63 characters must throw and must not be padded or accepted.
-            var ignored = PririRiaApiClient.LiveCatalogLineId(new string('a', 63) + ".m3u8");
+            var ignored = HaoZhuiApiClient.LiveCatalogLineId(new string('a', 63) + ".m3u8");
         }
         catch (InvalidDataException)
         {
@@ -521,7 +521,7 @@ public static class OnlineTvCatalogCacheSelfCheck
                 "", now + 3600, true, now + 3600, "", false, "");
             PlaybackAccess.Accept(session.Token, now, now + 3600, true, Environment.TickCount64);
             var failureDetail =
-                PririRiaApiClient.LiveDirectoryFailureDetail(
+                HaoZhuiApiClient.LiveDirectoryFailureDetail(
                     new IOException(
                         "直播目录连接或读取失败。",
                         new HttpRequestException(
@@ -535,7 +535,7 @@ public static class OnlineTvCatalogCacheSelfCheck
             // The retry helper gets a delay callback that finishes at once, so back-off waits do
             // not slow the self-test. The first call fails with a reset and the second returns 42,
             // which shows exactly one retry.
-            var recovered = await PririRiaApiClient.RetryLiveDirectoryAsync(true, () =>
+            var recovered = await HaoZhuiApiClient.RetryLiveDirectoryAsync(true, () =>
             {
                 wireAttempts++;
                 return wireAttempts == 1
@@ -549,7 +549,7 @@ public static class OnlineTvCatalogCacheSelfCheck
             {
                 // Every attempt times out here. The count of 2 proves the retry stops after one
                 // replay instead of looping.
-                var timeoutResult = await PririRiaApiClient.RetryLiveDirectoryAsync<int>(true, () =>
+                var timeoutResult = await HaoZhuiApiClient.RetryLiveDirectoryAsync<int>(true, () =>
                 {
                     wireAttempts++;
                     return Task.FromException<int>(new TimeoutException());
@@ -563,7 +563,7 @@ public static class OnlineTvCatalogCacheSelfCheck
             foreach (var status in new[] { 502, 503, 504 })
             {
                 wireAttempts = 0;
-                await PririRiaApiClient.RetryLiveDirectoryAsync<int>(true, () =>
+                await HaoZhuiApiClient.RetryLiveDirectoryAsync<int>(true, () =>
                 {
                     wireAttempts++;
                     return wireAttempts == 1
@@ -577,7 +577,7 @@ public static class OnlineTvCatalogCacheSelfCheck
                 {
                     // With the first argument false, a temporary 502/503/504 must not be replayed.
                     // The count of 1 covers requests that must not be sent twice.
-                    var ignored = await PririRiaApiClient.RetryLiveDirectoryAsync<int>(false, () =>
+                    var ignored = await HaoZhuiApiClient.RetryLiveDirectoryAsync<int>(false, () =>
                     {
                         wireAttempts++;
                         return Task.FromException<int>(new HttpRequestException("temporary", null,
@@ -596,7 +596,7 @@ public static class OnlineTvCatalogCacheSelfCheck
             foreach (var error in new Exception[]
             {
                 new InvalidDataException(),
-                new PririRiaApiClient.ApiException(401, "unauthorized", "fixture", 0),
+                new HaoZhuiApiClient.ApiException(401, "unauthorized", "fixture", 0),
                 new HttpRequestException("tls", new AuthenticationException()),
                 new OperationCanceledException()
             })
@@ -604,7 +604,7 @@ public static class OnlineTvCatalogCacheSelfCheck
                 wireAttempts = 0;
                 try
                 {
-                    var ignored = await PririRiaApiClient.RetryLiveDirectoryAsync<int>(true, () =>
+                    var ignored = await HaoZhuiApiClient.RetryLiveDirectoryAsync<int>(true, () =>
                     {
                         wireAttempts++;
                         return Task.FromException<int>(error);
@@ -621,7 +621,7 @@ public static class OnlineTvCatalogCacheSelfCheck
                 try
                 {
                     wireAttempts = 0;
-                    var ignored = await PririRiaApiClient.RetryLiveDirectoryAsync<int>(true, () =>
+                    var ignored = await HaoZhuiApiClient.RetryLiveDirectoryAsync<int>(true, () =>
                     {
                         wireAttempts++;
                         return Task.FromException<int>(new TimeoutException());
@@ -642,18 +642,18 @@ public static class OnlineTvCatalogCacheSelfCheck
                 PlaybackAccess.Accept(session.Token, now, now + 3600, true, Environment.TickCount64);
                 var deniedAt = new DateTime(2026, 11, 1, 0, 0, 0, DateTimeKind.Utc);
                 var deniedRequests = 0;
-                var deniedClient = new OnlineTvClient(new PririRiaApiClient(),
+                var deniedClient = new OnlineTvClient(new HaoZhuiApiClient(),
                     () => session, file, (_, __, ___) =>
                     {
                         deniedRequests++;
                         return Task.FromException<JsonDocument>(
-                            new PririRiaApiClient.ApiException(authCode, "unauthorized", "fixture", 0));
+                            new HaoZhuiApiClient.ApiException(authCode, "unauthorized", "fixture", 0));
                     }, () => deniedAt);
                 try
                 {
                     await deniedClient.LoadCatalogAsync(default, null, null);
                 }
-                catch (PririRiaApiClient.ApiException ex) when (ex.Code == authCode)
+                catch (HaoZhuiApiClient.ApiException ex) when (ex.Code == authCode)
                 {
                 }
                 Check("authorization-denial-revokes-local-permit-" + status,
@@ -681,7 +681,7 @@ public static class OnlineTvCatalogCacheSelfCheck
             // source is held back.
             var slow = new TaskCompletionSource<JsonDocument>(TaskCreationOptions.RunContinuationsAsynchronously);
             var fastShown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            var apiClient = new PririRiaApiClient();
+            var apiClient = new HaoZhuiApiClient();
             // An empty id stands for the manifest request. alpha replies at once, while beta waits
             // on slow, so the fast source can be seen first.
             var client = new OnlineTvClient(apiClient, () => session, file,

@@ -139,12 +139,12 @@ internal static class OnlineTvPreparedCatalog
         // The trailing slash stops source id 1 from also matching a line under source 12. With no
         // source ids there are no prefixes, so any stored line fails.
         var trustedPrefixes = sourceIds
-            .Select(id => "https://203.0.113.10/pririria_api/public/index.php/api/live/line/" + id + "/")
+            .Select(id => HaoZhuiApiClient.BaseUrl + "/api/live/line/" + id + "/")
             .ToArray();
         var lines = data.Lines.Select(l =>
         {
             // One bad line rejects the whole catalog rather than dropping just that line.
-            if (!PririRiaApiClient.TryLiveCatalogReference(l.Url, out _) ||
+            if (!HaoZhuiApiClient.TryLiveCatalogReference(l.Url, out _) ||
                 !trustedPrefixes.Any(p => l.Url.StartsWith(p, StringComparison.Ordinal)) ||
                 l.Headers is null)
             {

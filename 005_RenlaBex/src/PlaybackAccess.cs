@@ -199,10 +199,10 @@ internal static class PlaybackAccess
 
     internal static bool IsBusinessUrl(Uri? url)
     {
-        // Only HTTPS to this exact host on port 443 with no user info qualifies. A host with a
-        // trailing suffix or a different port does not match.
-        var isAuthority = url is not null && url.Scheme == Uri.UriSchemeHttps &&
-            url.Host == "203.0.113.10" && url.Port == 443 && url.UserInfo.Length == 0;
+        // Only the business origin (by default HTTPS to this exact host on port 443) with no user
+        // info qualifies. A host with a trailing suffix or a different port does not match.
+        var isAuthority = url is not null && url.Scheme == BusinessEndpoint.Origin.Scheme &&
+            url.Host == BusinessEndpoint.Origin.Host && url.Port == BusinessEndpoint.Origin.Port && url.UserInfo.Length == 0;
         // Only the listed paths count. Other URLs on the same host, such as plain media files,
         // receive no bearer token.
         return isAuthority && (url!.AbsolutePath.StartsWith("/pririria_api/public/index.php/api/video/", StringComparison.Ordinal)
@@ -329,7 +329,7 @@ internal static class PlaybackAccessSelfCheck
                     Check("noBearerOutsideAuthority", request.Headers.Authorization is null);
                 }
                 var handler = new MusicHandler("fixture-playback-access");
-                var api = new PririRiaApiClient(handler);
+                var api = new HaoZhuiApiClient(handler);
                 await api.GetMusicSearchProxyTextAsync("fixture", "netease", "song", 1, 10);
                 Check("musicRequestWiredToBearer", handler.Authorized);
             }
@@ -456,7 +456,7 @@ internal static class PlaybackAccessSelfCheck
         check("renewalRetriesAfterBackoff", concurrentRequests == 2);
         PlaybackAccess.Revoke(session.Token);
         using var handler = new RenewalHandler();
-        var api = new PririRiaApiClient(handler);
+        var api = new HaoZhuiApiClient(handler);
         var stamp = Environment.TickCount64;
         PlaybackAccess.Accept(session.Token, 1_000, 100_000, true, stamp);
         handler.Reply = "{\"ok\":true}";

@@ -46,7 +46,7 @@ internal static class RememberedLoginSelfCheck
                 .ToString().Contains("synthetic-password"));
 
             var handler = new Handler();
-            var api = new PririRiaApiClient(handler, null);
+            var api = new HaoZhuiApiClient(handler, null);
             var notices = 0;
             api.AccountBanned += (token, error) =>
             {
@@ -57,7 +57,7 @@ internal static class RememberedLoginSelfCheck
             {
                 var before = handler.Calls;
                 try { await request(); return false; }
-                catch (PririRiaApiClient.ApiException error)
+                catch (HaoZhuiApiClient.ApiException error)
                 {
                     // Exactly one HTTP call proves a takeover is not retried.
                     return error.IsSessionReplaced && error.IsAccountRestriction && error.IsAccountBanned == false &&

@@ -602,7 +602,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // A 401 or 403 for the current request and login drops both the catalog and the cached
             // saved-copy task. A later restore then reads the saved directory again under the new
             // session state instead of reusing the old result.
-            var authenticationFailure = exception is PririRiaApiClient.ApiException
+            var authenticationFailure = exception is HaoZhuiApiClient.ApiException
             {
                 Code: 401 or 403
             };
@@ -632,7 +632,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             {
                 LogDiagnostic(
                     "online_tv_private_catalog_failed",
-                    PririRiaApiClient.LiveDirectoryFailureDetail(exception));
+                    HaoZhuiApiClient.LiveDirectoryFailureDetail(exception));
             }
             completion.TrySetException(exception);
         }

@@ -68,7 +68,7 @@ namespace RenlaBex
                     if (!IsCurrentSession() || page.IsDisposed) return;
                     // A 409 with this message means the membership changed since the preview, so
                     // the pending request can no longer be confirmed and is discarded.
-                    if (exception is PririRiaApiClient.ApiException api && api.Code == 409
+                    if (exception is HaoZhuiApiClient.ApiException api && api.Code == 409
                         && exception.Message.Contains("会员状态已变化", StringComparison.Ordinal) && pending.HasValue)
                     {
                         JsonElement current = pending.GetValueOrDefault();
@@ -171,7 +171,7 @@ namespace RenlaBex
         private sealed class MembershipRestrictionNotice
         {
             public UserSession session;
-            public PririRiaApiClient.ApiException exception;
+            public HaoZhuiApiClient.ApiException exception;
             public MembershipRestrictionCheck owner;
             public Action apply;
 
@@ -242,7 +242,7 @@ namespace RenlaBex
                 bool allowed = false;
                 try
                 {
-                    PririRiaApiClient apiClient = form._apiClient;
+                    HaoZhuiApiClient apiClient = form._apiClient;
                     UserSession session = await GetSessionAsync();
                     // Any failure, including cancellation when the window closes, leaves allowed
                     // false, so the button is hidden.

@@ -149,7 +149,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 if (result.Items.Count == 0) await Task.Delay(1500, cts.Token);
             }
             catch (OperationCanceledException) when (cts.IsCancellationRequested) { break; }
-            catch (PririRiaApiClient.ApiException ex) when (ex.Code == 401)
+            catch (HaoZhuiApiClient.ApiException ex) when (ex.Code == 401)
             {
                 retryAfterAuthError = true;
             }
