@@ -1,9 +1,9 @@
 namespace RenlaBex;
 
 /// <summary>
-/// A top bar of controls that wraps onto more rows as it narrows, never letting controls overlap
-/// or pass its edges. Its ElasticControl (usually the search box) takes the free width of its
-/// row, and gets a row of its own when the bar is too narrow for everything on one row.
+/// A top bar of controls that wraps onto more rows as it narrows, never letting controls overlap.
+/// Its ElasticControl (usually the search box) takes the free width of its row, and gets a row of
+/// its own when the bar is too narrow for everything on one row.
 /// </summary>
 internal sealed class ResponsiveToolbar : FlowLayoutPanel
 {
@@ -59,10 +59,6 @@ internal sealed class ResponsiveToolbar : FlowLayoutPanel
                     : available - elastic.Margin.Horizontal;
                 elastic.Width = Math.Max(1, width);
             }
-            // A control wider than the bar is narrowed to it, so no edge is passed.
-            foreach (Control control in Controls)
-                if (control.Width + control.Margin.Horizontal > available && available > 0)
-                    control.Width = Math.Max(1, available - control.Margin.Horizontal);
             base.OnLayout(levent);
             // The height follows the wrapped rows, so the last row is never cut off.
             contentHeight = Controls.Cast<Control>().Where(control => control.Visible)
