@@ -298,7 +298,7 @@ public static partial class CliRunner
                 {
                     mediaUrl = await client.GetMediaUrlAsync(episode.Url);
                     WritePlaybackSmokeReport(report, "mediaType=" + Utils.MediaType(mediaUrl));
-                    WritePlaybackSmokeReport(report, "fixedRouteResolved=" + HHKanClient.IsAllowedPriririaVideoMediaUrl(mediaUrl));
+                    WritePlaybackSmokeReport(report, "fixedRouteResolved=" + HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl));
                     // The file is named after the first selected episode for every candidate, so
                     // all attempts write under one name in the temp directory.
                     var file = await service.DownloadEpisodeMediaAsync(mediaUrl, tempDir, selectedEpisode.Name, (percent, speed, remaining, downloaded, total) =>
@@ -355,7 +355,7 @@ public static partial class CliRunner
             var ok = maxDownloaded > 0
                 && progressCallbacks > 0
                 && progressSawSpeed
-                && HHKanClient.IsAllowedPriririaVideoMediaUrl(mediaUrl);
+                && HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl);
             WritePlaybackSmokeReport(report, "downloadSpeedTest=" + (ok ? "ok" : "failed"));
             WritePlaybackSmokeReport(report, "exitCode=" + (ok ? 0 : 4));
             // Exit code 4 is this runner's failure code for both a failed check and an exception.
@@ -642,7 +642,7 @@ public static partial class CliRunner
                         continue;
                     }
                     ok++;
-                    Console.WriteLine("resourceOk=" + (resultIndex + 1) + "|" + title + "|" + source.Name + "|episodes=" + source.Episodes.Count + "|mediaType=" + Utils.MediaType(mediaUrl) + "|fixedRoute=" + HHKanClient.IsAllowedPriririaVideoMediaUrl(mediaUrl));
+                    Console.WriteLine("resourceOk=" + (resultIndex + 1) + "|" + title + "|" + source.Name + "|episodes=" + source.Episodes.Count + "|mediaType=" + Utils.MediaType(mediaUrl) + "|fixedRoute=" + HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl));
                 }
                 catch (Exception ex)
                 {

@@ -54,10 +54,13 @@ public static partial class EpisodeNavigationPolicy
         if (!match.Success) match = PureNumberRegex().Match(name);
         return match.Success && int.TryParse(match.Groups[1].Value, out number);
     }
-    [GeneratedRegex(@"第\s*0*(\d+)\s*(?:集|章|期|回|话|节)", RegexOptions.CultureInvariant)]
+    // net48 has no [GeneratedRegex]: the two partial methods return regexes built once.
+    private static readonly Regex LabeledNumber = new(@"第\s*0*(\d+)\s*(?:集|章|期|回|话|节)", RegexOptions.CultureInvariant);
     private static partial Regex LabeledNumberRegex();
-    [GeneratedRegex(@"^0*(\d+)$", RegexOptions.CultureInvariant)]
+    private static readonly Regex PureNumber = new(@"^0*(\d+)$", RegexOptions.CultureInvariant);
     private static partial Regex PureNumberRegex();
+    private static partial Regex LabeledNumberRegex() => LabeledNumber;
+    private static partial Regex PureNumberRegex() => PureNumber;
 }
 
 static class FavoriteResume
