@@ -33,7 +33,7 @@ public class VideoSourceTests
     [InlineData("/video/media/stream.m3u8?token=fixture")]
     public void OldApiHostMovesToTheBusinessOriginWithPathAndQueryAsWritten(string path)
     {
-        Assert.Equal("https://203.0.113.10/haozhui_api/public/index.php" + path, HHKanClient.DirectVideoPageUrl(OldApiBase + path));
+        Assert.Equal(BusinessEndpoint.OriginText + "/haozhui_api/public/index.php" + path, HHKanClient.DirectVideoPageUrl(OldApiBase + path));
     }
 
     [Theory]
@@ -69,7 +69,7 @@ public class VideoSourceTests
         Assert.All(lines, line => Assert.Equal(("iqiyi", true), (line.SourceId, line.IsOfficial)));
         Assert.Equal(new Episode("第1集", "https://example.test/play/resource.html?url=a%26b", "iqiyi", true), Assert.Single(lines[0].Episodes));
         Assert.Equal(["第1集 & 预告", "第2集"], lines[1].Episodes.Select(episode => episode.Name));
-        Assert.Equal("https://203.0.113.10/haozhui_api/public/index.php/play/resource.html?url=demo%26id%3D1", lines[1].Episodes[1].Url);
+        Assert.Equal(BusinessEndpoint.OriginText + "/haozhui_api/public/index.php/play/resource.html?url=demo%26id%3D1", lines[1].Episodes[1].Url);
         Assert.Equal("https://example.test/play/4.html", Assert.Single(lines[2].Episodes).Url);
     }
 
@@ -122,7 +122,7 @@ public class VideoSourceTests
             Assert.Equal("", FavoriteResume.VideoKey(invalid));
         Assert.Null(VideoFavorite.Create(" ", detail));
         var favorite = VideoFavorite.Read(JsonDocument.Parse("{\"title\":\" 演示 \",\"detailUrl\":\"" + OldApiBase + "/api/video/detail?source=youku&url=u\"}").RootElement);
-        Assert.Equal(("演示", "https://203.0.113.10/haozhui_api/public/index.php/api/video/detail?source=youku&url=u", "优酷"),
+        Assert.Equal(("演示", BusinessEndpoint.OriginText + "/haozhui_api/public/index.php/api/video/detail?source=youku&url=u", "优酷"),
             (favorite.Title, favorite.DetailUrl, favorite.SourceLabel));
         Assert.Throws<InvalidDataException>(() => VideoFavorite.Read(JsonDocument.Parse("{\"title\":\"演示\"}").RootElement));
     }
