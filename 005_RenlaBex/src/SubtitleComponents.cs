@@ -97,6 +97,7 @@ internal sealed class SubtitleComponents
                 if (_loadedDirectory != DirectoryPath) throw new IOException("字幕组件已更新，请重启好追后使用。");
                 return DirectoryPath;
             }
+#if NET5_0_OR_GREATER
             nint providerHandle = nint.Zero, runtimeHandle = nint.Zero;
             bool committed = false;
             try
@@ -127,6 +128,11 @@ internal sealed class SubtitleComponents
                     finally { if (providerHandle != nint.Zero) NativeLibrary.Free(providerHandle); }
                 }
             }
+#else
+            // net48 has no NativeLibrary: Mono resolves the runtime's "onnxruntime" imports to the
+            // libonnxruntime.so the build places beside the exe, so the checked folder is only recorded.
+            _loadedDirectory = DirectoryPath;
+#endif
         }
         return DirectoryPath;
     }

@@ -35,7 +35,7 @@ internal static class SubtitleComponentsSelfCheck
         byte[] packed;
         using (var memory = new MemoryStream())
         {
-            using (var gzip = new GZipStream(memory, CompressionLevel.SmallestSize, true))
+            using (var gzip = new GZipStream(memory, CompressionLevel.Optimal, true))
                 gzip.Write(content);
             packed = memory.ToArray();
         }
@@ -44,18 +44,18 @@ internal static class SubtitleComponentsSelfCheck
         // stream. The DLLs are marked windows-x64 and everything else is marked all.
         var manifest = JsonSerializer.Serialize(new
         {
-            version = 1,
-            ocrRuntime = "ocr-test-1",
-            origin = "https://downloads.example/haozhui_update/",
-            assets = names.Select(name => new
+            schema = 1,
+            version = "ocr-test-1",
+            baseUrl = "https://updates.example/haozhui_update/",
+            files = names.Select(name => new
             {
-                architecture = name.EndsWith("dll") ? "windows-x64" : "all",
+                platform = name.EndsWith("dll") ? "windows-x64" : "all",
                 name,
                 size = content.Length,
-                hash = SubtitleComponents.Hex(SHA256.HashData(content)),
+                sha256 = SubtitleComponents.Hex(SHA256.HashData(content)),
                 download = $"ocr-test-{name}.gz",
                 downloadSize = packed.Length,
-                downloadHash = SubtitleComponents.Hex(SHA256.HashData(packed))
+                downloadSha256 = SubtitleComponents.Hex(SHA256.HashData(packed))
             })
         });
         var components = new SubtitleComponents(root, Path.Combine(root, "legacy"), manifest);
@@ -84,7 +84,7 @@ internal static class SubtitleComponentsSelfCheck
             rejected = false;
             // Half of the packed bytes must fail with IOException and leave neither the installed
             // file nor the temporary file behind.
-            try { await components.ReceiveAsync(first, new MemoryStream(packed[..(packed.Length / 2)]), 0, packed.Length, sink, CancellationToken.None); }
+            try { await components.ReceiveAsync(first, new MemoryStream(packed, 0, packed.Length / 2), 0, packed.Length, sink, CancellationToken.None); }
             catch (IOException) { rejected = true; }
             Assert(rejected && !File.Exists(Path.Combine(directory, first.Name)), "truncated download cannot become ready");
             Assert(!File.Exists(Path.Combine(directory, $"{first.Name}.download")), "failed transfer temp removed");
@@ -113,7 +113,7 @@ internal static class SubtitleComponentsSelfCheck
             // The .part path is pre-created as a symbolic link to a file outside the install
             // directory. The install must refuse to write through it, and the link is deleted
             // afterwards either way.
-            File.CreateSymbolicLink(link, outside);
+            System.Diagnostics.Process.Start("ln", $"-s \"{outside}\" \"{link}\"")!.WaitForExit();
             try
             {
                 rejected = false;
@@ -153,7 +153,7 @@ internal static class SubtitleComponentsSelfCheck
             rejected = false;
             // The manifest is rewritten to point at a different origin and, in a second case, to a
             // download name with a parent path. The constructor must reject both.
-            try { _ = new SubtitleComponents(root, root, manifest.Replace("https://downloads.example/haozhui_update/", "https://example.com/")); }
+            try { _ = new SubtitleComponents(root, root, manifest.Replace("https://updates.example/haozhui_update/", "https://example.com/")); }
             catch (IOException) { rejected = true; }
             Assert(rejected, "untrusted download origin rejected");
             rejected = false;
