@@ -30,9 +30,9 @@ internal static class MediaDownloadTransfer
             && response.Content.Headers.ContentEncoding.All(x =>
                 x.Equals("identity", StringComparison.OrdinalIgnoreCase)
             );
-        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken)
+        using var source = await response.Content.ReadAsStreamAsync(cancellationToken)
             .ConfigureAwait(false);
-        await using var file = new FileStream(
+        using var file = new FileStream(
             path,
             FileMode.Create,
             FileAccess.ReadWrite,
@@ -85,10 +85,10 @@ internal static class MediaDownloadTransfer
                     {
                         throw new IOException("Range identity or boundaries changed");
                     }
-                    await using var body = await part.Content
+                    using var body = await part.Content
                         .ReadAsStreamAsync(rangesCancellation.Token)
                         .ConfigureAwait(false);
-                    await using var destination = new FileStream(
+                    using var destination = new FileStream(
                         path,
                         FileMode.Open,
                         FileAccess.Write,
@@ -253,11 +253,8 @@ internal static class MediaResolveRetry
     {
         if (error is HaoZhuiApiClient.ApiException api)
             return api.Code is 408 or 429 or >= 500 and <= 599;
-        if (error is HttpRequestException fetch)
-        {
-            return fetch.StatusCode is { } status
-                && (int)status is >= 500 and <= 599 or 408 or 429;
-        }
+        // net48's HttpRequestException carries no status code, so it never counts as transient.
+        if (error is HttpRequestException) return false;
         return error is TimeoutException
             || error is IOException and not FileNotFoundException and not DirectoryNotFoundException;
     }
