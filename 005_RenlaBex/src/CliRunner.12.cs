@@ -354,6 +354,8 @@ public static partial class CliRunner
         }
     }
 
+    // Repeat: the copy built is LiveLineVisualSummary in CliRunner.13.cs.
+#if NEVER_DEFINED_REPEAT
     private sealed partial record LiveLineVisualSummary(
         bool Stuck,
         string Cause,
@@ -362,6 +364,7 @@ public static partial class CliRunner
         int BufferingSamples,
         int AutoSwitches,
         int MaxSameFrameSeconds);
+#endif
 
     /// <summary>
     /// This builds one reply line for the player control channel: a JSON object with request_id,

@@ -289,7 +289,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var points = new Button { Left = 16, Top = 136, Width = 300, Text = "AI积分管理", AccessibleName = "AI积分管理", TabIndex = 3 };
         var close = new Button { Left = 16, Top = 176, Width = 300, Text = "关闭", AccessibleName = "关闭", TabIndex = 4 };
         create.Click += (_, _) => _ = ShowManagerCredentialsDialog(dialog);
-        history.Click += (_, _) => _ = ShowManagerHistoryDialogAsync(dialog);
+        history.Click += (_, _) => ShowManagerHistoryDialog(dialog);
         lookup.Click += (_, _) => ShowManagerLookupDialog(dialog);
         var generation = Volatile.Read(ref _accountLoginGeneration);
         points.Click += (_, _) => _ = ShowManagerAiPointsDialogAsync(dialog);

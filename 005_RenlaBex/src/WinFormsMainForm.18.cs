@@ -48,7 +48,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var secondaryDevices = new Button { Left = 16, Top = 290, Width = 150, Text = "附属设备", AccessibleName = "附属设备", TabIndex = 7 };
         var transferVip = new Button { Left = 180, Top = 290, Width = 150, Text = "VIP转移", AccessibleName = "VIP转移", TabIndex = 8 };
         dialog.Controls.Add(transferVip);
-        transferVip.Click += (_, _) => ShowVipTransferDialog(dialog, found);
+        transferVip.Click += (_, _) => ShowManagerVipTransfer(dialog, found);
         var close = new Button { Left = 406, Top = 344, Width = SeekCoalesceDelayMs, Text = "关闭", AccessibleName = "关闭", TabIndex = 6 };
         dialog.Controls.AddRange([
             info,

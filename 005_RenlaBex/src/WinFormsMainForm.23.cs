@@ -352,6 +352,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
             LogDiagnostic("history_save_failed", ex.Message);
         }
     }
+    // Repeat: the copy built is SavePeriodicPlayHistoryAsync in WinFormsMainForm.40.cs (the fuller one, with the overlap guard and measured mpv progress).
+#if NEVER_DEFINED_REPEAT
     private async Task SavePeriodicPlayHistoryAsync()
     {
         // Music playback saves listen history through its own path. The timer check below applies
@@ -369,6 +371,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         SaveCurrentPlayHistory();
         await FlushLocalHistorySyncAsync();
     }
+#endif
     private void SaveCurrentPlayHistory()
     {
         // Saving is skipped for live or replay playback and when there is no media URL.

@@ -61,6 +61,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
+    // Repeat: decompiled local functions over ref state structs that nothing declares or calls; their checks are built as the local functions inside the members that use them.
+#if NEVER_DEFINED_REPEAT
     private bool IsVBusProfileRequestCurrent(ref VBusProfileRequestState a) => !_appClosing && !IsDisposed && !Disposing && a.requestVersion == _vbusProfileRequestVersion && a.session == _vbusAccountSession;
 
     private bool IsVBusAccountStateCurrent(ref VBusAccountContextState a) => IsVBusAccountContextCurrent(a.session, a.accountGeneration);
@@ -162,11 +164,14 @@ public sealed partial class WinFormsMainForm : ThemedForm
         return IsCurrentPlaybackRequest(a.requestGeneration)
             && a.accountGeneration == Volatile.Read(ref _accountLoginGeneration);
     }
+#endif
 
     private bool IsCurrentLiveCategory(LiveCategory item) => item.Name == _currentLiveCategory.Name;
 
     private bool IsCurrentLiveArea(LiveLocalArea item) => item.Name == _currentLiveArea.Name;
 
+    // Repeat: decompiled local functions over ref state structs that nothing declares or calls; their checks are built as the local functions inside the members that use them.
+#if NEVER_DEFINED_REPEAT
     /// <summary>
     /// The timeout source must be the same instance still stored in _haokanLineLoadCts, so a load
     /// whose CTS was swapped out by a later load is ignored.
@@ -174,13 +179,19 @@ public sealed partial class WinFormsMainForm : ThemedForm
     private bool IsHaokanLineLoadCurrent(ref HaokanLineLoadState a) => a.isCurrent()
         && IsCurrentPlaybackRequest(a.requestGeneration)
         && ReferenceEquals(_haokanLineLoadCts, a.timeout);
+#endif
 
+    // Repeat: the copy built is MaxChatMessageId in WinFormsMainForm.6.cs.
+#if NEVER_DEFINED_REPEAT
     /// <summary>
     /// Returns 0 for an empty sequence instead of throwing, so callers can use it as the starting
     /// message id.
     /// </summary>
     internal static long MaxChatMessageId(IEnumerable<ChatMessage> items) => items.Select(item => item.Id).DefaultIfEmpty(0).Max();
+#endif
 
+    // Repeat: decompiled local functions over ref state structs that nothing declares or calls; their checks are built as the local functions inside the members that use them.
+#if NEVER_DEFINED_REPEAT
     /// <summary>
     /// Valid only while the catalog page, mode and source match the ones captured at request start
     /// and the token is not cancelled.
@@ -193,6 +204,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         && _mode == PageMode.HongguoCatalog
         && _selectedVideoSearchSource == a.catalogSource
         && !a.cancellation.IsCancellationRequested;
+#endif
     private Button AddRadioPlaybackButton(string text, Action action)
     {
         var button = new Button
@@ -207,6 +219,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         return button;
     }
 
+    // Repeat: decompiled local functions over ref state structs that nothing declares or calls; their checks are built as the local functions inside the members that use them.
+#if NEVER_DEFINED_REPEAT
     private bool IsSettingsSaveCurrent(ref SettingsSaveState a) => !_appClosing
         && !IsDisposed
         && !Disposing
@@ -224,6 +238,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         && _currentMusicAlbum == a.album
         && a.search == _musicSearchRequestId
         && a.playbackRequest == _musicPlaybackRequestId;
+#endif
 
     private sealed record ShortcutDefinition(string Id, string Name, Keys DefaultKeys, bool Editable = true);
     private sealed record DownloadItemResult(bool Success, string Title, string? FilePath, string? ErrorMessage);

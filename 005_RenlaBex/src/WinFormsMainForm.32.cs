@@ -16,6 +16,8 @@ namespace RenlaBex
 {
     public sealed partial class WinFormsMainForm : ThemedForm
     {
+        // Repeat: closures of the music search dialogs; built: .12 ShowMusicSearchDialogAsync (history), ShowMusicSearchBatchDeleteDialog, ShowMusicCategoryRecommendationsAsync, and the source/type/loop choice as ChangeMusicSourceFromCombo, ChangeMusicSearchTypeFromCombo and SetMusicLoopMode (.12).
+#if NEVER_DEFINED_REPEAT
         private sealed partial class na
         {
             internal void frv(object a, EventArgs b)
@@ -292,7 +294,10 @@ namespace RenlaBex
                 list.Focus();
             }
         }
+#endif
 
+        // Repeat: closures of the single episode download; built: .13 DownloadSelectedEpisodeAsync.
+#if NEVER_DEFINED_REPEAT
         private sealed class nh
         {
             internal WinFormsMainForm ftj;
@@ -533,6 +538,7 @@ namespace RenlaBex
                 }
             }
         }
+#endif
 
         private sealed class nn
         {
@@ -544,10 +550,12 @@ namespace RenlaBex
             {
                 // The quality choice counts only while the same login generation, the same
                 // playback request and the same song object are current and music is playing.
-                return !fue.IsDisposed && !fue._appClosing && owner == Volatile.Read(in fue._accountLoginGeneration) && request == fue._musicPlaybackRequestId && ReferenceEquals(song, fue._currentMusicSong) && fue._currentPlaybackIsMusic;
+                return !fue.IsDisposed && !fue._appClosing && owner == Volatile.Read(ref fue._accountLoginGeneration) && request == fue._musicPlaybackRequestId && ReferenceEquals(song, fue._currentMusicSong) && fue._currentPlaybackIsMusic;
             }
         }
 
+        // Repeat: closures of the music quality dialog, playback resolve, lyrics and AI analysis submit; built: .Music.2 ShowMusicPlaybackQualityAsync and PlayMusicSongAsync, .14 ShowMusicLyricsAsync and ShowMusicAnalysisSubmitDialog.
+#if NEVER_DEFINED_REPEAT
         private sealed class no
         {
             internal ListBox list;
@@ -722,5 +730,13 @@ namespace RenlaBex
 
             internal async void fvd() => await fva();
         }
+#endif
+
+        /// <summary>
+        /// True while the login and the music playback request a caller captured are still current
+        /// and music is playing.
+        /// </summary>
+        private bool IsCurrentPlaybackRequest(int owner, int request) =>
+            new nn { fue = this, owner = owner, request = request, song = _currentMusicSong }.fuf();
     }
 }

@@ -24,6 +24,8 @@ namespace RenlaBex
 {
     public sealed partial class WinFormsMainForm : ThemedForm
     {
+        // Repeat: closures of the music batch download run; built: .Music.3 DownloadMusicBatchAsync.
+#if NEVER_DEFINED_REPEAT
         private sealed partial class ol
         {
             internal async Task RunBatchAsync()
@@ -220,6 +222,7 @@ namespace RenlaBex
             internal BatchDownloadFailure fzm(MusicSong song) =>
                 new BatchDownloadFailure(song.Name, error.Message);
         }
+#endif
 
         private sealed class ox
         {
@@ -233,7 +236,7 @@ namespace RenlaBex
             /// </summary>
             internal bool fzs() =>
                 !fzr._appClosing && !fzr.IsDisposed && generation ==
-                Volatile.Read(in fzr._accountLoginGeneration) && owner == fzr.ClockAccount;
+                Volatile.Read(ref fzr._accountLoginGeneration) && owner == fzr.ClockAccount;
             internal void fzt(string text) => fzr.PrepareZheYinSpeech().Speak(text, true);
             internal void fzu() => fzr.SyncClockAsync();
             internal void fzv(object a, FormClosedEventArgs b) => fzr._clockTimer?.Dispose();
@@ -296,6 +299,8 @@ namespace RenlaBex
             };
         }
 
+        // Repeat: closure of the music profile sections dialog; built: .Music.3 ShowMusicProfileContentDialog and OpenMusicProfileSectionAsync (WinFormsMainForm.33.Closures.cs).
+#if NEVER_DEFINED_REPEAT
         private sealed class oz
         {
             public ListBox list;
@@ -340,6 +345,7 @@ namespace RenlaBex
                 CloseMusicProfileOnBack(dialog, keys);
             internal void gah(object a, EventArgs b) => list.Focus();
         }
+#endif
 
         private sealed partial class pa
         {
@@ -378,7 +384,7 @@ namespace RenlaBex
             /// </summary>
             internal bool gal() =>
                 !gai._appClosing && !gai.IsDisposed && !gai.Disposing &&
-                account == Volatile.Read(in gai._accountLoginGeneration) && page == gai._videoSearchRequestId &&
+                account == Volatile.Read(ref gai._accountLoginGeneration) && page == gai._videoSearchRequestId &&
                 ReferenceEquals(source, gai._currentSource) && title == gai._currentVideoTitle && detailUrl == gai._currentDetailUrl &&
                 source != null && items.All(item => item.Index >= 0 && item.Index < source.Episodes.Count &&
                     source.Episodes[item.Index] == item.Item);
@@ -409,6 +415,8 @@ namespace RenlaBex
                 progress.AccessibleName = "下载进度 " + visible + "%";
             }
 
+            // Repeat: the batch dialog's cancel, background, close, key and start handlers; built: the handlers in _PlaybackMaintenance DownloadEpisodeBatchAsync.
+#if NEVER_DEFINED_REPEAT
             /// <summary>
             /// Returns true so callers always close. A first call cancels the batch, reports
             /// completed and incomplete counts aloud, and marks the pending batch terminated; later
@@ -494,6 +502,139 @@ namespace RenlaBex
                 await Task.Delay(100);
                 await gar();
             }
+#endif
+        }
+
+        private sealed partial class pa
+        {
+            /// <summary>
+            /// Downloads the queued episodes one by one into the progress dialog, then reports the
+            /// result in it, or in the background queue once the dialog is gone.
+            /// </summary>
+            internal async Task gar()
+            {
+                try
+                {
+                    for (var i = 0; i < items.Count && !exitRequested && !batchCancellation.IsCancellationRequested && gal(); i++)
+                    {
+                        var (index, episode) = items[i];
+                        var number = i + 1;
+                        // Item 3 of 4 starts at 2 * 100 / 4 = 50; 100 is left for the summary.
+                        gao("正在解析第 " + number + "/" + items.Count + " 集：" + episode.Name, (int)Math.Min(99, (long)i * 100 / items.Count), 0, 0, 0, 0);
+                        gai.SetPassiveStatus("正在批量下载第 " + number + " 集：" + episode.Name);
+                        var result = await gai.DownloadEpisodeItemForRequestAsync(downloadRequests[i], episode,
+                            (percent, downloaded, total, speed, remaining) => gai.RunOnUi(() => gao(
+                                "正在下载第 " + number + "/" + items.Count + " 集：" + episode.Name,
+                                (int)Math.Min(99, ((number - 1) * 100L + Math.Max(0, Math.Min(100, percent))) / items.Count),
+                                downloaded, total, speed, remaining)),
+                            batchCancellation.Token);
+                        if (result.Success) success++;
+                        else if (IsCanceledDownloadResult(result) && exitRequested) break;
+                        else
+                        {
+                            failed++;
+                            failures.Add(new BatchDownloadFailure(result.Title, result.ErrorMessage));
+                            failedItems.Add((index, episode));
+                        }
+                    }
+                    if (batchCancellation.IsCancellationRequested) exitRequested = true;
+                    if (!exitRequested)
+                    {
+                        summaryMessage = BuildBatchDownloadSummary("集", success, failed, failures);
+                        gao(summaryMessage, 100, 0, 0, 0, 0);
+                        gai.Announce(summaryMessage);
+                    }
+                }
+                catch (OperationCanceledException) when (batchCancellation.IsCancellationRequested)
+                {
+                    exitRequested = true;
+                }
+                catch (Exception error)
+                {
+                    // Every item not yet counted is kept for the retry, not only the one that failed.
+                    var unprocessed = items.Skip(success + failedItems.Count).ToArray();
+                    failures.AddRange(unprocessed.Select(item => new BatchDownloadFailure(item.Item.Name, error.Message)));
+                    failedItems.AddRange(unprocessed);
+                    failed = items.Count - success;
+                }
+                finally
+                {
+                    if (batchCancellation.IsCancellationRequested) await gai.MarkPendingBatchTerminatedAsync(batchId);
+                    finished = true;
+                    gai._downloadRunning = false;
+                    gai.ClearActiveDownloadCancellation(batchCancellation);
+                    batchCancellation.Dispose();
+                    var text = BuildBatchDownloadResultMessage("剧集", success, failed,
+                        exitRequested ? Math.Max(0, items.Count - success - failed) : 0,
+                        FormatDownloadDuration(batchStartedAtMs), ResolveDownloadRootDir(gai._settings), failures);
+                    if (!exitRequested && (backgrounded || progressDialog.IsDisposed))
+                        gai.QueueBackgroundDownloadResult("批量下载结果", text, failed > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information,
+                            failedItems.Count > 0 ? () => gai.RetryFailedEpisodeBatchAsync(failedItems) : null);
+                    else if (!progressDialog.IsDisposed)
+                    {
+                        close.Text = "关闭";
+                        close.Focus();
+                        if (!exitRequested)
+                        {
+                            retryFailedItems = gai.ShowBatchDownloadResult(progressDialog, text, failedItems.Count > 0);
+                            progressDialog.Close();
+                            if (retryFailedItems) await gai.RetryFailedEpisodeBatchAsync(failedItems);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs an episode batch in the dialog its caller shows; the batch stays bound to the login,
+        /// search request, source, title and page it was started for.
+        /// </summary>
+        private Task RunEpisodeBatchInBackgroundAsync(EpisodeDownloadRequest[] downloadRequests, string batchId,
+            CommandKeyForm progressDialog, Label state, ProgressBar progress, Label detail, Button close,
+            CancellationTokenSource batchCancellation, int account, int page, SourceLine source, string title, string detailUrl) =>
+            new pa
+            {
+                gai = this, account = account, page = page, source = source, title = title, detailUrl = detailUrl,
+                items = downloadRequests.Where(request => request.EpisodeIndex < source.Episodes.Count)
+                    .Select(request => (request.EpisodeIndex, source.Episodes[request.EpisodeIndex])).ToList(),
+                downloadRequests = downloadRequests, batchId = batchId, progressDialog = progressDialog, state = state,
+                progress = progress, detail = detail, close = close, batchCancellation = batchCancellation,
+                failures = [], failedItems = [], batchStartedAtMs = Environment.TickCount64
+            }.gar();
+
+        /// <summary>
+        /// Opens (once per account and login) the signed-in account's clock store and starts its
+        /// timer runtime; a load for an account that is no longer current ends in a cancel.
+        /// </summary>
+        private async Task<ClockTimerRuntime> PrepareClockTimerAsync()
+        {
+            var scope = new ox { fzr = this, generation = Volatile.Read(ref _accountLoginGeneration), owner = ClockAccount };
+            if (_clockTimer != null && _clockTimerOwner == scope.owner) return _clockTimer;
+            if (_clockTimer != null) RetireClockTimer();
+            if (_clockPreparing == null || _clockPreparingOwner != scope.owner || _clockPreparingGeneration != scope.generation)
+            {
+                _clockPreparationSerial ??= new SemaphoreSlim(1, 1);
+                _clockPreparing = new oy { retirement = _clockRetirement, serial = _clockPreparationSerial, settings = _settings, fzw = scope }.fzy();
+                _clockPreparingOwner = scope.owner;
+                _clockPreparingGeneration = scope.generation;
+            }
+            var preparing = _clockPreparing;
+            ClockTimerStore store;
+            try { store = await preparing; }
+            finally { if (ReferenceEquals(_clockPreparing, preparing)) _clockPreparing = null; }
+            if (!scope.fzs()) throw new OperationCanceledException();
+            // A caller that awaited the same load may have started the runtime already.
+            if (_clockTimer != null && _clockTimerOwner == scope.owner) return _clockTimer;
+            _clockTimer = new ClockTimerRuntime(scope.fzt, StopZheYinSpeech, store, null) { RequestSync = scope.fzu };
+            _clockTimerOwner = scope.owner;
+            store.Changed += QueueClockSync;
+            ApplyClockSettings(store);
+            if (!_clockCloseHooked)
+            {
+                FormClosed += scope.fzv;
+                _clockCloseHooked = true;
+            }
+            return _clockTimer;
         }
     }
 }

@@ -53,7 +53,7 @@ public sealed partial class WinFormsMainForm
 
             foreach (var item in batchHistory)
             {
-                _ = checkedList.Items.Add(PlayHistoryHelper.FormatHistoryListRow(item), false);
+                checkedList.Items.Add(PlayHistoryHelper.FormatHistoryListRow(item), false);
             }
 
             allBatch.Click += (_, _) =>
@@ -75,7 +75,7 @@ public sealed partial class WinFormsMainForm
             {
                 // Checked before the confirmation so that no prompt appears for a dialog that is
                 // closed or belongs to an account that is no longer signed in.
-                if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(in gbo._accountLoginGeneration))
+                if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(ref gbo._accountLoginGeneration))
                 {
                     return;
                 }
@@ -107,7 +107,7 @@ public sealed partial class WinFormsMainForm
                 // Checked again after the confirmation returns. The sign-in generation can change
                 // while the prompt is modal, and the keys must not be removed from a different
                 // account's store.
-                if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(in gbo._accountLoginGeneration))
+                if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(ref gbo._accountLoginGeneration))
                 {
                     return;
                 }
@@ -189,6 +189,8 @@ public sealed partial class WinFormsMainForm
             _ = batchDialog.ShowDialog(dialog);
         }
 
+        // Repeat: the play history dialog's own handlers; built: _PlaybackMaintenance ShowPlayHistoryDialog and its local functions.
+#if NEVER_DEFINED_REPEAT
         internal bool gbv()
         {
             if (history.Count == 0)
@@ -429,8 +431,11 @@ public sealed partial class WinFormsMainForm
                 list.TopIndex = Math.Min(top, list.Items.Count - 1);
             }
         }
+#endif
     }
 
+    // Repeat: closures of the history dialog reopen and of the download manager; built: _PlaybackMaintenance ShowPlayHistoryDialog, .36 ShowDownloadManagerAsync.
+#if NEVER_DEFINED_REPEAT
     private sealed class pi
     {
         public PlayHistoryCategory selectedCategory;
@@ -521,4 +526,27 @@ public sealed partial class WinFormsMainForm
             }
         }
     }
+#endif
+
+    private sealed partial class pg
+    {
+        internal WinFormsMainForm gbo = null!;
+        internal CommandKeyForm dialog = null!;
+        internal int historyOwnerGeneration;
+        internal List<ListenArtistGroup> displayRows = [];
+        // The history dialog reloads its rows itself when the batch dialog returns.
+        internal Action PopulateHistory = static () => { };
+    }
+
+    /// <summary>
+    /// Lets the user check and delete play history records of one category.
+    /// </summary>
+    private void ShowPlayHistoryBatchOperations(CommandKeyForm dialog, List<PlayHistoryItem> history, PlayHistoryCategory category) =>
+        new pg
+        {
+            gbo = this,
+            dialog = dialog,
+            historyOwnerGeneration = Volatile.Read(ref _accountLoginGeneration),
+            displayRows = [new ListenArtistGroup("", "", history.Where(item => PlayHistoryHelper.IsMusicPlayHistoryItem(item) == (category == PlayHistoryCategory.Music)).ToList())]
+        }.gbu();
 }

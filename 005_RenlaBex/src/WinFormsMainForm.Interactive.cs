@@ -167,7 +167,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         else if (selected == "我听的") ShowPlayHistoryDialog(PlayHistoryCategory.Music);
         else if (selected == "我的收藏") await ShowPersonalPlaylistsAsync(favoritesOnly: true);
         else if (selected == "我的歌单") await ShowPersonalPlaylistsAsync(favoritesOnly: false);
-        else if (selected == "下载管理") await ShowDownloadManagerDialogAsync();
+        else if (selected == "下载管理") await ShowDownloadManagerAsync();
         else if (selected == "设置") ShowSettingsDialog();
         else if (selected == "软件帮助") ShowHelpDialog();
         else if (selected == "关于") ShowAboutDialog();
@@ -211,9 +211,10 @@ public sealed partial class WinFormsMainForm : ThemedForm {
             var ownerSession = await RequireFreshUserSessionAsync(this);
             if (ownerSession is null || string.IsNullOrWhiteSpace(ownerSession.Token) || IsDisposed) return;
             var generation = Volatile.Read(ref _accountLoginGeneration);
+            var models = new AiConversationModelScope { generation = generation, ownerSession = ownerSession, form = this };
             // The account closure lets the chat form see when the login changes or a different
             // user signs in, so it stops using the old session.
-            using var form = new AiConversationListForm(new AiConversationAccount(_apiClient, GetFreshUserSessionForBackgroundAsync, () => !IsDisposed && Volatile.Read(ref _accountLoginGeneration) == generation && _userSession is not null && string.Equals(_userSession.Username, ownerSession.Username, StringComparison.Ordinal)), sound => PlaySoundFile(sound, false), AiConversationListForm.ActiveProgress, AiConversationListForm.Resume);
+            using var form = new AiConversationListForm(new AiConversationAccount(_apiClient, GetFreshUserSessionForBackgroundAsync, () => !IsDisposed && Volatile.Read(ref _accountLoginGeneration) == generation && _userSession is not null && string.Equals(_userSession.Username, ownerSession.Username, StringComparison.Ordinal)), sound => PlaySoundFile(sound, false), models.SavedModel, models.SaveModel);
             ApplyTheme(form);
             form.ShowDialog(this);
         } catch (Exception error) {
@@ -489,8 +490,8 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         editProfile.Click += async (_, _) => { await ShowEditProfileDialogAsync(dialog); if (!dialog.IsDisposed) name.Text = AccountDisplayName(); };
         var logout = new Button{Text = "退出账号", AccessibleName = "退出账号", TabIndex = 5};
         var close = new Button{Text = "关闭", AccessibleName = "关闭", TabIndex = 6};
-        devices.Click += async (_, _) => await ShowLinkedDevicesDialogAsync(dialog);
-        openVip.Click += async (_, _) => await ShowVipManagementDialogAsync(dialog);
+        devices.Click += async (_, _) => await ShowSecondaryDevicesDialogAsync(dialog);
+        openVip.Click += async (_, _) => await ShowManagerCenterDialogAsync(dialog);
         logout.Click += async (_, _) => await LogoutFromUserCenterAsync(dialog, accountOwner, accountGeneration);
         close.Click += (_, _) => dialog.Close();
         CustomerSupportPages.AddUserCenterContent(dialog, CustomerSupportPanel(dialog, "user_center"), new Control[]{name, editProfile, vip, aiEntry, devices, openVip, logout, close});

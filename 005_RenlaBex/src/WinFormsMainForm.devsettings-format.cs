@@ -54,6 +54,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
+    // Repeat: closures of live line resolve, replay request, clock chime settings and playback, and the user centre; built: .Live StartLivePlaybackLineAsync, .Interactive PlayReplayProgramAsync, ShowHaozhuiClockChimeSettings, PlayHaozhuiClockQueueAsync and ShowUserCenterDialogAsync.
+#if NEVER_DEFINED_REPEAT
     private sealed class PlaybackResolveScope
     {
         public WinFormsMainForm form;
@@ -442,4 +444,27 @@ public sealed partial class WinFormsMainForm : ThemedForm
             name.Focus();
         }
     }
+#endif
+
+    private sealed partial class ql
+    {
+        internal WinFormsMainForm ggv = null!;
+        internal CancellationTokenSource request = null!;
+        internal int loginGeneration;
+        internal LiveChannel channel = null!;
+    }
+
+    /// <summary>
+    /// Shows a channel's fetched lines while its line load is still the one on screen.
+    /// </summary>
+    private void ApplyHaokanLines(LiveChannel channel, IReadOnlyList<LiveLine> lines, bool complete)
+    {
+        if (CurrentChannelStillMatches(channel)) HaokanLineLoad(channel).ApplyLines(lines, complete);
+    }
+
+    private bool CurrentChannelStillMatches(LiveChannel channel) =>
+        _haokanLineLoadCts != null && ReferenceEquals(_currentLiveChannel, channel) && HaokanLineLoad(channel).IsCurrentLineLoad();
+
+    private ql HaokanLineLoad(LiveChannel channel) =>
+        new() { ggv = this, request = _haokanLineLoadCts, loginGeneration = Volatile.Read(ref _accountLoginGeneration), channel = channel };
 }
