@@ -299,7 +299,7 @@ namespace RenlaBex
             };
         }
 
-        // Repeat: closure of the music profile sections dialog; built: .Music.3 ShowMusicProfileContentDialog and OpenMusicProfileSectionAsync (WinFormsMainForm.33.Closures.cs).
+        // Repeat: closure of the music profile sections dialog; built: .Music.3 ShowMusicProfileContentDialog and OpenMusicProfileSectionAsync (below).
 #if NEVER_DEFINED_REPEAT
         private sealed class oz
         {
@@ -595,8 +595,8 @@ namespace RenlaBex
             new pa
             {
                 gai = this, account = account, page = page, source = source, title = title, detailUrl = detailUrl,
-                items = downloadRequests.Where(request => request.EpisodeIndex < source.Episodes.Count)
-                    .Select(request => (request.EpisodeIndex, source.Episodes[request.EpisodeIndex])).ToList(),
+                // An index the source no longer has fails gal(), so such a batch does not start.
+                items = downloadRequests.Select(request => (request.EpisodeIndex, source.Episodes.ElementAtOrDefault(request.EpisodeIndex)!)).ToList(),
                 downloadRequests = downloadRequests, batchId = batchId, progressDialog = progressDialog, state = state,
                 progress = progress, detail = detail, close = close, batchCancellation = batchCancellation,
                 failures = [], failedItems = [], batchStartedAtMs = Environment.TickCount64
@@ -636,5 +636,11 @@ namespace RenlaBex
             }
             return _clockTimer;
         }
+
+        /// <summary>
+        /// Opens one section of an artist's or user's profile; a VBus item is its own album page.
+        /// </summary>
+        private Task OpenMusicProfileSectionAsync(MusicSong item, string kind, string section) =>
+            OpenMusicAlbumPageAsync(item.Source == "vbus" ? item : MusicClient.CreateDetailCollection(item, kind, section), 1, true);
     }
 }
