@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace RenlaBex;
 
 /// <summary>Declares the 性别 choices of the account page.</summary>
@@ -24,4 +26,38 @@ internal static class AccountProfile
         box.SelectedIndex = Index(selected);
         return box;
     }
+
+    /// <summary>Returns the API value of a 性别 label; an unknown label gives "".</summary>
+    internal static string ToCode(string? label) => Gender(Array.IndexOf(Labels, label));
+
+    /// <summary>Selects the label of an API value in a choice made by Choice.</summary>
+    internal static void SelectGender(ComboBox box, string? value) => box.SelectedIndex = Index(value ?? "");
+
+    /// <summary>"" when the nickname can be saved, else the reason it cannot.</summary>
+    internal static string ValidateNickname(string? nickname)
+    {
+        var text = (nickname ?? "").Trim();
+        if (text.Length == 0) return "请输入昵称。";
+        return text.Length < 2 ? "昵称不少于 2 个字符。" : "";
+    }
 }
+
+/// <summary>The profile as the server holds it; Revision is its profileRevision.</summary>
+internal sealed record AccountProfileData(string DisplayName, string Gender, long Revision)
+{
+    internal static AccountProfileData From(JsonElement user) => new(
+        user.TryGetProperty("nickname", out var nickname) && nickname.ValueKind == JsonValueKind.String ? nickname.GetString()! : "",
+        user.TryGetProperty("gender", out var gender) && gender.ValueKind == JsonValueKind.String ? gender.GetString()! : "",
+        user.TryGetProperty("profileRevision", out var revision) && revision.ValueKind == JsonValueKind.Number && revision.TryGetInt64(out var number) ? number : 0);
+}
+
+/// <summary>A profile save: ExpectedRevision is the revision the edit was made against.</summary>
+internal sealed class UpsertProfileRequest
+{
+    public string DisplayName { get; init; } = "";
+    public string Gender { get; init; } = "";
+    public long ExpectedRevision { get; init; }
+}
+
+/// <summary>Code is the server's refusal code ("profile_conflict" for a stale revision).</summary>
+internal sealed record AccountProfileSaveResult(bool Success, AccountProfileData? Data, string Message, string Code);

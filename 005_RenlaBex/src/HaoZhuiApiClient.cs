@@ -148,6 +148,11 @@ public sealed partial class HaoZhuiApiClient
             throw new IOException("账号状态核验结果不完整。");
     }
 
+    /// <summary>Tells the server this device is online with the session.</summary>
+    public async Task<string> SendOnlineHeartbeatAsync(UserSession session, CancellationToken cancellationToken = default) =>
+        Text(await SendAsync(HttpMethod.Post, "/api/heartbeat", new { deviceId = DeviceId }, session.Token, cancellationToken)
+            .ConfigureAwait(false), "message");
+
     /// <summary>Reads the profile, or saves it when a body is given.</summary>
     public Task<JsonElement> AccountProfileAsync(UserSession session, JsonElement? body, CancellationToken cancellationToken = default) =>
         SendAsync(body is null ? HttpMethod.Get : HttpMethod.Post, "/api/account/profile", body, session.Token, cancellationToken);
@@ -168,7 +173,9 @@ public sealed partial class HaoZhuiApiClient
             VipText = Text(user, "vipText", session.VipText),
             CanManageVip = user.TryGetProperty("canManageVip", out var manage) && manage.ValueKind is JsonValueKind.True or JsonValueKind.False
                 ? manage.GetBoolean() : session.CanManageVip,
-            DisplayName = Text(user, "displayName", session.DisplayName)
+            DisplayName = Text(user, "displayName", session.DisplayName),
+            AiPoints = Long(user, "aiPoints", session.AiPoints),
+            AnnouncementRead = Long(user, "announcementRead", session.AnnouncementRead)
         };
     }
 
@@ -311,13 +318,26 @@ public sealed partial class HaoZhuiApiClient
             (int)Long(root, "nextOffset", -1));
     }
 
-    private static ManagerUser ManagerUserFrom(JsonElement root)
+    private static ManagerUser ManagerUserFrom(JsonElement root, bool nested = true)
     {
-        var user = root.GetProperty("user");
+        var user = nested ? root.GetProperty("user") : root;
         return new ManagerUser((int)Long(user, "id"), Text(user, "username"), Text(user, "nickname"), Text(user, "phone"),
             user.TryGetProperty("isVip", out var vip) && vip.ValueKind == JsonValueKind.True, Long(user, "vipExpireAt"),
             Text(user, "vipText"), Long(user, "createdAt"),
-            user.TryGetProperty("isManager", out var manager) && manager.ValueKind == JsonValueKind.True, Text(user, "vipRemainingText"));
+            user.TryGetProperty("isManager", out var manager) && manager.ValueKind == JsonValueKind.True, Text(user, "vipRemainingText"))
+        {
+            IsPhoneOnly = user.TryGetProperty("isPhoneOnly", out var phoneOnly) && phoneOnly.ValueKind == JsonValueKind.True,
+            YesterdayUsers = Long(user, "yesterdayUsers"),
+            TodayUsers = Long(user, "todayUsers"),
+            AllTimeUsers = Long(user, "allTimeUsers"),
+            VipActivationChannel = Text(user, "vipActivationChannel"),
+            VipActivatedBy = Text(user, "vipActivatedBy"),
+            ConnectionIpAddress = Text(user, "connectionIp"),
+            IpLocation = Text(user, "ipLocation"),
+            IpRangeDescription = Text(user, "ipRange"),
+            RecentIpAddresses = user.TryGetProperty("recentIps", out var ips) && ips.ValueKind == JsonValueKind.Array
+                ? ips.EnumerateArray().Where(ip => ip.ValueKind == JsonValueKind.String).Select(ip => ip.GetString()!).ToList() : []
+        };
     }
 
     // ---- music ----

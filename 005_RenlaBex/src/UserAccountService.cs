@@ -18,7 +18,22 @@ public sealed record ManagerUser(
     string VipText,
     long CreatedAt = 0,
     bool IsManager = false,
-    string VipRemainingText = "");
+    string VipRemainingText = "")
+{
+    /// <summary>The account holds the 手机号权限 level rather than 普通权限.</summary>
+    public bool IsPhoneOnly { get; init; }
+    /// <summary>Distinct IPs the account used yesterday, today and ever.</summary>
+    public long YesterdayUsers { get; init; }
+    public long TodayUsers { get; init; }
+    public long AllTimeUsers { get; init; }
+    /// <summary>How the VIP was opened (manager, transfer, register...) and by whom.</summary>
+    public string VipActivationChannel { get; init; } = "";
+    public string VipActivatedBy { get; init; } = "";
+    public string ConnectionIpAddress { get; init; } = "";
+    public string IpLocation { get; init; } = "";
+    public string IpRangeDescription { get; init; } = "";
+    public IReadOnlyList<string> RecentIpAddresses { get; init; } = [];
+}
 
 public sealed record ManagerVipHistoryItem(
     string Id,
@@ -37,6 +52,9 @@ public sealed record ManagerVipHistoryItem(
 /// </summary>
 public sealed record ManagerVipHistoryPage(
     IReadOnlyList<ManagerVipHistoryItem> Items,
-    int NextOffset);
+    int NextOffset)
+{
+    public bool HasMore => NextOffset >= 0;
+}
 
 public sealed record AuthResult(UserSession Session, string Message);

@@ -25,10 +25,10 @@ public sealed partial class WinFormsMainForm : ThemedForm
             info.Items.Clear();
             info.Items.Add("ID：" + (found.IsManager ? "管理员" : found.Id.ToString()));
             info.Items.Add("权限：" + (found.IsManager ? "管理员" : found.IsPhoneOnly ? "手机号权限" : "普通权限"));
-            info.Items.Add("注册时间：" + FormatSharedAccountTime(found.RegisteredAt));
+            info.Items.Add("注册时间：" + ManagerTimeText(found.CreatedAt));
             info.Items.Add("昨日/今日/全部IP：" + found.YesterdayUsers + "/" + found.TodayUsers + "/" + found.AllTimeUsers);
             info.Items.Add("VIP：" + (found.IsVip ? "有效" : "无效"));
-            info.Items.Add("VIP到期：" + (found.IsManager ? "管理员无到期" : found.FormattedVipExpireAt));
+            info.Items.Add("VIP到期：" + (found.IsManager ? "管理员无到期" : ManagerVipExpiryText(found.VipExpireAt)));
             info.Items.Add("VIP开通方式：" + DisplayManagerVipChannel(found.VipActivationChannel));
             info.Items.Add("VIP开通人：" + (string.IsNullOrWhiteSpace(found.VipActivatedBy) ? "管理员" : found.VipActivatedBy));
             info.Items.Add("当前连接IP：" + found.ConnectionIpAddress);
@@ -86,7 +86,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             busy = true;
             // The request runs off the UI thread, and the continuation is marshalled back with
             // BeginInvoke, so the dialog and `found` are only touched on the UI thread.
-            Task.Run(() => _managerApi.ExtendUserWithResult(found.Username, vipDuration.Mode, vipDuration.Days)).ContinueWith(task => BeginInvoke(() =>
+            ManagerVipUpdateWithResultAsync(found, vipDuration.Mode, vipDuration.Days).ContinueWith(task => BeginInvoke(() =>
             {
                 try
                 {
@@ -121,7 +121,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if (MessageBox.Show(dialog, "确认取消 " + found.Username + " 的VIP？", "确认取消VIP", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
                 return;
             busy = true;
-            Task.Run(() => _managerApi.CancelUserVipWithResult(found.Username)).ContinueWith(task => BeginInvoke(() =>
+            ManagerVipUpdateWithResultAsync(found, "cancel", 0).ContinueWith(task => BeginInvoke(() =>
             {
                 try
                 {
@@ -150,7 +150,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             string? temporaryPassword = PromptForTemporaryPassword(dialog, found.Username);
             if (temporaryPassword is null) return;
             busy = true;
-            Task.Run(() => _managerApi.ResetUserPassword(found.Username, temporaryPassword)).ContinueWith(task => BeginInvoke(() =>
+            ManagerResetPasswordWithResultAsync(found, temporaryPassword).ContinueWith(task => BeginInvoke(() =>
             {
                 try
                 {
@@ -181,7 +181,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if (confirm != DialogResult.OK)
                 return;
             busy = true;
-            Task.Run(() => _managerApi.DeleteUser(found.Username)).ContinueWith(task => BeginInvoke(() =>
+            ManagerDeleteWithResultAsync(found).ContinueWith(task => BeginInvoke(() =>
             {
                 try
                 {
@@ -282,7 +282,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if (dialog.IsDisposed || generation != Volatile.Read(ref _accountLoginGeneration)) return false;
             try
             {
-                var response = await Task.Run(() => _managerApi.QueryManagerSecondaryAccounts(target.Username, target.Phone));
+                var response = await ManagerSecondaryDevicesQueryAsync(target);
                 if (dialog.IsDisposed || generation != Volatile.Read(ref _accountLoginGeneration)) return false;
                 // A missing or false "ok" is treated as failure and reported with the server's
                 // message, or a generic one if none is given.
@@ -349,7 +349,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             {
                 // Preset opening passes mode "extend" with -1 days; otherwise the overload without
                 // those arguments is used.
-                ManagerVipExtensionResult result = await Task.Run(() => presetOpen ? _managerApi.ExtendManagerSecondaryAccount(target.Username, deviceId, "extend", -1) : _managerApi.ExtendManagerSecondaryAccount(target.Username, deviceId));
+                ManagerVipExtensionResult result = await ManagerSecondaryDeviceExtendAsync(target, deviceId, presetOpen ? -1 : 1);
                 if (!result.Success) throw new InvalidOperationException(result.Message);
                 await refreshGenerationAsync("操作完成。", generation);
             }
@@ -382,7 +382,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             busy = true;
             try
             {
-                ManagerDeleteResult result = await Task.Run(() => _managerApi.CancelManagerSecondaryAccount(target.Username, selected.GetProperty("id").GetString() ?? ""));
+                ManagerDeleteResult result = await ManagerSecondaryDeviceCancelAsync(target, selected.GetProperty("id").GetString() ?? "");
                 if (!result.Success) throw new InvalidOperationException(result.Message);
                 await refreshGenerationAsync("设备已取消。", generation);
             }
@@ -435,14 +435,14 @@ public sealed partial class WinFormsMainForm : ThemedForm
         bool busy = false;
         dialog.FormClosing += (_, eventArgs) => eventArgs.Cancel = busy;
         next.Click += async (_, _) => await loadAsync(false);
-        details.Click += async (_, _) => await loadSelectedUserAsync(history.SelectedIndex < 0 ? null : items[history.SelectedIndex].Username);
-        history.DoubleClick += async (_, _) => await loadSelectedUserAsync(history.SelectedIndex < 0 ? null : items[history.SelectedIndex].Username);
+        details.Click += async (_, _) => await loadSelectedUserAsync(history.SelectedIndex < 0 ? null : items[history.SelectedIndex]);
+        history.DoubleClick += async (_, _) => await loadSelectedUserAsync(history.SelectedIndex < 0 ? null : items[history.SelectedIndex]);
         history.KeyDown += async (_, eventArgs) =>
         {
             if (eventArgs.KeyCode == Keys.Enter)
             {
                 eventArgs.SuppressKeyPress = true;
-                await loadSelectedUserAsync(history.SelectedIndex < 0 ? null : items[history.SelectedIndex].Username);
+                await loadSelectedUserAsync(history.SelectedIndex < 0 ? null : items[history.SelectedIndex]);
             }
         };
         close.Click += (_, _) => dialog.Close();
@@ -466,17 +466,17 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     items.Clear();
                     nextOffset = 0;
                 }
-                var page = await Task.Run(() => _managerApi.QueryManagerVipHistory(_userSession, nextOffset, 100));
+                var page = await ExecuteAuthenticatedRequestAsync((current, cancellation) => _apiClient.ManagerVipHistoryAsync(current, nextOffset, cancellation));
                 // Pages that arrive after an account switch or after the dialog closes are dropped
                 // without touching the list.
                 if (dialog.IsDisposed || generation != Volatile.Read(ref _accountLoginGeneration) || !AccountWindowStatusPolicy.CanLoadManagerSidebarHistory(_userSession?.Username, ownerAccount) || page is null) return;
                 items.AddRange(page.Items);
                 // Without a server offset, the new offset is the old one plus the count, e.g. 100
                 // plus 37 items gives 137.
-                nextOffset = page.NextOffset ?? nextOffset + page.Items.Count;
+                nextOffset = page.NextOffset;
                 history.BeginUpdate();
                 history.Items.Clear();
-                foreach (var item in items) history.Items.Add(item.DisplayText);
+                foreach (var item in items) history.Items.Add(ManagerVipHistoryText(item));
                 history.EndUpdate();
                 details.Enabled = items.Count > 0;
                 next.Enabled = page.HasMore;
@@ -489,19 +489,19 @@ public sealed partial class WinFormsMainForm : ThemedForm
             }
             finally { busy = false; }
         }
-        async Task loadSelectedUserAsync(string? wantedUsername)
+        async Task loadSelectedUserAsync(ManagerVipHistoryItem? wanted)
         {
-            if (_userSession is null || string.IsNullOrWhiteSpace(wantedUsername) || busy) return;
+            if (_userSession is null || wanted is null || busy) return;
             busy = true;
             string ownerAccount = _userSession.Username;
             int generation = Volatile.Read(ref _accountLoginGeneration);
             try
             {
-                var response = await Task.Run(() => _managerApi.QueryUser(wantedUsername, 0));
-                if (dialog.IsDisposed || generation != Volatile.Read(ref _accountLoginGeneration) || !AccountWindowStatusPolicy.CanLoadManagerSidebarHistory(_userSession?.Username, ownerAccount) || response.User is null) return;
+                var user = await ExecuteAuthenticatedRequestAsync((current, cancellation) => _apiClient.ManagerLookupUserAsync(current, wanted.Phone, wanted.UserId, cancellation));
+                if (dialog.IsDisposed || generation != Volatile.Read(ref _accountLoginGeneration) || !AccountWindowStatusPolicy.CanLoadManagerSidebarHistory(_userSession?.Username, ownerAccount) || user is null) return;
                 // The member dialog is modal over this one, so `busy` stays set, and this dialog
                 // cannot close, until it is dismissed.
-                ShowManagerUserDialog(dialog, response.User);
+                ShowManagerUserDialog(dialog, user);
             }
             catch (Exception error)
             {

@@ -397,12 +397,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 return;
             }
 
-            _settings.QuietMode = quiet.Checked;
+            _settings = _settings with { QuietMode = quiet.Checked };
             if (!_dataStore.SaveSettings(_settings))
             {
                 resettingQuiet = true;
                 quiet.Checked = !quiet.Checked;
-                _settings.QuietMode = quiet.Checked;
+                _settings = _settings with { QuietMode = quiet.Checked };
                 resettingQuiet = false;
                 ThemedMessageBox.Show(dialog, "登录状态已变化，未保存清净模式。", "设置未保存");
                 return;
@@ -637,7 +637,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
             // The stored root is cleared rather than set to the default path, and the confirmed
             // flag is dropped. The text box only shows the default path that was resolved.
-            _settings.DownloadRootDir = "";
+            _settings = _settings with { DownloadRootDir = "" };
             downloadConfirmed = false;
             downloadPath.Text = selected;
         };

@@ -45,7 +45,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         // than once if the session is refreshed, so a login change during a retry
                         // cancels the request rather than fetching for the old account.
                         if (generation != Volatile.Read(ref _accountLoginGeneration)) throw new OperationCanceledException();
-                        return await _apiClient.GetAccountRestrictionsAsync(fresh, ct);
+                        await _apiClient.WaitAccountRestrictionAsync(fresh, ct);
+                        return fresh;
                     }, cancellation);
                     // A login change during the request drops the result and loops at once,
                     // reading the new generation and session, without the 20-second wait.

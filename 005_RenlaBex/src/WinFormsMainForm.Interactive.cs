@@ -293,11 +293,11 @@ public sealed partial class WinFormsMainForm : ThemedForm {
                 var stored = HaozhuiClockSettingsStore.Save(draft);
                 // The store's returned values are copied, not the draft's, because the store may
                 // normalize them.
-                _settings.ClockAutomaticScheme = stored.AutomaticScheme;
-                _settings.ClockStartHour = stored.StartHour;
-                _settings.ClockEndHour = stored.EndHour;
-                _settings.ClockLastAutomaticSlot = stored.LastAutomaticSlot;
-                _settings.ClockTwelveHour = stored.TwelveHour;
+                _settings = _settings with { ClockAutomaticScheme = stored.AutomaticScheme };
+                _settings = _settings with { ClockStartHour = stored.StartHour };
+                _settings = _settings with { ClockEndHour = stored.EndHour };
+                _settings = _settings with { ClockLastAutomaticSlot = stored.LastAutomaticSlot };
+                _settings = _settings with { ClockTwelveHour = stored.TwelveHour };
                 ClockTwelveHour = _settings.ClockTwelveHour;
                 // The next hour is reset, so the scheduler stays idle until it is reconciled
                 // again.
@@ -487,7 +487,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         var devices = new Button{Text = "附属设备", AccessibleName = "附属设备", TabIndex = 3, Visible = string.IsNullOrWhiteSpace(_userSession.DisplayName)};
         var openVip = new Button{Text = "管理中心", AccessibleName = "管理中心", TabIndex = 4, Visible = _userSession.CanManageVip};
         var editProfile = new Button{Text = "修改资料", AccessibleName = "修改昵称和性别", Visible = string.IsNullOrWhiteSpace(_userSession.DisplayName)};
-        editProfile.Click += async (_, _) => { await ShowEditProfileDialogAsync(dialog); if (!dialog.IsDisposed) name.Text = AccountDisplayName(); };
+        editProfile.Click += async (_, _) => { await ShowAccountProfileDialogAsync(dialog); if (!dialog.IsDisposed) name.Text = AccountDisplayName(); };
         var logout = new Button{Text = "退出账号", AccessibleName = "退出账号", TabIndex = 5};
         var close = new Button{Text = "关闭", AccessibleName = "关闭", TabIndex = 6};
         devices.Click += async (_, _) => await ShowSecondaryDevicesDialogAsync(dialog);
@@ -495,7 +495,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         logout.Click += async (_, _) => await LogoutFromUserCenterAsync(dialog, accountOwner, accountGeneration);
         close.Click += (_, _) => dialog.Close();
         CustomerSupportPages.AddUserCenterContent(dialog, CustomerSupportPanel(dialog, "user_center"), new Control[]{name, editProfile, vip, aiEntry, devices, openVip, logout, close});
-        dialog.SetCommandKeyHandler(keys => HandleUserCenterCommandKey(dialog, keys));
+        dialog.SetCommandKeyHandler(keys => CloseDialogOnEscape(dialog, keys));
         dialog.Shown += (_, _) => name.Focus();
         dialog.ShowDialog(this);
     }

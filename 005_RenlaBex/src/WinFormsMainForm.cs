@@ -671,7 +671,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             save.Enabled = nickname.Enabled = gender.Enabled = false;
             try
             {
-                var result = await _client.SaveAccountProfileAsync(account, request);
+                var result = await SaveAccountProfileAsync(account, request);
                 // If the user signed out or switched accounts while the request ran, the result is
                 // dropped without any message. The finally block still clears busy and re-enables
                 // the controls.
