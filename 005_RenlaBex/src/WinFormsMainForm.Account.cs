@@ -19,10 +19,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
             await ShowLoginPageAsync(owner as Form, playbackRequired: true);
             if (_userSession is null || string.IsNullOrWhiteSpace(_userSession.Token)) return false;
         }
-        var (session, _) = await RefreshCurrentUserSessionAsync(owner as Form, showError: true, playbackCheck: true);
-        if (PlaybackAccess.Permits(session)) return true;
+        var (session, refreshed) = await RefreshCurrentUserSessionAsync(owner as Form, showError: true, playbackCheck: true);
+        // Only a fresh answer counts: a lease cached from an earlier answer never starts new playback.
+        if (refreshed && PlaybackAccess.Permits(session)) return true;
         // A refresh that failed has shown its own message; a confirmed answer without VIP gets this one.
-        if (session is not null && !_appClosing)
+        if (refreshed && !_appClosing)
             ThemedMessageBox.Show(owner, "您还未开通 VIP，请联系开发者。", "需要开通 VIP", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return false;
     }
