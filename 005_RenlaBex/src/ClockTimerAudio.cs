@@ -22,7 +22,7 @@ sealed class ClockTimerAudio:IDisposable
     [DllImport("winmm.dll",EntryPoint="mciSendStringW",CharSet=CharSet.Unicode)]static extern int MciStatus(string command,StringBuilder result,int length,IntPtr callback);
     public ClockTimerAudio(Action<string>speak,Action stopSpeech,Action<string>error,Func<string,(int Code,string Result)>?send=null)
     {dek=speak;del=stopSpeech;dem=error;command=send??NativeCommand;}
-    static(int Code,string Result)NativeCommand(string command)
+    internal static(int Code,string Result)NativeCommand(string command)
     {var result=new StringBuilder(64);return(MciStatus(command,result,result.Capacity,IntPtr.Zero),result.ToString());}
     string Send(string value,string stage)
     {var response=command(value);if(response.Code!=0)throw new IOException($"计时音效{stage}失败（错误码{response.Code}）。");return response.Result;}

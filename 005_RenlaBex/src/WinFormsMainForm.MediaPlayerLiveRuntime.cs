@@ -28,6 +28,8 @@ public sealed partial class WinFormsMainForm
             // The pipe name includes the process id and the time in milliseconds, so each start
             // gets a new pipe that an older mpv instance cannot hold.
             _mpvIpcPath = $@"\\.\pipe\haozhui_winforms_{Environment.ProcessId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
+            // Off Windows mpv listens on a Unix socket path; Mono's pipe client takes a rooted name as that path.
+            if (!Utils.IsWindows()) _mpvIpcPath = Path.Combine(Path.GetTempPath(), _mpvIpcPath.Replace(@"\\.\pipe\", ""));
             var playbackHeaders = _currentPlaybackHeaders;
             var mpvUserAgent = string.IsNullOrWhiteSpace(playbackHeaders.UserAgent) ? "Mozilla/5.0 (Linux; Android) AppleWebKit/537.36 Chrome/125 Safari/537.36" : playbackHeaders.UserAgent;
             var mpvReferer = playbackHeaders.Referer;

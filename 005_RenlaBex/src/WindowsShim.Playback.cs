@@ -10,6 +10,9 @@ namespace RenlaBex;
 
 public sealed partial class WinFormsMainForm : ThemedForm
 {
+#if NEVER_DEFINED_PROFILE_LOAD_REPEAT
+    // Repeats the profile load of the account profile dialog in WinFormsMainForm.cs (its Shown
+    // handler), which is the copy built; nothing creates hd.
     private sealed partial class hd
     {
         internal async Task LoadCurrentAsync()
@@ -63,6 +66,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal async Task<string> ReadProfileAsync(UserSession session, CancellationToken token) =>
             (await owner.evn._apiClient.AccountProfileAsync(session, body, token)).GetRawText();
     }
+#endif
     private sealed class AccountTargetState
     {
         public WinFormsMainForm form;
@@ -237,7 +241,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     {
                         await PlaybackNetworkPolicy.DispatchRecoveryAsync(
                             action => form.BeginInvoke(action), step.IsCurrentControlAndSeek,
-                            step.eyd, token).ConfigureAwait(false);
+                            step.ApplyProgressSample, token).ConfigureAwait(false);
                     }
                     // Live stall detection needs a sample that is playing, has its video ready, is
                     // not buffering and has not ended, and this form must not be paused. If the
@@ -281,7 +285,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         {
                             await PlaybackNetworkPolicy.DispatchRecoveryAsync(
                                 action => form.BeginInvoke(action),
-                                step.eye,
+                                step.IsCurrentControl,
                                 () =>
                                 {
                                     form.ResetLiveAutoSwitchRound();
@@ -298,7 +302,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     // succeeds, monitoring ends.
                     if (step.sample.Ended && !form._paused &&
                         await PlaybackNetworkPolicy.DispatchRecoveryAsync(
-                            action => form.BeginInvoke(action), step.eyf,
+                            action => form.BeginInvoke(action), step.IsCurrentControl,
                             () =>
                             {
                                 form.HandleDecoderPlaybackFinished();
@@ -324,14 +328,14 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         // A true result means recovery took over playback, so this monitor exits
                         // rather than race the new one.
                         if (await PlaybackNetworkPolicy.DispatchRecoveryAsync(
-                            action => form.BeginInvoke(action), step.eyg,
+                            action => form.BeginInvoke(action), step.IsCurrentControl,
                             () => form.RecoverPlaybackWaitAsync(), token).ConfigureAwait(false))
                         {
                             return;
                         }
                         // The flag is armed only if the control version is still current after
                         // recovery, so a stall that outlives a control change can be retried.
-                        liveRecoveryArmed = step.eyg();
+                        liveRecoveryArmed = step.IsCurrentControl();
                         monitorState.monitor.ResetWindow();
                     }
                     await Task.Delay(PlaybackSkipTimerIntervalMs, token)
