@@ -149,7 +149,7 @@ public sealed class MusicClient
         {
             // Only page 1 of a name search is used, and the result counts only when it matches the
             // song's identity.
-            var found = (await SearchAsync(song.Name, source, SearchTypeSong, 1, ct: ct).ConfigureAwait(false)).FirstOrDefault(x => SameMusicIdentity(song, x));
+            var found = (await SearchAsync(song.Name, source, SearchTypeSong, 1, cancellationToken: ct).ConfigureAwait(false)).FirstOrDefault(x => SameMusicIdentity(song, x));
             if (found?.Qualities.Count > 0) return found.Qualities;
         }
         return new[] { new MusicQuality("默认品质", MusicPlaybackUrl(song)) };
@@ -175,7 +175,7 @@ public sealed class MusicClient
         _vbusAccountSessionProvider = vbusAccountSessionProvider;
     }
 
-    public async Task<IReadOnlyList<MusicSong>> SearchAsync(string keyword, string source, string searchType, int page, int limit = SearchPageSize, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<MusicSong>> SearchAsync(string keyword, string source, string searchType, int page = 1, int limit = SearchPageSize, CancellationToken cancellationToken = default)
         => (await SearchPageAsync(keyword, source, searchType, page, limit, cancellationToken).ConfigureAwait(false)).Items;
 
     public async Task<MusicSearchPageResult> SearchPageAsync(string keyword, string source, string searchType, int page, int limit = SearchPageSize, CancellationToken cancellationToken = default)
@@ -246,7 +246,7 @@ public sealed class MusicClient
         if (NormalizeMusicSource(album.Source) == SourceVbus && (album.DetailKind.Length == 0 || album.DetailKind == SearchTypeAlbum) && VBusClient.UserSectionTypeFromEntry(album.Id).Length == 0 && VBusClient.ProgramListTypeFromEntry(album.Id).Length == 0) return await _vbusClient.GetAlbumDownloadPageAsync(FirstNonEmpty(album.AlbumId, album.Id, album.Mid), page, ct).ConfigureAwait(false);
         // Radio collections ask for a limit of 9999 and playlists for 0 (no limit), so each comes
         // back as a single page.
-        if (!UsesAlbumCatalog(album)) return new AlbumDownloadPage(await GetAlbumSongsAsync(album, page, IsMusicRadioResult(album) ? 9999 : IsMusicPlaylistResult(album) ? 0 : SearchPageSize, ct), page);
+        if (!UsesAlbumCatalog(album)) return new AlbumDownloadPage(await GetAlbumSongsAsync(album, page, IsMusicRadioResult(album) ? 9999 : IsMusicPlaylistResult(album) ? 0 : SearchPageSize, ct), page, -1);
         // Fanqie and Ximalaya episode pages are fetched in larger pages.
         int limit = NormalizeMusicSource(album.Source) is SourceXmla or SourceFanqie ? 100 : SearchPageSize;
         var query = MusicAlbumListQuery(album, page, limit); if (query.Length == 0) throw new InvalidOperationException("这张专辑没有可用目录地址");
@@ -380,7 +380,7 @@ public sealed class MusicClient
         if (LooksLikeMusicApiFailure(text)) throw new InvalidOperationException(MusicApiUserErrorMessage(text));
         return ParseMusicSongs(text, SourceFanqie, SearchTypeAlbum);
     }
-    public static MusicSong CreateDetailCollection(MusicSong item, string kind, string section)
+    public static MusicSong CreateDetailCollection(MusicSong item, string kind, string section = "songs")
     {
         // For artists, QQ prefers the singer mid and the other sources prefer the numeric singer
         // id.
@@ -520,7 +520,7 @@ public sealed class MusicClient
         var name = FirstNonEmpty(item, "name", "songname", "title", "book_name", "singer", "album", "nickname", "nick");
         var singer = FirstNonEmpty(item, "singer", "artist", "podcaster", "author");
         var album = FirstNonEmpty(item, "album", "album_name", "desc");
-        var albumId = FirstNonEmpty(item, "album_id", "albumid");
+        var albumId = FirstNonEmpty(item, "album_id", "albumid", "book_id");
         var albumMid = FirstNonEmpty(item, "album_mid");
         // The id_singer array wins over the scalar singer fields.
         var singerId = FirstJsonArrayValue(item, "id_singer"); if (singerId.Length == 0) singerId = FirstNonEmpty(item, "singer_id", "uid");
@@ -1307,7 +1307,7 @@ public sealed class MusicClient
         var rows = new List<string>(); foreach (var row in lyric.Split('\n')) { var value = row.Trim(); if (value.Length > 0) rows.Add(value); }
         return string.Join(Environment.NewLine, rows).Trim();
     }
-    public static string MusicSearchQuery(string source, string keyword, string searchType, int page, int limit)
+    public static string MusicSearchQuery(string source, string keyword, string searchType, int page = 1, int limit = 0)
     {
         var providerSource = NormalizeMusicSource(source); var type = NormalizeMusicSearchType(providerSource, searchType);
         if (providerSource == SourceLanren) return "type=lanren_search&key=" + Utils.UrlEncode(keyword ?? "") + "&search_type=" + Utils.UrlEncode(type) + "&page=" + Math.Max(1, page) + (limit > 0 ? "&limit=" + Math.Max(1, limit) : "");
@@ -1324,7 +1324,7 @@ public sealed class MusicClient
         return builder.ToString();
     }
     public static bool IsTuuRecommendation(MusicSong? album) => album != null && NormalizeMusicSource(album.Source) == SourceTuu && (album.Id == "recommend" || (album.Url ?? "").Contains("type=tuu_recommend", StringComparison.OrdinalIgnoreCase));
-    public static string MusicAlbumListQuery(MusicSong album, int page, int limit)
+    public static string MusicAlbumListQuery(MusicSong album, int page = 1, int limit = 0)
     {
         if (album == null) return "";
         if (IsTuuRecommendation(album)) return "type=tuu_recommend&page=" + Math.Max(1, page);

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace RenlaBex;
 
-public sealed record MusicQuality(string Label, string Url, string Key, string ExpectedAudioExtension = "");
+public sealed record MusicQuality(string Label, string Url, string Key = "", string ExpectedAudioExtension = "");
 
 public sealed record MusicAnalysisResult(
     string Title,

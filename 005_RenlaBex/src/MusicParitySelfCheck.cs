@@ -104,7 +104,7 @@ internal static class MusicParitySelfCheck
                 try { await client.SearchAsync("样本", "qq", "song"); }
                 catch (InvalidOperationException) { mismatchRejected = true; }
                 Require(mismatchRejected, "source-mismatch");
-                var userHandler = new Handler(_ => JsonSerializer.Serialize(new { success = true, source = "qmkg", data = JsonSerializer.Serialize(new { success = true, lane = "latest", source = "qmkg", kind = "user", id = "user123", section = "songs", page = 1, limit = 30, items = new[] { new { id = "work1", name = "真实作品" } } }) }));
+                var userHandler = new Handler(_ => JsonSerializer.Serialize(new { success = true, source = "qmkg", data = JsonSerializer.Serialize(new { latestWorks = true, order = "latest", source = "qmkg", kind = "user", id = "user123", section = "songs", page = 1, pagesize = 30, data = new[] { new { id = "work1", name = "真实作品" } } }) }));
                 var top = new MusicClient(new HaoZhuiApiClient(userHandler), null);
                 var userDetail = MusicClient.CreateDetailCollection(new MusicSong { Source = "qmkg", ResultType = "user", Id = "user123", Name = "样本用户" }, "user");
                 var userWorks = await top.GetAlbumSongsAsync(userDetail, 1);

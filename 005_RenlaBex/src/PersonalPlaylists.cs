@@ -121,11 +121,13 @@ internal static class PersonalPlaylists {
         if (text.Length == 0) return fallback;
         var result = new System.Text.StringBuilder();
         var count = 0;
-        foreach (var rune in text.EnumerateRunes()) {
+        // net48 has no string.EnumerateRunes: the loop steps over code points the same way, and a
+        // lone surrogate becomes U+FFFD as a rune would.
+        for (var index = 0; index < text.Length; index += char.IsSurrogatePair(text, index) ? 2 : 1) {
             // Counts runes, not UTF-16 chars, so surrogate pairs are never split; at most limit
             // runes are kept.
             if (count++ == limit) break;
-            result.Append(rune);
+            result.Append(char.IsSurrogatePair(text, index) ? text.Substring(index, 2) : char.IsSurrogate(text[index]) ? "\uFFFD" : text[index].ToString());
         }
         return result.ToString();
     }
