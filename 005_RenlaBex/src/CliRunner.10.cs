@@ -298,7 +298,7 @@ public static partial class CliRunner
                 {
                     mediaUrl = await client.GetMediaUrlAsync(episode.Url);
                     WritePlaybackSmokeReport(report, "mediaType=" + Utils.MediaType(mediaUrl));
-                    WritePlaybackSmokeReport(report, "fixedRouteResolved=" + HHKanClient.IsAllowedPriririaVideoMediaUrl(mediaUrl));
+                    WritePlaybackSmokeReport(report, "fixedRouteResolved=" + HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl));
                     // The file is named after the first selected episode for every candidate, so
                     // all attempts write under one name in the temp directory.
                     var file = await service.DownloadEpisodeMediaAsync(mediaUrl, tempDir, selectedEpisode.Name, (percent, speed, remaining, downloaded, total) =>
@@ -355,7 +355,7 @@ public static partial class CliRunner
             var ok = maxDownloaded > 0
                 && progressCallbacks > 0
                 && progressSawSpeed
-                && HHKanClient.IsAllowedPriririaVideoMediaUrl(mediaUrl);
+                && HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl);
             WritePlaybackSmokeReport(report, "downloadSpeedTest=" + (ok ? "ok" : "failed"));
             WritePlaybackSmokeReport(report, "exitCode=" + (ok ? 0 : 4));
             // Exit code 4 is this runner's failure code for both a failed check and an exception.
@@ -642,7 +642,7 @@ public static partial class CliRunner
                         continue;
                     }
                     ok++;
-                    Console.WriteLine("resourceOk=" + (resultIndex + 1) + "|" + title + "|" + source.Name + "|episodes=" + source.Episodes.Count + "|mediaType=" + Utils.MediaType(mediaUrl) + "|fixedRoute=" + HHKanClient.IsAllowedPriririaVideoMediaUrl(mediaUrl));
+                    Console.WriteLine("resourceOk=" + (resultIndex + 1) + "|" + title + "|" + source.Name + "|episodes=" + source.Episodes.Count + "|mediaType=" + Utils.MediaType(mediaUrl) + "|fixedRoute=" + HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl));
                 }
                 catch (Exception ex)
                 {
@@ -670,7 +670,7 @@ public static partial class CliRunner
         var updateProbePath = Path.Combine(Path.GetTempPath(), "pririria_update_download_" + Guid.NewGuid().ToString("N") + ".json");
         try
         {
-            var client = new PririRiaApiClient();
+            var client = new HaoZhuiApiClient();
             var results = await client.SearchWithServerProxyAsync(keyword);
             Console.WriteLine("serverSearchCount=" + results.Count);
             if (results.Count > 0) Console.WriteLine("serverFirstTitle=" + results[0].Title);
@@ -678,7 +678,7 @@ public static partial class CliRunner
             Console.WriteLine("desktopLatest=" + (update == null ? "none" : update.VersionName + "/" + update.VersionCode));
             // This always downloads the first update-info URL, separate from the update lookup
             // above, to check that a raw file download works.
-            await client.DownloadFileAsync(PririRiaApiClient.DesktopUpdateInfoUrls[0], updateProbePath);
+            await client.DownloadFileAsync(HaoZhuiApiClient.DesktopUpdateInfoUrls[0], updateProbePath);
             var updateText = await File.ReadAllTextAsync(updateProbePath);
             using var updateProbe = JsonDocument.Parse(updateText);
             // The download only counts as working when the JSON has a non-blank versionName
