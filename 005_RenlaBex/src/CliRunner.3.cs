@@ -293,14 +293,14 @@ public static partial class CliRunner
         // The time is fixed in UTC so the gate checks do not depend on the machine's clock or time
         // zone.
         var now = new DateTimeOffset(2026, 9, 2, 12, 30, 0, TimeSpan.Zero);
-        var gate1 = gate.TryStart(ClockTrigger.Automatic, "slot", now) == ClockGateResult.Started &&
+        var gate1 = gate.TryStart(ClockTrigger.Automatic, "slot", now) == ClockGateResult.Accepted &&
             gate.TryStart(ClockTrigger.Automatic, "slot", now) == ClockGateResult.Duplicate;
         gate.Finish(now);
         // Shortcut requests 999 ms after Finish get Cooldown, and at 1 s they start, so the
         // cooldown is exactly one second. A fresh gate refuses a shortcut 5 s before the next
         // hour, which shows automatic chimes keep priority in the last seconds before the hour.
         gate1 &= gate.TryStart(ClockTrigger.Shortcut, "", now.AddMilliseconds(999)) == ClockGateResult.Cooldown &&
-            gate.TryStart(ClockTrigger.Shortcut, "", now.AddSeconds(1)) == ClockGateResult.Started &&
+            gate.TryStart(ClockTrigger.Shortcut, "", now.AddSeconds(1)) == ClockGateResult.Accepted &&
             gate.TryStart(ClockTrigger.Preview, "", now.AddSeconds(2)) == ClockGateResult.Busy &&
             new HaozhuiClockGate().TryStart(ClockTrigger.Shortcut, "", now.AddMinutes(29).AddSeconds(55)) == ClockGateResult.AutomaticPriority;
         var gate2 = clockCore.Contains("ClockGateResult.AutomaticPriority", StringComparison.Ordinal) &&

@@ -74,7 +74,7 @@ namespace RenlaBex
         private string statisticsStart = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         private string statisticsEnd = "";
         private ClockTimerDateRange? customDates;
-        private DateOnly statisticsDay;
+        private DateTime statisticsDay;
         private string statisticsZone = "";
         /// <summary>
         /// Per-slot counters that let a later sound change supersede an import still in progress.
@@ -497,7 +497,7 @@ namespace RenlaBex
             // It waits until any earlier load has finished so loads do not pile up.
             if (!building && navigation.SelectedIndex == 1 && statisticsWork.IsCompleted
                 && (timer.Store.HistoryCount != historyCount
-                    || DateOnly.FromDateTime(DateTime.Today) != statisticsDay
+                    || DateTime.Today != statisticsDay
                     || TimeZoneInfo.Local.Id != statisticsZone))
             {
                 refreshStatistics?.Invoke();
@@ -836,7 +836,7 @@ namespace RenlaBex
                         {
                             return;
                         }
-                        DateOnly today = DateOnly.FromDateTime(DateTime.Today);
+                        DateTime today = DateTime.Today;
                         TimeZoneInfo zone = TimeZoneInfo.Local;
                         // Record the inputs before querying, even for an empty range, so
                         // UpdateTimer does not start another reload on every tick.
@@ -933,7 +933,7 @@ namespace RenlaBex
                 try
                 {
                     customDates = ClockTimerDateFilter.Resolve(5,
-                        DateOnly.FromDateTime(DateTime.Today), from.Text, to.Text);
+                        DateTime.Today, from.Text, to.Text);
                     LoadStatistics();
                 }
                 catch (ArgumentException ex)

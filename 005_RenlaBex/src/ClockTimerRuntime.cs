@@ -6,7 +6,7 @@ internal sealed class ClockTimerRuntime:IDisposable{
   internal string SyncStatus="登录后自动同步时钟、项目、记录和音效。";
   internal string SpeechStatus="尚未请求播报计时状态。";
   internal Action? RequestSync;
-  internal static string Root=>Path.Combine(PriririaClockMaterialRepository.RootDirectory,"Timer");
+  internal static string Root=>Path.Combine(HaozhuiClockMaterialRepository.RootDirectory,"Timer");
   private readonly System.Windows.Forms.Timer ticker=new(){Interval=200};
   private readonly Action<string> statusSpeak;
   private readonly SemaphoreSlim commands=new(1,1);

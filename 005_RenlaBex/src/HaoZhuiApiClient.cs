@@ -51,17 +51,6 @@ public sealed partial class HaoZhuiApiClient
 
     private static string DeviceId { get; } = StableDeviceId(Environment.MachineName, Environment.UserName);
 
-    public static HttpClient CreatePinnedHttpClient(TimeSpan timeout) =>
-        new(CreateMusicRecognitionHandler()) { Timeout = timeout };
-
-    /// <summary>The pinned transport: certificate check through BusinessEndpoint.Validate, no redirects.</summary>
-    public static HttpClientHandler CreateMusicRecognitionHandler() =>
-        new() { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = ValidateCertificate };
-
-    private static bool ValidateCertificate(HttpRequestMessage request, System.Security.Cryptography.X509Certificates.X509Certificate2? certificate,
-        System.Security.Cryptography.X509Certificates.X509Chain? chain, System.Net.Security.SslPolicyErrors errors) =>
-        BusinessEndpoint.Validate(request.RequestUri!.Host, certificate!, errors);
-
     /// <summary>"win-" and the lowercase SHA-256 of machine and user name: one id per Windows account.</summary>
     public static string StableDeviceId(string machine, string user) =>
         "win-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(machine + "\n" + user))).ToLowerInvariant();

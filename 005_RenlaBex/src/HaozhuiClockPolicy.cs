@@ -183,7 +183,14 @@ public sealed record HaozhuiClockDownloadProgress(int Complete, int Total, strin
 /// <summary>独立下载缓存，只读取权威站点的版本化素材清单和表中的文件。</summary>
 public static class HaozhuiClockMaterialRepository
 {
-    public const string ManifestUrl = "https://downloads.example/haozhui_clock/manifest.json";
+    /// <summary>
+    /// Scheme, host and port of the downloads host. The environment variable RENLABEX_DOWNLOADS_URL
+    /// (e.g. "http://127.0.0.1:8081") points it at a stand-in on this machine.
+    /// </summary>
+    private static readonly string DownloadsOrigin =
+        Environment.GetEnvironmentVariable("RENLABEX_DOWNLOADS_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://downloads.example";
+
+    public static readonly string ManifestUrl = DownloadsOrigin + "/haozhui_clock/manifest.json";
 
     private static readonly HttpClient Http = HaoZhuiApiClient.CreatePinnedHttpClient(TimeSpan.FromSeconds(30));
     private static readonly SemaphoreSlim DownloadLock = new(1, 1);
@@ -277,7 +284,7 @@ public static class HaozhuiClockMaterialRepository
         // Each path segment is URL-escaped on its own so the Chinese folder names survive while
         // the slashes are kept.
         var relative = string.Join('/', entry.RelativePath.Split('/').Select(Uri.EscapeDataString));
-        var url = "https://downloads.example/haozhui_clock/" + relative;
+        var url = DownloadsOrigin + "/haozhui_clock/" + relative;
         var bytes = await Http.GetByteArrayAsync(url, cancellationToken).ConfigureAwait(false);
         // The download is checked against size and SHA-256 before it touches disk; a mismatch
         // throws and leaves any existing file alone.
@@ -289,6 +296,25 @@ public static class HaozhuiClockMaterialRepository
         // Writing to .part and then moving keeps a half-written clip from replacing a good one.
         File.Move(tempPath, targetPath, true);
     }
+}
+
+/// <summary>报时请求的来源：整点自动、快捷键、设置预览或手动报时。</summary>
+public enum ClockTrigger
+{
+    Automatic,
+    Shortcut,
+    Preview,
+    Manual,
+}
+
+/// <summary>HaozhuiClockGate.TryStart 的准入结果。</summary>
+public enum ClockGateResult
+{
+    Accepted,
+    Duplicate,
+    Busy,
+    Cooldown,
+    AutomaticPriority,
 }
 
 /// <summary>UI线程使用的准入栅门；丢弃重复的自动报时时隙，并在整点附近拒绝手动触发以优先自动报时。</summary>

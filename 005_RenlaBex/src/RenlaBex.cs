@@ -280,7 +280,7 @@ public static class ClockTimerDateFilter
     public static readonly string[] Labels =
         ["今天", "昨天", "前天", "本月", "上月", "指定日期查询", "全部"];
 
-    public static ClockTimerDateRange Resolve(int scope, DateOnly today,
+    public static ClockTimerDateRange Resolve(int scope, DateTime today,
         string start = "", string end = "") => scope switch
         {
             0 => new(today, today),
@@ -306,18 +306,18 @@ public static class ClockTimerDateFilter
     /// The last day of the month comes from DaysInMonth, for example February 2024 gives 2024-02-01
     /// to 2024-02-29.
     /// </summary>
-    private static ClockTimerDateRange Month(DateOnly date) => new(
-        new DateOnly(date.Year, date.Month, 1),
-        new DateOnly(date.Year, date.Month, DateTime.DaysInMonth(date.Year, date.Month)));
+    private static ClockTimerDateRange Month(DateTime date) => new(
+        new DateTime(date.Year, date.Month, 1),
+        new DateTime(date.Year, date.Month, DateTime.DaysInMonth(date.Year, date.Month)));
 
-    private static DateOnly Parse(string text) =>
-        DateOnly.TryParseExact(text.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
+    private static DateTime Parse(string text) =>
+        DateTime.TryParseExact(text.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
             DateTimeStyles.None, out var date)
             ? date
             : throw new ArgumentException("请输入有效日期，格式为yyyy-MM-dd，例如2026-10-10。");
 }
 
-public sealed record ClockTimerDateRange(DateOnly? First, DateOnly? Last)
+public sealed record ClockTimerDateRange(DateTime? First, DateTime? Last)
 {
     /// <summary>
     /// The end time is converted to local time in the given zone before taking the date, so runs
@@ -326,8 +326,8 @@ public sealed record ClockTimerDateRange(DateOnly? First, DateOnly? Last)
     public bool Contains(long ended, TimeZoneInfo zone)
     {
         if (First is null) return true;
-        var date = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(
-            DateTimeOffset.FromUnixTimeMilliseconds(ended), zone).DateTime);
+        var date = TimeZoneInfo.ConvertTime(
+            DateTimeOffset.FromUnixTimeMilliseconds(ended), zone).DateTime.Date;
         return date >= First && date <= Last;
     }
 

@@ -345,7 +345,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
             var settingsGeneration = this.settingsGeneration;
             // Completion is announced only if the account, the login and the settings generation
             // are all unchanged.
-            try { download.Enabled = false; await HaozhuiClockMaterialRepository.DownloadAllAsync(); if (ReferenceEquals(owner, ClockAccount) && generation == Volatile.Read(ref _accountLoginGeneration) && settingsGeneration == this.settingsGeneration) Announce("报时素材下载并校验完成。"); }
+            try { download.Enabled = false; await HaozhuiClockMaterialRepository.EnsureReadyAsync(); if (ReferenceEquals(owner, ClockAccount) && generation == Volatile.Read(ref _accountLoginGeneration) && settingsGeneration == this.settingsGeneration) Announce("报时素材下载并校验完成。"); }
             catch (Exception ex) { if (ReferenceEquals(owner, ClockAccount) && generation == Volatile.Read(ref _accountLoginGeneration) && settingsGeneration == this.settingsGeneration) ThemedMessageBox.Show(dialog, ex.Message, "下载失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             finally { download.Enabled = !_appClosing && !IsDisposed && !dialog.IsDisposed && ReferenceEquals(dialog.ActiveControl, download) && ReferenceEquals(owner, ClockAccount); }
         };

@@ -217,7 +217,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             status.Text = "方案：" + scheme.Items[Math.Clamp(scheme.SelectedIndex, 0, 2)]?.ToString()
                 + Environment.NewLine + "时间段：" + start.SelectedIndex.ToString() + "点到" + end.SelectedIndex.ToString() + "点"
                 + Environment.NewLine + "下次报时：" + next
-                + Environment.NewLine + "素材准备：" + (PriririaClockMaterialRepository.IsComplete() ? "116项已校验" : "未完成")
+                + Environment.NewLine + "素材准备：" + (HaozhuiClockMaterialRepository.IsComplete() ? "116项已校验" : "未完成")
                 + Environment.NewLine + "最近结果：" + form._priririaClockRecentResult
                 + Environment.NewLine + "后台运行：Esc逐级返回主导航，再按Esc最小化。可用Alt+Tab、任务栏或通知栏好追图标返回；退出软件后停止报时。"
                 + (string.IsNullOrWhiteSpace(extra) ? "" : Environment.NewLine + extra);
@@ -227,12 +227,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             if (!IsCurrent()) return false;
             // Downloading is skipped once all assets are present and verified.
-            if (PriririaClockMaterialRepository.IsComplete()) return true;
+            if (HaozhuiClockMaterialRepository.IsComplete()) return true;
             SetButtonsEnabled(false);
             try
             {
-                await PriririaClockMaterialRepository.EnsureReadyAsync(
-                    new Progress<PriririaClockDownloadProgress>(item =>
+                await HaozhuiClockMaterialRepository.EnsureReadyAsync(
+                    new Progress<HaozhuiClockDownloadProgress>(item =>
                         RenderStatus("正在准备素材：" + item.Complete.ToString() + "/" + item.Total.ToString() + "，" + item.RelativePath)),
                     default);
                 // The download can outlast the dialog or the login, so the result is dropped when
