@@ -194,7 +194,49 @@ public class ClockTests
         for (var waited = 0; spoken.Count == 0 && waited < 200; waited++) await Task.Delay(50);
         Assert.Empty(errors);
         Assert.Equal(new[] { "已计时1分钟" }, spoken);
-        Assert.Single(Directory.GetFiles(ClockTimerRuntime.Root, "default-*.wav"));
+        using var resource = typeof(ClockTimerAudio).Assembly.GetManifestResourceStream("RenlaBex.Assets.Sounds.timer_interval.wav")!;
+        Assert.True(File.Exists(Path.Combine(ClockTimerRuntime.Root, "default-" + Convert.ToHexString(SHA256.HashData(resource)) + ".wav")));
+    }
+
+    [Fact]
+    public void TimerWindowStartsAQuickCountdownAndKeepsTheRecordWhenStopped()
+    {
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var spoken = new List<string>();
+        using var runtime = new ClockTimerRuntime(spoken.Add, () => { }, Path.Combine(Run.TempDir(), "timer.json"));
+        using var form = new ClockTimerForm(runtime, () => { }) { ShowInTaskbar = false };
+        IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+        T Find<T>(Control root, string name) where T : Control => All(root).OfType<T>().First(item => item.AccessibleName == name || item.Text == name);
+        var started = false;
+        var step = 0;
+        using var driver = new System.Windows.Forms.Timer { Interval = 100 };
+        driver.Tick += (_, _) =>
+        {
+            if (step++ > 100) { form.Close(); return; }
+            if (!started && All(form).Any(item => item.Text == "开始计时"))
+            {
+                Find<ComboBox>(form, "选择计时方式").SelectedIndex = 1;
+                Find<TextBox>(form, "倒计时时长（秒）").Text = "30";
+                Find<Button>(form, "开始计时").PerformClick();
+                started = true;
+            }
+            else if (started && runtime.Store.Current is not null && !runtime.Busy && Application.OpenForms.Count == 1)
+            {
+                var confirmation = form.CreateStopConfirmation()!;
+                confirmation.Show(form);
+                Find<Button>(confirmation, "确认停止并保留记录").PerformClick();
+            }
+            else if (started && runtime.Store.Current is null && !runtime.Busy) form.Close();
+        };
+        driver.Start();
+        form.ShowDialog();
+        driver.Stop();
+        SynchronizationContext.SetSynchronizationContext(context);
+        Assert.True(started);
+        Assert.Null(runtime.Store.Current);
+        Assert.Equal(1, runtime.Store.HistoryCount);
+        Assert.Contains(spoken, text => text.Contains("开始"));
     }
 
     [Fact]

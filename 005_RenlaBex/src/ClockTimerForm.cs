@@ -245,7 +245,7 @@ namespace RenlaBex
                 projects = mode = null;
                 live = null;
                 speechState = null;
-                Array.Clear(soundNotes);
+                Array.Clear(soundNotes, 0, soundNotes.Length);
                 error = LabelIn(body, "");
                 error.AccessibleName = "计时操作结果";
                 syncState = LabelIn(body, timer.SyncStatus);
