@@ -254,10 +254,10 @@ public static partial class CliRunner
     {
         var clockPath = new[]
             {
-                Path.Combine(Directory.GetCurrentDirectory(), "csharp_desktop", "HaozhuiClockCore.cs"),
-                Path.Combine(Directory.GetCurrentDirectory(), "HaozhuiClockCore.cs"),
-                Path.Combine(AppContext.BaseDirectory, "HaozhuiClockCore.cs"),
-                Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "HaozhuiClockCore.cs"))
+                Path.Combine(Directory.GetCurrentDirectory(), "csharp_desktop", "HaozhuiClockPolicy.cs"),
+                Path.Combine(Directory.GetCurrentDirectory(), "HaozhuiClockPolicy.cs"),
+                Path.Combine(AppContext.BaseDirectory, "HaozhuiClockPolicy.cs"),
+                Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "HaozhuiClockPolicy.cs"))
             }
             .FirstOrDefault(File.Exists);
         return clockPath is null ? "" : File.ReadAllText(clockPath);
