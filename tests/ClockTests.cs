@@ -209,6 +209,7 @@ public class ClockTests
         IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
         T Find<T>(Control root, string name) where T : Control => All(root).OfType<T>().First(item => item.AccessibleName == name || item.Text == name);
         var started = false;
+        var stopping = false;
         var step = 0;
         using var driver = new System.Windows.Forms.Timer { Interval = 100 };
         driver.Tick += (_, _) =>
@@ -221,8 +222,9 @@ public class ClockTests
                 Find<Button>(form, "开始计时").PerformClick();
                 started = true;
             }
-            else if (started && runtime.Store.Current is not null && !runtime.Busy && Application.OpenForms.Count == 1)
+            else if (started && !stopping && runtime.Store.Current is not null && !runtime.Busy)
             {
+                stopping = true;
                 var confirmation = form.CreateStopConfirmation()!;
                 confirmation.Show(form);
                 Find<Button>(confirmation, "确认停止并保留记录").PerformClick();
