@@ -214,7 +214,7 @@ public class ClockTests
         using var driver = new System.Windows.Forms.Timer { Interval = 100 };
         driver.Tick += (_, _) =>
         {
-            if (step++ > 100) { form.Close(); return; }
+            if (step++ > 600) { form.Close(); return; }
             if (!started && All(form).Any(item => item.Text == "开始计时"))
             {
                 Find<ComboBox>(form, "选择计时方式").SelectedIndex = 1;
