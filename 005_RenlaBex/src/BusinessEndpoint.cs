@@ -22,6 +22,14 @@ internal static class BusinessEndpoint
     internal static readonly Uri Origin = new(
         Environment.GetEnvironmentVariable("RENLABEX_BUSINESS_URL") is { Length: > 0 } url ? url : "https://" + Host);
 
+    /// <summary>
+    /// Scheme, host and port of the Hong Kong live media host, as text without a trailing slash.
+    /// RENLABEX_LIVE_URL points it at a stand-in on this machine; the default is the real host over https.
+    /// </summary>
+    internal static readonly string LiveOrigin = new Uri(
+        Environment.GetEnvironmentVariable("RENLABEX_LIVE_URL") is { Length: > 0 } url ? url : "https://" + LegacyHost)
+        .GetLeftPart(UriPartial.Authority);
+
     /// <summary>The origin as text without a trailing slash, e.g. "https://203.0.113.10".</summary>
     internal static string OriginText => Origin.GetLeftPart(UriPartial.Authority);
 

@@ -330,7 +330,7 @@ public static partial class CliRunner
         try
         {
             var channel = new LiveChannel("CCTV-1 综合", OnlineTvLiveSourceCatalog.CctvNamesFor("cctv1"),
-                [], false, CctvChannelId: "cctv1");
+                [], false, LiveChannelId: "cctv1");
             var replay = new TvReplayClient();
             var result = await replay.ResolveOfficialCctvLiveLinesAsync(channel);
             var lines = result.Lines;

@@ -470,11 +470,12 @@ public sealed partial class HaoZhuiApiClient
     // ---- live directory ----
 
     /// <summary>
-    /// True only for a Hong Kong live media link: https on the live host's default port,
-    /// /pririria_live/play/{channel}/{64 hex}.m3u8 and nothing in the query but the p= permit.
+    /// True only for a Hong Kong live media link: on the live origin (https on the live host's
+    /// default port unless its setting points elsewhere), /pririria_live/play/{channel}/{64 hex}.m3u8
+    /// and nothing in the query but the p= permit.
     /// </summary>
     public static bool IsHongKongLiveMediaUrl(string url) =>
-        Regex.IsMatch(url ?? "", @"\Ahttps://" + Regex.Escape(BusinessEndpoint.LegacyHost) +
+        Regex.IsMatch(url ?? "", @"\A" + Regex.Escape(BusinessEndpoint.LiveOrigin) +
             @"/pririria_live/play/[A-Za-z0-9_-]{1,64}/[a-f0-9]{64}\.m3u8\?p=[a-f0-9]{64}\z");
 
     /// <summary>Replaces the p= permit of Hong Kong live links, so diagnostics never carry it.</summary>
@@ -500,6 +501,19 @@ public sealed partial class HaoZhuiApiClient
         if (!match.Success) return false;
         lineId = match.Groups[1].Value;
         return true;
+    }
+
+    /// <summary>The live directory's manifest (empty source id) or one source's playlist, as the server sent it.</summary>
+    internal async Task<JsonDocument> GetLiveDirectoryAsync(string sourceId, string token, CancellationToken cancellationToken) =>
+        JsonDocument.Parse((await SendAsync(HttpMethod.Get, "/api/live/catalog" + (sourceId.Length > 0 ? "/" + Uri.EscapeDataString(sourceId) : ""),
+            null, token, cancellationToken).ConfigureAwait(false)).GetRawText());
+
+    /// <summary>Asks the server for the media link of a line reference; only a Hong Kong live media link is accepted.</summary>
+    internal async Task<string> ResolveLiveLineAsync(string reference, string token, CancellationToken cancellationToken)
+    {
+        if (!TryLiveCatalogReference(reference, out _)) throw new InvalidDataException("直播线路编号无效。");
+        var url = Text(await SendAsync(HttpMethod.Post, reference, new { }, token, cancellationToken).ConfigureAwait(false), "url");
+        return IsHongKongLiveMediaUrl(url) ? url : throw new InvalidDataException("直播线路地址无效。");
     }
 
     /// <summary>

@@ -146,18 +146,18 @@ internal sealed class OnlineTvCatalogCache
     internal void ApplyManifest(JsonElement manifest)
     {
         lock (_gate) {
-        if (!manifest.GetProperty("ok").GetBoolean()
-            || manifest.GetProperty("schema").GetInt32() != 1) {
+        if (!manifest.GetProperty("success").GetBoolean()
+            || manifest.GetProperty("code").GetInt32() != 1) {
             throw new InvalidDataException();
         }
         var rows = manifest.GetProperty("sources").EnumerateArray()
             .Select(ReadRow).ToList();
         ValidateRows(rows, stored: false);
-        var enabled = manifest.GetProperty("enabled").GetBoolean();
+        var complete = manifest.GetProperty("complete").GetBoolean();
         var next = new List<OnlineTvCatalogRow>();
-        // When the manifest reports disabled, the row list ends up empty, and that is saved like
+        // When the manifest is not complete, the row list ends up empty, and that is saved like
         // any other change.
-        if (enabled) {
+        if (complete) {
             foreach (var row in rows) {
                 // Rows are matched on both Id and Identity; if the identity changes under the same
                 // Id, the old revision and playlist are not carried over, so the source downloads
@@ -214,8 +214,8 @@ internal sealed class OnlineTvCatalogCache
         lock (_gate) {
         var index = _rows.FindIndex(row => row.Id == id);
         if (index < 0 || !_rows[index].Available
-            || response.GetProperty("schema").GetInt32() != 1
-            || !response.GetProperty("ok").GetBoolean()
+            || response.GetProperty("code").GetInt32() != 1
+            || !response.GetProperty("success").GetBoolean()
             || response.GetProperty("id").GetString() != id
             || response.GetProperty("identity").GetString() != _rows[index].Identity) {
             throw new InvalidDataException();

@@ -567,8 +567,7 @@ public static class OnlineTvCatalogCacheSelfCheck
                 {
                     wireAttempts++;
                     return wireAttempts == 1
-                        ? Task.FromException<int>(new HttpRequestException("temporary", null,
-                            (HttpStatusCode)status))
+                        ? Task.FromException<int>(new HaoZhuiApiClient.ApiException(status, "temporary", "temporary", 0))
                         : Task.FromResult(42);
                 }, CancellationToken.None, _ => Task.CompletedTask);
                 Check("directory-temporary-http-recovery-" + status, wireAttempts == 2);
@@ -580,11 +579,10 @@ public static class OnlineTvCatalogCacheSelfCheck
                     var ignored = await HaoZhuiApiClient.RetryLiveDirectoryAsync<int>(false, () =>
                     {
                         wireAttempts++;
-                        return Task.FromException<int>(new HttpRequestException("temporary", null,
-                            (HttpStatusCode)status));
+                        return Task.FromException<int>(new HaoZhuiApiClient.ApiException(status, "temporary", "temporary", 0));
                     }, CancellationToken.None, _ => Task.CompletedTask);
                 }
-                catch (HttpRequestException)
+                catch (HaoZhuiApiClient.ApiException)
                 {
                 }
                 Check("resolve-post-not-replayed-" + status, wireAttempts == 1);

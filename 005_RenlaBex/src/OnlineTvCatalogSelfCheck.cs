@@ -179,7 +179,7 @@ internal static class OnlineTvCatalogSelfCheck
         // The form is created without running its constructor, so no window or controls exist. The
         // two private collections that MarkLiveLineAsBad and FindNextLiveLineIndex read are set by
         // reflection first; without them those fields would still be null when the methods run.
-        var form = (WinFormsMainForm)RuntimeHelpers.GetUninitializedObject(typeof(WinFormsMainForm));
+        var form = (WinFormsMainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(WinFormsMainForm));
         typeof(WinFormsMainForm).GetField("_liveAutoSwitchTriedUrls", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
             .SetValue(form, new HashSet<(string, LiveRequestHeaders)>());
         typeof(WinFormsMainForm).GetField("_liveLineBadUntilMs", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!

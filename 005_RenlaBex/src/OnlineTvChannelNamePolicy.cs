@@ -7,7 +7,7 @@ namespace RenlaBex;
 /// <summary>Shared IPTV channel naming and channel category decisions.</summary>
 internal static class OnlineTvChannelNamePolicy
 {
-    private static readonly HashSet<string> LocalAreas = ["北京", "上海", "天津", "河北", "安徽", "福建", "山东", "陕西", "黑龙江", "广西", "海南", "江苏", "浙江", "广东", "深圳", "辽宁", "湖南", "湖北", "四川", "吉林", "山西", "河南", "云南", "甘肃", "西藏", "江西", "新疆", "宁夏", "内蒙古", "贵州", "青海", "重庆"];
+    internal static readonly HashSet<string> LocalAreas = ["北京", "上海", "天津", "河北", "安徽", "福建", "山东", "陕西", "黑龙江", "广西", "海南", "江苏", "浙江", "广东", "深圳", "辽宁", "湖南", "湖北", "四川", "吉林", "山西", "河南", "云南", "甘肃", "西藏", "江西", "新疆", "宁夏", "内蒙古", "贵州", "青海", "重庆"];
 
     /// <summary>Extracts a province/municipality prefix only from an independent IPTV pack/theme group.</summary>
     public static string LocalAreaHint(string value)

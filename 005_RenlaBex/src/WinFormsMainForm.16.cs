@@ -298,7 +298,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             LiveChannel[] radio = [];
             try
             {
-                radio = await Task.Run(() => _onlineTvClient.LoadRadioList());
+                radio = await Task.Run(() => _onlineTvClient.LoadRadioList(keyword));
             }
             catch (OperationCanceledException)
             {

@@ -160,7 +160,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 SyncClockAsync();
                 BeginAutomaticDiagnosticSessionAsync(result.Session);
                 _lastLoginUsername = username;
-                _onlineTvClient.ClearCache(forceRemote: true);
+                _onlineTvClient.ClearCache(generationInvalidated: true);
                 InvalidateLiveCatalog();
                 RefreshMineList(false);
                 RefreshLiveCatalogInBackgroundAsync(false);
