@@ -51,17 +51,6 @@ public sealed partial class HaoZhuiApiClient
 
     private static string DeviceId { get; } = StableDeviceId(Environment.MachineName, Environment.UserName);
 
-    public static HttpClient CreatePinnedHttpClient(TimeSpan timeout) =>
-        new(CreateMusicRecognitionHandler()) { Timeout = timeout };
-
-    /// <summary>The pinned transport: certificate check through BusinessEndpoint.Validate, no redirects.</summary>
-    public static HttpClientHandler CreateMusicRecognitionHandler() =>
-        new() { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = ValidateCertificate };
-
-    private static bool ValidateCertificate(HttpRequestMessage request, System.Security.Cryptography.X509Certificates.X509Certificate2? certificate,
-        System.Security.Cryptography.X509Certificates.X509Chain? chain, System.Net.Security.SslPolicyErrors errors) =>
-        BusinessEndpoint.Validate(request.RequestUri!.Host, certificate!, errors);
-
     /// <summary>"win-" and the lowercase SHA-256 of machine and user name: one id per Windows account.</summary>
     public static string StableDeviceId(string machine, string user) =>
         "win-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(machine + "\n" + user))).ToLowerInvariant();
@@ -490,11 +479,12 @@ public sealed partial class HaoZhuiApiClient
     // ---- live directory ----
 
     /// <summary>
-    /// True only for a Hong Kong live media link: https on the live host's default port,
-    /// /pririria_live/play/{channel}/{64 hex}.m3u8 and nothing in the query but the p= permit.
+    /// True only for a Hong Kong live media link: on the live origin (https on the live host's
+    /// default port unless its setting points elsewhere), /pririria_live/play/{channel}/{64 hex}.m3u8
+    /// and nothing in the query but the p= permit.
     /// </summary>
     public static bool IsHongKongLiveMediaUrl(string url) =>
-        Regex.IsMatch(url ?? "", @"\Ahttps://" + Regex.Escape(BusinessEndpoint.LegacyHost) +
+        Regex.IsMatch(url ?? "", @"\A" + Regex.Escape(BusinessEndpoint.LiveOrigin) +
             @"/pririria_live/play/[A-Za-z0-9_-]{1,64}/[a-f0-9]{64}\.m3u8\?p=[a-f0-9]{64}\z");
 
     /// <summary>Replaces the p= permit of Hong Kong live links, so diagnostics never carry it.</summary>
@@ -520,6 +510,19 @@ public sealed partial class HaoZhuiApiClient
         if (!match.Success) return false;
         lineId = match.Groups[1].Value;
         return true;
+    }
+
+    /// <summary>The live directory's manifest (empty source id) or one source's playlist, as the server sent it.</summary>
+    internal async Task<JsonDocument> GetLiveDirectoryAsync(string sourceId, string token, CancellationToken cancellationToken) =>
+        JsonDocument.Parse((await SendAsync(HttpMethod.Get, "/api/live/catalog" + (sourceId.Length > 0 ? "/" + Uri.EscapeDataString(sourceId) : ""),
+            null, token, cancellationToken).ConfigureAwait(false)).GetRawText());
+
+    /// <summary>Asks the server for the media link of a line reference; only a Hong Kong live media link is accepted.</summary>
+    internal async Task<string> ResolveLiveLineAsync(string reference, string token, CancellationToken cancellationToken)
+    {
+        if (!TryLiveCatalogReference(reference, out _)) throw new InvalidDataException("直播线路编号无效。");
+        var url = Text(await SendAsync(HttpMethod.Post, reference, new { }, token, cancellationToken).ConfigureAwait(false), "url");
+        return IsHongKongLiveMediaUrl(url) ? url : throw new InvalidDataException("直播线路地址无效。");
     }
 
     /// <summary>
