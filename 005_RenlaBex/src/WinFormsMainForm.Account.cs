@@ -4,9 +4,6 @@ namespace RenlaBex;
 
 public sealed partial class WinFormsMainForm : ThemedForm
 {
-    /// <summary>Base of the business API the beta update check asks.</summary>
-    private readonly string _musicApiBaseUrl = HaoZhuiApiClient.BaseUrl;
-
     /// <summary>
     /// The gate in front of every play and download. Without a login the login page opens with
     /// the playback banner; then the session is refreshed with the playback check, and only a
