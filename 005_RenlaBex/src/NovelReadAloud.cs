@@ -129,11 +129,11 @@ internal sealed class NovelVoice : INovelVoice, IDisposable
                     File.Copy(source, helper, true);
                 var start = new ProcessStartInfo(helper) { WorkingDirectory=prepared, UseShellExecute=false, CreateNoWindow=true,
                     WindowStyle=ProcessWindowStyle.Hidden, RedirectStandardInput=true, RedirectStandardOutput=true, RedirectStandardError=true,
-                    StandardInputEncoding=new UTF8Encoding(false), StandardOutputEncoding=Encoding.UTF8 };
+                    StandardOutputEncoding=Encoding.UTF8 };
                 process = OwnedChildProcesses.Start(start) ?? throw new IOException("小说语音组件无法启动。");
                 // The helper must answer its first line within 4 seconds. READY means it reports
                 // completion; UNTRACKED means it cannot.
-                string? first = await process.StandardOutput.ReadLineAsync(cancel).AsTask().WaitAsync(TimeSpan.FromSeconds(4), cancel);
+                string? first = await process.StandardOutput.ReadLineAsync(cancel).WaitAsync(TimeSpan.FromSeconds(4), cancel);
                 if (!(first == "READY" || first == "UNTRACKED")) throw new IOException(first?.StartsWith("ERROR\t") == true ? Encoding.UTF8.GetString(Convert.FromBase64String(first[6..])) : "小说语音组件未完成启动，请检查统一语音设置。");
                 tracked = first == "READY";
             }
