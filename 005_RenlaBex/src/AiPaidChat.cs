@@ -479,3 +479,12 @@ internal static class AiPaidChat
         "doubao-seed-2-1-turbo-260628"
     };
 }
+
+/// <summary>The wallet action's body: the session alone names the wallet, so it is empty.</summary>
+internal sealed record PaidChatWalletRequest;
+
+/// <summary>
+/// One ledger page: Type is "all", "topup", "consumption" or "adjustment"; BeforeSequence is the
+/// previous page's nextBeforeSequence, 0 for the newest page.
+/// </summary>
+internal sealed record PaidChatLedgerRequest(string Type, long BeforeSequence);

@@ -135,8 +135,8 @@ public static partial class CliRunner
         // ExpiresAt lies one second past the refresh window, so no refresh is due yet. The
         // nearExpiry copy sits exactly on the boundary and must refresh, which makes the boundary
         // inclusive. Without a refresh token, no refresh is attempted even inside the window.
-        var fresh = new UserSession("user", "用户", "access", "refresh", now + AccountSessionPolicy.RefreshBeforeExpirySeconds + 1);
-        var nearExpiry = fresh with { ExpiresAt = now + AccountSessionPolicy.RefreshBeforeExpirySeconds };
+        var fresh = new UserSession("user", "用户", "access", "refresh", now + AccountSessionPolicy.RefreshLeadSeconds + 1);
+        var nearExpiry = fresh with { ExpiresAt = now + AccountSessionPolicy.RefreshLeadSeconds };
         var noRefreshToken = nearExpiry with { RefreshToken = "" };
         var refreshWindow = !AccountSessionPolicy.ShouldRefreshAccessToken(fresh, now)
             && AccountSessionPolicy.ShouldRefreshAccessToken(nearExpiry, now)

@@ -715,6 +715,24 @@ public sealed partial class LocalDataStore
         catch when (!failOnReadError) { return ""; }
     }
 
+    /// <summary>
+    /// Replaces the log through a temporary file, so a failed write leaves the old log whole.
+    /// Callers hold DiagnosticLogLock.
+    /// </summary>
+    private void WriteDiagnosticLogAtomically(string text)
+    {
+        var temporary = DiagnosticLogPath + ".tmp";
+        try
+        {
+            File.WriteAllText(temporary, text, new UTF8Encoding(false));
+            File.Move(temporary, DiagnosticLogPath, true);
+        }
+        finally
+        {
+            try { if (File.Exists(temporary)) File.Delete(temporary); } catch { }
+        }
+    }
+
     private static string SanitizeLogText(string text, int maxLen)
     {
         var cleaned = HaoZhuiApiClient.RedactHongKongLiveLog(text ?? "")

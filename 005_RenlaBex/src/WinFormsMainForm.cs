@@ -46,6 +46,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
     private readonly HHKanClient _client;
     private readonly HaoZhuiApiClient _apiClient;
+    /// <summary>
+    /// The API base the beta update is checked and fetched from: the business host's, which the
+    /// music API is also served under (RENLABEX_BUSINESS_URL points it at a stand-in).
+    /// </summary>
+    private readonly string _musicApiBaseUrl = HaoZhuiApiClient.BaseUrl;
     private readonly VBusClient _vbusClient;
     private readonly VBusCredentialStore _vbusCredentialStore;
     private readonly MusicClient _musicClient;
