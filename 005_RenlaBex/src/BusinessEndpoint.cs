@@ -25,6 +25,15 @@ internal static class BusinessEndpoint
     /// <summary>The origin as text without a trailing slash, e.g. "https://203.0.113.10".</summary>
     internal static string OriginText => Origin.GetLeftPart(UriPartial.Authority);
 
+    /// <summary>
+    /// A URL on another fixed host, sent to the origin that the environment variable names instead
+    /// (e.g. RENLABEX_UPDATES_URL=https://127.0.0.1:8443 for updates.example), path and query kept;
+    /// unset, the URL is unchanged.
+    /// </summary>
+    internal static string Route(string variable, string url) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } origin
+            ? new Uri(new Uri(origin), new Uri(url).PathAndQuery).ToString() : url;
+
     internal static string Normalize(string value)
     {
         value ??= "";

@@ -171,7 +171,7 @@ internal sealed class DoudizhuAssets
             }
 
             var offset = ResumeOffset();
-            using var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + FileName);
+            using var request = new HttpRequestMessage(HttpMethod.Get, BusinessEndpoint.Route("RENLABEX_DOWNLOADS_URL", BaseUrl + FileName));
             request.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
             if (offset > 0)
             {

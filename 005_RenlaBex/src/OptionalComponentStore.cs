@@ -234,7 +234,7 @@ internal sealed class OptionalComponentStore
         // the loop.
         using var timer = new System.Threading.Timer(_ => { try { if (cancelledByUser?.Invoke() == true) deadline.Cancel(); } catch (ObjectDisposedException) { } }, null, 0, 100);
         using var client = new HttpClient(handler()) { Timeout = TimeSpan.FromMinutes(10) };
-        using var request = new HttpRequestMessage(HttpMethod.Get, BaseUrl + name);
+        using var request = new HttpRequestMessage(HttpMethod.Get, BusinessEndpoint.Route("RENLABEX_COMPONENTS_URL", BaseUrl + name));
         request.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
         if (position > 0) request.Headers.Range = new(position, null);
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token).ConfigureAwait(false);

@@ -176,7 +176,7 @@ internal sealed class SubtitleComponents
                 // stalled file cannot use the time of the others.
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
                 deadline.CancelAfter(TimeSpan.FromMinutes(5));
-                using var request = new HttpRequestMessage(HttpMethod.Get, _base + asset.Download);
+                using var request = new HttpRequestMessage(HttpMethod.Get, BusinessEndpoint.Route("RENLABEX_UPDATES_URL", _base + asset.Download));
                 request.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
                 using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token).ConfigureAwait(false);
                 // Only a 200 with the exact expected Content-Length is accepted; a missing length

@@ -1,0 +1,1051 @@
+#!/usr/bin/env python3
+"""Stands in for the app's own business server (https://203.0.113.10 and the hosts the app reaches
+through settings: the updates/downloads/components hosts and vbus.cc's API) on 127.0.0.1 over HTTPS.
+
+It keeps its own state in memory, loaded from data.json at start: accounts with passwords, sessions
+and devices, bans, VIP expiry, daily media usage (the free tier: a user without VIP gets
+`dailyFreePlays` media accesses a day, then 403 daily_play_limit), points, AI conversations,
+videos with lines and episodes, live channels, songs, novels and VBus programs. Media files are
+made at start with ffmpeg in the cache folder. Users start unpaid; VIP, points, paid chat, manager
+rights and bans change only through /test-admin/<action>, which exists only when the server is
+started with --test-admin-token.
+
+    server.py [--port 8443] [--cache DIR] [--data data.json] [--test-admin-token TOKEN]
+
+Prints "listening https://127.0.0.1:<port>" once it accepts connections (port 0 picks a free one).
+"""
+import argparse
+import email.parser
+import hashlib
+import hmac
+import json
+import os
+import re
+import secrets
+import shutil
+import ssl
+import subprocess
+import sys
+import threading
+import time
+import urllib.parse
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+API = "/pririria_api/public/index.php"
+HERE = os.path.dirname(os.path.abspath(__file__))
+FOREVER = 4102444800  # 2100-01-01: the expiry of a lifetime membership
+PAID_MODELS = {"doubao-seed-2-1-pro-260628": 200, "doubao-seed-2-1-turbo-260628": 100}  # units reserved per request
+AI_MODELS = ("glm-4-flash", "glm-4.6v-flash", "glm-4v-flash")
+
+
+class Refused(Exception):
+    """An answer that refuses the request: status, machine code, the server's own message."""
+
+    def __init__(self, status, code, message, **extra):
+        super().__init__(message)
+        self.status, self.body = status, {"ok": False, "error": code, "message": message, **extra}
+
+
+def now():
+    return int(time.time())
+
+
+def today():
+    # The server's day is China time (UTC+8).
+    return time.strftime("%Y-%m-%d", time.gmtime(time.time() + 8 * 3600))
+
+
+def points_text(units):
+    fraction = ("%04d" % (units % 10000)).rstrip("0").ljust(2, "0")
+    return "%d.%02d积分（%d.%s元人民币）" % (units // 100, units % 100, units // 10000, fraction)
+
+
+def digest(text):
+    return hashlib.sha256(text.encode()).hexdigest()
+
+
+class State:
+    """Everything the server remembers; one condition guards it and wakes account watchers."""
+
+    def __init__(self, data):
+        self.lock = threading.Condition()
+        self.data = data
+        self.limit = data["dailyFreePlays"]
+        self.users = {}
+        for row in data["users"]:
+            self.add_user(row["id"], row["phone"], row["nickname"], row["password"], row.get("gender", ""))
+        self.sessions, self.refresh = {}, {}
+        self.usage = {}  # (user id, day) -> set of counted "kind:operationId"
+        self.conversations, self.next_id = {}, 1
+        self.paid, self.quotes, self.ledger = {}, {}, {}
+        self.topups, self.vip_history, self.lucky = {}, [], {}
+        self.vbus_tokens = {}
+        self.vbus = {"users": data["vbus"]["users"], "albums": list(data["vbus"]["albums"]),
+                     "programs": list(data["vbus"]["programs"])}
+        self.vbus_next = 1000
+        self.version = 0
+
+    def add_user(self, user_id, phone, nickname, password, gender=""):
+        self.users[user_id] = {"id": user_id, "username": phone, "phone": phone, "nickname": nickname,
+                               "gender": gender, "password": digest(password), "vipExpireAt": 0,
+                               "manager": False, "paidChat": False, "points": 0, "reserved": 0,
+                               "ban": None, "profileRevision": 1, "createdAt": now(), "version": 0}
+        return self.users[user_id]
+
+    def changed(self, user):
+        self.version += 1
+        user["version"] = self.version
+        self.lock.notify_all()
+
+    def find_user(self, username):
+        return next((u for u in self.users.values() if username in (u["username"], u["phone"])), None)
+
+    def next_number(self):
+        self.next_id += 1
+        return self.next_id
+
+    def is_vip(self, user):
+        return user["vipExpireAt"] > now()
+
+    def used(self, user):
+        return len(self.usage.get((user["id"], today()), ()))
+
+    def media_allowed(self, user):
+        return self.is_vip(user) or self.used(user) < self.limit
+
+    def user_json(self, user):
+        vip = self.is_vip(user)
+        expiry = user["vipExpireAt"] if vip else 0
+        return {"username": user["username"], "nickname": user["nickname"], "displayName": user["nickname"] or user["username"],
+                "vipText": ("永久会员" if expiry >= FOREVER else "会员至" + time.strftime("%Y-%m-%d", time.localtime(expiry))) if vip else "普通用户",
+                "canManageVip": user["manager"], "isVip": vip, "serverTime": now(), "vipExpireAt": expiry,
+                "mediaAccessAllowed": not user["ban"] and self.media_allowed(user), "gender": user["gender"],
+                "profileRevision": user["profileRevision"]}
+
+    def manager_json(self, user):
+        vip = self.is_vip(user)
+        days = max(0, (user["vipExpireAt"] - now() + 86399) // 86400) if vip else 0
+        return {"id": user["id"], "username": user["username"], "nickname": user["nickname"], "phone": user["phone"],
+                "isVip": vip, "vipExpireAt": user["vipExpireAt"] if vip else 0, "vipText": self.user_json(user)["vipText"],
+                "createdAt": user["createdAt"], "isManager": user["manager"],
+                "vipRemainingText": ("永久" if user["vipExpireAt"] >= FOREVER else "剩余%d天" % days) if vip else "未开通"}
+
+    def banned(self, user):
+        ban = user["ban"]
+        if ban and ban["until"] <= now():
+            user["ban"] = ban = None
+        return ban
+
+    def wallet(self, user):
+        return {"balanceUnits": user["points"], "balanceText": points_text(user["points"]),
+                "availableText": points_text(user["points"] - user["reserved"]),
+                "reservedText": points_text(user["reserved"]), "paused": False}
+
+    def add_ledger(self, user, kind, units, **extra):
+        rows = self.ledger.setdefault(user["id"], [])
+        row = {"sequence": len(rows) + 1, "id": "%s-%d-%d" % (kind, user["id"], len(rows) + 1), "kind": kind,
+               "units": units, "unitsText": points_text(units), "balanceUnits": user["points"], "at": now(), **extra}
+        rows.append(row)
+        return row
+
+
+class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+    server_version = "RenlaBexStandIn/1"
+
+    # ---- transport ----
+
+    def log_message(self, format, *args):
+        if self.server.verbose:
+            sys.stderr.write("%s %s\n" % (self.command, format % args))
+
+    def do_GET(self):
+        self.handle_request()
+
+    do_POST = do_DELETE = do_HEAD = do_GET
+
+    def handle_request(self):
+        url = urllib.parse.urlsplit(self.path)
+        self.query = {k: v[-1] for k, v in urllib.parse.parse_qs(url.query, keep_blank_values=True).items()}
+        length = int(self.headers.get("Content-Length") or 0)
+        self.raw = self.rfile.read(length) if length else b""
+        path = url.path
+        try:
+            if path.startswith(API + "/"):
+                path = path[len(API):]
+            for method, pattern, action in ROUTES:
+                match = re.fullmatch(pattern, path)
+                if match and (method == "*" or method == self.command or (method == "GET" and self.command == "HEAD")):
+                    if getattr(action, "unlocked", False):
+                        return action(self, *match.groups())
+                    with self.server.state.lock:
+                        return action(self, *match.groups())
+            raise Refused(404, "not_found", "接口不存在。")
+        except Refused as refusal:
+            self.reply(refusal.status, refusal.body)
+        except (ValueError, KeyError, TypeError) as error:
+            self.reply(400, {"ok": False, "error": "bad_request", "message": "请求无效：%s" % error})
+
+    def body(self):
+        value = json.loads(self.raw or b"{}")
+        if not isinstance(value, dict):
+            raise ValueError("body")
+        return value
+
+    def form(self):
+        kind = self.headers.get("Content-Type", "")
+        if kind.startswith("multipart/form-data"):
+            message = email.parser.BytesParser().parsebytes(b"Content-Type: " + kind.encode() + b"\r\n\r\n" + self.raw)
+            fields, files = {}, {}
+            for part in message.get_payload():
+                name = part.get_param("name", header="content-disposition")
+                if part.get_filename():
+                    files[name] = (part.get_filename(), part.get_payload(decode=True))
+                else:
+                    fields[name] = part.get_payload(decode=True).decode()
+            return fields, files
+        return {k: v[-1] for k, v in urllib.parse.parse_qs(self.raw.decode(), keep_blank_values=True).items()}, {}
+
+    def origin(self):
+        return "https://" + self.headers.get("Host", "127.0.0.1")
+
+    def send(self, status, payload, kind, headers=()):
+        self.send_response(status)
+        self.send_header("Content-Type", kind)
+        self.send_header("Content-Length", str(len(payload)))
+        for name, value in headers:
+            self.send_header(name, value)
+        self.end_headers()
+        if self.command != "HEAD":
+            self.wfile.write(payload)
+
+    def reply(self, status, value):
+        self.send(status, json.dumps(value, ensure_ascii=False).encode(), "application/json; charset=utf-8")
+
+    def ok(self, **value):
+        self.reply(200, {"ok": True, **value})
+
+    def html(self, text):
+        self.send(200, text.encode(), "text/html; charset=utf-8")
+
+    def file(self, path, kind):
+        if not os.path.isfile(path):
+            raise Refused(404, "not_found", "文件不存在。")
+        size = os.path.getsize(path)
+        start, end = 0, size - 1
+        match = re.fullmatch(r"bytes=(\d*)-(\d*)", self.headers.get("Range", ""))
+        if match and size and (match.group(1) or match.group(2)):
+            if match.group(1):
+                start, end = int(match.group(1)), min(int(match.group(2) or end), end)
+            else:
+                start = max(0, size - int(match.group(2)))
+        with open(path, "rb") as stream:
+            stream.seek(start)
+            payload = stream.read(end - start + 1)
+        headers = [("Accept-Ranges", "bytes")] + ([("Content-Range", "bytes %d-%d/%d" % (start, end, size))] if match else [])
+        self.send(206 if match else 200, payload, kind, headers)
+
+    # ---- account ----
+
+    def session(self, refresh=None):
+        """The session named by the bearer token, or by a refresh token (given, or the watch's bearer)."""
+        state = self.server.state
+        header = self.headers.get("Authorization", "")
+        token = header[7:] if header.startswith("Bearer ") else ""
+        found = state.sessions.get(state.refresh.get(token if refresh is True else refresh) if refresh else token)
+        if found is None:
+            raise Refused(401, "unauthorized", "请先登录。")
+        user = state.users.get(found["user"])
+        if user is None:
+            raise Refused(401, "unauthorized", "账号已不存在，请重新登录。")
+        if found["replaced"]:
+            raise Refused(401, "session_replaced", "账号已在其他设备登录，本机已退出。")
+        ban = state.banned(user)
+        if ban:
+            raise Refused(401, "account_banned", ban["message"], login_ban_until=ban["until"])
+        if refresh is None and found["expiresAt"] <= now():
+            raise Refused(401, "invalid_token", "登录已过期，请重新登录。")
+        return found, user
+
+    def open_session(self, user, device, slot):
+        state = self.server.state
+        for other in state.sessions.values():
+            if other["user"] == user["id"] and other["slot"] == slot:
+                other["replaced"] = True
+        token, refresh = secrets.token_hex(24), secrets.token_hex(24)
+        state.sessions[token] = {"user": user["id"], "device": device, "slot": slot, "replaced": False,
+                                 "expiresAt": now() + 7200, "refresh": refresh, "seen": -1}
+        state.refresh[refresh] = token
+        state.changed(user)
+        return token, refresh
+
+    def login(self):
+        state, body = self.server.state, self.body()
+        user = state.find_user(str(body.get("username", "")).strip())
+        if user is None or not hmac.compare_digest(user["password"], digest(str(body.get("password", "")))):
+            raise Refused(401, "bad_credentials", "账号或密码不正确")
+        ban = state.banned(user)
+        if ban:
+            raise Refused(403, "account_banned", ban["message"], login_ban_until=ban["until"])
+        device, choice = str(body.get("deviceId", "")), body.get("loginDevice")
+        holder = next((s for s in state.sessions.values()
+                       if s["user"] == user["id"] and s["slot"] == "main" and not s["replaced"] and s["expiresAt"] > now()), None)
+        if choice is None and body.get("selectDevice") and holder and holder["device"] != device:
+            return self.ok(requiresDeviceSelection=True,
+                           account={"nickname": user["nickname"], "phone": user["phone"], "username": user["username"]},
+                           devices=[{"id": "main", "label": "主设备（电脑版）", "occupied": True}])
+        if choice not in (None, "main"):
+            raise Refused(400, "device_unknown", "所选设备不存在，请重新登录。")
+        if holder and holder["device"] != device and not body.get("replaceDevice"):
+            raise Refused(409, "device_occupied", "账号已在其他设备登录。")
+        token, refresh = self.open_session(user, device, "main")
+        self.ok(token=token, refreshToken=refresh, expiresAt=state.sessions[token]["expiresAt"],
+                user=state.user_json(user), message="登录成功")
+
+    def refresh_token(self):
+        state, body = self.server.state, self.body()
+        found, user = self.session(refresh=str(body.get("refreshToken", "")) or "-")
+        old = state.refresh.pop(found["refresh"])
+        state.sessions.pop(old)
+        token, refresh = secrets.token_hex(24), secrets.token_hex(24)
+        state.sessions[token] = {**found, "expiresAt": now() + 7200, "refresh": refresh}
+        state.refresh[refresh] = token
+        self.ok(token=token, refreshToken=refresh, expiresAt=now() + 7200, user=state.user_json(user))
+
+    def me(self):
+        _, user = self.session()
+        self.ok(user=self.server.state.user_json(user))
+
+    def watch(self):
+        """Long poll: answers at once when the account changed since this session last looked,
+        else after the change or 50 s, whichever comes first."""
+        state = self.server.state
+        found, user = self.session(refresh=True)
+        deadline = time.time() + 50
+        while found["seen"] == user["version"] and time.time() < deadline:
+            state.lock.wait(deadline - time.time())
+            found, user = self.session(refresh=True)
+        found["seen"] = user["version"]
+        self.ok(user=state.user_json(user))
+
+    def profile(self):
+        state = self.server.state
+        _, user = self.session()
+        if self.command == "POST":
+            body = self.body()
+            if "profileRevision" in body and body["profileRevision"] != user["profileRevision"]:
+                raise Refused(409, "user_changed", "资料已在其他设备修改，请刷新后重试。")
+            nickname = str(body.get("nickname", user["nickname"])).strip()
+            if not 1 <= len(nickname) <= 20:
+                raise Refused(400, "invalid_nickname", "昵称需为1至20个字。")
+            user.update(nickname=nickname, gender=str(body.get("gender", user["gender"])))
+            user["profileRevision"] += 1
+            state.changed(user)
+        self.ok(user={"nickname": user["nickname"], "gender": user["gender"], "profileRevision": user["profileRevision"]})
+
+    # ---- media usage and access ----
+
+    def media_usage(self):
+        state, body = self.server.state, self.body()
+        _, user = self.session()
+        operation, kind = str(body["operationId"]), body["kind"]
+        if not 0 < len(operation) <= 64 or kind not in ("play", "download") or not re.fullmatch(r"[0-9a-f]{64}", str(body["resource"])):
+            raise ValueError("operation")
+        counted = state.usage.setdefault((user["id"], today()), set())
+        key = kind + ":" + operation
+        if key not in counted:
+            if not state.is_vip(user) and len(counted) >= state.limit:
+                raise Refused(403, "daily_play_limit", "今日免费%d次播放已用完，请开通会员后继续播放。" % state.limit)
+            counted.add(key)
+            state.changed(user)
+        self.ok(operationId=operation, remaining=None if state.is_vip(user) else state.limit - len(counted))
+
+    def require_media(self):
+        """Play pages: a signed-in user with VIP, a free play left today, or one already counted."""
+        state = self.server.state
+        _, user = self.session()
+        operation = self.headers.get("X-Haozhui-Media-Operation", "")
+        counted = state.usage.get((user["id"], today()), set())
+        if not (state.media_allowed(user) or "play:" + operation in counted or "download:" + operation in counted):
+            raise Refused(403, "daily_play_limit", "今日免费%d次播放已用完，请开通会员后继续播放。" % state.limit)
+
+    # ---- video search and pages ----
+
+    def video_results(self, keyword, source):
+        keyword = keyword.strip().lower()
+        if not keyword:
+            raise Refused(400, "keyword_required", "请输入搜索关键词。")
+        return [{"title": v["title"], "summary": v["summary"], "sourceId": v["source"], "isOfficial": v["source"] != "hhkan",
+                 "url": self.origin() + API + "/api/video/detail?source=%s&id=%s" % (v["source"], v["id"])}
+                for v in self.server.state.data["videos"]
+                if (source in ("", "all") or v["source"] == source) and (keyword in v["title"].lower() or keyword in v["summary"].lower())]
+
+    def search(self):
+        self.ok(results=self.video_results(self.query.get("keyword", ""), ""))
+
+    def video_search(self):
+        page, limit = max(1, int(self.query.get("page", "1"))), min(50, max(1, int(self.query.get("limit", "20"))))
+        results = self.video_results(self.query.get("keyword", ""), self.query.get("source", ""))
+        self.ok(results=results[(page - 1) * limit:page * limit], page=page, hasNext=len(results) > page * limit)
+
+    def video(self, video_id):
+        video = next((v for v in self.server.state.data["videos"] if v["id"] == video_id), None)
+        if video is None:
+            raise Refused(404, "video_not_found", "视频不存在或已下架。")
+        return video
+
+    def video_detail(self):
+        video = self.video(self.query.get("id", ""))
+        parts = ["<html><head><meta charset=\"utf-8\"><title>%s</title></head><body><h1>%s</h1>" % (video["title"], video["title"])]
+        for line_index, line in enumerate(video["lines"]):
+            parts.append("<span class=\"source-item-label\">%s</span>\n<div class=\"episode-list\">" % line["name"])
+            for episode_index, episode in enumerate(line["episodes"]):
+                parts.append("<a class=\"episode-item\" href=\"%s%s/play/resource.html?video=%s&amp;line=%d&amp;episode=%d\">%s</a>"
+                             % (self.origin(), API, video["id"], line_index, episode_index, episode["title"]))
+            parts.append("</div>")
+        self.html("\n".join(parts) + "</body></html>")
+
+    def play_page(self):
+        self.require_media()
+        video = self.video(self.query.get("video", ""))
+        episode = video["lines"][int(self.query.get("line", "0"))]["episodes"][int(self.query.get("episode", "0"))]
+        media = self.origin() + "/media/" + episode["media"]
+        self.html("<html><head><meta charset=\"utf-8\"></head><body><script>var playSource={src:%s,type:\"%s\"};</script></body></html>"
+                  % (json.dumps(media).replace("/", "\\/"), "m3u8" if media.endswith(".m3u8") else "mp4"))
+
+    # ---- live ----
+
+    def live_config(self):
+        sources = [{"name": s["name"], "url": self.origin() + "/haozhui_live/%s.m3u" % s["id"], "userAgent": "", "enabled": True,
+                    "referer": "", "origin": "", "cookie": ""} for s in self.server.state.data["live"]["sources"]]
+        self.reply(200, {"enabled": True, "liveStartTimeoutMs": 15000, "sources": sources})
+
+    def live_playlist(self, source):
+        channels = [c for c in self.server.state.data["live"]["channels"] if c["source"] == source]
+        if not channels:
+            raise Refused(404, "not_found", "直播源不存在。")
+        lines = ["#EXTM3U"] + ["#EXTINF:-1 group-title=\"%s\",%s\n%s%s/api/live/line/%s/%s.m3u8"
+                               % (c["group"], c["name"], self.origin(), API, source, digest(c["name"])) for c in channels]
+        self.send(200, ("\n".join(lines) + "\n").encode(), "audio/x-mpegurl; charset=utf-8")
+
+    def live_line(self, source, line_id):
+        if not any(c["source"] == source and digest(c["name"]) == line_id for c in self.server.state.data["live"]["channels"]):
+            raise Refused(404, "line_not_found", "直播线路不存在。")
+        self.server.media_ready.wait()
+        with open(os.path.join(self.server.media, "video.m3u8"), encoding="utf-8") as playlist:
+            text = re.sub(r"^(video\d+\.ts)$", lambda m: self.origin() + "/media/" + m.group(1), playlist.read(), flags=re.M)
+        self.send(200, text.encode(), "application/vnd.apple.mpegurl")
+
+    def media(self, name):
+        self.server.media_ready.wait()
+        kinds = {".mp4": "video/mp4", ".m3u8": "application/vnd.apple.mpegurl", ".ts": "video/mp2t", ".mp3": "audio/mpeg", ".m4a": "audio/mp4"}
+        self.file(os.path.join(self.server.media, name), kinds[os.path.splitext(name)[1]])
+
+    # ---- update host ----
+
+    def update_info(self):
+        self.reply(200, {**self.server.state.data["update"], "downloadUrl": self.origin() + "/haozhui_update/RenlaBex-setup.exe",
+                         "packageSize": 0, "packageSha256": "", "serverDate": time.strftime("%Y-%m-%d"),
+                         "startupUnavailableTitle": "", "startupUnavailableMessage": ""})
+
+    def subtitle_model(self, name):
+        folder = os.path.join(self.server.cache, "ocr")
+        with self.server.ocr_lock:
+            if not os.path.isfile(os.path.join(folder, name)):
+                generator = os.path.join(HERE, "..", "subtitle-models", "bin", "SubtitleModels.exe")
+                if not os.path.isfile(generator):
+                    raise Refused(503, "unavailable", "字幕模型尚未生成（先构建 stubs/subtitle-models）。")
+                subprocess.run(["mono", generator, folder], check=True, stdout=subprocess.DEVNULL)
+        self.file(os.path.join(folder, name), "application/gzip")
+
+    # ---- AI ----
+
+    def answer(self, model, question):
+        """The model's stand-in: a short answer computed from the question."""
+        text = question.strip() or "（图片）"
+        return "【%s 本地替身】你说的是“%s”，共%d个字。" % (model, text[:200], len(text))
+
+    def ai_chat(self):
+        self.session()
+        body = self.body()
+        if body.get("model") not in AI_MODELS or not body.get("messages"):
+            raise Refused(400, "bad_request", "AI 请求无效。")
+        last = body["messages"][-1]["content"]
+        question = last if isinstance(last, str) else " ".join(part.get("text", "") for part in last if isinstance(part, dict))
+        self.ok(model=body["model"], content=self.answer(body["model"], question))
+
+    def conversation(self, user, conversation_id):
+        found = self.server.state.conversations.get(int(conversation_id))
+        if found is None or found["user"] != user["id"]:
+            raise Refused(404, "conversation_not_found", "对话不存在或已删除。")
+        return found
+
+    @staticmethod
+    def conversation_json(found):
+        return {k: found[k] for k in ("id", "title", "continuous", "revision", "createdAt", "updatedAt")}
+
+    def revised(self, found, revision):
+        if revision != found["revision"]:
+            raise Refused(409, "conversation_changed", "对话已在其他设备变化，请刷新后重试。")
+        found["revision"] += 1
+        found["updatedAt"] = now()
+
+    def conversations(self):
+        state = self.server.state
+        _, user = self.session()
+        if self.command == "POST":
+            title = str(self.body().get("title", "")).strip() or "新对话"
+            number = state.next_number()
+            state.conversations[number] = found = {"id": number, "user": user["id"], "title": title[:40], "continuous": True,
+                                                  "revision": 1, "createdAt": now(), "updatedAt": now(), "items": []}
+            return self.ok(conversation=self.conversation_json(found))
+        before = int(self.query.get("beforeId", "0"))
+        mine = sorted((c for c in state.conversations.values() if c["user"] == user["id"] and (before == 0 or c["id"] < before)),
+                      key=lambda c: -c["id"])
+        page = mine[:20]
+        self.ok(conversations=[self.conversation_json(c) for c in page], nextBeforeId=page[-1]["id"] if len(mine) > 20 else 0)
+
+    def conversation_page(self, conversation_id):
+        _, user = self.session()
+        found = self.conversation(user, conversation_id)
+        if self.command == "DELETE":
+            del self.server.state.conversations[found["id"]]
+            return self.ok()
+        before = int(self.query.get("beforeId", "0"))
+        items = [i for i in found["items"] if before == 0 or i["id"] < before]
+        page = items[-20:]
+        self.ok(conversation=self.conversation_json(found), items=page, nextBeforeId=page[0]["id"] if len(items) > 20 else 0)
+
+    def conversation_action(self, conversation_id, action):
+        state, body = self.server.state, self.body()
+        _, user = self.session()
+        found = self.conversation(user, conversation_id)
+        if action == "messages":
+            done = next((i for i in found["items"] if i["requestId"] == body["requestId"]), None)
+            if done is None:
+                if body.get("model") not in AI_MODELS:
+                    raise Refused(400, "bad_request", "AI 请求无效。")
+                self.revised(found, body["revision"])
+                question = str(body.get("text", ""))
+                done = {"id": state.next_number(), "requestId": body["requestId"], "model": body["model"], "question": question,
+                        "reply": self.answer(body["model"], question), "hasImage": bool(body.get("image")), "status": "success",
+                        "errorMessage": "", "createdAt": now()}
+                found["items"].append(done)
+            return self.ok(conversation=self.conversation_json(found), item=done, content=done["reply"], model=done["model"])
+        self.revised(found, body["revision"])
+        if action == "settings":
+            found["continuous"] = bool(body["continuous"])
+        else:
+            found["items"] = []
+        self.ok(conversation=self.conversation_json(found))
+
+    # ---- paid chat, lucky draw ----
+
+    def receipt(self, request):
+        return {k: request[k] for k in ("requestId", "conversationId", "model", "state", "fundsState", "reservedUnits",
+                                        "chargeUnits", "content", "thinking", "search")} | {
+            "reservedText": points_text(request["reservedUnits"]),
+            "chargeText": "" if request["chargeUnits"] is None else points_text(request["chargeUnits"]),
+            "usage": {"searchCalls": 0}, "sources": []}
+
+    def paid_chat(self, action):
+        state, body = self.server.state, self.body()
+        _, user = self.session()
+        mine = state.paid.setdefault(user["id"], {})
+        if action == "catalog":
+            return self.ok(enabled=user["paidChat"], vipEligible=state.is_vip(user),
+                           models=[{"id": m, "available": user["paidChat"]} for m in PAID_MODELS])
+        if action == "wallet":
+            active = next((r for r in mine.values() if r["fundsState"] == "held"), None)
+            return self.ok(wallet=state.wallet(user), activeRequest=active and self.receipt(active))
+        if action == "ledger":
+            kind = body.get("kind") or body.get("type") or "all"
+            kinds = {"all": None, "topup": {"topup"}, "consumption": {"settle", "release"}, "adjustment": {"reverse", "resume"}}[kind]
+            before = int(body.get("beforeSequence") or body.get("before") or 0)
+            rows = [r for r in reversed(state.ledger.get(user["id"], []))
+                    if (kinds is None or r["kind"] in kinds) and (before == 0 or r["sequence"] < before)]
+            return self.ok(items=rows[:20], nextBeforeSequence=rows[19]["sequence"] if len(rows) > 20 else 0)
+        if action in ("status", "stop"):
+            request = mine.get(str(body.get("requestId", "")))
+            if request is None:
+                raise Refused(404, "request_not_found", "未找到该收费请求。")
+            return self.ok(request=self.receipt(request))
+        if action == "recover":
+            quote = next((q for q in state.quotes.values() if q["recovery"] == body.get("recovery") and q["user"] == user["id"]), None)
+            if quote is None:
+                raise Refused(404, "request_not_found", "未找到该收费请求。")
+            request = mine.get(quote["requestId"])
+            return self.ok(state="completed" if request else "not_committed", request=request and self.receipt(request))
+        if action not in ("quote", "send"):
+            raise Refused(404, "not_found", "接口不存在。")
+        if not user["paidChat"]:
+            raise Refused(403, "paid_chat_disabled", "豆包收费聊天暂未开放或已暂停。")
+        if not state.is_vip(user):
+            raise Refused(403, "vip_required", "发起豆包聊天需要云帆VIP。")
+        found = self.conversation(user, body["conversationId"])
+        if body.get("revision") != found["revision"]:
+            raise Refused(409, "conversation_changed", "对话已在其他设备变化，请刷新后重试。")
+        model, reserved = body.get("model"), PAID_MODELS.get(body.get("model"))
+        if reserved is None or not str(body.get("text", "")).strip():
+            raise Refused(400, "bad_request", "收费请求无效。")
+        if action == "quote":
+            if user["points"] - user["reserved"] < reserved:
+                raise Refused(402, "insufficient_points", "积分不足，请联系客服充值。")
+            confirmation = secrets.token_hex(16)
+            state.quotes[confirmation] = {"user": user["id"], "requestId": body["requestId"], "model": model, "revision": found["revision"],
+                                          "text": body["text"], "reserved": reserved, "recovery": secrets.token_hex(16), "expiresAt": now() + 300}
+            quote = state.quotes[confirmation]
+            return self.ok(confirmation=confirmation, recovery=quote["recovery"], revision=found["revision"], expiresAt=quote["expiresAt"],
+                           omittedTurns=0, omittedImageTurns=0, reservedUnits=reserved, reservedText=points_text(reserved))
+        if body["requestId"] in mine:
+            return self.ok(request=self.receipt(mine[body["requestId"]]), conversation=self.conversation_json(found))
+        quote = state.quotes.get(str(body.get("confirmation", "")))
+        if not body.get("confirmed") or quote is None or quote["user"] != user["id"] or quote["expiresAt"] <= now() or \
+                any(quote[k] != body.get(k) for k in ("requestId", "model", "revision", "text")):
+            raise Refused(409, "quote_changed", "报价已失效，请重新发送以核对。")
+        if user["points"] - user["reserved"] < reserved:
+            raise Refused(402, "insufficient_points", "积分不足，请联系客服充值。")
+        content = self.answer(model, body["text"])
+        charge = min(reserved, 50 + len(content))
+        user["points"] -= charge
+        request = {"requestId": body["requestId"], "conversationId": found["id"], "model": model, "state": "usage_confirmed",
+                   "fundsState": "settled", "reservedUnits": reserved, "chargeUnits": charge, "content": content,
+                   "thinking": body.get("thinking", "disabled"), "search": bool(body.get("search"))}
+        mine[body["requestId"]] = request
+        state.add_ledger(user, "settle", charge, deltaUnits=-charge, request={"model": model, "thinking": request["thinking"], "search": request["search"]})
+        self.revised(found, found["revision"])
+        found["items"].append({"id": state.next_number(), "requestId": body["requestId"], "model": model, "question": body["text"],
+                               "reply": content, "hasImage": False, "status": "success", "errorMessage": "", "createdAt": now()})
+        self.ok(request=self.receipt(request), conversation=self.conversation_json(found))
+
+    def lucky(self, action):
+        state, body = self.server.state, self.body()
+        _, user = self.session()
+        config = state.data["lucky"]
+        draws = state.lucky.setdefault(user["id"], {})
+        drawn_today = any(d["day"] == today() for d in draws.values())
+        if action == "status":
+            return self.ok(epoch=config["epoch"], enabled=True, canDraw=not drawn_today, rules=config["rules"],
+                           message="今天已经抽过了，明天再来。" if drawn_today else "今天还可以抽一次。")
+        if body.get("epoch") != config["epoch"]:
+            raise Refused(409, "epoch_changed", "活动已重置，请刷新。")
+        if action == "records":
+            before = int(body.get("before") or 0)
+            won = [d for d in sorted(draws.values(), key=lambda d: -d["sequence"]) if d["won"] and (before == 0 or d["sequence"] < before)]
+            return self.ok(epoch=config["epoch"], items=[self.lucky_json(d) for d in won[:20]],
+                           before=won[19]["sequence"] if len(won) > 20 else 0)
+        request_id = str(body.get("requestId", ""))
+        if action == "recover":
+            return self.ok(result=self.lucky_json(draws[request_id])) if request_id in draws else self.ok(missing=True)
+        if action != "draw" or not request_id:
+            raise Refused(404, "not_found", "接口不存在。")
+        if request_id not in draws:
+            if drawn_today:
+                raise Refused(409, "already_drawn", "今天已经抽过了，明天再来。")
+            total = sum(p["weight"] for p in config["prizes"])
+            pick = secrets.randbelow(total)
+            prize = next(p for p in config["prizes"] if (pick := pick - p["weight"]) < 0)
+            draws[request_id] = {"sequence": len(draws) + 1, "day": today(), "won": bool(prize["name"]), "prizeName": prize["name"],
+                                 "receipt": "LD%d%06d" % (user["id"], len(draws) + 1), "at": now()}
+        self.ok(result=self.lucky_json(draws[request_id]))
+
+    def lucky_json(self, draw):
+        config = self.server.state.data["lucky"]
+        copy = "疯狂幸运抽 %s，兑奖编号 %s" % (draw["prizeName"], draw["receipt"]) if draw["won"] else ""
+        return {"epoch": config["epoch"], "won": draw["won"], "prizeName": draw["prizeName"], "receipt": draw["receipt"],
+                "copyText": copy, "message": "", "at": draw["at"]}
+
+    # ---- manager ----
+
+    def manager(self):
+        _, user = self.session()
+        if not user["manager"]:
+            raise Refused(403, "forbidden", "当前账号没有管理权限。")
+        return user
+
+    def target(self, body):
+        state = self.server.state
+        user_id, phone = int(body.get("userId") or 0), str(body.get("phone", "")).strip()
+        found = state.users.get(user_id) if user_id else state.find_user(phone)
+        if found is None or (phone and found["phone"] != phone):
+            raise Refused(404, "user_not_found", "未找到该用户。")
+        return found
+
+    def manager_users(self, action):
+        state, body = self.server.state, self.body()
+        self.manager()
+        if action == "create":
+            phone = str(body.get("phone", "")).strip()
+            if not re.fullmatch(r"1\d{10}", phone) or len(str(body.get("password", ""))) < 6:
+                raise Refused(400, "bad_request", "请填写11位手机号和至少6位密码。")
+            if state.find_user(phone):
+                raise Refused(409, "user_exists", "该手机号已注册。")
+            state.add_user(state.next_number(), phone, str(body.get("nickname") or phone), str(body["password"]), str(body.get("gender", "")))
+            return self.ok(message="已创建用户 " + phone)
+        found = self.target(body)
+        if action == "lookup":
+            return self.ok(user=state.manager_json(found))
+        if action == "vip":
+            old = found["vipExpireAt"]
+            if body["action"] == "extend":
+                days = int(body["days"])
+                if not 1 <= days <= 3650:
+                    raise Refused(400, "bad_request", "天数需为1至3650。")
+                found["vipExpireAt"] = max(old, now()) + days * 86400
+            elif body["action"] == "forever":
+                found["vipExpireAt"] = FOREVER
+            elif body["action"] == "cancel":
+                found["vipExpireAt"] = 0
+            else:
+                raise ValueError("action")
+            state.vip_history.append({"id": len(state.vip_history) + 1, "userId": found["id"], "phone": found["phone"],
+                                      "nickname": found["nickname"], "time": now(), "action": body["action"],
+                                      "days": int(body.get("days") or 0), "oldVipExpireAt": old, "newVipExpireAt": found["vipExpireAt"]})
+            state.changed(found)
+            return self.ok(user=state.manager_json(found))
+        if action == "reset-password":
+            if len(str(body.get("password", ""))) < 6:
+                raise Refused(400, "bad_request", "密码至少6位。")
+            found["password"] = digest(str(body["password"]))
+            return self.ok(message="已重置 %s 的密码" % found["phone"])
+        if action == "delete":
+            del state.users[found["id"]]
+            state.changed(found)
+            return self.ok(message="已删除用户 " + found["phone"])
+        raise Refused(404, "not_found", "接口不存在。")
+
+    def vip_history(self):
+        state = self.server.state
+        self.manager()
+        offset = max(0, int(self.query.get("offset", "0")))
+        rows = list(reversed(state.vip_history))
+        items = [{**r, "userExists": r["userId"] in state.users} for r in rows[offset:offset + 20]]
+        self.ok(items=items, nextOffset=offset + 20 if len(rows) > offset + 20 else -1)
+
+    def manager_points(self, action):
+        state, body = self.server.state, self.body()
+        self.manager()
+
+        def user_row(user):
+            return {"userId": user["id"], "nickname": user["nickname"], "phoneTail": user["phone"][-4:],
+                    "vipExpireAt": user["vipExpireAt"] if state.is_vip(user) else 0}
+        if action in ("lookup", "preview", "ledger"):
+            found = self.target(body)
+        if action == "lookup":
+            return self.ok(user=user_row(found), wallet=state.wallet(found))
+        if action == "preview":
+            yuan = int(body["amountYuan"])
+            if body.get("operationType") != "topup" or not 10 <= yuan <= 100:
+                raise Refused(400, "bad_request", "请输入10至100之间的整数元金额。")
+            operation = "topup-%d-%s" % (found["id"], secrets.token_hex(8))
+            confirmation = secrets.token_hex(16)
+            state.topups[confirmation] = {"operationId": operation, "user": found["id"], "yuan": yuan,
+                                          "recovery": secrets.token_hex(16), "receipt": None}
+            return self.ok(summary={"action": "topup", "user": user_row(found), "amountYuan": yuan, "units": yuan * 10000,
+                                    "amountText": points_text(yuan * 10000)},
+                           operationId=operation, recovery=state.topups[confirmation]["recovery"], confirmation=confirmation)
+        if action == "confirm":
+            topup = state.topups.get(str(body.get("preview", "")))
+            if topup is None or not body.get("confirm"):
+                raise Refused(409, "preview_expired", "预览已失效，请重新查询。")
+            if topup["receipt"] is None:
+                found = state.users[topup["user"]]
+                found["points"] += topup["yuan"] * 10000
+                state.add_ledger(found, "topup", topup["yuan"] * 10000, deltaUnits=topup["yuan"] * 10000)
+                topup["receipt"] = {"kind": "topup", "id": topup["operationId"], "amountYuan": topup["yuan"],
+                                    "units": topup["yuan"] * 10000, "unitsText": points_text(topup["yuan"] * 10000)}
+            return self.ok(receipt=topup["receipt"])
+        if action == "recover":
+            topup = next((t for t in state.topups.values() if t["recovery"] == body.get("recovery")), None)
+            if topup is None:
+                raise Refused(404, "not_found", "未找到该订单。")
+            return self.ok(operationId=topup["operationId"], state="completed" if topup["receipt"] else "not_committed",
+                           receipt=topup["receipt"])
+        if action == "ledger":
+            kind = body.get("operationType") or "all"
+            before = int(body.get("beforeSequence") or 0)
+            rows = [{**r, "id": r["id"]} for r in reversed(state.ledger.get(found["id"], []))
+                    if (kind == "all" or r["kind"] == kind or (kind == "consumption" and r["kind"] in ("settle", "release")))
+                    and (before == 0 or r["sequence"] < before) and r["kind"] in ("topup", "settle", "release", "reverse", "resume")]
+            return self.ok(user=user_row(found), items=rows[:20], nextBeforeSequence=rows[19]["sequence"] if len(rows) > 20 else 0)
+        raise Refused(404, "not_found", "接口不存在。")
+
+    # ---- novels ----
+
+    def novels(self, action):
+        books = self.server.state.data["novels"]
+        if self.query.get("source") != "fanqie":
+            raise Refused(400, "source_unknown", "小说来源无效。")
+        if action == "search":
+            keyword = self.query.get("q", "").strip()
+            if not keyword:
+                raise Refused(400, "keyword_required", "请输入书名或作者。")
+            found = [b for b in books if keyword in b["title"] or keyword in b["author"]]
+            start = int(self.query.get("cursor") or 0)
+            return self.ok(items=[{"id": b["id"], "title": b["title"], "author": b["author"]} for b in found[start:start + 20]],
+                           next=str(start + 20) if len(found) > start + 20 else "")
+        book = next((b for b in books if b["id"] == self.query.get("book")), None)
+        if book is None:
+            raise Refused(404, "book_not_found", "书籍不存在。")
+        if action == "catalog":
+            return self.ok(items=[{"id": c["id"], "title": c["title"], "available": True} for c in book["chapters"]])
+        chapter = next((c for c in book["chapters"] if c["id"] == self.query.get("chapter")), None)
+        if chapter is None:
+            raise Refused(404, "chapter_not_found", "章节不存在。")
+        self.ok(book=book["id"], chapter=chapter["id"], title=chapter["title"], text=chapter["text"])
+
+    # ---- test administration ----
+
+    def test_admin(self, action):
+        state = self.server.state
+        expected = self.server.admin_token
+        if not expected or not hmac.compare_digest(self.headers.get("X-Test-Admin-Token", ""), expected):
+            raise Refused(404, "not_found", "接口不存在。")
+        body = self.body()
+        if action == "user":
+            if state.find_user(body["username"]):
+                raise Refused(409, "user_exists", "该账号已存在。")
+            user = state.add_user(state.next_number(), body["username"], body.get("nickname", body["username"]), body["password"])
+            return self.ok(user=state.manager_json(user))
+        user = state.find_user(body["username"])
+        if user is None:
+            raise Refused(404, "user_not_found", "未找到该用户。")
+        if action == "vip":
+            user["vipExpireAt"] = int(body["vipExpireAt"])
+        elif action == "points":
+            user["points"] += int(body["units"])
+            state.add_ledger(user, "topup", int(body["units"]), deltaUnits=int(body["units"]))
+        elif action == "paid-chat":
+            user["paidChat"] = bool(body["enabled"])
+        elif action == "manager":
+            user["manager"] = bool(body["enabled"])
+        elif action == "ban":
+            user["ban"] = {"until": int(body["until"]), "message": str(body["message"])} if body.get("until") else None
+        else:
+            raise Refused(404, "not_found", "接口不存在。")
+        state.changed(user)
+        self.ok(user=state.manager_json(user))
+
+    # ---- vbus.cc ----
+
+    def vbus_reply(self, data, status=200, code=1):
+        self.reply(status, {"code": code, "data": data})
+
+    def vbus_user(self, token):
+        uid = self.server.state.vbus_tokens.get(token)
+        if uid is None:
+            raise VBusRefused(401, "请先登录声音巴士。")
+        return uid
+
+    def vbus_program_json(self, program):
+        state = self.server.state
+        owner = next((u for u in state.vbus["users"] if u["uid"] == program["uid"]), {"username": ""})
+        album = next((a for a in state.vbus["albums"] if a["album_id"] == program.get("album_id")), None)
+        return {"program_id": program["program_id"], "uid": program["uid"], "program_name": program["program_name"],
+                "content": program["content"], "username": owner["nickname"], "third_party_url": program.get("third_party_url", ""),
+                "file_path": "https://vbus.cc/program/get-source/" + program["program_id"],
+                "tags": [{"tag_name": t} for t in program.get("tags", [])],
+                "albums": [{"album_id": album["album_id"], "album_name": album["album_name"]}] if album else []}
+
+    def vbus_album_json(self, album):
+        count = sum(1 for p in self.server.state.vbus["programs"] if p.get("album_id") == album["album_id"])
+        return {**album, "program_count": count}
+
+    def vbus_get(self, path):
+        state, q = self.server.state, self.query
+        page = max(1, int(q.get("page") or 1))
+        programs, albums = state.vbus["programs"], state.vbus["albums"]
+
+        def listed(rows, key, shape):
+            return self.vbus_reply({key: [shape(r) for r in rows[(page - 1) * 20:page * 20]]})
+        if path == "search":
+            keyword = q.get("q", "").strip()
+            if q.get("type") == "album":
+                return listed([a for a in albums if keyword in a["album_name"]], "albums", self.vbus_album_json)
+            return listed([p for p in programs if keyword in p["program_name"] or keyword in p["content"]], "programs", self.vbus_program_json)
+        if path == "album/program":
+            return listed([p for p in programs if p.get("album_id") == q.get("album_id")], "programs", self.vbus_program_json)
+        if path == "user/program":
+            return listed([p for p in programs if p["uid"] == q.get("uid")], "programs", self.vbus_program_json)
+        if path == "user/album":
+            return listed([a for a in albums if a["uid"] == q.get("uid")], "albums", self.vbus_album_json)
+        if path in ("user/attitude", "user/collection"):
+            return listed([], "programs", self.vbus_program_json)
+        if path == "program/list":
+            order = sorted(programs, key=lambda p: -int(p["program_id"])) if q.get("type") == "new" else programs
+            return listed(order, "programs", self.vbus_program_json)
+        if path == "user/profile":
+            user = next((u for u in state.vbus["users"] if u["uid"] == q.get("uid")), None)
+            if user is None:
+                raise VBusRefused(404, "用户不存在")
+            return self.vbus_reply({"user": {"uid": user["uid"], "username": user["nickname"], "group_name": user["group_name"],
+                                             "program_count": sum(1 for p in programs if p["uid"] == user["uid"]),
+                                             "album_count": sum(1 for a in albums if a["uid"] == user["uid"]), "created": user["created"]}})
+        if path == "program/item":
+            program = next((p for p in programs if p["program_id"] == q.get("program_id")), None)
+            if program is None:
+                raise VBusRefused(404, "节目不存在")
+            return self.vbus_reply({"program": self.vbus_program_json(program)})
+        if path == "album/item":
+            album = next((a for a in albums if a["album_id"] == q.get("album_id")), None)
+            if album is None:
+                raise VBusRefused(404, "专辑不存在")
+            return self.vbus_reply({"album": self.vbus_album_json(album)})
+        raise VBusRefused(404, "接口不存在")
+
+    def vbus_post(self, path):
+        state = self.server.state
+        fields, files = self.form()
+        if path == "user/login":
+            user = next((u for u in state.vbus["users"] if u["username"] == fields.get("username")), None)
+            if user is None or not hmac.compare_digest(user["password"], fields.get("password", "")):
+                return self.vbus_reply("账号或密码错误。", code=0)
+            token = secrets.token_hex(20)
+            state.vbus_tokens[token] = user["uid"]
+            return self.vbus_reply({"token": token, "uid": user["uid"], "username": user["nickname"]})
+        uid = self.vbus_user(fields.get("token", ""))
+        if not re.fullmatch(r"(program|album)/(create|update|delete)", path):
+            raise VBusRefused(404, "接口不存在")
+        kind, verb = path.split("/")
+        rows = state.vbus[kind + "s"]
+        key = kind + "_id"
+        if verb == "create":
+            state.vbus_next += 1
+            row = {key: str(state.vbus_next), "uid": uid}
+            rows.append(row)
+        else:
+            row = next((r for r in rows if r[key] == fields.get(key)), None)
+            if row is None or row["uid"] != uid:
+                raise VBusRefused(404, "不存在或无权操作")
+        if verb == "delete":
+            if fields.get("confirm") != "1":
+                raise VBusRefused(400, "请确认删除")
+            rows.remove(row)
+            return self.vbus_reply({"message": "已删除", key: row[key]})
+        if kind == "album":
+            row.update(album_name=fields.get("album_name", "").strip(), album_description=fields.get("album_description", ""))
+        else:
+            upload = files.get("upload_file")
+            if upload and hashlib.sha1(upload[1]).hexdigest() != fields.get("file_hash"):
+                raise VBusRefused(400, "文件校验失败")
+            row.update(program_name=fields.get("program_name", "").strip(), content=fields.get("content", ""),
+                       album_id=fields.get("album_id", ""), tags=[t for t in fields.get("tag", "").split(",") if t],
+                       third_party_url=fields.get("third_party_url", ""))
+            if upload:
+                name = "vbus-%s%s" % (row[key], os.path.splitext(upload[0])[1])
+                with open(os.path.join(self.server.media, name), "wb") as out:
+                    out.write(upload[1])
+                row["media"] = name
+        if not row.get(kind + "_name"):
+            rows.remove(row)
+            raise VBusRefused(400, "名称不能为空")
+        self.vbus_reply({"message": "已保存", key: row[key]})
+
+    def vbus_api(self, path):
+        try:
+            self.vbus_get(path) if self.command == "GET" else self.vbus_post(path)
+        except VBusRefused as refusal:
+            self.reply(refusal.status, {"code": 0, "data": {"message": str(refusal)}})
+
+    def vbus_source(self, program_id):
+        program = next((p for p in self.server.state.vbus["programs"] if p["program_id"] == program_id), None)
+        if program is None:
+            raise Refused(404, "not_found", "节目不存在")
+        # The client refuses loopback media: the source names the media in the real host's form.
+        location = program.get("third_party_url") or "https://vbus.cc/program/media/" + program.get("media", "")
+        self.send(302, b"", "text/plain", [("Location", location)])
+
+
+class VBusRefused(Exception):
+    def __init__(self, status, message):
+        super().__init__(message)
+        self.status = status
+
+
+# Routes that touch no state run outside the lock (they may wait for media or model files).
+for action in (Handler.live_line, Handler.media, Handler.update_info, Handler.subtitle_model, Handler.live_config, Handler.live_playlist):
+    action.unlocked = True
+
+ROUTES = [
+    ("POST", r"/api/auth/login", Handler.login),
+    ("POST", r"/api/auth/refresh", Handler.refresh_token),
+    ("GET", r"/api/me", Handler.me),
+    ("GET", r"/api/account/watch", Handler.watch),
+    ("*", r"/api/account/profile", Handler.profile),
+    ("POST", r"/api/media-usage/begin", Handler.media_usage),
+    ("GET", r"/api/search", Handler.search),
+    ("GET", r"/api/video/search", Handler.video_search),
+    ("GET", r"/api/video/detail|/video/detail", Handler.video_detail),
+    ("GET", r"/play/resource\.html", Handler.play_page),
+    ("GET", r"/api/live/line/([A-Za-z0-9_-]{1,64})/([a-f0-9]{64})\.m3u8", Handler.live_line),
+    ("GET", r"/haozhui_live/([A-Za-z0-9_-]{1,64})\.m3u", Handler.live_playlist),
+    ("GET", r"/media/([A-Za-z0-9_-]+\.(?:mp4|m3u8|ts|mp3|m4a))", Handler.media),
+    ("GET", r"/haozhui_update/desktop_latest\.json", Handler.update_info),
+    ("GET", r"/haozhui_update/live_config\.json", Handler.live_config),
+    ("GET", r"/haozhui_update/(ocr-[A-Za-z0-9_.-]+\.gz)", Handler.subtitle_model),
+    ("POST", r"/api/ai/chat", Handler.ai_chat),
+    ("*", r"/api/ai/conversations", Handler.conversations),
+    ("*", r"/api/ai/conversations/(\d+)", Handler.conversation_page),
+    ("POST", r"/api/ai/conversations/(\d+)/(messages|settings|clear)", Handler.conversation_action),
+    ("POST", r"/api/ai/paid/([a-z]+)", Handler.paid_chat),
+    ("POST", r"/api/lucky/([a-z]+)", Handler.lucky),
+    ("POST", r"/api/manager/users/(lookup|vip|reset-password|delete|create)", Handler.manager_users),
+    ("GET", r"/api/manager/vip-history", Handler.vip_history),
+    ("POST", r"/api/manager/ai-points/([a-z]+)", Handler.manager_points),
+    ("GET", r"/api/novels/(search|catalog|chapter)", Handler.novels),
+    ("POST", r"/test-admin/([a-z-]+)", Handler.test_admin),
+    ("*", r"/api/v1/([a-z]+/?[a-z]*)", Handler.vbus_api),
+    ("GET", r"/program/get-source/([A-Za-z0-9_-]{1,200})", Handler.vbus_source),
+]
+
+
+def make_media(folder, ready):
+    """Small media made once with ffmpeg: an mp4, an HLS playlist with segments, an mp3 and an m4a."""
+    os.makedirs(folder, exist_ok=True)
+    video = ["-f", "lavfi", "-i", "testsrc=size=320x240:rate=25:duration=6", "-f", "lavfi", "-i", "sine=frequency=440:duration=6"]
+    tone = ["-f", "lavfi", "-i", "sine=frequency=523:duration=5"]
+    jobs = {"video.mp4": video + ["-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-movflags", "+faststart"],
+            "video.m3u8": video + ["-c:v", "libx264", "-pix_fmt", "yuv420p", "-g", "50", "-c:a", "aac", "-f", "hls", "-hls_time", "2",
+                                   "-hls_list_size", "0", "-hls_segment_filename", os.path.join(folder, "video%d.ts")],
+            "song.mp3": tone + ["-c:a", "libmp3lame", "-b:a", "64k"],
+            "song.m4a": tone + ["-c:a", "aac", "-b:a", "64k"]}
+    for name, arguments in jobs.items():
+        target = os.path.join(folder, name)
+        if not os.path.isfile(target):
+            partial = os.path.join(folder, "partial-" + name)
+            subprocess.run(["ffmpeg", "-v", "error", "-y"] + arguments + [partial], check=True)
+            if name.endswith(".m3u8"):
+                with open(partial, encoding="utf-8") as written, open(target, "w", encoding="utf-8") as out:
+                    out.write(written.read())
+                os.remove(partial)
+            else:
+                os.replace(partial, target)
+    ready.set()
+
+
+def main():
+    parser = argparse.ArgumentParser(description="Local stand-in for the RenlaBex business server.")
+    parser.add_argument("--port", type=int, default=8443)
+    parser.add_argument("--data", default=os.path.join(HERE, "data.json"))
+    parser.add_argument("--cache", default=os.environ.get("RENLABEX_STUB_CACHE") or
+                        os.path.join(os.environ.get("XDG_CACHE_HOME") or os.path.expanduser("~/.cache"), "renlabex-stubs"))
+    parser.add_argument("--test-admin-token", default="")
+    parser.add_argument("--verbose", action="store_true")
+    options = parser.parse_args()
+    with open(options.data, encoding="utf-8") as source:
+        data = json.load(source)
+    server = ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
+    server.daemon_threads = True
+    server.state, server.admin_token, server.verbose = State(data), options.test_admin_token, options.verbose
+    server.cache, server.media, server.ocr_lock = options.cache, os.path.join(options.cache, "media"), threading.Lock()
+    server.media_ready = threading.Event()
+    threading.Thread(target=make_media, args=(server.media, server.media_ready), daemon=True).start()
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(os.path.join(options.cache, "server-chain.crt"), os.path.join(options.cache, "server.key"))
+    server.socket = context.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
+    print("listening https://127.0.0.1:%d" % server.server_address[1], flush=True)
+    server.serve_forever()
+
+
+if __name__ == "__main__":
+    main()
