@@ -15,6 +15,8 @@ started with --test-admin-token.
 Prints "listening https://127.0.0.1:<port>" once it accepts connections (port 0 picks a free one).
 """
 import argparse
+import array
+import base64
 import email.parser
 import hashlib
 import hmac
@@ -794,6 +796,114 @@ class Handler(BaseHTTPRequestHandler):
             raise Refused(404, "chapter_not_found", "章节不存在。")
         self.ok(book=book["id"], chapter=chapter["id"], title=chapter["title"], text=chapter["text"])
 
+    # ---- music ----
+
+    def song_row(self, song, source):
+        key = "mid" if source == "qq" else "id"
+        return {"id": song["id"], "mid": song["id"], "name": song["name"], "singer": song["singer"], "album": song["album"],
+                "album_id": digest(song["album"])[:12], "duration": 5, "pic": "",
+                "url": "/v2/music/api/?type=%s_url&%s=%s" % (source, key, song["id"]),
+                "url_lrc": "/v2/music/api/?type=%s_lrc&id=%s" % (source, song["id"])}
+
+    def music_reply(self, source, value):
+        self.reply(200, {"success": True, "source": source, "data": json.dumps(value, ensure_ascii=False)})
+
+    def music_rows(self, source, kind, keyword="", ids=None, album="", singer=""):
+        songs = self.server.state.data["songs"]
+        found = [s for s in songs if (ids is None or s["id"] in ids) and (not keyword or keyword in s["name"] or keyword in s["singer"]
+                 or keyword in s["album"]) and (not album or digest(s["album"])[:12] == album) and (not singer or digest(s["singer"])[:12] == singer)]
+        if kind == "album":
+            return [{"album_id": digest(a)[:12], "name": a, "singer": next(s["singer"] for s in found if s["album"] == a)}
+                    for a in dict.fromkeys(s["album"] for s in found)]
+        if kind == "artist":
+            return [{"singer_id": digest(a)[:12], "name": a} for a in dict.fromkeys(s["singer"] for s in found)]
+        return [self.song_row(s, source) for s in found] if kind == "song" else []
+
+    @staticmethod
+    def paged(rows, page, limit):
+        limit = limit or 30
+        pages = max(1, (len(rows) + limit - 1) // limit)
+        return {"page": page, "pages": pages, "total": len(rows), "data": rows[(page - 1) * limit:page * limit]}
+
+    def music_search(self):
+        q = self.query
+        keyword = q.get("keyword", "").strip()
+        if not keyword:
+            raise Refused(400, "keyword_required", "请输入搜索关键词。")
+        self.music_reply(q.get("source", ""), self.paged(self.music_rows(q.get("source", ""), q.get("type", "song"), keyword),
+                                                         max(1, int(q.get("page") or 1)), int(q.get("limit") or 30)))
+
+    def music_ids(self):
+        source = self.query.get("source", "")
+        self.music_reply(source, {"data": self.music_rows(source, "song", ids=self.query.get("ids", "").split(","))})
+
+    def music_detail(self):
+        q = self.query
+        source, kind, section, item = q.get("source", ""), q.get("kind", ""), q.get("section") or "songs", q.get("id", "")
+        page, limit = max(1, int(q.get("page") or 1)), int(q.get("limit") or 30)
+        rows = self.music_rows(source, "song", album=item if kind == "album" else "", singer=item if kind == "artist" else "") \
+            if kind in ("album", "artist") and section == "songs" else []
+        if section == "songs" and (kind, source) in {("artist", "wyy"), ("artist", "qq"), ("artist", "kg"), ("user", "xmla"), ("user", "qmkg")}:
+            return self.music_reply(source, {"latestWorks": True, "order": "latest", "source": source, "kind": kind, "id": item,
+                                             "section": "songs", "page": page, "pagesize": limit, "total": len(rows),
+                                             "data": rows[(page - 1) * limit:page * limit]})
+        self.music_reply(source, {"data": rows[:min(100, page * limit)]})
+
+    def music_catalog(self):
+        self.music_reply(self.query.get("source", ""), {"page": 1, "pages": 1, "data": []})
+
+    def upstream_query(self):
+        query = {k: v[-1] for k, v in urllib.parse.parse_qs(str(self.body().get("query", "")).split("?")[-1]).items()}
+        source, _, kind = query.get("type", "").partition("_")
+        song = next((s for s in self.server.state.data["songs"] if s["id"] in (query.get("id"), query.get("mid"))), None)
+        return query, source, kind, song
+
+    def music_upstream(self):
+        query, source, kind, song = self.upstream_query()
+        if kind == "lrc" and song:
+            return self.music_reply(source, {"lyric": "[00:00.00]%s - %s\n[00:02.00]%s" % (song["name"], song["singer"], song["album"])})
+        if kind in ("song_qn", "song_info") and song:
+            return self.music_reply(source, {"data": [{**self.song_row(song, source), "qn": ["4M"]}] if kind == "song_info" else ["4M"]})
+        if kind in ("album_list", "album_info"):
+            return self.music_reply(source, {**self.paged(self.music_rows(source, "song", album=query.get("id") or query.get("mid", "")),
+                                                          max(1, int(query.get("page") or 1)), int(query.get("limit") or 30))})
+        if kind.endswith("search"):
+            found = self.music_rows(source, {"search": "song", "album_search": "album", "singer_search": "artist"}.get(kind, ""),
+                                    query.get("name", "").strip() or "-")
+            return self.music_reply(source, self.paged(found, max(1, int(query.get("page") or 1)), int(query.get("limit") or 30)))
+        raise Refused(404, "unsupported", "暂不支持该音乐查询。")
+
+    def music_resolve(self):
+        self.require_media()
+        _, source, kind, song = self.upstream_query()
+        if kind != "url" or song is None:
+            raise Refused(404, "song_not_found", "歌曲不存在或暂时无法播放。")
+        self.reply(200, {"success": True, "url": self.origin() + "/media/" + song["media"]})
+
+    def music_recognize(self):
+        """The recognition engine's stand-in: matches the clip's pitch (zero crossings of 8 kHz
+        mono 16-bit PCM) against each song's."""
+        body = self.body()
+        if body.get("format") != "pcm_s16le" or body.get("sampleRate") != 8000 or body.get("channels") != 1:
+            raise Refused(400, "bad_request", "识别音频格式无效。")
+        pitch = crossings(base64.b64decode(body["audio"]))
+        self.server.media_ready.wait()
+        items = [{"id": s["id"], "source": "wyy", "name": s["name"], "singer": s["singer"], "album": s["album"]}
+                 for s in self.server.state.data["songs"] if abs(self.server.song_pitch(s["media"]) - pitch) < 0.05 * pitch]
+        self.ok(matched=bool(items), items=items)
+
+    # ---- clock sounds (downloads host) ----
+
+    def clock_file(self, path):
+        self.server.clock_ready.wait()
+        folder = os.path.join(self.server.cache, "clock")
+        if path == "manifest.json":
+            return self.file(os.path.join(folder, "manifest.json"), "application/json; charset=utf-8")
+        path = urllib.parse.unquote(path)
+        if path not in CLOCK_TEXTS:
+            raise Refused(404, "not_found", "文件不存在。")
+        self.file(os.path.join(folder, path), "audio/mpeg")
+
     # ---- test administration ----
 
     def test_admin(self, action):
@@ -963,7 +1073,7 @@ class VBusRefused(Exception):
 
 
 # Routes that touch no state run outside the lock (they may wait for media or model files).
-for action in (Handler.live_line, Handler.media, Handler.update_info, Handler.subtitle_model, Handler.live_config, Handler.live_playlist):
+for action in (Handler.clock_file, Handler.music_recognize, Handler.live_line, Handler.media, Handler.update_info, Handler.subtitle_model, Handler.live_config, Handler.live_playlist):
     action.unlocked = True
 
 ROUTES = [
@@ -993,10 +1103,52 @@ ROUTES = [
     ("GET", r"/api/manager/vip-history", Handler.vip_history),
     ("POST", r"/api/manager/ai-points/([a-z]+)", Handler.manager_points),
     ("GET", r"/api/novels/(search|catalog|chapter)", Handler.novels),
+    ("GET", r"/api/music/search", Handler.music_search),
+    ("GET", r"/api/music/id", Handler.music_ids),
+    ("GET", r"/api/music/detail", Handler.music_detail),
+    ("GET", r"/api/music/official-catalog", Handler.music_catalog),
+    ("POST", r"/api/music/upstream", Handler.music_upstream),
+    ("POST", r"/api/music/resolve", Handler.music_resolve),
+    ("POST", r"/api/music/recognize", Handler.music_recognize),
+    ("GET", r"/haozhui_clock/([^?#]+)", Handler.clock_file),
     ("POST", r"/test-admin/([a-z-]+)", Handler.test_admin),
     ("*", r"/api/v1/([a-z]+/?[a-z]*)", Handler.vbus_api),
     ("GET", r"/program/get-source/([A-Za-z0-9_-]{1,200})", Handler.vbus_source),
 ]
+
+
+# What each clock sound file says (the clock composes 现在 + time of day + hour + minute).
+CLOCK_TEXTS = {**{"整点/%d.mp3" % h: "%d点整" % h for h in range(24)}, **{"时/%d.mp3" % h: "%d点" % h for h in range(24)},
+               **{"分/%02d.mp3" % m: "%d分" % m for m in range(1, 60)}, "音效/信息提示音3.mp3": "",
+               **{"音效/%s.mp3" % w: w for w in ("现在", "凌晨", "清晨", "早上", "上午", "中午", "下午", "晚上")}}
+
+
+def crossings(pcm):
+    """Zero crossings per sample of 16-bit little-endian PCM: a pitch measure."""
+    samples = array.array("h", pcm[:len(pcm) // 2 * 2])
+    if sys.byteorder == "big":
+        samples.byteswap()
+    return sum(1 for a, b in zip(samples, samples[1:]) if (a < 0) != (b < 0)) / max(1, len(samples))
+
+
+def make_clock(folder, ready):
+    """The clock's 116 announcement files, spoken by espeak-ng and encoded to mp3, and their manifest."""
+    files = []
+    for path, text in CLOCK_TEXTS.items():
+        target = os.path.join(folder, path)
+        if not os.path.isfile(target):
+            os.makedirs(os.path.dirname(target), exist_ok=True)
+            source = ["-f", "lavfi", "-i", "sine=frequency=880:duration=0.3"] if not text else ["-i", "-"]
+            speech = subprocess.run(["espeak-ng", "-v", "cmn", "--stdout", text], capture_output=True, check=True).stdout if text else b""
+            subprocess.run(["ffmpeg", "-v", "error", "-y"] + source + ["-c:a", "libmp3lame", "-b:a", "32k", "-f", "mp3", target + ".partial"],
+                           input=speech, check=True)
+            os.replace(target + ".partial", target)
+        with open(target, "rb") as sound:
+            payload = sound.read()
+        files.append({"path": path, "size": len(payload), "sha256": hashlib.sha256(payload).hexdigest()})
+    with open(os.path.join(folder, "manifest.json"), "w", encoding="utf-8") as manifest:
+        json.dump({"version": "1", "files": files}, manifest, ensure_ascii=False)
+    ready.set()
 
 
 def make_media(folder, ready):
@@ -1008,7 +1160,7 @@ def make_media(folder, ready):
             "video.m3u8": video + ["-c:v", "libx264", "-pix_fmt", "yuv420p", "-g", "50", "-c:a", "aac", "-f", "hls", "-hls_time", "2",
                                    "-hls_list_size", "0", "-hls_segment_filename", os.path.join(folder, "video%d.ts")],
             "song.mp3": tone + ["-c:a", "libmp3lame", "-b:a", "64k"],
-            "song.m4a": tone + ["-c:a", "aac", "-b:a", "64k"]}
+            "song.m4a": ["-f", "lavfi", "-i", "sine=frequency=659:duration=5", "-c:a", "aac", "-b:a", "64k"]}
     for name, arguments in jobs.items():
         target = os.path.join(folder, name)
         if not os.path.isfile(target):
@@ -1038,8 +1190,17 @@ def main():
     server.daemon_threads = True
     server.state, server.admin_token, server.verbose = State(data), options.test_admin_token, options.verbose
     server.cache, server.media, server.ocr_lock = options.cache, os.path.join(options.cache, "media"), threading.Lock()
-    server.media_ready = threading.Event()
+    server.media_ready, server.clock_ready, pitches = threading.Event(), threading.Event(), {}
     threading.Thread(target=make_media, args=(server.media, server.media_ready), daemon=True).start()
+    threading.Thread(target=make_clock, args=(os.path.join(options.cache, "clock"), server.clock_ready), daemon=True).start()
+
+    def song_pitch(name):
+        if name not in pitches:
+            pcm = subprocess.run(["ffmpeg", "-v", "error", "-i", os.path.join(server.media, name), "-f", "s16le", "-ac", "1",
+                                  "-ar", "8000", "-"], capture_output=True, check=True).stdout
+            pitches[name] = crossings(pcm)
+        return pitches[name]
+    server.song_pitch = song_pitch
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(os.path.join(options.cache, "server-chain.crt"), os.path.join(options.cache, "server.key"))
     server.socket = context.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
