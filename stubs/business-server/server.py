@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
-"""Stands in for the app's own business server (https://203.0.113.10 and the hosts the app reaches
-through settings: the updates/downloads/components hosts and vbus.cc's API) on 127.0.0.1 over HTTPS.
+"""Stands in for the app's own business server (https://203.0.113.10) and the other hosts the app
+reaches through settings (the updates and downloads hosts, the live media host, CCTV's guide and live
+APIs, vbus.cc's API) on 127.0.0.1 over HTTPS.
 
 It keeps its own state in memory, loaded from data.json at start: accounts with passwords, sessions
 and devices, bans, VIP expiry, daily media usage (the free tier: a user without VIP gets
@@ -417,26 +418,78 @@ class Handler(BaseHTTPRequestHandler):
 
     # ---- live ----
 
+    def live_source(self, source_id):
+        source = next((s for s in self.server.state.data["live"]["sources"] if s["id"] == source_id), None)
+        if source is None:
+            raise Refused(404, "source_not_found", "直播源不存在。")
+        channels = [c for c in self.server.state.data["live"]["channels"] if c["source"] == source_id]
+        playlist = "#EXTM3U\n" + "".join("#EXTINF:-1 group-title=\"%s\" tvg-id=\"%s\" tvg-name=\"%s\",%s\n%s%s/api/live/line/%s/%s.m3u8\n"
+                                          % (c["group"], c["id"], c["name"], c["name"], self.origin(), API, source_id, digest(c["id"]))
+                                          for c in channels)
+        return {"id": source_id, "name": source["name"], "identity": digest("identity:" + source_id), "revision": digest(playlist)}, playlist
+
+    def live_catalog(self, source_id=None):
+        self.session()
+        if source_id is None:
+            return self.reply(200, {"success": True, "code": 1, "complete": True,
+                                    "sources": [self.live_source(s["id"])[0] for s in self.server.state.data["live"]["sources"]]})
+        manifest, playlist = self.live_source(source_id)
+        self.reply(200, {"success": True, "code": 1, **manifest, "playlist": playlist})
+
+    def permit(self, channel, line_id):
+        return hmac.new(self.server.secret, (channel + "/" + line_id).encode(), hashlib.sha256).hexdigest()
+
+    def live_line(self, source_id, line_id):
+        """A line reference resolves, for a session with media access, to a permitted link on the live host."""
+        self.require_media()
+        channel = next((c for c in self.server.state.data["live"]["channels"] if c["source"] == source_id and digest(c["id"]) == line_id), None)
+        if channel is None:
+            raise Refused(404, "line_not_found", "直播线路不存在。")
+        self.ok(url="%s/pririria_live/play/%s/%s.m3u8?p=%s" % (self.origin(), channel["id"], line_id, self.permit(channel["id"], line_id)))
+
+    def live_media(self, channel, line_id):
+        if not hmac.compare_digest(self.query.get("p", ""), self.permit(channel, line_id)):
+            raise Refused(403, "permit_invalid", "直播授权无效或已过期。")
+        self.hls()
+
+    def hls(self, *_):
+        """The HLS stream every live and CCTV link plays: the made playlist with absolute segment links."""
+        self.server.media_ready.wait()
+        with open(os.path.join(self.server.media, "video.m3u8"), encoding="utf-8") as playlist:
+            text = re.sub(r"^(video\d+\.ts)$", lambda m: self.origin() + "/media/" + m.group(1), playlist.read(), flags=re.M)
+        self.send(200, text.encode(), "application/vnd.apple.mpegurl")
+
     def live_config(self):
         sources = [{"name": s["name"], "url": self.origin() + "/haozhui_live/%s.m3u" % s["id"], "userAgent": "", "enabled": True,
                     "referer": "", "origin": "", "cookie": ""} for s in self.server.state.data["live"]["sources"]]
         self.reply(200, {"enabled": True, "liveStartTimeoutMs": 15000, "sources": sources})
 
-    def live_playlist(self, source):
-        channels = [c for c in self.server.state.data["live"]["channels"] if c["source"] == source]
+    def live_playlist(self, source_id):
+        """A third-party style playlist (live_config.json's sources): channel names and direct stream links."""
+        channels = [c for c in self.server.state.data["live"]["channels"] if c["source"] == source_id]
         if not channels:
             raise Refused(404, "not_found", "直播源不存在。")
-        lines = ["#EXTM3U"] + ["#EXTINF:-1 group-title=\"%s\",%s\n%s%s/api/live/line/%s/%s.m3u8"
-                               % (c["group"], c["name"], self.origin(), API, source, digest(c["name"])) for c in channels]
-        self.send(200, ("\n".join(lines) + "\n").encode(), "audio/x-mpegurl; charset=utf-8")
+        text = "#EXTM3U\n" + "".join("#EXTINF:-1 group-title=\"%s\",%s\n%s/haozhui_live/%s/%s.m3u8\n"
+                                      % (c["group"], c["name"], self.origin(), source_id, c["id"]) for c in channels)
+        self.send(200, text.encode(), "audio/x-mpegurl; charset=utf-8")
 
-    def live_line(self, source, line_id):
-        if not any(c["source"] == source and digest(c["name"]) == line_id for c in self.server.state.data["live"]["channels"]):
-            raise Refused(404, "line_not_found", "直播线路不存在。")
-        self.server.media_ready.wait()
-        with open(os.path.join(self.server.media, "video.m3u8"), encoding="utf-8") as playlist:
-            text = re.sub(r"^(video\d+\.ts)$", lambda m: self.origin() + "/media/" + m.group(1), playlist.read(), flags=re.M)
-        self.send(200, text.encode(), "application/vnd.apple.mpegurl")
+    # ---- CCTV guide and live (RENLABEX_CCTV_URL) ----
+
+    def cctv_guide(self):
+        """A day's guide computed from the channel and date: hourly programmes."""
+        channel, day = self.query.get("c", ""), self.query.get("d", "")
+        start = int(time.mktime(time.strptime(day, "%Y%m%d")))
+        titles = ("新闻直播间", "纪录片", "电视剧", "综艺晚会", "天气预报", "体育新闻")
+        rows = [{"title": "%s %s" % (channel.upper(), titles[(hour + len(channel)) % len(titles)]), "startTime": start + hour * 3600,
+                 "endTime": start + hour * 3600 + 3600} for hour in range(24)]
+        self.reply(200, {"data": {channel: {"list": rows}}})
+
+    def cctv_live(self):
+        channel = self.query.get("channel", "")
+        match = re.fullmatch(r"pa://cctv_p2p_hd([a-z0-9]+)", channel)
+        if not match:
+            return self.reply(200, {"ack": "no"})
+        self.reply(200, {"ack": "yes", "hls_url": {"hls1": self.origin() + "/cctv/live/%s.m3u8" % match.group(1)}})
 
     def media(self, name):
         self.server.media_ready.wait()
@@ -449,6 +502,12 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(200, {**self.server.state.data["update"], "downloadUrl": self.origin() + "/haozhui_update/RenlaBex-setup.exe",
                          "packageSize": 0, "packageSha256": "", "serverDate": time.strftime("%Y-%m-%d"),
                          "startupUnavailableTitle": "", "startupUnavailableMessage": ""})
+
+    def beta_update(self):
+        """No beta build is published on the stand-in."""
+        update = self.server.state.data["update"]
+        self.ok(channel="beta", platform="desktop", available=False, versionName=update["versionName"], versionCode=update["versionCode"],
+                buildId="", fileName="", packageSize=0, packageSha256="", changelog=[])
 
     def subtitle_model(self, name):
         folder = os.path.join(self.server.cache, "ocr")
@@ -1073,7 +1132,7 @@ class VBusRefused(Exception):
 
 
 # Routes that touch no state run outside the lock (they may wait for media or model files).
-for action in (Handler.clock_file, Handler.music_recognize, Handler.live_line, Handler.media, Handler.update_info, Handler.subtitle_model, Handler.live_config, Handler.live_playlist):
+for action in (Handler.clock_file, Handler.music_recognize, Handler.hls, Handler.live_media, Handler.cctv_guide, Handler.cctv_live, Handler.media, Handler.update_info, Handler.subtitle_model, Handler.live_config, Handler.live_playlist):
     action.unlocked = True
 
 ROUTES = [
@@ -1087,10 +1146,17 @@ ROUTES = [
     ("GET", r"/api/video/search", Handler.video_search),
     ("GET", r"/api/video/detail|/video/detail", Handler.video_detail),
     ("GET", r"/play/resource\.html", Handler.play_page),
-    ("GET", r"/api/live/line/([A-Za-z0-9_-]{1,64})/([a-f0-9]{64})\.m3u8", Handler.live_line),
+    ("GET", r"/api/live/catalog", Handler.live_catalog),
+    ("GET", r"/api/live/catalog/([A-Za-z0-9_-]{1,64})", Handler.live_catalog),
+    ("POST", r"/api/live/line/([A-Za-z0-9_-]{1,64})/([a-f0-9]{64})\.m3u8", Handler.live_line),
+    ("GET", r"/pririria_live/play/([A-Za-z0-9_-]{1,64})/([a-f0-9]{64})\.m3u8", Handler.live_media),
     ("GET", r"/haozhui_live/([A-Za-z0-9_-]{1,64})\.m3u", Handler.live_playlist),
+    ("GET", r"/haozhui_live/([A-Za-z0-9_-]{1,64})/([A-Za-z0-9_-]{1,64})\.m3u8|/cctv/live/([a-z0-9]+)\.m3u8", Handler.hls),
+    ("GET", r"/epg/getEpgInfoByChannelNew", Handler.cctv_guide),
+    ("GET", r"/api2/live\.do", Handler.cctv_live),
     ("GET", r"/media/([A-Za-z0-9_-]+\.(?:mp4|m3u8|ts|mp3|m4a))", Handler.media),
     ("GET", r"/haozhui_update/desktop_latest\.json", Handler.update_info),
+    ("GET", r"/api/update/beta", Handler.beta_update),
     ("GET", r"/haozhui_update/live_config\.json", Handler.live_config),
     ("GET", r"/haozhui_update/(ocr-[A-Za-z0-9_.-]+\.gz)", Handler.subtitle_model),
     ("POST", r"/api/ai/chat", Handler.ai_chat),
@@ -1189,6 +1255,7 @@ def main():
     server = ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
     server.daemon_threads = True
     server.state, server.admin_token, server.verbose = State(data), options.test_admin_token, options.verbose
+    server.secret = secrets.token_bytes(32)
     server.cache, server.media, server.ocr_lock = options.cache, os.path.join(options.cache, "media"), threading.Lock()
     server.media_ready, server.clock_ready, pitches = threading.Event(), threading.Event(), {}
     threading.Thread(target=make_media, args=(server.media, server.media_ready), daemon=True).start()

@@ -17,6 +17,6 @@ done
 origin=$(sed -n 's/^listening //p' "$log")
 [ -n "$origin" ] || { cat "$log" >&2; exit 1; }
 echo "# stand-in pid $pid, log $log"
-for name in RENLABEX_BUSINESS_URL RENLABEX_VBUS_URL RENLABEX_UPDATES_URL RENLABEX_DOWNLOADS_URL RENLABEX_COMPONENTS_URL; do
+for name in RENLABEX_BUSINESS_URL RENLABEX_VBUS_URL RENLABEX_UPDATES_URL RENLABEX_DOWNLOADS_URL RENLABEX_COMPONENTS_URL RENLABEX_LIVE_URL RENLABEX_CCTV_URL; do
   echo "export $name=$origin"
 done
