@@ -16,6 +16,9 @@ public class BusinessServerDownloadTests
         using var manifest = typeof(SubtitleComponents).Assembly.GetManifestResourceStream("RenlaBex.SubtitleComponents.json")!;
         var components = new SubtitleComponents(root, Path.Combine(root, "legacy"), new StreamReader(manifest).ReadToEnd());
         var progress = new Sink();
+        // Another test of this process may already have loaded the OCR runtime, which in the app
+        // means a restart before a new download: start from a fresh process's state.
+        typeof(SubtitleComponents).GetField("_loadedDirectory", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
         // The pinned https://updates.example/ base reaches the stand-in only through the setting,
         // over TLS that the client verifies against the machine's trusted local CA.
         Environment.SetEnvironmentVariable("RENLABEX_UPDATES_URL", server.Origin);
