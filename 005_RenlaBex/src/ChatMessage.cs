@@ -7,8 +7,15 @@ namespace RenlaBex;
 public sealed record ChatMessage(long Id, long UserId, string Direction, string Content, long CreatedAt, string SenderLabel, string DisplayText)
 {
     public string RowText => string.IsNullOrWhiteSpace(DisplayText)
-        ? $"{(string.IsNullOrWhiteSpace(SenderLabel) ? (Direction.Equals("admin", StringComparison.OrdinalIgnoreCase) ? "管理1" : "我") : SenderLabel.Trim())}:{(Content ?? "").Trim()}"
+        ? $"{SenderText}:{(Content ?? "").Trim()}"
         : DisplayText.Trim();
+
+    public string SenderText => string.IsNullOrWhiteSpace(SenderLabel)
+        ? (Direction.Equals("admin", StringComparison.OrdinalIgnoreCase) ? "管理1" : "我")
+        : SenderLabel.Trim();
+
+    /// <summary>CreatedAt (Unix seconds, as the server sends its times) in local time.</summary>
+    public string SentAtText => DateTimeOffset.FromUnixTimeSeconds(CreatedAt).ToLocalTime().ToString("yyyy-MM-dd HH:mm");
 
     public override string ToString() => RowText;
 }

@@ -145,7 +145,7 @@ namespace RenlaBex
 
     internal static class LiveLineResolver
     {
-        internal static async Task<(T, string)?> ResolveAsync<T>(
+        internal static async Task<(T Line, string PlaybackUrl)?> ResolveAsync<T>(
             T first,
             Func<T, Task<string>> resolve,
             Func<bool> current,

@@ -147,7 +147,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // after the last id the server reported.
             var response = await ExecuteAuthenticatedRequestAsync((current, cancellation) => _apiClient.GetChatMessagesAsync(current, initial ? 0 : lastId, cancellation));
             if (response is null) throw new InvalidOperationException("请重新登录后再查看消息。");
-            foreach (var item in response.Messages)
+            foreach (var item in response.Items)
             {
                 // Skips ids already held, so overlapping pages never produce duplicate rows.
                 if (chatItems.Any(existing => existing.Id == item.Id)) continue;

@@ -96,12 +96,11 @@ public sealed partial class WinFormsMainForm
             // Updates with a lower or equal sequence number arrive late and are ignored.
             if (update.Sequence <= acceptedSequence) { return; }
             acceptedSequence = update.Sequence;
-            _results = update.Results;
-            _lastKeyword = keyword;
-            if (update.Final) { _lastVideoSearchOriginal = update.CollectedLightweightOriginal; }
+            _results = update.Items.ToList();
+            _lastVideoSearchKeyword = keyword;
             if (!presented) { presented = true; ClearVideoResultsForKeyword(keyword, focusRequest); }
-            RefreshList(update.Final);
-            if (!update.Final) { Announce("正在搜索更多结果。"); return; }
+            RefreshVideoSearchResultList(update.Done);
+            if (!update.Done) { Announce("正在搜索更多结果。"); return; }
             Announce(_results.Count == 0 ? "没有搜索到结果。" : "搜索完成，共 " + _results.Count + " 条结果。");
             if (_results.Count == 0) { FocusSearchCompletion(focusRequest, _haozhuiTab, _videoSearchBox); }
         }
@@ -111,15 +110,12 @@ public sealed partial class WinFormsMainForm
             // Accept only the newest final payload even if the merge task finished after a newer search.
             if (!IsCurrentResourceSearch(requestId, cancellation) || outcome.Sequence <= acceptedSequence) { return; }
             acceptedSequence = outcome.Sequence;
-            _results = outcome.Results;
-            _lastKeyword = keyword;
-            _lastVideoSearchOriginal = outcome.CollectedLightweightOriginal;
+            _results = outcome.Items.ToList();
+            _lastVideoSearchKeyword = keyword;
             if (!presented) { presented = true; ClearVideoResultsForKeyword(keyword, focusRequest); }
-            var direct = $"PLND视频{outcome.DirectCount}条，果果视频{outcome.GuoguoCount}条，木之弥视频{outcome.MuzhimiCount}条";
-            var voice = _settings.VoiceData.MusicApi ? $"、音乐{outcome.MusicCount}条" : "";
-            var complete = outcome.Complete ? "" : $"；{outcome.FailedSourceText}";
-            RefreshList(true);
-            Announce(_results.Count == 0 ? "没有搜索到结果。" : "搜索完成，共 " + _results.Count + " 条结果；" + direct + voice + complete + "。");
+            var complete = outcome.Complete ? "" : "；部分来源暂未返回";
+            RefreshVideoSearchResultList(true);
+            Announce(_results.Count == 0 ? "没有搜索到结果。" : "搜索完成，共 " + _results.Count + " 条结果" + complete + "。");
             if (_results.Count == 0) { FocusSearchCompletion(focusRequest, _haozhuiTab, _videoSearchBox); }
         }
         catch (Exception)

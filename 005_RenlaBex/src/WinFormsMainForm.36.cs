@@ -367,6 +367,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         if (!dialogClosed && !IsDisposed) BeginInvoke(Show);
     }
 
+    // Repeat: a radio-only search presented through tab methods nothing has, called by nothing; built: .16 SearchHaokanFromInlineBoxAsync.
+#if NEVER_DEFINED_REPEAT
     private async Task HandleHaokanSearchAsync(string keyword)
     {
         keyword = keyword.Trim();
@@ -390,4 +392,5 @@ public sealed partial class WinFormsMainForm : ThemedForm
         Announce(channels.Length == 0 ? "没有搜索到" + keyword + "的内容。" : "已搜索到" + channels.Length + "个" + keyword + "相关结果。");
         if (channels.Length > 0) _haokanTab.FocusSearchResults(0);
     }
+#endif
 }

@@ -120,7 +120,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         SetStatus(message);
     }
 
-    private async Task<bool> TryPlayHaozhuiClockAsync(
+    private async Task<bool> RequestHaozhuiClockAsync(
         ClockTrigger trigger, DateTimeOffset at)
     {
         if (_appClosing || IsDisposed || Disposing) return false;
@@ -185,8 +185,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 _settings = startedSettings;
             }
             volumeLease = new HaozhuiClockVolumeLease(
-                () => _settings.BackgroundMusicVolume,
-                value => ApplyMusicVolume(value, false));
+                () => _volume,
+                value => SetPlaybackVolume(value, false));
             if (requestCts.IsCancellationRequested) return false;
             _haozhuiClockVolumeLease = volumeLease;
             Announce(trigger == ClockTrigger.Automatic

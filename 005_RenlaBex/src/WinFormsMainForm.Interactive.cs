@@ -136,14 +136,15 @@ public sealed partial class WinFormsMainForm : ThemedForm {
     }
     /// <summary>
     /// By default, replacing the list cancels any pending line load for the old items. The caller
-    /// can pass preserveLineRequest to keep it running.
+    /// can pass preserveLineRequest to keep it running, and focusList to move focus to the list.
     /// </summary>
-    private void SetHaokanItems(IEnumerable<HaokanListItem> items, bool preserveLineRequest = false) {
+    private void SetHaokanItems(IEnumerable<HaokanListItem> items, bool preserveLineRequest = false, bool focusList = false) {
         if (!preserveLineRequest) CancelHaokanLineLoad();
         _haokanItems = items.ToList();
         // The items are copied into a list first, so later changes to the caller's sequence do not
         // affect the viewport.
         _tvViewport.Replace(_haokanList, HaokanFocusContext(), _haokanItems.Cast<object>(), 0, HaokanFocusKey, true);
+        if (focusList) _haokanList.Focus();
     }
     private void RefreshMineList(bool accountRefreshing = false) {
         _mineViewport.Replace(_mineList, "mine", [ accountRefreshing ? MineAccountRefreshingRowText() : MineAccountRowText(), "消息", "我看的", "我听的", "我的歌单", "我的收藏", "下载管理", "设置", "软件帮助", "关于" ], _lastMineIndex, anchoredCursor: true);
@@ -243,6 +244,8 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         ThemedMessageBox.Show(ActiveForm ?? this, error.Message, "登录受限", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     });
+    // Repeat: the clock settings dialog again, written against settings snapshot, store and chime policy types nothing has; built: .Clock ShowHaozhuiClockChimeSettings over .devsettings-format ClockSettingsScope.
+#if NEVER_DEFINED_REPEAT
     private void ShowHaozhuiClockChimeSettings() {
         using var dialog = new CommandKeyForm{Text = "好追时钟", Width = 560, Height = 520, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false};
         // The owner and login generation are captured so the handlers can detect an account switch
@@ -393,6 +396,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         dialog.Shown += (_, _) => { if (ClockSettingsStillCurrent()) { announceNow.Focus(); Announce(status.Text); _ = ManualHaozhuiClockAnnouncementSequenceAsync(this); } else dialog.Close(); };
         dialog.ShowDialog(this);
     }
+#endif
     private void ReconcileHaozhuiClockSchedule(bool allowCatchUp) {
         var now = DateTimeOffset.Now;
         // Start of the current hour in local time, keeping its offset.

@@ -10,15 +10,15 @@ public sealed partial class WinFormsMainForm
         // The play-all entry is offered only for TV channels that have at least one line.
         if (!channel.IsRadio && channel.Lines.Count > 0)
         {
-            yield return new HaokanListItem("播放", autoPlay: true);
+            yield return new HaokanListItem("播放", IsAutoPlayEntry: true);
         }
         for (int i = 0; i < channel.Lines.Count; i++)
         {
-            yield return new HaokanListItem("线路" + (i + 1), line: channel.Lines[i]);
+            yield return new HaokanListItem("线路" + (i + 1), Line: channel.Lines[i]);
         }
         if (!channel.IsRadio && TvReplayHelper.ReplayChannelId(channel.LiveChannelId, channel.Name).Length > 0)
         {
-            yield return new HaokanListItem("剧目回看", channel: channel, replay: true);
+            yield return new HaokanListItem("剧目回看", Channel: channel, IsReplayEntry: true);
         }
         if (channel.Lines.Count == 0)
         {
@@ -231,7 +231,7 @@ public sealed partial class WinFormsMainForm
         _currentLiveChannel = null;
         _haokanHeading.Text = "地方台";
         SetHaokanItems(_liveCatalog.LocalAreas.Select(area =>
-            new HaokanListItem(area.DisplayText, area: area)), focusList: false);
+            new HaokanListItem(area.DisplayText, LocalArea: area)), focusList: false);
     }
 
     private void ShowHaokanChannels(LiveCategory category)
@@ -247,7 +247,7 @@ public sealed partial class WinFormsMainForm
         _currentLiveChannel = null;
         _haokanHeading.Text = category.Name;
         SetHaokanItems(category.Channels.Select(channel =>
-            new HaokanListItem(channel.DisplayText, channel: channel)), focusList: false);
+            new HaokanListItem(channel.DisplayText, Channel: channel)), focusList: false);
     }
 
     private void ShowHaokanAreaChannels(LiveLocalArea area)
@@ -257,7 +257,7 @@ public sealed partial class WinFormsMainForm
         _currentLiveChannel = null;
         _haokanHeading.Text = area.Name;
         SetHaokanItems(area.Channels.Select(channel =>
-            new HaokanListItem(channel.DisplayText, channel: channel)), focusList: false);
+            new HaokanListItem(channel.DisplayText, Channel: channel)), focusList: false);
     }
 
     private void ShowRadioCategories()
@@ -272,7 +272,7 @@ public sealed partial class WinFormsMainForm
             int count = RadioStationCatalog.CountForCategory(category);
             return new HaokanListItem(
                 category + Environment.NewLine + count + " 个电台",
-                radioCategory: category);
+                RadioCategory: category);
         }), focusList: false);
     }
 
@@ -320,7 +320,7 @@ public sealed partial class WinFormsMainForm
             _haokanMode = HaokanBrowseMode.Channels;
             _haokanHeading.Text = categoryName;
             SetHaokanItems(loaded.Channels.Select(channel =>
-                new HaokanListItem(channel.DisplayText, channel: channel)), focusList: false);
+                new HaokanListItem(channel.DisplayText, Channel: channel)), focusList: false);
         }
         catch (Exception)
         {
@@ -345,7 +345,7 @@ public sealed partial class WinFormsMainForm
         var loadingItems = new List<HaokanListItem>();
         if (hasReplay)
         {
-            loadingItems.Add(new HaokanListItem("剧目回看", channel: channel, replay: true));
+            loadingItems.Add(new HaokanListItem("剧目回看", Channel: channel, IsReplayEntry: true));
         }
         loadingItems.Add(new HaokanListItem("正在获取 " + channel.Name + " 直播线路"));
         SetHaokanItems(loadingItems, focusList: false);
@@ -354,6 +354,7 @@ public sealed partial class WinFormsMainForm
         using var request = new CancellationTokenSource();
         _haokanLineLoadCts = request;
         int loginGeneration = Volatile.Read(ref _accountLoginGeneration);
+        _haokanLineLoadLoginGeneration = loginGeneration;
         try
         {
             IReadOnlyList<LiveLine> lines = channel.IsRadio
@@ -400,7 +401,7 @@ public sealed partial class WinFormsMainForm
             var fallback = hasReplay
                 ? new[]
                 {
-                    new HaokanListItem("剧目回看", channel: channel, replay: true),
+                    new HaokanListItem("剧目回看", Channel: channel, IsReplayEntry: true),
                     new HaokanListItem(channel.Name + " 暂时没有可用直播线路。")
                 }
                 : new[] { new HaokanListItem(channel.Name + " 暂时没有可用直播线路。") };
@@ -424,7 +425,7 @@ public sealed partial class WinFormsMainForm
         _currentReplayPrograms = new List<TvReplayProgram>();
         _haokanHeading.Text = "剧目回看";
         SetHaokanItems(_currentReplayDates.Select(date =>
-            new HaokanListItem(TvReplayHelper.ReplayDateLabel(date), replayDate: date)), focusList: false);
+            new HaokanListItem(TvReplayHelper.ReplayDateLabel(date), ReplayDate: date)), focusList: false);
     }
 
     private async Task ShowReplayProgramsAsync(LiveChannel channel, DateTime date)
@@ -454,7 +455,7 @@ public sealed partial class WinFormsMainForm
             _currentReplayPrograms = programs.ToList();
             var items = _currentReplayPrograms.Count == 0
                 ? new[] { new HaokanListItem("暂无可播放回看节目") }
-                : _currentReplayPrograms.Select(program => new HaokanListItem(program.DisplayText, replayProgram: program));
+                : _currentReplayPrograms.Select(program => new HaokanListItem(program.DisplayText, ReplayProgram: program));
             SetHaokanItems(items, focusList: false);
             if (_currentReplayPrograms.Count == 0)
             {
@@ -634,7 +635,7 @@ public sealed partial class WinFormsMainForm
         string network = OnlineTvClient.QualityNetwork();
         int accountGeneration = Volatile.Read(ref _accountLoginGeneration);
         string qualityKey = "";
-        LivePlaybackAttempt? qualityAttempt = null;
+        LiveLineQuality.Attempt? qualityAttempt = null;
         // Set only after the previous state was reset above; cleared in finally only while this
         // request is still current, so a newer request's pending flag is not cleared by an older
         // one finishing.
@@ -643,31 +644,29 @@ public sealed partial class WinFormsMainForm
         {
             using (MediaUsage.Use(await MediaUsage.BeginAsync(_apiClient, _userSession, "play", "haokan", "live://" + expectedChannel.Name)))
             {
+                var scope = new PlaybackResolveScope
+                {
+                    form = this, resolveGeneration = resolveGeneration, accountGeneration = accountGeneration, control = control,
+                    expectedChannel = expectedChannel, owner = owner, network = network
+                };
                 var resolved = await LiveLineResolver.ResolveAsync(
                     line,
                     async candidate =>
                     {
-                        var resolution = await _onlineTvClient.ResolveLivePlaybackAsync(candidate);
+                        var resolution = await scope.ResolveAsync(candidate);
                         // Written from inside the resolver callback, so after resolution these
                         // hold the values from the last candidate resolved, not necessarily the
                         // first one tried.
-                        qualityKey = resolution.RecommendationKey;
-                        qualityAttempt = resolution.Attempt;
-                        return resolution.PlaybackUrl;
+                        qualityKey = scope.qualityKey;
+                        qualityAttempt = scope.attempt;
+                        return resolution;
                     },
-                    () => IsCurrentPlaybackRequest(resolveGeneration)
-                          && control == _playbackControlVersion
-                          && ReferenceEquals(expectedChannel, _currentLiveChannel),
+                    scope.IsCurrent,
                     error => error is OperationCanceledException
                              || (error is HaoZhuiApiClient.ApiException apiError
                                  && (apiError.Code == 401 || apiError.Code == 403 || apiError.IsAccountRestriction)),
-                    (failed, error) => _onlineTvClient.RecordLivePlaybackFailure(failed, error),
-                    candidate => _preferredLiveQualityByLineSignature.IsRecommendation(
-                        _userSession?.Username ?? "",
-                        OnlineTvClient.QualityNetwork(),
-                        candidate.LiveQualitySignature)
-                        ? candidate
-                        : null);
+                    scope.MarkFailed,
+                    scope.NextLine);
                 // Ownership is rechecked after resolving: a newer playback request, a
                 // control-version change or a different current channel means this result belongs
                 // to an abandoned selection and must not start playback or announce anything.

@@ -54,8 +54,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
-    // Repeat: closures of live line resolve, replay request, clock chime settings and playback, and the user centre; built: .Live StartLivePlaybackLineAsync, .Interactive PlayReplayProgramAsync, ShowHaozhuiClockChimeSettings, PlayHaozhuiClockQueueAsync and ShowUserCenterDialogAsync.
-#if NEVER_DEFINED_REPEAT
+    // The live line resolve of .Live StartLivePlaybackLineAsync (its copy there called members nothing declares).
     private sealed class PlaybackResolveScope
     {
         public WinFormsMainForm form;
@@ -88,8 +87,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             attempt = new LiveLineQuality.Attempt(Environment.TickCount64);
             // For lines on this API host an empty quality key means the line is no longer in the
             // live config, so it fails before any network call.
-            if (candidate.Url.StartsWith("https://203.0.113.10/tv_api/public/index.php/api/live/line/", StringComparison.Ordinal)
-                && qualityKey.Length == 0)
+            if (HaoZhuiApiClient.TryLiveCatalogReference(candidate.Url, out _) && qualityKey.Length == 0)
                 throw new InvalidOperationException("当前线路已从直播配置移除");
 
             using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(12));
@@ -129,6 +127,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
+    // Repeat: closure of the replay request; built: .Interactive PlayReplayProgramAsync.
+#if NEVER_DEFINED_REPEAT
     private sealed class ReplayRequestScope
     {
         public WinFormsMainForm form;
@@ -161,6 +161,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 && PlaybackAccess.Permits(form._userSession);
         }
     }
+
+#endif
 
     private sealed class ClockSettingsScope
     {
@@ -203,24 +205,24 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             if (!IsCurrent()) return;
             shortcut.Text = "立即报时快捷键："
-                + ShortcutDisplay(form.ShortcutKeysFor(ShortcutPriririaClock))
-                + (form.IsGlobalShortcutRegistered(ShortcutPriririaClock)
+                + ShortcutDisplay(form.ShortcutKeysFor(ShortcutHaozhuiClock))
+                + (form.IsGlobalShortcutRegistered(ShortcutHaozhuiClock)
                     ? "（后台可用）"
-                    : form.ShortcutIsGlobal(ShortcutPriririaClock)
+                    : form.ShortcutIsGlobal(ShortcutHaozhuiClock)
                         ? "（全局注册失败，请更换快捷键）"
                         : "（仅窗口内，可在设置中启用全局）");
             shortcut.AccessibleName = shortcut.Text;
             // The next hour is shown only when an automatic scheme is on and a time has been
             // scheduled.
-            string next = form._settings.ClockAutomaticScheme != 0 && form._priririaClockNextHour != default
-                ? TimeZoneInfo.ConvertTime(form._priririaClockNextHour, TimeZoneInfo.Local).ToString("yyyy-MM-dd HH:mm")
+            string next = form._settings.ClockAutomaticScheme != 0 && form._haozhuiClockNextHour != default
+                ? TimeZoneInfo.ConvertTime(form._haozhuiClockNextHour, TimeZoneInfo.Local).ToString("yyyy-MM-dd HH:mm")
                 : "未安排";
             // The index is clamped to 0–2 so that no selection (-1) still shows the first scheme.
             status.Text = "方案：" + scheme.Items[Math.Clamp(scheme.SelectedIndex, 0, 2)]?.ToString()
                 + Environment.NewLine + "时间段：" + start.SelectedIndex.ToString() + "点到" + end.SelectedIndex.ToString() + "点"
                 + Environment.NewLine + "下次报时：" + next
                 + Environment.NewLine + "素材准备：" + (HaozhuiClockMaterialRepository.IsComplete() ? "116项已校验" : "未完成")
-                + Environment.NewLine + "最近结果：" + form._priririaClockRecentResult
+                + Environment.NewLine + "最近结果：" + form._haozhuiClockRecentResult
                 + Environment.NewLine + "后台运行：Esc逐级返回主导航，再按Esc最小化。可用Alt+Tab、任务栏或通知栏好追图标返回；退出软件后停止报时。"
                 + (string.IsNullOrWhiteSpace(extra) ? "" : Environment.NewLine + extra);
         }
@@ -321,7 +323,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
         internal async void OnAnnounceNowClick(object? sender, EventArgs e)
         {
-            await form.RequestPriririaClockAsync(ClockTrigger.Shortcut, DateTimeOffset.Now);
+            await form.RequestHaozhuiClockAsync(ClockTrigger.Shortcut, DateTimeOffset.Now);
         }
 
         internal async void OnPreviewClick(object? sender, EventArgs e)
@@ -337,7 +339,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             };
             try
             {
-                await form.RequestPriririaClockAsync(ClockTrigger.Preview, DateTimeOffset.Now);
+                await form.RequestHaozhuiClockAsync(ClockTrigger.Preview, DateTimeOffset.Now);
             }
             finally
             {
@@ -382,6 +384,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
+    // Repeat: closures of the clock playback and the user centre; built: .40 RequestHaozhuiClockAsync (its volume lease) and .Interactive ShowUserCenterDialogAsync.
+#if NEVER_DEFINED_REPEAT
     private sealed class ClockPlaybackScope
     {
         public WinFormsMainForm form;
@@ -465,6 +469,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
     private bool CurrentChannelStillMatches(LiveChannel channel) =>
         _haokanLineLoadCts != null && ReferenceEquals(_currentLiveChannel, channel) && HaokanLineLoad(channel).IsCurrentLineLoad();
 
+    /// <summary>The login generation the running line load began under (set beside _haokanLineLoadCts).</summary>
+    private int _haokanLineLoadLoginGeneration;
+
     private ql HaokanLineLoad(LiveChannel channel) =>
-        new() { ggv = this, request = _haokanLineLoadCts, loginGeneration = Volatile.Read(ref _accountLoginGeneration), channel = channel };
+        new() { ggv = this, request = _haokanLineLoadCts, loginGeneration = _haokanLineLoadLoginGeneration, channel = channel };
 }
