@@ -70,14 +70,6 @@ public sealed partial class WinFormsMainForm
         await ExecuteAuthenticatedRequestAsync((session, cancellation) => _apiClient.PostObjectAsync(session, path, body, cancellation))
         ?? throw new IOException("请先登录后再同步。");
 
-    /// <summary>A reply field as text: a non-empty string or a number as sent, anything else as fallback.</summary>
-    private static string Js(JsonElement value, string fallback) => value.ValueKind switch
-    {
-        JsonValueKind.String when value.GetString() is { Length: > 0 } text => text,
-        JsonValueKind.Number => value.GetRawText(),
-        _ => fallback
-    };
-
     /// <summary>
     /// A custom timer sound travels under its SHA-256 (lowercase hex): uploaded once from the device
     /// that chose it, downloaded by a device that lacks it as timer-sound-{hash}.wav, the name the
