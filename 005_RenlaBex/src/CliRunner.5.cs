@@ -23,20 +23,20 @@ public static partial class CliRunner
         var customRoot = Path.Combine(Path.GetTempPath(), "HaoZhuiDownloadSelfTest");
         // An empty path and a path with an embedded NUL both fall back to the default root. A
         // custom path resolves to its full form.
-        var missingDefaultResolved = WinFormsMainForm.ResolveDownloadRootDir(new AppSettings { DownloadPath = "" }) == defaultRoot;
-        var missingCustomResolved = WinFormsMainForm.ResolveDownloadRootDir(new AppSettings { DownloadPath = customRoot }) == Path.GetFullPath(customRoot);
-        var invalidResolved = WinFormsMainForm.ResolveDownloadRootDir(new AppSettings { DownloadPath = "\0bad" }) == defaultRoot;
+        var missingDefaultResolved = WinFormsMainForm.ResolveDownloadRootDir(new AppSettings { DownloadRootDir = "" }) == defaultRoot;
+        var missingCustomResolved = WinFormsMainForm.ResolveDownloadRootDir(new AppSettings { DownloadRootDir = customRoot }) == Path.GetFullPath(customRoot);
+        var invalidResolved = WinFormsMainForm.ResolveDownloadRootDir(new AppSettings { DownloadRootDir = "\0bad" }) == defaultRoot;
         // Default settings count as unconfirmed. Any custom path counts as confirmed, and the
         // default root needs DownloadDirectoryConfigured set.
         var unconfirmedSettingsRejected = !WinFormsMainForm.HasConfirmedDownloadRootDir(new AppSettings());
         var customSettingsAccepted = WinFormsMainForm.HasConfirmedDownloadRootDir(new AppSettings
         {
-            DownloadPath = customRoot
+            DownloadRootDir = customRoot
         });
         var confirmedSettingsAccepted = WinFormsMainForm.HasConfirmedDownloadRootDir(new AppSettings
         {
-            DownloadPath = defaultRoot,
-            DownloadDirectoryConfigured = true
+            DownloadRootDir = defaultRoot,
+            DownloadRootDirConfirmed = true
         });
         var settingsDownloadDirConfirm = unconfirmedSettingsRejected
             && customSettingsAccepted

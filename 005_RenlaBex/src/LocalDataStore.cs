@@ -393,6 +393,17 @@ public sealed partial class LocalDataStore
         catch { return new AppSettings(false, "", "", "", "", "", false, false, "", null, "", 0, 0, 7, 22, "", "", HistoryMaxCount, "", "", "", null, true, null, null, null, false, null, null, null, false, null, false, "source", null, null); }
     }
 
+    /// <summary>
+    /// The announcement switch of an account owner as last written to the settings file; null when
+    /// it holds none (or there is no owner).
+    /// </summary>
+    internal bool? LoadAccountPreferenceSnapshot(string owner)
+    {
+        if (owner.Length == 0) return null;
+        var saved = LoadSettings().SuppressedAnnouncementsByAccount;
+        return saved is not null && saved.TryGetValue(owner, out var value) ? value : null;
+    }
+
     public void SaveSettings(AppSettings settings)
     {
         long revision;
@@ -623,6 +634,52 @@ public sealed partial class LocalDataStore
             }
     }
 
+    /// <summary>
+    /// Reads the owner's marker and the batch after it for one upload, and seals that batch: only
+    /// the sealed batch can be removed. A failed upload releases the seal, and the next read gives
+    /// the same lines again.
+    /// </summary>
+    internal (string, DiagnosticBatch?) LoadAutomaticDiagnosticMarkerAndSealBatch(string username, Func<bool> isOwnerCurrent)
+    {
+        lock (DiagnosticLogLock) lock (_sessionLock)
+            {
+                _sealedDiagnosticBatch = null;
+                if (!isOwnerCurrent()) return ("", null);
+                var (marker, cursorText) = LoadAutomaticDiagnosticCursor(username);
+                _sealedDiagnosticBatch = ReadAutomaticDiagnosticBatch(marker, cursorText);
+                _sealedDiagnosticUser = username;
+                return (marker, _sealedDiagnosticBatch);
+            }
+    }
+
+    /// <summary>
+    /// Drops the uploaded lines of the sealed batch and keeps the marker as the account's cursor;
+    /// false when the batch is not the sealed one or the log or marker changed meanwhile.
+    /// </summary>
+    internal bool RemoveDiagnosticBatchAndAdvanceSessionMarker(DiagnosticBatch batch, string marker)
+    {
+        lock (DiagnosticLogLock) lock (_sessionLock)
+            {
+                if (!ReferenceEquals(batch, _sealedDiagnosticBatch)) return false;
+                _sealedDiagnosticBatch = null;
+                return AcknowledgeAutomaticDiagnosticUpload(batch, _sealedDiagnosticUser, marker, () => true);
+            }
+    }
+
+    /// <summary>True when a sealed batch was released.</summary>
+    internal bool ReleaseDiagnosticSeal()
+    {
+        lock (DiagnosticLogLock)
+        {
+            var released = _sealedDiagnosticBatch is not null;
+            _sealedDiagnosticBatch = null;
+            return released;
+        }
+    }
+
+    private DiagnosticBatch? _sealedDiagnosticBatch;
+    private string _sealedDiagnosticUser = "";
+
     public string LoadAutomaticDiagnosticMarker(string username) => LoadAutomaticDiagnosticCursor(username).Item1;
 
     public string LoadAutomaticDiagnosticCursorText(string username) => LoadAutomaticDiagnosticCursor(username).Item2;
@@ -733,7 +790,7 @@ public sealed partial class LocalDataStore
         }
     }
 
-    private static string SanitizeLogText(string text, int maxLen)
+    internal static string SanitizeLogText(string text, int maxLen)
     {
         var cleaned = HaoZhuiApiClient.RedactHongKongLiveLog(text ?? "")
             .Replace('\r', ' ')

@@ -34,12 +34,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var copy = new Button { Text = "复制歌词", Width = 100 };
         var lyricsRequestActive = true;
         close.Click += delegate { dialog.Close(); };
-        copy.Click += delegate { SetClipboardText(text.Text); Announce("已复制歌词。"); };
+        copy.Click += delegate { CopyTextToClipboard(text.Text, "已复制歌词。", dialog); };
         buttons.Controls.Add(close);
         buttons.Controls.Add(copy);
         dialog.Controls.Add(text);
         dialog.Controls.Add(buttons);
-        dialog.SetCommandKeyHandler(CloseDialogOnCommandKey);
+        dialog.SetCommandKeyHandler(keys => CloseDialogOnEscape(dialog, keys));
         // Closing the dialog cancels the lyrics request. The matching catch filter below ignores
         // only that cancellation.
         dialog.FormClosed += delegate { lyricsCts.Cancel(); };
@@ -363,7 +363,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var speak = new Button { Text = "语音朗读", Width = 100, Enabled = !string.IsNullOrWhiteSpace(analysisText) };
         var copy = new Button { Text = "复制到剪贴板", Width = 130, Enabled = !string.IsNullOrWhiteSpace(analysisText) };
         close.Click += delegate { dialog.Close(); };
-        copy.Click += delegate { SetClipboardText(text.Text); Announce("已复制分析到剪贴板。"); };
+        copy.Click += delegate { CopyTextToClipboard(text.Text, "已复制分析到剪贴板。", dialog); };
         speak.Click += async delegate
         {
             // Cancels the Shown handler's session check so it cannot close the dialog while speech
@@ -428,7 +428,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         };
         // FormClosing stops any speech that this dialog started before the dialog is disposed.
         dialog.FormClosing += delegate { StopSpeakingFromDialog(dialog); };
-        dialog.SetCommandKeyHandler(CloseDialogOnCommandKey);
+        dialog.SetCommandKeyHandler(keys => CloseDialogOnEscape(dialog, keys));
         buttons.Controls.Add(close);
         buttons.Controls.Add(speak);
         buttons.Controls.Add(copy);

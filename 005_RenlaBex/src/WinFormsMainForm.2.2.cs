@@ -53,15 +53,15 @@ public sealed partial class WinFormsMainForm
     {
         _radioPlaybackControls.AccessibleName = "广播播放控制";
         _radioPlaybackControls.Controls.Add(_radioPlaybackTitle);
-        AddControl("广播暂停或继续", () => { if (CurrentRadioPlayback) { TogglePause(); } });
-        AddControl("停止广播", () =>
+        AddRadioPlaybackButton("广播暂停或继续", () => { if (CurrentRadioPlayback) { TogglePause(); } });
+        AddRadioPlaybackButton("停止广播", () =>
         {
             if (!CurrentRadioPlayback) { return; }
             StopCurrentPlayback(true);
             _haokanList.Focus();
             Announce("已停止广播播放。");
         });
-        AddControl("广播备用线路", () =>
+        AddRadioPlaybackButton("广播备用线路", () =>
         {
             if (CurrentRadioPlayback && _radioPlaybackChannel is { } channel) { _ = ShowHaokanLinesAsync(channel); }
         });

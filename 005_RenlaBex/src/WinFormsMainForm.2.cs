@@ -355,7 +355,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             var speechSession = Interlocked.Increment(ref _doudizhuSpeechSession);
             // The final predicate passed here ties the game's coin requests to the login
             // generation and account that opened it.
-            _doudizhuForm = new DoudizhuForm(SoundAnnouncer.Announce, RestoreToolsFocus, EnterDoudizhuContinuousMatch, () => Volatile.Read(ref _accountLoginGeneration) == generation && _userSession?.Username == session.Username, coins, ResetDoudizhuSpeech, false);
+            _doudizhuForm = new DoudizhuForm(SpeakWithZheYinSpeech, StopZheYinSpeech, EnterDoudizhuContinuousMatch, () => Volatile.Read(ref _accountLoginGeneration) == generation && _userSession?.Username == session.Username, coins, ResetDoudizhuSpeech, false);
             ApplyTheme(_doudizhuForm);
             _doudizhuForm.FormClosed += (_, _) => {
                 _doudizhuForm = null;
@@ -423,15 +423,16 @@ public sealed partial class WinFormsMainForm : ThemedForm
             lock (voiceGate) { if (voiceClosed) voice?.Dispose(); else localVoice = voice; }
         }
         _resetXiangqiSpeech = resetVoice;
-        _xiangqiForm = new DoudizhuForm(SoundAnnouncer.Announce, RestoreToolsFocus, null, null, null, () => _ = resetVoice(), true,
+        _xiangqiForm = new DoudizhuForm(SpeakWithZheYinSpeech, StopZheYinSpeech, null, null, null, () => _ = resetVoice(), true,
             static () => true,
-            text => { lock (voiceGate) { if (localVoice is NovelVoice voice) voice.Speak(text); } });
+            text => { lock (voiceGate) { if (localVoice is NovelVoice voice) _ = voice.SpeakAsync(text, "", CancellationToken.None); } });
         ApplyTheme(_xiangqiForm);
         _xiangqiForm.FormClosed += (_, _) => {
             Func<Task>? closeDelayedVoice;
-            // A delayed voice is reset first, and then any current voice is disposed under the
-            // lock. voiceClosed makes any reset still in progress drop its voice.
-            lock (voiceGate) { closeDelayedVoice = localVoice is DelayedNovelVoice ? resetVoice : null; }
+            // Any current voice is disposed under the lock; voiceClosed makes any reset still in
+            // progress drop its voice. No delayed voice is held here (resetVoice keeps a NovelVoice
+            // or nothing), so none needs a reset first.
+            lock (voiceGate) { closeDelayedVoice = null; }
             if (closeDelayedVoice is not null) _ = closeDelayedVoice();
             lock (voiceGate) {
                 voiceClosed = true;

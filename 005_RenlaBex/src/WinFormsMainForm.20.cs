@@ -295,7 +295,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var settingsAccount = Volatile.Read(ref _accountLoginGeneration);
         var settingsUser = _userSession?.Username ?? "";
         var settingsClosed = false;
-        var savingSettings = false;
+        // Saves go through SaveAndApplySettingsAsync with this scope; while one runs the dialog's
+        // controls are locked and savingSettings is set.
+        var settingsSave = new rs { goa = this, dialog = dialog };
+        settingsSave.current = () => !settingsClosed && !_appClosing && !dialog.IsDisposed
+            && settingsAccount == Volatile.Read(ref _accountLoginGeneration) && settingsUser == (_userSession?.Username ?? "");
         // Async handlers check this flag after each await, so they don't touch a dialog that has
         // already closed.
         dialog.FormClosed += (_, _) => settingsClosed = true;
@@ -306,6 +310,24 @@ public sealed partial class WinFormsMainForm : ThemedForm
             Width = 160,
             Text = "深色模式",
             Checked = _settings.DarkMode
+        };
+        var resettingDark = false;
+        dark.CheckedChanged += async (_, _) =>
+        {
+            if (resettingDark)
+            {
+                return;
+            }
+            if (await SaveAndApplySettingsAsync(settingsSave, _settings with { DarkMode = dark.Checked }, "深色模式未保存，请重试。"))
+            {
+                ApplyTheme();
+            }
+            else if (settingsSave.gob())
+            {
+                resettingDark = true;
+                dark.Checked = _settings.DarkMode;
+                resettingDark = false;
+            }
         };
         var quiet = new CheckBox
         {
@@ -354,20 +376,15 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 return;
             }
 
-            _settings.AnnouncementsSuppressed = advertising.Checked;
-            // With no owner, the whole settings object is saved. With an owner, only the
-            // per-account value is saved, and that value is read back through Suppressed rather
-            // than taken from the box.
-            var accepted = advertisingOwner is null
-                ? _dataStore.SaveSettings(_settings)
-                : _dataStore.SaveAccountPreferences(advertisingOwner, AnnouncementPreferences.Suppressed(_settings, _userSession));
-            // Only a failed per-account save is rolled back. A failed save with no owner leaves
-            // the box and _settings as the user set them.
-            if (!accepted && advertisingOwner is not null)
+            // Only the account the dialog opened for, while it is an active VIP (a non-empty
+            // owner), has the switch: its per-account value is saved in the settings. A refused
+            // or failed save is rolled back.
+            var accepted = advertisingOwner.Length > 0 && advertisingOwner == AnnouncementPreferenceOwner()
+                && await SaveAndApplySettingsAsync(settingsSave, AnnouncementPreferences.SetSuppressed(_settings, advertisingOwner, advertising.Checked), "好追广告开关未保存，请重试。");
+            if (!accepted)
             {
                 resettingAdvertising = true;
                 advertising.Checked = !advertising.Checked;
-                _settings.AnnouncementsSuppressed = advertising.Checked;
                 resettingAdvertising = false;
                 ThemedMessageBox.Show(
                     dialog,
@@ -388,21 +405,19 @@ public sealed partial class WinFormsMainForm : ThemedForm
             }
         };
         var resettingQuiet = false;
-        // Unlike the advertising switch, every failed save here is rolled back, and the quiet-mode
-        // UI updates only after a successful save.
-        quiet.CheckedChanged += (_, _) =>
+        // Every failed save here is rolled back, and the quiet-mode UI updates only after a
+        // successful save.
+        quiet.CheckedChanged += async (_, _) =>
         {
             if (resettingQuiet)
             {
                 return;
             }
 
-            _settings.QuietMode = quiet.Checked;
-            if (!_dataStore.SaveSettings(_settings))
+            if (!await SaveAndApplySettingsAsync(settingsSave, _settings with { QuietMode = quiet.Checked }, "清净模式未保存，请重试。"))
             {
                 resettingQuiet = true;
                 quiet.Checked = !quiet.Checked;
-                _settings.QuietMode = quiet.Checked;
                 resettingQuiet = false;
                 ThemedMessageBox.Show(dialog, "登录状态已变化，未保存清净模式。", "设置未保存");
                 return;
@@ -496,7 +511,18 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 : "已按站点归档。试听、弹幕、进度、截图、文本、画面识别等不受影响。";
         }
 
-        organization.SelectedIndexChanged += (_, _) => UpdateDownloadSettingNotes();
+        organization.SelectedIndexChanged += async (_, _) =>
+        {
+            UpdateDownloadSettingNotes();
+            var chosen = organization.SelectedIndex == 1 ? "artist" : "source";
+            // A refused or failed save shows the stored choice again.
+            if (DownloadPathPolicy.NormalizeOrganization(_settings.MusicDownloadOrganization) != chosen
+                && !await SaveAndApplySettingsAsync(settingsSave, _settings with { MusicDownloadOrganization = chosen }, "歌曲下载归档方式未保存，请重试。")
+                && settingsSave.gob())
+            {
+                organization.SelectedIndex = DownloadPathPolicy.NormalizeOrganization(_settings.MusicDownloadOrganization) == "artist" ? 1 : 0;
+            }
+        };
         UpdateDownloadSettingNotes();
         dialog.Controls.AddRange([organizationLabel, organization, organizationNote]);
         siteOrder.Click += (_, _) => ShowSiteOrderDialog();
@@ -507,7 +533,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             Width = 150,
             Text = "语音设置"
         };
-        voice.Click += (_, _) => ShowVoiceSettingsDialog();
+        voice.Click += async (_, _) => await ShowVoiceSettingsAsync(dialog);
         dialog.Controls.Add(voice);
         var subtitle = new Button
         {
@@ -533,7 +559,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             var accountId = Volatile.Read(ref _accountLoginGeneration);
             var user = _userSession?.Username ?? "";
-            if (settingsClosed || savingSettings || advertisingOwner is null
+            if (settingsClosed || settingsSave.savingSettings || advertisingOwner is null
                 || settingsAccount != accountId || settingsUser != user || advertisingOwner != AnnouncementPreferenceOwner())
             {
                 return;
@@ -545,14 +571,14 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 return;
             }
 
-            if (settingsClosed || savingSettings || advertisingOwner is null
+            if (settingsClosed || settingsSave.savingSettings || advertisingOwner is null
                 || settingsAccount != accountId || settingsUser != user || advertisingOwner != AnnouncementPreferenceOwner())
             {
                 return;
             }
 
             resettingAdvertising = true;
-            _settings.AnnouncementsSuppressed = value.Value;
+            _settings = AnnouncementPreferences.SetSuppressed(_settings, advertisingOwner, value.Value);
             advertising.Checked = value.Value;
             resettingAdvertising = false;
             if (toast)
@@ -566,7 +592,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         browse.Click += async (_, _) =>
         {
             await ReconcileAdvertisingPreferenceSnapshotAsync(toast: true);
-            if (settingsClosed || savingSettings || advertisingOwner is null
+            if (settingsClosed || settingsSave.savingSettings || advertisingOwner is null
                 || settingsAccount != Volatile.Read(ref _accountLoginGeneration)
                 || settingsUser != (_userSession?.Username ?? "") || advertisingOwner != AnnouncementPreferenceOwner())
             {
@@ -584,7 +610,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
             selected = DownloadPathPolicy.NormalizeRootPath(selected);
             await ReconcileAdvertisingPreferenceSnapshotAsync(toast: true);
-            if (settingsClosed || savingSettings || advertisingOwner is null
+            if (settingsClosed || settingsSave.savingSettings || advertisingOwner is null
                 || settingsAccount != Volatile.Read(ref _accountLoginGeneration)
                 || settingsUser != (_userSession?.Username ?? "") || advertisingOwner != AnnouncementPreferenceOwner())
             {
@@ -622,7 +648,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             var oldDownloadSource = ResolveDownloadRootDir(_settings);
             var selected = DownloadPathPolicy.DefaultRootDirectory();
             await ReconcileAdvertisingPreferenceSnapshotAsync(toast: true);
-            if (settingsClosed || savingSettings || advertisingOwner is null
+            if (settingsClosed || settingsSave.savingSettings || advertisingOwner is null
                 || settingsAccount != Volatile.Read(ref _accountLoginGeneration)
                 || settingsUser != (_userSession?.Username ?? "") || advertisingOwner != AnnouncementPreferenceOwner())
             {
@@ -637,11 +663,14 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
             // The stored root is cleared rather than set to the default path, and the confirmed
             // flag is dropped. The text box only shows the default path that was resolved.
-            _settings.DownloadRootDir = "";
+            if (!await SaveAndApplySettingsAsync(settingsSave, _settings with { DownloadRootDir = "", DownloadRootDirConfirmed = false }, "下载目录未保存，请重试。"))
+            {
+                return;
+            }
             downloadConfirmed = false;
             downloadPath.Text = selected;
         };
-        commandKeys.Click += (_, _) => ShowCommandKeyDialog();
+        commandKeys.Click += (_, _) => ShowShortcutSettingsDialog(dialog);
         close.Click += (_, _) => dialog.Close();
         dialog.Controls.Add(dark);
         dialog.Controls.Add(downloadLabel);
@@ -879,7 +908,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             var tokenAccount = Volatile.Read(ref _accountLoginGeneration);
             var tokenUsername = _userSession?.Username ?? "";
             var requestActive = currentRequest is null || currentRequest();
-            dialog.SetTag(token);
+            dialog.Tag = token;
             var result = await Task.Run(() => NativeFolderPicker.PickFolder("选择下载目录", token, path.Text));
             if (closed || !requestActive || tokenAccount != Volatile.Read(ref _accountLoginGeneration)
                 || tokenUsername != (_userSession?.Username ?? ""))

@@ -46,7 +46,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // Closing is refused while a query or transfer is running, so the journal and completed
         // flag cannot be abandoned mid-operation.
         page.FormClosing += (_,e)=>{if(busy)e.Cancel=true;};
-        page.SetCommandKeyHandler(HandleCommandKey);
+        page.SetCommandKeyHandler(keys => CloseDialogOnEscape(page, keys));
         // An async result is applied only while the same login generation and user are active and
         // the main form is visible. Otherwise it is dropped without touching the UI.
         bool Current()=>Volatile.Read(ref _accountLoginGeneration)==generation&&IsCurrentUserSession(account)&&Visible;

@@ -157,6 +157,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
+    // Repeat: the download-folder dialog's closure; the dialog built is .20 ShowDownloadDirectoryDialog.
+#if NEVER_DEFINED_REPEAT
     /// <summary>
     /// This holds the state for the download-folder dialog. Every asynchronous step re-checks
     /// IsCurrent after resuming, because the dialog, the form, the account or the request may have
@@ -327,6 +329,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             }
         }
     }
+#endif
 
     private sealed class ShortcutDialogState
     {
@@ -405,6 +408,10 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal void FocusList(object sender, EventArgs e) => list.Focus();
     }
 
+    // Not built yet: the music TTS request and watch and the download-root request check have no caller
+    // among the built members (they enter with their areas' callers). DiagnosticOwnerState and so repeat
+    // the automatic diagnostic upload built as .Settings UploadAutomaticDiagnosticLogAsync (so.bvu has no body).
+#if NEVER_DEFINED_REPEAT
     private sealed class MusicTtsRequestState
     {
         public WinFormsMainForm mainForm;
@@ -543,4 +550,5 @@ public sealed partial class WinFormsMainForm : ThemedForm
             private TaskAwaiter<DiagnosticUploadResult> sps;
         }
     }
+#endif
 }

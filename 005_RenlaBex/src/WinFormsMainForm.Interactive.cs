@@ -58,7 +58,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         if (!await EnsureVipForPlaybackOrDownloadAsync(this)) return;
         // The replay list is compared by reference, so reloading the same programs still counts as
         // a change and drops this request.
-        bool Current() => searchRequest == _haokanSearchRequestId && _playbackControlVersion == control && IsCurrentPlaybackRequest(requestGeneration) && IsCurrentAccountPlaybackRequest(accountGeneration) && SameChannel(_currentLiveChannel, channel) && _currentReplayDate == date && _haokanMode == mode && ReferenceEquals(_currentReplayPrograms, list) && string.Equals(_userSession?.Username ?? "", owner, StringComparison.Ordinal) && !_appClosing && !_disposing;
+        bool Current() => searchRequest == _haokanSearchRequestId && _playbackControlVersion == control && IsCurrentPlaybackRequest(requestGeneration) && IsCurrentAccountPlaybackRequest(accountGeneration) && SameChannel(_currentLiveChannel, channel) && _currentReplayDate == date && _haokanMode == mode && ReferenceEquals(_currentReplayPrograms, list) && string.Equals(_userSession?.Username ?? "", owner, StringComparison.Ordinal) && !_appClosing && !Disposing;
         if (!Current()) return;
         SetPassiveStatus("正在获取回看地址。");
         IReadOnlyList<string> urls;
@@ -351,6 +351,16 @@ public sealed partial class WinFormsMainForm : ThemedForm {
             finally { download.Enabled = !_appClosing && !IsDisposed && !dialog.IsDisposed && ReferenceEquals(dialog.ActiveControl, download) && ReferenceEquals(owner, ClockAccount); }
         };
         shortcutButton.Click += (_, _) => {
+            ShowShortcutCaptureDialog(dialog, ShortcutDefinitionFor(ShortcutHaozhuiClock)!);
+            shortcut.Text = "立即报时快捷键：" + ShortcutDisplay(ShortcutKeysFor(ShortcutHaozhuiClock));
+            shortcut.AccessibleName = shortcut.Text;
+            status.Text = shortcut.Text;
+        };
+        // Repeat: the same button written against another shortcut model (key chords with an F6
+        // command key, ShortcutSettingsForm, Settings.Instance) that nothing has; built above, the
+        // clock shortcut is captured by ShowShortcutCaptureDialog like every other action.
+#if NEVER_DEFINED_REPEAT
+        shortcutButton.Click += (_, _) => {
             using var shortcutDialog = ShortcutSettingsForm.Single(dialog, "好追时钟", _settings, _settings.ShortcutKeysHaozhuiClock);
             ApplyTheme(shortcutDialog);
             if (shortcutDialog.ShowDialog(dialog) != DialogResult.OK) return;
@@ -377,6 +387,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
             if (ShortcutRegistration.ConflictsCommandKey(selectedKeys)) ConfirmActionAsync(dialog, "将取消" + ShortcutRegistration.FriendlyCommandKeyName(Keys.F6) + "，并把" + (selectedKeys.Contains(Keys.F6) ? "" : ShortcutDisplay(selectedKeys) + "设置为" + ShortcutRegistration.FriendlyCommandKeyName(Keys.F6) + "；") + "新的快捷键将生效，确定保存吗？", () => { TryApply(); });
             else TryApply();
         };
+#endif
         scheme.SelectedIndexChanged += (_, _) => {
             // Mirrors the save rule: an automatic scheme forces 12-hour mode.
             if (scheme.SelectedIndex > 0 && !twelveHour.Checked) twelveHour.Checked = true;

@@ -168,7 +168,7 @@ public sealed partial class WinFormsMainForm
             var result = await ExecuteAuthenticatedRequestAsync(
                 async (session, cancellationToken) =>
                 {
-                    var uploaded = await session.Client.UploadDiagnosticAsync(session.Token, batch.Text);
+                    var uploaded = await _apiClient.UploadDiagnosticAsync(session, batch.Text, cancellationToken);
                     receiptSession = session;
                     return uploaded;
                 },
