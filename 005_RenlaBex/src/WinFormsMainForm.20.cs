@@ -414,12 +414,6 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 return;
             }
 
-            _settings = _settings with { QuietMode = quiet.Checked };
-            if (!_dataStore.SaveSettings(_settings))
-            {
-                resettingQuiet = true;
-                quiet.Checked = !quiet.Checked;
-                _settings = _settings with { QuietMode = quiet.Checked };
             if (!await SaveAndApplySettingsAsync(settingsSave, _settings with { QuietMode = quiet.Checked }, "清净模式未保存，请重试。"))
             {
                 resettingQuiet = true;
@@ -669,7 +663,6 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
             // The stored root is cleared rather than set to the default path, and the confirmed
             // flag is dropped. The text box only shows the default path that was resolved.
-            _settings = _settings with { DownloadRootDir = "" };
             if (!await SaveAndApplySettingsAsync(settingsSave, _settings with { DownloadRootDir = "", DownloadRootDirConfirmed = false }, "下载目录未保存，请重试。"))
             {
                 return;
