@@ -206,6 +206,14 @@ public sealed partial class HaoZhuiApiClient
         return Read<AiConversation>(root, "conversation");
     }
 
+    /// <summary>
+    /// Asks the server to transcode a media address the players could not open. PlayUrl is the
+    /// transcoded stream, served under /api/video/transcode/.
+    /// </summary>
+    internal async Task<TranscodeResult> StartVideoTranscodeAsync(UserSession session, string mediaUrl, CancellationToken cancellationToken = default) =>
+        Read<TranscodeResult>(await SendAsync(HttpMethod.Post, "/api/video/transcode", new { url = mediaUrl }, session.Token,
+            cancellationToken).ConfigureAwait(false));
+
     /// <summary>beforeId 0 lists the newest conversations; NextBeforeId 0 ends the list.</summary>
     internal async Task<AiConversationList> ListAiConversationsAsync(UserSession session, long beforeId, CancellationToken cancellationToken = default)
     {

@@ -15,7 +15,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     /// callbacks see a stale generation. History is saved before the process stops and before
     /// progress tracking is reset, because the saved position still reads from the live backend.
     /// </summary>
-    private void StopCurrentPlayback(bool manual, bool closeWindow)
+    private void StopCurrentPlayback(bool manual, bool closeWindow = true)
     {
         if (manual && closeWindow)
         {

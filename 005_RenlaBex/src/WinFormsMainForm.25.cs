@@ -365,7 +365,7 @@ public sealed partial class WinFormsMainForm
             MusicPlaybackSkip.Save(_settings, key, rule);
             // Reloads the rule and applies it right away at the last reported position.
             ResetMusicPlaybackSkip();
-            CheckMusicPlaybackSkip(Math.Max(0, _lastPlayerProgressMs), CurrentPlaybackDurationMs());
+            CheckMusicPlaybackSkip(Math.Max(0, _lastMeasuredPlaybackPositionMs), CurrentPlaybackDurationMs());
             result.Text = "已保存：只有月会员入口显示为启用。";
         };
         dialog.SetCommandKeyHandler(keys => CloseMusicProfileOnBack(dialog, keys));

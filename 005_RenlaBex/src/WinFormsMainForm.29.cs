@@ -34,42 +34,44 @@ public sealed partial class WinFormsMainForm : ThemedForm
           // count for health below.
           if (position.HasValue && position.Value >= 0.0 && duration.HasValue && duration.Value > 0.0)
           {
-            WinFormsMainForm winFormsMainForm = this.exy.exx.exc;
+            WinFormsMainForm winFormsMainForm = this.monitorState.watch.form;
             // Seconds become whole milliseconds by truncation, e.g. 12.3456 s gives 12345 ms.
             long position1 = (long) (position.Value * 1000.0);
             long durationMs = (long) (duration.Value * 1000.0);
             winFormsMainForm.UpdatePlaybackProgressSnapshot(position1, durationMs);
           }
-          WinFormsMainForm winFormsMainForm1 = this.exy.exx.exc;
+          WinFormsMainForm winFormsMainForm1 = this.monitorState.watch.form;
           // -1 marks an unknown position; a negative or missing sample position never reaches the
           // health check as a real millisecond value.
           long num = position.HasValue && position.Value >= 0.0 ? (long) (position.Value * 1000.0) : -1;
           // Playback counts as progressing only when the monitor is not waiting, the form is not
           // paused, the sample is not paused and the media has not ended; a missing Paused flag
           // counts as not paused.
-          bool playing = !this.exy.monitor.Waiting && !this.exy.exx.exc._paused && !sample.Paused.GetValueOrDefault() && !sample.Ended;
+          bool playing = !this.monitorState.monitor.Waiting && !this.monitorState.watch.form._paused && !sample.Paused.GetValueOrDefault() && !sample.Ended;
           winFormsMainForm1.NoteHealthyPlaybackProgress(num, playing);
           return Task.FromResult<bool>(true);
         }
 
         internal bool IsControlCurrent()
         {
-          return this.exy.exx.exm() && !this.exy.exx.exc._paused && this.control == this.exy.exx.exc._playbackControlVersion;
+          return this.monitorState.watch.IsCurrent() && !this.monitorState.watch.form._paused && this.control == this.monitorState.watch.form._playbackControlVersion;
         }
 
-        internal bool IsControlStillCurrent() => this.exy.exx.exm() && !this.exy.exx.exc._paused && this.control == this.exy.exx.exc._playbackControlVersion;
+        internal bool IsControlStillCurrent() => this.monitorState.watch.IsCurrent() && !this.monitorState.watch.form._paused && this.control == this.monitorState.watch.form._playbackControlVersion;
 
         internal bool IsHealthySampleCurrent()
         {
-          if (!this.exy.exx.exm() || this.exy.exx.episode != this.exy.exx.exc._currentEpisode || this.exy.exx.exc._paused)
+          if (!this.monitorState.watch.IsCurrent() || this.monitorState.watch.episode != this.monitorState.watch.form._currentEpisode || this.monitorState.watch.form._paused)
             return false;
           // A sample is stale once the user has paused, changed episodes, issued a new control
           // action or seek, or a live or VOD auto-switch is pending; any of these rejects it so
           // old progress cannot mark the new state healthy.
-          return !this.sample.Paused.GetValueOrDefault() && this.control == this.exy.exx.exc._playbackControlVersion && this.seek == this.exy.exx.exc._lastPlaybackUserSeekMs && !this.exy.exx.exc._liveAutoSwitchPending && !this.exy.exx.exc._vodAutoSwitchPending;
+          return !this.sample.Paused.GetValueOrDefault() && this.control == this.monitorState.watch.form._playbackControlVersion && this.seek == this.monitorState.watch.form._lastPlaybackUserSeekMs && !this.monitorState.watch.form._liveAutoSwitchPending && !this.monitorState.watch.form._vodAutoSwitchPending;
         }
     }
 
+#if NEVER_DEFINED_REPEAT
+    // Repeat: the native media watch built is StartNativeMediaMonitor (WinFormsMainForm.MediaPlayerLiveRuntime.cs).
     private sealed class NativePlaybackStopWatcher
     {
         public CancellationToken token;
@@ -110,6 +112,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
           this.form.HandlePlaybackFinished();
         }
     }
+#endif
 
     private sealed class MediaGenerationRequest
     {

@@ -135,7 +135,7 @@ public sealed partial class WinFormsMainForm
                     _onlineTvClient.ClearCache(generationInvalidated: true);
                 }
                 _accountPlaybackBlocked = true;
-                StopCurrentPlayback(clearLiveLines: true);
+                StopCurrentPlayback(true);
                 CancelAutoMusicAnalysis(true);
                 if (confirmedDenied)
                 {
@@ -204,7 +204,7 @@ public sealed partial class WinFormsMainForm
                 _musicViewport.Clear();
                 _tvViewport.Clear();
                 _mineViewport.Clear();
-                StopCurrentPlayback(clearLiveLines: true);
+                StopCurrentPlayback(true);
                 CancelAutoMusicAnalysis(true);
             }
         });

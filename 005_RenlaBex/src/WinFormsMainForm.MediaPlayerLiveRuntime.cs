@@ -24,7 +24,7 @@ public sealed partial class WinFormsMainForm
             var musicPlayback = _currentPlaybackIsMusic;
             var noVideo = musicPlayback || CurrentRadioPlayback;
             var hwnd = noVideo ? IntPtr.Zero : ShowPlayerForm(episode).VideoWindowHandle;
-            if (!noVideo && hwnd == 0) throw new InvalidOperationException("没有拿到播放窗口句柄");
+            if (!noVideo && hwnd == IntPtr.Zero) throw new InvalidOperationException("没有拿到播放窗口句柄");
             // The pipe name includes the process id and the time in milliseconds, so each start
             // gets a new pipe that an older mpv instance cannot hold.
             _mpvIpcPath = $@"\\.\pipe\haozhui_winforms_{Environment.ProcessId}_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
@@ -76,7 +76,7 @@ public sealed partial class WinFormsMainForm
                 mpvArgs.Add($"--audio-device={configuredAudioDevice}");
             var headerFields = new List<string>();
             if (!_currentPlaybackIsMusic &&
-                (_currentPlaybackIsLive || _currentPlaybackIsReplay || HHKanClient.IsHlsLikeMediaUrl(mediaUrl) || HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl)))
+                (_currentPlaybackIsLive || _currentPlaybackIsReplay || OnlineTvLiveSourceCatalog.IsHlsLikeOnlinePlaybackUrl(mediaUrl) || HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl)))
             {
                 headerFields.Add(MpvHttpHeaderField("Accept", "application/vnd.apple.mpegurl,application/x-mpegURL,video/mp2t,*/*"));
                 headerFields.Add(MpvHttpHeaderField("Accept-Language", "zh-CN,zh;q=0.9,en;q=0.8"));
@@ -150,7 +150,7 @@ public sealed partial class WinFormsMainForm
         try
         {
             var hwnd = CurrentRadioPlayback ? IntPtr.Zero : ShowPlayerForm(episode).VideoWindowHandle;
-            if (!CurrentRadioPlayback && hwnd == 0) throw new InvalidOperationException("没有拿到播放窗口句柄");
+            if (!CurrentRadioPlayback && hwnd == IntPtr.Zero) throw new InvalidOperationException("没有拿到播放窗口句柄");
             // Standard input is redirected because VLC is controlled through its rc interface,
             // which receives the volume and rate commands.
             var psi = new ProcessStartInfo(vlc) { WorkingDirectory = Path.GetDirectoryName(vlc) ?? Directory.GetCurrentDirectory(), UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
@@ -167,10 +167,12 @@ public sealed partial class WinFormsMainForm
             }
             var cachingMs = !_currentPlaybackIsLive ? (isLive ? 8000 : 1500) : PlaybackSkipTimerIntervalMs;
             var cachingText = cachingMs.ToString(CultureInfo.InvariantCulture);
-            var vlcArgs = new List<string> { "--intf=rc", "--rc-quiet", "--play-and-exit", "--no-video-title-show", "--no-embedded-video", $"--network-caching={cachingText}", $"--live-caching={cachingText}" };
+            var vlcArgs = new List<string> { "--intf=rc", "--play-and-exit", "--no-video-title-show", "--no-embedded-video", $"--network-caching={cachingText}", $"--live-caching={cachingText}" };
+            // --rc-quiet exists only on Windows, and X11 takes the window id as drawable-xid.
+            if (Utils.IsWindows()) vlcArgs.Insert(1, "--rc-quiet");
             PlaybackVolumePolicy.AddVlcArguments(vlcArgs);
             if (CurrentRadioPlayback) vlcArgs.Add("--no-video");
-            else { vlcArgs.Add($"--drawable-hwnd={hwnd.ToInt64()}"); VideoDisplayPolicy.AddVlcArguments(vlcArgs); }
+            else { vlcArgs.Add((Utils.IsWindows() ? "--drawable-hwnd=" : "--drawable-xid=") + hwnd.ToInt64()); VideoDisplayPolicy.AddVlcArguments(vlcArgs); }
             if (_currentPlaybackIsLive)
             {
                 vlcArgs.Add("--stream-filter=prefetch");
@@ -189,7 +191,7 @@ public sealed partial class WinFormsMainForm
             var commandWriter = _vlcCommandWriter;
             // The writer is captured locally so error handling keeps writing to this process even
             // after a later start replaces _vlcCommandWriter.
-            _vlcProgress = new VlcPlaybackProgress(line => DiagnoseVlcError(commandWriter, line));
+            _vlcProgress = new VlcPlaybackProgress(new CommandWriter { writer = commandWriter }.Send);
             MonitorPlayerOutput(_playerProcess, _playerBackend, false, _vlcProgress);
             // Volume and rate are sent after output monitoring starts, through the rc interface
             // rather than the command line.
@@ -255,6 +257,18 @@ public sealed partial class WinFormsMainForm
         // Native playback and live radio are never required to show video.
         var requiresVideo = backend != "native" &&
                             (!isLivePlayback || _currentLiveChannel?.IsRadio != true);
+        // The watch loop is PlaybackWatch.MonitorAsync (WindowsShim.Playback.cs), fed by the
+        // PlaybackNetworkPolicy monitors.
+        var watch = new PlaybackWatch
+        {
+            token = token, form = this, backend = backend, process = process, nativeAlias = nativeAlias,
+            live = isLivePlayback, replay = isReplayPlayback, lineIndex = lineIndex, mediaUrl = mediaUrl,
+            requiresVideo = requiresVideo, ipcPath = mpvIpc, vlc = vlcProgress, episode = episodeForReport
+        };
+        _ = Task.Run(watch.MonitorAsync, token);
+#if NEVER_DEFINED_REPEAT
+        // Repeat: a stall-recovery loop over a playback pool and planning policy that nothing else
+        // has; the watch built is PlaybackWatch.MonitorAsync above.
         _ = Task.Run(async () =>
         {
             var lastProgressAt = DateTimeOffset.UtcNow;
@@ -507,6 +521,7 @@ public sealed partial class WinFormsMainForm
                 await Task.Delay(diagnosticSettleDelayMs, token).ConfigureAwait(false);
             }
         }, token);
+#endif
     }
 
     private void NoteHealthyPlaybackProgress(long positionMs, bool progressing)
@@ -553,7 +568,7 @@ public sealed partial class WinFormsMainForm
             return await SwitchToNextLiveLineAsync("当前线路持续等待且无法继续播放", true);
         if (_currentPlaybackIsReplay)
             return TryRestartReplayPlayback();
-        if (await TryRestartCurrentVodPlaybackAsync(-1, "当前线路持续等待且无法继续播放", maxAttempts: 1, silent: true))
+        if (await TryRestartCurrentVodPlaybackAsync(-1, "当前线路持续等待且无法继续播放", maxRestarts: 1, ongoingStall: true))
             return true;
         return await SwitchToNextVodSourceAsync("当前线路持续等待且无法继续播放", _lastMeasuredPlaybackPositionMs);
     }
@@ -838,11 +853,11 @@ public sealed partial class WinFormsMainForm
             return new VodFrameProbe(true, 1.0, 8, "", "播放器窗口不可见");
         try
         {
-            return form.InvokeRequired ? form.Invoke(() =>
+            return form.InvokeRequired ? (VodFrameProbe)form.Invoke(new Func<VodFrameProbe>(() =>
             {
                 if (token.IsCancellationRequested || !_currentPlaybackIsLive || _manualStop || !ReferenceEquals(process, _playerProcess) || lineIndex != _currentLiveLineIndex || !mediaUrl.Equals(_currentPlaybackMediaUrl, StringComparison.OrdinalIgnoreCase)) return null;
                 return CaptureVodVideoFrame();
-            }) : CaptureVodVideoFrame();
+            })) : CaptureVodVideoFrame();
         }
         catch (Exception ex)
         {

@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Text;
 using System.Text.Json;
 
 namespace RenlaBex;
@@ -165,25 +166,4 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
     private static long MciLong(string alias, string item) =>
         long.TryParse(MciStatus(alias, item), out var value) ? value : -1;
-
-    private sealed partial class hv
-    {
-        /// <summary>
-        /// Applies an on-demand sample on the UI thread: a usable position and duration rebase
-        /// the progress estimate, and the health check hears whether playback is moving.
-        /// </summary>
-        internal Task<bool> ApplyProgressSample()
-        {
-            var form = monitorState.watch.form;
-            var positionMs = sample.Position is >= 0 ? (long)(sample.Position.Value * 1000) : -1;
-            if (positionMs >= 0 && sample.Duration is > 0)
-            {
-                form.UpdatePlaybackProgressSnapshot(positionMs, (long)(sample.Duration.Value * 1000));
-            }
-            form.NoteHealthyPlaybackProgress(
-                positionMs,
-                !monitorState.monitor.Waiting && !form._paused && sample.Paused != true && !sample.Ended);
-            return Task.FromResult(true);
-        }
-    }
 }

@@ -172,7 +172,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             {
                 while (IsCurrent())
                 {
-                    var step = new hv();
+                    var step = new TrackedPlaybackRequest();
                     step.monitorState = monitorState;
                     step.control = form._playbackControlVersion;
                     step.seek = form._lastPlaybackUserSeekMs;
@@ -352,7 +352,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         public PlaybackNetworkPolicy.PlaybackMonitor monitor;
         public PlaybackWatch watch;
     }
-    private sealed partial class hv
+    private sealed partial class TrackedPlaybackRequest
     {
         public PlaybackNetworkPolicy.Progress sample;
         public long control;
