@@ -77,6 +77,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             ResetPlaybackProgressTracking();
             ClearCurrentPlaybackSkipRule();
+            _playerBackend = "";
             _currentPlaybackMediaUrl = "";
             ClosePlayerForm();
             Announce("播放失败：没有找到可用的播放器。");
