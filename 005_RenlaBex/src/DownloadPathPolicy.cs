@@ -106,4 +106,38 @@ public static class DownloadPathPolicy
         }
         return path;
     }
+
+    /// <summary>
+    /// The full form of a chosen download folder, with variables expanded and no trailing
+    /// separator; a relative path is refused.
+    /// </summary>
+    public static string NormalizeRootPath(string path)
+    {
+        path = Environment.ExpandEnvironmentVariables((path ?? "").Trim());
+        if (!Path.IsPathFullyQualified(path)) throw new IOException("请选择完整的下载文件夹路径。");
+        var full = Path.GetFullPath(path);
+        var root = Path.GetPathRoot(full) ?? "";
+        return full.Length > root.Length ? full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) : full;
+    }
+
+    /// <summary>
+    /// A folder may be offered as the download root while it is a full path and neither it nor a
+    /// folder above it is a link (symbolic link or junction) that could send files elsewhere.
+    /// </summary>
+    public static bool CanSelectAsRoot(string path)
+    {
+        try
+        {
+            for (var folder = new DirectoryInfo(NormalizeRootPath(path)); folder is not null; folder = folder.Parent)
+            {
+                if (folder.Exists && folder.Attributes.HasFlag(FileAttributes.ReparsePoint)) return false;
+            }
+            return true;
+        }
+        catch (Exception error) when (error is IOException or ArgumentException or UnauthorizedAccessException
+            or NotSupportedException or System.Security.SecurityException)
+        {
+            return false;
+        }
+    }
 }

@@ -173,6 +173,8 @@ internal sealed class ListenProgressStore
     private ListenProgressRow Row(PlayHistoryItem item) { item = PlayHistoryHelper.NormalizeHistoryItem(item); return new(Identity(item), item); }
     internal List<PlayHistoryItem> List() { lock (Gate) return Read().Items.Select(r => r.Item).ToList(); }
     internal long WriteVersion { get { lock (Gate) return Read().WriteVersion; } }
+    /// <summary>Operations still wait for the server, e.g. a checkpoint written while a request was out.</summary>
+    internal bool HasPending { get { lock (Gate) return Read().Pending.Count > 0; } }
     internal void UpsertIfUnchanged(PlayHistoryItem item, bool requireExisting, long? version)
     {
         lock (Gate) { if (version is null || version == Read().WriteVersion) Upsert(item, requireExisting); }

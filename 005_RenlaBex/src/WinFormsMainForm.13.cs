@@ -597,7 +597,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         progressDialog.Dispose();
         if (backgrounded)
         {
-            RestoreDownloadOriginFocus();
+            RestoreDownloadOriginFocus(false);
         }
     }
 

@@ -726,7 +726,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         applyProgress();
                     }
                 });
-                var result = await _musicClient.DownloadMvAsync(mv, progressReporter, downloadCts.Token);
+                var result = await DownloadMusicMvAsync(mv, progressReporter, downloadCts.Token);
                 finished = true;
                 ClearMvDownloadCancellation(mvDownloadCancellation);
                 if (!backgrounded && !progressDialog.IsDisposed)
@@ -769,7 +769,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         progressDialog.Controls.Add(close);
         ApplyTheme(progressDialog);
         progressDialog.ShowDialog(this);
-        RestoreDownloadOriginFocus(restorePlayback: true);
+        RestoreDownloadOriginFocus(music: true);
     }
 
     private async Task DownloadMusicSongAsync(MusicSong song, MusicQuality quality)
@@ -836,9 +836,6 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var backgrounded = false;
         var exitPromptVisible = false;
         var lastAnnouncedPercent = -1;
-        // ShouldDownloadMusicAsMp3 decides between the MP3 download and the download in the chosen
-        // quality.
-        var convertToMp3 = ShouldDownloadMusicAsMp3(song);
         var lastStateText = state.Text;
         var lastDetailText = detail.Text;
         var lastProgressValue = progress.Value;
@@ -960,9 +957,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 }
             });
             MusicDownloadResult result;
-            downloadTask = convertToMp3
-                ? _musicClient.DownloadMp3Async(song, progressReporter, downloadCts.Token)
-                : _musicClient.DownloadAsync(song, quality, progressReporter, downloadCts.Token);
+            // The music download converts to MP3 itself where ShouldDownloadMusicAsMp3 asks for it.
+            downloadTask = DownloadMusicAsync(song, quality, progressReporter, downloadCts.Token);
             try
             {
                 result = await downloadTask;
@@ -1036,7 +1032,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         ApplyTheme(progressDialog);
         progressDialog.ShowDialog(this);
         progressDialog.Dispose();
-        RestoreDownloadOriginFocus(restorePlayback: true);
+        RestoreDownloadOriginFocus(music: true);
         // After the dialog closes, the download keeps running until it ends. Awaiting it here
         // keeps this method pending until then. Its exceptions were already reported by the Shown
         // handler.

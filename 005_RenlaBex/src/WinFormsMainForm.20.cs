@@ -620,7 +620,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             }
 
             var oldDownloadSource = ResolveDownloadRootDir(_settings);
-            var selected = DownloadPathPolicy.DefaultRootDirectory();
+            var selected = DefaultDownloadRootDir();
             await ReconcileAdvertisingPreferenceSnapshotAsync(toast: true);
             if (settingsClosed || savingSettings || advertisingOwner is null
                 || settingsAccount != Volatile.Read(ref _accountLoginGeneration)

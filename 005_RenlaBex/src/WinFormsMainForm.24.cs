@@ -464,9 +464,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // Keep a local copy of the store reference so that every step of this pass works against
         // the same data store, even if the field is replaced meanwhile.
         var dataStore = _dataStore;
+        bool IsListenProgressSessionCurrent() => !_appClosing && !IsDisposed &&
+            generation == Volatile.Read(ref _accountLoginGeneration) && _userSession?.Username == owner.Username;
         try
         {
-            var store = await Task.Run(dataStore.LoadListenProgress);
+            var store = await Task.Run(() => dataStore.ListenProgress(owner.Username, watch));
             if (store == null || !IsListenProgressSessionCurrent()) return;
 
             // A store that migrated music videos also holds watch entries, so a watch sync is
@@ -477,15 +479,15 @@ public sealed partial class WinFormsMainForm : ThemedForm
             for (int attempt = 0; attempt < 2; ++attempt)
             {
                 if (!IsListenProgressSessionCurrent()) return;
-                var request = await Task.Run(() => dataStore.ListenRequest(store));
+                var request = await Task.Run(store.Request);
                 if (request == null || !IsListenProgressSessionCurrent()) return;
 
                 var reply = await ExecuteAuthenticatedRequestAsync(
-                    (session, token) => _userAccountClient.ReportListenProgressAsync(session, request, token));
+                    (session, token) => _apiClient.ReportListenProgressAsync(session, request, watch, token));
                 if (reply == null || !IsListenProgressSessionCurrent()) return;
-                // SubmittedAt is passed so that Apply can weigh the reply against local changes
-                // made after the request was built.
-                bool changed = await Task.Run(() => store.Apply(reply, request.SubmittedAt));
+                // Operations queued after the request was built stay pending through the merge,
+                // and a reply that stops being current is not written.
+                bool changed = await Task.Run(() => store.AcceptIfCurrent(request, reply, IsListenProgressSessionCurrent));
                 if (!IsListenProgressSessionCurrent()) return;
                 var refresh = watch ? _refreshWatchProgressView : _refreshListenProgressView;
                 if (changed && refresh != null)
@@ -495,9 +497,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     // list.
                     int refreshGeneration = Interlocked.Increment(ref _progressViewRefreshGeneration);
                     var items = watch ? _watchProgressItems : _listenProgressItems;
-                    var page = watch ? PageMode.WatchProgress : PageMode.ListenProgress;
+                    var page = watch ? PlayHistoryCategory.Video : PlayHistoryCategory.Music;
                     int selection = watch ? _selectedWatchProgressIndex : _selectedListenProgressIndex;
-                    var presentation = await Task.Run(() => LocalProgressPage.Present(store.Entries, items, page, selection));
+                    var presentation = await Task.Run(() => LocalProgressPage.Present(store.List(), items, page, selection));
                     if (!IsListenProgressSessionCurrent()) return;
                     // The refresh delegate is compared by reference because the page may have been
                     // closed or reopened while Present ran. The old callback must then be skipped.
@@ -505,7 +507,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         && ReferenceEquals(refresh, watch ? _refreshWatchProgressView : _refreshListenProgressView))
                         refresh(presentation.Items, presentation.KeepSelection);
                 }
-                bool retry = await Task.Run(() => store.ConsumeRetryRequest());
+                bool retry = await Task.Run(() => store.HasPending);
                 if (!IsListenProgressSessionCurrent() || !retry) break;
             }
         }

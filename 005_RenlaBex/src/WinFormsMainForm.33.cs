@@ -24,8 +24,8 @@ namespace RenlaBex
 {
     public sealed partial class WinFormsMainForm : ThemedForm
     {
-        // Repeat: closures of the music batch download run; built: .Music.3 DownloadMusicBatchAsync.
-#if NEVER_DEFINED_REPEAT
+        // The music batch download run: its fields and dialog handlers are the other part of ol in
+        // WinFormsMainForm.DownloadDialogs.cs; DownloadMusicBatchAsync (WinFormsMainForm.Downloads.cs) creates it.
         private sealed partial class ol
         {
             internal async Task RunBatchAsync()
@@ -34,7 +34,7 @@ namespace RenlaBex
                 {
                     // The pending batch is persisted before any download starts, so an interrupted
                     // run can be found again afterwards.
-                    await fyp.SaveWaitingMusicBatchAsync(songs, qualityPreference, collection, batchId,
+                    await form.SaveWaitingMusicBatchAsync(songs, qualityPreference, collection, batchId,
                         batchCancellation.Token, wholeAlbum);
                     om loop = new om();
                     loop.fzh = this;
@@ -66,11 +66,11 @@ namespace RenlaBex
                         // gives 2 * 100 / 10 = 20. It is capped at 99 so the bar only reaches 100
                         // when the summary is shown.
                         int eta = songs.Count > 0 ? (int)Math.Max(0, Math.Min(99, (long)entry.fzi.i * 100 / songs.Count)) : 0;
-                        fyt("正在解析第 " + entry.itemNumber + "/" + songs.Count + " 首："
+                        ReportProgress("正在解析第 " + entry.itemNumber + "/" + songs.Count + " 首："
                             + entry.title, eta, 0, 0, 0, 0);
-                        fyp.SetPassiveStatus("正在批量下载第 " + entry.itemNumber + " 首："
+                        form.SetPassiveStatus("正在批量下载第 " + entry.itemNumber + " 首："
                             + entry.title);
-                        var result = await fyp.DownloadMusicItemAsync(song, quality, entry.fzi.i, songs.Count,
+                        var result = await form.DownloadMusicItemAsync(song, quality, entry.fzi.i, songs.Count,
                             entry.fzj, batchCancellation.Token, collection, wholeAlbum, "", "");
                         if (result.Success) success++;
                         else if (IsCanceledDownloadResult(result) && exitRequested) break;
@@ -93,13 +93,13 @@ namespace RenlaBex
                         exitPromptVisible = false;
                         continueButton.Visible = false;
                         close.Text = "关闭";
-                        fyt(summaryMessage, 100, 0, 0, 0, 0);
+                        ReportProgress(summaryMessage, 100, 0, 0, 0, 0);
                         if (failures.Count > 0)
                         {
                             detail.Text = WinFormsMainForm.BuildBatchFailureDetail(failures);
                             detail.AccessibleName = "批量下载失败明细：" + detail.Text;
                         }
-                        fyp.Announce(summaryMessage);
+                        form.Announce(summaryMessage);
                     }
                 }
                 catch (OperationCanceledException) when (batchCancellation.IsCancellationRequested)
@@ -126,21 +126,21 @@ namespace RenlaBex
                     // Only a cancelled batch is marked terminated; batches that finish or fail
                     // keep their saved pending record.
                     if (batchCancellation.IsCancellationRequested)
-                        await fyp.MarkPendingBatchTerminatedAsync(batchId);
+                        await form.MarkPendingBatchTerminatedAsync(batchId);
                     finished = true;
-                    fyp._downloadRunning = false;
-                    fyp.ClearActiveDownloadCancellation(batchCancellation);
+                    form._downloadRunning = false;
+                    form.ClearActiveDownloadCancellation(batchCancellation);
                     batchCancellation.Dispose();
                     // Incomplete items are only reported when the user exited; otherwise every
                     // song is already counted as success or failed.
                     string text = WinFormsMainForm.BuildBatchDownloadResultMessage("歌曲",
                         success, failed, exitRequested ? Math.Max(0, songs.Count - success - failed) : 0,
                         WinFormsMainForm.FormatDownloadDuration(batchStartedAtMs), batchRoot, failures);
-                    Func<Task> retryFailed = failedSongs.Count > 0 ? fyy : null;
+                    Func<Task> retryFailed = failedSongs.Count > 0 ? RetryFailedAsync : null;
                     // When the dialog is gone or was sent to the background, the result is queued
                     // instead of shown, so it is not lost.
                     if (!exitRequested && (backgrounded || progressDialog.IsDisposed))
-                        fyp.QueueBackgroundDownloadResult("批量下载结果", text,
+                        form.QueueBackgroundDownloadResult("批量下载结果", text,
                             failed > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information, retryFailed);
                     if (!progressDialog.IsDisposed)
                     {
@@ -153,7 +153,7 @@ namespace RenlaBex
                         {
                             // The result dialog decides whether failed items are retried, and the
                             // progress dialog is closed only after that choice is made.
-                            retryFailedItems = fyp.ShowBatchDownloadResult(progressDialog, text, failedSongs.Count > 0);
+                            retryFailedItems = form.ShowBatchDownloadResult(progressDialog, text, failedSongs.Count > 0);
                             progressDialog.Close();
                         }
                     }
@@ -178,7 +178,7 @@ namespace RenlaBex
             {
                 // Progress callbacks can arrive from download threads, so the label and bar
                 // updates are marshalled onto the UI thread.
-                fzi.fzh.fyp.RunOnUi(() => {
+                fzi.fzh.form.RunOnUi(() => {
                     int itemProgress = Math.Max(0, Math.Min(100, percent));
                     // Blends the finished songs with the current song's own progress: i = 2, 50%
                     // through, 10 songs gives (200 + 50) / 10 = 25. The long cast keeps the
@@ -187,13 +187,15 @@ namespace RenlaBex
                     int eta = fzi.fzh.songs.Count > 0
                         ? (int)Math.Max(0, Math.Min(99, ((long)fzi.i * 100 + itemProgress) / fzi.fzh.songs.Count))
                         : itemProgress;
-                    fzi.fzh.fyt(
+                    fzi.fzh.ReportProgress(
                         "正在下载第 " + itemNumber + "/" + fzi.fzh.songs.Count.ToString() + " 首："
                         + title + "，" + qualityLabel, eta, downloaded, total, speed, remaining);
                 });
             }
         }
 
+        // Repeat: the per-song progress and failure closures; built: oo.fzj and ol.RunBatchAsync.
+#if NEVER_DEFINED_REPEAT
         private sealed class oq
         {
             public int percent;

@@ -289,8 +289,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             UpdatePlaybackProgressSnapshot(position, duration);
             if (_currentPlaybackIsMusic && _playerBackend == "mpv")
                 RecordMeasuredMusicProgress(position, duration);
-            var snapshot = active with { PositionMs = position, DurationMs = duration };
-            snapshot.UpdatedAt = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+            var snapshot = active with { PositionMs = position, DurationMs = duration, UpdatedAt = DateTimeOffset.Now.ToUnixTimeMilliseconds() };
             // Unchanged watch checkpoints are skipped, while music is always saved to record
             // listen progress.
             if (!PlayHistoryHelper.IsMusicPlayHistoryItem(snapshot) && SameLocalWatchCheckpoint(snapshot)) return;

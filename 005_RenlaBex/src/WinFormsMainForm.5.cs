@@ -750,11 +750,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         new MusicQuality(FirstNonEmpty(record.QualityLabel, "默认品质"), record.PlayUrl, record.QualityKey, ""),
                         record.EpisodeIndex,
                         record.TotalEpisodes,
+                        static (_, _, _, _, _) => { },
                         cancellationToken: cancellation.Token,
                         collection: collection,
                         wholeAlbum: record.WholeAlbum,
                         downloadRoot: record.DownloadRoot,
-                        sourceFolder: DownloadPathPolicy.RestoredArchiveFolder(record));
+                        archiveFolder: DownloadPathPolicy.RestoredArchiveFolder(record));
                 }
                 else if (kind == "mv")
                 {
@@ -768,9 +769,10 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     };
                     result = await DownloadMusicMvItemAsync(
                         song,
+                        static (_, _, _, _, _) => { },
                         cancellationToken: cancellation.Token,
                         downloadRoot: record.DownloadRoot,
-                        sourceFolder: DownloadPathPolicy.RestoredArchiveFolder(record));
+                        archiveFolder: DownloadPathPolicy.RestoredArchiveFolder(record));
                 }
                 else
                 {

@@ -462,9 +462,7 @@ namespace RenlaBex
                 // with BeginInvoke, and cancellation is checked per item.
                 await Task.Run(() =>
                 {
-                    // Account-scoped records are preferred. The general record list is used only
-                    // when they are null.
-                    List<EpisodeDownloadRecord> records = LoadAccountDownloadRecords() ?? DownloadRecords();
+                    List<EpisodeDownloadRecord> records = _dataStore.LoadDownloadRecords();
                     for (int index = 0; index < songs.Count; index++)
                     {
                         preparation.Token.ThrowIfCancellationRequested();

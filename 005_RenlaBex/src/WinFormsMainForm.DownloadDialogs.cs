@@ -11,6 +11,12 @@ namespace RenlaBex
 {
     public sealed partial class WinFormsMainForm
     {
+        // Repeat: the closures of the single song, MV and episode download dialogs, the collection
+        // completion prompt, the batch song selection and the batch quality choice; built: .14
+        // DownloadMusicSongAsync / DownloadSelectedMusicMvAsync, .13 DownloadSelectedEpisodeAsync, .Core
+        // CheckSelectedMusicCollectionCompletionAsync, .Music.3 ShowMusicBatchDownloadDialogAsync and
+        // ShowMusicBatchQualityDialog. Only ol (the music batch run, with its loop in .33) is built here.
+#if NEVER_DEFINED_REPEAT
         // 单曲下载：执行下载并在结束后整理进度窗口
         private sealed partial class ny
         {
@@ -413,6 +419,8 @@ namespace RenlaBex
             }
         }
 
+#endif
+
         // 批量下载进度窗口
         private sealed partial class ol
         {
@@ -626,7 +634,7 @@ namespace RenlaBex
                 progressDialog.BeginInvoke(new Action(async () =>
                 {
                     await Task.Delay(100);
-                    batchTask = fyx();
+                    batchTask = RunBatchAsync();
                     await batchTask;
                 }));
             }

@@ -87,8 +87,8 @@ public sealed partial class WinFormsMainForm
         downloadMv.Click += async (_, _) => await DownloadSelectedMusicMvAsync();
         download.Click += async (_, _) => await DownloadSelectedMusicAsync();
         batchDownload.Click += async (_, _) => await ShowMusicBatchDownloadDialogAsync();
-        downloadAlbum.Click += async (_, _) => await CheckSelectedMusicCollectionCompletionAsync(null, downloadOnly: true);
-        completeAlbum.Click += async (_, _) => await CheckSelectedMusicCollectionCompletionAsync(null, downloadOnly: false);
+        downloadAlbum.Click += async (_, _) => await CheckSelectedMusicCollectionCompletionAsync(null, wholeDownload: true);
+        completeAlbum.Click += async (_, _) => await CheckSelectedMusicCollectionCompletionAsync(null, wholeDownload: false);
         artist.Click += async (_, _) => await SearchSelectedMusicArtistAsync();
         userAlbums.Click += async (_, _) => await SearchSelectedMusicUserAlbumsAsync();
         editProgram.Click += async (_, _) => await EditSelectedVBusProgramAsync();

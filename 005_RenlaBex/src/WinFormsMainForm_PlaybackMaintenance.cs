@@ -25,9 +25,8 @@ public sealed partial class WinFormsMainForm
         // Ownership and the running flag are checked once more after the directory prompt awaits,
         // so a page or account switch during the prompt drops the batch.
         if (!OwnsVisibleVideoCollection() || _downloadRunning) { return; }
-        // A negative stored episode index falls back to the episode's position in the checked
-        // list, so every request carries a usable index.
-        EpisodeDownloadRequest[] downloadRequests = items.Select(item => new EpisodeDownloadRequest(item.Episode.Index >= 0 ? item.Episode.Index : item.Index, item.Episode.Name, item.Episode.PlayUrl, false, page, account, source?.Name ?? "", title, detail)).ToArray();
+        // Each request carries the episode's position in the checked list.
+        EpisodeDownloadRequest[] downloadRequests = items.Select(item => BuildDownloadRequest(item.Episode, item.Index)).ToArray();
         // Set only after every await has passed, so an early return never leaves the flag stuck
         // on.
         _downloadRunning = true;
@@ -54,7 +53,7 @@ public sealed partial class WinFormsMainForm
                 // then set so the Shown handler does not start a second run.
                 _ = RunEpisodeBatchInBackgroundAsync(downloadRequests, batchId,
                     progressDialog, state, progress, detailLabel, close,
-                    batchCancellation, account, page, source ?? new SourceLine(""),
+                    batchCancellation, account, page, source ?? new SourceLine("", []),
                     title, detail);
                 started = true;
                 return;
@@ -135,7 +134,7 @@ public sealed partial class WinFormsMainForm
             // controls that already have handles.
             if (!started) _ = RunEpisodeBatchInBackgroundAsync(downloadRequests, batchId,
                 progressDialog, state, progress, detailLabel, close,
-                batchCancellation, account, page, source ?? new SourceLine(""),
+                batchCancellation, account, page, source ?? new SourceLine("", []),
                 title, detail);
             started = true;
         };
