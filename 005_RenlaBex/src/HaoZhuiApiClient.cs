@@ -137,6 +137,11 @@ public sealed partial class HaoZhuiApiClient
             throw new IOException("账号状态核验结果不完整。");
     }
 
+    /// <summary>Tells the server this device is online with the session.</summary>
+    public async Task<string> SendOnlineHeartbeatAsync(UserSession session, CancellationToken cancellationToken = default) =>
+        Text(await SendAsync(HttpMethod.Post, "/api/heartbeat", new { deviceId = DeviceId }, session.Token, cancellationToken)
+            .ConfigureAwait(false), "message");
+
     /// <summary>Reads the profile, or saves it when a body is given.</summary>
     public Task<JsonElement> AccountProfileAsync(UserSession session, JsonElement? body, CancellationToken cancellationToken = default) =>
         SendAsync(body is null ? HttpMethod.Get : HttpMethod.Post, "/api/account/profile", body, session.Token, cancellationToken);
@@ -157,7 +162,9 @@ public sealed partial class HaoZhuiApiClient
             VipText = Text(user, "vipText", session.VipText),
             CanManageVip = user.TryGetProperty("canManageVip", out var manage) && manage.ValueKind is JsonValueKind.True or JsonValueKind.False
                 ? manage.GetBoolean() : session.CanManageVip,
-            DisplayName = Text(user, "displayName", session.DisplayName)
+            DisplayName = Text(user, "displayName", session.DisplayName),
+            AiPoints = Long(user, "aiPoints", session.AiPoints),
+            AnnouncementRead = Long(user, "announcementRead", session.AnnouncementRead)
         };
     }
 
@@ -300,13 +307,26 @@ public sealed partial class HaoZhuiApiClient
             (int)Long(root, "nextOffset", -1));
     }
 
-    private static ManagerUser ManagerUserFrom(JsonElement root)
+    private static ManagerUser ManagerUserFrom(JsonElement root, bool nested = true)
     {
-        var user = root.GetProperty("user");
+        var user = nested ? root.GetProperty("user") : root;
         return new ManagerUser((int)Long(user, "id"), Text(user, "username"), Text(user, "nickname"), Text(user, "phone"),
             user.TryGetProperty("isVip", out var vip) && vip.ValueKind == JsonValueKind.True, Long(user, "vipExpireAt"),
             Text(user, "vipText"), Long(user, "createdAt"),
-            user.TryGetProperty("isManager", out var manager) && manager.ValueKind == JsonValueKind.True, Text(user, "vipRemainingText"));
+            user.TryGetProperty("isManager", out var manager) && manager.ValueKind == JsonValueKind.True, Text(user, "vipRemainingText"))
+        {
+            IsPhoneOnly = user.TryGetProperty("isPhoneOnly", out var phoneOnly) && phoneOnly.ValueKind == JsonValueKind.True,
+            YesterdayUsers = Long(user, "yesterdayUsers"),
+            TodayUsers = Long(user, "todayUsers"),
+            AllTimeUsers = Long(user, "allTimeUsers"),
+            VipActivationChannel = Text(user, "vipActivationChannel"),
+            VipActivatedBy = Text(user, "vipActivatedBy"),
+            ConnectionIpAddress = Text(user, "connectionIp"),
+            IpLocation = Text(user, "ipLocation"),
+            IpRangeDescription = Text(user, "ipRange"),
+            RecentIpAddresses = user.TryGetProperty("recentIps", out var ips) && ips.ValueKind == JsonValueKind.Array
+                ? ips.EnumerateArray().Where(ip => ip.ValueKind == JsonValueKind.String).Select(ip => ip.GetString()!).ToList() : []
+        };
     }
 
     // ---- music ----
@@ -459,11 +479,12 @@ public sealed partial class HaoZhuiApiClient
     // ---- live directory ----
 
     /// <summary>
-    /// True only for a Hong Kong live media link: https on the live host's default port,
-    /// /pririria_live/play/{channel}/{64 hex}.m3u8 and nothing in the query but the p= permit.
+    /// True only for a Hong Kong live media link: on the live origin (https on the live host's
+    /// default port unless its setting points elsewhere), /pririria_live/play/{channel}/{64 hex}.m3u8
+    /// and nothing in the query but the p= permit.
     /// </summary>
     public static bool IsHongKongLiveMediaUrl(string url) =>
-        Regex.IsMatch(url ?? "", @"\Ahttps://" + Regex.Escape(BusinessEndpoint.LegacyHost) +
+        Regex.IsMatch(url ?? "", @"\A" + Regex.Escape(BusinessEndpoint.LiveOrigin) +
             @"/pririria_live/play/[A-Za-z0-9_-]{1,64}/[a-f0-9]{64}\.m3u8\?p=[a-f0-9]{64}\z");
 
     /// <summary>Replaces the p= permit of Hong Kong live links, so diagnostics never carry it.</summary>
@@ -489,6 +510,19 @@ public sealed partial class HaoZhuiApiClient
         if (!match.Success) return false;
         lineId = match.Groups[1].Value;
         return true;
+    }
+
+    /// <summary>The live directory's manifest (empty source id) or one source's playlist, as the server sent it.</summary>
+    internal async Task<JsonDocument> GetLiveDirectoryAsync(string sourceId, string token, CancellationToken cancellationToken) =>
+        JsonDocument.Parse((await SendAsync(HttpMethod.Get, "/api/live/catalog" + (sourceId.Length > 0 ? "/" + Uri.EscapeDataString(sourceId) : ""),
+            null, token, cancellationToken).ConfigureAwait(false)).GetRawText());
+
+    /// <summary>Asks the server for the media link of a line reference; only a Hong Kong live media link is accepted.</summary>
+    internal async Task<string> ResolveLiveLineAsync(string reference, string token, CancellationToken cancellationToken)
+    {
+        if (!TryLiveCatalogReference(reference, out _)) throw new InvalidDataException("直播线路编号无效。");
+        var url = Text(await SendAsync(HttpMethod.Post, reference, new { }, token, cancellationToken).ConfigureAwait(false), "url");
+        return IsHongKongLiveMediaUrl(url) ? url : throw new InvalidDataException("直播线路地址无效。");
     }
 
     /// <summary>

@@ -46,6 +46,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
     private readonly HHKanClient _client;
     private readonly HaoZhuiApiClient _apiClient;
+    /// <summary>
+    /// The API base the beta update is checked and fetched from: the business host's, which the
+    /// music API is also served under (RENLABEX_BUSINESS_URL points it at a stand-in).
+    /// </summary>
+    private readonly string _musicApiBaseUrl = HaoZhuiApiClient.BaseUrl;
     private readonly VBusClient _vbusClient;
     private readonly VBusCredentialStore _vbusCredentialStore;
     private readonly MusicClient _musicClient;
@@ -671,7 +676,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             save.Enabled = nickname.Enabled = gender.Enabled = false;
             try
             {
-                var result = await _client.SaveAccountProfileAsync(account, request);
+                var result = await SaveAccountProfileAsync(account, request);
                 // If the user signed out or switched accounts while the request ran, the result is
                 // dropped without any message. The finally block still clears busy and re-enables
                 // the controls.
