@@ -12,7 +12,7 @@ public sealed partial class WinFormsMainForm
     /// <summary>The kind of each row of the history list, by row index; placeholder rows have none.</summary>
     private int[] RowKind { get; set; } = [];
 
-    // The history last drawn by the history dialog and the selected item's index among its
+    // The history last drawn by the history dialog and the selected record's index within its
     // category, read back when a progress sync redraws the open dialog.
     private List<PlayHistoryItem> _watchProgressItems = [];
     private List<PlayHistoryItem> _listenProgressItems = [];
@@ -78,14 +78,14 @@ public sealed partial class WinFormsMainForm
         }
         var selected = SelectedPlayHistoryItem(list, history, category, artistScope, displayRows);
         var selection = selected is null ? -1 : items.FindIndex(item => PlayHistoryHelper.SameHistoryItem(item, selected));
+        // Both lists hold the whole history drawn, so a sync of either category keeps the other.
+        _listenProgressItems = _watchProgressItems = history;
         if (category == PlayHistoryCategory.Music)
         {
-            _listenProgressItems = history;
             _selectedListenProgressIndex = selection;
         }
         else
         {
-            _watchProgressItems = history;
             _selectedWatchProgressIndex = selection;
         }
     }
