@@ -4,15 +4,12 @@ namespace RenlaBex;
 
 /// <summary>
 /// The members the main window calls beside the ones above: playback checkpoints against the
-/// progress lists, search records by owner, the per-account announcement switch and the sealed
-/// automatic diagnostic batch.
+/// progress lists and search records by owner.
 /// </summary>
 public sealed partial class LocalDataStore
 {
     private readonly object _searchBindingLock = new();
     private readonly Dictionary<string, int> _searchBindingGenerations = new(StringComparer.Ordinal);
-    private DiagnosticBatch? _sealedDiagnosticBatch;
-    private string _sealedDiagnosticUser = "";
 
     /// <summary>What the music search box menu offers for a keyword: delete it, clear the list.</summary>
     public sealed record MusicSearchHistoryMenuState(string Owner, string Keyword, int Generation, bool CanDelete, bool CanClear);
@@ -115,54 +112,6 @@ public sealed partial class LocalDataStore
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             return false;
-        }
-    }
-
-    /// <summary>The account's stored announcement switch, or null when none is stored.</summary>
-    public bool? LoadAccountPreferenceSnapshot(string owner) =>
-        LoadSettings().SuppressedAnnouncementsByAccount is { } values && values.TryGetValue(owner, out var value) ? value : null;
-
-    /// <summary>
-    /// Reads the account's upload marker and the batch after it, and seals that batch so it is the
-    /// only one acknowledged until it is removed or released. Nothing is read for a stale owner.
-    /// </summary>
-    internal (string, DiagnosticBatch?) LoadAutomaticDiagnosticMarkerAndSealBatch(string username, Func<bool> isOwnerCurrent)
-    {
-        lock (DiagnosticLogLock) lock (_sessionLock)
-            {
-                if (!isOwnerCurrent()) return ("", null);
-                var (marker, cursorText) = LoadAutomaticDiagnosticCursor(username);
-                var batch = ReadAutomaticDiagnosticBatch(marker, cursorText);
-                _sealedDiagnosticBatch = batch;
-                _sealedDiagnosticUser = username;
-                return (marker, batch);
-            }
-    }
-
-    /// <summary>
-    /// After the server took the sealed batch: the uploaded lines leave the log, the marker is
-    /// saved again as the account's cursor (dropping any legacy cursor text) and the seal is
-    /// lifted. False when the batch is no longer the sealed one, a newer marker was saved, or the
-    /// log changed under it.
-    /// </summary>
-    internal bool RemoveDiagnosticBatchAndAdvanceSessionMarker(DiagnosticBatch batch, string marker)
-    {
-        lock (DiagnosticLogLock) lock (_sessionLock)
-            {
-                if (!ReferenceEquals(_sealedDiagnosticBatch, batch)
-                    || !AcknowledgeAutomaticDiagnosticUpload(batch, _sealedDiagnosticUser, marker, () => true)) return false;
-                _sealedDiagnosticBatch = null;
-                return true;
-            }
-    }
-
-    /// <summary>Lifts the seal so the same lines are read and sent again later.</summary>
-    internal bool ReleaseDiagnosticSeal()
-    {
-        lock (DiagnosticLogLock)
-        {
-            _sealedDiagnosticBatch = null;
-            return true;
         }
     }
 }
