@@ -1,4 +1,3 @@
-using RenlaBex.Diagnostics;
 
 namespace RenlaBex;
 

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using RenlaBex.VBus;
 
 namespace RenlaBex;
 

@@ -1,4 +1,3 @@
-using RenlaBex.UI;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;

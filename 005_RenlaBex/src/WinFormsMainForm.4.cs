@@ -14,8 +14,8 @@ namespace RenlaBex;
 public sealed partial class WinFormsMainForm : ThemedForm
 {
     /// <summary>
-    /// Parameterless constructor that opens the form with no data store; the cast picks the
-    /// LocalDataStore overload, so nothing is saved.
+    /// Parameterless constructor that opens the form on the default data store; the cast picks
+    /// the LocalDataStore overload.
     /// </summary>
     public WinFormsMainForm() : this((LocalDataStore)null)
     {

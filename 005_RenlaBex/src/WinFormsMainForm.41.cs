@@ -13,5 +13,5 @@ public sealed partial class WinFormsMainForm : ThemedForm
     /// Kept separate so video and music history are listed apart.
     /// </summary>
     private enum PlayHistoryCategory { Video, Music }
-    private enum PageMode { Home, Results, Sources, Episodes, HongguoCatalog }
+    internal enum PageMode { Home, Results, Sources, Episodes, HongguoCatalog }
 }

@@ -1,5 +1,3 @@
-using FyPlayer.Avalonia.Desktop;
-using ZenviRioLauncher.Shared;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Pririria.Desktop.Core;
-using Pririria.Desktop.Playback;
 
 namespace RenlaBex
 {

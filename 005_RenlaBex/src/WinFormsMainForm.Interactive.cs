@@ -7,7 +7,6 @@ using System.Threading;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using RenlaBex.MediaCore;
 
 namespace RenlaBex;
 

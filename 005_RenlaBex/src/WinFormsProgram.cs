@@ -78,7 +78,7 @@ namespace RenlaBex
                 )
                 && helperWindowHandle > 0)
             {
-                return NetworkTimeSync.RunHelperAsync(new nint(helperWindowHandle))
+                return NetworkTimeSync.RunHelperAsync(new IntPtr(helperWindowHandle))
                     .GetAwaiter()
                     .GetResult();
             }
@@ -98,9 +98,16 @@ namespace RenlaBex
                     RequestExistingInstanceActivation();
                     return 0;
                 }
+                // Mono keeps a named mutex inside its own process, so there a running first copy
+                // is found by its activation pipe; a copy that answers has been asked to come
+                // forward.
+                if (Type.GetType("Mono.Runtime") is not null && TryRequestExistingInstanceActivation(SingleInstancePipeName))
+                {
+                    return 0;
+                }
                 // Cleanup runs only in the first instance, so a second launch never deletes files
                 // the running copy may be using.
-                UpdateInstallerCleanup.CleanupOnStartup(startupTime: null);
+                UpdateInstallerCleanup.CleanupOnStartup();
                 ProtectedAssetStore.CleanupStaleTemporaryFiles();
                 // Media cache cleanup is fire-and-forget so it does not delay showing the window.
                 _ = Task.Run(PlaybackCachePolicy.CleanupPersistentMediaCache);
