@@ -21,10 +21,12 @@ public sealed partial class WinFormsMainForm
         _trayIcon = new NotifyIcon { Icon = Icon, Text = AppInfo.AppName, ContextMenuStrip = menu };
         _trayIcon.DoubleClick += (_, _) => RestoreFromTray();
         _trayRestoreState = WindowState;
+        // A window shown again from the tray still reads as minimized until it is restored; that
+        // is no new minimize, so it only hides while the tray icon is not showing.
         Resize += (_, _) =>
         {
             if (WindowState != FormWindowState.Minimized) _trayRestoreState = WindowState;
-            else if (Visible && !_appClosing) HideToTray();
+            else if (Visible && !_appClosing && !_trayIcon.Visible) HideToTray();
         };
         VisibleChanged += (_, _) =>
         {
