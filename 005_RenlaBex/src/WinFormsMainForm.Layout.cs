@@ -71,6 +71,7 @@ public sealed partial class WinFormsMainForm
         _mineList.DoubleClick += OnMineListActivated;
         _mineList.KeyDown += OnMineListKeyDown;
         _mineList.SelectedIndexChanged += OnMineListSelectedIndexChanged;
+        _musicPlaybackQuality.Dock = DockStyle.Bottom;
         InitializeMusicTab();
         InitializeMusicMenu();
         InitializeMusicSearchHistoryMenu();
