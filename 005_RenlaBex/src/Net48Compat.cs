@@ -16,6 +16,16 @@ internal static class Net48Compat
         public static long TickCount64 => (long)(Stopwatch.GetTimestamp() * (1000.0 / Stopwatch.Frequency));
     }
 
+    extension(double)
+    {
+        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+    }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
     extension(Path)
     {
         /// <summary>True for a path fixed to one drive or root: "/x", "C:\x" or "\\server\share", not "C:x".</summary>
