@@ -35,8 +35,8 @@ internal static class AiChatFormSelfCheck
                 // a failure in the outer catch.
                 using (var picker = new AiChatForm(
                     (_, _) => throw new InvalidOperationException("Selection must not send"),
-                    model: savedModel,
-                    onModelSelected: value => savedModel = value))
+                    selectedModel: savedModel,
+                    modelChanged: value => savedModel = value))
                 {
                     var picked = Descendants(picker)
                         .OfType<ComboBox>().Single();
@@ -49,7 +49,7 @@ internal static class AiChatFormSelfCheck
 
                 using (var reopened = new AiChatForm(
                     (_, _) => throw new InvalidOperationException(),
-                    model: savedModel))
+                    selectedModel: savedModel))
                 {
                     Check("aiChatReopenKeepsModel", Equals(
                         Descendants(reopened)
@@ -58,7 +58,7 @@ internal static class AiChatFormSelfCheck
 
                 using (var removedModel = new AiChatForm(
                     (_, _) => throw new InvalidOperationException(),
-                    model: "removed-model"))
+                    selectedModel: "removed-model"))
                 {
                     Check("aiChatUnknownModelFallsBack", Descendants(removedModel)
                         .OfType<ComboBox>()
@@ -70,7 +70,7 @@ internal static class AiChatFormSelfCheck
                 foreach (var savedPaidModel in new[] { "glm-4.7-flash", "glm-4-flash-250414" })
                 using (var removedPaidModel = new AiChatForm(
                     (_, _) => throw new InvalidOperationException(),
-                    model: savedPaidModel))
+                    selectedModel: savedPaidModel))
                 {
                     Check("aiChatRemovedModelFallsBackToFree_" + savedPaidModel,
                         Equals(Descendants(removedPaidModel).OfType<ComboBox>()
@@ -353,7 +353,7 @@ internal static class AiChatFormSelfCheck
                 delayed = null;
                 using (var banDialog = new AiChatForm((_, _) => Task.FromException<string>(
                     new HaoZhuiApiClient.ApiException(401, "account_banned",
-                        "仅主窗显示的限制提示"))))
+                        "仅主窗显示的限制提示", 0))))
                 {
                     banDialog.Show(owner);
                     Descendants(banDialog).OfType<TextBox>().Single().Text = "问题";

@@ -125,7 +125,7 @@ internal static class AiChatSelfCheck
         // Each stored turn is 8000 scalars and the new question is 4000. Two turns plus the
         // question come to 20000 of the 24000 budget, while a third turn would reach 28000, so 5
         // messages remain.
-        Check("aiContextBudgetDropsCompleteTurns", bounded.Messages.Count == 5 && bounded.Messages.Sum(m => m.Text.EnumerateRunes().Count()) <= 24000);
+        Check("aiContextBudgetDropsCompleteTurns", bounded.Messages.Count == 5 && bounded.Messages.Sum(m => m.Text.Count(c => !char.IsLowSurrogate(c))) <= 24000);
         chat.Clear();
         Check("aiClearRemovesAllHistory", chat.Rows.Count == 0);
         chat.AddExchange(chat.BuildRequest("glm-4v-flash", "图", "data:image/jpeg;base64,/9j/2Q==", false), "答");

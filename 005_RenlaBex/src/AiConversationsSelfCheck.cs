@@ -53,7 +53,7 @@ internal static class AiConversationsSelfCheck
                 Check("cloudDestructiveConfirmationDefaultsNo", GetFocus() == GetDlgItem(window, DialogNo));
                 EndDialog(window, confirmAnswer);
                 return true;
-            }, nint.Zero);
+            }, IntPtr.Zero);
             try
             {
                 // Yields once so the Shown handler returns before the long sequence begins.
@@ -95,14 +95,14 @@ internal static class AiConversationsSelfCheck
                     await chat.SetCloudContinuousAsync(false);
                     Check("cloudTogglePersistsWithoutDeleting", !chat.CloudConversation!.Continuous && messages.Items.Count == 52 && input.Text.Length > 0);
                     calls = handler.Calls;
-                    await chat.SendAsync();
+                    await chat.SendAsync(false);
                     // With continuous mode off, a vision model send without an image must not
                     // reach the server.
                     Check("cloudStandaloneVisionRequiresImage", handler.Calls == calls);
                     await chat.SetCloudContinuousAsync(true);
                     handler.FailNextSend = true;
                     input.Text = "不带新图继续提问";
-                    await chat.SendAsync();
+                    await chat.SendAsync(false);
                     Check("cloudFailureKeepsDraft", input.Text == "不带新图继续提问" && handler.SendBodies.Count == 1);
                     var firstBody = handler.SendBodies[0];
                     await chat.SendAsync(true);
@@ -133,7 +133,7 @@ internal static class AiConversationsSelfCheck
                         handler.Items.Count == 0 && input.Text.Length == 0 && messages.Items.Count == 1);
                     handler.HoldSend = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                     input.Text = "关闭后迟到";
-                    var pending = chat.SendAsync();
+                    var pending = chat.SendAsync(false);
                     // Three bodies so far: the failed send, the retry, and this held send. Waiting
                     // for the third confirms the request is already in flight before the window
                     // closes.
@@ -156,11 +156,11 @@ internal static class AiConversationsSelfCheck
                     current = false;
                     calls = handler.Calls;
                     Controls(reopened).OfType<TextBox>().Single().Text = "新账号不可发送旧窗";
-                    await reopened.SendAsync();
+                    await reopened.SendAsync(false);
                     Check("cloudAccountSwitchBlocksOldWindow", calls == handler.Calls);
                     current = true;
                     handler.HoldSend = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                    var pending = reopened.SendAsync();
+                    var pending = reopened.SendAsync(false);
                     // The fourth body confirms the held send is in flight. Switching the account
                     // before releasing it checks that the old window leaves its rows and draft
                     // untouched.
@@ -289,9 +289,9 @@ internal static class AiConversationsSelfCheck
         // reload. Keys take the form "account:conversation", so a model stored for one account
         // never applies to another.
         var settings = JsonSerializer.Deserialize<AppSettings>(JsonSerializer.Serialize(new AppSettings(
-            TestMode: false, TestModel: "", UpdateUrl: "", ScheduleUrl: "",
-            StockSourceUrl: "", ZhihuCookie: "", AiAutoPresetUsed: false, PanelMode: false, XmlySourceUrl: "",
-            Shortcuts: null)
+            false, "", "", "", "",
+            "", false, false, "",
+            null)
         {
             AiConversationModels = new Dictionary<string, string>
             {

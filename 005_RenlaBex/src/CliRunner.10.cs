@@ -301,7 +301,7 @@ public static partial class CliRunner
                     WritePlaybackSmokeReport(report, "fixedRouteResolved=" + HHKanClient.IsAllowedHaozhuiVideoMediaUrl(mediaUrl));
                     // The file is named after the first selected episode for every candidate, so
                     // all attempts write under one name in the temp directory.
-                    var file = await service.DownloadEpisodeMediaAsync(mediaUrl, tempDir, selectedEpisode.Name, (percent, speed, remaining, downloaded, total) =>
+                    var file = await service.DownloadEpisodeMediaAsync(mediaUrl, tempDir, selectedEpisode.Name, (percent, downloaded, total, speed, remaining) =>
                     {
                         progressCallbacks++;
                         maxPercent = Math.Max(maxPercent, percent);

@@ -544,45 +544,45 @@ namespace RenlaBex
         private static async Task<int> RunMpvIpcSelfTestAsync()
         {
             var results = new Dictionary<string, bool>();
-            results["mpvIpcNumericReply"] = await QueryMpvNumericFixtureAsync(
-                id => MpvJsonResponse(id, 12.5, "success"),
+            results["mpvIpcNumericReply"] = await QueryMpvTimePosFixtureAsync(
+                id => MpvReply(id, 12.5, "success"),
                 CancellationToken.None) == 12.5;
-            results["mpvIpcBooleanReply"] = await QueryMpvBooleanFixtureAsync(
-                id => MpvJsonResponse(id, true, "success"),
+            results["mpvIpcBooleanReply"] = await QueryMpvVoConfiguredFixtureAsync(
+                id => MpvReply(id, true, "success"),
                 CancellationToken.None) == true;
-            results["mpvIpcEventBeforeNumericReply"] = await QueryMpvNumericFixtureAsync(
-                id => "{\"event\":\"video-reconfig\"}\n" + MpvJsonResponse(id, 12.5, "success"),
+            results["mpvIpcEventBeforeNumericReply"] = await QueryMpvTimePosFixtureAsync(
+                id => "{\"event\":\"video-reconfig\"}\n" + MpvReply(id, 12.5, "success"),
                 CancellationToken.None) == 12.5;
-            results["mpvIpcEventBeforeBooleanReply"] = await QueryMpvBooleanFixtureAsync(
-                id => "{\"event\":\"video-reconfig\"}\n" + MpvJsonResponse(id, true, "success"),
+            results["mpvIpcEventBeforeBooleanReply"] = await QueryMpvVoConfiguredFixtureAsync(
+                id => "{\"event\":\"video-reconfig\"}\n" + MpvReply(id, true, "success"),
                 CancellationToken.None) == true;
             // The first reply carries a different request id and the value false. The check passes
             // only if that reply is skipped and the matching true reply is used.
-            results["mpvIpcUnrelatedReplyIgnored"] = await QueryMpvBooleanFixtureAsync(
-                id => MpvJsonResponse(id + 1, false, "success") + MpvJsonResponse(id, true, "success"),
+            results["mpvIpcUnrelatedReplyIgnored"] = await QueryMpvVoConfiguredFixtureAsync(
+                id => MpvReply(id + 1, false, "success") + MpvReply(id, true, "success"),
                 CancellationToken.None) == true;
-            results["mpvIpcBlankLineIgnored"] = await QueryMpvNumericFixtureAsync(
-                id => "\n" + MpvJsonResponse(id, 12.5, "success"),
+            results["mpvIpcBlankLineIgnored"] = await QueryMpvTimePosFixtureAsync(
+                id => "\n" + MpvReply(id, 12.5, "success"),
                 CancellationToken.None) == 12.5;
             // A reply whose status is not "success" must give no value, even though it carries a
             // number.
-            results["mpvIpcErrorStillUnknown"] = !(await QueryMpvNumericFixtureAsync(
-                id => MpvJsonResponse(id, 12.5, "property unavailable"),
+            results["mpvIpcErrorStillUnknown"] = !(await QueryMpvTimePosFixtureAsync(
+                id => MpvReply(id, 12.5, "property unavailable"),
                 CancellationToken.None)).HasValue;
             // A false value in a successful reply must come back as false, not as "unknown".
-            results["mpvIpcFalseVideoOutputPreserved"] = await QueryMpvBooleanFixtureAsync(
-                id => MpvJsonResponse(id, false, "success"),
+            results["mpvIpcFalseVideoOutputPreserved"] = await QueryMpvVoConfiguredFixtureAsync(
+                id => MpvReply(id, false, "success"),
                 CancellationToken.None) == false;
             // The value is the string "true" rather than a JSON boolean, so the reply must be
             // rejected.
-            results["mpvIpcWrongBooleanTypeRejected"] = !(await QueryMpvBooleanFixtureAsync(
-                id => MpvJsonResponse(id, "true", "success"),
+            results["mpvIpcWrongBooleanTypeRejected"] = !(await QueryMpvVoConfiguredFixtureAsync(
+                id => MpvReply(id, "true", "success"),
                 CancellationToken.None)).HasValue;
             // The number arrives as a string, so this reply must be rejected as well.
-            results["mpvIpcWrongNumericTypeRejected"] = !(await QueryMpvNumericFixtureAsync(
-                id => MpvJsonResponse(id, "12.5", "success"),
+            results["mpvIpcWrongNumericTypeRejected"] = !(await QueryMpvTimePosFixtureAsync(
+                id => MpvReply(id, "12.5", "success"),
                 CancellationToken.None)).HasValue;
-            results["mpvIpcEofStillUnknown"] = !(await QueryMpvNumericFixtureAsync(
+            results["mpvIpcEofStillUnknown"] = !(await QueryMpvTimePosFixtureAsync(
                 _ => "",
                 CancellationToken.None)).HasValue;
             using (var cancelled = new CancellationTokenSource())
@@ -592,7 +592,7 @@ namespace RenlaBex
                 cancelled.CancelAfter(100);
                 try
                 {
-                    await QueryMpvBooleanFixtureAsync(
+                    await QueryMpvVoConfiguredFixtureAsync(
                         _ => null,
                         cancelled.Token);
                     results["mpvIpcCancellation"] = false;
@@ -608,7 +608,7 @@ namespace RenlaBex
             var elapsed = Stopwatch.StartNew();
             try
             {
-                await QueryMpvNumericFixtureAsync(
+                await QueryMpvTimePosFixtureAsync(
                     _ => null,
                     CancellationToken.None);
                 results["mpvIpcTimeout"] = false;
@@ -650,20 +650,19 @@ namespace RenlaBex
             // The query sees a cancellation if either the caller cancels or the fixture lifetime
             // ends.
             using var caller = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, lifetime.Token);
-            // Allowing a single instance means only one client can connect. CurrentUserOnly
-            // restricts the pipe to the current user.
-            await using var server = new System.IO.Pipes.NamedPipeServerStream(
+            // Allowing a single instance means only one client can connect.
+            using var server = new System.IO.Pipes.NamedPipeServerStream(
                 name,
                 System.IO.Pipes.PipeDirection.InOut,
                 1,
                 System.IO.Pipes.PipeTransmissionMode.Byte,
-                System.IO.Pipes.PipeOptions.Asynchronous | System.IO.Pipes.PipeOptions.CurrentUserOnly);
+                System.IO.Pipes.PipeOptions.Asynchronous);
             var serverTask = Task.Run(async () =>
             {
                 await server.WaitForConnectionAsync(lifetime.Token);
                 // leaveOpen is true, so disposing the reader does not close the pipe before the
-                // reply is written. A buffer size of -1 selects the default size.
-                using (var reader = new StreamReader(server, Encoding.UTF8, true, -1, true))
+                // reply is written. 1024 is the default buffer size.
+                using (var reader = new StreamReader(server, Encoding.UTF8, true, 1024, true))
                 using (var command = System.Text.Json.JsonDocument.Parse(await reader.ReadLineAsync(lifetime.Token) ?? "{}"))
                 {
                     var root = command.RootElement;

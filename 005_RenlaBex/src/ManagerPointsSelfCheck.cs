@@ -187,7 +187,7 @@ internal static class ManagerPointsSelfCheck
         // The status label leaves its busy text only after the form has handled the reply, so
         // waiting on it keeps the next step from racing the form's continuation.
         async Task Reply(Form form, JsonElement reply) { calls[^1].Reply.SetResult(reply); await Until(() => Named<Label>(form, "状态").Text != "正在处理，请稍候。"); }
-        async Task Lookup(ManagerPointsForm form) { Named<TextBox>(form, "完整手机号").Text = "13800000007"; Button(form, "查询积分账户").PerformClick(); await Reply(form, Lookup); }
+        async Task Lookup(ManagerPointsForm form) { Named<TextBox>(form, "完整手机号").Text = "13800000007"; Button(form, "查询积分账户").PerformClick(); await Reply(form, ManagerPointsSelfCheck.Lookup); }
         async Task<Form> Prepare(ManagerPointsForm form) { Named<TextBox>(form, "充值金额").Text = "10"; Button(form, "核对充值信息").PerformClick(); calls[^1].Reply.SetResult(Preview); await Until(() => form.OwnedForms.Length == 1); return form.OwnedForms.Single(); }
         using (var page = OpenForm())
         {

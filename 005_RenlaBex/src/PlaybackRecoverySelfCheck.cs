@@ -176,7 +176,9 @@ internal static class PlaybackRecoverySelfCheck
                     name,
                     System.Reflection.BindingFlags.Instance
                     | System.Reflection.BindingFlags.NonPublic,
-                    args.Select(arg => arg.GetType()).ToArray())!
+                    null,
+                    args.Select(arg => arg.GetType()).ToArray(),
+                    null)!
                     .Invoke(form, args);
             // The checks run after Shown and after a yield so the form has handles and a running
             // message loop. The finally block then closes the loop, which makes Application.Run
@@ -325,7 +327,9 @@ internal static class PlaybackRecoverySelfCheck
                     name,
                     System.Reflection.BindingFlags.Instance
                     | System.Reflection.BindingFlags.NonPublic,
-                    args.Select(arg => arg.GetType()).ToArray())!
+                    null,
+                    args.Select(arg => arg.GetType()).ToArray(),
+                    null)!
                     .Invoke(form, args);
             form.Shown += async (_, _) =>
             {
@@ -597,7 +601,9 @@ internal static class PlaybackRecoverySelfCheck
                     name,
                     System.Reflection.BindingFlags.Instance
                     | System.Reflection.BindingFlags.NonPublic,
-                    args.Select(arg => arg.GetType()).ToArray())!
+                    null,
+                    args.Select(arg => arg.GetType()).ToArray(),
+                    null)!
                     .Invoke(form, args);
             void Escape()
             {
@@ -716,7 +722,7 @@ internal static class PlaybackRecoverySelfCheck
                             "WndProc",
                             System.Reflection.BindingFlags.Instance
                             | System.Reflection.BindingFlags.NonPublic)!
-                            .Invoke(form, [Message.Create(form.Handle, 0x0312, hotkeyId, IntPtr.Zero)]);
+                            .Invoke(form, [Message.Create(form.Handle, 0x0312, (IntPtr)hotkeyId, IntPtr.Zero)]);
                         Check(
                             "clockBackgroundHotkeyDispatch",
                             (string?)GetField("_haozhuiClockRecentResult")!.GetValue(form)
@@ -729,7 +735,7 @@ internal static class PlaybackRecoverySelfCheck
                             "WndProc",
                             System.Reflection.BindingFlags.Instance
                             | System.Reflection.BindingFlags.NonPublic)!
-                            .Invoke(form, [Message.Create(form.Handle, 0x0312, hotkeyId, IntPtr.Zero)]);
+                            .Invoke(form, [Message.Create(form.Handle, 0x0312, (IntPtr)hotkeyId, IntPtr.Zero)]);
                         Check(
                             "clockBackgroundCooldownSaysOneSecond",
                             (string?)GetField("_haozhuiClockRecentResult")!.GetValue(form)
@@ -807,7 +813,7 @@ internal static class PlaybackRecoverySelfCheck
                             form.WindowState = FormWindowState.Minimized;
                             // Sends a line that is not a valid command. Checked after 150 ms, the
                             // window must still be hidden in the tray.
-                            await using (var invalidClient = new NamedPipeClientStream(
+                            using (var invalidClient = new NamedPipeClientStream(
                                 ".",
                                 pipeName,
                                 PipeDirection.Out,
@@ -1508,14 +1514,14 @@ internal static class PlaybackRecoverySelfCheck
             // with a limit of one instance must be recreated after a client leaves.
             for (var attempt = 0; attempt < 6; attempt++)
             {
-                await using var pipe = new NamedPipeServerStream(
+                using var pipe = new NamedPipeServerStream(
                     name,
                     PipeDirection.InOut,
                     1,
                     PipeTransmissionMode.Byte,
-                    PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                    PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(lifetime.Token);
-                using var reader = new StreamReader(pipe, leaveOpen: true);
+                using var reader = new StreamReader(pipe, System.Text.Encoding.UTF8, true, 1024, true);
                 using var line = System.Text.Json.JsonDocument.Parse(
                     (await reader.ReadLineAsync(lifetime.Token))!);
                 // Answers by the property name in the second element of the "command" array. An

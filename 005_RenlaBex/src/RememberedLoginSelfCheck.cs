@@ -38,7 +38,7 @@ internal static class RememberedLoginSelfCheck
             Check("rememberExplicitClear", store.ClearRememberedLogin() && !File.Exists(file) &&
                 store.LoadRememberedLogin() is null);
             // Truncating to half leaves data that cannot decode; loading it must delete the file.
-            File.WriteAllBytes(file, raw[..(raw.Length / 2)]);
+            File.WriteAllBytes(file, raw.Take(raw.Length / 2).ToArray());
             Check("rememberCorruptionClears", store.LoadRememberedLogin() is null && !File.Exists(file));
             store.SaveRememberedLogin("synthetic-user", "synthetic-password");
             Check("rememberEmptyClears", store.SaveRememberedLogin("", "") && store.LoadRememberedLogin() is null);

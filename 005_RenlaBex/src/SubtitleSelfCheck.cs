@@ -9,6 +9,10 @@ namespace RenlaBex;
 
 internal static class SubtitleSelfCheck
 {
+    // net48 has no File/Directory.CreateSymbolicLink; flags 1 makes a directory link.
+    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern byte CreateSymbolicLink(string link, string target, int flags);
+
     internal static async Task<int> RunAsync()
     {
         var checks = 0;
@@ -88,7 +92,7 @@ internal static class SubtitleSelfCheck
             var linked = Path.Combine(fixture, "linked");
             Directory.CreateDirectory(linked);
             // The link points at outside, so a recursive delete through it would wipe keep.dat.
-            Directory.CreateSymbolicLink(Path.Combine(linked, "VE"), outside);
+            CreateSymbolicLink(Path.Combine(linked, "VE"), outside, 1);
             try
             {
                 rejected = false;
@@ -99,7 +103,7 @@ internal static class SubtitleSelfCheck
             finally { Directory.Delete(Path.Combine(linked, "VE")); }
             // A linked executable must be rejected rather than removed through its link entry.
             var oldSettings = Path.Combine(target, "SetSpeechConfig.exe");
-            File.CreateSymbolicLink(oldSettings, Path.Combine(outside, "keep.dat"));
+            CreateSymbolicLink(oldSettings, Path.Combine(outside, "keep.dat"), 0);
             try
             {
                 rejected = false;
@@ -197,7 +201,7 @@ internal static class SubtitleSelfCheck
     {
         // The host is built without running its constructor, so only the fields set below exist;
         // everything else stays default or null.
-        var host = (WinFormsMainForm)RuntimeHelpers.GetUninitializedObject(typeof(WinFormsMainForm));
+        var host = (WinFormsMainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(WinFormsMainForm));
         // Without this, the finalizer would run on an object whose constructor never ran.
         GC.SuppressFinalize(host);
         var startupContext = SynchronizationContext.Current;
