@@ -166,7 +166,7 @@ internal sealed class DoudizhuForm : ThemedForm
             // The pipe name is random for each launch and limited to the current user, with one
             // instance allowed, so only the game started here can connect.
             var name = "PririRia.Doudizhu." + Guid.NewGuid().ToString("N");
-            _pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+            _pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | (PipeOptions)0x20000000 /* CurrentUserOnly, which net48 does not name */);
             // The bridge starts waiting before the process is launched, so the game cannot try to
             // connect before the server exists.
             _ = BridgeAsync(_pipe, _lifetime.Token);

@@ -260,7 +260,8 @@ internal sealed class OptionalComponentStore
                 progress?.Report(next);
             }
         }
-        output.Flush(true); if (total != size) throw new IOException("组件下载中断，可重试继续下载。");
+        // The part is closed before its digest is read back, since it was opened without sharing.
+        output.Flush(true); output.Dispose(); if (total != size) throw new IOException("组件下载中断，可重试继续下载。");
         Check(token, cancelled);
         if (!Valid(final, size, sha, token, cancelled)) { File.Delete(final); throw new IOException("组件校验失败，请重试。"); }
         return final;

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stands in for the app's own business server (https://203.0.113.10) and the other hosts the app
-reaches through settings (the updates and downloads hosts, the live media host, CCTV's guide and live
-APIs, vbus.cc's API) on 127.0.0.1 over HTTPS.
+reaches through settings (the updates, downloads and components hosts, the live media host, CCTV's
+guide and live APIs, vbus.cc's API) on 127.0.0.1 over HTTPS.
 
 It keeps its own state in memory, loaded from data.json at start: accounts with passwords, sessions
 and devices, bans, VIP expiry, daily media usage (the free tier: a user without VIP gets
@@ -518,6 +518,10 @@ class Handler(BaseHTTPRequestHandler):
                     raise Refused(503, "unavailable", "字幕模型尚未生成（先构建 stubs/subtitle-models）。")
                 subprocess.run(["mono", generator, folder], check=True, stdout=subprocess.DEVNULL)
         self.file(os.path.join(folder, name), "application/gzip")
+
+    def component(self, name):
+        """An optional component or the 斗地主 audio bundle, as 005's build packed them (stubs/components)."""
+        self.file(os.path.join(HERE, "..", "components", "bin", name), "application/octet-stream")
 
     # ---- AI ----
 
@@ -1132,7 +1136,7 @@ class VBusRefused(Exception):
 
 
 # Routes that touch no state run outside the lock (they may wait for media or model files).
-for action in (Handler.clock_file, Handler.music_recognize, Handler.hls, Handler.live_media, Handler.cctv_guide, Handler.cctv_live, Handler.media, Handler.update_info, Handler.subtitle_model, Handler.live_config, Handler.live_playlist):
+for action in (Handler.clock_file, Handler.music_recognize, Handler.hls, Handler.live_media, Handler.cctv_guide, Handler.cctv_live, Handler.media, Handler.update_info, Handler.subtitle_model, Handler.component, Handler.live_config, Handler.live_playlist):
     action.unlocked = True
 
 ROUTES = [
@@ -1159,6 +1163,8 @@ ROUTES = [
     ("GET", r"/api/update/beta", Handler.beta_update),
     ("GET", r"/haozhui_update/live_config\.json", Handler.live_config),
     ("GET", r"/haozhui_update/(ocr-[A-Za-z0-9_.-]+\.gz)", Handler.subtitle_model),
+    ("GET", r"/update/(component-[a-z]+-[a-f0-9]{64}\.(?:gz|zip))", Handler.component),
+    ("GET", r"/pririria_update/(doudizhu-audio-windows-[a-f0-9]{64}\.bundle)", Handler.component),
     ("POST", r"/api/ai/chat", Handler.ai_chat),
     ("*", r"/api/ai/conversations", Handler.conversations),
     ("*", r"/api/ai/conversations/(\d+)", Handler.conversation_page),
