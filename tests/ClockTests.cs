@@ -218,7 +218,7 @@ public class ClockTests
             if (!started && All(form).Any(item => item.Text == "开始计时"))
             {
                 Find<ComboBox>(form, "选择计时方式").SelectedIndex = 1;
-                Find<TextBox>(form, "倒计时时长（秒）").Text = "30";
+                Find<TextBox>(form, "倒计时时长（秒）").Text = "600";
                 Find<Button>(form, "开始计时").PerformClick();
                 started = true;
             }
