@@ -190,12 +190,29 @@ public static partial class CliRunner
     }
 
     /// <summary>
+    /// The class stands in several partial files: the found file and every file of its folder
+    /// declaring a partial class of the file's name are read as one, leaving out files the project
+    /// file above the folder removes from its build. "" when no path was found.
+    /// </summary>
+    private static string ReadClassSource(string? path)
+    {
+        if (path is null) return "";
+        var folder = Path.GetDirectoryName(path)!;
+        var project = Path.Combine(folder, "..", "RenlaBex.csproj");
+        var removed = File.Exists(project) ? File.ReadAllText(project) : "";
+        var partial = new System.Text.RegularExpressions.Regex(@"\bpartial\s+class\s+" + Path.GetFileNameWithoutExtension(path) + @"\b");
+        return string.Concat(Directory.GetFiles(folder, "*.cs").OrderBy(file => file, StringComparer.Ordinal)
+            .Where(file => file == path || !removed.Contains("Remove=\"src\\" + Path.GetFileName(file) + "\"", StringComparison.Ordinal) && partial.IsMatch(File.ReadAllText(file)))
+            .Select(File.ReadAllText));
+    }
+
+    /// <summary>
     /// The candidates are tried in order: repo root via the project folder, the project folder
     /// itself, the output folder, then three levels above the output folder, such as
     /// bin/Debug/net8.0 back to the project. The first existing path wins. If none exists the
     /// method returns "" rather than throwing.
     /// </summary>
-    private static string LoadWinFormsMainFormSource()
+    internal static string LoadWinFormsMainFormSource()
     {
         var winFormsPath = new[]
             {
@@ -205,7 +222,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "WinFormsMainForm.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return winFormsPath is null ? "" : File.ReadAllText(winFormsPath);
+        return ReadClassSource(winFormsPath);
     }
 
     /// <summary>
@@ -221,7 +238,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "CustomerSupportPages.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return customerSupportPagesPath is null ? "" : File.ReadAllText(customerSupportPagesPath);
+        return ReadClassSource(customerSupportPagesPath);
     }
 
     private static string LoadWinFormsPlayerFormSource()
@@ -234,7 +251,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "WinFormsPlayerForm.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return playerFormPath is null ? "" : File.ReadAllText(playerFormPath);
+        return ReadClassSource(playerFormPath);
     }
 
     private static string LoadModelsSource()
@@ -247,7 +264,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "Models.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return modelsPath is null ? "" : File.ReadAllText(modelsPath);
+        return ReadClassSource(modelsPath);
     }
 
     private static string LoadHaozhuiClockCoreSource()
@@ -260,7 +277,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "HaozhuiClockPolicy.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return clockPath is null ? "" : File.ReadAllText(clockPath);
+        return ReadClassSource(clockPath);
     }
 
     private static string LoadMusicClientSource()
@@ -273,7 +290,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "MusicClient.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return musicClientPath is null ? "" : File.ReadAllText(musicClientPath);
+        return ReadClassSource(musicClientPath);
     }
 
 
@@ -287,7 +304,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "VBusPublishing.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return vbusPublishingPath is null ? "" : File.ReadAllText(vbusPublishingPath);
+        return ReadClassSource(vbusPublishingPath);
     }
 
     private static string LoadHaoZhuiApiClientSource()
@@ -300,7 +317,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "HaoZhuiApiClient.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return haoZhuiApiClientPath is null ? "" : File.ReadAllText(haoZhuiApiClientPath);
+        return ReadClassSource(haoZhuiApiClientPath);
     }
 
     /// <summary>
@@ -332,7 +349,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "OnlineTvClient.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return onlineTvClientPath is null ? "" : File.ReadAllText(onlineTvClientPath);
+        return ReadClassSource(onlineTvClientPath);
     }
 
     /// <summary>
@@ -362,7 +379,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "EpisodeDownloadService.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return downloadServicePath is null ? "" : File.ReadAllText(downloadServicePath);
+        return ReadClassSource(downloadServicePath);
     }
 
     private static string LoadHHKanClientSource()
@@ -375,7 +392,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "HHKanClient.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return hhKanClientPath is null ? "" : File.ReadAllText(hhKanClientPath);
+        return ReadClassSource(hhKanClientPath);
     }
 
     private static string LoadZheYinSpeechSource()
@@ -388,7 +405,7 @@ public static partial class CliRunner
                 Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "ZheYinSpeech.cs"))
             }
             .FirstOrDefault(File.Exists);
-        return zheYinSpeechPath is null ? "" : File.ReadAllText(zheYinSpeechPath);
+        return ReadClassSource(zheYinSpeechPath);
     }
 
     /// <summary>

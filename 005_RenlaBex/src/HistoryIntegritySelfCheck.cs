@@ -30,9 +30,9 @@ public static class HistoryIntegritySelfCheck
             && PlayHistoryHelper.ResumePositionMs(114000L, 120000L) == 0L);
         var legacyNullable = JsonSerializer.Deserialize<PlayHistoryItem>("{\"Key\":\"music://qq/test\",\"DetailUrl\":null,\"VideoTitle\":null,\"PlayUrl\":null,\"MediaUrl\":null,\"EpisodeTitle\":null,\"SourceTitle\":null,\"MusicContextJson\":null}");
         Assert(checks, "nullable legacy fields do not crash history loading", PlayHistoryHelper.MergeHistory([legacyNullable], []).Count == 1);
-        // Reads the main window's source by a path relative to the working directory, so this
-        // check only passes when run from the folder that holds csharp_desktop.
-        var source = File.ReadAllText("csharp_desktop/WinFormsMainForm.cs");
+        // Reads the main window's source where CliRunner's loader finds it (its partial files as
+        // one text).
+        var source = CliRunner.LoadWinFormsMainFormSource();
         // The slice runs from RestoreVideoHistoryContext up to RestoreVideoPageContext, so the
         // second method must stay declared after the first; if either is renamed or moved, IndexOf
         // gives -1 and the range throws.
