@@ -80,13 +80,15 @@ public static partial class CliRunner
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            // Without Windows' gdigrab (Mono on X11), ffmpeg's x11grab records the whole display.
+            var x11 = Environment.OSVersion.Platform == PlatformID.Unix;
             foreach (var argument in new[]
             {
                 "-y",
-                "-f", "gdigrab",
+                "-f", x11 ? "x11grab" : "gdigrab",
                 "-framerate", "15",
                 "-draw_mouse", "1",
-                "-i", string.IsNullOrWhiteSpace(windowTitle) ? "desktop" : $"title={windowTitle}",
+                "-i", x11 ? Environment.GetEnvironmentVariable("DISPLAY") ?? ":0" : string.IsNullOrWhiteSpace(windowTitle) ? "desktop" : $"title={windowTitle}",
                 "-t", limit.ToString(CultureInfo.InvariantCulture),
                 "-pix_fmt", "yuv420p",
                 path
