@@ -23,7 +23,11 @@ public sealed record VBusProgramDetail(
     string AlbumName,
     string Tags,
     string ThirdPartyUrl,
-    string FilePath);
+    string FilePath)
+{
+    /// <summary>The program already has a sound source (a third-party address or its own file).</summary>
+    public bool IsAudio => FilePath.Length > 0 || ThirdPartyUrl.Length > 0;
+}
 
 public sealed record VBusAlbumDetail(string AlbumId, string Uid, string Name, string Description, int ProgramCount);
 

@@ -19,7 +19,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         var session = _vbusAccountSession;
         var accountGeneration = _vbusAccountGeneration;
-        if (!IsVBusAccountOperationCurrent(session, accountGeneration))
+        if (!IsVBusAccountContextCurrent(session, accountGeneration))
         {
             return;
         }
@@ -40,20 +40,20 @@ public sealed partial class WinFormsMainForm : ThemedForm
             albums = await LoadAllVBusMyAlbumsAsync(session, loadCts.Token);
             // The account may have changed while the albums loaded. Return quietly instead of
             // opening a dialog for a stale session.
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
         }
         catch (Exception ex)
         {
             // A failure that arrives after an account switch is dropped silently. The message only
             // concerns the session that started the load.
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             ThemedMessageBox.Show(this, "读取我的专辑失败：" + ex.Message, existing is null ? "发布节目" : "编辑节目", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
         // The program's current album may be missing from the loaded list. It is inserted at index
         // 0 so the combo box can still show and keep it. No entry is inserted when the program has
         // no album id.
-        if (existing is not null && existing.AlbumId.Length > 0 && albums.All(a => !VBusIdEquals(a.Id, session.Uid, existing.AlbumId)))
+        if (existing is not null && existing.AlbumId.Length > 0 && albums.All(a => !string.Equals(a.Id, existing.AlbumId, StringComparison.Ordinal)))
         {
             albums.Insert(0, new MusicSong
             {
@@ -111,7 +111,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         foreach (var item in albums) album.Items.Add(item);
         // When publishing, the first album is the default. When editing, this finds the current
         // album, and FindIndex yields -1 if it is absent.
-        var selectedAlbumIndex = existing is null ? 0 : albums.FindIndex(a => VBusIdEquals(a.Id, session.Uid, existing.AlbumId));
+        var selectedAlbumIndex = existing is null ? 0 : albums.FindIndex(a => string.Equals(a.Id, existing.AlbumId, StringComparison.Ordinal));
         // Clamping to 0 means a -1 lookup falls back to the first album instead of throwing on an
         // invalid index. Because the list is never empty here, index 0 always exists.
         album.SelectedIndex = Math.Max(0, selectedAlbumIndex);
@@ -180,7 +180,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // when the dialog opened. A login as another account after opening is therefore
             // rejected here.
             accountGeneration = _vbusAccountGeneration;
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration))
+            if (!IsVBusAccountContextCurrent(session, accountGeneration))
             {
                 status.Text = "声音巴士账号已变更，请重新打开节目编辑窗口。";
                 return;
@@ -219,6 +219,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     status.Text = "发布文件需要有明确的文件扩展名，并会作为发布参数传给声音巴士服务。";
                     return;
                 }
+#if NEVER_DEFINED_VBUS_TEMPORARY_UPLOAD  // the format hint belongs to the temporary upload left out below
                 // A null result means the extension is malformed or disagrees with the extension
                 // already in the URL. In that case nothing is uploaded.
                 var bounded = VBusClient.WithFileFormatHint(submittedUrl, extension.TrimStart('.'));
@@ -228,6 +229,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     return;
                 }
                 submittedUrl = bounded;
+#endif
                 // 300 * 1024 * 1024 = 314,572,800 bytes. Empty files are rejected as well, because
                 // a zero length cannot be a usable upload.
                 const long maximumUploadBytes = 300L * 1024L * 1024L;
@@ -236,6 +238,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     status.Text = fileInfo.Length <= 0 ? "本地音频文件为空，无法发布。" : "本地音频文件预计超过300MB，超过声音巴士的上传限制。已经提交给公共端点的文件可能服务端已有备份；若需要删除备份，请在节目管理中删除节目。";
                     return;
                 }
+                // Left out: a pre-upload to a temporary server path, its independent re-check and
+                // cleanup name a protocol the 声音巴士 service does not have (nothing holds its
+                // members). The file goes up with the program itself: VBusClient.CreateProgramAsync /
+                // UpdateProgramAsync send it as upload_file, with the progress shown below.
+#if NEVER_DEFINED_VBUS_TEMPORARY_UPLOAD
                 // The media is read through a pending copy rather than straight from the path. A
                 // null result stops the flow before any byte is sent.
                 var pending = PreparePendingVBusMediaForSubmission(new SecurePendingVBusMedia(localFile), create: true);
@@ -386,9 +393,10 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     ReleaseExclusiveVBusUploadCleanupScope(exclusiveUploadScope);
                     pending.Dispose();
                 }
+#endif
                 // Another account check follows the upload, because it can take long. A verified
                 // file is not saved under a different account.
-                if (!IsVBusAccountOperationCurrent(session, accountGeneration))
+                if (!IsVBusAccountContextCurrent(session, accountGeneration))
                 {
                     if (fileUploaded)
                         status.Text = "文件已上传并通过校验，但当前账号已切换。请重新打开编辑窗口并确认文件后再保存。";
@@ -411,12 +419,15 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 // The publish call dereferences the selected album without a null guard. It relies
                 // on the combo box always having a selection, which the non-empty list and the
                 // clamped index provide.
+                // A third-party address wins; the local file is sent only without one.
+                var usesLocalUpload = hasFile && string.IsNullOrEmpty(submittedUrl);
+                var uploadProgress = usesLocalUpload
+                    ? new Progress<VBusUploadProgress>(progress => SetUploadProgress(uploadProgressCaption, uploadProgressBar, uploadProgressPercent, progress.Percent, progressBarMaximum))
+                    : null;
                 var result = editing
-                    ? await _vbusClient.UpdateProgramAsync(session, existing!, name.Text, description.Text, selectedAlbum?.Id, tags.Text, uploadedUrl, cancellation.Token)
-                    : await _vbusClient.PublishProgramAsync(session, selectedAlbum!.Id, name.Text, description.Text, tags.Text, uploadedUrl, cancellation.Token);
-                if (result.AudioUpload is not null && result.AudioUpload.ExternalUrlIgnored)
-                    status.Text = "已保存当前安全文本内容及已上传的媒体；节目标题和专辑选择已取消。原节目中的第三方媒体地址已关闭，未会被明文发送，请重新选择本地文件或安全地址后再保存。";
-                Announce(!string.IsNullOrWhiteSpace(result.PublishedId) ? VBusPublishAnnouncement.AfterSuccessSummary() : VBusUserFacingMessage.EnsureUserFacingText(result.Message, VBusPublishAnnouncement.DefaultAfterSuccessMessage));
+                    ? await _vbusClient.UpdateProgramAsync(session, existing!.ProgramId, name.Text, description.Text, selectedAlbum?.Id ?? "", tags.Text, submittedUrl ?? "", usesLocalUpload ? localFile : "", cancellation.Token, uploadProgress: uploadProgress)
+                    : await _vbusClient.CreateProgramAsync(session, name.Text, description.Text, selectedAlbum!.Id, tags.Text, submittedUrl ?? "", usesLocalUpload ? localFile : "", cancellation.Token, uploadProgress: uploadProgress);
+                Announce(usesLocalUpload ? "上传成功" : result.Message);
                 status.Text = result.Message;
                 var refreshed = await RefreshVBusMyProfileAsync();
                 // The program was already saved. A failed refresh only leaves the dialog open and
@@ -426,7 +437,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     Announce("节目已" + (editing ? "保存" : "发布") + "，但我的页面需要手动刷新。");
                     return;
                 }
-                VBusReturnToProgramsAfterPublish(result.PublishedId);
+                VBusReturnToProgramsAfterPublish(result.ItemId.Length > 0 ? result.ItemId : existing?.ProgramId ?? "");
                 dialog.Close();
             }
             catch (Exception ex)
@@ -451,7 +462,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             // Save shortcuts act only while save is enabled. Returning false during a submission
             // lets the key pass through unhandled.
-            if (key is VBusModalSubmissionKeyboardPolicy.CtrlSaveKey or VBusModalSubmissionKeyboardPolicy.MacCommandSaveKey)
+            if (key == (Keys.Control | Keys.S))
             {
                 if (save.Enabled)
                 {
@@ -487,7 +498,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         var session = _vbusAccountSession;
         var accountGeneration = _vbusAccountGeneration;
-        if (!IsVBusAccountOperationCurrent(session, accountGeneration))
+        if (!IsVBusAccountContextCurrent(session, accountGeneration))
         {
             return;
         }
@@ -544,7 +555,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // The generation is re-read on each click so an account switch after opening is caught
             // before sending.
             accountGeneration = _vbusAccountGeneration;
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration))
+            if (!IsVBusAccountContextCurrent(session, accountGeneration))
             {
                 status.Text = "声音巴士账号已变更，请重新打开专辑编辑窗口。";
                 return;
@@ -558,17 +569,17 @@ public sealed partial class WinFormsMainForm : ThemedForm
             try
             {
                 var result = editing
-                    ? await _vbusClient.UpdateAlbumAsync(session, existing!, name.Text, description.Text, cancellation.Token)
+                    ? await _vbusClient.UpdateAlbumAsync(session, existing!.AlbumId, name.Text, description.Text, cancellation.Token)
                     : await _vbusClient.CreateAlbumAsync(session, name.Text, description.Text, cancellation.Token);
                 status.Text = result.Message;
-                Announce(!string.IsNullOrWhiteSpace(result.PublishedId) ? VBusPublishAnnouncement.AfterSuccessSummary() : VBusUserFacingMessage.EnsureUserFacingText(result.Message, editing ? "专辑已保存。" : "专辑已新建。"));
+                Announce(EnsureUserFacingErrorMessage(result.Message, editing ? "专辑已保存。" : "专辑已新建。"));
                 var refreshed = await RefreshVBusMyProfileAsync();
                 if (!refreshed)
                 {
                     Announce("专辑已" + (editing ? "保存" : "新建") + "，但我的页面需要手动刷新。");
                     return;
                 }
-                VBusReturnToAlbumsAfterPublish(result.PublishedId, existing?.AlbumId);
+                VBusReturnToAlbumsAfterPublish(result.ItemId, existing?.AlbumId);
                 dialog.Close();
             }
             catch (Exception ex)
@@ -590,7 +601,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         cancel.Click += (_, _) => dialog.Close();
         dialog.SetCommandKeyHandler(key =>
         {
-            if (key is VBusModalSubmissionKeyboardPolicy.CtrlSaveKey or VBusModalSubmissionKeyboardPolicy.MacCommandSaveKey)
+            if (key == (Keys.Control | Keys.S))
             {
                 if (save.Enabled)
                 {
@@ -624,7 +635,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var song = SelectedMusicSong();
         var session = _vbusAccountSession;
         var accountGeneration = _vbusAccountGeneration;
-        if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+        if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
         if (song is null || session is null || string.IsNullOrWhiteSpace(session.Token)) return;
 
         using var cancellation = CreateVBusAccountOperationCancellation();
@@ -632,7 +643,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             SetPassiveStatus("正在读取节目详情。");
             var detail = await _vbusClient.GetProgramDetailAsync(session, song.Id, cancellation.Token);
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             // Ids are compared ordinally so that a server response for a different item is never
             // edited in place of the selected one.
             if (!detail.ProgramId.Equals(song.Id, StringComparison.Ordinal))
@@ -648,7 +659,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         catch (Exception ex)
         {
             // Errors from a session that has since been replaced are discarded instead of shown.
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             ThemedMessageBox.Show(this, ex.Message, "编辑节目失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
@@ -662,7 +673,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var song = SelectedMusicSong();
         var session = _vbusAccountSession;
         var accountGeneration = _vbusAccountGeneration;
-        if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+        if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
         if (song is null || session is null || string.IsNullOrWhiteSpace(session.Token)) return;
 
         using var cancellation = CreateVBusAccountOperationCancellation();
@@ -670,7 +681,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             SetPassiveStatus("正在核对节目详情。");
             var detail = await _vbusClient.GetProgramDetailAsync(session, song.Id, cancellation.Token);
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             if (!detail.ProgramId.Equals(song.Id, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("声音巴士返回的详情与所选内容不一致");
@@ -686,18 +697,18 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 return;
             // The confirmation box is modal and the account can change while it is open. The check
             // is repeated before the irreversible delete.
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             var result = await _vbusClient.DeleteProgramAsync(session, detail.ProgramId, cancellation.Token);
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             ThemedMessageBox.Show(this, result.Message, "删除节目", MessageBoxButtons.OK, MessageBoxIcon.Information);
             // The checks and the refresh short-circuit in order. The programs page opens only if
             // the account is still current before and after a successful refresh.
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration) || !await RefreshVBusMyProfileAsync() || !IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration) || !await RefreshVBusMyProfileAsync() || !IsVBusAccountContextCurrent(session, accountGeneration)) return;
             await OpenVBusMySectionAsync("programs", false);
         }
         catch (Exception ex)
         {
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             ThemedMessageBox.Show(this, ex.Message, "删除节目失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
@@ -707,7 +718,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var song = SelectedMusicSong();
         var session = _vbusAccountSession;
         var accountGeneration = _vbusAccountGeneration;
-        if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+        if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
         if (song is null || session is null || string.IsNullOrWhiteSpace(session.Token)) return;
 
         using var cancellation = CreateVBusAccountOperationCancellation();
@@ -715,7 +726,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             SetPassiveStatus("正在读取专辑详情。");
             var detail = await _vbusClient.GetAlbumDetailAsync(session, song.Id, cancellation.Token);
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             if (!detail.AlbumId.Equals(song.Id, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("声音巴士返回的详情与所选内容不一致");
@@ -728,7 +739,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
         catch (Exception ex)
         {
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             ThemedMessageBox.Show(this, ex.Message, "编辑专辑失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
@@ -741,7 +752,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var song = SelectedMusicSong();
         var session = _vbusAccountSession;
         var accountGeneration = _vbusAccountGeneration;
-        if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+        if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
         if (song is null || session is null || string.IsNullOrWhiteSpace(session.Token)) return;
 
         using var cancellation = CreateVBusAccountOperationCancellation();
@@ -749,7 +760,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             SetPassiveStatus("正在核对专辑详情。");
             var detail = await _vbusClient.GetAlbumDetailAsync(session, song.Id, cancellation.Token);
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             if (!detail.AlbumId.Equals(song.Id, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("声音巴士返回的详情与所选内容不一致");
@@ -765,16 +776,16 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 : "确定永久删除专辑《" + detail.Name + "》吗？此操作不能恢复。";
             if (ThemedMessageBox.Show(this, prompt, "删除专辑", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
                 return;
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             var result = await _vbusClient.DeleteAlbumAsync(session, detail.AlbumId, cancellation.Token);
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             ThemedMessageBox.Show(this, result.Message, "删除专辑", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration) || !await RefreshVBusMyProfileAsync() || !IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration) || !await RefreshVBusMyProfileAsync() || !IsVBusAccountContextCurrent(session, accountGeneration)) return;
             await OpenVBusMySectionAsync("albums", false);
         }
         catch (Exception ex)
         {
-            if (!IsVBusAccountOperationCurrent(session, accountGeneration)) return;
+            if (!IsVBusAccountContextCurrent(session, accountGeneration)) return;
             ThemedMessageBox.Show(this, ex.Message, "删除专辑失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }

@@ -171,7 +171,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // login check still allows it.
         if (submittedSearch != null && CanCompleteSearchLogin())
         {
-            await SearchMusicPageAsync(submittedSearch, 1, false, preserveCurrentPage: false);
+            await SearchMusicPageAsync(submittedSearch, 1, false, false, true);
         }
     }
 

@@ -880,7 +880,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         RefreshMusicControls();
         if (shareTarget.Kind == "song")
         {
-            await SearchMusicPageAsync(shareTarget.Id, 1, announce: false, rebuildSelector: false, exactSongId: true);
+            await SearchMusicPageAsync(shareTarget.Id, 1, false, false, true);
             return true;
         }
 
@@ -905,7 +905,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 shareTarget.Kind == "radio"
                     ? MusicClient.CreateDetailCollection(item, "radio", "songs")
                     : item,
-                announce: false);
+                1, true);
         }
         return true;
     }

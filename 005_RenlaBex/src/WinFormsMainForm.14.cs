@@ -55,9 +55,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 {
                     return;
                 }
-                var lyricsText = string.IsNullOrWhiteSpace(result.Text) ? "没有歌词。" : result.Text.Trim();
+                var lyricsText = string.IsNullOrWhiteSpace(result) ? "没有歌词。" : result.Trim();
                 // The log keeps at most the first 48 characters of the lyrics.
-                MainWinFormsDebugLog.Write("Lyrics", $"set text={MusicClient.MusicSongTitle(song)} source={result.Source} chars={lyricsText.Length} result={lyricsText[..Math.Min(48, lyricsText.Length)]}");
+                MainWinFormsDebugLog.Write("Lyrics", $"set text={MusicClient.MusicSongTitle(song)} source={song.Source} chars={lyricsText.Length} result={lyricsText[..Math.Min(48, lyricsText.Length)]}");
                 text.Text = lyricsText;
                 Announce("歌词已刷新：" + MusicClient.MusicSongTitle(song));
             }
@@ -206,7 +206,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             submitStarted = true;
             try
             {
-                var session = await ResolveUserSessionForMusicAnalysisAsync(default);
+                var session = await GetMusicAutoAnalysisSessionAsync(default);
                 if (session is null)
                 {
                     submitDialogClosed.TrySetResult(true);
@@ -227,7 +227,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 var lyricsResult = await _musicClient.GetLyricsAsync(song, default);
                 // Lyrics are read once more here and passed with the request. Empty lyrics become
                 // a placeholder text.
-                var lyrics = string.IsNullOrWhiteSpace(lyricsResult.Text) ? "没有歌词。" : lyricsResult.Text.Trim();
+                var lyrics = string.IsNullOrWhiteSpace(lyricsResult) ? "没有歌词。" : lyricsResult.Trim();
                 // The analysis request runs on the thread pool, so the submit dialog can close
                 // without waiting for it. RunSubmittedMusicAnalysisAsync clears
                 // _manualMusicAnalysisPending when it finishes. Dialogs it opens wait for
@@ -364,6 +364,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var copy = new Button { Text = "复制到剪贴板", Width = 130, Enabled = !string.IsNullOrWhiteSpace(analysisText) };
         close.Click += delegate { dialog.Close(); };
         copy.Click += delegate { SetClipboardText(text.Text); Announce("已复制分析到剪贴板。"); };
+        // Repeat: the reading through a speaker object and voice configurations nothing holds;
+        // the built reading follows in #else.
+#if NEVER_DEFINED_REPEAT
         speak.Click += async delegate
         {
             // Cancels the Shown handler's session check so it cannot close the dialog while speech
@@ -428,6 +431,34 @@ public sealed partial class WinFormsMainForm : ThemedForm
         };
         // FormClosing stops any speech that this dialog started before the dialog is disposed.
         dialog.FormClosing += delegate { StopSpeakingFromDialog(dialog); };
+#else
+        // Built: the online reading of .AccountAuth's result window, through SpeakMusicAnalysisAsync
+        // (the reading the automatic analysis uses). Closing the dialog stops it.
+        using var speechCts = new CancellationTokenSource();
+        speak.Click += async delegate
+        {
+            // Cancels the Shown handler's session check so it cannot close the dialog while speech
+            // is starting.
+            cts.Cancel();
+            speak.Enabled = false;
+            try
+            {
+                await SpeakMusicAnalysisAsync(analysisSession, analysisText, MusicClient.MusicSongTitle(song), speechCts.Token);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            finally
+            {
+                if (!dialog.IsDisposed) speak.Enabled = true;
+            }
+        };
+        dialog.FormClosing += delegate
+        {
+            speechCts.Cancel();
+            StopMusicAnalysisSpeech();
+        };
+#endif
         dialog.SetCommandKeyHandler(CloseDialogOnCommandKey);
         buttons.Controls.Add(close);
         buttons.Controls.Add(speak);

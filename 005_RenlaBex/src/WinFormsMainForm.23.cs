@@ -25,7 +25,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         _historyRestoreRequestId++;
         if (manual)
         {
-            ClearMusicSleepTimer(requestNext: false);
+            ClearMusicSleepTimer(false);
         }
         _musicPlaybackRequestId++;
         CancelPendingMusicPlaybackResolve();
@@ -34,7 +34,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         CancelPendingSeek();
         if (_currentPlaybackIsMusic)
         {
-            CancelAutoMusicAnalysis(restoreStatus: true);
+            CancelAutoMusicAnalysis(stopSpeech: true);
         }
         _manualStop = manual;
         // This must run before ResetPlaybackProgressTracking, which clears the active history

@@ -609,7 +609,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // The song list mirrors the file snapshot index for index, so `index`, which was
             // range-checked above, selects the same file in both lists.
             _currentMusicSong = songs[index];
-            _musicPlaybackQueueState = new MusicPageState(songs, index, "local", "song", "", 1, songs.Length);
+            _musicPlaybackQueueState = new MusicPageState(songs, index, "local", "song", "", 1, songs.Length, null);
             _musicPlaybackQualityLabel = "本地原文件";
         }
         else

@@ -210,12 +210,17 @@ public sealed partial class WinFormsMainForm
                 page,
                 step,
                 mode == "list",
-                (newPage, cancellation) => _client.SearchMusicAsync(
-                    page.Results[0].Source,
-                    page.Keyword,
-                    page.SearchType,
-                    newPage,
-                    cancellation),
+                async (newPage, cancellation) =>
+                {
+                    var found = await _musicClient.SearchPageAsync(
+                        page.Keyword,
+                        page.Results[0].Source,
+                        page.SearchType,
+                        newPage,
+                        cancellationToken: cancellation);
+                    searchBoundaries[newPage] = found.HasNext;
+                    return found.Items;
+                },
                 cts.Token,
                 favorites => InterlocalSearchMayHaveNextPage(searchBoundaries, page, favorites));
             if (!PlaybackStillVisitingMusic(request, cts.Token) || !PlaybackAccess.Permits(_userSession)) { return; }
@@ -231,7 +236,7 @@ public sealed partial class WinFormsMainForm
             // Cleared before playing so the new playback is not treated as still paging.
             _musicPageAdvanceCts = null;
             _autoNextPending = false;
-            await PlayMusicSongAsync(loaded.SelectedIndex, true, queueState: loaded);
+            await PlayMusicSongAsync(loaded.SelectedIndex, true, playlistPage: loaded);
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested) { return; }
         catch (Exception) { if (PlaybackStillVisitingMusic(request, cts.Token)) { Announce("加载相邻页失败，请稍后重试。"); } }
@@ -359,10 +364,10 @@ public sealed partial class WinFormsMainForm
                 result.Text = "当前播放已经变化，这项跳过设置没有保存。";
                 return;
             }
-            var rule = new PlaybackSkipRule(
-                (long)opening.Value * PlaybackSkipTimerIntervalMs,
-                (long)ending.Value * PlaybackSkipTimerIntervalMs);
-            MusicPlaybackSkip.Save(_settings, key, rule);
+            _settings = MusicPlaybackSkip.Save(_settings, key,
+                (int)opening.Value * PlaybackSkipTimerIntervalMs,
+                (int)ending.Value * PlaybackSkipTimerIntervalMs);
+            _dataStore.SaveSettings(_settings);
             // Reloads the rule and applies it right away at the last reported position.
             ResetMusicPlaybackSkip();
             CheckMusicPlaybackSkip(Math.Max(0, _lastPlayerProgressMs), CurrentPlaybackDurationMs());
@@ -473,7 +478,7 @@ public sealed partial class WinFormsMainForm
         // Empty no-focus state avoids starting MPV just by leaving the account area.
         _musicResults = [];
         _selectedMusicIndex = 0;
-        RefreshMusicList(focus: false);
+        RefreshMusicList(focusList: false);
     }
 
     private void OpenPersonalPlaylistSongs(PersonalPlaylistContent content, int selected = 0)
@@ -490,7 +495,7 @@ public sealed partial class WinFormsMainForm
             Math.Clamp(selected, 0, Math.Max(0, content.Songs.Count - 1))) with
         { PersonalPlaylistId = content.Id, PersonalPlaylistName = content.Name });
         SelectMainPage(_haotingTab);
-        RefreshMusicList(selectFirst: true, focus: false);
+        RefreshMusicList(resetPosition: true, focusList: false);
     }
 
     private void ReturnFromPersonalPlaylist()
@@ -502,7 +507,7 @@ public sealed partial class WinFormsMainForm
         // playlist just left.
         _lastPersonalPlaylistId = playlistId;
         if (returnState is not null) { ApplyMusicPageState(returnState); }
-        RefreshMusicList(focus: false);
+        RefreshMusicList(focusList: false);
         SelectMainPage(_mineTab);
         var request = _musicSearchRequestId;
         var accountGeneration = Volatile.Read(in _accountLoginGeneration);

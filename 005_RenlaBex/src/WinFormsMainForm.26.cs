@@ -189,7 +189,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         if (!failed && index < 0 && sameAlbum)
         {
             ApplyMusicPageState(new MusicPageState(songs, 0, album.Source, "song", album.Name, targetPage, songs.Count, album));
-            RefreshMusicList(focus: true); Announce("最新目录中未找到上次的歌曲，请选择要播放的内容。"); return;
+            RefreshMusicList(focusList: true); Announce("最新目录中未找到上次的歌曲，请选择要播放的内容。"); return;
         }
         if (index < 0)
         {
@@ -201,8 +201,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // A lone song outside its album gets no album title.
         string display = !sameAlbum && songs.Count == 1 && ReferenceEquals(songs[0], song) ? "" : album.Name;
         ApplyMusicPageState(new MusicPageState(songs, index, album.Source, "song", display, targetPage, songs.Count, album));
-        _favoriteReturnAlbum = album; _musicAutoPlayPage = songs.Count > 1; RefreshMusicList(focus: true);
-        await PlayMusicSongAsync(index, false, resumeMs: PlayHistoryHelper.ResumePositionMs(history.PositionMs, history.DurationMs), historyReplace: false);
+        _favoriteReturnAlbum = album; _musicAutoPlayPage = songs.Count > 1; RefreshMusicList(focusList: true);
+        await PlayMusicSongAsync(index, false, PlayHistoryHelper.ResumePositionMs(history.PositionMs, history.DurationMs));
     }
     private bool ReturnToVideoFavorites()
     {

@@ -112,6 +112,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // Checked indices map straight into songs, because the list was filled from songs in
             // the same order.
             for(int index=0;index<list.CheckedIndices.Count;index+=1)selected.Add(songs[list.CheckedIndices[index]]);
+            // Left out: a batch add through playlist-id calls nothing holds; the built batch add is
+            // the personal playlist window's (ShowPersonalPlaylistsAsync with batchAdding).
+#if NEVER_DEFINED_OWNED_PLAYLIST_IDS
             Result<long[]> playlists;
             try{playlists=await MusicClient.OwnedPlaylistIds(_userSession!.AccessToken).ConfigureAwait(true);}
             catch(Exception ex){Announce("暂时无法读取歌单："+ex.Message);return;}
@@ -127,6 +130,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if(generation!=Volatile.Read(ref _accountLoginGeneration)||page.IsDisposed)return;
             string detail=result.Data==null?result.Error:$"成功 {result.Data.Succeeded} 首，失败 {result.Data.Failed} 首。";
             status.Text=result.Ok?detail:"歌单修改失败。";ThemedMessageBox.Show(page,detail,"歌单",MessageBoxButtons.OK,MessageBoxIcon.Information);
+#else
+            // The songs go into a playlist the account picks in the personal playlist window, as
+            // long as the account and this dialog stay.
+            await ShowPersonalPlaylistsAsync(parent:page,batchAdding:selected,stillNeeded:()=>generation==Volatile.Read(ref _accountLoginGeneration)&&!page.IsDisposed);
+#endif
         };
         actions.Controls.AddRange(new Control[]{all,none,add,close});
         page.Controls.Add(list);page.Controls.Add(status);page.Controls.Add(actions);page.CancelButton=close;

@@ -125,7 +125,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             {
                 e.Handled = true;
                 e.SuppressKeyPress = true;
-                await RemovePersonalPlaylistSongAsync();
+                await ExecutePersonalPlaylistRemoveAsync();
             }
             else if (e.KeyCode == Keys.Apps || e.KeyCode == Keys.F6 && e.Shift)
             {
@@ -499,8 +499,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // publish and create paths keep the default of true.
         programs.Click += async (_, _) => await OpenVBusMySectionAsync(VBusClient.UserSectionPrograms, false);
         albums.Click += async (_, _) => await OpenVBusMySectionAsync(VBusClient.UserSectionAlbums, false);
-        likedPrograms.Click += async (_, _) => await OpenVBusMySectionAsync(VBusClient.UserSectionLikedPrograms, false);
-        favoritePrograms.Click += async (_, _) => await OpenVBusMySectionAsync(VBusClient.UserSectionFavoritePrograms, false);
+        likedPrograms.Click += async (_, _) => await OpenVBusMySectionAsync(VBusClient.UserSectionLiked, false);
+        favoritePrograms.Click += async (_, _) => await OpenVBusMySectionAsync(VBusClient.UserSectionCollected, false);
         publish.Click += async (_, _) =>
         {
             // Reads the session again at click time, since a logout or refresh may have replaced
@@ -517,13 +517,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 MessageBox.Show(dialog, "登录返回值中没有用户 ID，无法发布节目。", "好追提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            using var publishForm = new VBusProgramPublishForm(_vbusClient, latestSession.Token, latestSession.Username);
-            if (publishForm.ShowDialog(dialog) == DialogResult.OK)
-            {
-                dialog.DialogResult = DialogResult.OK;
-                dialog.Close();
-                await OpenVBusMySectionAsync(VBusClient.UserSectionPrograms);
-            }
+            dialog.Close();
+            await ShowVBusProgramEditorDialogAsync(null);
         };
         createAlbum.Click += async (_, _) =>
         {
@@ -539,13 +534,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 MessageBox.Show(dialog, "登录返回值中没有用户 ID，无法创建专辑。", "好追提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            using var albumForm = new VBusAlbumEditForm(_vbusClient, latestSession.Uid, latestSession.Token, _vbusMyProfile);
-            if (albumForm.ShowDialog(dialog) == DialogResult.OK)
-            {
-                dialog.DialogResult = DialogResult.OK;
-                dialog.Close();
-                await OpenVBusMySectionAsync(VBusClient.UserSectionAlbums);
-            }
+            dialog.Close();
+            await ShowVBusAlbumEditorDialogAsync(null);
         };
         logout.Click += (_, _) =>
         {
@@ -560,12 +550,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // Only a tab currently showing vbus is reset. It drops the album view, moves the
             // search type back to a supported default, and reloads the hot list under a new page
             // generation.
-            if (_selectedMusicSource == MusicSourceKeys.VBus)
+            if (_selectedMusicSource == MusicClient.SourceVbus)
             {
                 _currentMusicAlbum = null;
                 _selectedMusicIndex = 0;
-                MusicTypeConfiguration.ReconcileToSourceDefault(ref _selectedMusicSearchType, _selectedMusicSource,
-                    _selectedMusicSearchType, replaceUnsupported: true);
+                _selectedMusicSearchType = MusicClient.NormalizeSelectableMusicSearchType(_selectedMusicSource, _selectedMusicSearchType);
                 RefreshMusicTypeCombo();
                 int generation = RequestPage(true);
                 _ = LoadHotMusicSongsAsync(generation, false);

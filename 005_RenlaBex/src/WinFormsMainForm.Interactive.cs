@@ -165,8 +165,8 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         else if (selected == "消息") await ShowUserChatDialogAsync(this);
         else if (selected == "我看的") ShowPlayHistoryDialog(PlayHistoryCategory.Video);
         else if (selected == "我听的") ShowPlayHistoryDialog(PlayHistoryCategory.Music);
-        else if (selected == "我的收藏") await ShowPersonalPlaylistsAsync(favoritesOnly: true);
-        else if (selected == "我的歌单") await ShowPersonalPlaylistsAsync(favoritesOnly: false);
+        else if (selected == "我的收藏") await ShowPersonalPlaylistsAsync(favorites: true);
+        else if (selected == "我的歌单") await ShowPersonalPlaylistsAsync(favorites: false);
         else if (selected == "下载管理") await ShowDownloadManagerAsync();
         else if (selected == "设置") ShowSettingsDialog();
         else if (selected == "软件帮助") ShowHelpDialog();

@@ -309,7 +309,7 @@ public sealed partial class WinFormsMainForm
                 return;
             }
             var selectedQuality = qualities[selected];
-            await Task.Run(() => MusicQualityPreference.SaveLabel(_dataStore.DataDir, selectedQuality.Label));
+            await Task.Run(() => MusicQualityPreference.Save(_dataStore.DataDir, song.Source, selectedQuality));
             if (!IsCurrentPlaybackRequest(owner, request))
             {
                 return;
@@ -727,7 +727,7 @@ public sealed partial class WinFormsMainForm
         await OpenMusicAlbumPageAsync(album, 1, true);
     }
 
-    private async Task OpenMusicAlbumPageAsync(MusicSong album, int requestedPage, bool preserveCurrentInBackStack)
+    private async Task OpenMusicAlbumPageAsync(MusicSong album, int requestedPage, bool preserveCurrentInBackStack = true)
     {
         var playlist = MusicClient.IsMusicPlaylistResult(album);
         var radio = MusicClient.IsMusicRadioResult(album);

@@ -1026,10 +1026,10 @@ public sealed partial class WinFormsMainForm
 
     private void PlayPreviousMusicInPage(bool announceIfMissing)
     {
-        int index = MusicTargetIndexForLoopMode(-1);
+        int index = MusicTargetIndexForLoopMode(-1, false);
         if (index < 0)
         {
-            if (TryAdvanceMusicPage(-1))
+            if (TryAdvanceMusicPage(-1, false))
             {
                 return;
             }
@@ -1049,10 +1049,10 @@ public sealed partial class WinFormsMainForm
 
     private void PlayNextMusicInPage(bool announceIfMissing)
     {
-        int index = MusicTargetIndexForLoopMode(1);
+        int index = MusicTargetIndexForLoopMode(1, false);
         if (index < 0)
         {
-            if (TryAdvanceMusicPage(1))
+            if (TryAdvanceMusicPage(1, false))
             {
                 return;
             }

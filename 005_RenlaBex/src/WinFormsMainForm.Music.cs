@@ -17,7 +17,7 @@ public sealed partial class WinFormsMainForm
         {
             var workId = MusicClient.LanrenWorkId(SelectedMusicSong());
             // An empty work id means the song is not a lanren work, and the click does nothing.
-            if (workId.Length > 0) await OpenMusicAlbumPageAsync(MusicClient.LanrenFolder("lr_related_" + workId, "相关推荐"), 1, reportEmpty: true);
+            if (workId.Length > 0) await OpenMusicAlbumPageAsync(MusicClient.LanrenFolder("lr_related_" + workId, "相关推荐"), 1, true);
         };
         var playMode = new ToolStripMenuItem("播放模式");
         var sleepTimer = new ToolStripMenuItem("睡眠定时");
@@ -33,7 +33,7 @@ public sealed partial class WinFormsMainForm
         var loopSingleStop = new ToolStripMenuItem("单曲播放");
         var loopReverse = new ToolStripMenuItem("倒序播放");
         var removeFromPlaylist = new ToolStripMenuItem("移出本歌单") { ShortcutKeyDisplayString = "Delete" };
-        removeFromPlaylist.Click += async (_, _) => await RemovePersonalPlaylistSongAsync();
+        removeFromPlaylist.Click += async (_, _) => await ExecutePersonalPlaylistRemoveAsync();
         var batchRemoveFromPlaylist = new ToolStripMenuItem("批量移出歌单");
         batchRemoveFromPlaylist.Click += async (_, _) => await EditPersonalPlaylistSongsAsync(reorderMode: false);
         var sortPlaylistSongs = new ToolStripMenuItem("歌曲自定义排序");
@@ -42,13 +42,13 @@ public sealed partial class WinFormsMainForm
         addToPlaylist.Click += async (_, _) =>
         {
             var song = SelectedMusicSong();
-            if (song != null) await ShowPersonalPlaylistsAsync(song, targetPlaylist: null, initialPlaylist: null);
+            if (song != null) await ShowPersonalPlaylistsAsync(song);
         };
         var addFavorite = new ToolStripMenuItem("添加到收藏");
         addFavorite.Click += async (_, _) =>
         {
             var album = MusicFavorites.Album(SelectedMusicSong());
-            if (album != null) await ShowPersonalPlaylistsAsync(album, targetPlaylist: null, initialPlaylist: null, favoriteAction: true);
+            if (album != null) await ShowPersonalPlaylistsAsync(album, favorites: true);
         };
         var batchAddToPlaylist = new ToolStripMenuItem("批量加入歌单");
         batchAddToPlaylist.Click += async (_, _) => await ShowMusicBatchAddToPlaylistAsync();
@@ -87,8 +87,8 @@ public sealed partial class WinFormsMainForm
         downloadMv.Click += async (_, _) => await DownloadSelectedMusicMvAsync();
         download.Click += async (_, _) => await DownloadSelectedMusicAsync();
         batchDownload.Click += async (_, _) => await ShowMusicBatchDownloadDialogAsync();
-        downloadAlbum.Click += async (_, _) => await CheckSelectedMusicCollectionCompletionAsync(null, downloadOnly: true);
-        completeAlbum.Click += async (_, _) => await CheckSelectedMusicCollectionCompletionAsync(null, downloadOnly: false);
+        downloadAlbum.Click += async (_, _) => await CheckSelectedMusicCollectionCompletionAsync(null, wholeDownload: true);
+        completeAlbum.Click += async (_, _) => await CheckSelectedMusicCollectionCompletionAsync(null, wholeDownload: false);
         artist.Click += async (_, _) => await SearchSelectedMusicArtistAsync();
         userAlbums.Click += async (_, _) => await SearchSelectedMusicUserAlbumsAsync();
         editProgram.Click += async (_, _) => await EditSelectedVBusProgramAsync();

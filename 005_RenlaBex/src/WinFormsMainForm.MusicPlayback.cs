@@ -167,7 +167,7 @@ public sealed partial class WinFormsMainForm
             // List mode wraps around only when paging cannot supply a next page; otherwise -1 lets
             // the caller load the next page.
             if (nextIndex < 0 && mode == "list"
-                && !MusicPlaybackPaging.CanPage(_musicPlaybackQueueState, 1, loopThroughLocalPages: true))
+                && !MusicPlaybackPaging.CanPage(_musicPlaybackQueueState, 1, wrap: true))
             {
                 nextIndex = FindPlayableMusicIndexWrapped(current + 1, 1);
             }
@@ -181,7 +181,7 @@ public sealed partial class WinFormsMainForm
         if (mode == "reverse") step = -step;
         var targetIndex = FindPlayableMusicIndex(MusicPlaybackQueue, current + step, step);
         if (targetIndex < 0 && mode == "list"
-            && !MusicPlaybackPaging.CanPage(_musicPlaybackQueueState, step, loopThroughLocalPages: true))
+            && !MusicPlaybackPaging.CanPage(_musicPlaybackQueueState, step, wrap: true))
         {
             targetIndex = FindPlayableMusicIndexWrapped(current + step, step);
         }

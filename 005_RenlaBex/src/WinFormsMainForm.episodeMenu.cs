@@ -56,9 +56,7 @@ public sealed partial class WinFormsMainForm
             var favorite = SelectedVideoFavorite();
             if (favorite is not null)
             {
-                await ShowPersonalPlaylistsAsync(
-                    savedVideoFavorite: favorite,
-                    focusSearchAfterLoading: true);
+                await ShowPersonalPlaylistsAsync(videoAdding: favorite);
             }
         };
         orderMenuItem.AccessibleName = "切换倒序";

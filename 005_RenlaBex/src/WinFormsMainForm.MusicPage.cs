@@ -1,0 +1,347 @@
+using System.Windows.Forms;
+
+namespace RenlaBex;
+
+/// <summary>
+/// The 好听 page's selectors and buttons, its saved settings, the search box history menu, and
+/// the checks that tell a late music result or playback step whether its page is still current.
+/// </summary>
+public sealed partial class WinFormsMainForm
+{
+    private int _musicSearchHistoryGeneration;
+    private bool _musicSearchHistoryMenuLoadStarted;
+
+    /// <summary>
+    /// Brings every music control in line with the selected source, type, loop mode and playback:
+    /// the combos, the discovery buttons, the playback status line and the quality button.
+    /// </summary>
+    private void RefreshMusicControls()
+    {
+        RefreshMusicComboControls();
+        RefreshMusicDiscoveryButtons();
+        var loopMode = "播放模式：" + MusicClient.MusicLoopModeLabel(_selectedMusicLoopMode);
+        var playing = _currentPlaybackIsMusic && _currentMusicSong is not null;
+        _musicNowPlaying.Text = playing ? "正在播放：" + MusicClient.MusicSongTitle(_currentMusicSong) + "，" + loopMode : loopMode;
+        _musicPlaybackQuality.Visible = playing && !_currentPlaybackIsMusicMv;
+        _musicPlaybackQuality.Enabled = !_musicQualityLoading;
+        _musicPlaybackQuality.Text = _musicQualityLoading
+            ? "音质：正在读取"
+            : "音质：" + (string.IsNullOrWhiteSpace(_musicPlaybackQualityLabel) ? "默认（自动）" : _musicPlaybackQualityLabel);
+        _musicPlaybackQuality.AccessibleName = _musicPlaybackQuality.Text;
+        // Runs last: the local source hides the search controls and names its own quality.
+        UpdateLocalMediaSources();
+    }
+
+    /// <summary>
+    /// Refills the source combo in the stored source order and selects the current source, then the
+    /// type combo. The combos' change handlers ignore what happens under _updatingMusicCombos.
+    /// </summary>
+    private void RefreshMusicComboControls()
+    {
+        var wasUpdating = _updatingMusicCombos;
+        _updatingMusicCombos = true;
+        try
+        {
+            var sources = OrderedMusicSources();
+            // Items are rebuilt only when the order changed, so a screen reader keeps its place.
+            if (_musicSourceCombo.Tag is not string[] shown || !shown.SequenceEqual(sources, StringComparer.Ordinal))
+            {
+                _musicSourceCombo.BeginUpdate();
+                _musicSourceCombo.Items.Clear();
+                foreach (var source in sources) _musicSourceCombo.Items.Add(MusicClient.MusicSourceLabel(source));
+                _musicSourceCombo.EndUpdate();
+                _musicSourceCombo.Tag = sources;
+            }
+            var index = Array.IndexOf(sources, _selectedMusicSource);
+            if (_musicSourceCombo.SelectedIndex != index) _musicSourceCombo.SelectedIndex = index;
+            RefreshMusicTypeCombo();
+        }
+        finally
+        {
+            _updatingMusicCombos = wasUpdating;
+        }
+    }
+
+    /// <summary>
+    /// Lists the search types the selected source offers (MusicClient.MusicSearchTypeValues, the
+    /// order ChangeMusicSearchTypeFromCombo reads back) and selects the current type.
+    /// </summary>
+    private void RefreshMusicTypeCombo()
+    {
+        var wasUpdating = _updatingMusicCombos;
+        _updatingMusicCombos = true;
+        try
+        {
+            var values = MusicClient.MusicSearchTypeValues(_selectedMusicSource);
+            var labels = values.Select(value => MusicClient.MusicSearchTypeLabel(_selectedMusicSource, value)).ToArray();
+            if (_musicSearchTypeCombo.Tag is not string[] shown || !shown.SequenceEqual(labels, StringComparer.Ordinal))
+            {
+                _musicSearchTypeCombo.BeginUpdate();
+                _musicSearchTypeCombo.Items.Clear();
+                foreach (var label in labels) _musicSearchTypeCombo.Items.Add(label);
+                _musicSearchTypeCombo.EndUpdate();
+                _musicSearchTypeCombo.Tag = labels;
+            }
+            var index = Array.IndexOf(values, _selectedMusicSearchType);
+            if (_musicSearchTypeCombo.SelectedIndex != index) _musicSearchTypeCombo.SelectedIndex = index;
+        }
+        finally
+        {
+            _updatingMusicCombos = wasUpdating;
+        }
+    }
+
+    /// <summary>
+    /// Shows only the discovery buttons the selected source can serve. The account button belongs
+    /// to 声音巴士 alone and carries the signed-in nickname.
+    /// </summary>
+    private void RefreshMusicDiscoveryButtons()
+    {
+        var source = _selectedMusicSource;
+        var vbus = source == MusicClient.SourceVbus;
+        var session = _vbusAccountSession;
+        var vbusLoggedIn = session is not null && !string.IsNullOrWhiteSpace(session.Token);
+        var accountDisplayName = vbusLoggedIn ? VBusClient.AccountDisplayName(session) : "";
+        var playlists = MusicClient.MusicPlatformPlaylistEntries(source).Count > 0;
+        var mv = MusicClient.SupportsMusicMvSearchSource(source);
+        var categories = MusicClient.MusicPlatformCategoryLabels(source).Length > 0;
+        var ranks = MusicClient.MusicPlatformRankEntries(source).Count > 0;
+        var albumDownload = MusicClient.DownloadCollectionFor(_currentMusicAlbum) is not null;
+        _musicPlaylistButton.Visible = playlists;
+        _musicMvButton.Visible = mv;
+        _musicCategoryButton.Visible = categories;
+        _musicRankButton.Visible = ranks;
+        _musicRankButton.Text = _musicRankButton.AccessibleName = vbus ? "节目推荐" : "排行榜";
+        _musicAccountButton.Visible = vbus;
+        _musicAccountButton.Text = vbusLoggedIn && accountDisplayName.Length > 0 ? accountDisplayName : "账号";
+        _musicAccountButton.AccessibleName = _musicAccountButton.Text;
+        _musicAccountButton.AccessibleDescription = vbusLoggedIn ? "点击进入我的页面" : "点击登录声音巴士账号";
+        _musicDownloadAlbumButton.Visible = albumDownload;
+        _musicDiscoveryPanel.Visible = source != "local" && (playlists || mv || categories || ranks || vbus || albumDownload);
+    }
+
+    /// <summary>
+    /// Writes the source, type, loop mode and automatic analysis choice into the settings and
+    /// saves them. rebuildUi also refreshes the controls for the new choice.
+    /// </summary>
+    private void SaveMusicSettings(bool rebuildUi)
+    {
+        _settings = _settings with
+        {
+            MusicSource = _selectedMusicSource,
+            MusicSearchType = _selectedMusicSearchType,
+            MusicLoopMode = _selectedMusicLoopMode,
+            MusicAutoAnalysisEnabled = _musicAutoAnalysisEnabled
+        };
+        _dataStore.SaveSettings(_settings);
+        if (rebuildUi) RefreshMusicControls();
+    }
+
+    /// <summary>
+    /// The sources in the account's chosen order (the source order store, else the order kept in
+    /// the settings), followed by any source the order does not name.
+    /// </summary>
+    private string[] OrderedMusicSources() =>
+        SourceOrder.Merge(MusicClient.SourceValues, _sourceOrderStore?.List("music") ?? _settings.MusicSourceOrder);
+
+    private async Task SearchMusicFromInlineBoxAsync()
+    {
+        var keyword = CurrentMusicSearchBoxKeyword();
+        ResetMusicSearchHistoryBrowse();
+        await SearchMusicPageAsync(keyword, 1, false, false, true);
+    }
+
+    /// <summary>
+    /// Music search needs no sign-in, so a search submitted from the dialog runs as long as the
+    /// window is still open.
+    /// </summary>
+    private bool CanCompleteSearchLogin() => !_appClosing && !IsDisposed && !Disposing;
+
+    /// <summary>
+    /// Starts a new music page request and returns its id, which later work compares with
+    /// _musicSearchRequestId. clear also drops the old results, paging and back history.
+    /// </summary>
+    private int RequestPage(bool clear)
+    {
+        if (!clear) return NextMusicSearchRequest();
+        ResetMusicPageAfterSelectorChange();
+        return _musicSearchRequestId;
+    }
+
+    /// <summary>
+    /// Opens the source's hot list (for 声音巴士 its hot programs) unless a newer request came first.
+    /// A source without one shows its empty page.
+    /// </summary>
+    private async Task LoadHotMusicSongsAsync(int generation, bool focusList)
+    {
+        if (generation != _musicSearchRequestId || _appClosing || IsDisposed) return;
+        var hot = MusicClient.MusicPlatformRankEntries(_selectedMusicSource)
+            .FirstOrDefault(entry => VBusClient.ProgramListTypeFromEntry(entry.Id) == VBusClient.ProgramListHot);
+        if (hot is null)
+        {
+            RefreshMusicList(focusList);
+            return;
+        }
+        await OpenMusicAlbumPageAsync(hot, 1, false);
+    }
+
+    /// <summary>
+    /// True while the result page a flow started from is still on screen: same sign-in, same
+    /// request, same collection and same source.
+    /// </summary>
+    private bool IsMusicResultPageCurrent(int accountGeneration, int requestId, MusicSong? album, string source) =>
+        !_appClosing && !IsDisposed && !Disposing
+        && accountGeneration == Volatile.Read(ref _accountLoginGeneration)
+        && requestId == _musicSearchRequestId
+        && ReferenceEquals(album, _currentMusicAlbum)
+        && string.Equals(source, _selectedMusicSource, StringComparison.Ordinal);
+
+    private bool IsCurrentMusicContentExecution(int requestId, string source, MusicSong? collection, int accountGeneration) =>
+        IsMusicResultPageCurrent(accountGeneration, requestId, collection, source);
+
+    /// <summary>
+    /// True while the music playback a page load started for is still the one playing.
+    /// </summary>
+    private bool PlaybackStillVisitingMusic(int request, CancellationToken token) =>
+        !token.IsCancellationRequested && request == _musicPlaybackRequestId && _currentPlaybackIsMusic
+        && !_appClosing && !IsDisposed && !Disposing;
+
+    /// <summary>
+    /// The next-page answer the search gave for a page loaded during one page advance (recorded in
+    /// boundaries by the advance's loader), or null when that page's answer is unknown.
+    /// </summary>
+    private static bool? InterlocalSearchMayHaveNextPage(Dictionary<int, bool?> boundaries, MusicPageState page, int loadedPage) =>
+        page.Album is null && boundaries.TryGetValue(loadedPage, out var hasNext) ? hasNext : null;
+
+    /// <summary>
+    /// A song ended: the loop mode picks the next song of the queue, else a neighbouring page,
+    /// else the queue is finished. The next song starts after a short pause, and only if no other
+    /// playback started meanwhile; a loop mode changed during the pause decides again.
+    /// </summary>
+    private async void HandleMusicPlaybackFinished()
+    {
+        var nextIndex = MusicTargetIndexForLoopMode(1, true);
+        if (nextIndex < 0)
+        {
+            if (!TryAdvanceMusicPage(1, true)) FinishMusicQueue();
+            return;
+        }
+        var playbackRequestId = _musicPlaybackRequestId;
+        var loopMode = _selectedMusicLoopMode;
+        _autoNextPending = true;
+        await Task.Delay(300);
+        _autoNextPending = false;
+        if (playbackRequestId != _musicPlaybackRequestId || _appClosing || IsDisposed) return;
+        if (loopMode != _selectedMusicLoopMode)
+        {
+            HandleMusicPlaybackFinished();
+            return;
+        }
+        _ = PlayMusicSongAsync(nextIndex, true);
+        _musicAutoPlayPage = true;
+    }
+
+    /// <summary>
+    /// History is kept per signed-in account (LocalDataStore.SearchRecords) as one list for all
+    /// music sources, so the key names the account; the source does not change it.
+    /// </summary>
+    private string MusicSearchHistoryOwnerKey(string source) => _userSession?.Username.Trim() ?? "guest";
+
+    /// <summary>
+    /// Enables the search box menu's items from a history state, unless the history, the account
+    /// or the typed text changed since the state was read.
+    /// </summary>
+    private void ApplyMusicSearchHistoryState(LocalDataStore.MusicSearchHistoryMenuState state, string text, int generation,
+        ToolStripMenuItem deleteItem, ToolStripMenuItem clearItem)
+    {
+        if (generation != _musicSearchHistoryGeneration || state.Generation != generation
+            || state.Owner != MusicSearchHistoryOwnerKey(_selectedMusicSource)
+            || !string.Equals(text, CurrentMusicSearchBoxKeyword(), StringComparison.Ordinal)) return;
+        deleteItem.Enabled = state.HasKeyword;
+        clearItem.Enabled = state.HasRecords;
+    }
+
+    /// <summary>
+    /// Reads the history again off the UI thread and applies it to the open menu.
+    /// </summary>
+    private async Task RefreshMusicSearchHistoryMenuStateAsync(string owner, string text, int generation,
+        ToolStripMenuItem deleteItem, ToolStripMenuItem clearItem)
+    {
+        var state = await Task.Run(() => _dataStore.MusicSearchHistoryState(owner, text, generation));
+        if (_appClosing || IsDisposed) return;
+        ApplyMusicSearchHistoryState(state, text, generation, deleteItem, clearItem);
+    }
+
+    /// <summary>
+    /// Deletes the history record that matches the search box text.
+    /// </summary>
+    private async Task DeleteCurrentMusicSearchHistoryAsync()
+    {
+        var owner = MusicSearchHistoryOwnerKey(_selectedMusicSource);
+        var generation = _musicSearchHistoryGeneration;
+        var record = FindMusicSearchHistoryRecord(_dataStore.SearchRecords(owner).List("music"), CurrentMusicSearchBoxKeyword());
+        if (record.Length == 0) return;
+        var deleted = await Task.Run(() => _dataStore.DeleteMusicSearchHistory(record, owner));
+        // Nothing on screen changes when the account or the history moved on meanwhile.
+        if (!deleted || _appClosing || IsDisposed || generation != _musicSearchHistoryGeneration
+            || owner != MusicSearchHistoryOwnerKey(_selectedMusicSource)) return;
+        _musicSearchHistoryGeneration++;
+        SetMusicSearchBoxTextFromHistory("");
+        ResetMusicSearchHistoryBrowse();
+        Announce("当前搜索词已删除。");
+    }
+
+    /// <summary>
+    /// Clears the account's music search history after a confirmation. The history is one list for
+    /// all music sources, so allMusicSources either way clears that list.
+    /// </summary>
+    private async Task ClearMusicSearchHistoriesAsync(bool allMusicSources)
+    {
+        var owner = MusicSearchHistoryOwnerKey(_selectedMusicSource);
+        var records = _dataStore.SearchRecords(owner).List("music");
+        if (records.Count == 0) return;
+        // Cancel is the default button so a stray Enter does not clear history.
+        if (MessageBox.Show(this, "确定清空当前账号的好听搜索历史吗？", "清空搜索历史", MessageBoxButtons.OKCancel,
+                MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
+        var cleared = await Task.Run(() => _dataStore.DeleteMusicSearchHistory(records, owner));
+        if (!cleared || _appClosing || IsDisposed || owner != MusicSearchHistoryOwnerKey(_selectedMusicSource)) return;
+        _musicSearchHistoryGeneration++;
+        SetMusicSearchBoxTextFromHistory("");
+        ResetMusicSearchHistoryBrowse();
+        _refreshSearchHistoryView?.Invoke();
+        Announce("搜索历史已清空。");
+    }
+
+    /// <summary>
+    /// The search dialog's "clear": empties the music search history after a confirmation and
+    /// redraws the dialog's list.
+    /// </summary>
+    private void ClearMusicSearchHistory()
+    {
+        if (_dataStore.LoadMusicSearchHistory().Count == 0)
+        {
+            Announce("暂无搜索记录。");
+            return;
+        }
+        if (MessageBox.Show(this, "确定清空好听搜索记录吗？", "清空搜索记录", MessageBoxButtons.OKCancel,
+                MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
+        _dataStore.ClearMusicSearchHistory();
+        _musicSearchHistoryGeneration++;
+        _refreshSearchHistoryView?.Invoke();
+        Announce("搜索记录已清空。");
+    }
+
+    /// <summary>
+    /// The store files history under the account its saved session names. A history dialog kept
+    /// open across a sign-in change would delete another account's records, so it is closed
+    /// instead and false returned.
+    /// </summary>
+    private bool RequireCurrentMusicSearchHistoryOwner(Control control)
+    {
+        var stored = _dataStore.LoadSession()?.Username.Trim() ?? "guest";
+        if (string.Equals(stored, MusicSearchHistoryOwnerKey(_selectedMusicSource), StringComparison.Ordinal)) return true;
+        Announce("账号已变化，请重新打开搜索记录。");
+        control.FindForm()?.Close();
+        return false;
+    }
+}
