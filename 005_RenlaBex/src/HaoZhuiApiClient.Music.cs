@@ -3,11 +3,21 @@ using System.Text.Json;
 namespace RenlaBex;
 
 /// <summary>
-/// The 好听 page's AI calls: the analysis of a song and the speech that reads an analysis aloud.
-/// Both need the signed-in account.
+/// The 好听 page's calls for the signed-in account: its personal playlists and favourites, the AI
+/// analysis of a song and the speech that reads an analysis aloud.
 /// </summary>
 public sealed partial class HaoZhuiApiClient
 {
+    /// <summary>
+    /// One request of the playlist and favourite windows. path is an API path ("/api/...") or a
+    /// playlist id under /api/my-playlists ("" is the list of playlists itself).
+    /// </summary>
+    public Task<JsonElement> PersonalPlaylistRequestAsync(UserSession session, string method, string path, object? body,
+        CancellationToken cancellationToken = default) =>
+        SendAsync(new HttpMethod(method), path.StartsWith("/", StringComparison.Ordinal)
+            ? path
+            : "/api/my-playlists" + (path.Length > 0 ? "/" + Uri.EscapeDataString(path) : ""), body, session.Token, cancellationToken);
+
     /// <summary>
     /// Asks the server's AI for an analysis of the song, with its lyrics. The text is asked for as
     /// plain text, one sentence per line, which screen readers read best.

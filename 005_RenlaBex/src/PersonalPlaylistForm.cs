@@ -30,6 +30,54 @@ sealed class PersonalPlaylistForm : ThemedForm
     private bool IsAdding => _adding is not null || _batchAdding is not null;
     internal Func<string> SharerName { get; set; } = () => "好追用户";
 
+    /// <summary>
+    /// The window over the account's playlists: opening one (OpenedPlaylist), or adding one song
+    /// or a batch of songs to the chosen playlist. selectedPlaylistId is the playlist selected
+    /// when the list first loads.
+    /// </summary>
+    internal PersonalPlaylistForm(Func<string, string, object?, CancellationToken, Task<JsonElement>> request, Func<bool> current,
+        Action<Form> theme, MusicSong? adding, string selectedPlaylistId, IReadOnlyList<MusicSong>? batchAdding)
+    {
+        _request = request;
+        _current = current;
+        _theme = theme;
+        _adding = adding;
+        _batchAdding = batchAdding;
+        _id = "";
+        SelectedPlaylistId = selectedPlaylistId ?? "";
+        Text = batchAdding is not null ? "批量加入歌单" : adding is not null ? "加入歌单" : "我的歌单";
+        Width = 560;
+        Height = 480;
+        StartPosition = FormStartPosition.CenterParent;
+        var menu = new ContextMenuStrip();
+        void Item(string text, EventHandler click) => menu.Items.Add(new ToolStripMenuItem(text, null, click));
+        Item("打开", OnOpenClick);
+        Item("重命名", OnRenameClick);
+        Item("删除", OnDeleteClick);
+        Item("批量操作", OnBatchClick);
+        Item("分享", OnShareClick);
+        Item("歌单自定义排序", OnReorderClick);
+        menu.Opening += OnMenuOpening;
+        _list.ContextMenuStrip = menu;
+        _list.DoubleClick += OnListDoubleClick;
+        _list.MouseClick += OnListMouseClick;
+        _list.MouseDown += OnListMouseDown;
+        _list.KeyDown += OnListEnterKey;
+        _list.KeyDown += OnListDeleteKey;
+        _list.SelectedIndexChanged += OnSelectedIndexChanged;
+        _refresh.Click += OnRefreshClick;
+        _create.Click += OnCreateClick;
+        _import.Click += OnImportClick;
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        buttons.Controls.AddRange([_refresh, _create, _import]);
+        Controls.Add(_list);
+        Controls.Add(_status);
+        Controls.Add(buttons);
+        _guard.Tick += OnGuardTick;
+        Shown += OnFormShown;
+        FormClosed += OnFormClosed;
+    }
+
     private async Task Run(Func<Task> action)
     {
         // Every entry point funnels through here; the _busy check drops a second command while one

@@ -208,7 +208,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 var fileInfo = new FileInfo(localFile);
                 // The picked path is checked again at submit time. The file may have been removed
                 // since it was chosen, and symbolic links and device files are refused.
-                if (!File.Exists(localFile) || fileInfo.LinkTarget is not null || fileInfo.Attributes.HasFlag(FileAttributes.Device))
+                if (!File.Exists(localFile) || fileInfo.Attributes.HasFlag(FileAttributes.ReparsePoint) || fileInfo.Attributes.HasFlag(FileAttributes.Device))
                 {
                     status.Text = "本地音频文件不可用，请重新选择文件。";
                     return;

@@ -913,7 +913,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // Back returns to the music history dialog only once, and only under the same login.
             // Setting the generation to -1 consumes it.
             if (_musicPageBackStack.Count == 0
-                && _musicHistoryReturnGeneration == Volatile.Read(in _accountLoginGeneration))
+                && _musicHistoryReturnGeneration == Volatile.Read(ref _accountLoginGeneration))
             {
                 _musicHistoryReturnGeneration = -1;
                 ShowPlayHistoryDialog(PlayHistoryCategory.Music);

@@ -35,7 +35,7 @@ public sealed partial class WinFormsMainForm
         _selectedMusicSource = song.Source; _selectedMusicSearchType = "mv"; _musicAutoPlayPage = false; _musicPageBackStack.Clear();
         // Records the account generation, so returning from history can tell whether the account
         // changed in the meantime.
-        _musicHistoryReturnGeneration = Volatile.Read(in _accountLoginGeneration);
+        _musicHistoryReturnGeneration = Volatile.Read(ref _accountLoginGeneration);
         RefreshMusicControls(); RefreshMusicList(false, false);
         CompletePlayHistoryPlayback(owner, PlayHistoryCategory.Music);
         return await PlayMusicMvAsync(
@@ -265,7 +265,7 @@ public sealed partial class WinFormsMainForm
     {
         // Skip memory is keyed by the account and song, so a change of either must reload it.
         _musicSkipOwner = _userSession?.Username ?? "";
-        _musicSkipAccountGeneration = Volatile.Read(in _accountLoginGeneration);
+        _musicSkipAccountGeneration = Volatile.Read(ref _accountLoginGeneration);
         _musicSkipKey = MusicPlaybackSkip.Key(_musicSkipOwner, _currentMusicSong);
         _musicSkip = MusicPlaybackSkip.Load(_settings, _musicSkipKey);
         _musicSkipOpeningHandled = _musicSkipEndingHandled = false;
@@ -279,7 +279,7 @@ public sealed partial class WinFormsMainForm
     {
         // A late worker for the prior account or player has no playback authority.
         if (!_currentPlaybackIsMusic || string.IsNullOrEmpty(_musicSkipKey) || _paused
-            || _manualStop || _appClosing || _musicSkipAccountGeneration != Volatile.Read(in _accountLoginGeneration)
+            || _manualStop || _appClosing || _musicSkipAccountGeneration != Volatile.Read(ref _accountLoginGeneration)
             || _musicSkipOwner != (_userSession?.Username ?? "")) { return; }
         // Once playback has passed the opening, or after any user seek, the opening skip is
         // considered done.
@@ -317,7 +317,7 @@ public sealed partial class WinFormsMainForm
         var song = _currentMusicSong;
         var owner = _userSession?.Username ?? "";
         var key = MusicPlaybackSkip.Key(owner, song);
-        var ownerGeneration = Volatile.Read(in _accountLoginGeneration);
+        var ownerGeneration = Volatile.Read(ref _accountLoginGeneration);
         // Settings may only be edited for the playback whose rule is currently loaded.
         if (!_currentPlaybackIsMusic || song is null || key.Length == 0 || key != _musicSkipKey) { Announce("请先播放要设置的音频。"); return; }
         var loaded = MusicPlaybackSkip.Load(_settings, key);
@@ -353,7 +353,7 @@ public sealed partial class WinFormsMainForm
         save.Click += (_, _) =>
         {
             // The modal survives account replacement; its key still identifies the old owner.
-            if (Volatile.Read(in _accountLoginGeneration) != ownerGeneration)
+            if (Volatile.Read(ref _accountLoginGeneration) != ownerGeneration)
             {
                 result.Text = "账号已切换，这项跳过设置没有保存。";
                 return;
@@ -390,10 +390,10 @@ public sealed partial class WinFormsMainForm
         if (_notificationSpeaker is null && (!IsHandleCreated || !Visible)) { return; }
         // The account and notification tickets let a marshalled call be dropped when either
         // changed before it reached the UI thread.
-        var account = Volatile.Read(in _accountLoginGeneration);
+        var account = Volatile.Read(ref _accountLoginGeneration);
         var ticket = _notificationGeneration;
         // A stateless worker callback must not close the owner between scheduling and UI delivery.
-        if (InvokeRequired) { RunOnUi(() => { if (account == Volatile.Read(in _accountLoginGeneration) && ticket == _notificationGeneration) { SpeakNotification(text, source); } }); return; }
+        if (InvokeRequired) { RunOnUi(() => { if (account == Volatile.Read(ref _accountLoginGeneration) && ticket == _notificationGeneration) { SpeakNotification(text, source); } }); return; }
         var now = Environment.TickCount64;
         if (text == _lastNotificationText && now - _lastNotificationAt < 750) { return; }
         _lastNotificationText = text;
@@ -417,7 +417,7 @@ public sealed partial class WinFormsMainForm
             if (_notificationSpeaker is not null) { _notificationSpeaker(text); return; }
             // The voice is created lazily; failure callbacks update the status only while the
             // ticket and account remain current.
-            _notificationVoice ??= new ZheYinSpeech(ZheYinSpeechRuntimeDir(), error => { LogDiagnostic("notification_speech_failed", SpeechProcessSession.FailureDetail(error)); RunOnUi(() => { if (!_appClosing && ticket == _notificationGeneration && account == Volatile.Read(in _accountLoginGeneration)) { _status.Text = "通知语音暂不可用，请检查语音设置。"; } }); }, PrepareZheYinSpeechRuntime);
+            _notificationVoice ??= new ZheYinSpeech(ZheYinSpeechRuntimeDir(), error => { LogDiagnostic("notification_speech_failed", SpeechProcessSession.FailureDetail(error)); RunOnUi(() => { if (!_appClosing && ticket == _notificationGeneration && account == Volatile.Read(ref _accountLoginGeneration)) { _status.Text = "通知语音暂不可用，请检查语音设置。"; } }); }, PrepareZheYinSpeechRuntime);
             _notificationVoice.Speak(text, true);
         }
         catch (Exception error)
@@ -510,10 +510,10 @@ public sealed partial class WinFormsMainForm
         RefreshMusicList(focusList: false);
         SelectMainPage(_mineTab);
         var request = _musicSearchRequestId;
-        var accountGeneration = Volatile.Read(in _accountLoginGeneration);
+        var accountGeneration = Volatile.Read(ref _accountLoginGeneration);
         _ = ShowPersonalPlaylistsAsync(
             stillNeeded: () => CurrentMainPage == _mineTab && request == _musicSearchRequestId
-                && accountGeneration == Volatile.Read(in _accountLoginGeneration));
+                && accountGeneration == Volatile.Read(ref _accountLoginGeneration));
     }
 
     private long PersonalPlaylistRevision(string id)
@@ -567,23 +567,27 @@ public sealed partial class WinFormsMainForm
         if (favorites) { _favoriteResumeRequest++; }
         try
         {
-            var requestedGeneration = Volatile.Read(in _accountLoginGeneration);
+            var requestedGeneration = Volatile.Read(ref _accountLoginGeneration);
             var account = await RequireFreshUserSessionAsync(owner);
             // Batch-add and favourites are dropped when the account changed while the session was
             // refreshed.
             if (account is null || !stillWanted()
-                || ((batchAdding is not null || favorites) && requestedGeneration != Volatile.Read(in _accountLoginGeneration))) { return; }
-            var generation = Volatile.Read(in _accountLoginGeneration);
+                || ((batchAdding is not null || favorites) && requestedGeneration != Volatile.Read(ref _accountLoginGeneration))) { return; }
+            var generation = Volatile.Read(ref _accountLoginGeneration);
             // Dialog actions stay valid only while the caller still wants them and the account is
             // unchanged.
-            Func<bool> current = () => stillWanted() && generation == Volatile.Read(in _accountLoginGeneration);
+            Func<bool> current = () => stillWanted() && generation == Volatile.Read(ref _accountLoginGeneration);
             Func<string, string, object, CancellationToken, Task<JsonElement>> request = (method, path, body, cancellation)
-                => _client.PersonalPlaylistRequestAsync(account, method, path, body, cancellation);
+                => _apiClient.PersonalPlaylistRequestAsync(account, method, path, body, cancellation);
             if (favorites)
             {
                 _favoritesViewState.Category = FavoriteCategoryPreference.Read(_settings, account.Username);
                 using var page = new MusicFavoritesForm(request, current, adding, _lastMusicFavoriteKey, videoAdding, _favoritesViewState);
-                page.CategoryChanged = category => FavoriteCategoryPreference.Write(_settings, account.Username, category);
+                page.CategoryChanged = category =>
+                {
+                    _settings = FavoriteCategoryPreference.Save(_settings, account.Username, category);
+                    _dataStore.SaveSettings(_settings);
+                };
                 ApplyTheme(page);
                 page.ShowDialog(owner);
                 if (current() && page.SelectedVideo is { } video)

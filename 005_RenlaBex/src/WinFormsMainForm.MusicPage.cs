@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Windows.Forms;
 
 namespace RenlaBex;
@@ -207,6 +208,35 @@ public sealed partial class WinFormsMainForm
         && !_appClosing && !IsDisposed && !Disposing;
 
     /// <summary>
+    /// One tick of the music playback watch: reads the position the player itself reports (mpv,
+    /// VLC or the native player, never the wall-clock estimate) and records it, which also applies
+    /// the remembered opening and ending skip. Called off the UI thread; the work runs on it.
+    /// </summary>
+    private void MeasureMusicPlaybackNetworkHealth()
+    {
+        RunOnUi(async () =>
+        {
+            if (!_currentPlaybackIsMusic || _paused) return;
+            var request = _musicPlaybackRequestId;
+            long position;
+            if (_playerBackend == "mpv")
+            {
+                var ipc = _mpvIpcPath;
+                var timePos = await QueryMpvNumberPropertyAsync(ipc, "time-pos", CancellationToken.None);
+                if (timePos is null || request != _musicPlaybackRequestId || ipc != _mpvIpcPath) return;
+                position = (long)Math.Max(0d, timePos.Value * 1000d);
+            }
+            else if (_playerBackend == "vlc" && _vlcProgress?.Latest.Position is { } seconds)
+                position = (long)(seconds * 1000);
+            else if (_playerBackend == "native" && !string.IsNullOrWhiteSpace(_nativeMediaAlias))
+                position = MciStatusInt(_nativeMediaAlias, "position");
+            else
+                return;
+            RecordMeasuredMusicProgress(position, CurrentPlaybackDurationMs());
+        });
+    }
+
+    /// <summary>
     /// The next-page answer the search gave for a page loaded during one page advance (recorded in
     /// boundaries by the advance's loader), or null when that page's answer is unknown.
     /// </summary>
@@ -239,6 +269,79 @@ public sealed partial class WinFormsMainForm
         }
         _ = PlayMusicSongAsync(nextIndex, true);
         _musicAutoPlayPage = true;
+    }
+
+    /// <summary>
+    /// On a personal playlist page: reorderMode saves a custom song order; otherwise the ticked
+    /// songs are moved out of the playlist, one "remove" each. The page then shows the playlist as
+    /// the server returns it. Downloaded files stay.
+    /// </summary>
+    private async Task EditPersonalPlaylistSongsAsync(bool reorderMode)
+    {
+        if (_personalPlaylistRemoving || !IsPersonalPlaylistPage() || _personalPlaylistRequest is not { } request
+            || _personalPlaylistContent is not { } content) return;
+        var current = _personalPlaylistCurrent;
+        var requestId = _musicSearchRequestId;
+        var items = content.Keys.Select((key, index) => new PlaylistOrderForm.Item(key, MusicClient.MusicSongTitle(content.Songs[index]))).ToArray();
+        string[] keys;
+        if (reorderMode)
+        {
+            using var page = new PlaylistOrderForm("歌曲自定义排序", items, current);
+            ApplyTheme(page);
+            if (page.ShowDialog(this) != DialogResult.OK) return;
+            keys = page.Order;
+        }
+        else
+        {
+            using var dialog = new CommandKeyForm { Text = "批量移出歌单", Width = 560, Height = 480, StartPosition = FormStartPosition.CenterParent };
+            var list = new AccessibleCheckList { Dock = DockStyle.Fill, AccessibleName = "选择要移出本歌单的歌曲" };
+            foreach (var item in items) list.Items.Add(item.Label);
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+            var remove = new Button { Text = "移出选中", AutoSize = true, DialogResult = DialogResult.OK };
+            var cancel = new Button { Text = "取消", AutoSize = true, DialogResult = DialogResult.Cancel };
+            buttons.Controls.Add(remove);
+            buttons.Controls.Add(cancel);
+            dialog.Controls.Add(list);
+            dialog.Controls.Add(buttons);
+            dialog.CancelButton = cancel;
+            ApplyTheme(dialog);
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            keys = list.CheckedIndices.Select(index => items[index].Key).ToArray();
+            if (keys.Length == 0) return;
+        }
+        // The dialog awaited the user; a page, request or content change meanwhile makes the keys
+        // stale.
+        if (!current() || requestId != _musicSearchRequestId || !ReferenceEquals(content, _personalPlaylistContent)) return;
+        _personalPlaylistRemoving = true;
+        try
+        {
+            var data = default(JsonElement);
+            if (reorderMode)
+                data = await request("POST", content.Id, new { action = "reorder", keys, revision = content.Revision }, CancellationToken.None);
+            else
+                foreach (var key in keys)
+                {
+                    data = await request("POST", content.Id, new { action = "remove", key }, CancellationToken.None);
+                    if (!current()) return;
+                }
+            if (!current()) return;
+            var playlist = data.GetProperty("playlist");
+            var songs = new List<MusicSong>();
+            var songKeys = new List<string>();
+            foreach (var item in playlist.GetProperty("songs").EnumerateArray())
+            {
+                songs.Add(PersonalPlaylists.ReadSong(item.GetProperty("song")));
+                songKeys.Add(item.GetProperty("key").GetString()!);
+            }
+            PersonalPlaylistChanged(content.Id, songs);
+            if (requestId == _musicSearchRequestId && _personalPlaylistPageId == content.Id)
+                OpenPersonalPlaylistSongs(new PersonalPlaylistContent(content.Id, playlist.GetProperty("name").GetString()!, songs, songKeys,
+                    data.TryGetProperty("revision", out var revision) ? revision.GetInt64() : 0));
+            Announce(reorderMode ? "歌曲排序已保存。" : "已移出 " + keys.Length + " 首。");
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception error) { if (current()) Announce((reorderMode ? "排序失败，请刷新后重试：" : "移出失败，请刷新后重试：") + error.Message); }
+        finally { _personalPlaylistRemoving = false; }
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ public sealed partial class WinFormsMainForm
                 _personalPlaylistPageId + ":" + _selectedMusicSource + ":" + _lastMusicKeyword + ":" + _musicSearchPage + ":" + _currentMusicAlbum?.Id,
                 items,
                 MusicListIndexFromSongIndex(_selectedMusicIndex),
-                preserveCurrentPosition: !resetPosition);
+                restorePosition: !resetPosition);
             if (focusList)
             {
                 _musicList.Focus();
@@ -58,7 +58,7 @@ public sealed partial class WinFormsMainForm
         {
             // An empty list still goes through Replace so the old rows are cleared before the
             // control is hidden.
-            _musicViewport.Replace(_musicList, "empty", items, 0, preserveCurrentPosition: true);
+            _musicViewport.Replace(_musicList, "empty", items, 0, restorePosition: true);
             _musicList.Visible = false;
             _musicList.Enabled = false;
             _musicHeading.Text = string.IsNullOrWhiteSpace(_lastMusicKeyword) ? "好听" : "好听：" + _lastMusicKeyword;
