@@ -1,55 +1,68 @@
+using System.Text.Json;
+
 namespace RenlaBex.Tests;
 
+// 听歌识曲: the excerpt taken from a chosen file (decoded by ffmpeg) and the reading of the service's reply.
 public class MusicRecognitionTests
 {
-    /// <summary>A 16-bit stereo 48 kHz wave; the tone lies only in [toneFrom, toneTo) seconds.</summary>
-    private static string Wave(double seconds, double toneFrom, double toneTo)
+    [Fact]
+    public void UpToTenSecondsIsSentWholeALongerFileGivesItsMiddleThreeSeconds()
+    {
+        Assert.Equal((0, 7), MusicRecognition.Excerpt(7));
+        Assert.Equal((0, 10), MusicRecognition.Excerpt(10));
+        Assert.Equal((4, 3), MusicRecognition.Excerpt(11));
+        Assert.Equal((6, 3), MusicRecognition.Excerpt(15));
+    }
+
+    // 48 kHz stereo 16-bit; with toneFrom/toneTo the 440 Hz tone sounds only between those seconds.
+    private static string Wave(int seconds, int toneFrom, int toneTo)
     {
         const int rate = 48_000;
-        var path = Path.Combine(Path.GetTempPath(), "recognition_" + Guid.NewGuid().ToString("N") + ".wav");
-        var count = (int)(rate * seconds);
+        var path = Path.Combine(Run.TempDir(), "识曲 测试.wav");
         using var writer = new BinaryWriter(File.Create(path));
-        writer.Write(Encoding.ASCII.GetBytes("RIFF"));
-        writer.Write(count * 4 + 36);
-        writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-        writer.Write(16); writer.Write((short)1); writer.Write((short)2);
-        writer.Write(rate); writer.Write(rate * 4); writer.Write((short)4); writer.Write((short)16);
-        writer.Write(Encoding.ASCII.GetBytes("data"));
-        writer.Write(count * 4);
-        for (var index = 0; index < count; index++)
+        var bytes = rate * seconds * 4;
+        writer.Write(Encoding.ASCII.GetBytes("RIFF")); writer.Write(bytes + 36);
+        writer.Write(Encoding.ASCII.GetBytes("WAVEfmt ")); writer.Write(16);
+        writer.Write((short)1); writer.Write((short)2); writer.Write(rate); writer.Write(rate * 4);
+        writer.Write((short)4); writer.Write((short)16);
+        writer.Write(Encoding.ASCII.GetBytes("data")); writer.Write(bytes);
+        for (var index = 0; index < rate * seconds; index++)
         {
-            var time = (double)index / rate;
-            var value = time >= toneFrom && time < toneTo ? (short)(12000 * Math.Sin(2 * Math.PI * 440 * time)) : (short)0;
+            var value = index >= toneFrom * rate && index < toneTo * rate ? (short)(12000 * Math.Sin(2 * Math.PI * 440 * index / rate)) : (short)0;
             writer.Write(value); writer.Write(value);
         }
         return path;
     }
 
     [Fact]
-    public async Task ReadsTheMiddleThreeSecondsOfLongAudioAsEightKilohertzMono()
+    public async Task ReadsTheMiddleOfALongFileAsEightKilohertzMonoPcm()
     {
-        var path = Wave(15, 6, 9);
-        try
-        {
-            var excerpt = await MusicRecognition.ReadExcerptAsync(path, CancellationToken.None);
-            Assert.Equal(48_000, excerpt.Length);
-            Assert.Contains(excerpt, value => value != 0);
-        }
-        finally { File.Delete(path); }
-        Assert.Equal((0d, 7d), MusicRecognition.Excerpt(7));
+        var excerpt = await MusicRecognition.ReadExcerptAsync(Wave(15, 6, 9), CancellationToken.None);
+
+        // 3 s × 8000 samples × 2 bytes; the tone lies only in seconds 6 to 9.
+        Assert.Equal(48_000, excerpt.Length);
+        Assert.Contains(excerpt, value => value != 0);
     }
 
     [Fact]
-    public async Task RefusesShortSilentAndUndecodableAudio()
+    public async Task RefusesAShortASilentAndAnUnreadableFile()
     {
-        foreach (var path in new[] { Wave(2, 0, 2), Wave(4, 0, 0) })
-        {
-            try { await Assert.ThrowsAsync<InvalidOperationException>(() => MusicRecognition.ReadExcerptAsync(path, CancellationToken.None)); }
-            finally { File.Delete(path); }
-        }
-        var text = Path.GetTempFileName();
-        File.WriteAllText(text, "not an audio file");
-        try { await Assert.ThrowsAsync<InvalidOperationException>(() => MusicRecognition.ReadExcerptAsync(text, CancellationToken.None)); }
-        finally { File.Delete(text); }
+        var unreadable = Path.Combine(Run.TempDir(), "x.mp3");
+        File.WriteAllText(unreadable, "not audio");
+        foreach (var path in new[] { Wave(2, 0, 2), Wave(3, 0, 0), unreadable })
+            await Assert.ThrowsAsync<InvalidOperationException>(() => MusicRecognition.ReadExcerptAsync(path, CancellationToken.None));
+    }
+
+    [Fact]
+    public void ReadsMatchesAndANoMatchAndRefusesInconsistentReplies()
+    {
+        IReadOnlyList<MusicRecognitionMatch> Parse(string json) => MusicRecognition.ParseResults(JsonDocument.Parse(json).RootElement);
+
+        var matches = Parse("""{"ok":true,"matched":true,"items":[{"id":"1","source":"wyy","name":"天份","singer":"薛之谦","album":""}]}""");
+        Assert.Equal("天份，薛之谦", Assert.Single(matches).ToString());
+        Assert.Empty(Parse("""{"ok":true,"matched":false,"items":[]}"""));
+        foreach (var json in new[] { """{"matched":true,"items":[]}""", """{"matched":true,"items":[{"id":"1","source":"wyy"}]}""",
+                     """{"matched":false}""", """{"matched":false,"items":[{}]}""" })
+            Assert.Throws<InvalidOperationException>(() => Parse(json));
     }
 }

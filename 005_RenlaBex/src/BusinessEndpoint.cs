@@ -22,8 +22,25 @@ internal static class BusinessEndpoint
     internal static readonly Uri Origin = new(
         Environment.GetEnvironmentVariable("RENLABEX_BUSINESS_URL") is { Length: > 0 } url ? url : "https://" + Host);
 
+    /// <summary>
+    /// Scheme, host and port of the Hong Kong live media host, as text without a trailing slash.
+    /// RENLABEX_LIVE_URL points it at a stand-in on this machine; the default is the real host over https.
+    /// </summary>
+    internal static readonly string LiveOrigin = new Uri(
+        Environment.GetEnvironmentVariable("RENLABEX_LIVE_URL") is { Length: > 0 } url ? url : "https://" + LegacyHost)
+        .GetLeftPart(UriPartial.Authority);
+
     /// <summary>The origin as text without a trailing slash, e.g. "https://203.0.113.10".</summary>
     internal static string OriginText => Origin.GetLeftPart(UriPartial.Authority);
+
+    /// <summary>
+    /// A URL on another fixed host, sent to the origin that the environment variable names instead
+    /// (e.g. RENLABEX_UPDATES_URL=https://127.0.0.1:8443 for updates.example), path and query kept;
+    /// unset, the URL is unchanged.
+    /// </summary>
+    internal static string Route(string variable, string url) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } origin
+            ? new Uri(new Uri(origin), new Uri(url).PathAndQuery).ToString() : url;
 
     internal static string Normalize(string value)
     {
