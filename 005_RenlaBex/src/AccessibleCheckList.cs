@@ -27,6 +27,8 @@ internal sealed class AccessibleCheckList : FlowLayoutPanel
     /// </summary>
     internal IReadOnlyList<int> CheckedIndices => Enumerable.Range(0, _rows.Count).Where(GetItemChecked).ToArray();
 
+    internal IReadOnlyList<string> CheckedItems => CheckedIndices.Select(index => _rows[index].Text).ToArray();
+
     internal int SelectedIndex
     {
         get => _selectedIndex;

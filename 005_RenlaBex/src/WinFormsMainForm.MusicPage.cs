@@ -435,6 +435,16 @@ public sealed partial class WinFormsMainForm
     }
 
     /// <summary>
+    /// Ctrl+Delete in the search dialog's history list: clears the whole music search history, as
+    /// the dialog's clear button does.
+    /// </summary>
+    private bool CleanSearchHistoryShortcut(Control history)
+    {
+        if (RequireCurrentMusicSearchHistoryOwner(history)) ClearMusicSearchHistory();
+        return true;
+    }
+
+    /// <summary>
     /// The store files history under the account its saved session names. A history dialog kept
     /// open across a sign-in change would delete another account's records, so it is closed
     /// instead and false returned.
