@@ -208,6 +208,22 @@ public sealed partial class WinFormsMainForm
         && !_appClosing && !IsDisposed && !Disposing;
 
     /// <summary>
+    /// Sets the playback volume (0 to 100) and hands it to the running player, the way it starts
+    /// players (PlaybackVolumePolicy); announce speaks the new value.
+    /// </summary>
+    private void ApplyMusicVolume(int value, bool announce)
+    {
+        _volume = Math.Clamp(value, 0, PlaybackVolumePolicy.DefaultVolume);
+        if (_playerBackend == "mpv")
+            SendMpvCommand("[\"set_property\",\"volume\"," + _volume + "]");
+        else if (_playerBackend == "vlc")
+            SendVlcCommand("volume " + VlcVolumeValue());
+        else if (_playerBackend == "native" && !string.IsNullOrWhiteSpace(_nativeMediaAlias))
+            PlaybackVolumePolicy.SetNativeVolume(_nativeMediaAlias, _volume, Mci);
+        if (announce) Announce("音量：" + _volume);
+    }
+
+    /// <summary>
     /// One tick of the music playback watch: reads the position the player itself reports (mpv,
     /// VLC or the native player, never the wall-clock estimate) and records it, which also applies
     /// the remembered opening and ending skip. Called off the UI thread; the work runs on it.
