@@ -34,12 +34,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var copy = new Button { Text = "复制歌词", Width = 100 };
         var lyricsRequestActive = true;
         close.Click += delegate { dialog.Close(); };
-        copy.Click += delegate { SetClipboardText(text.Text); Announce("已复制歌词。"); };
+        copy.Click += delegate { CopyTextToClipboard(text.Text, "已复制歌词。", dialog); };
         buttons.Controls.Add(close);
         buttons.Controls.Add(copy);
         dialog.Controls.Add(text);
         dialog.Controls.Add(buttons);
-        dialog.SetCommandKeyHandler(CloseDialogOnCommandKey);
+        dialog.SetCommandKeyHandler(keys => CloseDialogOnEscape(dialog, keys));
         // Closing the dialog cancels the lyrics request. The matching catch filter below ignores
         // only that cancellation.
         dialog.FormClosed += delegate { lyricsCts.Cancel(); };
@@ -363,7 +363,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var speak = new Button { Text = "语音朗读", Width = 100, Enabled = !string.IsNullOrWhiteSpace(analysisText) };
         var copy = new Button { Text = "复制到剪贴板", Width = 130, Enabled = !string.IsNullOrWhiteSpace(analysisText) };
         close.Click += delegate { dialog.Close(); };
-        copy.Click += delegate { SetClipboardText(text.Text); Announce("已复制分析到剪贴板。"); };
+        copy.Click += delegate { CopyTextToClipboard(text.Text, "已复制分析到剪贴板。", dialog); };
         // Repeat: the reading through a speaker object and voice configurations nothing holds;
         // the built reading follows in #else.
 #if NEVER_DEFINED_REPEAT
@@ -459,7 +459,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             StopMusicAnalysisSpeech();
         };
 #endif
-        dialog.SetCommandKeyHandler(CloseDialogOnCommandKey);
+        dialog.SetCommandKeyHandler(keys => CloseDialogOnEscape(dialog, keys));
         buttons.Controls.Add(close);
         buttons.Controls.Add(speak);
         buttons.Controls.Add(copy);
@@ -757,7 +757,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         applyProgress();
                     }
                 });
-                var result = await _musicClient.DownloadMvAsync(mv, progressReporter, downloadCts.Token);
+                var result = await DownloadMusicMvAsync(mv, progressReporter, downloadCts.Token);
                 finished = true;
                 ClearMvDownloadCancellation(mvDownloadCancellation);
                 if (!backgrounded && !progressDialog.IsDisposed)
@@ -800,7 +800,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         progressDialog.Controls.Add(close);
         ApplyTheme(progressDialog);
         progressDialog.ShowDialog(this);
-        RestoreDownloadOriginFocus(restorePlayback: true);
+        RestoreDownloadOriginFocus(music: true);
     }
 
     private async Task DownloadMusicSongAsync(MusicSong song, MusicQuality quality)
@@ -867,9 +867,6 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var backgrounded = false;
         var exitPromptVisible = false;
         var lastAnnouncedPercent = -1;
-        // ShouldDownloadMusicAsMp3 decides between the MP3 download and the download in the chosen
-        // quality.
-        var convertToMp3 = ShouldDownloadMusicAsMp3(song);
         var lastStateText = state.Text;
         var lastDetailText = detail.Text;
         var lastProgressValue = progress.Value;
@@ -991,9 +988,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 }
             });
             MusicDownloadResult result;
-            downloadTask = convertToMp3
-                ? _musicClient.DownloadMp3Async(song, progressReporter, downloadCts.Token)
-                : _musicClient.DownloadAsync(song, quality, progressReporter, downloadCts.Token);
+            // The music download converts to MP3 itself where ShouldDownloadMusicAsMp3 asks for it.
+            downloadTask = DownloadMusicAsync(song, quality, progressReporter, downloadCts.Token);
             try
             {
                 result = await downloadTask;
@@ -1067,7 +1063,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         ApplyTheme(progressDialog);
         progressDialog.ShowDialog(this);
         progressDialog.Dispose();
-        RestoreDownloadOriginFocus(restorePlayback: true);
+        RestoreDownloadOriginFocus(music: true);
         // After the dialog closes, the download keeps running until it ends. Awaiting it here
         // keeps this method pending until then. Its exceptions were already reported by the Shown
         // handler.

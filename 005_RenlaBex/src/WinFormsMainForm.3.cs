@@ -46,7 +46,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // Closing is refused while a query or transfer is running, so the journal and completed
         // flag cannot be abandoned mid-operation.
         page.FormClosing += (_,e)=>{if(busy)e.Cancel=true;};
-        page.SetCommandKeyHandler(HandleCommandKey);
+        page.SetCommandKeyHandler(keys => CloseDialogOnEscape(page, keys));
         // An async result is applied only while the same login generation and user are active and
         // the main form is visible. Otherwise it is dropped without touching the UI.
         bool Current()=>Volatile.Read(ref _accountLoginGeneration)==generation&&SameAccount(_userSession?.Username??"",account)&&Visible;
@@ -233,7 +233,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         bool Current()=>!_appClosing&&ReferenceEquals(runtime,_clockTimer)&&owner==ClockAccount&&generation==Volatile.Read(ref _accountLoginGeneration);
         // The clock settings are written into the synced store first. Settings are applied and
         // saved only after that, and a change of account or runtime meanwhile cancels the rest.
-        await Task.Run(()=>{using var guard=new SemaphoreSlim(0,1);runtime.Store.Update(current=>current with{Clock=(JsonObject)desired.DeepClone()},guard);});
+        await Task.Run(()=>runtime.Store.Change(current=>current.Clock=(JsonObject)desired.DeepClone()));
         if(!Current())throw new OperationCanceledException();
         ApplyClockSettings(runtime.Store,true);await _dataStore.SaveSettingsAsync(_settings);
         if(!Current())throw new OperationCanceledException();
@@ -276,7 +276,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // At most 16 rounds are run per call. Custom sounds are uploaded first, and each sound
         // value is replaced with its SHA-256 hash, so the server sees only hashes. If more remains
         // after 16 rounds, the IOException ends in the unsynced status while local edits are kept.
-        try{runtime=await PrepareClockTimerAsync();runtime.SyncStatus="正在同步…";bool conflict=false;for(int rounds=0;rounds<16;rounds+=1){if(!Current())return;var request=await Task.Run(()=>{runtime.Store.Normalize();return JsonNode.Parse(runtime.Store.SyncJson)!.AsObject();});if(!Current())return;foreach(var operation in request["operations"]!.AsArray()){var op=operation!.AsObject();if(op["key"]!.GetValue<string>().StartsWith("sound.")){string name=op["value"]!.GetValue<string>();if(name!=null&&name.Length>0){byte[]bytes=await Task.Run(()=>{using var stream=File.OpenRead(ClockTimerAudio.Custom(name));_=ClockTimerAudio.WaveDuration(stream);return File.ReadAllBytes(ClockTimerAudio.Custom(name));});string hash=Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();await ClockSoundTransfer.Upload(Post,hash,bytes);op["value"]=hash;}}}var reply=await Post("/api/clock/sync",request);foreach(var entry in reply["entries"]!.AsObject())if(entry.Key.StartsWith("sound.")){string hash=entry.Value!["value"]!.GetValue<string>();if(hash!=null&&hash.Length>0)await ClockSoundTransfer.Download(Post,hash);}if(!Current())return;await Task.Run(()=>runtime.Store.AcceptSync(reply["entries"]!.AsObject(),reply["cloudVersion"]!.GetValue<long>(),Int128.Parse(reply["cloudUpdatedAt"]!.GetValue<string>())));if(!Current())return;ApplyClockSettings(runtime.Store,true);conflict|=reply["conflicts"]!.AsArray().Count>0;if(!reply["more"]!.GetValue<bool>()&&!runtime.Store.HasPendingSync){runtime.SyncStatus=conflict?"已同步；冲突项采用云端较新的修改。":"已同步";return;}}throw new IOException("同步记录较多，将继续同步。");}
+        try{runtime=await PrepareClockTimerAsync();runtime.SyncStatus="正在同步…";bool conflict=false;for(int rounds=0;rounds<16;rounds+=1){if(!Current())return;var request=await Task.Run(()=>runtime.Store.SyncRequest());if(!Current())return;foreach(var operation in request["operations"]!.AsArray()){var op=operation!.AsObject();if(op["key"]!.GetValue<string>().StartsWith("sound.")){string name=op["value"]!.GetValue<string>();if(name!=null&&name.Length>0){byte[]bytes=await Task.Run(()=>{using var stream=File.OpenRead(ClockTimerAudio.Custom(name));_=ClockTimerAudio.WaveDuration(stream);return File.ReadAllBytes(ClockTimerAudio.Custom(name));});string hash=Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();await ClockSoundTransfer.Upload(Post,hash,bytes);op["value"]=hash;}}}var reply=await Post("/api/clock/sync",request);foreach(var entry in reply["entries"]!.AsObject())if(entry.Key.StartsWith("sound.")){string hash=entry.Value!["value"]!.GetValue<string>();if(hash!=null&&hash.Length>0)await ClockSoundTransfer.Download(Post,hash);}if(!Current())return;await Task.Run(()=>runtime.Store.Accept(request,reply));if(!Current())return;ApplyClockSettings(runtime.Store,true);conflict|=reply["conflicts"]!.AsArray().Count>0;if(!reply["more"]!.GetValue<bool>()&&!runtime.Store.HasPendingSync){runtime.SyncStatus=conflict?"已同步；冲突项采用云端较新的修改。":"已同步";return;}}throw new IOException("同步记录较多，将继续同步。");}
         catch{if(Current()&&runtime!=null)runtime.SyncStatus="暂未同步，已保留本机修改；联网后自动重试。";}finally{_clockSyncBusy=false;if(!Current()&&_userSession!=null&&!_appClosing)QueueClockSync();}
     }
     private void RetireClockTimer() {

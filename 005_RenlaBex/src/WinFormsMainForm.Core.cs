@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Pririria.Desktop.Core;
-using Pririria.Desktop.Playback;
 
 namespace RenlaBex
 {
@@ -462,9 +460,7 @@ namespace RenlaBex
                 // with BeginInvoke, and cancellation is checked per item.
                 await Task.Run(() =>
                 {
-                    // Account-scoped records are preferred. The general record list is used only
-                    // when they are null.
-                    List<EpisodeDownloadRecord> records = LoadAccountDownloadRecords() ?? DownloadRecords();
+                    List<EpisodeDownloadRecord> records = _dataStore.LoadDownloadRecords();
                     for (int index = 0; index < songs.Count; index++)
                     {
                         preparation.Token.ThrowIfCancellationRequested();

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using RenlaBex.MediaCore;
 
 namespace RenlaBex;
 
@@ -58,7 +57,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         if (!await EnsureVipForPlaybackOrDownloadAsync(this)) return;
         // The replay list is compared by reference, so reloading the same programs still counts as
         // a change and drops this request.
-        bool Current() => searchRequest == _haokanSearchRequestId && _playbackControlVersion == control && IsCurrentPlaybackRequest(requestGeneration) && IsCurrentAccountPlaybackRequest(accountGeneration) && SameChannel(_currentLiveChannel, channel) && _currentReplayDate == date && _haokanMode == mode && ReferenceEquals(_currentReplayPrograms, list) && string.Equals(_userSession?.Username ?? "", owner, StringComparison.Ordinal) && !_appClosing && !_disposing;
+        bool Current() => searchRequest == _haokanSearchRequestId && _playbackControlVersion == control && IsCurrentPlaybackRequest(requestGeneration) && IsCurrentAccountPlaybackRequest(accountGeneration) && SameChannel(_currentLiveChannel, channel) && _currentReplayDate == date && _haokanMode == mode && ReferenceEquals(_currentReplayPrograms, list) && string.Equals(_userSession?.Username ?? "", owner, StringComparison.Ordinal) && !_appClosing && !Disposing;
         if (!Current()) return;
         SetPassiveStatus("正在获取回看地址。");
         IReadOnlyList<string> urls;
@@ -136,14 +135,15 @@ public sealed partial class WinFormsMainForm : ThemedForm {
     }
     /// <summary>
     /// By default, replacing the list cancels any pending line load for the old items. The caller
-    /// can pass preserveLineRequest to keep it running.
+    /// can pass preserveLineRequest to keep it running, and focusList to move focus to the list.
     /// </summary>
-    private void SetHaokanItems(IEnumerable<HaokanListItem> items, bool preserveLineRequest = false) {
+    private void SetHaokanItems(IEnumerable<HaokanListItem> items, bool preserveLineRequest = false, bool focusList = false) {
         if (!preserveLineRequest) CancelHaokanLineLoad();
         _haokanItems = items.ToList();
         // The items are copied into a list first, so later changes to the caller's sequence do not
         // affect the viewport.
         _tvViewport.Replace(_haokanList, HaokanFocusContext(), _haokanItems.Cast<object>(), 0, HaokanFocusKey, true);
+        if (focusList) _haokanList.Focus();
     }
     private void RefreshMineList(bool accountRefreshing = false) {
         _mineViewport.Replace(_mineList, "mine", [ accountRefreshing ? MineAccountRefreshingRowText() : MineAccountRowText(), "消息", "我看的", "我听的", "我的歌单", "我的收藏", "下载管理", "设置", "软件帮助", "关于" ], _lastMineIndex, anchoredCursor: true);
@@ -243,6 +243,8 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         ThemedMessageBox.Show(ActiveForm ?? this, error.Message, "登录受限", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     });
+    // Repeat: the clock settings dialog again, written against settings snapshot, store and chime policy types nothing has; built: .Clock ShowHaozhuiClockChimeSettings over .devsettings-format ClockSettingsScope.
+#if NEVER_DEFINED_REPEAT
     private void ShowHaozhuiClockChimeSettings() {
         using var dialog = new CommandKeyForm{Text = "好追时钟", Width = 560, Height = 520, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false};
         // The owner and login generation are captured so the handlers can detect an account switch
@@ -351,6 +353,16 @@ public sealed partial class WinFormsMainForm : ThemedForm {
             finally { download.Enabled = !_appClosing && !IsDisposed && !dialog.IsDisposed && ReferenceEquals(dialog.ActiveControl, download) && ReferenceEquals(owner, ClockAccount); }
         };
         shortcutButton.Click += (_, _) => {
+            ShowShortcutCaptureDialog(dialog, ShortcutDefinitionFor(ShortcutHaozhuiClock)!);
+            shortcut.Text = "立即报时快捷键：" + ShortcutDisplay(ShortcutKeysFor(ShortcutHaozhuiClock));
+            shortcut.AccessibleName = shortcut.Text;
+            status.Text = shortcut.Text;
+        };
+        // Repeat: the same button written against another shortcut model (key chords with an F6
+        // command key, ShortcutSettingsForm, Settings.Instance) that nothing has; built above, the
+        // clock shortcut is captured by ShowShortcutCaptureDialog like every other action.
+#if NEVER_DEFINED_REPEAT
+        shortcutButton.Click += (_, _) => {
             using var shortcutDialog = ShortcutSettingsForm.Single(dialog, "好追时钟", _settings, _settings.ShortcutKeysHaozhuiClock);
             ApplyTheme(shortcutDialog);
             if (shortcutDialog.ShowDialog(dialog) != DialogResult.OK) return;
@@ -377,6 +389,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
             if (ShortcutRegistration.ConflictsCommandKey(selectedKeys)) ConfirmActionAsync(dialog, "将取消" + ShortcutRegistration.FriendlyCommandKeyName(Keys.F6) + "，并把" + (selectedKeys.Contains(Keys.F6) ? "" : ShortcutDisplay(selectedKeys) + "设置为" + ShortcutRegistration.FriendlyCommandKeyName(Keys.F6) + "；") + "新的快捷键将生效，确定保存吗？", () => { TryApply(); });
             else TryApply();
         };
+#endif
         scheme.SelectedIndexChanged += (_, _) => {
             // Mirrors the save rule: an automatic scheme forces 12-hour mode.
             if (scheme.SelectedIndex > 0 && !twelveHour.Checked) twelveHour.Checked = true;
@@ -393,6 +406,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         dialog.Shown += (_, _) => { if (ClockSettingsStillCurrent()) { announceNow.Focus(); Announce(status.Text); _ = ManualHaozhuiClockAnnouncementSequenceAsync(this); } else dialog.Close(); };
         dialog.ShowDialog(this);
     }
+#endif
     private void ReconcileHaozhuiClockSchedule(bool allowCatchUp) {
         var now = DateTimeOffset.Now;
         // Start of the current hour in local time, keeping its offset.
