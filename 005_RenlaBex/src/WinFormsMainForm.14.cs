@@ -213,7 +213,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     Announce("请先登录后再使用 AI 分析。");
                     return;
                 }
-                if (string.IsNullOrWhiteSpace(session.UserId))
+                if (string.IsNullOrWhiteSpace(session.Username))
                 {
                     submitDialogClosed.TrySetResult(true);
                     Announce("请先登录会员账号后再使用 AI 分析。");

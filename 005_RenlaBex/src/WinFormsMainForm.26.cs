@@ -161,7 +161,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         if (IsDisposed || Disposing || _appClosing) return;
         SaveCurrentPlayHistory(); var entry = BeginPlaybackRequest(); var request = ++_favoriteResumeRequest; var search = ++_musicSearchRequestId; int playbackRequest = _musicPlaybackRequestId; int account = Volatile.Read(ref _accountLoginGeneration);
-        bool Current() => request == _favoriteResumeRequest && search == _musicSearchRequestId && playbackRequest == _musicPlaybackRequestId && IsCurrentUserSession(account);
+        bool Current() => request == _favoriteResumeRequest && search == _musicSearchRequestId && playbackRequest == _musicPlaybackRequestId && IsCurrentAccountLoginGeneration(account);
         _musicPageBackStack.Clear(); _musicHistoryReturnGeneration = -1;
         // A provisional page from local history is shown at once, then rebuilt after remote
         // progress sync.

@@ -376,8 +376,8 @@ public sealed partial class WinFormsMainForm
         if (generation != _musicSearchHistoryGeneration || state.Generation != generation
             || state.Owner != MusicSearchHistoryOwnerKey(_selectedMusicSource)
             || !string.Equals(text, CurrentMusicSearchBoxKeyword(), StringComparison.Ordinal)) return;
-        deleteItem.Enabled = state.HasKeyword;
-        clearItem.Enabled = state.HasRecords;
+        deleteItem.Enabled = state.CanDelete;
+        clearItem.Enabled = state.CanClear;
     }
 
     /// <summary>
@@ -400,7 +400,7 @@ public sealed partial class WinFormsMainForm
         var generation = _musicSearchHistoryGeneration;
         var record = FindMusicSearchHistoryRecord(_dataStore.SearchRecords(owner).List("music"), CurrentMusicSearchBoxKeyword());
         if (record.Length == 0) return;
-        var deleted = await Task.Run(() => _dataStore.DeleteMusicSearchHistory(record, owner));
+        var deleted = await Task.Run(() => _dataStore.DeleteMusicSearchHistory(record));
         // Nothing on screen changes when the account or the history moved on meanwhile.
         if (!deleted || _appClosing || IsDisposed || generation != _musicSearchHistoryGeneration
             || owner != MusicSearchHistoryOwnerKey(_selectedMusicSource)) return;
@@ -422,7 +422,7 @@ public sealed partial class WinFormsMainForm
         // Cancel is the default button so a stray Enter does not clear history.
         if (MessageBox.Show(this, "确定清空当前账号的好听搜索历史吗？", "清空搜索历史", MessageBoxButtons.OKCancel,
                 MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
-        var cleared = await Task.Run(() => _dataStore.DeleteMusicSearchHistory(records, owner));
+        var cleared = await Task.Run(() => _dataStore.DeleteMusicSearchHistory(records));
         if (!cleared || _appClosing || IsDisposed || owner != MusicSearchHistoryOwnerKey(_selectedMusicSource)) return;
         _musicSearchHistoryGeneration++;
         SetMusicSearchBoxTextFromHistory("");
