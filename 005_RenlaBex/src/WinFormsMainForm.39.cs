@@ -408,10 +408,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal void FocusList(object sender, EventArgs e) => list.Focus();
     }
 
-    // Not built yet: the music TTS request and watch and the download-root request check have no caller
-    // among the built members (they enter with their areas' callers). DiagnosticOwnerState and so repeat
-    // the automatic diagnostic upload built as .Settings UploadAutomaticDiagnosticLogAsync (so.bvu has no body).
-#if NEVER_DEFINED_REPEAT
+    // The music TTS request and watch are SpeakMusicAnalysisAsync's (.MusicAnalysis).
     private sealed class MusicTtsRequestState
     {
         public WinFormsMainForm mainForm;
@@ -463,10 +460,15 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
             if (mainForm._musicTtsAlias == alias)
             {
-                mainForm.StopMusicTtsAudio();
+                mainForm.StopMusicAnalysisSpeech();
             }
         }
     }
+
+    // Not built yet: the download-root request check has no caller among the built members (it enters
+    // with its area's callers). DiagnosticOwnerState and so repeat the automatic diagnostic upload built
+    // as .Settings UploadAutomaticDiagnosticLogAsync (so.bvu has no body).
+#if NEVER_DEFINED_REPEAT
 
     private sealed class DownloadRootRequestState
     {

@@ -8,30 +8,29 @@ public sealed partial class WinFormsMainForm
 {
     /// <summary>
     /// Speaks the analysis text. Any earlier reading stops first; onStarted runs once the clip
-    /// plays. Failures are announced; cancellation (the token, or a newer reading replacing this
-    /// one) ends the reading quietly. Returns when the clip has finished.
+    /// plays. Failures are announced; the token stops the reading (OperationCanceledException), a
+    /// newer reading replaces it. Returns when the clip has finished.
     /// </summary>
     private async Task SpeakMusicAnalysisAsync(UserSession session, string text, string title, CancellationToken cancellationToken,
         Action? onStarted = null)
     {
         StopMusicAnalysisSpeech();
+        var request = new MusicTtsRequestState { mainForm = this, text = text, title = title };
         MusicTtsAudioResult? audio;
         try
         {
-            audio = await ExecuteAuthenticatedRequestAsync(
-                (current, cancellation) => _apiClient.GenerateMusicTtsAudioAsync(current, text, title, cancellation),
-                cancellationToken);
+            audio = await ExecuteAuthenticatedRequestAsync(request.GenerateAudioAsync, cancellationToken);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            Announce("在线朗读失败：" + ex.Message);
+            request.ReportFailure("在线朗读失败：" + ex.Message);
             return;
         }
         cancellationToken.ThrowIfCancellationRequested();
         // No audio means the account was signed out on the way.
         if (audio is null || audio.Audio.Length == 0)
         {
-            Announce(audio is null ? "请先登录后再使用在线朗读。" : "在线朗读失败：服务器没有返回语音。");
+            request.ReportFailure(audio is null ? "请先登录后再使用在线朗读。" : "在线朗读失败：服务器没有返回语音。");
             return;
         }
         var path = Path.Combine(Path.GetTempPath(), "renlabex_music_tts_" + Guid.NewGuid().ToString("N") + (audio.Format == "wav" ? ".wav" : ".mp3"));
@@ -42,32 +41,23 @@ public sealed partial class WinFormsMainForm
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Announce("在线朗读失败：" + ex.Message);
+            request.ReportFailure("在线朗读失败：" + ex.Message);
             return;
         }
         _musicTtsAlias = alias;
         _musicTtsFilePath = path;
-        try
+        if (!Mci("open \"" + Utils.EscapeMci(path) + "\" type mpegvideo alias " + alias) || !Mci("play " + alias))
         {
-            if (!Mci("open \"" + Utils.EscapeMci(path) + "\" type mpegvideo alias " + alias) || !Mci("play " + alias))
-            {
-                Announce("在线朗读失败：无法播放朗读语音。");
-                return;
-            }
-            onStarted?.Invoke();
-            // Polled every 2 seconds for at most 20 minutes, so a clip that never reports
-            // "stopped" cannot keep the loop alive; a newer reading ends this one.
-            var deadline = DateTime.UtcNow.AddMinutes(20);
-            while (DateTime.UtcNow < deadline && _musicTtsAlias == alias)
-            {
-                await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
-                if (MciStatus(alias, "mode").Equals("stopped", StringComparison.OrdinalIgnoreCase)) break;
-            }
+            StopMusicAnalysisSpeech();
+            request.ReportFailure("在线朗读失败：无法播放朗读语音。");
+            return;
         }
-        finally
-        {
-            if (_musicTtsAlias == alias) StopMusicAnalysisSpeech();
-        }
+        onStarted?.Invoke();
+        // The watch ends with the clip (or when a newer reading replaces it); cancelling stops it.
+        var watch = new MusicTtsPlaybackWatch { mainForm = this, alias = alias };
+        using (cancellationToken.Register(() => RunOnUi(watch.StopIfCurrent)))
+            await watch.WatchPlaybackAsync();
+        cancellationToken.ThrowIfCancellationRequested();
     }
 
     /// <summary>

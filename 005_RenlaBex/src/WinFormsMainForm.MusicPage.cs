@@ -208,22 +208,6 @@ public sealed partial class WinFormsMainForm
         && !_appClosing && !IsDisposed && !Disposing;
 
     /// <summary>
-    /// Sets the playback volume (0 to 100) and hands it to the running player, the way it starts
-    /// players (PlaybackVolumePolicy); announce speaks the new value.
-    /// </summary>
-    private void ApplyMusicVolume(int value, bool announce)
-    {
-        _volume = Math.Clamp(value, 0, PlaybackVolumePolicy.DefaultVolume);
-        if (_playerBackend == "mpv")
-            SendMpvCommand("[\"set_property\",\"volume\"," + _volume + "]");
-        else if (_playerBackend == "vlc")
-            SendVlcCommand("volume " + VlcVolumeValue());
-        else if (_playerBackend == "native" && !string.IsNullOrWhiteSpace(_nativeMediaAlias))
-            PlaybackVolumePolicy.SetNativeVolume(_nativeMediaAlias, _volume, Mci);
-        if (announce) Announce("音量：" + _volume);
-    }
-
-    /// <summary>
     /// One tick of the music playback watch: reads the position the player itself reports (mpv,
     /// VLC or the native player, never the wall-clock estimate) and records it, which also applies
     /// the remembered opening and ending skip. Called off the UI thread; the work runs on it.
@@ -261,10 +245,10 @@ public sealed partial class WinFormsMainForm
 
     /// <summary>
     /// A song ended: the loop mode picks the next song of the queue, else a neighbouring page,
-    /// else the queue is finished. The next song starts after a short pause, and only if no other
-    /// playback started meanwhile; a loop mode changed during the pause decides again.
+    /// else the queue is finished. The next song starts after a short pause (MusicAutoNextScheduler
+    /// checks that no other playback started and decides again if the loop mode changed).
     /// </summary>
-    private async void HandleMusicPlaybackFinished()
+    private void HandleMusicPlaybackFinished()
     {
         var nextIndex = MusicTargetIndexForLoopMode(1, true);
         if (nextIndex < 0)
@@ -272,19 +256,14 @@ public sealed partial class WinFormsMainForm
             if (!TryAdvanceMusicPage(1, true)) FinishMusicQueue();
             return;
         }
-        var playbackRequestId = _musicPlaybackRequestId;
-        var loopMode = _selectedMusicLoopMode;
         _autoNextPending = true;
-        await Task.Delay(300);
-        _autoNextPending = false;
-        if (playbackRequestId != _musicPlaybackRequestId || _appClosing || IsDisposed) return;
-        if (loopMode != _selectedMusicLoopMode)
+        _ = new MusicAutoNextScheduler
         {
-            HandleMusicPlaybackFinished();
-            return;
-        }
-        _ = PlayMusicSongAsync(nextIndex, true);
-        _musicAutoPlayPage = true;
+            form = this,
+            nextIndex = nextIndex,
+            playbackRequestId = _musicPlaybackRequestId,
+            loopMode = _selectedMusicLoopMode
+        }.ScheduleAsync();
     }
 
     /// <summary>
