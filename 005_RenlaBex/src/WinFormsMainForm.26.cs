@@ -161,7 +161,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         if (IsDisposed || Disposing || _appClosing) return;
         SaveCurrentPlayHistory(); var entry = BeginPlaybackRequest(); var request = ++_favoriteResumeRequest; var search = ++_musicSearchRequestId; int playbackRequest = _musicPlaybackRequestId; int account = Volatile.Read(ref _accountLoginGeneration);
-        bool Current() => request == _favoriteResumeRequest && search == _musicSearchRequestId && playbackRequest == _musicPlaybackRequestId && IsCurrentUserSession(account);
+        bool Current() => request == _favoriteResumeRequest && search == _musicSearchRequestId && playbackRequest == _musicPlaybackRequestId && IsCurrentAccountLoginGeneration(account);
         _musicPageBackStack.Clear(); _musicHistoryReturnGeneration = -1;
         // A provisional page from local history is shown at once, then rebuilt after remote
         // progress sync.
@@ -188,7 +188,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         if (!failed && index < 0 && sameAlbum)
         {
             ApplyMusicPageState(new MusicPageState(songs, 0, album.Source, "song", album.Name, targetPage, songs.Count, album));
-            RefreshMusicList(focus: true); Announce("最新目录中未找到上次的歌曲，请选择要播放的内容。"); return;
+            RefreshMusicList(focusList: true); Announce("最新目录中未找到上次的歌曲，请选择要播放的内容。"); return;
         }
         if (index < 0)
         {
@@ -200,8 +200,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // A lone song outside its album gets no album title.
         string display = !sameAlbum && songs.Count == 1 && ReferenceEquals(songs[0], song) ? "" : album.Name;
         ApplyMusicPageState(new MusicPageState(songs, index, album.Source, "song", display, targetPage, songs.Count, album));
-        _favoriteReturnAlbum = album; _musicAutoPlayPage = songs.Count > 1; RefreshMusicList(focus: true);
-        await PlayMusicSongAsync(index, false, resumeMs: PlayHistoryHelper.ResumePositionMs(history.PositionMs, history.DurationMs), historyReplace: false);
+        _favoriteReturnAlbum = album; _musicAutoPlayPage = songs.Count > 1; RefreshMusicList(focusList: true);
+        await PlayMusicSongAsync(index, false, PlayHistoryHelper.ResumePositionMs(history.PositionMs, history.DurationMs));
     }
     private bool ReturnToVideoFavorites()
     {
