@@ -25,7 +25,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         _historyRestoreRequestId++;
         if (manual)
         {
-            ClearMusicSleepTimer(requestNext: false);
+            ClearMusicSleepTimer(false);
         }
         _musicPlaybackRequestId++;
         CancelPendingMusicPlaybackResolve();
@@ -34,7 +34,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         CancelPendingSeek();
         if (_currentPlaybackIsMusic)
         {
-            CancelAutoMusicAnalysis(restoreStatus: true);
+            CancelAutoMusicAnalysis(stopSpeech: true);
         }
         _manualStop = manual;
         // This must run before ResetPlaybackProgressTracking, which clears the active history
@@ -913,7 +913,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // Back returns to the music history dialog only once, and only under the same login.
             // Setting the generation to -1 consumes it.
             if (_musicPageBackStack.Count == 0
-                && _musicHistoryReturnGeneration == Volatile.Read(in _accountLoginGeneration))
+                && _musicHistoryReturnGeneration == Volatile.Read(ref _accountLoginGeneration))
             {
                 _musicHistoryReturnGeneration = -1;
                 ShowPlayHistoryDialog(PlayHistoryCategory.Music);

@@ -1029,10 +1029,10 @@ public sealed partial class WinFormsMainForm
 
     private void PlayPreviousMusicInPage(bool announceIfMissing)
     {
-        int index = MusicTargetIndexForLoopMode(-1);
+        int index = MusicTargetIndexForLoopMode(-1, false);
         if (index < 0)
         {
-            if (TryAdvanceMusicPage(-1))
+            if (TryAdvanceMusicPage(-1, false))
             {
                 return;
             }
@@ -1052,10 +1052,10 @@ public sealed partial class WinFormsMainForm
 
     private void PlayNextMusicInPage(bool announceIfMissing)
     {
-        int index = MusicTargetIndexForLoopMode(1);
+        int index = MusicTargetIndexForLoopMode(1, false);
         if (index < 0)
         {
-            if (TryAdvanceMusicPage(1))
+            if (TryAdvanceMusicPage(1, false))
             {
                 return;
             }
