@@ -397,7 +397,7 @@ internal sealed class AiChatForm : ThemedForm
         AcceptsReturn = true,
         ScrollBars = ScrollBars.Vertical,
         AccessibleName = "消息内容",
-        PlaceholderText = "输入消息，回车发送，Shift+回车换行",
+        AccessibleDescription = "输入消息，回车发送，Shift+回车换行",
         MaxLength = 8000,
         TabIndex = 0
     };

@@ -413,7 +413,7 @@ internal static class AiPaidChat
         !url.Any(char.IsControl) && !url.Contains('\\');
 
     internal static (string Title, string Address)[] TextSources(string text) =>
-        Regex.Matches(text, @"https?://[^\s<>""']+").Select(match =>
+        Regex.Matches(text, @"https?://[^\s<>""']+").Cast<Match>().Select(match =>
         {
             // The title is the text from the start of the URL's line up to the URL. The +1 also
             // covers the first line, where LastIndexOf returns -1 and the title starts at 0.

@@ -5,7 +5,7 @@ namespace RenlaBex;
 /// handler leaves (returns false for) take the normal route, so Escape still reaches the
 /// CancelButton and a handler that claims Escape keeps the dialog open.
 /// </summary>
-public class CommandKeyForm : ThemedForm
+public partial class CommandKeyForm : ThemedForm
 {
     private Func<Keys, bool>? commandKeyHandler;
 

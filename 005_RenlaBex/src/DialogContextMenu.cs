@@ -73,6 +73,13 @@ internal sealed class DialogContextMenu : ContextMenuStrip
         else if (source is not null && source.IsHandleCreated) source.BeginInvoke(Present);
         else _pending = false;
     }
+    /// <summary>Adds a command with the given text (also its accessible name) and returns it.</summary>
+    internal ToolStripMenuItem Item(string text)
+    {
+        var item = new ToolStripMenuItem(text) { AccessibleName = text };
+        Items.Add(item);
+        return item;
+    }
     internal bool CanExecute(ToolStripMenuItem command)
     {
         // 子菜单必须整链仍是本菜单内容；否则后续更新可能 Dispose 父命令后仍执行它的子命令。

@@ -18,7 +18,7 @@ internal sealed partial class DoubaoAudioForm
         // outstanding request at a time until it is recovered.
         if (_pending.Read() != "") throw new InvalidOperationException("请先查询原任务，避免重复生成。");
         string prompt = _prompt.Text.Trim(), speaker = _speaker.Text.Trim();
-        if (prompt.Length == 0 || prompt.EnumerateRunes().Count() > 3000) throw new ArgumentException("请输入1到3000字的提示词。");
+        if (prompt.Length == 0 || System.Text.Encoding.UTF32.GetByteCount(prompt) / 4 > 3000) throw new ArgumentException("请输入1到3000字的提示词。");
         if (_references.Count + (speaker.Length > 0 ? 1 : 0) > 3) throw new ArgumentException("音色ID和参考音频合计不能超过3条。");
         int speed = Number(_speed.Text, -50, 100), volume = Number(_volume.Text, -50, 100), pitch = Number(_pitch.Text, -12, 12);
         string id = Guid.NewGuid().ToString();

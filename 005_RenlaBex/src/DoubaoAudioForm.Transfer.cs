@@ -36,7 +36,7 @@ internal sealed partial class DoubaoAudioForm
         string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             using (var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256))
             {
                 long position = 0;

@@ -166,7 +166,18 @@ internal sealed class DoudizhuForm : ThemedForm
             // The pipe name is random for each launch and limited to the current user, with one
             // instance allowed, so only the game started here can connect.
             var name = "PririRia.Doudizhu." + Guid.NewGuid().ToString("N");
-            _pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+            // net48 has no PipeOptions.CurrentUserOnly: the pipe's access list names the current user
+            // alone. Mono has no Windows access lists (it refuses one); its pipe is a socket of the user's.
+            try
+            {
+                var security = new PipeSecurity();
+                security.AddAccessRule(new PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                _pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+            }
+            catch (Exception error) when (error is NotImplementedException or PlatformNotSupportedException)
+            {
+                _pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            }
             // The bridge starts waiting before the process is launched, so the game cannot try to
             // connect before the server exists.
             _ = BridgeAsync(_pipe, _lifetime.Token);

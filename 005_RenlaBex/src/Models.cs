@@ -33,4 +33,8 @@ public sealed record AnnouncementItem(
     long CreatedAt,
     long StartAt,
     long EndAt,
-    IReadOnlyList<AnnouncementAction>? Actions = null);
+    IReadOnlyList<AnnouncementAction>? Actions = null)
+{
+    /// <summary>When it was published (CreatedAt), in local time, as the 公告栏 lists it.</summary>
+    internal string Time => DateTimeOffset.FromUnixTimeSeconds(CreatedAt).LocalDateTime.ToString("yyyy-MM-dd HH:mm");
+}

@@ -40,7 +40,7 @@ internal sealed class NovelReaderView : UserControl
     private readonly TextBox query = new()
     {
         AccessibleName = "书名或作者",
-        PlaceholderText = "书名或作者",
+        AccessibleDescription = "书名或作者",
         Width = 240,
         TabIndex = 1
     };

@@ -118,7 +118,7 @@ sealed class PaidChatWalletForm : ThemedForm
                     rows.AddRange(AiPaidChat.SearchDetails(value));
                     string answer = AiPaidChat.Text(value, "content");
                     if (answer.Length > 0) rows.Add("回答：" + answer);
-                    AiPaidChat.Dialog(this, () => !_Closed(), "收费结果", rows, result: value);
+                    AiPaidChat.Dialog(this, () => !_Closed(), "收费结果", rows, null, receipt: value);
                 }
                 if (!_Closed()) await RefreshBalanceAsync();
             }

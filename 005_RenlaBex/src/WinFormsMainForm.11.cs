@@ -296,7 +296,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         FillList(
             $"{_currentSource!.Name} 的剧集",
             CurrentEpisodeNamesForDisplay(),
-            focusFirst: false);
+            focusList: false);
         // After a reorder, focus stays on display row 0, so the selected source index is
         // recomputed from that row rather than kept.
         _selectedEpisodeIndex = EpisodeSourceIndexFromDisplay(0);

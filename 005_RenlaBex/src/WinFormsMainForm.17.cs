@@ -95,7 +95,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false
         };
         var messages = new ListBox { Left = 16, Top = 16, Width = 490, Height = 290, AccessibleName = "消息列表" };
-        var input = new TextBox { Left = 16, Top = 318, Width = 370, Height = 56, Multiline = true, PlaceholderText = "请输入消息内容", AccessibleName = "请输入消息内容" };
+        var input = new TextBox { Left = 16, Top = 318, Width = 370, Height = 56, Multiline = true, AccessibleDescription = "请输入消息内容", AccessibleName = "请输入消息内容" };
         var send = new Button { Left = 396, Top = 318, Width = 110, Height = 56, Text = "发送" };
         var status = new Label { Left = 16, Top = 386, Width = 490, Height = 24, Text = "正在读取消息。" };
         var close = new Button { Left = 396, Top = 414, Width = 110, Height = WmTimeChange, Text = "关闭" };

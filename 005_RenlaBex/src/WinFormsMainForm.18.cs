@@ -40,7 +40,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var durations = new ComboBox { Left = 110, Top = 184, Width = 200, DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "开通时长", TabIndex = 1 };
         foreach (var (label, _, _) in VipDurationChoices()) durations.Items.Add(label);
         durations.SelectedIndex = 0;
-        var customDays = new TextBox { Left = 410, Top = 184, Width = SeekCoalesceDelayMs, AccessibleName = "自定义天数", PlaceholderText = "1至3650", TabIndex = 2 };
+        var customDays = new TextBox { Left = 410, Top = 184, Width = SeekCoalesceDelayMs, AccessibleName = "自定义天数", AccessibleDescription = "1至3650", TabIndex = 2 };
         var vip = new Button { Left = 16, Top = 236, Width = SeekCoalesceDelayMs, Text = "开通VIP", AccessibleName = "开通VIP", TabIndex = 3 };
         var reset = new Button { Left = 146, Top = 236, Width = SeekCoalesceDelayMs, Text = "重置密码", AccessibleName = "重置密码", TabIndex = 4, Enabled = !found.IsManager };
         var cancelVip = new Button { Left = 276, Top = 236, Width = SeekCoalesceDelayMs, Text = "取消VIP", AccessibleName = "取消VIP", TabIndex = 5, Enabled = !found.IsManager };

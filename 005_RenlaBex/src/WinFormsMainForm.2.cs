@@ -43,7 +43,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // checked against rows.
             if (list.SelectedIndex < 0 || list.SelectedIndex >= rows.Length) return;
             var row = rows[list.SelectedIndex];
-            var text = row.Time + Environment.NewLine + row.Sender + Environment.NewLine + Environment.NewLine + row.Title + Environment.NewLine + Environment.NewLine + row.Doc;
+            var text = row.Time + Environment.NewLine + Environment.NewLine + row.Title + Environment.NewLine + Environment.NewLine + row.Content;
             CommandKeyForm.ShowDetail(this, "公告", text);
         }
         back.Click += (_, _) => window.Close(); refresh.Click += (_, _) => load(); open.Click += (_, _) => view();
@@ -53,7 +53,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         list.KeyDown += (_, e) => { if (e.KeyCode is Keys.Left or Keys.Back) { window.Close(); e.SuppressKeyPress = e.Handled = true; return; } if (e.KeyCode is not (Keys.Up or Keys.Down or Keys.Home or Keys.End or Keys.PageUp or Keys.PageDown)) return; BeginInvoke(() => open.Enabled = list.SelectedIndex >= 0); };
         // Unmodified Left goes back, Right refreshes, and Enter views the notice. These keys are
         // left to the buttons themselves when a button has focus.
-        window.SetCommandKeyHandler(key => { if (key.HasFlag(Keys.Control) && key is Keys.Home or Keys.End or Keys.PageUp or Keys.PageDown) { BeginInvoke(() => open.Enabled = list.SelectedIndex >= 0); return false; } if (key.Modifiers != Keys.None) return false; var item = key.HasFlag(Keys.Alt) ? key & ~Keys.Alt : key; if (item is not (Keys.Left or Keys.Right or Keys.Enter) || back.Focused || refresh.Focused || open.Focused) return false; if (item == Keys.Left) back.PerformClick(); else if (item == Keys.Right) refresh.PerformClick(); else if (list.Focused) view(); else open.PerformClick(); return true; });
+        window.SetCommandKeyHandler(key => { if (key.HasFlag(Keys.Control) && key is Keys.Home or Keys.End or Keys.PageUp or Keys.PageDown) { BeginInvoke(() => open.Enabled = list.SelectedIndex >= 0); return false; } if ((key & Keys.Modifiers) != Keys.None) return false; var item = key.HasFlag(Keys.Alt) ? key & ~Keys.Alt : key; if (item is not (Keys.Left or Keys.Right or Keys.Enter) || back.Focused || refresh.Focused || open.Focused) return false; if (item == Keys.Left) back.PerformClick(); else if (item == Keys.Right) refresh.PerformClick(); else if (list.Focused) view(); else open.PerformClick(); return true; });
         window.CancelButton = back;
         // Cancelling on close stops the in-flight loads, and the finally block then leaves the
         // buttons disabled.
@@ -258,13 +258,13 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 {
                     return await _apiClient.GetValidatedTextAsync(session, url, cancellationToken);
                 }
-                catch (HttpRequestException exception) when (exception.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+                catch (HaoZhuiApiClient.ApiException exception) when (exception.Code is 401 or 403)
                 {
                     // A 401 or 403 is retried once with a fresh session, but only while the same
                     // login and account are active. Otherwise the navigation window must be
                     // restarted.
                     if (Volatile.Read(ref _accountLoginGeneration) != generation || _userSession?.Username != session.Username)
-                        throw new DirectFilesException("当前账号已变化或重新登录，请关闭导航窗口后重新启动。");
+                        throw new IOException("当前账号已变化或重新登录，请关闭导航窗口后重新启动。");
                     session = await GetFreshUserSessionForBackgroundAsync(cancellationToken);
                     return await _apiClient.GetValidatedTextAsync(session, url, cancellationToken);
                 }
@@ -310,13 +310,10 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 // The callback can only run after construction, and the check guards against a
                 // call before the form exists.
                 if (createdAudio is null) throw new InvalidOperationException("音频窗口尚未创建。");
-                var form = createdAudio.AudioForm;
-                var response = await account.RequestAsync((request, cancellation) =>
-                {
-                    var message = new { op = "api", fmt = "json", args = new JsonArray { createdAudio.TransportText, request } };
-                    return _apiClient.CallJsonAsync(request, "/v1/doubao-audio", message, cancellation);
-                });
-                return JsonSerializer.Serialize(response);
+                // Saving a clip asks for the download folder the way the other downloads do;
+                // "" cancels the save.
+                return await EnsureDownloadRootDirForDownloadAsync(currentRequest: () => !createdAudio.IsDisposed && account.IsCurrent)
+                    ? DownloadRootForTask : "";
             });
             _audioForm = createdAudio;
             ApplyTheme(_audioForm);
@@ -349,7 +346,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             var generation = Volatile.Read(ref _accountLoginGeneration);
             var selected = _toolsList.SelectedIndex;
             var top = _toolsList.TopIndex;
-            var coins = new DoudizhuCoins(async (path, cancellationToken) => (await _apiClient.GetAsync(session, _apiClient.Url(path), cancellationToken)).Json,
+            var coins = new DoudizhuCoins(async (request, cancellationToken) => (await _apiClient.PostObjectAsync(session, "/api/doudizhu/coins", JsonNode.Parse(request)!.AsObject(), cancellationToken)).ToJsonString(),
                 () => Volatile.Read(ref _accountLoginGeneration) == generation
                       && _userSession?.Username == session.Username);
             var speechSession = Interlocked.Increment(ref _doudizhuSpeechSession);
@@ -621,7 +618,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             for (var round = 0; round < 1000; round++) {
                 if (!current()) return;
                 var body = store.Request();
-                var reply = await _apiClient.ClockExchangeAsync(owner, "/api/read-progress/sync", body);
+                var reply = await _apiClient.PostObjectAsync(owner, "/api/read-progress/sync", body);
                 if (!current()) return;
                 // The reply is applied against the same body that was sent, so operations added
                 // during the request stay pending for the next round.

@@ -224,7 +224,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         FillList(
             source.Name + " 的剧集",
             CurrentEpisodeNamesForDisplay(),
-            rememberPage: false);
+            focusList: false);
         RestoreEpisodeListSelection(episodeIndex);
         // Takes a new request generation before awaiting. A stop, a new selection or a transcode
         // request during the 200 ms delay changes one of the counters, and this start then gives

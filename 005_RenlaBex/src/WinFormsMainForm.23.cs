@@ -313,7 +313,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         // A save started under an earlier login generation is dropped, so history never lands in
         // another account.
-        if (_activeHistoryAccountGeneration != Volatile.Read(in _accountLoginGeneration))
+        if (_activeHistoryAccountGeneration != Volatile.Read(ref _accountLoginGeneration))
         {
             return;
         }
@@ -399,7 +399,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         _activeListenHistoryOwner = _userSession?.Username.Trim() ?? "";
         // The login generation is captured so a save after an account switch is rejected in
         // PersistActiveHistory.
-        _activeHistoryAccountGeneration = Volatile.Read(in _accountLoginGeneration);
+        _activeHistoryAccountGeneration = Volatile.Read(ref _accountLoginGeneration);
         _watchCheckpointSaved = false;
         _lastLocalWatchCheckpoint = null;
         _lastLocalListenCheckpoint = null;
@@ -913,7 +913,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // Back returns to the music history dialog only once, and only under the same login.
             // Setting the generation to -1 consumes it.
             if (_musicPageBackStack.Count == 0
-                && _musicHistoryReturnGeneration == Volatile.Read(in _accountLoginGeneration))
+                && _musicHistoryReturnGeneration == Volatile.Read(ref _accountLoginGeneration))
             {
                 _musicHistoryReturnGeneration = -1;
                 ShowPlayHistoryDialog(PlayHistoryCategory.Music);

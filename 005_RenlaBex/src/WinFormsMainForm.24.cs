@@ -668,7 +668,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // request can tell whether playback, login or controls changed before it resumes playback.
         int generation = _playbackRequestGeneration;
         int accountGeneration = _accountLoginGeneration;
-        int control = _playbackControlVersion;
+        long control = _playbackControlVersion;
         var session = _userSession;
         RequestPlaybackUsage(episode, mediaUrl, error, source, episodeIndex, startPositionMs, durationMs,
             skipRule, resolutionError, module, resource, generation, accountGeneration, control, session);

@@ -131,7 +131,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // No saved progress: open the favourite like a normal selection.
         if (history is null) { await ActivateSelectionAsync(); return; }
         var searchRequest = _videoSearchRequestId; VideoResult target = _favoriteVideoResult;
-        bool Current() => IsCurrentUserSession(account) && request == _favoriteResumeRequest && searchRequest == _videoSearchRequestId;
+        bool Current() => IsCurrentAccountLoginGeneration(account) && request == _favoriteResumeRequest && searchRequest == _videoSearchRequestId;
         await PlayHistoryItemAsync(history, this, Current);
         // Playback may have replaced the result list; it is restored to the single favourite only
         // if nothing newer took over.
@@ -161,7 +161,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         if (IsDisposed || Disposing || _appClosing) return;
         SaveCurrentPlayHistory(); var entry = BeginPlaybackRequest(); var request = ++_favoriteResumeRequest; var search = ++_musicSearchRequestId; int playbackRequest = _musicPlaybackRequestId; int account = Volatile.Read(ref _accountLoginGeneration);
-        bool Current() => request == _favoriteResumeRequest && search == _musicSearchRequestId && playbackRequest == _musicPlaybackRequestId && IsCurrentUserSession(account);
+        bool Current() => request == _favoriteResumeRequest && search == _musicSearchRequestId && playbackRequest == _musicPlaybackRequestId && IsCurrentAccountLoginGeneration(account);
         _musicPageBackStack.Clear(); _musicHistoryReturnGeneration = -1;
         // A provisional page from local history is shown at once, then rebuilt after remote
         // progress sync.

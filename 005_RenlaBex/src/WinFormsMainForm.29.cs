@@ -356,7 +356,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             MusicClient.MusicSearchPageResult musicSearchPageResult = await this.request.form._musicClient.SearchPageAsync(this.request.page.Keyword, this.request.page.Source, this.request.page.SearchType, target, 30, token);
             // Whether each search page has a next one is remembered per page number; pages read
             // from an album or user list leave no entry, so HasNextPage returns null for them.
-            this.searchBoundaries[target] = new bool?(musicSearchPageResult.HasNext);
+            this.searchBoundaries[target] = musicSearchPageResult.HasNext;
             return musicSearchPageResult.Items;
           }
           if (MusicClient.IsMusicUserResult(this.request.page.Album) && MusicClient.SupportsDirectMusicUserSongs(this.request.page.Album.Source))
@@ -481,7 +481,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
           // built, so one user's progress is never sent under another session.
           if (!this.plan.snapshot.IsCurrent() || current.Username != this.plan.snapshot.owner.Username)
             throw new OperationCanceledException();
-          return this.plan.snapshot.form._apiClient.SyncListenProgressAsync(current, this.request, cancellation, this.plan.snapshot.watch);
+          return this.plan.snapshot.form._apiClient.ReportListenProgressAsync(current, this.request, this.plan.snapshot.watch, cancellation);
         }
 
         /// <summary>

@@ -336,13 +336,13 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 ShowRecordMenu();
             }
         };
-        dialog.BeforeCommand = keys =>
+        dialog.SetCommandKeyHandler(keys =>
         {
             if ((keys == Keys.Apps || keys == (Keys.Shift | Keys.F10)) && list.Focused) return ShowRecordMenu();
             if (keys != Keys.Escape) return false;
             if (!ReturnToCategoryMenu()) dialog.Close();
             return true;
-        };
+        });
         dialog.Shown += async (_, _) =>
         {
             list.Focus();
@@ -364,7 +364,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         dialog.CancelButton = close;
         Hide();
         dialog.ShowDialog(this);
-        if (!dialogClosed && !IsDisposed) BeginInvoke(Show);
+        if (!dialogClosed && !IsDisposed) BeginInvoke(new Action(Show));
     }
 
     // Repeat: a radio-only search presented through tab methods nothing has, called by nothing; built: .16 SearchHaokanFromInlineBoxAsync.

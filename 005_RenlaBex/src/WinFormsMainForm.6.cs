@@ -274,7 +274,6 @@ public sealed partial class WinFormsMainForm : ThemedForm
             var afterId = LastReadAdminChatMessageId(session);
             UserSession receiptSession = null;
             var result = await ExecuteAuthenticatedRequestAsync(
-                session,
                 (fresh, ct) =>
                 {
                     receiptSession = fresh;
@@ -793,7 +792,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         if (m.Msg == WmHotKey
             && _registeredGlobalShortcuts.TryGetValue(m.WParam.ToInt32(), out var shortcutAction))
         {
-            ExecuteShortcutAction(shortcutAction, allowBackground: true);
+            ExecuteShortcutAction(shortcutAction, globalHotKey: true);
             return;
         }
 

@@ -37,7 +37,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         _musicSearchBox.Width = 280;
         _musicSearchBox.TabIndex = 2;
         _musicSearchBox.ImeMode = ImeMode.On;
-        _musicSearchBox.PlaceholderText = "输入关键词后按回车";
+        _musicSearchBox.AccessibleDescription = "输入关键词后按回车";
         // Enter runs the search, and plain Up or Down steps through search history. Key presses
         // are suppressed so the text box neither beeps nor moves the caret.
         _musicSearchBox.KeyDown += async (_, e) =>

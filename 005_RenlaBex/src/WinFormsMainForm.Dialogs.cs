@@ -16,6 +16,12 @@ public sealed partial class WinFormsMainForm
         return true;
     }
 
+    /// <summary>Keys the form's dialogs share: CloseForm closes a dialog, or steps back out of it.</summary>
+    private static class AppKeyboardCommands
+    {
+        internal const Keys CloseForm = Keys.Escape;
+    }
+
     private static bool IsDarkModeEnabled() => DesktopTheme.UseDark;
 
     private static void SetDialogControlsEnabled(bool enabled, params Control[] controls)

@@ -146,7 +146,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
         if (focusList) _haokanList.Focus();
     }
     private void RefreshMineList(bool accountRefreshing = false) {
-        _mineViewport.Replace(_mineList, "mine", [ accountRefreshing ? MineAccountRefreshingRowText() : MineAccountRowText(), "消息", "我看的", "我听的", "我的歌单", "我的收藏", "下载管理", "设置", "软件帮助", "关于" ], _lastMineIndex, anchoredCursor: true);
+        _mineViewport.Replace(_mineList, "mine", [ accountRefreshing ? MineAccountRefreshingRowText() : MineAccountRowText(), "消息", "我看的", "我听的", "我的歌单", "我的收藏", "下载管理", "设置", "软件帮助", "关于" ], _lastMineIndex, restorePosition: true);
     }
     /// <summary>
     /// A session without a token counts as logged out.
