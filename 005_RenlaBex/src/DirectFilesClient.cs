@@ -51,8 +51,8 @@ namespace RenlaBex
                 ?? new HttpClientHandler { AllowAutoRedirect=false,UseCookies=false };
             using(HttpClient client=new HttpClient(handler) { Timeout=Timeout.InfiniteTimeSpan })
             using(HttpRequestMessage request=new HttpRequestMessage(action=="list"
-                    ? HttpMethod.Get : HttpMethod.Post,Endpoint+"/api/"+action+
-                    (action=="delete" ? "/"+id : "")))
+                    ? HttpMethod.Get : HttpMethod.Post,BusinessEndpoint.Route("RENLABEX_FILES_URL",Endpoint+"/api/"+action+
+                    (action=="delete" ? "/"+id : ""))))
             {
                 request.Headers.Authorization=new AuthenticationHeaderValue("Files",token);
                 if(action=="upload")

@@ -86,13 +86,15 @@ class State:
         self.vbus = {"users": data["vbus"]["users"], "albums": list(data["vbus"]["albums"]),
                      "programs": list(data["vbus"]["programs"])}
         self.vbus_next = 1000
+        self.chat, self.audio, self.files, self.file_tokens = {}, {}, {}, {}
+        self.playlists, self.shares, self.favorites, self.reading, self.skip_rules = {}, {}, {}, {}, []
         self.version = 0
 
     def add_user(self, user_id, phone, nickname, password, gender=""):
         self.users[user_id] = {"id": user_id, "username": phone, "phone": phone, "nickname": nickname,
                                "gender": gender, "password": digest(password), "vipExpireAt": 0,
                                "manager": False, "paidChat": False, "points": 0, "reserved": 0,
-                               "ban": None, "profileRevision": 1, "createdAt": now(), "version": 0}
+                               "ban": None, "profileRevision": 1, "createdAt": now(), "version": 0, "announcementRead": 0}
         return self.users[user_id]
 
     def changed(self, user):
@@ -123,7 +125,7 @@ class State:
                 "vipText": ("永久会员" if expiry >= FOREVER else "会员至" + time.strftime("%Y-%m-%d", time.localtime(expiry))) if vip else "普通用户",
                 "canManageVip": user["manager"], "isVip": vip, "serverTime": now(), "vipExpireAt": expiry,
                 "mediaAccessAllowed": not user["ban"] and self.media_allowed(user), "gender": user["gender"],
-                "profileRevision": user["profileRevision"]}
+                "profileRevision": user["profileRevision"], "aiPoints": user["points"], "announcementRead": user["announcementRead"]}
 
     def manager_json(self, user):
         vip = self.is_vip(user)
@@ -716,6 +718,298 @@ class Handler(BaseHTTPRequestHandler):
         return {"epoch": config["epoch"], "won": draw["won"], "prizeName": draw["prizeName"], "receipt": draw["receipt"],
                 "copyText": copy, "message": "", "at": draw["at"]}
 
+    # ---- 消息, 公告栏, customer support and background reports ----
+
+    def customer_support(self):
+        self.ok(**self.server.state.data["customerSupport"])
+
+    def announcements(self, board=None):
+        """In force now: startAt <= now < endAt (endAt 0 = open). The wait form (no board) answers those published
+        since the client started and not shown, holding up to 25 s until there is one."""
+        state = self.server.state
+        def live():
+            return sorted((a for a in state.data["announcements"] if a["startAt"] <= now() and (a["endAt"] == 0 or now() < a["endAt"])),
+                          key=lambda a: -a["id"])
+        if board:
+            self.session()
+            return self.ok(items=live())
+        since, shown = int(self.query.get("since") or 0), {int(i) for i in self.query.get("shown", "").split(",") if i}
+        fresh = lambda: [a for a in live() if a["createdAt"] * 1000 >= since and a["id"] not in shown]
+        deadline = time.time() + (25 if self.query.get("wait") == "1" else 0)
+        while not fresh() and time.time() < deadline:
+            state.lock.wait(deadline - time.time())
+        self.ok(items=fresh())
+
+    def announcements_read(self):
+        state = self.server.state
+        _, user = self.session()
+        user["announcementRead"] = max((a["id"] for a in state.data["announcements"]), default=0)
+        state.changed(user)
+        self.ok()
+
+    def chat(self, action=None):
+        """The account's chat with the admins; each message gets the admins' receipt at once."""
+        state = self.server.state
+        _, user = self.session()
+        rows = state.chat.setdefault(user["id"], [])
+        if action in ("delivered", "read"):
+            self.body()["messageId"]
+            return self.ok()
+        if self.command == "POST":
+            content = str(self.body().get("content", "")).strip()
+            if not 1 <= len(content) <= 255:
+                raise Refused(400, "invalid_content", "消息内容需为1至255个字。")
+            for direction, text in (("user", content), ("admin", "已收到您的消息：“%s”，管理员会尽快回复。" % content[:40])):
+                rows.append({"id": state.next_number(), "userId": user["id"], "direction": direction, "content": text,
+                             "createdAt": now(), "senderLabel": "" if direction == "user" else "管理员", "displayText": ""})
+            state.lock.notify_all()
+            return self.ok(message="已发送")
+        after = int(self.query.get("afterId") or 0)
+        deadline = time.time() + (25 if action == "wait" else 0)
+        while not any(m["id"] > after for m in rows) and time.time() < deadline:
+            state.lock.wait(deadline - time.time())
+        self.ok(items=[m for m in rows if m["id"] > after], latestId=rows[-1]["id"] if rows else 0)
+
+    def activity(self):
+        self.session()
+        self.ok(seq=int(self.body()["seq"]))
+
+    def playback_status(self):
+        self.session()
+        self.body()
+        self.ok()
+
+    def skip_rules(self):
+        state = self.server.state
+        if self.command == "GET":
+            return self.ok(rules=state.skip_rules)
+        self.session()
+        body = self.body()
+        rule = {"detailUrl": str(body["detailUrl"]), "videoTitle": str(body["videoTitle"]), "openingMs": int(body["openingMs"]),
+                "endingMs": int(body["endingMs"]), "updatedAt": now()}
+        if not rule["detailUrl"] or rule["openingMs"] < 0 or rule["endingMs"] < 0:
+            raise Refused(400, "bad_request", "片头片尾无效。")
+        state.skip_rules[:] = [r for r in state.skip_rules if r["detailUrl"] != rule["detailUrl"]] + [rule]
+        self.ok(message="片头片尾已保存，观看这部剧的人都会跳过。")
+
+    # ---- 豆包音频生成 ----
+
+    def audio_json(self, record):
+        return {k: v for k, v in record.items() if k not in ("wav", "prompt", "user")}
+
+    def audio(self, action):
+        """Doubao audio: 2 points a second (200 units), 240 points held while a job runs; the clip is the prompt spoken
+        by espeak-ng as a 48 kHz WAV. Submitting needs VIP; paying a shortfall needs the points."""
+        state, body = self.server.state, self.body()
+        _, user = self.session()
+        mine = state.audio.setdefault(user["id"], {})
+        request_id = str(body.get("requestId", ""))
+        if action == "list":
+            before = int(body.get("beforeSequence") or 0)
+            rows = [r for r in sorted(mine.values(), key=lambda r: -r["sequence"]) if before == 0 or r["sequence"] < before]
+            return self.ok(enabled=True, availableUnits=user["points"] - user["reserved"], reservedUnits=user["reserved"],
+                           items=[self.audio_json(r) for r in rows[:20]], nextBeforeSequence=rows[19]["sequence"] if len(rows) > 20 else 0)
+        if action == "recover":
+            found = mine.get(request_id)
+            return self.ok(request=self.audio_json(found) if found else
+                           {"requestId": request_id, "title": "", "state": "not_submitted", "message": "原任务未提交，没有扣除积分。"})
+        if action in ("submit", "regenerate"):
+            if request_id in mine:
+                return self.ok(request=self.audio_json(mine[request_id]))
+            if not re.fullmatch(r"[0-9a-f-]{36}", request_id):
+                raise ValueError("requestId")
+            if not state.is_vip(user):
+                raise Refused(403, "vip_required", "豆包音频生成需要有效VIP。")
+            if action == "regenerate":
+                source = mine.get(str(body.get("sourceRequestId", "")))
+                if source is None:
+                    raise Refused(404, "request_not_found", "原音频不存在或已删除。")
+                body = source["prompt"]
+            prompt, speed = str(body["prompt"]).strip(), int(body["speed"])
+            if not 1 <= len(prompt) <= 3000 or not -50 <= speed <= 100 or not -50 <= int(body["volume"]) <= 100 or not -12 <= int(body["pitch"]) <= 12:
+                raise Refused(400, "bad_request", "生成参数无效。")
+            if user["points"] - user["reserved"] < 24000:
+                raise Refused(402, "insufficient_points", "可用积分不足240积分，请联系客服充值。")
+            wav = subprocess.run(["espeak-ng", "-v", "cmn", "-s", str(175 * (100 + speed) // 100), "-p", str(50 + 4 * int(body["pitch"])),
+                                  "--stdout", prompt], capture_output=True, check=True).stdout
+            wav = subprocess.run(["ffmpeg", "-v", "error", "-i", "-", "-ar", "48000", "-af", "volume=%.2f" % ((100 + int(body["volume"])) / 100),
+                                  "-f", "wav", "-"], input=wav, capture_output=True, check=True).stdout
+            seconds = max(1, -(-(len(wav) - 44) // (48000 * 2)))
+            cost = seconds * 200
+            paid = cost <= user["points"]
+            if paid:
+                user["points"] -= cost
+                state.add_ledger(user, "settle", cost, deltaUnits=-cost, request={"model": "doubao-audio", "thinking": "disabled", "search": False})
+            mine[request_id] = {"requestId": request_id, "sequence": len(mine) + 1, "title": prompt[:20], "prompt": body,
+                                "state": "completed" if paid else "awaiting_payment", "bytes": len(wav),
+                                "sha256": hashlib.sha256(wav).hexdigest(), "billableSeconds": seconds, "totalUnits": cost, "canRegenerate": True,
+                                "message": "生成完成。" if paid else "积分不足以结算，充值后可补款领取。", "wav": wav}
+            state.changed(user)
+            return self.ok(request=self.audio_json(mine[request_id]))
+        found = mine.get(request_id)
+        if found is None:
+            raise Refused(404, "request_not_found", "音频不存在或已删除。")
+        if action == "pay":
+            if found["state"] == "awaiting_payment":
+                if user["points"] < found["totalUnits"]:
+                    raise Refused(402, "insufficient_points", "积分不足，请联系客服充值后再领取。")
+                user["points"] -= found["totalUnits"]
+                found.update(state="completed", message="已补款，可以播放和下载。")
+                state.changed(user)
+            return self.ok(request=self.audio_json(found))
+        if action == "delete":
+            del mine[request_id]
+            return self.ok(deleted=True, requestId=request_id)
+        if action != "download" or found["state"] != "completed":
+            raise Refused(404, "not_found", "接口不存在。")
+        offset = int(body["offset"])
+        chunk = found["wav"][offset:offset + 262144]
+        self.ok(offset=offset, total=found["bytes"], sha256=found["sha256"], data=base64.b64encode(chunk).decode())
+
+    # ---- 直链工具 (the token here, the files host below) ----
+
+    def direct_token(self):
+        state = self.server.state
+        _, user = self.session()
+        action = self.body().get("action")
+        if action not in ("list", "upload", "delete"):
+            raise Refused(400, "bad_request", "文件操作无效。")
+        token = secrets.token_hex(24)
+        state.file_tokens[token] = {"user": user["id"], "action": action, "expiresAt": now() + 300}
+        self.ok(token=token)
+
+    def direct_files(self, action, file_id=None):
+        """The files host: 1 GiB per account, uploads for VIP only; a file is downloaded by its link alone."""
+        state = self.server.state
+        header = self.headers.get("Authorization", "")
+        grant = state.file_tokens.pop(header[6:], None) if header.startswith("Files ") else None
+        if grant is None or grant["action"] != action or grant["expiresAt"] <= now():
+            raise Refused(401, "unauthorized", "直链授权已失效，请刷新。")
+        user = state.users[grant["user"]]
+        mine = state.files.setdefault(user["id"], {})
+        if action == "upload":
+            if not state.is_vip(user):
+                raise Refused(403, "vip_required", "上传需要有效VIP。")
+            if sum(f["size"] for f in mine.values()) + len(self.raw) > 1 << 30:
+                raise Refused(413, "quota_exceeded", "文件超过1GB空间。")
+            number = secrets.token_hex(16)
+            mine[number] = {"id": number, "name": urllib.parse.unquote(self.headers.get("X-File-Name", "文件"))[:200], "size": len(self.raw),
+                            "link": secrets.token_hex(32), "data": self.raw}
+        elif action == "delete" and mine.pop(file_id, None) is None:
+            raise Refused(404, "file_not_found", "文件不存在或已删除。")
+        used = sum(f["size"] for f in mine.values())
+        self.ok(total=1 << 30, remaining=(1 << 30) - used, canUpload=state.is_vip(user),
+                items=[{"id": f["id"], "name": f["name"], "size": f["size"], "url": "https://www.files-host.example/haozhui_files/d/" + f["link"]}
+                       for f in mine.values()])
+
+    def direct_download(self, link):
+        found = next((f for files in self.server.state.files.values() for f in files.values() if f["link"] == link), None)
+        if found is None:
+            raise Refused(404, "not_found", "文件不存在。")
+        self.send(200, found["data"], "application/octet-stream",
+                  [("Content-Disposition", "attachment; filename*=UTF-8''" + urllib.parse.quote(found["name"]))])
+
+    # ---- 我的歌单, 我的收藏, reading progress ----
+
+    def my_playlists(self, playlist_id=None):
+        state = self.server.state
+        _, user = self.session()
+        mine = state.playlists.setdefault(user["id"], {"revision": 1, "order": [], "lists": {}})
+        lists = mine["lists"]
+        def detail(found):
+            return {"id": found["id"], "name": found["name"], "songs": found["songs"]}
+        def named(value):
+            name = str(value).strip()
+            if not 1 <= len(name) <= 40:
+                raise Refused(400, "invalid_name", "歌单名称需为1至40个字。")
+            return name
+        body = self.body() if self.command == "POST" else {}
+        action = body.get("action")
+        if playlist_id is None:
+            if self.command == "POST":
+                if action is None and body["id"] not in lists:
+                    lists[body["id"]] = {"id": body["id"], "name": named(body["name"]), "songs": []}
+                    mine["order"].append(body["id"])
+                elif action == "deleteMany":
+                    for number in body["ids"]:
+                        lists.pop(number, None)
+                    mine["order"] = [i for i in mine["order"] if i in lists]
+                elif action == "import":
+                    shared = state.shares.get(str(body["code"]))
+                    if shared is None:
+                        raise Refused(404, "share_not_found", "分享码无效或歌单已不存在。")
+                    lists[body["id"]] = {"id": body["id"], "name": shared["name"], "songs": json.loads(json.dumps(shared["songs"]))}
+                    mine["order"].append(body["id"])
+                elif action == "reorder":
+                    if body.get("revision") != mine["revision"] or sorted(body["ids"]) != sorted(mine["order"]):
+                        raise Refused(409, "playlist_changed", "歌单已在其他设备变化，请刷新后重试。")
+                    mine["order"] = list(body["ids"])
+                mine["revision"] += 1
+            return self.ok(playlists=[{"id": i, "name": lists[i]["name"], "count": len(lists[i]["songs"])} for i in mine["order"]],
+                           revision=mine["revision"])
+        found = lists.get(playlist_id)
+        if found is None:
+            raise Refused(404, "playlist_not_found", "歌单不存在或已删除。")
+        if action == "add":
+            key = "%s:%s" % (body["song"]["s"], body["song"]["i"])
+            added = all(row["key"] != key for row in found["songs"])
+            if added:
+                found["songs"].append({"key": key, "song": body["song"]})
+                mine["revision"] += 1
+            return self.ok(added=added)
+        if action == "rename":
+            found["name"] = named(body["name"])
+        elif action == "share":
+            code = secrets.token_hex(32)
+            state.shares[code] = json.loads(json.dumps(detail(found)))
+            return self.ok(shareCode=code, playlist=detail(found))
+        elif action == "remove":
+            found["songs"] = [row for row in found["songs"] if row["key"] != body["key"]]
+        elif action == "reorder":
+            if body.get("revision") != mine["revision"] or sorted(body["keys"]) != sorted(row["key"] for row in found["songs"]):
+                raise Refused(409, "playlist_changed", "歌单已在其他设备变化，请刷新后重试。")
+            found["songs"].sort(key=lambda row: body["keys"].index(row["key"]))
+        elif action is not None:
+            raise Refused(400, "bad_request", "歌单操作无效。")
+        if action is not None:
+            mine["revision"] += 1
+        self.ok(playlist=detail(found), revision=mine["revision"])
+
+    def my_favorites(self, video=None):
+        state = self.server.state
+        _, user = self.session()
+        rows = state.favorites.setdefault((user["id"], bool(video)), [])
+        field, added = "video" if video else "album", None
+        if self.command == "POST":
+            body = self.body()
+            if body.get("action") == "add":
+                value = body["video"] if video else body["body"]
+                key = value["detailUrl"] if video else "%s:%s:%s" % (value["source"], value["id"] or value["mid"], value["resultType"])
+                added = all(row["key"] != key for row in rows)
+                if added:
+                    rows.insert(0, {"key": key, field: value})
+            elif body.get("action") == "remove":
+                rows[:] = [row for row in rows if row["key"] != body["key"]]
+            else:
+                raise Refused(400, "bad_request", "收藏操作无效。")
+        self.ok(favorites=rows, **({} if added is None else {"added": added}))
+
+    def read_progress(self):
+        """Reading positions per account: operations applied once per (client, seq), rows newest first."""
+        state, body = self.server.state, self.body()
+        _, user = self.session()
+        mine = state.reading.setdefault(user["id"], {"epoch": secrets.token_hex(16), "revision": 0, "rows": {}, "acks": {}})
+        client = str(body["client"])
+        acked = mine["acks"].get(client, 0)
+        for operation in sorted(body.get("operations", []), key=lambda o: o["seq"]):
+            if operation["seq"] > acked:
+                mine["revision"] += 1
+                mine["rows"][operation["key"]] = {"key": operation["key"], "item": operation["item"], "revision": mine["revision"]}
+                acked = operation["seq"]
+        mine["acks"][client] = acked
+        self.ok(epoch=mine["epoch"], revision=mine["revision"], ack=acked,
+                items=sorted(mine["rows"].values(), key=lambda row: -row["revision"])[:50])
+
     # ---- manager ----
 
     def manager(self):
@@ -1169,6 +1463,22 @@ ROUTES = [
     ("GET", r"/api/manager/vip-history", Handler.vip_history),
     ("POST", r"/api/manager/ai-points/([a-z]+)", Handler.manager_points),
     ("GET", r"/api/novels/(search|catalog|chapter)", Handler.novels),
+    ("GET", r"/api/customer-support", Handler.customer_support),
+    ("GET", r"/api/announcements(?:/(board))?", Handler.announcements),
+    ("POST", r"/api/announcements/read", Handler.announcements_read),
+    ("*", r"/api/chat/messages(?:/(wait|delivered|read))?", Handler.chat),
+    ("POST", r"/api/activity/current", Handler.activity),
+    ("POST", r"/api/playback/status", Handler.playback_status),
+    ("*", r"/api/playback-skip-rules", Handler.skip_rules),
+    ("POST", r"/api/ai/audio/([a-z]+)", Handler.audio),
+    ("POST", r"/api/direct-files/token", Handler.direct_token),
+    ("GET", r"/haozhui_files/api/(list)", Handler.direct_files),
+    ("POST", r"/haozhui_files/api/(upload)", Handler.direct_files),
+    ("POST", r"/haozhui_files/api/(delete)/([a-f0-9]{32})", Handler.direct_files),
+    ("GET", r"/haozhui_files/d/([a-f0-9]{64})", Handler.direct_download),
+    ("*", r"/api/my-playlists(?:/([A-Za-z0-9_-]{1,64}))?", Handler.my_playlists),
+    ("*", r"/api/my-(video-)?favorites", Handler.my_favorites),
+    ("POST", r"/api/read-progress/sync", Handler.read_progress),
     ("GET", r"/api/music/search", Handler.music_search),
     ("GET", r"/api/music/id", Handler.music_ids),
     ("GET", r"/api/music/detail", Handler.music_detail),
