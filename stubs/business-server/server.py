@@ -21,6 +21,7 @@ import base64
 import email.parser
 import hashlib
 import hmac
+import io
 import json
 import os
 import re
@@ -32,6 +33,7 @@ import sys
 import threading
 import time
 import urllib.parse
+import wave
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 API = "/pririria_api/public/index.php"
@@ -832,9 +834,13 @@ class Handler(BaseHTTPRequestHandler):
                 raise Refused(402, "insufficient_points", "可用积分不足240积分，请联系客服充值。")
             wav = subprocess.run(["espeak-ng", "-v", "cmn", "-s", str(175 * (100 + speed) // 100), "-p", str(50 + 4 * int(body["pitch"])),
                                   "--stdout", prompt], capture_output=True, check=True).stdout
-            wav = subprocess.run(["ffmpeg", "-v", "error", "-i", "-", "-ar", "48000", "-af", "volume=%.2f" % ((100 + int(body["volume"])) / 100),
-                                  "-f", "wav", "-"], input=wav, capture_output=True, check=True).stdout
-            seconds = max(1, -(-(len(wav) - 44) // (48000 * 2)))
+            pcm = subprocess.run(["ffmpeg", "-v", "error", "-i", "-", "-ar", "48000", "-ac", "1", "-af", "volume=%.2f" % ((100 + int(body["volume"])) / 100),
+                                  "-f", "s16le", "-"], input=wav, capture_output=True, check=True).stdout
+            out = io.BytesIO()
+            with wave.open(out, "wb") as clip:
+                clip.setnchannels(1), clip.setsampwidth(2), clip.setframerate(48000), clip.writeframes(pcm)
+            wav = out.getvalue()
+            seconds = max(1, -(-len(pcm) // (48000 * 2)))
             cost = seconds * 200
             paid = cost <= user["points"]
             if paid:
