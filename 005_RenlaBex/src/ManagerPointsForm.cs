@@ -155,8 +155,9 @@ internal sealed class ManagerPointsForm : ThemedForm
 
     private static Label Status(Control parent)
     {
-        var state = new Label { AutoSize = true, Dock = DockStyle.Fill, TabStop = false,
-            LiveSetting = System.Windows.Forms.Automation.AutomationLiveSetting.Off };
+        var state = new Label { AutoSize = true, Dock = DockStyle.Fill, TabStop = false };
+        // LiveSetting = AutomationLiveSetting.Off (0), through reflection: Mono's forms lack the type.
+        if (typeof(Label).GetProperty("LiveSetting") is { } live) live.SetValue(state, Enum.ToObject(live.PropertyType, 0));
         parent.Controls.Add(state);
         return state;
     }

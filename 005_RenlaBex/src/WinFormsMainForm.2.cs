@@ -80,8 +80,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 || account != (_userSession?.Username ?? ""))
                 return;
             // Live announcement is turned off because the text is spoken explicitly, so it is not
-            // announced twice.
-            _status.LiveSetting = AutomationLiveSetting.Off;
+            // announced twice. LiveSetting (AutomationLiveSetting.Off = 0) is set through reflection:
+            // Mono's forms lack the type, and a method naming it fails to compile there.
+            if (typeof(Label).GetProperty("LiveSetting") is { } live) live.SetValue(_status, Enum.ToObject(live.PropertyType, 0));
             _status.Text = text;
             SpeakNotification(text);
         });
@@ -99,7 +100,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if (_appClosing || IsDisposed || Disposing || generation != Volatile.Read(ref _accountLoginGeneration)
                 || account != (_userSession?.Username ?? ""))
                 return;
-            _status.LiveSetting = AutomationLiveSetting.Off;
+            if (typeof(Label).GetProperty("LiveSetting") is { } live) live.SetValue(_status, Enum.ToObject(live.PropertyType, 0));
             _status.Text = text;
             SpeakNotification(text);
         });
