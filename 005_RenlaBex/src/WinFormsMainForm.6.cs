@@ -274,11 +274,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
             var afterId = LastReadAdminChatMessageId(session);
             UserSession receiptSession = null;
             var result = await ExecuteAuthenticatedRequestAsync(
+                session,
                 (fresh, ct) =>
                 {
                     receiptSession = fresh;
                     return _apiClient.GetChatMessagesAsync(fresh, afterId, ct);
-                });
+                }, CancellationToken.None);
             if (result is null || receiptSession is null || !IsCurrentUserSession(receiptSession))
                 return;
             // Delivery is reported before the dialog is shown, because the dialog stays open until

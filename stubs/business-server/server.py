@@ -8,7 +8,7 @@ and devices, bans, VIP expiry, daily media usage (the free tier: a user without 
 `dailyFreePlays` media accesses a day, then 403 daily_play_limit), points, AI conversations,
 videos with lines and episodes, live channels, songs, novels and VBus programs. Media files are
 made at start with ffmpeg in the cache folder. Users start unpaid; VIP, points, paid chat, manager
-rights and bans change only through /test-admin/<action>, which exists only when the server is
+rights and bans change (and admins write in 消息) only through /test-admin/<action>, which exists only when the server is
 started with --test-admin-token.
 
     server.py [--port 8443] [--cache DIR] [--data data.json] [--test-admin-token TOKEN]
@@ -1294,6 +1294,9 @@ class Handler(BaseHTTPRequestHandler):
             user["manager"] = bool(body["enabled"])
         elif action == "ban":
             user["ban"] = {"until": int(body["until"]), "message": str(body["message"])} if body.get("until") else None
+        elif action == "chat":
+            state.chat.setdefault(user["id"], []).append({"id": state.next_number(), "userId": user["id"], "direction": "admin",
+                                                          "content": str(body["content"]), "createdAt": now(), "senderLabel": "管理员", "displayText": ""})
         else:
             raise Refused(404, "not_found", "接口不存在。")
         state.changed(user)
