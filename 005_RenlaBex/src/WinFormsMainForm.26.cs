@@ -131,7 +131,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // No saved progress: open the favourite like a normal selection.
         if (history is null) { await ActivateSelectionAsync(); return; }
         var searchRequest = _videoSearchRequestId; VideoResult target = _favoriteVideoResult;
-        bool Current() => IsCurrentUserSession(account) && request == _favoriteResumeRequest && searchRequest == _videoSearchRequestId;
+        bool Current() => IsCurrentAccountLoginGeneration(account) && request == _favoriteResumeRequest && searchRequest == _videoSearchRequestId;
         await PlayHistoryItemAsync(history, this, Current);
         // Playback may have replaced the result list; it is restored to the single favourite only
         // if nothing newer took over.

@@ -279,7 +279,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 {
                     receiptSession = fresh;
                     return _apiClient.GetChatMessagesAsync(fresh, afterId, ct);
-                });
+                }, CancellationToken.None);
             if (result is null || receiptSession is null || !IsCurrentUserSession(receiptSession))
                 return;
             // Delivery is reported before the dialog is shown, because the dialog stays open until
@@ -793,7 +793,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         if (m.Msg == WmHotKey
             && _registeredGlobalShortcuts.TryGetValue(m.WParam.ToInt32(), out var shortcutAction))
         {
-            ExecuteShortcutAction(shortcutAction, allowBackground: true);
+            ExecuteShortcutAction(shortcutAction, globalHotKey: true);
             return;
         }
 
