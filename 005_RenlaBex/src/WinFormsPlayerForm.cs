@@ -409,9 +409,10 @@ public sealed class WinFormsPlayerForm : ThemedForm
         return (keyData & (Keys.Control | Keys.Alt | Keys.Shift)) == Keys.None ? key : Keys.None;
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    // WM_DPICHANGED (0x02E0), after the base form has scaled: Mono's forms have no DpiChangedEventArgs,
+    // and a class overriding OnDpiChanged fails to load there.
+    private void RefitAfterDpiChange()
     {
-        base.OnDpiChanged(e);
         RefreshFullscreenBounds();
         // The bounds are refitted now and once more after the message loop, because the window's
         // bounds can change again after the DPI event returns.
@@ -491,6 +492,7 @@ public sealed class WinFormsPlayerForm : ThemedForm
     protected override void WndProc(ref Message m)
     {
         base.WndProc(ref m);
+        if (m.Msg == 0x02E0) RefitAfterDpiChange();
         // After the base window handles this message, a full-screen refit is queued instead of
         // being done inside the message.
         if (m.Msg == 0x007E)
