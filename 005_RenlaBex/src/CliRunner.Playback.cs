@@ -241,8 +241,11 @@ public static partial class CliRunner
                 }
                 finally
                 {
-                    // Stops the player and closes the window, which ends Application.Run.
+                    // Stops the player; disposing the window and exiting the thread ends
+                    // Application.Run (closing alone may only hide the window to the tray).
                     window.StopForSmokeTest();
+                    window.Dispose();
+                    Application.ExitThread();
                 }
             };
             Application.Run(window);

@@ -532,7 +532,7 @@ namespace RenlaBex
                 null);
             // Blocks in a message loop until the dialog closes, so this test does not end on its
             // own.
-            System.Windows.Forms.Application.Run(dialog);
+            dialog.ShowDialog();
             return 0;
         }
 
