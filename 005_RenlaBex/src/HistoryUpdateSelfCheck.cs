@@ -45,7 +45,9 @@ internal static class HistoryUpdateSelfCheck
         }
         catch (Exception ex)
         {
-            Console.WriteLine(ex.Message + "=False");
+            // HistoryIntegritySelfCheck stops at its first failure, named by the message.
+            Console.WriteLine("historyUpdateChecks=False");
+            Console.WriteLine("error=" + ex.Message);
             return Task.FromResult(1);
         }
         finally
