@@ -20,9 +20,6 @@ public sealed record PlaybackSkipRule
 
 public static class PlaybackSkipRuleConfig
 {
-    private static readonly string[] OfficialSources = ["hhkan", "youku", "mgtv", "bili", "sohu", "pptv", "iqiyi", "txvideo"];
-    private static readonly string[] OfficialSourceNames = ["好好看", "优酷", "芒果TV", "哔哩哔哩", "搜狐视频", "PPTV", "爱奇艺", "腾讯视频"];
-
     /// <summary>
     /// Reads the server's rule list: an object with "rules" (also under "data") or a bare array.
     /// Keys may be camelCase or snake_case; times may be given in seconds (openingSec) or
@@ -119,8 +116,8 @@ public static class PlaybackSkipRuleConfig
             var part = pair.Split('=', 2);
             if (part.Length == 2 && part[0] == "source")
             {
-                var index = Array.IndexOf(OfficialSources, Uri.UnescapeDataString(part[1]).Trim().ToLowerInvariant());
-                if (index >= 0) return OfficialSourceNames[index];
+                var source = Uri.UnescapeDataString(part[1]).Trim().ToLowerInvariant();
+                if (HHKanClient.IsOfficialVideoSource(source)) return HHKanClient.VideoSearchSourceLabel(source);
             }
         }
         return uri.Scheme is "http" or "https" or "hzres" ? "三方资源站" : "当前来源";

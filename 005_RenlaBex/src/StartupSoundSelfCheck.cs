@@ -94,7 +94,7 @@ public static class StartupSoundSelfCheck
             // reuses the source cancelled by the previous check.
             Expect("closed window cannot start late audio", !started);
 
-            var source = File.ReadAllText("csharp_desktop/WinFormsMainForm.cs");
+            var source = CliRunner.LoadWinFormsMainFormSource();
             // The slice spans OnShown up to the upload method, so the ordering checks below only
             // see startup code; it throws if either marker is absent.
             var shown = source[source.IndexOf("protected override void OnShown(")..source.IndexOf("private Task UploadPlaybackStatusAsync()")];
