@@ -201,6 +201,18 @@ public class ClockTests
     [Fact]
     public void TimerWindowStartsAQuickCountdownAndKeepsTheRecordWhenStopped()
     {
+        // The window gets a thread of its own, as the app's UI thread is: Mono's forms keep a
+        // message queue per thread, and one that earlier tests' windows used may not pump ours.
+        Exception? failure = null;
+        var thread = new Thread(() => { try { RunTimerWindow(); } catch (Exception error) { failure = error; } });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    private static void RunTimerWindow()
+    {
         var context = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var spoken = new List<string>();
