@@ -873,7 +873,7 @@ class Handler(BaseHTTPRequestHandler):
         if action != "download" or found["state"] != "completed":
             raise Refused(404, "not_found", "接口不存在。")
         offset = int(body["offset"])
-        chunk = found["wav"][offset:offset + 262144]
+        chunk = found["wav"][offset:offset + 131072]  # base64 of it stays under the pinned replies' 256 KiB
         self.ok(offset=offset, total=found["bytes"], sha256=found["sha256"], data=base64.b64encode(chunk).decode())
 
     # ---- 直链工具 (the token here, the files host below) ----
