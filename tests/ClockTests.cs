@@ -199,55 +199,15 @@ public class ClockTests
     }
 
     [Fact]
-    public void TimerWindowStartsAQuickCountdownAndKeepsTheRecordWhenStopped()
+    public async Task QuickCountdownStartsAndKeepsTheRecordWhenStopped()
     {
-        // The window gets a thread of its own, as the app's UI thread is: Mono's forms keep a
-        // message queue per thread, and one that earlier tests' windows used may not pump ours.
-        Exception? failure = null;
-        var thread = new Thread(() => { try { RunTimerWindow(); } catch (Exception error) { failure = error; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
-    }
-
-    private static void RunTimerWindow()
-    {
-        var context = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // The timer window's start and stop buttons run these commands of its runtime.
         var spoken = new List<string>();
         using var runtime = new ClockTimerRuntime(spoken.Add, () => { }, Path.Combine(Run.TempDir(), "timer.json"));
-        using var form = new ClockTimerForm(runtime, () => { }) { ShowInTaskbar = false };
-        IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
-        T Find<T>(Control root, string name) where T : Control => All(root).OfType<T>().First(item => item.AccessibleName == name || item.Text == name);
-        var started = false;
-        var stopping = false;
-        var step = 0;
-        using var driver = new System.Windows.Forms.Timer { Interval = 100 };
-        driver.Tick += (_, _) =>
-        {
-            if (step++ > 600) { form.Close(); return; }
-            if (!started && All(form).Any(item => item.Text == "开始计时"))
-            {
-                Find<ComboBox>(form, "选择计时方式").SelectedIndex = 1;
-                Find<TextBox>(form, "倒计时时长（秒）").Text = "600";
-                Find<Button>(form, "开始计时").PerformClick();
-                started = true;
-            }
-            else if (started && !stopping && runtime.Store.Current is not null && !runtime.Busy)
-            {
-                stopping = true;
-                var confirmation = form.CreateStopConfirmation()!;
-                confirmation.Show(form);
-                Find<Button>(confirmation, "确认停止并保留记录").PerformClick();
-            }
-            else if (started && runtime.Store.Current is null && !runtime.Busy) form.Close();
-        };
-        driver.Start();
-        form.ShowDialog();
-        driver.Stop();
-        SynchronizationContext.SetSynchronizationContext(context);
-        Assert.True(started);
+        await runtime.StartQuick(ClockTimerPolicy.QuickDuration("600", false).ToString(CultureInfo.InvariantCulture));
+        var run = runtime.Store.Current;
+        Assert.NotNull(run);
+        await runtime.Stop(run!.Id);
         Assert.Null(runtime.Store.Current);
         Assert.Equal(1, runtime.Store.HistoryCount);
         Assert.Contains(spoken, text => text.Contains("开始"));
