@@ -91,12 +91,15 @@ class State:
         self.chat, self.audio, self.files, self.file_tokens = {}, {}, {}, {}
         self.playlists, self.shares, self.favorites, self.reading, self.skip_rules = {}, {}, {}, {}, []
         self.version = 0
+        self.codes, self.transfers, self.previews = {}, {}, {}  # sms codes; applied VIP transfers; previewed targets
 
     def add_user(self, user_id, phone, nickname, password, gender=""):
         self.users[user_id] = {"id": user_id, "username": phone, "phone": phone, "nickname": nickname,
                                "gender": gender, "password": digest(password), "vipExpireAt": 0,
                                "manager": False, "paidChat": False, "points": 0, "reserved": 0,
-                               "ban": None, "profileRevision": 1, "createdAt": now(), "version": 0, "announcementRead": 0}
+                               "ban": None, "profileRevision": 1, "createdAt": now(), "version": 0, "announcementRead": 0,
+                               "slots": [{"id": "d%d" % n, "label": "附属设备%d" % n, "applyPlatform": "windows", "until": 0, "follow": False}
+                                         for n in range(1, self.data["secondaryDevices"] + 1)]}
         return self.users[user_id]
 
     def changed(self, user):
@@ -120,10 +123,26 @@ class State:
     def media_allowed(self, user):
         return self.is_vip(user) or self.used(user) < self.limit
 
+    def slot(self, user, slot_id):
+        found = next((slot for slot in user["slots"] if slot["id"] == slot_id), None)
+        if found is None:
+            raise Refused(404, "device_not_found", "未找到该附属设备。")
+        return found
+
+    def slot_until(self, user, slot_id):
+        """A secondary device is open until its own expiry, never past the main account's VIP."""
+        slot = next((slot for slot in user["slots"] if slot["id"] == slot_id), None)
+        if slot is None or not self.is_vip(user):
+            return 0
+        return user["vipExpireAt"] if slot["follow"] else min(slot["until"], user["vipExpireAt"])
+
+    def remaining_text(self, until):
+        return "永久" if until >= FOREVER else "剩余%d天%d小时" % ((until - now()) // 86400, (until - now()) % 86400 // 3600)
+
     def user_json(self, user):
         vip = self.is_vip(user)
         expiry = user["vipExpireAt"] if vip else 0
-        return {"username": user["username"], "nickname": user["nickname"], "displayName": user["nickname"] or user["username"],
+        return {"username": user["username"], "nickname": user["nickname"], "displayName": user.get("displayName", ""),
                 "vipText": ("永久会员" if expiry >= FOREVER else "会员至" + time.strftime("%Y-%m-%d", time.localtime(expiry))) if vip else "普通用户",
                 "canManageVip": user["manager"], "isVip": vip, "serverTime": now(), "vipExpireAt": expiry,
                 "mediaAccessAllowed": not user["ban"] and self.media_allowed(user), "gender": user["gender"],
@@ -272,6 +291,8 @@ class Handler(BaseHTTPRequestHandler):
             raise Refused(401, "account_banned", ban["message"], login_ban_until=ban["until"])
         if refresh is None and found["expiresAt"] <= now():
             raise Refused(401, "invalid_token", "登录已过期，请重新登录。")
+        if found["slot"] != "main" and state.slot_until(user, found["slot"][10:]) <= now():
+            raise Refused(401, "secondary_device_disabled", "附属设备已到期或已取消，本机已退出。")
         return found, user
 
     def open_session(self, user, device, slot):
@@ -281,7 +302,7 @@ class Handler(BaseHTTPRequestHandler):
                 other["replaced"] = True
         token, refresh = secrets.token_hex(24), secrets.token_hex(24)
         state.sessions[token] = {"user": user["id"], "device": device, "slot": slot, "replaced": False,
-                                 "expiresAt": now() + 7200, "refresh": refresh, "seen": -1}
+                                 "expiresAt": now() + 7200, "refresh": refresh, "seen": -1, "heartbeat": now()}
         state.refresh[refresh] = token
         state.changed(user)
         return token, refresh
@@ -295,17 +316,22 @@ class Handler(BaseHTTPRequestHandler):
         if ban:
             raise Refused(403, "account_banned", ban["message"], login_ban_until=ban["until"])
         device, choice = str(body.get("deviceId", "")), body.get("loginDevice")
-        holder = next((s for s in state.sessions.values()
-                       if s["user"] == user["id"] and s["slot"] == "main" and not s["replaced"] and s["expiresAt"] > now()), None)
-        if choice is None and body.get("selectDevice") and holder and holder["device"] != device:
+        open_slots = ["secondary:" + slot["id"] for slot in user["slots"] if state.slot_until(user, slot["id"]) > now()]
+        holders = {s["slot"]: s for s in state.sessions.values() if s["user"] == user["id"] and not s["replaced"] and s["expiresAt"] > now()}
+        holder = holders.get("main")
+        if choice is None and body.get("selectDevice") and (open_slots or holder and holder["device"] != device):
             return self.ok(requiresDeviceSelection=True,
                            account={"nickname": user["nickname"], "phone": user["phone"], "username": user["username"]},
-                           devices=[{"id": "main", "label": "主设备（电脑版）", "occupied": True}])
-        if choice not in (None, "main"):
-            raise Refused(400, "device_unknown", "所选设备不存在，请重新登录。")
+                           devices=[{"id": slot, "label": "主设备（电脑版）" if slot == "main" else state.slot(user, slot[10:])["label"],
+                                     "current": slot in holders and holders[slot]["device"] == device,
+                                     "occupied": slot in holders and holders[slot]["device"] != device} for slot in ["main"] + open_slots])
+        slot = choice or "main"
+        if slot != "main" and slot not in open_slots:
+            raise Refused(400, "device_unknown", "所选设备不存在或未开通，请重新登录。")
+        holder = holders.get(slot)
         if holder and holder["device"] != device and not body.get("replaceDevice"):
             raise Refused(409, "device_occupied", "账号已在其他设备登录。")
-        token, refresh = self.open_session(user, device, "main")
+        token, refresh = self.open_session(user, device, slot)
         self.ok(token=token, refreshToken=refresh, expiresAt=state.sessions[token]["expiresAt"],
                 user=state.user_json(user), message="登录成功")
 
@@ -341,7 +367,7 @@ class Handler(BaseHTTPRequestHandler):
         if self.command == "POST":
             body = self.body()
             if "profileRevision" in body and body["profileRevision"] != user["profileRevision"]:
-                raise Refused(409, "user_changed", "资料已在其他设备修改，请刷新后重试。")
+                raise Refused(409, "profile_conflict", "资料已在其他设备修改，请刷新后重试。")
             nickname = str(body.get("nickname", user["nickname"])).strip()
             if not 1 <= len(nickname) <= 20:
                 raise Refused(400, "invalid_nickname", "昵称需为1至20个字。")
@@ -349,6 +375,152 @@ class Handler(BaseHTTPRequestHandler):
             user["profileRevision"] += 1
             state.changed(user)
         self.ok(user={"nickname": user["nickname"], "gender": user["gender"], "profileRevision": user["profileRevision"]})
+
+    # ---- account: verification codes, register, password reset, heartbeat, secondary devices ----
+
+    def send_code(self, purpose):
+        """Makes a six-digit code for the phone; the stand-in's SMS is a line on its standard error."""
+        state, phone = self.server.state, str(self.body().get("phone", "")).strip()
+        if not re.fullmatch(r"1\d{10}", phone):
+            raise Refused(400, "invalid_phone", "手机号格式不正确。")
+        registered = state.find_user(phone) is not None
+        if purpose == "register" and registered:
+            raise Refused(409, "user_exists", "该手机号已注册，请直接登录。")
+        if purpose == "reset" and not registered:
+            raise Refused(404, "user_not_found", "该手机号未注册。")
+        sent = state.codes.get((purpose, phone))
+        if sent and sent["sent"] > now() - 60:
+            raise Refused(429, "too_frequent", "操作过于频繁，请稍后再试。")
+        state.codes[(purpose, phone)] = {"code": "%06d" % secrets.randbelow(1000000), "sent": now()}
+        sys.stderr.write("sms %s %s %s\n" % (phone, purpose, state.codes[(purpose, phone)]["code"]))
+        self.ok(message="验证码已发送。")
+
+    def use_code(self, purpose, phone, code):
+        sent = self.server.state.codes.get((purpose, phone))
+        if sent is None or sent["sent"] <= now() - 300 or not hmac.compare_digest(sent["code"], str(code)):
+            raise Refused(400, "invalid_code", "验证码错误或已过期。")
+        del self.server.state.codes[(purpose, phone)]
+
+    def register(self):
+        state, body = self.server.state, self.body()
+        phone, nickname, password = str(body.get("phone", "")).strip(), str(body.get("nickname", "")).strip(), str(body.get("password", ""))
+        if not 2 <= len(nickname) <= 20 or not 6 <= len(password) <= 128 or body.get("gender") not in ("male", "female", "secret"):
+            raise Refused(400, "bad_request", "请填写2至20字的昵称、6至128位的密码并选择性别。")
+        if state.find_user(phone):
+            raise Refused(409, "user_exists", "该手机号已注册，请直接登录。")
+        self.use_code("register", phone, body.get("code", ""))
+        state.add_user(state.next_number(), phone, nickname, password, body["gender"])
+        self.ok(message="注册成功。")
+
+    def password_reset(self):
+        state, body = self.server.state, self.body()
+        phone, password = str(body.get("phone", "")).strip(), str(body.get("password", ""))
+        user = state.find_user(phone)
+        if user is None:
+            raise Refused(404, "user_not_found", "该手机号未注册。")
+        if not 6 <= len(password) <= 128:
+            raise Refused(400, "bad_request", "新密码长度必须是 6 到 128 位。")
+        self.use_code("reset", phone, body.get("code", ""))
+        user["password"] = digest(password)
+        for token in [t for t, s in state.sessions.items() if s["user"] == user["id"]]:
+            state.refresh.pop(state.sessions.pop(token)["refresh"], None)
+        state.changed(user)
+        self.ok(message="密码已重置。")
+
+    def heartbeat(self):
+        found, _ = self.session()
+        if str(self.body().get("deviceId", "")) != found["device"]:
+            raise Refused(401, "session_replaced", "账号已在其他设备登录，本机已退出。")
+        found["heartbeat"] = now()
+        self.ok(message="在线")
+
+    def slot_rows(self, user, manager):
+        state, rows = self.server.state, []
+        for slot in user["slots"]:
+            until = state.slot_until(user, slot["id"])
+            online = any(s["user"] == user["id"] and s["slot"] == "secondary:" + slot["id"] and not s["replaced"]
+                         and s["heartbeat"] > now() - 120 for s in state.sessions.values())
+            if manager:
+                rows.append({"id": slot["id"], "label": slot["label"], "applyPlatform": slot["applyPlatform"], "validUntil": until, "online": online})
+            elif until > now():
+                rows.append({"id": slot["id"], "label": slot["label"], "platform": "desktop", "online": online,
+                             "remainingText": state.remaining_text(until)})
+        return rows
+
+    def secondary_devices(self):
+        state = self.server.state
+        _, user = self.session()
+        self.ok(currentDuration=state.remaining_text(user["vipExpireAt"]) if state.is_vip(user) else "无",
+                items=self.slot_rows(user, manager=False))
+
+    def manager_secondary_devices(self, action=None):
+        state, body = self.server.state, self.body()
+        self.manager()
+        found = self.target(body)
+        if action is None:
+            expiry = found["vipExpireAt"] if state.is_vip(found) else 0
+            return self.ok(serverExpireAtMs=expiry * 1000, offline=False, validUntil=expiry, secondaryAccounts=self.slot_rows(found, manager=True))
+        slot = state.slot(found, str(body.get("id", "")))
+        if action == "extend":
+            days = int(body.get("days") or 0)
+            if not state.is_vip(found):
+                raise Refused(409, "vip_required", "主账号没有有效VIP，附属设备不可开通。")
+            if days != -1 and not 1 <= days <= 3650:
+                raise Refused(400, "bad_request", "天数需为1至3650，或跟随主账号。")
+            slot["until"] = 0 if days == -1 else max(state.slot_until(found, slot["id"]), now()) + days * 86400
+            slot["follow"] = days == -1
+            message = "已开通%s，有效至%s。" % (slot["label"], time.strftime("%Y-%m-%d %H:%M", time.localtime(state.slot_until(found, slot["id"]))))
+        elif action == "update":
+            if body.get("platform") not in ("windows", "macos"):
+                raise Refused(400, "bad_request", "登录平台只能是 Windows 端或 Mac 端。")
+            slot["applyPlatform"] = body["platform"]
+            message = "%s已更换为%s。" % (slot["label"], "Mac 端" if body["platform"] == "macos" else "Windows 端")
+        else:
+            slot.update(until=0, follow=False)
+            message = "已取消%s。" % slot["label"]
+        state.changed(found)
+        self.ok(message=message)
+
+    # ---- manager: user list and VIP transfer ----
+
+    def manager_list(self):
+        state = self.server.state
+        self.manager()
+        limit, offset, name = int(self.query.get("limit", "20")), max(0, int(self.query.get("offset", "0"))), self.query.get("name", "").strip()
+        if not 1 <= limit <= 100:
+            raise Refused(400, "bad_request", "每页数量需为1至100。")
+        rows = [u for _, u in sorted(state.users.items()) if not name or name in u["nickname"] or name in u["phone"]]
+        self.ok(users=[state.manager_json(u) for u in rows[offset:offset + limit]])
+
+    def vip_transfer(self, action):
+        state, body = self.server.state, self.body()
+        manager = self.manager()
+        if action == "confirm" and body.get("operationId") in state.transfers:
+            return self.ok(message=state.transfers[body["operationId"]])
+        target = state.find_user(str(body.get("targetPhone", "")).strip())
+        if target is None or str(body.get("targetUserId") or target["id"]) != str(target["id"]):
+            raise Refused(404, "user_not_found", "未找到接收账号。")
+        if action == "preview":
+            state.previews[(manager["id"], target["id"])] = target["vipExpireAt"]
+            live = [s for s in state.sessions.values() if s["user"] == target["id"] and not s["replaced"] and s["expiresAt"] > now()]
+            return self.ok(snapshot={"nickname": target["nickname"], "phone": target["phone"], "userId": target["id"],
+                                     "vipExpireTime": state.manager_json(target)["vipText"],
+                                     "vipDaysLeft": max(0, (target["vipExpireAt"] - now()) // 86400) if state.is_vip(target) else 0,
+                                     "createdAt": time.strftime("%Y-%m-%d", time.localtime(target["createdAt"])), "logout": not live,
+                                     "deleted": False, "frozen": bool(state.banned(target)), "integralCount": target["points"] // 100,
+                                     "hasDevice": bool(live)})
+        source = state.users.get(int(body.get("sourceId") or 0))
+        if source is None or source is target or body.get("targetMask") != target["phone"][:3] + "****" + target["phone"][7:]:
+            raise Refused(400, "bad_request", "转移的账号不正确。")
+        if state.previews.get((manager["id"], target["id"])) != target["vipExpireAt"] or not state.is_vip(source):
+            raise Refused(409, "membership_changed", "会员状态已变化，请重新查询后再转移。")
+        target["vipExpireAt"] = FOREVER if source["vipExpireAt"] >= FOREVER else max(target["vipExpireAt"], now()) + source["vipExpireAt"] - now()
+        source["vipExpireAt"] = 0
+        del state.previews[(manager["id"], target["id"])]
+        state.transfers[body["operationId"]] = "已将%s的VIP转移给%s。" % (source["phone"], target["phone"])
+        state.changed(source)
+        state.changed(target)
+        self.ok(message=state.transfers[body["operationId"]])
 
     # ---- media usage and access ----
 
@@ -1275,6 +1447,8 @@ class Handler(BaseHTTPRequestHandler):
         if not expected or not hmac.compare_digest(self.headers.get("X-Test-Admin-Token", ""), expected):
             raise Refused(404, "not_found", "接口不存在。")
         body = self.body()
+        if action == "code":
+            return self.ok(code=state.codes[(body["purpose"], body["phone"])]["code"])
         if action == "user":
             if state.find_user(body["username"]):
                 raise Refused(409, "user_exists", "该账号已存在。")
@@ -1448,6 +1622,15 @@ ROUTES = [
     ("GET", r"/api/me", Handler.me),
     ("GET", r"/api/account/watch", Handler.watch),
     ("*", r"/api/account/profile", Handler.profile),
+    ("POST", r"/api/auth/(register)-code", Handler.send_code),
+    ("POST", r"/api/auth/password-(reset)-code", Handler.send_code),
+    ("POST", r"/api/auth/register", Handler.register),
+    ("POST", r"/api/auth/password-reset", Handler.password_reset),
+    ("POST", r"/api/heartbeat", Handler.heartbeat),
+    ("GET", r"/api/account/secondary-devices", Handler.secondary_devices),
+    ("GET", r"/api/manager/users", Handler.manager_list),
+    ("POST", r"/api/manager/secondary-devices(?:/(extend|update|cancel))?", Handler.manager_secondary_devices),
+    ("POST", r"/api/manager/vip-transfer/(preview|confirm)", Handler.vip_transfer),
     ("POST", r"/api/media-usage/begin", Handler.media_usage),
     ("GET", r"/api/search", Handler.search),
     ("GET", r"/api/video/search", Handler.video_search),
