@@ -692,6 +692,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     // The local copy is written from the server's returned profile, not from the
                     // form. Its task is not awaited, so the dialog closes without waiting on disk.
                     _ = SaveAccountProfileLocallyAsync(result.Data);
+                    // Mono raises FormClosing inside the DialogResult setter, so the request must
+                    // no longer count as running there.
+                    busy = false;
                     dialog.DialogResult = DialogResult.OK;
                     saved = true;
                     return;
