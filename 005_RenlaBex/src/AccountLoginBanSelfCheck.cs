@@ -93,7 +93,9 @@ internal static class AccountLoginBanSelfCheck
             // EnumThreadWindows lists only windows owned by this thread. The notices are shown by
             // the UI thread, so its id is captured here, on that thread.
             var uiThread = GetCurrentThreadId();
-            timer.Tick += (_, _) =>
+            // Each tick's work goes through the message queue: a login that fails at once opens its
+            // notice modally inside it, and Mono fires no timer again while that timer's Tick runs.
+            timer.Tick += (_, _) => form.BeginInvoke(new Action(() =>
             {
                 if (testingLogin)
                 {
@@ -115,7 +117,7 @@ internal static class AccountLoginBanSelfCheck
                         loginForm.Close();
                 }
                 EnumThreadWindows(uiThread, enumProc, IntPtr.Zero);
-            };
+            }));
             form.Shown += async (_, _) =>
             {
                 try

@@ -364,7 +364,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     private HaozhuiClockVolumeLease _haozhuiClockVolumeLease;
     private DateTimeOffset _haozhuiClockNextHour;
     private string _haozhuiClockRecentResult = "";
-    private string _haozhuiClockAlias;
+    private string _haozhuiClockAlias = "";
     /// <summary>
     /// These are the Win32 message values WM_HOTKEY, WM_TIMECHANGE and WM_POWERBROADCAST, together
     /// with the PBT_APMRESUMESUSPEND and PBT_APMRESUMEAUTOMATIC resume codes, read in the window
