@@ -364,7 +364,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     private HaozhuiClockVolumeLease _haozhuiClockVolumeLease;
     private DateTimeOffset _haozhuiClockNextHour;
     private string _haozhuiClockRecentResult = "";
-    private string _haozhuiClockAlias;
+    private string _haozhuiClockAlias = "";
     /// <summary>
     /// These are the Win32 message values WM_HOTKEY, WM_TIMECHANGE and WM_POWERBROADCAST, together
     /// with the PBT_APMRESUMESUSPEND and PBT_APMRESUMEAUTOMATIC resume codes, read in the window
@@ -692,6 +692,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     // The local copy is written from the server's returned profile, not from the
                     // form. Its task is not awaited, so the dialog closes without waiting on disk.
                     _ = SaveAccountProfileLocallyAsync(result.Data);
+                    // Mono raises FormClosing inside the DialogResult setter, so the request must
+                    // no longer count as running there.
+                    busy = false;
                     dialog.DialogResult = DialogResult.OK;
                     saved = true;
                     return;
