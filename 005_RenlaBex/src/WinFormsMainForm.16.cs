@@ -451,7 +451,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
         if (_liveCatalog != null)
         {
-            RefreshVisibleLiveCatalog();
+            // A catalog loaded before the first visit (mode still Menu) opens at the categories.
+            if (_haokanMode == HaokanBrowseMode.Menu) ShowHaokanCategories(); else RefreshVisibleLiveCatalog();
             // The saved copy is shown first. The refresh is forced past CatalogRefreshDue and is
             // not awaited.
             RefreshLiveCatalogInBackgroundAsync(true);
