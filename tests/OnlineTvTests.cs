@@ -201,4 +201,38 @@ public class OnlineTvTests
         Assert.Empty(await replay.ResolveFreshReplayProgramUrlsAsync(program));
         Assert.Contains(server.Routes, route => route.StartsWith("GET /api2/live.do?client=html5&channel=pa://cctv_p2p_hdcctv1", StringComparison.Ordinal));
     }
+
+    [Fact]
+    public void ACatalogLoadedBeforeTheFirstVisitOpensTheTvPageAtItsCategories()
+    {
+        // The form in a fresh AppDomain whose hosts are a closed local port, so nothing leaves the machine.
+        string[] hosts = ["RENLABEX_BUSINESS_URL", "RENLABEX_LIVE_URL", "RENLABEX_CCTV_URL", "RENLABEX_DOWNLOADS_URL", "RENLABEX_UPDATES_URL", "RENLABEX_COMPONENTS_URL", "RENLABEX_FILES_URL", "RENLABEX_VBUS_URL"];
+        var saved = hosts.Select(Environment.GetEnvironmentVariable).ToArray();
+        foreach (var host in hosts) Environment.SetEnvironmentVariable(host, "https://127.0.0.1:1");
+        var domain = AppDomain.CreateDomain("tv-" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            var driver = (TvPageDriver)domain.CreateInstanceAndUnwrap(typeof(TvPageDriver).Assembly.FullName!, typeof(TvPageDriver).FullName!);
+            Assert.Equal(["中央台，1 个频道"], driver.FirstVisitRows());
+        }
+        finally
+        {
+            for (var i = 0; i < hosts.Length; i++) Environment.SetEnvironmentVariable(hosts[i], saved[i]);
+        }
+    }
+}
+
+/// <summary>Runs in the test's AppDomain: a catalog already held (as the startup preload leaves it), then the 好看 page's first visit.</summary>
+public sealed class TvPageDriver : MarshalByRefObject
+{
+    public string[] FirstVisitRows()
+    {
+        const System.Reflection.BindingFlags member = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        var channel = new LiveChannel("CCTV-1 综合", ["CCTV-1"], []);
+        typeof(WinFormsMainForm).GetField("_liveCatalog", member)!.SetValue(form, new LiveCatalog([new LiveCategory("中央台", "", [channel])], [], [channel], 1, 1));
+        typeof(WinFormsMainForm).GetMethod("SelectMainPage", member, null, [typeof(int)], null)!.Invoke(form, [1]);
+        ((Task)typeof(WinFormsMainForm).GetMethod("LoadHaokanTabAsync", member)!.Invoke(form, null)!).GetAwaiter().GetResult();
+        return [.. ((List<HaokanListItem>)typeof(WinFormsMainForm).GetField("_haokanItems", member)!.GetValue(form)!).Select(item => item.Text)];
+    }
 }

@@ -111,6 +111,20 @@ public class VideoSourceTests
     }
 
     [Fact]
+    public async Task WholeSiteSearchStreamsResultsWhoseDetailListsLinesAndEpisodes()
+    {
+        // 三方资源站, the form's progressive search, against the business stand-in.
+        using var server = new BusinessServer();
+        var client = new HHKanClient(server.Origin + "/pririria_api/public/index.php");
+        var outcome = await client.SearchResourcesProgressivelyAsync("山海", _ => { });
+        var result = Assert.Single(outcome.Items);
+        Assert.Equal(("山海纪行", true, true), (result.Title, outcome.Done, outcome.Complete));
+        var lines = await client.GetSourcesAsync(result.Url);
+        Assert.Equal(["高清线路", "备用线路"], lines.Select(line => line.Name));
+        Assert.Equal(["第1集", "第2集"], lines[0].Episodes.Select(episode => episode.Name));
+    }
+
+    [Fact]
     public void FavoriteKeyIsSourceUrlAndAlbumAndInvalidDetailsHaveNone()
     {
         const string detail = "https://example.test/api/video/detail?source=iqiyi&url=https%3A%2F%2Fwww.iqiyi.com%2Fv_demo.html";
