@@ -92,6 +92,7 @@ class State:
         self.playlists, self.shares, self.favorites, self.reading, self.skip_rules = {}, {}, {}, {}, []
         self.version = 0
         self.codes, self.transfers, self.previews = {}, {}, {}  # sms codes; applied VIP transfers; previewed targets
+        self.clock, self.clock_sounds, self.clock_epoch = {}, {}, secrets.token_hex(16)  # per-user entries; sounds by SHA-256; this run's history
 
     def add_user(self, user_id, phone, nickname, password, gender=""):
         self.users[user_id] = {"id": user_id, "username": phone, "phone": phone, "nickname": nickname,
@@ -1435,6 +1436,45 @@ class Handler(BaseHTTPRequestHandler):
                  for s in self.server.state.data["songs"] if abs(self.server.song_pitch(s["media"]) - pitch) < 0.05 * pitch]
         self.ok(matched=bool(items), items=items)
 
+    # ---- clock sync (好追时钟's settings, projects and records across devices) ----
+
+    def clock_sync(self):
+        """Applies a device's pending edits (one made on an older revision than the server's loses, a conflict) and
+        answers the entries changed after its cursor, 100 a page."""
+        state = self.server.state
+        _, user = self.session()
+        body = self.body()
+        clock = state.clock.setdefault(user["id"], {"revision": 0, "entries": {}})
+        conflicts, ack = [], 0
+        for op in body["operations"]:
+            ack = max(ack, int(op["seq"]))
+            current = clock["entries"].get(op["key"])
+            if current and current["revision"] > int(op["base"]):
+                conflicts.append(op["key"])
+                continue
+            clock["revision"] += 1
+            clock["entries"][op["key"]] = {"revision": clock["revision"], "value": op.get("value")}
+        after = int(body["after"]) if body.get("epoch") == state.clock_epoch else 0
+        changed = sorted((entry["revision"], key) for key, entry in clock["entries"].items() if entry["revision"] > after)
+        page = changed[:100]
+        more = len(changed) > len(page)
+        self.ok(epoch=state.clock_epoch, cursor=page[-1][0] if more else clock["revision"], revision=clock["revision"], ack=ack,
+                entries={key: clock["entries"][key] for _, key in page}, conflicts=conflicts, more=more)
+
+    def clock_sound(self, action):
+        """A custom timer sound under its SHA-256: kept on upload, given back on download."""
+        self.session()
+        body = self.body()
+        sounds = self.server.state.clock_sounds
+        if action == "upload":
+            if hashlib.sha256(base64.b64decode(body["data"])).hexdigest() != body["hash"]:
+                raise Refused(400, "hash_mismatch", "音效校验失败。")
+            sounds[body["hash"]] = body["data"]
+            return self.ok()
+        if body["hash"] not in sounds:
+            raise Refused(404, "sound_not_found", "音效不存在。")
+        self.ok(data=sounds[body["hash"]])
+
     # ---- clock sounds (downloads host) ----
 
     def clock_file(self, path):
@@ -1642,6 +1682,8 @@ ROUTES = [
     ("POST", r"/api/media-usage/begin", Handler.media_usage),
     ("GET", r"/api/search", Handler.search),
     ("GET", r"/api/search/stream", Handler.search_stream),
+    ("POST", r"/api/clock/sync", Handler.clock_sync),
+    ("POST", r"/api/clock/sound/(upload|download)", Handler.clock_sound),
     ("GET", r"/api/video/search", Handler.video_search),
     ("GET", r"/api/video/detail|/video/detail", Handler.video_detail),
     ("GET", r"/play/resource\.html", Handler.play_page),
