@@ -113,7 +113,16 @@ public sealed partial class WinFormsMainForm
         RefreshMusicControls();
         RefreshMineList();
         SelectMainPage(0);
+    }
+
+    /// <summary>
+    /// The startup gate covers the window from its first show until the update check has run;
+    /// smoke tests, which set their mode after construction, show the window without it.
+    /// </summary>
+    protected override void OnLoad(EventArgs e)
+    {
         if (!_smokeTestMode) ShowStartupGate();
+        base.OnLoad(e);
     }
 
     private void LayoutVideoTab()

@@ -1,0 +1,143 @@
+using System.Diagnostics;
+using System.Reflection;
+
+namespace RenlaBex.Tests;
+
+// The main window's start (bin/RenlaBex.exe as the README starts it, and a second start), its
+// activation pipe, the 设置 dialog's settings across a restart and F1's help.
+public class MainWindowTests
+{
+    private static readonly BindingFlags Member = BindingFlags.Instance | BindingFlags.NonPublic;
+
+    [Fact]
+    public void TheStartShowsTheWindowAndASecondStartHandsOverAndExits()
+    {
+        using var server = new BusinessServer();
+        var home = Run.TempDir();
+        // Mono's pipe is a Unix socket in TMPDIR, whose path must fit in 108 bytes.
+        var temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rbx" + Guid.NewGuid().ToString("N")[..8])).FullName;
+        Directory.CreateDirectory(Path.Combine(home, "config", "好追电脑版"));
+        File.WriteAllText(Path.Combine(home, "config", "好追电脑版", "settings.json"), "{\"managedAgreementAccepted\":true}");
+        Process Start()
+        {
+            var info = new ProcessStartInfo("mono") { UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(Run.Bin, "RenlaBex.exe"));
+            info.Environment["TMPDIR"] = temp;
+            info.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
+            info.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");
+            foreach (var host in new[] { "BUSINESS", "VBUS", "UPDATES", "DOWNLOADS", "COMPONENTS", "LIVE", "CCTV", "FILES" })
+                info.Environment["RENLABEX_" + host + "_URL"] = server.Origin;
+            return Process.Start(info)!;
+        }
+        using var first = Start();
+        try
+        {
+            // The first copy serves its activation pipe (Mono: a socket in TMPDIR) once the window is shown.
+            var pipe = Path.Combine(temp, "CoreFxPipe_" + WinFormsProgram.SingleInstancePipeNameForTest());
+            var deadline = DateTime.UtcNow.AddSeconds(90);
+            while (!File.Exists(pipe) && !first.HasExited && DateTime.UtcNow < deadline) Thread.Sleep(200);
+            Assert.True(File.Exists(pipe));
+            using var second = Start();
+            Assert.True(second.WaitForExit(30000));
+            Assert.Equal(0, second.ExitCode);
+            Assert.False(first.HasExited);
+        }
+        finally
+        {
+            if (!first.HasExited) first.Kill();
+        }
+    }
+
+    [Fact]
+    public void TheActivationPipeBringsTheWindowBackToItsFirstPage()
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        form.PrepareForSmokeTest();
+        _ = form.Handle;
+        typeof(WinFormsMainForm).GetMethod("SelectMainPage", Member, null, [typeof(int)], null)!.Invoke(form, [3]);
+        using var stop = new CancellationTokenSource();
+        var name = "RenlaBex_test_" + Guid.NewGuid().ToString("N");
+        _ = WinFormsProgram.StartActivationPipeServer(form, stop.Token, name);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!WinFormsProgram.TryRequestExistingInstanceActivation(name) && DateTime.UtcNow < deadline) Application.DoEvents();
+        int Page() => (int)typeof(WinFormsMainForm).GetField("_mainNavigationIndex", Member)!.GetValue(form)!;
+        while (Page() != 0 && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(20); }
+        stop.Cancel();
+        Assert.Equal(0, Page());
+        Assert.True(form.Visible);
+    }
+
+    [Fact]
+    public void DarkModeAndTheDownloadFolderChosenInSettingsSurviveARestart()
+    {
+        var store = Run.TempDir();
+        var folder = Run.TempDir();
+        using (var form = new WinFormsMainForm(new LocalDataStore(store)))
+        {
+            AppSettings Settings() => (AppSettings)typeof(WinFormsMainForm).GetField("_settings", Member)!.GetValue(form)!;
+            var step = 0;
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                var open = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToArray();
+                var settings = open.FirstOrDefault(f => f.Text == "设置");
+                var folderDialog = open.FirstOrDefault(f => f.Text == "修改下载目录");
+                if (DateTime.UtcNow > deadline) foreach (var f in open.Where(f => f != form).Reverse()) f.Close();
+                else if (step == 0 && settings is not null)
+                {
+                    step = 1;
+                    settings.Controls.OfType<CheckBox>().Single(c => c.Text == "深色模式").Checked = true;
+                }
+                else if (step == 1 && Settings().DarkMode)
+                {
+                    step = 2;
+                    // The folder dialog is modal: it runs after this tick, not inside it.
+                    var browse = settings!.Controls.OfType<Button>().Single(b => b.Text == "修改下载目录");
+                    settings.BeginInvoke(new Action(browse.PerformClick));
+                }
+                else if (step == 2 && folderDialog is not null)
+                {
+                    step = 3;
+                    folderDialog.Controls.OfType<TextBox>().Single(t => t.AccessibleName == "当前下载目录").Text = folder;
+                    folderDialog.Controls.OfType<Button>().Single(b => b.Text == "确定").PerformClick();
+                }
+                else if (step == 3 && folderDialog is null && Settings().DownloadRootDir.Length > 0)
+                {
+                    step = 4;
+                    settings!.Controls.OfType<Button>().Single(b => b.Text == "关闭").PerformClick();
+                }
+            };
+            timer.Start();
+            typeof(WinFormsMainForm).GetMethod("ShowSettingsDialog", Member)!.Invoke(form, null);
+            timer.Stop();
+            Assert.Equal(4, step);
+        }
+        using var restarted = new WinFormsMainForm(new LocalDataStore(store));
+        var saved = (AppSettings)typeof(WinFormsMainForm).GetField("_settings", Member)!.GetValue(restarted)!;
+        Assert.True(saved.DarkMode);
+        Assert.Equal(Path.GetFullPath(folder), WinFormsMainForm.ResolveDownloadRootDir(saved));
+    }
+
+    [Fact]
+    public void F1ShowsTheHelpText()
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        var help = "";
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "软件帮助");
+            if (dialog is null) return;
+            help = dialog.Controls.OfType<TextBox>().Single().Text;
+            dialog.Close();
+        };
+        timer.Start();
+        var message = Message.Create(form.Handle, 0x0100, (IntPtr)Keys.F1, IntPtr.Zero);
+        var handled = (bool)typeof(WinFormsMainForm).GetMethod("ProcessCmdKey", Member)!.Invoke(form, [message, Keys.F1])!;
+        timer.Stop();
+        Assert.True(handled);
+        Assert.StartsWith("好追电脑版 - 使用帮助", help);
+        Assert.Contains("F1：软件帮助", help);
+    }
+}
