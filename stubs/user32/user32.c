@@ -5,13 +5,17 @@
  * request, which Mono turns into WM_CLOSE; EndDialog closes the same way). Mono's windows carry no thread or process, so a
  * thread's windows are the top-level windows on this display. Everything else knows no window:
  * lookups find none and calls on a window fail and return zero, as Windows answers for a window
- * that does not exist. Global hot keys are not registered. */
+ * that does not exist. Global hot keys are not registered. Another program's X window shows its process
+ * (_NET_WM_PID), class (WM_CLASS) and GWLP_USERDATA (the CARDINAL property _WIN32_GWLP_USERDATA). The
+ * foreground window is the top-level window holding the X input focus, or under the pointer while the
+ * focus follows it (no window manager runs here). */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
 #include <pthread.h>
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
+#include <X11/Xutil.h>
 
 typedef int (*WindowVisitor)(intptr_t window, intptr_t value);
 
@@ -147,17 +151,100 @@ int GetWindowText(intptr_t window, uint16_t *text, int count)
     return length < 0 ? 0 : length;
 }
 
-int GetClassName(intptr_t window, uint16_t *name, int capacity) { if (name && capacity > 0) name[0] = 0; return 0; }
-uint32_t GetWindowThreadProcessId(intptr_t window, uint32_t *process) { if (process) *process = 0; return 0; }
+int GetClassName(intptr_t window, uint16_t *name, int capacity)
+{
+    XClassHint hint = { 0 };
+    int length = 0;
+    if (!name || capacity <= 0) return 0;
+    Display *display = x_begin();
+    if (display && window && XGetClassHint(display, (Window)window, &hint) && hint.res_class)
+        for (; hint.res_class[length] && length < capacity - 1; length++) name[length] = (unsigned char)hint.res_class[length];
+    name[length] = 0;
+    if (hint.res_name) XFree(hint.res_name);
+    if (hint.res_class) XFree(hint.res_class);
+    x_end();
+    return length;
+}
 
-intptr_t GetForegroundWindow(void) { return 0; }
+/* The first 32-bit item of a window's property, or -1 when it has none. */
+static long x_cardinal(Display *display, Window window, const char *property)
+{
+    Atom type;
+    int format;
+    unsigned long items, after;
+    unsigned char *data = NULL;
+    long value = -1;
+    if (XGetWindowProperty(display, window, XInternAtom(display, property, False), 0, 1, False, AnyPropertyType,
+                           &type, &format, &items, &after, &data) == Success && data && items && format == 32)
+        value = *(long *)data;
+    if (data) XFree(data);
+    return value;
+}
+
+/* A process has one thread here, numbered as the process. */
+uint32_t GetWindowThreadProcessId(intptr_t window, uint32_t *process)
+{
+    long pid = -1;
+    Display *display = x_begin();
+    if (display && window) pid = x_cardinal(display, (Window)window, "_NET_WM_PID");
+    x_end();
+    if (process) *process = pid > 0 ? (uint32_t)pid : 0;
+    return pid > 0 ? (uint32_t)pid : 0;
+}
+
+/* The handle of the top-level window that holds this X window. */
+static Window x_top(Display *display, Window window)
+{
+    Window *children, parent = window, root = DefaultRootWindow(display);
+    while (window && window != root)
+    {
+        x_children(display, window, &children, &parent);
+        if (children) XFree(children);
+        if (!parent || parent == root) return x_handle(display, window);
+        window = parent;
+    }
+    return 0;
+}
+
+intptr_t GetForegroundWindow(void)
+{
+    Window focus = 0, root, child = 0;
+    int revert, x, y, wx, wy;
+    unsigned int mask;
+    Display *display = x_begin();
+    if (display)
+    {
+        XGetInputFocus(display, &focus, &revert);
+        if (focus == PointerRoot && XQueryPointer(display, DefaultRootWindow(display), &root, &child, &x, &y, &wx, &wy, &mask))
+            focus = child;
+        focus = focus == PointerRoot ? 0 : x_top(display, focus);
+    }
+    x_end();
+    return (intptr_t)focus;
+}
 intptr_t GetFocus(void) { return 0; }
 intptr_t SetFocus(intptr_t window) { return 0; }
 intptr_t GetParent(intptr_t window) { return 0; }
 intptr_t SetParent(intptr_t window, intptr_t parent) { return 0; }
-intptr_t GetAncestor(intptr_t window, uint32_t flag) { return 0; }
+/* GA_ROOT (2) is the top-level window; other ancestors are not known. */
+intptr_t GetAncestor(intptr_t window, uint32_t flag)
+{
+    Window top = 0;
+    Display *display = flag == 2 && window ? x_begin() : NULL;
+    if (display) top = x_top(display, (Window)window);
+    if (flag == 2 && window) x_end();
+    return (intptr_t)top;
+}
 intptr_t GetDlgItem(intptr_t window, int id) { return 0; }
-intptr_t GetWindowLongPtrW(intptr_t window, int index) { return 0; }
+/* GWLP_USERDATA (-21) only. */
+intptr_t GetWindowLongPtrW(intptr_t window, int index)
+{
+    long value = -1;
+    Display *display = index == -21 && window ? x_begin() : NULL;
+    if (display) value = x_cardinal(display, (Window)window, "_WIN32_GWLP_USERDATA");
+    if (index == -21 && window) x_end();
+    return value < 0 ? 0 : (intptr_t)value;
+}
 intptr_t SetWindowLongPtrW(intptr_t window, int index, intptr_t value) { return 0; }
 
 int SetForegroundWindow(intptr_t window) { return 0; }
