@@ -423,7 +423,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         _resetXiangqiSpeech = resetVoice;
         _xiangqiForm = new DoudizhuForm(SpeakWithZheYinSpeech, StopZheYinSpeech, null, null, null, () => _ = resetVoice(), true,
             static () => true,
-            text => { lock (voiceGate) { if (localVoice is NovelVoice voice) _ = voice.SpeakAsync(text, "", CancellationToken.None); } });
+            text => { lock (voiceGate) { if (localVoice is NovelVoice voice) _ = voice.SpeakAsync(text, text, CancellationToken.None); } });
         ApplyTheme(_xiangqiForm);
         _xiangqiForm.FormClosed += (_, _) => {
             Func<Task>? closeDelayedVoice;
