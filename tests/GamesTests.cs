@@ -1,3 +1,6 @@
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+
 namespace RenlaBex.Tests;
 
 // The optional components (stubs/components) downloaded from the business-server stand-in with the
@@ -47,6 +50,35 @@ public sealed class GamesTests : IDisposable
         var audio = new DoudizhuAssets(root, Manifest("RenlaBex.DoudizhuAudio.json"));
         await audio.EnsureAsync(new Progress<int>(), CancellationToken.None);
         Assert.True(audio.Ready());
+    }
+
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] private static extern int XWarpPointer(IntPtr display, IntPtr source, IntPtr target, int sx, int sy, uint width, uint height, int x, int y);
+    [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+
+    [Fact]
+    public void DoudizhuStartsTheGameAndSpeaksTheFirstDeal()
+    {
+        // The form downloads into LocalApplicationData, which is XDG_DATA_HOME under Mono.
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        var spoken = new List<string>();
+        try
+        {
+            using var form = new DoudizhuForm(text => { lock (spoken) spoken.Add(text); }, () => { }, () => Task.FromResult(true), () => true);
+            form.Show();
+            Application.DoEvents();
+            // No window manager runs here: the X focus follows the pointer, which makes the form the foreground window.
+            var display = XOpenDisplay(IntPtr.Zero);
+            var centre = form.PointToScreen(new Point(form.ClientSize.Width / 2, form.ClientSize.Height / 2));
+            XWarpPointer(display, IntPtr.Zero, XDefaultRootWindow(display), 0, 0, 0, 0, centre.X, centre.Y);
+            XCloseDisplay(display);
+            for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline && !spoken.Any(text => text.StartsWith("新的一局")); Thread.Sleep(20))
+                Application.DoEvents();
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+        Assert.Contains(spoken, text => Regex.IsMatch(text, "^新的一局，你的17张牌：(.+，){16}[^，]+；底牌3张"));
     }
 
     [Fact]
