@@ -562,6 +562,15 @@ class Handler(BaseHTTPRequestHandler):
     def search(self):
         self.ok(results=self.video_results(self.query.get("keyword", ""), ""))
 
+    def search_stream(self):
+        """The whole-site search as resource-search-v1 lines: the results so far after each source, then the final one."""
+        results, items, lines = self.video_results(self.query.get("keyword", ""), ""), [], []
+        for source in dict.fromkeys(r["sourceId"] for r in results):
+            items += [r for r in results if r["sourceId"] == source]
+            lines.append({"protocol": "resource-search-v1", "done": False, "items": list(items)})
+        lines.append({"protocol": "resource-search-v1", "done": True, "complete": True, "items": items})
+        self.send(200, "".join(json.dumps(line, ensure_ascii=False) + "\n" for line in lines).encode(), "application/x-ndjson; charset=utf-8")
+
     def video_search(self):
         page, limit = max(1, int(self.query.get("page", "1"))), min(50, max(1, int(self.query.get("limit", "20"))))
         results = self.video_results(self.query.get("keyword", ""), self.query.get("source", ""))
@@ -1633,6 +1642,7 @@ ROUTES = [
     ("POST", r"/api/manager/vip-transfer/(preview|confirm)", Handler.vip_transfer),
     ("POST", r"/api/media-usage/begin", Handler.media_usage),
     ("GET", r"/api/search", Handler.search),
+    ("GET", r"/api/search/stream", Handler.search_stream),
     ("GET", r"/api/video/search", Handler.video_search),
     ("GET", r"/api/video/detail|/video/detail", Handler.video_detail),
     ("GET", r"/play/resource\.html", Handler.play_page),
