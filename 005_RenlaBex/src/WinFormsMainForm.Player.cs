@@ -13,7 +13,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     /// call without an episode or source (for example after a ban cleared playback) does nothing.
     /// On-demand failures go to the stall recovery, which tries the other sources.
     /// </summary>
-    private void StartPlayback(Episode? episode, string mediaUrl, string error, SourceLine? source, int episodeIndex, long startPositionMs = 0, long durationMs = 0, PlaybackSkipRule? skipRule = null, Exception? resolutionError = null)
+    private void StartPlayback(Episode episode, string mediaUrl, string error, SourceLine? source, int episodeIndex, long startPositionMs = 0, long durationMs = 0, PlaybackSkipRule? skipRule = null, Exception? resolutionError = null)
     {
         if (_appClosing || IsDisposed || episode is null || source is null)
         {
