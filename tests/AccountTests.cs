@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json;
 
 namespace RenlaBex.Tests;
 
@@ -10,7 +12,7 @@ public class AccountTests
     private const string Phone = "13800000001";
     private const string Password = "renlabex-test";
 
-    private static T InFreshDomain<T>(BusinessServer server, Func<AccountDriver, T> drive)
+    internal static T InFreshDomain<T>(BusinessServer server, Func<AccountDriver, T> drive)
     {
         string[] hosts = ["RENLABEX_BUSINESS_URL", "RENLABEX_UPDATES_URL", "RENLABEX_DOWNLOADS_URL", "RENLABEX_COMPONENTS_URL", "RENLABEX_LIVE_URL", "RENLABEX_CCTV_URL", "RENLABEX_FILES_URL", "RENLABEX_VBUS_URL"];
         var saved = hosts.Select(Environment.GetEnvironmentVariable).ToArray();
@@ -87,6 +89,54 @@ public sealed class AccountDriver : MarshalByRefObject
             Answering(form, phone, password, () => MediaUsage.BeginAsync(api, session, "play", "music", "song-" + song));
         seen.Add(Answering(form, phone, password, () => (Task<bool>)gate.Invoke(form, [form])!).Result.ToString());
         return [.. seen];
+    }
+
+    /// <summary>
+    /// Signs in past the gate and plays the source's first episode through the form's own worker:
+    /// waits until mpv, drawing into the player window, plays; pauses; seeks 3 s on; goes on, and
+    /// waits for the next episode to play after the end. Returns the dialogs and what it saw.
+    /// </summary>
+    public string[] PlayPauseSeekToTheNextEpisode(string phone, string password, string detailUrl)
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        _ = form.Handle;
+        var gate = typeof(WinFormsMainForm).GetMethod("EnsureVipForPlaybackOrDownloadAsync", Member)!;
+        seen.Add(Answering(form, phone, password, () => (Task<bool>)gate.Invoke(form, [form])!).Result.ToString());
+        var source = Answering(form, phone, password, () => Task.Run(() => new HHKanClient().GetSourcesAsync(detailUrl))).Result[0];
+        T Field<T>(string name) => (T)typeof(WinFormsMainForm).GetField(name, Member)!.GetValue(form)!;
+        object? Call(string name, params object?[] args) => typeof(WinFormsMainForm).GetMethod(name, Member)!.Invoke(form, args);
+        JsonElement? Mpv(string property)
+        {
+            try { return Task.Run(() => WinFormsMainForm.QueryMpvPropertyAsync(Field<string>("_mpvIpcPath"), property, CancellationToken.None)).Result; }
+            catch (AggregateException) { return null; }
+        }
+        bool Playing() => Mpv("time-pos") is { ValueKind: JsonValueKind.Number } position && position.GetDouble() > 0.2;
+        Answering(form, phone, password, () => (Task)Call("PlayWorkerAsync", source.Episodes[0], source, 0, Call("BeginPlaybackRequest"), 0L, 0L, false, null)!);
+        var first = Pump(Playing) ? Field<Process>("_playerProcess") : null;
+        var player = Field<Form>("_playerForm");
+        seen.Add(first is null ? "not playing" : Field<string>("_playerBackend") + " " + player.Visible + " " +
+            first.StartInfo.ArgumentList.Contains("--wid=" + ((WinFormsPlayerForm)player).VideoWindowHandle.ToInt64()));
+        Call("TogglePause");
+        seen.Add("pause " + Pump(() => Mpv("pause")?.ValueKind == JsonValueKind.True));
+        var paused = Mpv("time-pos")?.GetDouble() ?? 9;
+        Call("Seek", 3);
+        seen.Add("seek " + Pump(() => Mpv("time-pos")?.GetDouble() > paused + 1));
+        Call("TogglePause");
+        seen.Add(Pump(() => Field<Process>("_playerProcess") != first && Playing()) ? source.Episodes[Field<int>("_playbackEpisodeIndex")].Name : "no next");
+        Call("StopCurrentPlayback", true, true);
+        return [.. seen];
+    }
+
+    /// <summary>Runs this thread's message loop until done holds, 30 s at most; says whether it held.</summary>
+    private static bool Pump(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            Thread.Sleep(50);
+        }
+        return done();
     }
 
     /// <summary>
