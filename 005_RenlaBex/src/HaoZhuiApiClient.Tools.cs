@@ -54,9 +54,11 @@ public sealed partial class HaoZhuiApiClient
             ? null : (info.StartupUnavailableTitle, info.StartupUnavailableMessage);
     }
 
+    private const string PlaybackSkipRulesUrl = "/api/playback-skip-rules";
+
     /// <summary>The shared opening/ending rules of all shows.</summary>
     internal async Task<IReadOnlyList<PlaybackSkipRule>> FetchPlaybackSkipRulesAsync(CancellationToken cancellationToken = default) =>
-        PlaybackSkipRuleConfig.ParseRules((await SendAsync(HttpMethod.Get, "/api/playback-skip-rules", null, "", cancellationToken)
+        PlaybackSkipRuleConfig.ParseRules((await SendAsync(HttpMethod.Get, PlaybackSkipRulesUrl, null, "", cancellationToken)
             .ConfigureAwait(false)).GetRawText());
 
     /// <summary>
@@ -68,7 +70,7 @@ public sealed partial class HaoZhuiApiClient
     {
         try
         {
-            var root = await SendAsync(HttpMethod.Post, "/api/playback-skip-rules", new
+            var root = await SendAsync(HttpMethod.Post, PlaybackSkipRulesUrl, new
             {
                 detailUrl, episodeTitle, videoTitle, openingMs, endingMs, memberCategory = memberCategory.ToString().ToLowerInvariant()
             }, token, cancellationToken).ConfigureAwait(false);
