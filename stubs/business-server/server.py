@@ -555,7 +555,7 @@ class Handler(BaseHTTPRequestHandler):
         if not keyword:
             raise Refused(400, "keyword_required", "请输入搜索关键词。")
         return [{"title": v["title"], "summary": v["summary"], "sourceId": v["source"], "isOfficial": v["source"] != "hhkan",
-                 "url": self.origin() + API + "/api/video/detail?source=%s&id=%s" % (v["source"], v["id"])}
+                 "url": self.origin() + API + "/api/video/detail?source=%s&url=%s" % (v["source"], v["id"])}
                 for v in self.server.state.data["videos"]
                 if (source in ("", "all") or v["source"] == source) and (keyword in v["title"].lower() or keyword in v["summary"].lower())]
 
@@ -574,7 +574,7 @@ class Handler(BaseHTTPRequestHandler):
         return video
 
     def video_detail(self):
-        video = self.video(self.query.get("id", ""))
+        video = self.video(self.query.get("url", ""))
         parts = ["<html><head><meta charset=\"utf-8\"><title>%s</title></head><body><h1>%s</h1>" % (video["title"], video["title"])]
         for line_index, line in enumerate(video["lines"]):
             parts.append("<span class=\"source-item-label\">%s</span>\n<div class=\"episode-list\">" % line["name"])
