@@ -542,7 +542,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     private bool _personalPlaylistRemoving;
     private string _lastMusicFavoriteKey;
     private MusicSong _favoriteReturnAlbum;
-    private FavoritesViewState _favoritesViewState;
+    private FavoritesViewState _favoritesViewState = new();
     private int _progressReportRequest;
     private readonly FlowLayoutPanel _radioPlaybackControls = new();
     private readonly Label _radioPlaybackTitle = new();

@@ -56,7 +56,7 @@ public sealed partial class WinFormsMainForm
             var favorite = SelectedVideoFavorite();
             if (favorite is not null)
             {
-                await ShowPersonalPlaylistsAsync(videoAdding: favorite);
+                await ShowPersonalPlaylistsAsync(favorites: true, videoAdding: favorite);
             }
         };
         orderMenuItem.AccessibleName = "切换倒序";
