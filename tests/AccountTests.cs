@@ -50,6 +50,15 @@ public class AccountTests
         var result = InFreshDomain(server, driver => driver.GateAfterTheFreePlays(Phone, Password, 10));
         Assert.Equal(["需要登录账号后才能播放", "True", "需要开通 VIP：您还未开通 VIP，请联系开发者。", "False"], result);
     }
+
+    [Fact]
+    public void AVideoFavoriteIsAddedUnderALoginRememberedFromTheLastRun()
+    {
+        using var server = new BusinessServer();
+        var detail = server.Origin + "/pririria_api/public/index.php/api/video/detail?source=hhkan&url=shanhai";
+        var result = InFreshDomain(server, driver => driver.AddVideoFavoriteAfterRestart(Phone, Password, "山海纪行", detail));
+        Assert.Equal(["已添加到收藏。", "山海纪行，好好看"], result);
+    }
 }
 
 /// <summary>Runs in the test's AppDomain: the form, its dialogs and a timer that answers them.</summary>
@@ -87,6 +96,42 @@ public sealed class AccountDriver : MarshalByRefObject
             Answering(form, phone, password, () => MediaUsage.BeginAsync(api, session, "play", "music", "song-" + song));
         seen.Add(Answering(form, phone, password, () => (Task<bool>)gate.Invoke(form, [form])!).Result.ToString());
         return [.. seen];
+    }
+
+    /// <summary>
+    /// Signs in on one form, then on a second form over the same store (the login remembered from
+    /// the last run) offers a video to 我的收藏 as the episode menu does; returns the dialog's
+    /// status and rows once the add has been answered.
+    /// </summary>
+    public string[] AddVideoFavoriteAfterRestart(string phone, string password, string title, string detail)
+    {
+        var folder = Run.TempDir();
+        using (var first = new WinFormsMainForm(new LocalDataStore(folder)))
+            Answering(first, phone, password, () => (Task<bool>)typeof(WinFormsMainForm).GetMethod("EnsureVipForPlaybackOrDownloadAsync", Member)!.Invoke(first, [first])!);
+        using var form = new WinFormsMainForm(new LocalDataStore(folder));
+        string[] result = [];
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<MusicFavoritesForm>().FirstOrDefault() is not { } page) return;
+            var status = (Label)typeof(MusicFavoritesForm).GetField("_status", Member)!.GetValue(page)!;
+            if (status.Text.StartsWith("正在", StringComparison.Ordinal)) return;
+            var rows = (ListBox)typeof(MusicFavoritesForm).GetField("_list", Member)!.GetValue(page)!;
+            result = [status.Text, .. rows.Items.Cast<object>().Select(row => row.ToString()!)];
+            page.Close();
+        };
+        timer.Start();
+        var task = (Task)typeof(WinFormsMainForm).GetMethod("ShowPersonalPlaylistsAsync", Member)!
+            .Invoke(form, [null, null, null, true, VideoFavorite.Create(title, detail), null])!;
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!task.IsCompleted && DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        timer.Stop();
+        task.GetAwaiter().GetResult();
+        return result;
     }
 
     /// <summary>
