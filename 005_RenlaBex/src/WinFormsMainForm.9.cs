@@ -328,6 +328,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 // stored.
                 if (IsDisposed || Disposing || dialog.IsDisposed || dialog.Disposing)
                     return;
+                _vbusCredentialStore.Save(session);
                 _vbusAccountSession = session;
                 dialog.DialogResult = DialogResult.OK;
                 dialog.Close();
