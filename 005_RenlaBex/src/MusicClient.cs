@@ -1418,7 +1418,9 @@ public sealed class MusicClient
         var text = (url ?? "").Trim(); if (text.Length == 0 || string.IsNullOrWhiteSpace(key)) return text;
         try
         {
-            var uri = new Uri(text); var parts = (uri.Query.Length > 0 ? uri.Query[1..] : "").Split('&', StringSplitOptions.RemoveEmptyEntries);
+            // Mono reads a rooted path ("/v2/...?type=...") as a file URI where .NET refuses it:
+            // such a path takes the text route below.
+            var uri = new Uri(text); if (uri.IsFile) throw new UriFormatException(text); var parts = (uri.Query.Length > 0 ? uri.Query[1..] : "").Split('&', StringSplitOptions.RemoveEmptyEntries);
             var kept = string.Join("&", parts.Where(part => { var eq = part.IndexOf('='); return !WebUtility.UrlDecode(eq >= 0 ? part[..eq] : part).Equals(key, StringComparison.OrdinalIgnoreCase); }));
             return new UriBuilder(uri) { Query = kept }.Uri.ToString();
         }
