@@ -421,7 +421,7 @@ public sealed partial class WinFormsMainForm
             Announce("暂无搜索记录。");
             return;
         }
-        if (MessageBox.Show(this, "确定清空好听搜索记录吗？", "清空搜索记录", MessageBoxButtons.OKCancel,
+        if (MessageBox.Show(this, "确定清空搜索记录吗？", "清空搜索记录", MessageBoxButtons.OKCancel,
                 MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
         _dataStore.ClearMusicSearchHistory();
         _musicSearchHistoryGeneration++;
