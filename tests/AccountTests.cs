@@ -10,7 +10,9 @@ public class AccountTests
     private const string Phone = "13800000001";
     private const string Password = "renlabex-test";
 
-    private static T InFreshDomain<T>(BusinessServer server, Func<AccountDriver, T> drive)
+    private static T InFreshDomain<T>(BusinessServer server, Func<AccountDriver, T> drive) => InFreshDomain<AccountDriver, T>(server, drive);
+
+    internal static T InFreshDomain<TDriver, T>(BusinessServer server, Func<TDriver, T> drive) where TDriver : MarshalByRefObject
     {
         string[] hosts = ["RENLABEX_BUSINESS_URL", "RENLABEX_UPDATES_URL", "RENLABEX_DOWNLOADS_URL", "RENLABEX_COMPONENTS_URL", "RENLABEX_LIVE_URL", "RENLABEX_CCTV_URL", "RENLABEX_FILES_URL", "RENLABEX_VBUS_URL"];
         var saved = hosts.Select(Environment.GetEnvironmentVariable).ToArray();
@@ -18,7 +20,7 @@ public class AccountTests
         var domain = AppDomain.CreateDomain("account-" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
         try
         {
-            var driver = (AccountDriver)domain.CreateInstanceAndUnwrap(typeof(AccountDriver).Assembly.FullName!, typeof(AccountDriver).FullName!);
+            var driver = (TDriver)domain.CreateInstanceAndUnwrap(typeof(TDriver).Assembly.FullName!, typeof(TDriver).FullName!);
             return drive(driver);
         }
         finally

@@ -50,6 +50,19 @@ public class CliTests
     }
 
     [Fact]
+    public void TheMusicAndVBusPublishingSelfTestsRunAndReportEachCheck()
+    {
+        // Their checks of the form's source text report False where the built text differs from theirs.
+        var music = Cli(null, "--music-self-test");
+        Assert.Contains("musicXimalayaQuality=True", music.Output);
+        Assert.Contains("musicLoopModeValues=True", music.Output);
+        Assert.Contains("musicAndroidParity=", music.Output);
+        var vbus = Cli(null, "--vbus-publishing-self-test");
+        Assert.Contains("vbusPublishingUploadProgress=True", vbus.Output);
+        Assert.Contains("vbusPublishingUi=", vbus.Output);
+    }
+
+    [Fact]
     public void TheServerSelfTestReadsTheUpdateInfoFromTheStandIn()
     {
         using var server = new BusinessServer();
