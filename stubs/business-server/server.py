@@ -1610,8 +1610,9 @@ class Handler(BaseHTTPRequestHandler):
         program = next((p for p in self.server.state.vbus["programs"] if p["program_id"] == program_id), None)
         if program is None:
             raise Refused(404, "not_found", "节目不存在")
-        # The client refuses loopback media: the source names the media in the real host's form.
-        location = program.get("third_party_url") or "https://vbus.cc/program/media/" + program.get("media", "")
+        # The media is served here, on loopback, which the client refuses (its own check, kept): a
+        # program resolves to 未获取到声音巴士播放地址 rather than to an address on the real host.
+        location = program.get("third_party_url") or self.origin() + "/media/" + program.get("media", "")
         self.send(302, b"", "text/plain", [("Location", location)])
 
 
