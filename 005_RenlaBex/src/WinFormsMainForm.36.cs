@@ -364,7 +364,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         dialog.CancelButton = close;
         Hide();
         dialog.ShowDialog(this);
-        if (!dialogClosed && !IsDisposed) BeginInvoke(new Action(Show));
+        if (!IsDisposed) BeginInvoke(new Action(Show));
     }
 
     // Repeat: a radio-only search presented through tab methods nothing has, called by nothing; built: .16 SearchHaokanFromInlineBoxAsync.
