@@ -11,8 +11,6 @@ public partial class CommandKeyForm : ThemedForm
 
     internal CommandKeyForm()
     {
-        // Sized by its opener's controls (the download manager places them without a size).
-        AutoSize = true;
     }
 
     /// <summary>A fixed dialog with the given client size, centred on and using the font of its owner.</summary>

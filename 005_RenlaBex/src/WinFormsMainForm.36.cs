@@ -35,7 +35,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
 {
     private async Task ShowDownloadManagerAsync(string preferredCategory = "")
     {
-        using var dialog = new CommandKeyForm();
+        using var dialog = new CommandKeyForm { ClientSize = new Size(876, 380) };
         var dialogClosed = false;
         await ShowNextPendingDownloadResultAsync(dialog);
         if (dialogClosed || IsDisposed) return;
