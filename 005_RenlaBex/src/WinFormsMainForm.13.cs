@@ -584,6 +584,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     Announce("下载失败。" + ex.Message);
                 });
             }
+            finally
+            {
+                // The download has ended, in the dialog or in the background: the next one may start.
+                _downloadRunning = false;
+                ClearActiveDownloadCancellation(downloadCancellation);
+            }
         };
         progressDialog.Controls.Add(state);
         progressDialog.Controls.Add(progress);
