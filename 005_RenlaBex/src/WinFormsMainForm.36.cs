@@ -35,7 +35,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
 {
     private async Task ShowDownloadManagerAsync(string preferredCategory = "")
     {
-        using var dialog = new CommandKeyForm();
+        using var dialog = new CommandKeyForm { ClientSize = new Size(876, 380) };
         var dialogClosed = false;
         await ShowNextPendingDownloadResultAsync(dialog);
         if (dialogClosed || IsDisposed) return;
@@ -364,7 +364,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         dialog.CancelButton = close;
         Hide();
         dialog.ShowDialog(this);
-        if (!dialogClosed && !IsDisposed) BeginInvoke(new Action(Show));
+        if (!IsDisposed) BeginInvoke(new Action(Show));
     }
 
     // Repeat: a radio-only search presented through tab methods nothing has, called by nothing; built: .16 SearchHaokanFromInlineBoxAsync.
