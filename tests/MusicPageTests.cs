@@ -40,7 +40,7 @@ public class MusicPageTests
         var programs = await http.GetStringAsync(server.Origin + "/api/v1/user/program?uid=26");
         var id = System.Text.RegularExpressions.Regex.Match(programs, "\"program_id\": \"(\\d+)\", \"uid\": \"26\", \"program_name\": \"测试发布\"").Groups[1].Value;
         using var source = await http.GetAsync(server.Origin + "/program/get-source/" + id);
-        Assert.Equal("https://vbus.cc/program/media/vbus-" + id + ".mp3", source.Headers.Location?.ToString());
+        Assert.Equal(File.ReadAllBytes(audio), await http.GetByteArrayAsync(source.Headers.Location));
     }
 }
 

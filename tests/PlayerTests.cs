@@ -10,7 +10,7 @@ public class PlayerTests
     {
         using var server = new BusinessServer();
         await server.AdminAsync("vip", new { username = "13800000001", vipExpireAt = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds() });
-        var detail = server.Origin + "/pririria_api/public/index.php/api/video/detail?source=hhkan&id=shanhai";
+        var detail = server.Origin + "/pririria_api/public/index.php/api/video/detail?source=hhkan&url=shanhai";
         var result = AccountTests.InFreshDomain(server, driver => driver.PlayPauseSeekToTheNextEpisode("13800000001", "renlabex-test", detail));
         Assert.Equal(["需要登录账号后才能播放", "True", "mpv True True", "pause True", "seek True", "第2集"], result);
     }
