@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json;
 
 namespace RenlaBex.Tests;
 
@@ -10,7 +12,9 @@ public class AccountTests
     private const string Phone = "13800000001";
     private const string Password = "renlabex-test";
 
-    private static T InFreshDomain<T>(BusinessServer server, Func<AccountDriver, T> drive)
+    internal static T InFreshDomain<T>(BusinessServer server, Func<AccountDriver, T> drive) => InFreshDomain<AccountDriver, T>(server, drive);
+
+    internal static T InFreshDomain<TDriver, T>(BusinessServer server, Func<TDriver, T> drive) where TDriver : MarshalByRefObject
     {
         string[] hosts = ["RENLABEX_BUSINESS_URL", "RENLABEX_UPDATES_URL", "RENLABEX_DOWNLOADS_URL", "RENLABEX_COMPONENTS_URL", "RENLABEX_LIVE_URL", "RENLABEX_CCTV_URL", "RENLABEX_FILES_URL", "RENLABEX_VBUS_URL"];
         var saved = hosts.Select(Environment.GetEnvironmentVariable).ToArray();
@@ -18,7 +22,7 @@ public class AccountTests
         var domain = AppDomain.CreateDomain("account-" + Guid.NewGuid().ToString("N"), null, AppDomain.CurrentDomain.SetupInformation);
         try
         {
-            var driver = (AccountDriver)domain.CreateInstanceAndUnwrap(typeof(AccountDriver).Assembly.FullName!, typeof(AccountDriver).FullName!);
+            var driver = (TDriver)domain.CreateInstanceAndUnwrap(typeof(TDriver).Assembly.FullName!, typeof(TDriver).FullName!);
             return drive(driver);
         }
         finally
@@ -49,6 +53,15 @@ public class AccountTests
         using var server = new BusinessServer();
         var result = InFreshDomain(server, driver => driver.GateAfterTheFreePlays(Phone, Password, 10));
         Assert.Equal(["需要登录账号后才能播放", "True", "需要开通 VIP：您还未开通 VIP，请联系开发者。", "False"], result);
+    }
+
+    [Fact]
+    public void AVideoFavoriteIsAddedUnderALoginRememberedFromTheLastRun()
+    {
+        using var server = new BusinessServer();
+        var detail = server.Origin + "/pririria_api/public/index.php/api/video/detail?source=hhkan&url=shanhai";
+        var result = InFreshDomain(server, driver => driver.AddVideoFavoriteAfterRestart(Phone, Password, "山海纪行", detail));
+        Assert.Equal(["已添加到收藏。", "山海纪行，好好看"], result);
     }
 }
 
@@ -87,6 +100,90 @@ public sealed class AccountDriver : MarshalByRefObject
             Answering(form, phone, password, () => MediaUsage.BeginAsync(api, session, "play", "music", "song-" + song));
         seen.Add(Answering(form, phone, password, () => (Task<bool>)gate.Invoke(form, [form])!).Result.ToString());
         return [.. seen];
+    }
+
+    /// <summary>
+    /// Signs in past the gate and plays the source's first episode through the form's own worker:
+    /// waits until mpv, drawing into the player window, plays; pauses; seeks 3 s on; goes on, and
+    /// waits for the next episode to play after the end. Returns the dialogs and what it saw.
+    /// </summary>
+    public string[] PlayPauseSeekToTheNextEpisode(string phone, string password, string detailUrl)
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        _ = form.Handle;
+        var gate = typeof(WinFormsMainForm).GetMethod("EnsureVipForPlaybackOrDownloadAsync", Member)!;
+        seen.Add(Answering(form, phone, password, () => (Task<bool>)gate.Invoke(form, [form])!).Result.ToString());
+        var source = Answering(form, phone, password, () => Task.Run(() => new HHKanClient().GetSourcesAsync(detailUrl))).Result[0];
+        T Field<T>(string name) => (T)typeof(WinFormsMainForm).GetField(name, Member)!.GetValue(form)!;
+        object? Call(string name, params object?[] args) => typeof(WinFormsMainForm).GetMethod(name, Member)!.Invoke(form, args);
+        JsonElement? Mpv(string property)
+        {
+            try { return Task.Run(() => WinFormsMainForm.QueryMpvPropertyAsync(Field<string>("_mpvIpcPath"), property, CancellationToken.None)).Result; }
+            catch (AggregateException) { return null; }
+        }
+        bool Playing() => Mpv("time-pos") is { ValueKind: JsonValueKind.Number } position && position.GetDouble() > 0.2;
+        Answering(form, phone, password, () => (Task)Call("PlayWorkerAsync", source.Episodes[0], source, 0, Call("BeginPlaybackRequest"), 0L, 0L, false, null)!);
+        var first = Pump(Playing) ? Field<Process>("_playerProcess") : null;
+        var player = Field<Form>("_playerForm");
+        seen.Add(first is null ? "not playing" : Field<string>("_playerBackend") + " " + player.Visible + " " +
+            first.StartInfo.ArgumentList.Contains("--wid=" + ((WinFormsPlayerForm)player).VideoWindowHandle.ToInt64()));
+        Call("TogglePause");
+        seen.Add("pause " + Pump(() => Mpv("pause")?.ValueKind == JsonValueKind.True));
+        var paused = Mpv("time-pos")?.GetDouble() ?? 9;
+        Call("Seek", 3);
+        seen.Add("seek " + Pump(() => Mpv("time-pos")?.GetDouble() > paused + 1));
+        Call("TogglePause");
+        seen.Add(Pump(() => Field<Process>("_playerProcess") != first && Playing()) ? source.Episodes[Field<int>("_playbackEpisodeIndex")].Name : "no next");
+        Call("StopCurrentPlayback", true, true);
+        return [.. seen];
+    }
+
+    /// <summary>Runs this thread's message loop until done holds, 30 s at most; says whether it held.</summary>
+    private static bool Pump(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            Thread.Sleep(50);
+        }
+        return done();
+    }
+
+    /// <summary>
+    /// Signs in on one form, then on a second form over the same store (the login remembered from
+    /// the last run) offers a video to 我的收藏 as the episode menu does; returns the dialog's
+    /// status and rows once the add has been answered.
+    /// </summary>
+    public string[] AddVideoFavoriteAfterRestart(string phone, string password, string title, string detail)
+    {
+        var folder = Run.TempDir();
+        using (var first = new WinFormsMainForm(new LocalDataStore(folder)))
+            Answering(first, phone, password, () => (Task<bool>)typeof(WinFormsMainForm).GetMethod("EnsureVipForPlaybackOrDownloadAsync", Member)!.Invoke(first, [first])!);
+        using var form = new WinFormsMainForm(new LocalDataStore(folder));
+        string[] result = [];
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<MusicFavoritesForm>().FirstOrDefault() is not { } page) return;
+            var status = (Label)typeof(MusicFavoritesForm).GetField("_status", Member)!.GetValue(page)!;
+            if (status.Text.StartsWith("正在", StringComparison.Ordinal)) return;
+            var rows = (ListBox)typeof(MusicFavoritesForm).GetField("_list", Member)!.GetValue(page)!;
+            result = [status.Text, .. rows.Items.Cast<object>().Select(row => row.ToString()!)];
+            page.Close();
+        };
+        timer.Start();
+        var task = (Task)typeof(WinFormsMainForm).GetMethod("ShowPersonalPlaylistsAsync", Member)!
+            .Invoke(form, [null, null, null, true, VideoFavorite.Create(title, detail), null])!;
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!task.IsCompleted && DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        timer.Stop();
+        task.GetAwaiter().GetResult();
+        return result;
     }
 
     /// <summary>

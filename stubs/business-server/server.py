@@ -556,7 +556,7 @@ class Handler(BaseHTTPRequestHandler):
         if not keyword:
             raise Refused(400, "keyword_required", "请输入搜索关键词。")
         return [{"title": v["title"], "summary": v["summary"], "sourceId": v["source"], "isOfficial": v["source"] != "hhkan",
-                 "url": self.origin() + API + "/api/video/detail?source=%s&id=%s" % (v["source"], v["id"])}
+                 "url": self.origin() + API + "/api/video/detail?source=%s&url=%s" % (v["source"], v["id"])}
                 for v in self.server.state.data["videos"]
                 if (source in ("", "all") or v["source"] == source) and (keyword in v["title"].lower() or keyword in v["summary"].lower())]
 
@@ -564,12 +564,13 @@ class Handler(BaseHTTPRequestHandler):
         self.ok(results=self.video_results(self.query.get("keyword", ""), ""))
 
     def search_stream(self):
-        """The whole-site search as resource-search-v1 lines: the results so far after each source, then all marked done."""
-        results = self.video_results(self.query.get("keyword", ""), "")
-        sources = list(dict.fromkeys(r["sourceId"] for r in results))
-        updates = [([r for r in results if r["sourceId"] in sources[:i + 1]], False) for i in range(len(sources))] + [(results, True)]
-        self.send(200, "".join(json.dumps({"protocol": "resource-search-v1", "done": done, "complete": done, "items": items},
-                                          ensure_ascii=False) + "\n" for items, done in updates).encode(), "application/x-ndjson; charset=utf-8")
+        """The whole-site search as resource-search-v1 lines: the results so far after each source, then the final one."""
+        results, items, lines = self.video_results(self.query.get("keyword", ""), ""), [], []
+        for source in dict.fromkeys(r["sourceId"] for r in results):
+            items += [r for r in results if r["sourceId"] == source]
+            lines.append({"protocol": "resource-search-v1", "done": False, "items": list(items)})
+        lines.append({"protocol": "resource-search-v1", "done": True, "complete": True, "items": items})
+        self.send(200, "".join(json.dumps(line, ensure_ascii=False) + "\n" for line in lines).encode(), "application/x-ndjson; charset=utf-8")
 
     def video_search(self):
         page, limit = max(1, int(self.query.get("page", "1"))), min(50, max(1, int(self.query.get("limit", "20"))))
@@ -583,7 +584,7 @@ class Handler(BaseHTTPRequestHandler):
         return video
 
     def video_detail(self):
-        video = self.video(self.query.get("id", ""))
+        video = self.video(self.query.get("url", ""))
         parts = ["<html><head><meta charset=\"utf-8\"><title>%s</title></head><body><h1>%s</h1>" % (video["title"], video["title"])]
         for line_index, line in enumerate(video["lines"]):
             parts.append("<span class=\"source-item-label\">%s</span>\n<div class=\"episode-list\">" % line["name"])
@@ -1649,8 +1650,9 @@ class Handler(BaseHTTPRequestHandler):
         program = next((p for p in self.server.state.vbus["programs"] if p["program_id"] == program_id), None)
         if program is None:
             raise Refused(404, "not_found", "节目不存在")
-        # The client refuses loopback media: the source names the media in the real host's form.
-        location = program.get("third_party_url") or "https://vbus.cc/program/media/" + program.get("media", "")
+        # The media is served here, on loopback, which the client refuses (its own check, kept): a
+        # program resolves to 未获取到声音巴士播放地址 rather than to an address on the real host.
+        location = program.get("third_party_url") or self.origin() + "/media/" + program.get("media", "")
         self.send(302, b"", "text/plain", [("Location", location)])
 
 
