@@ -639,10 +639,18 @@ class Handler(BaseHTTPRequestHandler):
         self.hls()
 
     def hls(self, *_):
-        """The HLS stream every live and CCTV link plays: the made playlist with absolute segment links."""
+        """The HLS stream every live and CCTV link plays, from the made playlist with absolute segment links: a replay
+        (begintimeabs) gets it whole, a live link a window of three segments that moves on with the clock and loops."""
         self.server.media_ready.wait()
         with open(os.path.join(self.server.media, "video.m3u8"), encoding="utf-8") as playlist:
-            text = re.sub(r"^(video\d+\.ts)$", lambda m: self.origin() + "/media/" + m.group(1), playlist.read(), flags=re.M)
+            text = playlist.read()
+        if "begintimeabs" not in self.query:
+            segments = re.findall(r"^(#EXTINF:[^\n]*\n)(video\d+\.ts)$", text, flags=re.M)
+            first = int(time.time() // 2)
+            text = ("#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:2\n#EXT-X-MEDIA-SEQUENCE:%d\n#EXT-X-DISCONTINUITY-SEQUENCE:%d\n"
+                    % (first, first // len(segments)) + "".join(("#EXT-X-DISCONTINUITY\n" if n % len(segments) == 0 and n != first else "")
+                                                               + "".join(segments[n % len(segments)]) + "\n" for n in range(first, first + 3)))
+        text = re.sub(r"^(video\d+\.ts)$", lambda m: self.origin() + "/media/" + m.group(1), text, flags=re.M)
         self.send(200, text.encode(), "application/vnd.apple.mpegurl")
 
     def live_config(self):
