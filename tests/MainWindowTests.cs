@@ -76,6 +76,7 @@ public class MainWindowTests
         {
             AppSettings Settings() => (AppSettings)typeof(WinFormsMainForm).GetField("_settings", Member)!.GetValue(form)!;
             var step = 0;
+            var clicked = DateTime.MinValue;
             var deadline = DateTime.UtcNow.AddSeconds(60);
             using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) =>
@@ -89,9 +90,11 @@ public class MainWindowTests
                     step = 1;
                     settings.Controls.OfType<CheckBox>().Single(c => c.Text == "深色模式").Checked = true;
                 }
-                else if (step == 1 && Settings().DarkMode)
+                else if ((step == 1 && Settings().DarkMode) || (step == 2 && folderDialog is null && DateTime.UtcNow > clicked.AddSeconds(3)))
                 {
+                    // The button does nothing while the dark mode's save still runs: then it is pressed again.
                     step = 2;
+                    clicked = DateTime.UtcNow;
                     // The folder dialog is modal: it runs after this tick, not inside it.
                     var browse = settings!.Controls.OfType<Button>().Single(b => b.Text == "修改下载目录");
                     settings.BeginInvoke(new Action(browse.PerformClick));

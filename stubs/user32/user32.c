@@ -215,7 +215,9 @@ intptr_t GetForegroundWindow(void)
     if (display)
     {
         XGetInputFocus(display, &focus, &revert);
-        if (focus == PointerRoot && XQueryPointer(display, DefaultRootWindow(display), &root, &child, &x, &y, &wx, &wy, &mask))
+        /* No window holds the focus (PointerRoot, None, or the root after a focused window closed): it follows the pointer. */
+        if ((focus == PointerRoot || focus == None || focus == DefaultRootWindow(display))
+            && XQueryPointer(display, DefaultRootWindow(display), &root, &child, &x, &y, &wx, &wy, &mask))
             focus = child;
         focus = focus == PointerRoot ? 0 : x_top(display, focus);
     }
