@@ -175,14 +175,8 @@ public sealed class AccountDriver : MarshalByRefObject
         timer.Start();
         var task = (Task)typeof(WinFormsMainForm).GetMethod("ShowPersonalPlaylistsAsync", Member)!
             .Invoke(form, [null, null, null, true, VideoFavorite.Create(title, detail), null])!;
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!task.IsCompleted && DateTime.UtcNow < deadline)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        Run.Pump(task);
         timer.Stop();
-        task.GetAwaiter().GetResult();
         return result;
     }
 
@@ -218,14 +212,8 @@ public sealed class AccountDriver : MarshalByRefObject
         };
         timer.Start();
         var task = start();
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!task.IsCompleted && DateTime.UtcNow < deadline)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        Run.Pump(task);
         timer.Stop();
-        task.GetAwaiter().GetResult();
         return task;
     }
 

@@ -53,11 +53,13 @@ public class CliTests
     public void TheMusicAndVBusPublishingSelfTestsRunAndReportEachCheck()
     {
         // Their checks of the form's source text report False where the built text differs from theirs.
-        var music = Cli(null, "--music-self-test");
+        using var server = new BusinessServer();
+        var environment = new[] { "BUSINESS", "VBUS", "UPDATES", "DOWNLOADS", "COMPONENTS", "LIVE", "CCTV", "FILES" }.ToDictionary(host => "RENLABEX_" + host + "_URL", _ => server.Origin);
+        var music = Cli(environment, "--music-self-test");
         Assert.Contains("musicXimalayaQuality=True", music.Output);
         Assert.Contains("musicLoopModeValues=True", music.Output);
         Assert.Contains("musicAndroidParity=", music.Output);
-        var vbus = Cli(null, "--vbus-publishing-self-test");
+        var vbus = Cli(environment, "--vbus-publishing-self-test");
         Assert.Contains("vbusPublishingUploadProgress=True", vbus.Output);
         Assert.Contains("vbusPublishingUi=", vbus.Output);
     }

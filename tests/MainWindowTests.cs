@@ -48,8 +48,41 @@ public class MainWindowTests
         }
     }
 
+    // The forms below read the business origin once per AppDomain: each runs in a fresh one pointed at a stand-in.
     [Fact]
     public void TheActivationPipeBringsTheWindowBackToItsFirstPage()
+    {
+        using var server = new BusinessServer();
+        Assert.Equal((0, true), AccountTests.InFreshDomain<MainWindowDriver, (int, bool)>(server, driver => driver.ActivateThroughThePipe()));
+    }
+
+    [Fact]
+    public void DarkModeAndTheDownloadFolderChosenInSettingsSurviveARestart()
+    {
+        using var server = new BusinessServer();
+        var folder = Run.TempDir();
+        var (steps, darkMode, root) = AccountTests.InFreshDomain<MainWindowDriver, (int, bool, string)>(server, driver => driver.ChooseDarkModeAndFolderThenRestart(folder));
+        Assert.Equal((4, true, Path.GetFullPath(folder)), (steps, darkMode, root));
+    }
+
+    [Fact]
+    public void F1ShowsTheHelpText()
+    {
+        using var server = new BusinessServer();
+        var (handled, help) = AccountTests.InFreshDomain<MainWindowDriver, (bool, string)>(server, driver => driver.PressF1());
+        Assert.True(handled);
+        Assert.StartsWith("好追电脑版 - 使用帮助", help);
+        Assert.Contains("F1：软件帮助", help);
+    }
+}
+
+/// <summary>Runs in the test's AppDomain: the main window and the dialogs a timer answers.</summary>
+public sealed class MainWindowDriver : MarshalByRefObject
+{
+    private static readonly BindingFlags Member = BindingFlags.Instance | BindingFlags.NonPublic;
+
+    /// <summary>Opens the window on page 3 and asks for it through the activation pipe; returns its page and whether it shows.</summary>
+    public (int Page, bool Visible) ActivateThroughThePipe()
     {
         using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
         form.PrepareForSmokeTest();
@@ -63,15 +96,14 @@ public class MainWindowTests
         int Page() => (int)typeof(WinFormsMainForm).GetField("_mainNavigationIndex", Member)!.GetValue(form)!;
         while (Page() != 0 && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(20); }
         stop.Cancel();
-        Assert.Equal(0, Page());
-        Assert.True(form.Visible);
+        return (Page(), form.Visible);
     }
 
-    [Fact]
-    public void DarkModeAndTheDownloadFolderChosenInSettingsSurviveARestart()
+    /// <summary>Ticks 深色模式 and picks folder in 设置, then builds a new form on the same store; returns the steps done and what it loaded.</summary>
+    public (int Steps, bool DarkMode, string DownloadRoot) ChooseDarkModeAndFolderThenRestart(string folder)
     {
         var store = Run.TempDir();
-        var folder = Run.TempDir();
+        var steps = 0;
         using (var form = new WinFormsMainForm(new LocalDataStore(store)))
         {
             AppSettings Settings() => (AppSettings)typeof(WinFormsMainForm).GetField("_settings", Member)!.GetValue(form)!;
@@ -114,16 +146,15 @@ public class MainWindowTests
             timer.Start();
             typeof(WinFormsMainForm).GetMethod("ShowSettingsDialog", Member)!.Invoke(form, null);
             timer.Stop();
-            Assert.Equal(4, step);
+            steps = step;
         }
         using var restarted = new WinFormsMainForm(new LocalDataStore(store));
         var saved = (AppSettings)typeof(WinFormsMainForm).GetField("_settings", Member)!.GetValue(restarted)!;
-        Assert.True(saved.DarkMode);
-        Assert.Equal(Path.GetFullPath(folder), WinFormsMainForm.ResolveDownloadRootDir(saved));
+        return (steps, saved.DarkMode, WinFormsMainForm.ResolveDownloadRootDir(saved));
     }
 
-    [Fact]
-    public void F1ShowsTheHelpText()
+    /// <summary>Presses F1 through the window's key handling; returns whether it was handled and the help text shown.</summary>
+    public (bool Handled, string Help) PressF1()
     {
         using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
         var help = "";
@@ -139,8 +170,6 @@ public class MainWindowTests
         var message = Message.Create(form.Handle, 0x0100, (IntPtr)Keys.F1, IntPtr.Zero);
         var handled = (bool)typeof(WinFormsMainForm).GetMethod("ProcessCmdKey", Member)!.Invoke(form, [message, Keys.F1])!;
         timer.Stop();
-        Assert.True(handled);
-        Assert.StartsWith("好追电脑版 - 使用帮助", help);
-        Assert.Contains("F1：软件帮助", help);
+        return (handled, help);
     }
 }

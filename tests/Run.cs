@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace RenlaBex.Tests;
 
-// Starts the laid-out programs in bin/ under Mono, as the suite runs them.
+// Starts the laid-out programs in bin/ under Mono, as the suite runs them, and pumps the form tests' message loop.
 internal static class Run
 {
     internal static readonly string Bin = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "bin"));
@@ -23,6 +23,18 @@ internal static class Run
         process.StandardInput.Close();
         if (!process.WaitForExit(timeoutMs)) { process.Kill(); throw new TimeoutException(relativePath); }
         return new Result(process.ExitCode, output.Result, error.Result);
+    }
+
+    /// <summary>Runs this thread's message loop until task ends (60 s at most), then gives its result or its exception.</summary>
+    internal static void Pump(Task task)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!task.IsCompleted && DateTime.UtcNow < deadline)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        task.GetAwaiter().GetResult();
     }
 
     internal static string TempDir()

@@ -94,13 +94,7 @@ public sealed class DownloadDriver : MarshalByRefObject
         };
         timer.Start();
         var task = start();
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!task.IsCompleted && DateTime.UtcNow < deadline)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
+        Run.Pump(task);
         timer.Stop();
-        task.GetAwaiter().GetResult();
     }
 }
