@@ -52,33 +52,19 @@ public sealed class GamesTests : IDisposable
         Assert.True(audio.Ready());
     }
 
-    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
-    [DllImport("libX11.so.6")] private static extern int XWarpPointer(IntPtr display, IntPtr source, IntPtr target, int sx, int sy, uint width, uint height, int x, int y);
-    [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
-    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
-
     [Fact]
     public void DoudizhuStartsTheGameAndSpeaksTheFirstDeal()
     {
-        // The form downloads into LocalApplicationData, which is XDG_DATA_HOME under Mono.
+        // The form downloads into LocalApplicationData (XDG_DATA_HOME under Mono), through a store made once per
+        // AppDomain: it runs in a fresh one.
         var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
-        var spoken = new List<string>();
         try
         {
-            using var form = new DoudizhuForm(text => { lock (spoken) spoken.Add(text); }, () => { }, () => Task.FromResult(true), () => true);
-            form.Show();
-            Application.DoEvents();
-            // No window manager runs here: the X focus follows the pointer, which makes the form the foreground window.
-            var display = XOpenDisplay(IntPtr.Zero);
-            var centre = form.PointToScreen(new Point(form.ClientSize.Width / 2, form.ClientSize.Height / 2));
-            XWarpPointer(display, IntPtr.Zero, XDefaultRootWindow(display), 0, 0, 0, 0, centre.X, centre.Y);
-            XCloseDisplay(display);
-            for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline && !spoken.Any(text => text.StartsWith("新的一局")); Thread.Sleep(20))
-                Application.DoEvents();
+            var spoken = AccountTests.InFreshDomain<GamesDriver, string[]>(server, driver => driver.FirstDeal());
+            Assert.Contains(spoken, text => Regex.IsMatch(text, "^新的一局，你的17张牌：(.+，){16}[^，]+；底牌3张"));
         }
         finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
-        Assert.Contains(spoken, text => Regex.IsMatch(text, "^新的一局，你的17张牌：(.+，){16}[^，]+；底牌3张"));
     }
 
     [Fact]
@@ -112,5 +98,34 @@ public sealed class ProtectedAssetTests
         Assert.False(ProtectedAssetStore.TryCreateTemporaryAudio("startup_connection.wav", out var path));
         Assert.Equal("", path);
         Assert.ThrowsAny<Exception>(() => ProtectedAssetStore.ReadBytes("admin_message.mp3"));
+    }
+}
+
+/// <summary>Runs in the test's AppDomain: 斗地主's form, shown with the X focus and the pointer on it.</summary>
+public sealed class GamesDriver : MarshalByRefObject
+{
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] private static extern int XWarpPointer(IntPtr display, IntPtr source, IntPtr target, int sx, int sy, uint width, uint height, int x, int y);
+    [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+
+    /// <summary>Opens 斗地主 and waits for the first deal to be spoken; returns what the form gave to speak.</summary>
+    public string[] FirstDeal()
+    {
+        var spoken = new List<string>();
+        using var form = new DoudizhuForm(text => { lock (spoken) spoken.Add(text); }, () => { }, () => Task.FromResult(true), () => true);
+        form.Show();
+        Application.DoEvents();
+        // No window manager runs here: the form takes the X focus (windows other tests left may hold it) and the
+        // pointer, which makes it the foreground window.
+        var display = XOpenDisplay(IntPtr.Zero);
+        XSetInputFocus(display, form.Handle, 2, IntPtr.Zero);
+        var centre = form.PointToScreen(new Point(form.ClientSize.Width / 2, form.ClientSize.Height / 2));
+        XWarpPointer(display, IntPtr.Zero, XDefaultRootWindow(display), 0, 0, 0, 0, centre.X, centre.Y);
+        XCloseDisplay(display);
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline && !spoken.Any(text => text.StartsWith("新的一局")); Thread.Sleep(20))
+            Application.DoEvents();
+        lock (spoken) return [.. spoken];
     }
 }
