@@ -637,26 +637,6 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         var session = await GetFreshUserSessionForBackgroundAsync(cancellationToken);
         if (session is null) return null;
-        try
-        {
-            return await request(session, cancellationToken);
-        }
-        catch (HaoZhuiApiClient.ApiException ex) when (ex.IsAccountRestriction)
-        {
-            return null;
-        }
-        catch (HaoZhuiApiClient.ApiException ex) when (ex.Code == 401)
-        {
-            var renewed = await RefreshAfterUnauthorizedAsync(session, cancellationToken);
-            if (renewed is null) return null;
-            try
-            {
-                return await request(renewed, cancellationToken);
-            }
-            catch (HaoZhuiApiClient.ApiException retry) when (retry.IsAccountRestriction)
-            {
-                return null;
-            }
-        }
+        return await ExecuteAuthenticatedRequestAsync(session, request, cancellationToken);
     }
 }

@@ -67,8 +67,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
     }
 
     /// <summary>
-    /// Like the overload without a session, but starts with the session the caller already read
-    /// (a watch loop checks it against its generation); a 401 renews it once.
+    /// Runs request with the session the caller already read (a watch loop checks it against its
+    /// generation; the overload without one reads a fresh one); a 401 renews it once, and an
+    /// account restriction gives null.
     /// </summary>
     private async Task<T?> ExecuteAuthenticatedRequestAsync<T>(UserSession session, Func<UserSession, CancellationToken, Task<T>> request,
         CancellationToken cancellationToken) where T : class
