@@ -9,12 +9,15 @@ public class NovelSpeechHostTests
     private sealed class Host : IDisposable
     {
         private readonly Process process;
+        internal readonly string Dir = Run.TempDir();
 
-        internal Host(string defaultEngine, params string[] args)
+        internal Host(string defaultEngine, params string[] args) : this(defaultEngine, "{}", args) { }
+
+        internal Host(string defaultEngine, string ttsInfos, string[] args)
         {
             // The prepared folder keeps its own settings file, as a user's settings survive a re-prepare.
-            string dir = Run.TempDir();
-            File.WriteAllText(Path.Combine(dir, "SpeechConfig.json"), "{\"DefaultEngine\":\"" + defaultEngine + "\"}");
+            string dir = Dir;
+            File.WriteAllText(Path.Combine(dir, "SpeechConfig.json"), "{\"DefaultEngine\":\"" + defaultEngine + "\",\"TTSInfos\":" + ttsInfos + "}");
             SpeechRuntimePreparation.Prepare(Path.Combine(Run.Bin, "Speech"), dir);
             var start = new ProcessStartInfo(Path.Combine(dir, "PririRiaNovelSpeech.exe"), string.Join(" ", args))
             { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
@@ -69,6 +72,31 @@ public class NovelSpeechHostTests
         host.Send("R\t" + Request("你好。"));
 
         Assert.Equal("UNTRACKED", host.Read());
+    }
+
+    [Fact]
+    public void ReadsFasterAfterAFasterSpeedIsSaved()
+    {
+        // The AiSound stand-in writes what it says to a WAV in $STUB_AUDIO_DIR, whose header gets
+        // its data size when the text ends.
+        long Spoken(string ttsInfos)
+        {
+            using var host = new Host("讯飞AisoundTTS", ttsInfos, []);
+            Assert.Equal("UNTRACKED", host.Read());
+            host.Send("R\t" + Request("你好，这是一段测试朗读的文字。"));
+            Assert.Equal("UNTRACKED", host.Read());
+            var header = new byte[44];
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; Thread.Sleep(100))
+            {
+                var wav = Directory.GetFiles(host.Dir, "AISound-*.wav").SingleOrDefault();
+                if (wav == null) continue;
+                using var stream = new FileStream(wav, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                if (stream.Read(header, 0, 44) == 44 && BitConverter.ToUInt32(header, 40) > 0) return BitConverter.ToUInt32(header, 40);
+            }
+            throw new TimeoutException("the speech host's WAV was not finished");
+        }
+
+        Assert.InRange(Spoken("{\"AisoundTTS\":{\"Speed\":100}}"), 1, Spoken("{}") * 6 / 10);
     }
 
     [Fact]

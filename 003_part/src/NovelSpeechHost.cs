@@ -91,6 +91,7 @@ internal static class NovelSpeechHost
                 ? (Function_API.GetSpeech("讯飞AisoundTTS") ?? Function_API.GetSpeech("VVTTS"))
                 : (!string.IsNullOrEmpty(preferred) ? Function_API.GetSpeech(preferred) : Function_API.GetSpeech("讯飞AisoundTTS") ?? Function_API.GetSpeech("VVTTS") ?? Function_API.GetSpeech("微软MicrosoftTTS"));
             if (engine == null) throw new IOException("所选语音无法启动，请检查统一语音设置。");
+            if (engine is ITTS tts) Function_API.Config.GetTTSConfig(tts);
             MicrosoftTTS microsoft = engine as MicrosoftTTS;
             if (microsoft != null)
             {
