@@ -1354,7 +1354,8 @@ class Handler(BaseHTTPRequestHandler):
     def song_row(self, song, source):
         key = "mid" if source == "qq" else "id"
         return {"id": song["id"], "mid": song["id"], "name": song["name"], "singer": song["singer"], "album": song["album"],
-                "album_id": digest(song["album"])[:12], "duration": 5, "pic": "",
+                "album_id": digest(song["album"])[:12], "singer_id": digest(song["singer"])[:12], "singer_mid": digest(song["singer"])[:12],
+                "duration": 5, "pic": "",
                 "url": "/v2/music/api/?type=%s_url&%s=%s" % (source, key, song["id"]),
                 "url_lrc": "/v2/music/api/?type=%s_lrc&id=%s" % (source, song["id"])}
 
@@ -1370,6 +1371,9 @@ class Handler(BaseHTTPRequestHandler):
                     for a in dict.fromkeys(s["album"] for s in found)]
         if kind == "artist":
             return [{"singer_id": digest(a)[:12], "name": a} for a in dict.fromkeys(s["singer"] for s in found)]
+        if kind == "mv":
+            return [{"vid": s["id"], "name": s["name"], "singer": s["singer"], "singer_id": digest(s["singer"])[:12],
+                     "url": "/v2/music/api/?type=%s_mv&id=%s" % (source, s["id"])} for s in found if s.get("mv")]
         return [self.song_row(s, source) for s in found] if kind == "song" else []
 
     @staticmethod
@@ -1394,8 +1398,8 @@ class Handler(BaseHTTPRequestHandler):
         q = self.query
         source, kind, section, item = q.get("source", ""), q.get("kind", ""), q.get("section") or "songs", q.get("id", "")
         page, limit = max(1, int(q.get("page") or 1)), int(q.get("limit") or 30)
-        rows = self.music_rows(source, "song", album=item if kind == "album" else "", singer=item if kind == "artist" else "") \
-            if kind in ("album", "artist") and section == "songs" else []
+        rows = self.music_rows(source, {"songs": "song", "mvs": "mv"}.get(section, ""), album=item if kind == "album" else "",
+                               singer=item if kind == "artist" else "") if kind in ("album", "artist") else []
         if section == "songs" and (kind, source) in {("artist", "wyy"), ("artist", "qq"), ("artist", "kg"), ("user", "xmla"), ("user", "qmkg")}:
             return self.music_reply(source, {"latestWorks": True, "order": "latest", "source": source, "kind": kind, "id": item,
                                              "section": "songs", "page": page, "pagesize": limit, "total": len(rows),
@@ -1420,6 +1424,12 @@ class Handler(BaseHTTPRequestHandler):
         if kind in ("album_list", "album_info"):
             return self.music_reply(source, {**self.paged(self.music_rows(source, "song", album=query.get("id") or query.get("mid", "")),
                                                           max(1, int(query.get("page") or 1)), int(query.get("limit") or 30))})
+        if kind == "playlist":
+            found = next((p for p in self.server.state.data["playlists"] if p["id"] == query.get("id")), None)
+            if found is None:
+                raise Refused(404, "playlist_not_found", "歌单不存在。")
+            rows = self.music_rows(source, "song", ids=found["songs"])
+            return self.music_reply(source, {"name": found["name"], "total": len(rows), "data": rows})
         if kind.endswith("search"):
             found = self.music_rows(source, {"search": "song", "album_search": "album", "singer_search": "artist"}.get(kind, ""),
                                     query.get("name", "").strip() or "-")
@@ -1429,9 +1439,9 @@ class Handler(BaseHTTPRequestHandler):
     def music_resolve(self):
         self.require_media()
         _, source, kind, song = self.upstream_query()
-        if kind != "url" or song is None:
+        if kind not in ("url", "mv") or song is None or kind == "mv" and not song.get("mv"):
             raise Refused(404, "song_not_found", "歌曲不存在或暂时无法播放。")
-        self.reply(200, {"success": True, "url": self.origin() + "/media/" + song["media"]})
+        self.reply(200, {"success": True, "url": self.origin() + "/media/" + song["mv" if kind == "mv" else "media"]})
 
     def music_recognize(self):
         """The recognition engine's stand-in: matches the clip's pitch (zero crossings of 8 kHz
@@ -1444,6 +1454,43 @@ class Handler(BaseHTTPRequestHandler):
         items = [{"id": s["id"], "source": "wyy", "name": s["name"], "singer": s["singer"], "album": s["album"]}
                  for s in self.server.state.data["songs"] if abs(self.server.song_pitch(s["media"]) - pitch) < 0.05 * pitch]
         self.ok(matched=bool(items), items=items)
+
+    # ---- music: AI analysis, its speech, share links ----
+
+    def music_analysis(self):
+        """The AI's stand-in for a song's analysis: plain sentences, one a line, made from the song and lyrics sent."""
+        self.session()
+        body = self.body()
+        name, singer, album = (str(body.get(k) or "").strip() for k in ("name", "singer", "album"))
+        if not name:
+            raise Refused(400, "bad_request", "歌曲信息不完整。")
+        lines = [l.strip() for l in str(body.get("lyrics") or "").splitlines() if l.strip() and l.strip() != "没有歌词。"]
+        others = ["《%s》" % s["name"] for s in self.server.state.data["songs"] if s["singer"] == singer and s["name"] != name]
+        text = ["《%s》由%s演唱%s。" % (name, singer or "佚名歌手", "，收录在专辑《%s》中" % album if album else ""),
+                "歌词共%d行、%d个字，第一句是“%s”。" % (len(lines), sum(map(len, lines)), lines[0]) if lines else "这首歌没有歌词，适合专心听旋律。"]
+        text += ["最后一句“%s”收住了全曲。" % lines[-1]] if len(lines) > 1 else []
+        text += ["%s的其他作品还有%s。" % (singer, "、".join(others))] if others else []
+        self.ok(title="AI分析：%s - %s" % (name, singer) if singer else "AI分析：" + name, analysis="\n".join(text),
+                cached=False, audioUrl="", provider="本地替身")
+
+    def music_tts(self):
+        """Reads the text aloud: espeak-ng's speech as mp3, in base64."""
+        self.session()
+        text = str(self.body().get("text") or "").strip()
+        if not 1 <= len(text) <= 5000:
+            raise Refused(400, "bad_request", "朗读内容无效。")
+        speech = subprocess.run(["espeak-ng", "-v", "cmn", "--stdout", text], capture_output=True, check=True).stdout
+        audio = subprocess.run(["ffmpeg", "-v", "error", "-i", "-", "-c:a", "libmp3lame", "-b:a", "48k", "-f", "mp3", "-"],
+                               input=speech, capture_output=True, check=True).stdout
+        self.ok(audio=base64.b64encode(audio).decode(), format="mp3", cached=False)
+
+    def music_share(self):
+        """A 汽水 short link (https://qishui.douyin.com/s/<code>) to the full playlist link its code names in data.json."""
+        match = re.fullmatch(r"https://qishui\.douyin\.com/s/([A-Za-z0-9]+)/?", self.query.get("url", ""))
+        found = next((p for p in self.server.state.data["playlists"] if match and p.get("share") == match.group(1)), None)
+        if found is None:
+            raise Refused(404, "share_not_found", "分享链接已失效或不存在。")
+        self.ok(url="https://music.douyin.com/share/playlist?playlist_id=" + found["id"])
 
     # ---- clock sync (好追时钟's settings, projects and records across devices) ----
 
@@ -1745,6 +1792,9 @@ ROUTES = [
     ("POST", r"/api/music/upstream", Handler.music_upstream),
     ("POST", r"/api/music/resolve", Handler.music_resolve),
     ("POST", r"/api/music/recognize", Handler.music_recognize),
+    ("POST", r"/api/music/analysis", Handler.music_analysis),
+    ("POST", r"/api/music/tts", Handler.music_tts),
+    ("GET", r"/api/music/share", Handler.music_share),
     ("GET", r"/haozhui_clock/([^?#]+)", Handler.clock_file),
     ("POST", r"/test-admin/([a-z-]+)", Handler.test_admin),
     ("*", r"/api/v1/([a-z]+/?[a-z]*)", Handler.vbus_api),
@@ -1794,8 +1844,8 @@ def make_media(folder, ready):
     jobs = {"video.mp4": video + ["-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-movflags", "+faststart"],
             "video.m3u8": video + ["-c:v", "libx264", "-pix_fmt", "yuv420p", "-g", "50", "-c:a", "aac", "-f", "hls", "-hls_time", "2",
                                    "-hls_list_size", "0", "-hls_segment_filename", os.path.join(folder, "video%d.ts")],
-            "song.mp3": tone + ["-c:a", "libmp3lame", "-b:a", "64k"],
-            "song.m4a": ["-f", "lavfi", "-i", "sine=frequency=659:duration=5", "-c:a", "aac", "-b:a", "64k"]}
+            "song.mp3": tone + ["-c:a", "libmp3lame", "-b:a", "128k"],
+            "song.m4a": ["-f", "lavfi", "-i", "sine=frequency=659:duration=5", "-c:a", "aac", "-b:a", "128k"]}
     for name, arguments in jobs.items():
         target = os.path.join(folder, name)
         if not os.path.isfile(target):
@@ -1825,7 +1875,8 @@ def main():
     server.daemon_threads = True
     server.state, server.admin_token, server.verbose = State(data), options.test_admin_token, options.verbose
     server.secret = secrets.token_bytes(32)
-    server.cache, server.media, server.ocr_lock = options.cache, os.path.join(options.cache, "media"), threading.Lock()
+    # media-128k: the songs at the 128 kbps their quality (标准) is checked against; a folder made at 64 kbps is left alone.
+    server.cache, server.media, server.ocr_lock = options.cache, os.path.join(options.cache, "media-128k"), threading.Lock()
     server.media_ready, server.clock_ready, pitches = threading.Event(), threading.Event(), {}
     threading.Thread(target=make_media, args=(server.media, server.media_ready), daemon=True).start()
     threading.Thread(target=make_clock, args=(os.path.join(options.cache, "clock"), server.clock_ready), daemon=True).start()
