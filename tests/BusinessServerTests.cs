@@ -52,4 +52,30 @@ public class BusinessServerTests
             PlaybackAccess.Revoke(session.Token);
         }
     }
+
+    // 好听 against the stand-in: a platform playlist, its song's singer, an MV search, the song's AI
+    // analysis read aloud, and a song file that passes the 标准 (128 kbps) check of its download.
+    [Fact]
+    public async Task MusicPlaylistSingerMvAnalysisSpeechAndSongQuality()
+    {
+        using var server = new BusinessServer();
+        var api = Client(server);
+        var music = new MusicClient(api);
+        var playlist = await music.GetAlbumSongsAsync(MusicClient.MusicPlatformPlaylistEntries("qq")[0], 1);
+        Assert.Equal(["晴天小调", "夜航"], playlist.Select(song => song.Name));
+        var song = playlist[1];
+        Assert.Equal(["夜航"], (await music.GetAlbumSongsAsync(MusicClient.CreateDetailCollection(song, "artist"), 1)).Select(s => s.Name));
+        Assert.Contains("type=qq_mv", Assert.Single(await music.SearchAsync("夜航", "qq", "mv")).Url);
+        var session = (await api.LoginAsync("13800000002", "renlabex-second")).Session;
+        var analysis = await api.GenerateMusicAnalysisAsync(session, song, await music.GetLyricsAsync(song));
+        Assert.Equal("AI分析：夜航 - 海风乐队", analysis.Title);
+        Assert.StartsWith("《夜航》由海风乐队演唱，收录在专辑《远方》中。", analysis.Analysis);
+        var speech = await api.GenerateMusicTtsAudioAsync(session, analysis.Analysis, analysis.Title);
+        var files = Run.TempDir();
+        File.WriteAllBytes(Path.Combine(files, "speech.mp3"), speech.Audio);
+        Assert.Equal(("mp3", "MP3"), (speech.Format, MusicDownloadQuality.Inspect(Path.Combine(files, "speech.mp3")).Codec));
+        using var http = new HttpClient();
+        File.WriteAllBytes(Path.Combine(files, "song.m4a"), await http.GetByteArrayAsync(server.Origin + "/media/song.m4a"));
+        MusicDownloadQuality.Validate(Path.Combine(files, "song.m4a"), MusicClient.MusicPlaybackUrl(song), "标准");
+    }
 }
