@@ -70,19 +70,30 @@ internal static class PersonalPlaylists {
         typ = "song", ok = true, q = MusicClient.SaveQualityOptions(song),
     };
 
+    // The compact names Song writes, and the MusicSong properties ReadSong reads them back into.
+    private static readonly Dictionary<string, string> SongFields = new() {
+        ["s"] = "source", ["i"] = "id", ["m"] = "mid", ["mm"] = "mediaMid", ["cid"] = "contentId",
+        ["st"] = "songType", ["n"] = "name", ["sg"] = "singer", ["a"] = "album", ["aid"] = "albumId",
+        ["amid"] = "albumMid", ["sid"] = "singerId", ["smid"] = "singerMid",
+        ["d"] = "durationSec", ["trk"] = "albumOrder", ["typ"] = "resultType", ["ok"] = "playable",
+    };
+
     internal static MusicSong ReadSong(JsonElement value) {
-        var song = JsonSerializer.Deserialize<MusicSong>(value, Json) ?? throw new InvalidDataException("歌曲信息无效。");
+        if (value.ValueKind != JsonValueKind.Object) throw new InvalidDataException("歌曲信息无效。");
+        MusicSong Read(JsonElement saved, IReadOnlyList<MusicQuality> qualities) {
+            var model = saved.EnumerateObject().Where(x => SongFields.ContainsKey(x.Name)).ToDictionary(
+                x => SongFields[x.Name], x => (object)x.Value.Clone());
+            model["qualities"] = qualities;
+            return JsonSerializer.Deserialize<MusicSong>(JsonSerializer.SerializeToElement(model, Json), Json)!;
+        }
+        var song = Read(value, []);
         // Round-trips through the compact Song shape so a restored song keeps only the saved
         // fields and clamped durations and order.
         var normalized = JsonSerializer.SerializeToElement(Song(song), Json);
-        var model = normalized.EnumerateObject().ToDictionary(
-            x => x.Name, x => (object)x.Value.Clone());
-        // Quality options are rebuilt from the saved "qualityOptions" property, or left empty when
-        // it is absent.
-        model["qualities"] = value.TryGetProperty("qualityOptions", out var qualities)
+        // Quality options are rebuilt from the saved "q" property, or left empty when it is absent.
+        return Read(normalized, value.TryGetProperty("q", out var qualities)
             ? MusicClient.RestoreQualityOptions(song, qualities)
-            : Array.Empty<MusicQuality>();
-        return JsonSerializer.Deserialize<MusicSong>(JsonSerializer.SerializeToElement(model, Json), Json)!;
+            : []);
     }
 
     internal static MusicPageState Queue(IReadOnlyList<MusicSong> songs, int index) => new(
