@@ -118,7 +118,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         dialog.Controls.Add(close);
         RenderMessages();
         ApplyTheme(dialog);
-        dialog.Shown += async (_, _) => await LoadAsync(initial: true);
+        // The long poll starts after the first load, from the cursor that load reported.
+        dialog.Shown += async (_, _) => { await LoadAsync(initial: true); waitTask = Task.Run(RunChatPollAsync); };
         try
         {
             dialog.ShowDialog(owner);
@@ -147,7 +148,13 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // after the last id the server reported.
             var response = await ExecuteAuthenticatedRequestAsync((current, cancellation) => _apiClient.GetChatMessagesAsync(current, initial ? 0 : lastId, cancellation));
             if (response is null) throw new InvalidOperationException("请重新登录后再查看消息。");
-            foreach (var item in response.Items)
+            AppendChatMessages(response.Items);
+            // The server's latest id is taken as given, even when the page was empty.
+            lastId = response.LatestId;
+        }
+        void AppendChatMessages(IEnumerable<ChatMessage> items)
+        {
+            foreach (var item in items)
             {
                 // Skips ids already held, so overlapping pages never produce duplicate rows.
                 if (chatItems.Any(existing => existing.Id == item.Id)) continue;
@@ -156,8 +163,6 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // Keeps only the newest 100 messages. Example: 130 held means the oldest 30 are
             // removed.
             if (chatItems.Count > 100) chatItems.RemoveRange(0, chatItems.Count - 100);
-            // The server's latest id is taken as given, even when the page was empty.
-            lastId = response.LatestId;
             RenderMessages();
         }
         void RenderMessages()
@@ -172,6 +177,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
             const int retryDelayMs = 2000;
             const long cooldownMs = 60_000;
             const int maxTransientRetries = 2;
+            // Ctrl+Enter reaches here while a send or its cooldown still holds the button.
+            if (!send.Enabled) return;
             var text = input.Text.Trim();
             if (text.Length == 0)
             {
@@ -222,7 +229,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 return;
             }
             lastSendAtMs = Environment.TickCount64;
-            input.Clear();
+            // Text typed while the request was in flight is kept.
+            if (input.Text.Trim() == text) input.Clear();
+            PlayChatSendSound();
             try
             {
                 await LoadAsync(initial: false);
@@ -262,6 +271,85 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     }
                 }
                 return null;
+            }
+        }
+        // Background work belongs to the login the dialog opened under, while the dialog is open.
+        bool CanRunBackgroundWork() => IsCurrentAccountLoginGeneration(generation) && !dialog.IsDisposed;
+        // This is a long-poll loop that keeps its own cursor. It stops on cancellation or when
+        // background work is no longer allowed, and it also stops when the session that answered is
+        // no longer the current user.
+        async Task RunChatPollAsync()
+        {
+            long afterId = lastId;
+            while (!cts.IsCancellationRequested && CanRunBackgroundWork())
+            {
+                var retryAfterAuthError = false;
+                var retryAfterFailure = false;
+                try
+                {
+                    var current = session;
+                    // With no usable token, the loop waits 3 s and checks again instead of calling
+                    // the server.
+                    if (current == null || string.IsNullOrWhiteSpace(current.Token)) { await Task.Delay(TimeSpan.FromSeconds(3), cts.Token); continue; }
+                    // This records the session that the authenticated wrapper actually used, which
+                    // may be a refreshed one. Later checks and the delivery report are tied to that
+                    // session rather than the one read at the top of the loop.
+                    UserSession? receiptSession = null;
+                    var result = await ExecuteAuthenticatedRequestAsync(
+                        (fresh, cancellation) =>
+                        {
+                            if (!CanRunBackgroundWork()) throw new OperationCanceledException();
+                            receiptSession = fresh;
+                            return _apiClient.WaitChatMessagesAsync(fresh, afterId, cancellation);
+                        },
+                        cts.Token);
+                    // When the answering session is no longer current, the loop exits instead of
+                    // retrying. It does not resume under a different login.
+                    if (!CanRunBackgroundWork()
+                        || cts.IsCancellationRequested
+                        || result == null
+                        || receiptSession == null
+                        || !IsCurrentUserSession(receiptSession))
+                    {
+                        RunOnUi(() => status.Text = "请先登录后再发消息。");
+                        break;
+                    }
+                    session = receiptSession;
+                    // The delivery report is started without being awaited, so the next poll is not
+                    // held up by it.
+                    _ = ReportAdminChatMessagesDeliveredAsync(result.Items, receiptSession, cts.Token);
+                    // Math.Max keeps the cursor from moving backwards, so messages already received
+                    // are not requested again.
+                    afterId = Math.Max(afterId, MaxChatMessageId(result.Items));
+                    RunOnUi(() =>
+                    {
+                        if (!CanRunBackgroundWork() || cts.IsCancellationRequested || dialog.IsDisposed || dialog.Disposing) return;
+                        // The user may change between scheduling and running on the UI thread, so
+                        // this re-checks before appending messages to the visible chat.
+                        if (!IsCurrentUserSession(receiptSession)) return;
+                        AppendChatMessages(result.Items);
+                    });
+                    // An empty answer waits 1.5 s before the next request, so a server that returns
+                    // immediately does not cause a tight loop.
+                    if (result.Items.Count == 0) await Task.Delay(1500, cts.Token);
+                }
+                catch (OperationCanceledException) when (cts.IsCancellationRequested) { break; }
+                catch (HaoZhuiApiClient.ApiException ex) when (ex.Code == 401)
+                {
+                    retryAfterAuthError = true;
+                }
+                catch { retryAfterFailure = true; }
+                if (retryAfterAuthError)
+                {
+                    RunOnUi(() => status.Text = "账号状态暂时无法刷新，正在重试。");
+                    try { await Task.Delay(TimeSpan.FromSeconds(3), cts.Token); }
+                    catch (OperationCanceledException) when (cts.IsCancellationRequested) { break; }
+                }
+                if (retryAfterFailure)
+                {
+                    try { await Task.Delay(TimeSpan.FromSeconds(3), cts.Token); }
+                    catch (OperationCanceledException) when (cts.IsCancellationRequested) { break; }
+                }
             }
         }
     }
