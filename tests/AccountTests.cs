@@ -63,6 +63,26 @@ public class AccountTests
         var result = InFreshDomain(server, driver => driver.AddVideoFavoriteAfterRestart(Phone, Password, "山海纪行", detail));
         Assert.Equal(["已添加到收藏。", "山海纪行，好好看"], result);
     }
+
+    [Fact]
+    public async Task AnAdminsReplyShowsInTheOpenChatDialog()
+    {
+        using var server = new BusinessServer();
+        await server.AdminAsync("chat", new { username = Phone, content = "欢迎使用好追。" });
+        var rows = InFreshDomain(server, driver =>
+        {
+            // The admin replies once the dialog shows its first load.
+            var reply = Task.Run(async () =>
+            {
+                for (var wait = 0; wait < 400 && !driver.ChatLoaded; wait++) await Task.Delay(100);
+                await server.AdminAsync("chat", new { username = Phone, content = "您的问题已处理。" });
+            });
+            var seen = driver.ChatReplyInTheOpenDialog(Phone, Password, "您的问题已处理。");
+            reply.Wait();
+            return seen;
+        });
+        Assert.Equal(["管理员：欢迎使用好追。", "管理员：您的问题已处理。"], rows);
+    }
 }
 
 /// <summary>Runs in the test's AppDomain: the form, its dialogs and a timer that answers them.</summary>
@@ -138,6 +158,31 @@ public sealed class AccountDriver : MarshalByRefObject
         return [.. seen];
     }
 
+    /// <summary>Set once the 消息 dialog shows its first load (for the test's admin to reply).</summary>
+    public bool ChatLoaded { get; private set; }
+
+    /// <summary>
+    /// Opens 消息 from the 我的 list, signing in on the login page it opens, and keeps the dialog open
+    /// until a row ends with reply (40 s at most); returns its rows without their times.
+    /// </summary>
+    public string[] ChatReplyInTheOpenDialog(string phone, string password, string reply)
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        _ = form.Handle;
+        var mine = (ListBox)typeof(WinFormsMainForm).GetField("_mineList", Member)!.GetValue(form)!;
+        mine.SelectedIndex = 1;
+        string[] rows = [];
+        var deadline = DateTime.UtcNow.AddSeconds(40);
+        Answering(form, phone, password, () => (Task)typeof(WinFormsMainForm).GetMethod("ActivateMineSelectionAsync", Member)!.Invoke(form, null)!, open =>
+        {
+            if (open.Text != "消息") return false;
+            rows = [.. open.Controls.OfType<ListBox>().Single().Items.Cast<object>().Select(row => row.ToString()!.Split(["  "], 2, StringSplitOptions.None)[1])];
+            ChatLoaded |= rows.Length > 0;
+            return !rows.Any(row => row.EndsWith(reply, StringComparison.Ordinal)) && DateTime.UtcNow < deadline;
+        });
+        return rows;
+    }
+
     /// <summary>Runs this thread's message loop until done holds, 30 s at most; says whether it held.</summary>
     private static bool Pump(Func<bool> done)
     {
@@ -182,9 +227,10 @@ public sealed class AccountDriver : MarshalByRefObject
 
     /// <summary>
     /// Runs start on this thread's message loop until its task ends, signing in on any login page
-    /// and noting and closing every other dialog (a failed login also closes the login page).
+    /// and noting and closing every other dialog that hold does not keep open (a failed login also
+    /// closes the login page).
     /// </summary>
-    private T Answering<T>(Form form, string phone, string password, Func<T> start) where T : Task
+    private T Answering<T>(Form form, string phone, string password, Func<T> start, Func<Form, bool>? hold = null) where T : Task
     {
         var filled = new HashSet<Form>();
         using var timer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -201,7 +247,7 @@ public sealed class AccountDriver : MarshalByRefObject
                     open.Controls.OfType<TextBox>().Single(t => t.AccessibleName == "密码").Text = password;
                     open.Controls.OfType<Button>().Single(b => b.Text == "登录").PerformClick();
                 }
-                else if (!login)
+                else if (!login && hold?.Invoke(open) != true)
                 {
                     seen.Add(open.Text + "：" + (open.Text == "账号入口"
                         ? Descendants(open).OfType<TextBox>().Single(t => t.AccessibleName == "用户名").Text : MessageText(open)));
