@@ -155,6 +155,7 @@ class State:
         return {"id": user["id"], "username": user["username"], "nickname": user["nickname"], "phone": user["phone"],
                 "isVip": vip, "vipExpireAt": user["vipExpireAt"] if vip else 0, "vipText": self.user_json(user)["vipText"],
                 "createdAt": user["createdAt"], "isManager": user["manager"],
+                "vipActivationChannel": user.get("vipChannel", "") if vip else "", "vipActivatedBy": user.get("vipBy", "") if vip else "",
                 "vipRemainingText": ("永久" if user["vipExpireAt"] >= FOREVER else "剩余%d天" % days) if vip else "未开通"}
 
     def banned(self, user):
@@ -516,6 +517,7 @@ class Handler(BaseHTTPRequestHandler):
         if state.previews.get((manager["id"], target["id"])) != target["vipExpireAt"] or not state.is_vip(source):
             raise Refused(409, "membership_changed", "会员状态已变化，请重新查询后再转移。")
         target["vipExpireAt"] = FOREVER if source["vipExpireAt"] >= FOREVER else max(target["vipExpireAt"], now()) + source["vipExpireAt"] - now()
+        target.update(vipChannel="transfer", vipBy=manager["nickname"])
         source["vipExpireAt"] = 0
         del state.previews[(manager["id"], target["id"])]
         state.transfers[body["operationId"]] = "已将%s的VIP转移给%s。" % (source["phone"], target["phone"])
@@ -1228,7 +1230,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def manager_users(self, action):
         state, body = self.server.state, self.body()
-        self.manager()
+        manager = self.manager()
         if action == "create":
             phone = str(body.get("phone", "")).strip()
             if not re.fullmatch(r"1\d{10}", phone) or len(str(body.get("password", ""))) < 6:
@@ -1253,7 +1255,8 @@ class Handler(BaseHTTPRequestHandler):
                 found["vipExpireAt"] = 0
             else:
                 raise ValueError("action")
-            state.vip_history.append({"id": len(state.vip_history) + 1, "userId": found["id"], "phone": found["phone"],
+            found.update(vipChannel="manager", vipBy=manager["nickname"])
+            state.vip_history.append({"id": "h%d" % (len(state.vip_history) + 1), "userId": found["id"], "phone": found["phone"],
                                       "nickname": found["nickname"], "time": now(), "action": body["action"],
                                       "days": int(body.get("days") or 0), "oldVipExpireAt": old, "newVipExpireAt": found["vipExpireAt"]})
             state.changed(found)
