@@ -125,6 +125,19 @@ public class VideoSourceTests
     }
 
     [Fact]
+    public async Task AnOfficialSourcesCategoriesOpenAPageOfItsVideos()
+    {
+        // 优酷's 分类 as the 好追 page loads them, against the business stand-in.
+        using var server = new BusinessServer();
+        var client = new HHKanClient(server.Origin + "/pririria_api/public/index.php");
+        var categories = await client.VideoCategoriesAsync("youku");
+        Assert.Equal(["电影", "悬疑"], categories.Select(category => category.Title));
+        var page = await client.VideoCatalogPageAsync("youku", categories[0].Path, 1);
+        Assert.Equal(("雨夜来客", false), (Assert.Single(page.Items).Title, page.HasNext));
+        Assert.Equal(["上集", "下集"], (await client.GetSourcesAsync(page.Items[0].Url))[0].Episodes.Select(episode => episode.Name));
+    }
+
+    [Fact]
     public void FavoriteKeyIsSourceUrlAndAlbumAndInvalidDetailsHaveNone()
     {
         const string detail = "https://example.test/api/video/detail?source=iqiyi&url=https%3A%2F%2Fwww.iqiyi.com%2Fv_demo.html";

@@ -604,6 +604,50 @@ class Handler(BaseHTTPRequestHandler):
         self.html("<html><head><meta charset=\"utf-8\"></head><body><script>var playSource={src:%s,type:\"%s\"};</script></body></html>"
                   % (json.dumps(media).replace("/", "\\/"), "m3u8" if media.endswith(".m3u8") else "mp4"))
 
+    # ---- official sources' catalogues, transcoding ----
+
+    def video_categories(self):
+        """An official source's categories: those of data.json's videoCategories holding a video of the source."""
+        source, data = self.query.get("source", ""), self.server.state.data
+        sources = {v["id"]: v["source"] for v in data["videos"]}
+        self.ok(categories=[{"title": c["title"], "path": "%s/%s" % (source, c["id"])} for c in data["videoCategories"]
+                            if any(sources.get(i) == source for i in c["videos"])])
+
+    def video_catalog(self):
+        """A page of a category ("{source}/{id}"): the source's videos in it, shaped as a search page."""
+        source, path, data = self.query.get("source", ""), self.query.get("path", ""), self.server.state.data
+        page, limit = max(1, int(self.query.get("page", "1"))), min(50, max(1, int(self.query.get("limit", "20"))))
+        category = next((c for c in data["videoCategories"] if path == "%s/%s" % (source, c["id"])), None)
+        if category is None:
+            raise Refused(404, "category_not_found", "分类不存在。")
+        results = [{"title": v["title"], "summary": v["summary"], "sourceId": v["source"], "isOfficial": v["source"] != "hhkan",
+                    "url": self.origin() + API + "/api/video/detail?source=%s&url=%s" % (v["source"], v["id"])}
+                   for v in data["videos"] if v["source"] == source and v["id"] in category["videos"]]
+        self.ok(results=results[(page - 1) * limit:page * limit], page=page, hasNext=len(results) > page * limit)
+
+    def video_transcode(self):
+        """Transcodes a media address with ffmpeg (H.264/AAC MP4) for a session with media access; the file is
+        served under /api/video/transcode/ by its job id."""
+        with self.server.state.lock:
+            self.require_media()
+        url = str(self.body().get("url", "")).strip()
+        if not re.match(r"https?://", url):
+            raise Refused(400, "bad_request", "转码地址无效。")
+        job, folder = secrets.token_hex(16), os.path.join(self.server.cache, "transcode")
+        os.makedirs(folder, exist_ok=True)
+        target = os.path.join(folder, job + ".mp4")
+        done = subprocess.run(["ffmpeg", "-v", "error", "-y", "-i", url, "-c:v", "libx264", "-preset", "veryfast", "-pix_fmt", "yuv420p",
+                               "-c:a", "aac", "-movflags", "+faststart", target + ".partial.mp4"], capture_output=True)
+        if done.returncode != 0:
+            raise Refused(502, "transcode_failed", "转码失败：" + done.stderr.decode(errors="replace").strip()[-200:])
+        os.replace(target + ".partial.mp4", target)
+        self.ok(playUrl=self.origin() + API + "/api/video/transcode/%s.mp4" % job, jobId=job, ready=True)
+    video_transcode.unlocked = True
+
+    def transcoded(self, job):
+        self.file(os.path.join(self.server.cache, "transcode", job + ".mp4"), "video/mp4")
+    transcoded.unlocked = True
+
     # ---- live ----
 
     def live_source(self, source_id):
@@ -1700,6 +1744,10 @@ ROUTES = [
     ("GET", r"/api/video/search", Handler.video_search),
     ("GET", r"/api/video/detail|/video/detail", Handler.video_detail),
     ("GET", r"/play/resource\.html", Handler.play_page),
+    ("GET", r"/api/video/categories", Handler.video_categories),
+    ("GET", r"/api/video/catalog", Handler.video_catalog),
+    ("POST", r"/api/video/transcode", Handler.video_transcode),
+    ("GET", r"/api/video/transcode/([a-f0-9]{32})\.mp4", Handler.transcoded),
     ("GET", r"/api/live/catalog", Handler.live_catalog),
     ("GET", r"/api/live/catalog/([A-Za-z0-9_-]{1,64})", Handler.live_catalog),
     ("POST", r"/api/live/line/([A-Za-z0-9_-]{1,64})/([a-f0-9]{64})\.m3u8", Handler.live_line),
