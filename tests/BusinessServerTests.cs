@@ -52,4 +52,25 @@ public class BusinessServerTests
             PlaybackAccess.Revoke(session.Token);
         }
     }
+
+    // 站点排序 saved on one device reaches the account's other device through the sync.
+    [Fact]
+    public async Task ASavedSourceOrderIsAcknowledgedAndReachesAnotherDevice()
+    {
+        using var server = new BusinessServer();
+        var api = Client(server);
+        var session = (await api.LoginAsync("13800000001", "renlabex-test")).Session;
+        var first = new SourceOrderStore(Run.TempDir(), "13800000001", new AppSettings());
+        var second = new SourceOrderStore(Run.TempDir(), "13800000001", new AppSettings());
+        async Task Sync(SourceOrderStore store)
+        {
+            var request = store.Request();
+            Assert.True(store.Accept(request, await api.SyncSourceOrderAsync(session, request), () => true));
+        }
+        first.Change("video", ["youku", "all", "iqiyi"]);
+        await Sync(first);
+        Assert.False(first.HasPending);
+        await Sync(second);
+        Assert.Equal(["youku", "all", "iqiyi"], second.List("video"));
+    }
 }

@@ -88,6 +88,7 @@ class State:
         self.vbus = {"users": data["vbus"]["users"], "albums": list(data["vbus"]["albums"]),
                      "programs": list(data["vbus"]["programs"])}
         self.vbus_next = 1000
+        self.sync, self.coins, self.diagnostics = {}, {}, {}  # synced lists per (user id, kind); 斗地主 coins per user; uploaded logs
         self.chat, self.audio, self.files, self.file_tokens = {}, {}, {}, {}
         self.playlists, self.shares, self.favorites, self.reading, self.skip_rules = {}, {}, {}, {}, []
         self.version = 0
@@ -1372,6 +1373,73 @@ class Handler(BaseHTTPRequestHandler):
             return self.ok(user=user_row(found), items=rows[:20], nextBeforeSequence=rows[19]["sequence"] if len(rows) > 20 else 0)
         raise Refused(404, "not_found", "接口不存在。")
 
+    # ---- sync: 播放记录's cloud copy, 我听的/我看的, search history, source order ----
+
+    def synced(self, user, kind, **empty):
+        """The account's copy of one synced list: this run's epoch, its revision and each client's last applied seq."""
+        return self.server.state.sync.setdefault((user["id"], kind), {"epoch": secrets.token_hex(16), "revision": 0, "acks": {}, **empty})
+
+    @staticmethod
+    def fresh(mine, body):
+        """The request's operations not applied before for its client, in seq order, and the client's ack past them."""
+        client = str(body["client"])
+        acked = mine["acks"].get(client, 0)
+        operations = [op for op in sorted(body["operations"], key=lambda op: int(op["seq"])) if int(op["seq"]) > acked]
+        mine["acks"][client] = max([acked] + [int(op["seq"]) for op in operations])
+        return operations, mine["acks"][client]
+
+    def play_history(self, sync=None):
+        """An upload merges by key (the later updatedAt wins); both routes answer the merged list, newest first."""
+        _, user = self.session()
+        rows = self.synced(user, "history", rows={})["rows"]
+        for item in self.body()["items"] if sync else []:
+            if item["key"] not in rows or int(item["updatedAt"]) >= int(rows[item["key"]]["updatedAt"]):
+                rows[item["key"]] = item
+        self.ok(items=sorted(rows.values(), key=lambda item: -int(item["updatedAt"])))
+
+    def progress(self, kind):
+        """我听的 (listen) and 我看的 (watch): puts and deletes by key; the reply holds the 50 newest rows."""
+        _, user = self.session()
+        mine = self.synced(user, kind, rows={})
+        operations, ack = self.fresh(mine, self.body())
+        for op in operations:
+            mine["revision"] += 1
+            if op["kind"] == "put":
+                mine["rows"][op["key"]] = {"key": op["key"], "item": op["item"], "revision": mine["revision"]}
+            else:
+                mine["rows"].pop(op["key"], None)
+        rows = sorted(mine["rows"].values(), key=lambda row: (-int(row["item"]["updatedAt"]), -row["revision"]))[:50]
+        self.ok(epoch=mine["epoch"], revision=mine["revision"], ack=ack, items=[{"key": r["key"], "item": r["item"]} for r in rows])
+
+    def search_history(self):
+        """Per scope (video, live, music): add puts the keyword in front (one per identity: trimmed, ASCII lowered), delete drops it, clear empties the scope."""
+        _, user = self.session()
+        mine = self.synced(user, "search", items=[])
+        operations, ack = self.fresh(mine, self.body())
+        identity = lambda text: re.sub("[A-Z]", lambda m: m.group().lower(), text.strip())
+        for op in operations:
+            mine["revision"] += 1
+            mine["items"] = [i for i in mine["items"] if i["scope"] != op["scope"] or op["kind"] != "clear" and identity(i["keyword"]) != identity(op["keyword"])]
+            if op["kind"] == "add" and op["keyword"].strip():
+                mine["items"].insert(0, {"scope": op["scope"], "keyword": op["keyword"].strip(), "revision": mine["revision"]})
+        self.ok(epoch=mine["epoch"], revision=mine["revision"], ack=ack, items=mine["items"])
+
+    def source_order(self):
+        """站点排序 per scope (music, video): an order made on an older revision than the stored one loses, a conflict."""
+        _, user = self.session()
+        body = self.body()
+        mine = self.synced(user, "source-order", orders={})
+        operations, ack = self.fresh(mine, body)
+        conflicts = []
+        for op in operations:
+            current = mine["orders"].get(op["scope"])
+            if current and current["revision"] > int(op["base"]):
+                conflicts.append(op["scope"])
+                continue
+            mine["revision"] += 1
+            mine["orders"][op["scope"]] = {"ids": list(op["ids"]), "revision": mine["revision"], "client": str(body["client"]), "seq": int(op["seq"])}
+        self.ok(epoch=mine["epoch"], revision=mine["revision"], ack=ack, orders=mine["orders"], conflicts=conflicts)
+
     # ---- novels ----
 
     def novels(self, action):
@@ -1780,6 +1848,11 @@ ROUTES = [
     ("POST", r"/api/activity/current", Handler.activity),
     ("POST", r"/api/playback/status", Handler.playback_status),
     ("*", r"/api/playback-skip-rules", Handler.skip_rules),
+    ("GET", r"/api/history", Handler.play_history),
+    ("POST", r"/api/history/(sync)", Handler.play_history),
+    ("POST", r"/api/progress/(listen|watch)", Handler.progress),
+    ("POST", r"/api/search-history/sync", Handler.search_history),
+    ("POST", r"/api/source-order/sync", Handler.source_order),
     ("POST", r"/api/ai/audio/([a-z]+)", Handler.audio),
     ("POST", r"/api/direct-files/token", Handler.direct_token),
     ("GET", r"/haozhui_files/api/(list)", Handler.direct_files),
