@@ -11,7 +11,7 @@ made at start with ffmpeg in the cache folder. Users start unpaid; VIP, points, 
 rights and bans change (and admins write in 消息) only through /test-admin/<action>, which exists only when the server is
 started with --test-admin-token.
 
-    server.py [--port 8443] [--cache DIR] [--data data.json] [--test-admin-token TOKEN]
+    server.py [--port 8443] [--cache DIR] [--data data.json] [--test-admin-token TOKEN] [--beta-package FILE]
 
 Prints "listening https://127.0.0.1:<port>" once it accepts connections (port 0 picks a free one).
 """
@@ -745,10 +745,22 @@ class Handler(BaseHTTPRequestHandler):
                          "startupUnavailableTitle": "", "startupUnavailableMessage": ""})
 
     def beta_update(self):
-        """No beta build is published on the stand-in."""
-        update = self.server.state.data["update"]
+        """The beta build given with --beta-package (its size, SHA-256 and modification time); none without it."""
+        update, package = self.server.state.data["update"], self.server.beta_package
+        if package:
+            with open(package, "rb") as built:
+                payload = built.read()
+            return self.ok(channel="beta", platform="desktop", available=True, versionName=update["versionName"] + ".1",
+                           versionCode=update["versionCode"], buildId=time.strftime("%Y%m%d%H%M%S", time.gmtime(os.path.getmtime(package))) + "000",
+                           fileName="RenlaBex-beta.exe", packageSize=len(payload), packageSha256=hashlib.sha256(payload).hexdigest(),
+                           changelog=update["changelog"])
         self.ok(channel="beta", platform="desktop", available=False, versionName=update["versionName"], versionCode=update["versionCode"],
                 buildId="", fileName="", packageSize=0, packageSha256="", changelog=[])
+
+    def beta_package(self):
+        if not self.server.beta_package:
+            raise Refused(404, "beta_unavailable", "暂无可下载的测试版。")
+        self.file(self.server.beta_package, "application/octet-stream")
 
     def subtitle_model(self, name):
         folder = os.path.join(self.server.cache, "ocr")
@@ -1440,6 +1452,43 @@ class Handler(BaseHTTPRequestHandler):
             mine["orders"][op["scope"]] = {"ids": list(op["ids"]), "revision": mine["revision"], "client": str(body["client"]), "seq": int(op["seq"])}
         self.ok(epoch=mine["epoch"], revision=mine["revision"], ack=ack, orders=mine["orders"], conflicts=conflicts)
 
+    def skip_rule_delete(self):
+        """Removes the shared opening/ending rule of a show, named by its detail address."""
+        state = self.server.state
+        self.session()
+        detail = str(self.body()["detailUrl"])
+        if not any(r["detailUrl"] == detail for r in state.skip_rules):
+            raise Refused(404, "rule_not_found", "这部剧没有片头片尾规则。")
+        state.skip_rules[:] = [r for r in state.skip_rules if r["detailUrl"] != detail]
+        self.ok(message="片头片尾已删除。")
+
+    # ---- 斗地主 coins, diagnostics ----
+
+    def doudizhu_coins(self):
+        """The account's coin balance (data.json's doudizhuCoins to start): profile reads it; leaving or abandoning
+        a table changes nothing, as the stand-in deals no paid rounds."""
+        state, body = self.server.state, self.body()
+        _, user = self.session()
+        coins = state.coins.setdefault(user["id"], state.data["doudizhuCoins"])
+        kind, request_id = str(body.get("kind", "")), str(body.get("requestId", ""))
+        if kind == "profile":
+            return self.ok(accepted=True, requestId=request_id, nickname=user["nickname"], coins=coins)
+        if kind not in ("abandon", "online.leave"):
+            raise Refused(400, "unsupported", "暂不支持该金币操作。")
+        self.ok(accepted=True, requestId=request_id, coins=coins)
+
+    def diagnostics(self):
+        """Keeps an uploaded diagnostic log under a new id (a line in the stand-in's log) and answers its size in bytes."""
+        state = self.server.state
+        _, user = self.session()
+        text = str(self.body()["text"])
+        if not text.strip():
+            raise Refused(400, "bad_request", "日志内容为空。")
+        log_id = "D%d" % state.next_number()
+        state.diagnostics[log_id] = {"user": user["id"], "text": text, "at": now()}
+        sys.stderr.write("diagnostic %s %s %d\n" % (log_id, user["phone"], len(text.encode())))
+        self.ok(logId=log_id, size=len(text.encode()))
+
     # ---- novels ----
 
     def novels(self, action):
@@ -1827,6 +1876,7 @@ ROUTES = [
     ("GET", r"/media/([A-Za-z0-9_-]+\.(?:mp4|m3u8|ts|mp3|m4a))", Handler.media),
     ("GET", r"/haozhui_update/desktop_latest\.json", Handler.update_info),
     ("GET", r"/api/update/beta", Handler.beta_update),
+    ("GET", r"/api/update/beta/package", Handler.beta_package),
     ("GET", r"/haozhui_update/live_config\.json", Handler.live_config),
     ("GET", r"/haozhui_update/(ocr-[A-Za-z0-9_.-]+\.gz)", Handler.subtitle_model),
     ("GET", r"/update/(component-[a-z]+-[a-f0-9]{64}\.(?:gz|zip))", Handler.component),
@@ -1848,11 +1898,14 @@ ROUTES = [
     ("POST", r"/api/activity/current", Handler.activity),
     ("POST", r"/api/playback/status", Handler.playback_status),
     ("*", r"/api/playback-skip-rules", Handler.skip_rules),
+    ("POST", r"/api/playback-skip-rules/delete", Handler.skip_rule_delete),
     ("GET", r"/api/history", Handler.play_history),
     ("POST", r"/api/history/(sync)", Handler.play_history),
     ("POST", r"/api/progress/(listen|watch)", Handler.progress),
     ("POST", r"/api/search-history/sync", Handler.search_history),
     ("POST", r"/api/source-order/sync", Handler.source_order),
+    ("POST", r"/api/doudizhu/coins", Handler.doudizhu_coins),
+    ("POST", r"/api/diagnostics", Handler.diagnostics),
     ("POST", r"/api/ai/audio/([a-z]+)", Handler.audio),
     ("POST", r"/api/direct-files/token", Handler.direct_token),
     ("GET", r"/haozhui_files/api/(list)", Handler.direct_files),
@@ -1941,6 +1994,7 @@ def main():
     parser.add_argument("--cache", default=os.environ.get("RENLABEX_STUB_CACHE") or
                         os.path.join(os.environ.get("XDG_CACHE_HOME") or os.path.expanduser("~/.cache"), "renlabex-stubs"))
     parser.add_argument("--test-admin-token", default="")
+    parser.add_argument("--beta-package", default="", help="a file /api/update/beta offers as a beta installer")
     parser.add_argument("--verbose", action="store_true")
     options = parser.parse_args()
     with open(options.data, encoding="utf-8") as source:
@@ -1948,6 +2002,7 @@ def main():
     server = ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
     server.daemon_threads = True
     server.state, server.admin_token, server.verbose = State(data), options.test_admin_token, options.verbose
+    server.beta_package = options.beta_package
     server.secret = secrets.token_bytes(32)
     server.cache, server.media, server.ocr_lock = options.cache, os.path.join(options.cache, "media"), threading.Lock()
     server.media_ready, server.clock_ready, pitches = threading.Event(), threading.Event(), {}
