@@ -78,4 +78,25 @@ public class BusinessServerTests
         File.WriteAllBytes(Path.Combine(files, "song.m4a"), await http.GetByteArrayAsync(server.Origin + "/media/song.m4a"));
         MusicDownloadQuality.Validate(Path.Combine(files, "song.m4a"), MusicClient.MusicPlaybackUrl(song), "标准");
     }
+
+    // 站点排序 saved on one device reaches the account's other device through the sync.
+    [Fact]
+    public async Task ASavedSourceOrderIsAcknowledgedAndReachesAnotherDevice()
+    {
+        using var server = new BusinessServer();
+        var api = Client(server);
+        var session = (await api.LoginAsync("13800000001", "renlabex-test")).Session;
+        var first = new SourceOrderStore(Run.TempDir(), "13800000001", new AppSettings());
+        var second = new SourceOrderStore(Run.TempDir(), "13800000001", new AppSettings());
+        async Task Sync(SourceOrderStore store)
+        {
+            var request = store.Request();
+            Assert.True(store.Accept(request, await api.SyncSourceOrderAsync(session, request), () => true));
+        }
+        first.Change("video", ["youku", "all", "iqiyi"]);
+        await Sync(first);
+        Assert.False(first.HasPending);
+        await Sync(second);
+        Assert.Equal(["youku", "all", "iqiyi"], second.List("video"));
+    }
 }

@@ -11,7 +11,7 @@ made at start with ffmpeg in the cache folder. Users start unpaid; VIP, points, 
 rights and bans change (and admins write in 消息) only through /test-admin/<action>, which exists only when the server is
 started with --test-admin-token.
 
-    server.py [--port 8443] [--cache DIR] [--data data.json] [--test-admin-token TOKEN]
+    server.py [--port 8443] [--cache DIR] [--data data.json] [--test-admin-token TOKEN] [--beta-package FILE]
 
 Prints "listening https://127.0.0.1:<port>" once it accepts connections (port 0 picks a free one).
 """
@@ -88,6 +88,7 @@ class State:
         self.vbus = {"users": data["vbus"]["users"], "albums": list(data["vbus"]["albums"]),
                      "programs": list(data["vbus"]["programs"])}
         self.vbus_next = 1000
+        self.sync, self.coins, self.diagnostics = {}, {}, {}  # synced lists per (user id, kind); 斗地主 coins per user; uploaded logs
         self.chat, self.audio, self.files, self.file_tokens = {}, {}, {}, {}
         self.playlists, self.shares, self.favorites, self.reading, self.skip_rules = {}, {}, {}, {}, []
         self.version = 0
@@ -155,6 +156,7 @@ class State:
         return {"id": user["id"], "username": user["username"], "nickname": user["nickname"], "phone": user["phone"],
                 "isVip": vip, "vipExpireAt": user["vipExpireAt"] if vip else 0, "vipText": self.user_json(user)["vipText"],
                 "createdAt": user["createdAt"], "isManager": user["manager"],
+                "vipActivationChannel": user.get("vipChannel", "") if vip else "", "vipActivatedBy": user.get("vipBy", "") if vip else "",
                 "vipRemainingText": ("永久" if user["vipExpireAt"] >= FOREVER else "剩余%d天" % days) if vip else "未开通"}
 
     def banned(self, user):
@@ -516,6 +518,7 @@ class Handler(BaseHTTPRequestHandler):
         if state.previews.get((manager["id"], target["id"])) != target["vipExpireAt"] or not state.is_vip(source):
             raise Refused(409, "membership_changed", "会员状态已变化，请重新查询后再转移。")
         target["vipExpireAt"] = FOREVER if source["vipExpireAt"] >= FOREVER else max(target["vipExpireAt"], now()) + source["vipExpireAt"] - now()
+        target.update(vipChannel="transfer", vipBy=manager["nickname"])
         source["vipExpireAt"] = 0
         del state.previews[(manager["id"], target["id"])]
         state.transfers[body["operationId"]] = "已将%s的VIP转移给%s。" % (source["phone"], target["phone"])
@@ -601,6 +604,50 @@ class Handler(BaseHTTPRequestHandler):
         media = self.origin() + "/media/" + episode["media"]
         self.html("<html><head><meta charset=\"utf-8\"></head><body><script>var playSource={src:%s,type:\"%s\"};</script></body></html>"
                   % (json.dumps(media).replace("/", "\\/"), "m3u8" if media.endswith(".m3u8") else "mp4"))
+
+    # ---- official sources' catalogues, transcoding ----
+
+    def video_categories(self):
+        """An official source's categories: those of data.json's videoCategories holding a video of the source."""
+        source, data = self.query.get("source", ""), self.server.state.data
+        sources = {v["id"]: v["source"] for v in data["videos"]}
+        self.ok(categories=[{"title": c["title"], "path": "%s/%s" % (source, c["id"])} for c in data["videoCategories"]
+                            if any(sources.get(i) == source for i in c["videos"])])
+
+    def video_catalog(self):
+        """A page of a category ("{source}/{id}"): the source's videos in it, shaped as a search page."""
+        source, path, data = self.query.get("source", ""), self.query.get("path", ""), self.server.state.data
+        page, limit = max(1, int(self.query.get("page", "1"))), min(50, max(1, int(self.query.get("limit", "20"))))
+        category = next((c for c in data["videoCategories"] if path == "%s/%s" % (source, c["id"])), None)
+        if category is None:
+            raise Refused(404, "category_not_found", "分类不存在。")
+        results = [{"title": v["title"], "summary": v["summary"], "sourceId": v["source"], "isOfficial": v["source"] != "hhkan",
+                    "url": self.origin() + API + "/api/video/detail?source=%s&url=%s" % (v["source"], v["id"])}
+                   for v in data["videos"] if v["source"] == source and v["id"] in category["videos"]]
+        self.ok(results=results[(page - 1) * limit:page * limit], page=page, hasNext=len(results) > page * limit)
+
+    def video_transcode(self):
+        """Transcodes a media address with ffmpeg (H.264/AAC MP4) for a session with media access; the file is
+        served under /api/video/transcode/ by its job id."""
+        with self.server.state.lock:
+            self.require_media()
+        url = str(self.body().get("url", "")).strip()
+        if not re.match(r"https?://", url):
+            raise Refused(400, "bad_request", "转码地址无效。")
+        job, folder = secrets.token_hex(16), os.path.join(self.server.cache, "transcode")
+        os.makedirs(folder, exist_ok=True)
+        target = os.path.join(folder, job + ".mp4")
+        done = subprocess.run(["ffmpeg", "-v", "error", "-y", "-i", url, "-c:v", "libx264", "-preset", "veryfast", "-pix_fmt", "yuv420p",
+                               "-c:a", "aac", "-movflags", "+faststart", target + ".partial.mp4"], capture_output=True)
+        if done.returncode != 0:
+            raise Refused(502, "transcode_failed", "转码失败：" + done.stderr.decode(errors="replace").strip()[-200:])
+        os.replace(target + ".partial.mp4", target)
+        self.ok(playUrl=self.origin() + API + "/api/video/transcode/%s.mp4" % job, jobId=job, ready=True)
+    video_transcode.unlocked = True
+
+    def transcoded(self, job):
+        self.file(os.path.join(self.server.cache, "transcode", job + ".mp4"), "video/mp4")
+    transcoded.unlocked = True
 
     # ---- live ----
 
@@ -698,10 +745,22 @@ class Handler(BaseHTTPRequestHandler):
                          "startupUnavailableTitle": "", "startupUnavailableMessage": ""})
 
     def beta_update(self):
-        """No beta build is published on the stand-in."""
-        update = self.server.state.data["update"]
+        """The beta build given with --beta-package (its size, SHA-256 and modification time); none without it."""
+        update, package = self.server.state.data["update"], self.server.beta_package
+        if package:
+            with open(package, "rb") as built:
+                payload = built.read()
+            return self.ok(channel="beta", platform="desktop", available=True, versionName=update["versionName"] + ".1",
+                           versionCode=update["versionCode"], buildId=time.strftime("%Y%m%d%H%M%S", time.gmtime(os.path.getmtime(package))) + "000",
+                           fileName="RenlaBex-beta.exe", packageSize=len(payload), packageSha256=hashlib.sha256(payload).hexdigest(),
+                           changelog=update["changelog"])
         self.ok(channel="beta", platform="desktop", available=False, versionName=update["versionName"], versionCode=update["versionCode"],
                 buildId="", fileName="", packageSize=0, packageSha256="", changelog=[])
+
+    def beta_package(self):
+        if not self.server.beta_package:
+            raise Refused(404, "beta_unavailable", "暂无可下载的测试版。")
+        self.file(self.server.beta_package, "application/octet-stream")
 
     def subtitle_model(self, name):
         folder = os.path.join(self.server.cache, "ocr")
@@ -1228,7 +1287,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def manager_users(self, action):
         state, body = self.server.state, self.body()
-        self.manager()
+        manager = self.manager()
         if action == "create":
             phone = str(body.get("phone", "")).strip()
             if not re.fullmatch(r"1\d{10}", phone) or len(str(body.get("password", ""))) < 6:
@@ -1253,7 +1312,8 @@ class Handler(BaseHTTPRequestHandler):
                 found["vipExpireAt"] = 0
             else:
                 raise ValueError("action")
-            state.vip_history.append({"id": len(state.vip_history) + 1, "userId": found["id"], "phone": found["phone"],
+            found.update(vipChannel="manager", vipBy=manager["nickname"])
+            state.vip_history.append({"id": "h%d" % (len(state.vip_history) + 1), "userId": found["id"], "phone": found["phone"],
                                       "nickname": found["nickname"], "time": now(), "action": body["action"],
                                       "days": int(body.get("days") or 0), "oldVipExpireAt": old, "newVipExpireAt": found["vipExpireAt"]})
             state.changed(found)
@@ -1324,6 +1384,110 @@ class Handler(BaseHTTPRequestHandler):
                     and (before == 0 or r["sequence"] < before) and r["kind"] in ("topup", "settle", "release", "reverse", "resume")]
             return self.ok(user=user_row(found), items=rows[:20], nextBeforeSequence=rows[19]["sequence"] if len(rows) > 20 else 0)
         raise Refused(404, "not_found", "接口不存在。")
+
+    # ---- sync: 播放记录's cloud copy, 我听的/我看的, search history, source order ----
+
+    def synced(self, user, kind, **empty):
+        """The account's copy of one synced list: this run's epoch, its revision and each client's last applied seq."""
+        return self.server.state.sync.setdefault((user["id"], kind), {"epoch": secrets.token_hex(16), "revision": 0, "acks": {}, **empty})
+
+    @staticmethod
+    def fresh(mine, body):
+        """The request's operations not applied before for its client, in seq order, and the client's ack past them."""
+        client = str(body["client"])
+        acked = mine["acks"].get(client, 0)
+        operations = [op for op in sorted(body["operations"], key=lambda op: int(op["seq"])) if int(op["seq"]) > acked]
+        mine["acks"][client] = max([acked] + [int(op["seq"]) for op in operations])
+        return operations, mine["acks"][client]
+
+    def play_history(self, sync=None):
+        """An upload merges by key (the later updatedAt wins); both routes answer the merged list, newest first."""
+        _, user = self.session()
+        rows = self.synced(user, "history", rows={})["rows"]
+        for item in self.body()["items"] if sync else []:
+            if item["key"] not in rows or int(item["updatedAt"]) >= int(rows[item["key"]]["updatedAt"]):
+                rows[item["key"]] = item
+        self.ok(items=sorted(rows.values(), key=lambda item: -int(item["updatedAt"])))
+
+    def progress(self, kind):
+        """我听的 (listen) and 我看的 (watch): puts and deletes by key; the reply holds the 50 newest rows."""
+        _, user = self.session()
+        mine = self.synced(user, kind, rows={})
+        operations, ack = self.fresh(mine, self.body())
+        for op in operations:
+            mine["revision"] += 1
+            if op["kind"] == "put":
+                mine["rows"][op["key"]] = {"key": op["key"], "item": op["item"], "revision": mine["revision"]}
+            else:
+                mine["rows"].pop(op["key"], None)
+        rows = sorted(mine["rows"].values(), key=lambda row: (-int(row["item"]["updatedAt"]), -row["revision"]))[:50]
+        self.ok(epoch=mine["epoch"], revision=mine["revision"], ack=ack, items=[{"key": r["key"], "item": r["item"]} for r in rows])
+
+    def search_history(self):
+        """Per scope (video, live, music): add puts the keyword in front (one per identity: trimmed, ASCII lowered), delete drops it, clear empties the scope."""
+        _, user = self.session()
+        mine = self.synced(user, "search", items=[])
+        operations, ack = self.fresh(mine, self.body())
+        identity = lambda text: re.sub("[A-Z]", lambda m: m.group().lower(), text.strip())
+        for op in operations:
+            mine["revision"] += 1
+            mine["items"] = [i for i in mine["items"] if i["scope"] != op["scope"] or op["kind"] != "clear" and identity(i["keyword"]) != identity(op["keyword"])]
+            if op["kind"] == "add" and op["keyword"].strip():
+                mine["items"].insert(0, {"scope": op["scope"], "keyword": op["keyword"].strip(), "revision": mine["revision"]})
+        self.ok(epoch=mine["epoch"], revision=mine["revision"], ack=ack, items=mine["items"])
+
+    def source_order(self):
+        """站点排序 per scope (music, video): an order made on an older revision than the stored one loses, a conflict."""
+        _, user = self.session()
+        body = self.body()
+        mine = self.synced(user, "source-order", orders={})
+        operations, ack = self.fresh(mine, body)
+        conflicts = []
+        for op in operations:
+            current = mine["orders"].get(op["scope"])
+            if current and current["revision"] > int(op["base"]):
+                conflicts.append(op["scope"])
+                continue
+            mine["revision"] += 1
+            mine["orders"][op["scope"]] = {"ids": list(op["ids"]), "revision": mine["revision"], "client": str(body["client"]), "seq": int(op["seq"])}
+        self.ok(epoch=mine["epoch"], revision=mine["revision"], ack=ack, orders=mine["orders"], conflicts=conflicts)
+
+    def skip_rule_delete(self):
+        """Removes the shared opening/ending rule of a show, named by its detail address."""
+        state = self.server.state
+        self.session()
+        detail = str(self.body()["detailUrl"])
+        if not any(r["detailUrl"] == detail for r in state.skip_rules):
+            raise Refused(404, "rule_not_found", "这部剧没有片头片尾规则。")
+        state.skip_rules[:] = [r for r in state.skip_rules if r["detailUrl"] != detail]
+        self.ok(message="片头片尾已删除。")
+
+    # ---- 斗地主 coins, diagnostics ----
+
+    def doudizhu_coins(self):
+        """The account's coin balance (data.json's doudizhuCoins to start): profile reads it; leaving or abandoning
+        a table changes nothing, as the stand-in deals no paid rounds."""
+        state, body = self.server.state, self.body()
+        _, user = self.session()
+        coins = state.coins.setdefault(user["id"], state.data["doudizhuCoins"])
+        kind, request_id = str(body.get("kind", "")), str(body.get("requestId", ""))
+        if kind == "profile":
+            return self.ok(accepted=True, requestId=request_id, nickname=user["nickname"], coins=coins)
+        if kind not in ("abandon", "online.leave"):
+            raise Refused(400, "unsupported", "暂不支持该金币操作。")
+        self.ok(accepted=True, requestId=request_id, coins=coins)
+
+    def diagnostics(self):
+        """Keeps an uploaded diagnostic log under a new id (a line in the stand-in's log) and answers its size in bytes."""
+        state = self.server.state
+        _, user = self.session()
+        text = str(self.body()["text"])
+        if not text.strip():
+            raise Refused(400, "bad_request", "日志内容为空。")
+        log_id = "D%d" % state.next_number()
+        state.diagnostics[log_id] = {"user": user["id"], "text": text, "at": now()}
+        sys.stderr.write("diagnostic %s %s %d\n" % (log_id, user["phone"], len(text.encode())))
+        self.ok(logId=log_id, size=len(text.encode()))
 
     # ---- novels ----
 
@@ -1744,6 +1908,10 @@ ROUTES = [
     ("GET", r"/api/video/search", Handler.video_search),
     ("GET", r"/api/video/detail|/video/detail", Handler.video_detail),
     ("GET", r"/play/resource\.html", Handler.play_page),
+    ("GET", r"/api/video/categories", Handler.video_categories),
+    ("GET", r"/api/video/catalog", Handler.video_catalog),
+    ("POST", r"/api/video/transcode", Handler.video_transcode),
+    ("GET", r"/api/video/transcode/([a-f0-9]{32})\.mp4", Handler.transcoded),
     ("GET", r"/api/live/catalog", Handler.live_catalog),
     ("GET", r"/api/live/catalog/([A-Za-z0-9_-]{1,64})", Handler.live_catalog),
     ("POST", r"/api/live/line/([A-Za-z0-9_-]{1,64})/([a-f0-9]{64})\.m3u8", Handler.live_line),
@@ -1755,6 +1923,7 @@ ROUTES = [
     ("GET", r"/media/([A-Za-z0-9_-]+\.(?:mp4|m3u8|ts|mp3|m4a))", Handler.media),
     ("GET", r"/haozhui_update/desktop_latest\.json", Handler.update_info),
     ("GET", r"/api/update/beta", Handler.beta_update),
+    ("GET", r"/api/update/beta/package", Handler.beta_package),
     ("GET", r"/haozhui_update/live_config\.json", Handler.live_config),
     ("GET", r"/haozhui_update/(ocr-[A-Za-z0-9_.-]+\.gz)", Handler.subtitle_model),
     ("GET", r"/update/(component-[a-z]+-[a-f0-9]{64}\.(?:gz|zip))", Handler.component),
@@ -1776,6 +1945,14 @@ ROUTES = [
     ("POST", r"/api/activity/current", Handler.activity),
     ("POST", r"/api/playback/status", Handler.playback_status),
     ("*", r"/api/playback-skip-rules", Handler.skip_rules),
+    ("POST", r"/api/playback-skip-rules/delete", Handler.skip_rule_delete),
+    ("GET", r"/api/history", Handler.play_history),
+    ("POST", r"/api/history/(sync)", Handler.play_history),
+    ("POST", r"/api/progress/(listen|watch)", Handler.progress),
+    ("POST", r"/api/search-history/sync", Handler.search_history),
+    ("POST", r"/api/source-order/sync", Handler.source_order),
+    ("POST", r"/api/doudizhu/coins", Handler.doudizhu_coins),
+    ("POST", r"/api/diagnostics", Handler.diagnostics),
     ("POST", r"/api/ai/audio/([a-z]+)", Handler.audio),
     ("POST", r"/api/direct-files/token", Handler.direct_token),
     ("GET", r"/haozhui_files/api/(list)", Handler.direct_files),
@@ -1867,6 +2044,7 @@ def main():
     parser.add_argument("--cache", default=os.environ.get("RENLABEX_STUB_CACHE") or
                         os.path.join(os.environ.get("XDG_CACHE_HOME") or os.path.expanduser("~/.cache"), "renlabex-stubs"))
     parser.add_argument("--test-admin-token", default="")
+    parser.add_argument("--beta-package", default="", help="a file /api/update/beta offers as a beta installer")
     parser.add_argument("--verbose", action="store_true")
     options = parser.parse_args()
     with open(options.data, encoding="utf-8") as source:
@@ -1874,6 +2052,7 @@ def main():
     server = ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
     server.daemon_threads = True
     server.state, server.admin_token, server.verbose = State(data), options.test_admin_token, options.verbose
+    server.beta_package = options.beta_package
     server.secret = secrets.token_bytes(32)
     # media-128k: the songs at the 128 kbps their quality (标准) is checked against; a folder made at 64 kbps is left alone.
     server.cache, server.media, server.ocr_lock = options.cache, os.path.join(options.cache, "media-128k"), threading.Lock()
