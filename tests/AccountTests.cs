@@ -79,9 +79,11 @@ public class AccountTests
             });
             var seen = driver.ChatReplyInTheOpenDialog(Phone, Password, "您的问题已处理。");
             reply.Wait();
-            return seen;
+            return (seen, driver.ReadMark);
         });
-        Assert.Equal(["管理员：欢迎使用好追。", "管理员：您的问题已处理。"], rows);
+        Assert.Equal(["管理员：欢迎使用好追。", "管理员：您的问题已处理。"], rows.seen);
+        // The messages shown are read: the start's unread check opens the dialog only for newer ones.
+        Assert.True(rows.ReadMark > 0, "no read mark saved");
     }
 }
 
@@ -160,6 +162,7 @@ public sealed class AccountDriver : MarshalByRefObject
 
     /// <summary>Set once the 消息 dialog shows its first load (for the test's admin to reply).</summary>
     public bool ChatLoaded { get; private set; }
+    public long ReadMark { get; private set; }
 
     /// <summary>
     /// Opens 消息 from the 我的 list, signing in on the login page it opens, and keeps the dialog open
@@ -180,6 +183,7 @@ public sealed class AccountDriver : MarshalByRefObject
             ChatLoaded |= rows.Length > 0;
             return !rows.Any(row => row.EndsWith(reply, StringComparison.Ordinal)) && DateTime.UtcNow < deadline;
         });
+        ReadMark = ((AppSettings)typeof(WinFormsMainForm).GetField("_settings", Member)!.GetValue(form)!).LastReadAdminChatMessageId;
         return rows;
     }
 

@@ -163,6 +163,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // Keeps only the newest 100 messages. Example: 130 held means the oldest 30 are
             // removed.
             if (chatItems.Count > 100) chatItems.RemoveRange(0, chatItems.Count - 100);
+            // Admin messages shown here are read: the startup check opens the dialog only for newer ones.
+            MarkAdminChatMessagesRead(items);
             RenderMessages();
         }
         void RenderMessages()
