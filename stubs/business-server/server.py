@@ -1787,7 +1787,7 @@ def make_clock(folder, ready):
 
 
 def make_media(folder, ready):
-    """Small media made once with ffmpeg: an mp4, an HLS playlist with segments, an mp3 and an m4a."""
+    """Small media made once with ffmpeg: an mp4, an HLS playlist with segments, an mp3, an m4a and an 11-minute mp4."""
     os.makedirs(folder, exist_ok=True)
     video = ["-f", "lavfi", "-i", "testsrc=size=320x240:rate=25:duration=6", "-f", "lavfi", "-i", "sine=frequency=440:duration=6"]
     tone = ["-f", "lavfi", "-i", "sine=frequency=523:duration=5"]
@@ -1795,7 +1795,11 @@ def make_media(folder, ready):
             "video.m3u8": video + ["-c:v", "libx264", "-pix_fmt", "yuv420p", "-g", "50", "-c:a", "aac", "-f", "hls", "-hls_time", "2",
                                    "-hls_list_size", "0", "-hls_segment_filename", os.path.join(folder, "video%d.ts")],
             "song.mp3": tone + ["-c:a", "libmp3lame", "-b:a", "64k"],
-            "song.m4a": ["-f", "lavfi", "-i", "sine=frequency=659:duration=5", "-c:a", "aac", "-b:a", "64k"]}
+            "song.m4a": ["-f", "lavfi", "-i", "sine=frequency=659:duration=5", "-c:a", "aac", "-b:a", "64k"],
+            # an 11-minute episode (each second a keyframe), long enough for opening/ending skip rules
+            "long.mp4": ["-f", "lavfi", "-i", "testsrc=size=160x120:rate=1:duration=660", "-f", "lavfi", "-i",
+                         "sine=frequency=440:sample_rate=8000:duration=660", "-c:v", "libx264", "-g", "1", "-pix_fmt", "yuv420p",
+                         "-c:a", "aac", "-b:a", "16k", "-movflags", "+faststart"]}
     for name, arguments in jobs.items():
         target = os.path.join(folder, name)
         if not os.path.isfile(target):
