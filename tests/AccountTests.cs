@@ -138,6 +138,57 @@ public sealed class AccountDriver : MarshalByRefObject
         return [.. seen];
     }
 
+    /// <summary>
+    /// Signs in past the gate and plays the first of two 11-minute episodes; opens 片头片尾 as 播放控制
+    /// does, puts the opening's end at 1:55 and the ending's start at 8:15 and saves; plays the
+    /// episode again from its start, then seeks into the ending. Returns the dialog's opening line,
+    /// the rule the form keeps (and whether the policy takes it), where the replay went and the episode after the ending.
+    /// </summary>
+    public string[] SaveASkipRuleInTheDialogAndReplay(string phone, string password, string detailUrl, string mediaUrl)
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        _ = form.Handle;
+        var gate = typeof(WinFormsMainForm).GetMethod("EnsureVipForPlaybackOrDownloadAsync", Member)!;
+        seen.Add(Answering(form, phone, password, () => (Task<bool>)gate.Invoke(form, [form])!).Result.ToString());
+        T Field<T>(string name) => (T)typeof(WinFormsMainForm).GetField(name, Member)!.GetValue(form)!;
+        object? Call(string name, params object?[] args) => typeof(WinFormsMainForm).GetMethod(name, Member)!.Invoke(form, args);
+        double Position()
+        {
+            try { return Task.Run(() => WinFormsMainForm.QueryMpvPropertyAsync(Field<string>("_mpvIpcPath"), "time-pos", CancellationToken.None)).Result is { ValueKind: JsonValueKind.Number } position ? position.GetDouble() : -1; }
+            catch (AggregateException) { return -1; }
+        }
+        typeof(WinFormsMainForm).GetField("_currentVideoTitle", Member)!.SetValue(form, "长篇纪行");
+        typeof(WinFormsMainForm).GetField("_currentDetailUrl", Member)!.SetValue(form, detailUrl);
+        var source = new SourceLine("高清线路", [new Episode("第1集", mediaUrl + "?e=1"), new Episode("第2集", mediaUrl + "?e=2")]);
+        void PlayFirst() => Run.Pump((Task)Call("PlayWorkerAsync", source.Episodes[0], source, 0, Call("BeginPlaybackRequest"), 0L, 0L, false, null)!);
+        PlayFirst();
+        Pump(() => Position() > 0.2);
+        using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            timer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.OfType<CommandKeyForm>().FirstOrDefault(f => f.Visible && f.Text.StartsWith("片头片尾设置", StringComparison.Ordinal)) is not { } dialog) return;
+                timer.Stop();
+                var sliders = dialog.Controls.OfType<TrackBar>().ToArray();
+                sliders[0].Value = 115_000 / 500;
+                sliders[1].Value = 0;
+                seen.Add(dialog.Controls.OfType<Label>().ElementAt(1).Text);
+                dialog.Controls.OfType<Button>().Single(b => b.Text == "保存").PerformClick();
+            };
+            timer.Start();
+            Run.Pump((Task)Call("ShowPlaybackSkipRuleDialogAsync", new object?[] { null })!);
+        }
+        var rule = (PlaybackSkipRule)Call("FindCachedPlaybackSkipRule", detailUrl, "长篇纪行", true)!;
+        seen.Add(rule.OpeningMs + " " + rule.EndingMs + " " + PlaybackSkipPolicy.ShouldUseSkipSettings(rule.OpeningMs, rule.EndingMs, 660_000, false, false, false));
+        PlayFirst();
+        var skipped = Pump(() => Field<Label>("_status").Text == "已跳过片头。");
+        seen.Add(skipped + " " + Pump(() => Position() >= 115));
+        Call("SeekPlaybackAbsoluteMs", 500_000L, false);
+        seen.Add(Pump(() => Field<int>("_playbackEpisodeIndex") == 1 && Position() >= 115) ? source.Episodes[Field<int>("_playbackEpisodeIndex")].Name : "no next");
+        Call("StopCurrentPlayback", true, true);
+        return [.. seen];
+    }
+
     /// <summary>Runs this thread's message loop until done holds, 30 s at most; says whether it held.</summary>
     private static bool Pump(Func<bool> done)
     {

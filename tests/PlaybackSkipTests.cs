@@ -98,6 +98,18 @@ public class PlaybackSkipTests
         Assert.Equal(expected, PlaybackSkipPolicy.ShouldAutoSkipEnding(position, 2_700_000, 90_000, 60_000, hasNext, false, false, false, paused, handled, 10_000, lastSeek));
     }
 
+    // The rule is saved through the player's 片头片尾 dialog against the business stand-in (VIP granted by
+    // its test admin), on its 11-minute episode: the ending goes up as its length, which the policy takes.
+    [Fact]
+    public async Task ARuleSavedInTheDialogSkipsTheOpeningAndTheEnding()
+    {
+        using var server = new BusinessServer();
+        await server.AdminAsync("vip", new { username = "13800000001", vipExpireAt = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds() });
+        var detail = server.Origin + "/pririria_api/public/index.php/api/video/detail?source=hhkan&url=long";
+        var result = AccountTests.InFreshDomain(server, driver => driver.SaveASkipRuleInTheDialogAndReplay("13800000001", "renlabex-test", detail, server.Origin + "/media/long.mp4"));
+        Assert.Equal(["需要登录账号后才能播放", "True", "片头结束位置：1:55.0", "115000 165000 True", "True True", "第2集"], result);
+    }
+
     [Fact]
     public void OpeningSkipMovesOnlyAStartInsideTheOpening()
     {

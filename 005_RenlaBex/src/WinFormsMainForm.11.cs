@@ -671,9 +671,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 ending.Value = Math.Max(ending.Minimum, Math.Min(ending.Maximum, (endingMs - endingMinMs) / minimumSkipMs));
                 opening.BackColor = dialog.BackColor;
                 ending.BackColor = dialog.BackColor;
-                // The ending slider cannot go below the opening slider; when they would overlap,
-                // the label says the ending has been pulled along.
-                openingLabel.Text = ending.Value < opening.Value
+                // The ending cannot start before the opening ends; when they would overlap, the
+                // label says the ending has been pulled along.
+                openingLabel.Text = endingMinMs + ending.Value * minimumSkipMs < opening.Value * minimumSkipMs
                     ? $"片头与片尾区间重叠：片尾已跟随{FormatPlaybackSkipTime(opening.Value * minimumSkipMs)}"
                     : "片头结束位置：" + FormatPlaybackSkipTime(opening.Value * minimumSkipMs);
                 endingLabel.Text = "片尾开始位置：" + FormatPlaybackSkipTime(endingMs);
@@ -713,6 +713,10 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     playFromTarget);
             }
 
+            // The ending slider's step at the opening's end: the two sliders count from different
+            // origins, so their positions are compared in milliseconds.
+            int EndingFloor() => PlaybackSkipSettingsPolicy.SliderValue(opening.Value * minimumSkipMs, endingMinMs, durationMs);
+
             opening.ValueChanged += (_, _) =>
             {
                 if (!changing)
@@ -747,9 +751,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 opening.Value = Math.Min(opening.Maximum, opening.Value + 1);
                 // Raising the opening pushes the ending along with it, so the ending never starts
                 // before the opening ends.
-                if (ending.Value < opening.Value)
+                if (ending.Value < EndingFloor())
                 {
-                    ending.Value = opening.Value;
+                    ending.Value = EndingFloor();
                 }
                 changing = false;
                 await PlayRulePositionsAsync(
@@ -760,8 +764,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
             endingDown.Click += async (_, _) =>
             {
                 changing = true;
-                // The ending cannot be lowered below the opening slider value.
-                ending.Value = Math.Max(opening.Value, ending.Value - 1);
+                // The ending cannot be lowered below the opening's end.
+                ending.Value = Math.Max(EndingFloor(), ending.Value - 1);
                 changing = false;
                 await PlayRulePositionsAsync(
                     opening.Value * minimumSkipMs,
@@ -806,9 +810,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 {
                     changing = true;
                     opening.Value = Math.Min(opening.Maximum, currentPosition / minimumSkipMs);
-                    if (ending.Value < opening.Value)
+                    if (ending.Value < EndingFloor())
                     {
-                        ending.Value = opening.Value;
+                        ending.Value = EndingFloor();
                     }
                     changing = false;
                     await PlayRulePositionsAsync(
@@ -831,7 +835,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     changing = true;
                     int currentSlider = Math.Max(ending.Minimum,
                         Math.Min(ending.Maximum, (currentPosition - endingMinMs) / minimumSkipMs));
-                    ending.Value = Math.Max(opening.Value, currentSlider);
+                    ending.Value = Math.Max(EndingFloor(), currentSlider);
                     changing = false;
                     await PlayRulePositionsAsync(
                         opening.Value * minimumSkipMs,
@@ -901,6 +905,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 cancel.Enabled = false;
                 dialog.CancelButton = null;
                 Announce("正在保存剧集中这两个位置。");
+                // A rule's EndingMs is the ending's length, counted back from the end; 0 is none.
+                int endingLengthMs = endingClearRequested ? 0 : durationMs - endingMs;
                 PlaybackSkipSubmitResult? result;
                 try
                 {
@@ -910,7 +916,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     episode.Name,
                     videoTitle,
                     openingMs,
-                    endingMs,
+                    endingLengthMs,
                     memberCategory: MemberCategory.Normal,
                     submitCancellation.Token).ConfigureAwait(true);
                 }
@@ -945,7 +951,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
                 // Set before the awaits below, so a second Enter cannot submit twice.
                 saved = true;
-                RememberSubmittedPlaybackSkipRule(detailUrl, videoTitle, openingMs, endingMs);
+                RememberSubmittedPlaybackSkipRule(detailUrl, videoTitle, openingMs, endingLengthMs);
                 Announce(result.Message);
                 if (!await EnsurePlaybackPlayingForSettingsAsync().ConfigureAwait(true))
                 {
