@@ -14,4 +14,31 @@ public class PlayerTests
         var result = AccountTests.InFreshDomain(server, driver => driver.PlayPauseSeekToTheNextEpisode("13800000001", "renlabex-test", detail));
         Assert.Equal(["需要登录账号后才能播放", "True", "mpv True True", "pause True", "seek True", "第2集"], result);
     }
+
+    // The Applications key (or Shift+F10) opens the player window's operation menu, the only way to
+    // 开启字幕识别; choosing it calls the form's subtitle switch.
+    [Fact]
+    public void TheApplicationsKeyOpensThePlayersMenuAndItTurnsSubtitlesOn()
+    {
+        var subtitles = false;
+        using var player = new WinFormsPlayerForm(() => { }, _ => { }, _ => { }, _ => { }, () => { }, () => { }, _ => Task.CompletedTask, () => true,
+            () => { }, () => { }, () => { }, () => { }, () => { }, (_, _) => false, () => "播放倍速", () => subtitles = !subtitles, () => subtitles);
+        player.Show();
+        string[] seen = [];
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<OperationMenuDialog>().FirstOrDefault(f => f.Visible) is not { } menu) return;
+            timer.Stop();
+            seen = [menu.Text, .. menu.Choices.Items.Cast<object>().Select(item => item.ToString()!)];
+            menu.Choices.SelectedIndex = Array.IndexOf(seen, "开启字幕识别") - 1;
+            menu.ActivateSelection();
+        };
+        timer.Start();
+        var message = Message.Create(player.Handle, 0x100, (IntPtr)(int)Keys.Apps, IntPtr.Zero);
+        player.PreProcessMessage(ref message);
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); !subtitles && DateTime.UtcNow < deadline; Thread.Sleep(20)) Application.DoEvents();
+        Assert.Equal(["播放器操作菜单", "跳过片头片尾", "播放倍速", "开启字幕识别", "查看当前播放进度"], seen);
+        Assert.True(subtitles);
+    }
 }

@@ -61,7 +61,9 @@ public sealed class WinFormsPlayerForm : ThemedForm
         _videoPanel = new Panel { BackColor = System.Drawing.Color.Black, Dock = DockStyle.Fill };
         _titleLabel = new Label { Dock = DockStyle.Top, Height = 30, ForeColor = System.Drawing.Color.White, BackColor = System.Drawing.Color.Black, Padding = new Padding(8, 6, 8, 0) };
         _helpLabel = new Label { Dock = DockStyle.Bottom, Height = 34, ForeColor = System.Drawing.Color.White, BackColor = System.Drawing.Color.Black, Padding = new Padding(8, 6, 8, 0), Text = "F1 帮助" };
-        _playerOperationMenu = new DialogContextMenu { AccessibleName = "播放器操作菜单" };
+        // Mono's Show(control, point) leaves SourceControl unset, and without a source or an owner
+        // DialogContextMenu shows nothing: the player form is the menu's owner.
+        _playerOperationMenu = new DialogContextMenu { AccessibleName = "播放器操作菜单", DialogOwner = this };
         _playbackSkipItem = new ToolStripMenuItem("跳过片头片尾");
         _playbackSpeedItem = new ToolStripMenuItem("播放倍速");
         _subtitleItem = new ToolStripMenuItem("字幕识别");
