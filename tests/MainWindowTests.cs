@@ -4,7 +4,7 @@ using System.Reflection;
 namespace RenlaBex.Tests;
 
 // The main window's start (bin/RenlaBex.exe as the README starts it, and a second start), its
-// activation pipe, the 设置 dialog's settings across a restart and F1's help.
+// activation pipe, the 设置 dialog's settings across a restart, F1's help and 好追's 本地视频 source.
 public class MainWindowTests
 {
     private static readonly BindingFlags Member = BindingFlags.Instance | BindingFlags.NonPublic;
@@ -73,6 +73,16 @@ public class MainWindowTests
         Assert.True(handled);
         Assert.StartsWith("好追电脑版 - 使用帮助", help);
         Assert.Contains("F1：软件帮助", help);
+    }
+
+    [Fact]
+    public void ChoosingLocalVideosShowsTheLocalBrowserAndARestartKeepsIt()
+    {
+        using var server = new BusinessServer();
+        var folder = Run.TempDir();
+        var result = AccountTests.InFreshDomain<MainWindowDriver, string[]>(server, driver => driver.ChooseLocalVideosThenRestart(folder));
+        var row = Path.GetFileName(folder) + "，文件夹";
+        Assert.Equal(["本地视频", "True", "False", row, "本地视频", "True", "False", row], result);
     }
 }
 
@@ -171,5 +181,37 @@ public sealed class MainWindowDriver : MarshalByRefObject
         var handled = (bool)typeof(WinFormsMainForm).GetMethod("ProcessCmdKey", Member)!.Invoke(form, [message, Keys.F1])!;
         timer.Stop();
         return (handled, help);
+    }
+
+    /// <summary>
+    /// Picks the last source in 好追's source box over a library holding folder, then builds a new
+    /// form on the same store; for each form returns the source shown, whether the local browser
+    /// and the result list show, and the browser's first row.
+    /// </summary>
+    public string[] ChooseLocalVideosThenRestart(string folder)
+    {
+        var store = Run.TempDir();
+        new LocalMediaLibrary(store).Add(folder, true, false);
+        IEnumerable<string> Shown(WinFormsMainForm form)
+        {
+            T Field<T>(string name) => (T)typeof(WinFormsMainForm).GetField(name, Member)!.GetValue(form)!;
+            var browser = Field<Control>("_localVideoBrowser");
+            var rows = browser.Controls.OfType<ListBox>().Single();
+            form.PrepareForSmokeTest();
+            form.Show();
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (rows.Items.Count == 0 && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(20); }
+            return [Field<ComboBox>("_videoSourceCombo").Text, browser.Visible.ToString(), Field<ListBox>("_list").Visible.ToString(), rows.Items.Count > 0 ? rows.Items[0].ToString()! : ""];
+        }
+        var seen = new List<string>();
+        using (var form = new WinFormsMainForm(new LocalDataStore(store)))
+        {
+            var combo = (ComboBox)typeof(WinFormsMainForm).GetField("_videoSourceCombo", Member)!.GetValue(form)!;
+            combo.SelectedIndex = combo.Items.Count - 1;
+            seen.AddRange(Shown(form));
+        }
+        using var restarted = new WinFormsMainForm(new LocalDataStore(store));
+        seen.AddRange(Shown(restarted));
+        return [.. seen];
     }
 }

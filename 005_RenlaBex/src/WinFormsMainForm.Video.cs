@@ -34,10 +34,10 @@ public sealed partial class WinFormsMainForm
 
     /// <summary>
     /// The video sources in the account's chosen order, followed by any source the order does
-    /// not name.
+    /// not name, 本地视频 last.
     /// </summary>
     private string[] OrderedVideoSources() =>
-        SourceOrder.Merge(HHKanClient.SearchSourceValues, SourceOrderStoreForAccount().List("video"));
+        SourceOrder.Merge([.. HHKanClient.SearchSourceValues, "local"], SourceOrderStoreForAccount().List("video"));
 
     /// <summary>
     /// The source order store of the account now signed in (guest when none); a new account gets
