@@ -4,7 +4,8 @@ using System.Reflection;
 namespace RenlaBex.Tests;
 
 // The main window's start (bin/RenlaBex.exe as the README starts it, and a second start), its
-// activation pipe, the 设置 dialog's settings across a restart, F1's help and 好追's 本地视频 source.
+// activation pipe, the 设置 dialog's settings across a restart, F1's help, Shift+F10's menu on an
+// episode list and 好追's 本地视频 source.
 public class MainWindowTests
 {
     private static readonly BindingFlags Member = BindingFlags.Instance | BindingFlags.NonPublic;
@@ -73,6 +74,14 @@ public class MainWindowTests
         Assert.True(handled);
         Assert.StartsWith("好追电脑版 - 使用帮助", help);
         Assert.Contains("F1：软件帮助", help);
+    }
+
+    [Fact]
+    public void ShiftF10OpensTheEpisodeMenuAndItsOrderCommandRuns()
+    {
+        using var server = new BusinessServer();
+        var seen = AccountTests.InFreshDomain<MainWindowDriver, string[]>(server, driver => driver.PressShiftF10OnAnEpisodeList());
+        Assert.Equal(["操作菜单", "切换倒序", "跳转集数", "下载", "批量操作", "复制地址", "收藏视频", "第2集"], seen);
     }
 
     [Fact]
@@ -181,6 +190,43 @@ public sealed class MainWindowDriver : MarshalByRefObject
         var handled = (bool)typeof(WinFormsMainForm).GetMethod("ProcessCmdKey", Member)!.Invoke(form, [message, Keys.F1])!;
         timer.Stop();
         return (handled, help);
+    }
+
+    /// <summary>
+    /// Opens 山海纪行's first line as Enter on the result and the line would, presses Shift+F10 through the
+    /// window's key handling and picks the first command of the menu shown; returns the menu's title
+    /// and items, then the list's first row.
+    /// </summary>
+    public string[] PressShiftF10OnAnEpisodeList()
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        _ = form.Handle;
+        var list = (ListBox)typeof(WinFormsMainForm).GetField("_list", Member)!.GetValue(form)!;
+        var results = new HHKanClient().SearchAsync("山海", "hhkan").GetAwaiter().GetResult();
+        typeof(WinFormsMainForm).GetField("_results", Member)!.SetValue(form, results.ToList());
+        var mode = typeof(WinFormsMainForm).GetField("_mode", Member)!;
+        mode.SetValue(form, Enum.Parse(mode.FieldType, "Results"));
+        list.Items.Add(results[0].Title);
+        for (var step = 0; step < 2; step++)
+        {
+            list.SelectedIndex = 0;
+            Run.Pump((Task)typeof(WinFormsMainForm).GetMethod("ActivateSelectionAsync", Member)!.Invoke(form, null)!);
+        }
+        string[] seen = [];
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<OperationMenuDialog>().FirstOrDefault(f => f.Visible) is not { } menu) return;
+            timer.Stop();
+            seen = [menu.Text, .. menu.Choices.Items.Cast<object>().Select(item => item.ToString()!)];
+            menu.Choices.SelectedIndex = 0;
+            menu.ActivateSelection();
+        };
+        timer.Start();
+        var message = Message.Create(form.Handle, 0x0100, (IntPtr)Keys.F10, IntPtr.Zero);
+        typeof(WinFormsMainForm).GetMethod("ProcessCmdKey", Member)!.Invoke(form, [message, Keys.Shift | Keys.F10]);
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); (seen.Length == 0 || list.Items[0].ToString() == "第1集") && DateTime.UtcNow < deadline; Thread.Sleep(20)) Application.DoEvents();
+        return [.. seen, list.Items[0].ToString()!];
     }
 
     /// <summary>

@@ -32,7 +32,8 @@ public sealed partial class WinFormsMainForm
 
             using var batchDialog = new ThemedForm { Text = "批量管理播放记录", Width = 620, Height = 480, StartPosition = FormStartPosition.CenterParent };
             var checkedList = new AccessibleCheckList { Dock = DockStyle.Fill, AccessibleName = "播放记录" };
-            var batchMenu = new DialogContextMenu();
+            // Mono's Show(control, point) leaves SourceControl unset: the batch dialog is the menu's owner.
+            var batchMenu = new DialogContextMenu { DialogOwner = batchDialog };
             var allBatch = new ToolStripMenuItem("全选");
             var clearBatch = new ToolStripMenuItem("取消全选");
             var deleteBatch = new ToolStripMenuItem("删除选中") { ShortcutKeyDisplayString = "Delete" };

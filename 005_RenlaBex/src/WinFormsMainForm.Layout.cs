@@ -77,6 +77,9 @@ public sealed partial class WinFormsMainForm
         InitializeMusicSearchHistoryMenu();
         InitializeEpisodeMenu();
         InitializeVideoSearchHistory();
+        // Mono's Show(control, point) leaves SourceControl unset, and without a source or an owner
+        // DialogContextMenu shows nothing: the main window owns the menus it shows on its lists and boxes.
+        foreach (var menu in new[] { _episodeMenu, _musicMenu, _musicSearchHistoryMenu, _videoSearchHistoryMenu }) ((DialogContextMenu)menu).DialogOwner = this;
         InitializeRadioPlaybackControls();
         InitializeNovelTab();
         InitializeMainMenu();
