@@ -65,7 +65,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var open = new Button { Left = 504, Top = 344, Width = 100, TabIndex = 5, Text = "打开位置", Enabled = false };
         var delete = new Button { Left = 12, Top = 344, Width = 100, TabIndex = 3, Text = "删除记录", Enabled = false };
         var clear = new Button { Left = 118, Top = 344, Width = 118, TabIndex = 2, Text = "清空当前分类" };
-        var menu = new DialogContextMenu();
+        // Mono's Show(control, point) leaves SourceControl unset: the manager dialog is the menu's owner.
+        var menu = new DialogContextMenu { DialogOwner = dialog };
         var menuDetails = menu.Item("查看详情...");
         var menuOpen = menu.Item("打开位置");
         var menuCopyPath = menu.Item("复制下载路径");
