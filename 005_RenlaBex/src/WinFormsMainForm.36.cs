@@ -200,7 +200,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if (File.Exists(target))
                 Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{target}\"") { UseShellExecute = true });
             else if (Directory.Exists(target))
-                Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo("explorer.exe", $"\"{target}\"") { UseShellExecute = true });
         }
 
         void CopySelectedPath()
