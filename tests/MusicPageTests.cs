@@ -21,6 +21,18 @@ public class MusicPageTests
     }
 
     [Fact]
+    public async Task ASongPlayedToItsEndIsHeardAgainFromInsideIt()
+    {
+        using var server = new BusinessServer();
+        await server.AdminAsync("vip", new { username = "13800000001", vipExpireAt = 4102444800 });
+        var result = InFreshDomain(server, driver => driver.PlayToTheEndAndResume("13800000001", "renlabex-test", "晴天"));
+        // The stand-in's song lasts 5 s: 我听的 keeps its length and a position inside it, where the resume starts.
+        Assert.Equal("5000", result[1]);
+        Assert.InRange(long.Parse(result[0]), 1, 4999);
+        Assert.Equal((long.Parse(result[0]) / 1000d).ToString(System.Globalization.CultureInfo.InvariantCulture), result[2]);
+    }
+
+    [Fact]
     public void TheSourceAndLoopModeChosenOnThePageAreKeptInSettings()
     {
         using var server = new BusinessServer();
@@ -74,6 +86,32 @@ public sealed class MusicDriver : MarshalByRefObject
         rows.AddRange([Path.GetFileName(player.StartInfo.FileName), player.ExitCode.ToString(), player.StartInfo.Arguments.TrimEnd('"')]);
         typeof(WinFormsMainForm).GetMethod("StopCurrentPlayback", Member)!.Invoke(form, [true, true]);
         return [.. rows];
+    }
+
+    /// <summary>
+    /// Plays the first song found to its end (signing in as SearchAndPlay does), stops a moment
+    /// later, and resumes the song's 我听的 record; returns the record's position and length, then
+    /// the resumed player's start in seconds.
+    /// </summary>
+    public string[] PlayToTheEndAndResume(string phone, string password, string keyword)
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(folder));
+        ((TextBox)Field(form, "_musicSearchBox")).Text = keyword;
+        Answering(form, () => Call(form, "SearchMusicFromInlineBoxAsync"), _ => (bool?)false);
+        Process Player(Func<Task> start)
+        {
+            Answering(form, start, open => SignIn(open, phone, password));
+            Answering(form, () => Task.Run(() => SpinWait.SpinUntil(() => Field(form, "_playerProcess") is not null, 30000)), open => SignIn(open, phone, password));
+            return (Process)Field(form, "_playerProcess");
+        }
+        var player = Player(() => Call(form, "PlayMusicSongAsync", 0, false, 0L, false, null, null));
+        Answering(form, () => Task.Run(() => { player.WaitForExit(); Thread.Sleep(1500); }), open => SignIn(open, phone, password));
+        var stop = typeof(WinFormsMainForm).GetMethod("StopCurrentPlayback", Member)!;
+        stop.Invoke(form, [true, true]);
+        var record = new LocalDataStore(folder).LoadPlayHistory().First(PlayHistoryHelper.IsMusicPlayHistoryItem);
+        var resumed = Player(() => Call(form, "PlayHistoryItemAsync", record, form, null)).StartInfo.ArgumentList.Single(arg => arg.StartsWith("--start=", StringComparison.Ordinal));
+        stop.Invoke(form, [true, true]);
+        return [record.PositionMs.ToString(), record.DurationMs.ToString(), resumed["--start=".Length..]];
     }
 
     /// <summary>

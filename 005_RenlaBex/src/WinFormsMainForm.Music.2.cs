@@ -491,7 +491,7 @@ public sealed partial class WinFormsMainForm
             _musicPlaybackQueueState = page with { SelectedIndex = position };
             var sourceLine = MusicSourceLineFromCurrentResults();
             var episode = MusicEpisodeFromSong(song);
-            StartPlayback(episode, media, "", sourceLine, position, resumePositionMs);
+            StartPlayback(episode, media, "", sourceLine, position, resumePositionMs, song.DurationSec * 1000L);
             if (_musicAutoAnalysisEnabled && _currentPlaybackIsMusic && IsPlayingActiveInternal())
             {
                 BeginAutoMusicAnalysisForCurrentSong(song);
