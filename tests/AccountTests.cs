@@ -56,6 +56,19 @@ public class AccountTests
     }
 
     [Fact]
+    public void TheEpisodeTheGateRefusedPlaysOnceVipIsGranted()
+    {
+        using var server = new BusinessServer();
+        var result = InFreshDomain<string[]>(server, driver =>
+        {
+            var refused = driver.RefusedOnTheFirstEpisode("13800000002", "renlabex-second", "山海", 10);
+            Task.Run(() => server.AdminAsync("vip", new { username = "13800000002", vipExpireAt = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds() })).Wait();
+            return [.. refused, driver.PlayTheSelectedEpisodeAgain()];
+        });
+        Assert.Equal(["需要登录账号后才能播放", "需要开通 VIP：您还未开通 VIP，请联系开发者。", "mpv"], result);
+    }
+
+    [Fact]
     public void AVideoFavoriteIsAddedUnderALoginRememberedFromTheLastRun()
     {
         using var server = new BusinessServer();
@@ -136,6 +149,49 @@ public sealed class AccountDriver : MarshalByRefObject
         seen.Add(Pump(() => Field<Process>("_playerProcess") != first && Playing()) ? source.Episodes[Field<int>("_playbackEpisodeIndex")].Name : "no next");
         Call("StopCurrentPlayback", true, true);
         return [.. seen];
+    }
+
+    private WinFormsMainForm? held;
+
+    /// <summary>
+    /// Signs in past the gate, opens the video's first line as Enter on the result and on the line
+    /// would, uses up the free plays with plays of other songs and presses Enter on the first
+    /// episode; returns the dialogs met. The form stays open for PlayTheSelectedEpisodeAgain.
+    /// </summary>
+    public string[] RefusedOnTheFirstEpisode(string phone, string password, string keyword, int freePlays)
+    {
+        var form = held = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        _ = form.Handle;
+        T Field<T>(string name) => (T)typeof(WinFormsMainForm).GetField(name, Member)!.GetValue(form)!;
+        Task Call(string name) => (Task)typeof(WinFormsMainForm).GetMethod(name, Member)!.Invoke(form, null)!;
+        Answering(form, phone, password, () => (Task<bool>)typeof(WinFormsMainForm).GetMethod("EnsureVipForPlaybackOrDownloadAsync", Member)!.Invoke(form, [form])!);
+        var results = Task.Run(() => new HHKanClient().SearchAsync(keyword, "hhkan")).Result;
+        typeof(WinFormsMainForm).GetField("_results", Member)!.SetValue(form, results.ToList());
+        var mode = typeof(WinFormsMainForm).GetField("_mode", Member)!;
+        mode.SetValue(form, Enum.Parse(mode.FieldType, "Results"));
+        var list = Field<ListBox>("_list");
+        list.Items.Add(results[0].Title);
+        for (var step = 0; step < 2; step++)
+        {
+            list.SelectedIndex = 0;
+            Answering(form, phone, password, () => Call("ActivateSelectionAsync"));
+        }
+        for (var song = 0; song < freePlays; song++)
+            Answering(form, phone, password, () => MediaUsage.BeginAsync(Field<HaoZhuiApiClient>("_apiClient"), Field<UserSession>("_userSession"), "play", "music", "song-" + song));
+        list.SelectedIndex = 0;
+        Answering(form, phone, password, () => Call("PlaySelectedEpisodeAsync"));
+        return [.. seen];
+    }
+
+    /// <summary>Presses Enter on the selected episode again; returns the player that starts (or "not playing").</summary>
+    public string PlayTheSelectedEpisodeAgain()
+    {
+        using var form = held!;
+        object? Get(string name) => typeof(WinFormsMainForm).GetField(name, Member)!.GetValue(form);
+        Answering(form, "", "", () => (Task)typeof(WinFormsMainForm).GetMethod("PlaySelectedEpisodeAsync", Member)!.Invoke(form, null)!);
+        var playing = Pump(() => Get("_playerProcess") is not null) ? (string)Get("_playerBackend")! : "not playing";
+        typeof(WinFormsMainForm).GetMethod("StopCurrentPlayback", Member)!.Invoke(form, [true, true]);
+        return playing;
     }
 
     /// <summary>Runs this thread's message loop until done holds, 30 s at most; says whether it held.</summary>
