@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.Json;
 
 namespace RenlaBex.Tests;
 
@@ -212,6 +213,44 @@ public sealed class MainWindowDriver : MarshalByRefObject
         }
         using var restarted = new WinFormsMainForm(new LocalDataStore(store));
         seen.AddRange(Shown(restarted));
+        return [.. seen];
+    }
+
+    /// <summary>
+    /// Chooses 本地视频, opens folder and its first file as Enter does, waits for mpv to play it, then
+    /// asks for the next episode as Ctrl+PgDn does; returns the file mpv plays each time.
+    /// </summary>
+    public string[] PlayALocalVideoThenTheNext(string folder)
+    {
+        var store = Run.TempDir();
+        new LocalMediaLibrary(store).Add(folder, true, false);
+        using var form = new WinFormsMainForm(new LocalDataStore(store));
+        T Field<T>(string name) => (T)typeof(WinFormsMainForm).GetField(name, Member)!.GetValue(form)!;
+        string Playing()
+        {
+            try { return Task.Run(() => WinFormsMainForm.QueryMpvPropertyAsync(Field<string>("_mpvIpcPath"), "path", CancellationToken.None)).Result is { ValueKind: JsonValueKind.String } path ? Path.GetFileName(path.GetString()) : ""; }
+            catch (AggregateException) { return ""; }
+        }
+        string Await(Func<bool> done)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!done() && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(50); }
+            return Playing();
+        }
+        var browser = Field<Control>("_localVideoBrowser");
+        var rows = browser.Controls.OfType<ListBox>().Single();
+        var open = browser.GetType().GetMethod("OpenAsync", Member)!;
+        form.PrepareForSmokeTest();
+        form.Show();
+        var combo = Field<ComboBox>("_videoSourceCombo");
+        combo.SelectedIndex = combo.Items.Count - 1;
+        Await(() => rows.Items.Count > 0);
+        Run.Pump((Task)open.Invoke(browser, null)!);
+        Run.Pump((Task)open.Invoke(browser, null)!);
+        var seen = new List<string> { Await(() => Playing() == "1.mp4") };
+        typeof(WinFormsMainForm).GetMethod("PlayRelativeMedia", Member)!.Invoke(form, [1]);
+        seen.Add(Await(() => Playing() == "2.mp4"));
+        typeof(WinFormsMainForm).GetMethod("StopCurrentPlayback", Member)!.Invoke(form, [true, true]);
         return [.. seen];
     }
 }

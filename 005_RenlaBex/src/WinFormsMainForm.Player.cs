@@ -323,7 +323,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
         _playerForm?.SetEpisodeTitle(episode);
         SetPassiveStatus("正在解析");
-        await PlayWorkerAsync(episode, source, nextIndex, BeginPlaybackRequest());
+        if (source.SourceId == "local") await PlayLocalEpisodeAsync(source, nextIndex);
+        else await PlayWorkerAsync(episode, source, nextIndex, BeginPlaybackRequest());
     }
 
     /// <summary>
