@@ -78,6 +78,15 @@ public class AccountTests
     }
 
     [Fact]
+    public void PlayHistoryBackedUpOnOneDeviceIsRestoredOnAnother()
+    {
+        using var server = new BusinessServer();
+        var result = InFreshDomain(server, driver => driver.BackUpAndRestorePlayHistory(Phone, Password));
+        Assert.Equal(["需要登录账号后才能播放", "云备份：云备份完成，已备份 2 条记录。", "播放记录：", "登录账号", "云恢复：云恢复完成，已恢复 2 条记录。", "播放记录：",
+            "星河小镇\n高清线路，第2集，看到 00:03，总时长 00:05", "山海纪行\n高清线路，第1集，看到 00:02，总时长 00:05"], result);
+    }
+
+    [Fact]
     public async Task AnAdminsReplyShowsInTheOpenChatDialog()
     {
         using var server = new BusinessServer();
@@ -243,8 +252,9 @@ public sealed class AccountDriver : MarshalByRefObject
         var rule = (PlaybackSkipRule)Call("FindCachedPlaybackSkipRule", detailUrl, "长篇纪行", true)!;
         seen.Add(rule.OpeningMs + " " + rule.EndingMs + " " + PlaybackSkipPolicy.ShouldUseSkipSettings(rule.OpeningMs, rule.EndingMs, 660_000, false, false, false));
         PlayFirst();
-        var skipped = Pump(() => Field<Label>("_status").Text == "已跳过片头。");
-        seen.Add(skipped + " " + Pump(() => Position() >= 115));
+        // Replayed from 0, it is past 1:55 within 30 s only by the skip (its status 已跳过片头 may be
+        // followed at once by the start's own announcement).
+        seen.Add("skipped " + Pump(() => Position() >= 115));
         Call("SeekPlaybackAbsoluteMs", 500_000L, false);
         seen.Add(Pump(() => Field<int>("_playbackEpisodeIndex") == 1 && Position() >= 115) ? source.Episodes[Field<int>("_playbackEpisodeIndex")].Name : "no next");
         Call("StopCurrentPlayback", true, true);
@@ -304,6 +314,49 @@ public sealed class AccountDriver : MarshalByRefObject
             Thread.Sleep(50);
         }
         return done();
+    }
+
+    /// <summary>
+    /// One device signs in and keeps two watched episodes, then chooses 云备份 in 播放记录's list menu;
+    /// a second device (its own store, signed out) chooses 云恢复 there, signing in on the login page
+    /// it opens. Returns the dialogs met and the rows the second device's 我看的 shows.
+    /// </summary>
+    public string[] BackUpAndRestorePlayHistory(string phone, string password)
+    {
+        var store = new LocalDataStore(Run.TempDir());
+        using (var first = new WinFormsMainForm(store))
+        {
+            Answering(first, phone, password, () => (Task<bool>)typeof(WinFormsMainForm).GetMethod("EnsureVipForPlaybackOrDownloadAsync", Member)!.Invoke(first, [first])!);
+            store.SavePlayHistory([new PlayHistoryItem("shanhai", "山海纪行", "高清线路", "第1集", "shanhai", "e1", "", 2_000, 5_000, 1),
+                new PlayHistoryItem("xinghe", "星河小镇", "高清线路", "第2集", "xinghe", "e2", "", 3_000, 5_000, 2)]);
+            FromPlayHistoryMenu(first, phone, password, "云备份");
+        }
+        using var second = new WinFormsMainForm(new LocalDataStore(Run.TempDir()));
+        var rows = FromPlayHistoryMenu(second, phone, password, "云恢复");
+        return [.. seen, .. rows];
+    }
+
+    /// <summary>Opens 播放记录 at 我看的, clicks command in its list's menu and returns the rows shown once its message is answered.</summary>
+    private string[] FromPlayHistoryMenu(WinFormsMainForm form, string phone, string password, string command)
+    {
+        var category = Enum.Parse(typeof(WinFormsMainForm).GetNestedType("PlayHistoryCategory", BindingFlags.NonPublic)!, "Video");
+        var before = seen.Count;
+        var clicked = false;
+        string[] rows = [];
+        Answering(form, phone, password, () =>
+        {
+            typeof(WinFormsMainForm).GetMethod("ShowPlayHistoryDialog", Member)!.Invoke(form, [category]);
+            return Task.CompletedTask;
+        }, open =>
+        {
+            if (open.Text != "播放记录") return false;
+            var list = Descendants(open).OfType<ListBox>().Single();
+            if (!clicked && (clicked = true))
+                open.BeginInvoke(new Action(list.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == command).PerformClick));
+            rows = [.. list.Items.Cast<object>().Select(row => list.GetItemText(row).Split(["，上次播放"], StringSplitOptions.None)[0])];
+            return !seen.Skip(before).Any(line => line.Contains('：'));
+        });
+        return rows;
     }
 
     /// <summary>

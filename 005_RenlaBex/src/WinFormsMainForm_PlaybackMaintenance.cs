@@ -232,9 +232,11 @@ public sealed partial class WinFormsMainForm
             filterBar.Controls.Add(musicFilter);
             filterBar.Visible = false;
             var list = new ListBox { Dock = DockStyle.Fill, AccessibleName = "播放记录" };
-            var menu = new DialogContextMenu();
+            var menu = new DialogContextMenu { DialogOwner = dialog };
             var delete = new ToolStripMenuItem("删除本条");
             var batch = new ToolStripMenuItem("批量操作");
+            var backup = new ToolStripMenuItem("云备份");
+            var restore = new ToolStripMenuItem("云恢复");
             var playlist = new ToolStripMenuItem("加入歌单"); playlist.Click += (_, _) => { if (list.SelectedIndex >= RowKind.Length || RowKind[list.SelectedIndex] != PlayHistoryRowKindSong) return; var selectedItem = list.SelectedItem; var targets = new List<ListenHistoryFavoriteTarget>(); OpenListenHistoryFavoriteDirectory(selectedItem, targets); };
             menu.Items.Add(playlist);
             var favoriteVideo = new ToolStripMenuItem("收藏视频"); favoriteVideo.Click += (_, _) => { if (list.SelectedIndex >= RowKind.Length || RowKind[list.SelectedIndex] != PlayHistoryRowKindSong) return; var selectedItem = list.SelectedItem; var targets = new List<ListenHistoryFavoriteTarget>(); OpenVideoHistoryFavoriteDirectory(selectedItem, targets); };
@@ -252,6 +254,8 @@ public sealed partial class WinFormsMainForm
             };
             menu.Items.Add(delete);
             menu.Items.Add(batch);
+            menu.Items.Add(backup);
+            menu.Items.Add(restore);
             list.ContextMenuStrip = menu;
             dialog.SetCommandKeyHandler(keyData =>
             {
@@ -294,6 +298,8 @@ public sealed partial class WinFormsMainForm
                 history = _dataStore.LoadPlayHistory();
                 RefreshRows();
             };
+            backup.Click += async (_, _) => { await BackupPlayHistoryToCloudAsync(dialog); if (dialog.IsDisposed) return; history = _dataStore.LoadPlayHistory(); RefreshRows(); };
+            restore.Click += async (_, _) => { await RestorePlayHistoryFromCloudAsync(dialog); if (dialog.IsDisposed) return; history = _dataStore.LoadPlayHistory(); RefreshRows(); };
             chooseVideo.Click += (_, _) => ShowCategory(PlayHistoryCategory.Video);
             chooseMusic.Click += (_, _) => ShowCategory(PlayHistoryCategory.Music);
             var back = new Button { Text = "返回", Dock = DockStyle.Bottom, Height = 40 };
