@@ -107,7 +107,7 @@ public class PlaybackSkipTests
         await server.AdminAsync("vip", new { username = "13800000001", vipExpireAt = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds() });
         var detail = server.Origin + "/pririria_api/public/index.php/api/video/detail?source=hhkan&url=long";
         var result = AccountTests.InFreshDomain(server, driver => driver.SaveASkipRuleInTheDialogAndReplay("13800000001", "renlabex-test", detail, server.Origin + "/media/long.mp4"));
-        Assert.Equal(["需要登录账号后才能播放", "True", "片头结束位置：1:55.0", "115000 165000 True", "True True", "第2集"], result);
+        Assert.Equal(["需要登录账号后才能播放", "True", "片头结束位置：1:55.0", "115000 165000 True", "skipped True", "第2集"], result);
     }
 
     [Fact]
