@@ -71,6 +71,16 @@ public class BusinessServerTests
         Assert.Equal("AI分析：夜航 - 海风乐队", analysis.Title);
         Assert.StartsWith("《夜航》由海风乐队演唱，收录在专辑《远方》中。", analysis.Analysis);
         var speech = await api.GenerateMusicTtsAudioAsync(session, analysis.Analysis, analysis.Title);
+        // 酷狗 asks by hash: its 标准 tier, the song kept in 我的歌单 and its lyric find the song the row names.
+        var kg = Assert.Single(await music.SearchAsync("晴天", "kg", "song"));
+        Assert.Matches("\\A[0-9a-f]{32}\\z", kg.Id);
+        var standard = Assert.Single(await music.GetPlaybackQualitiesAsync(kg));
+        PlaybackAccess.TokenProvider = () => session.Token;
+        var kept = PersonalPlaylists.ReadSong(System.Text.Json.JsonSerializer.SerializeToElement(PersonalPlaylists.Song(kg), PersonalPlaylists.Json));
+        Assert.Equal(("标准 4M", "song.mp3", "song.mp3"), (standard.Label, Path.GetFileName(await music.ResolveMusicMediaUrlAsync(standard.Url)),
+            Path.GetFileName(await music.ResolveMusicMediaUrlAsync(MusicClient.MusicPlaybackUrl(kept)))));
+        PlaybackAccess.TokenProvider = null;
+        Assert.Contains("晴天小调 - 林间", await music.GetLyricsAsync(kept));
         var files = Run.TempDir();
         File.WriteAllBytes(Path.Combine(files, "speech.mp3"), speech.Audio);
         Assert.Equal(("mp3", "MP3"), (speech.Format, MusicDownloadQuality.Inspect(Path.Combine(files, "speech.mp3")).Codec));

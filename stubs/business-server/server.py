@@ -1516,11 +1516,13 @@ class Handler(BaseHTTPRequestHandler):
     # ---- music ----
 
     def song_row(self, song, source):
-        key = "mid" if source == "qq" else "id"
-        return {"id": song["id"], "mid": song["id"], "name": song["name"], "singer": song["singer"], "album": song["album"],
+        # 酷狗 finds a song by its hash (32 hex characters), made from the song as the singer ids are
+        key, ident = ("hash", digest(song["id"])[:32]) if source == "kg" else ("mid" if source == "qq" else "id", song["id"])
+        return {"id": ident, "mid": song["id"], "name": song["name"], "singer": song["singer"], "album": song["album"],
+                **({"hash": ident} if source == "kg" else {}),
                 "album_id": digest(song["album"])[:12], "singer_id": digest(song["singer"])[:12], "singer_mid": digest(song["singer"])[:12],
                 "duration": 5, "pic": "",
-                "url": "/v2/music/api/?type=%s_url&%s=%s" % (source, key, song["id"]),
+                "url": "/v2/music/api/?type=%s_url&%s=%s" % (source, key, ident),
                 "url_lrc": "/v2/music/api/?type=%s_lrc&id=%s" % (source, song["id"])}
 
     def music_reply(self, source, value):
@@ -1576,7 +1578,8 @@ class Handler(BaseHTTPRequestHandler):
     def upstream_query(self):
         query = {k: v[-1] for k, v in urllib.parse.parse_qs(str(self.body().get("query", "")).split("?")[-1]).items()}
         source, _, kind = query.get("type", "").partition("_")
-        song = next((s for s in self.server.state.data["songs"] if s["id"] in (query.get("id"), query.get("mid"))), None)
+        song = next((s for s in self.server.state.data["songs"] if s["id"] in (query.get("id"), query.get("mid"))
+                     or digest(s["id"])[:32] == query.get("hash", "").lower()), None)
         return query, source, kind, song
 
     def music_upstream(self):
