@@ -232,7 +232,7 @@ public sealed partial class WinFormsMainForm
             filterBar.Controls.Add(musicFilter);
             filterBar.Visible = false;
             var list = new ListBox { Dock = DockStyle.Fill, AccessibleName = "播放记录" };
-            var menu = new DialogContextMenu { DialogOwner = dialog };
+            var menu = new DialogContextMenu();
             var delete = new ToolStripMenuItem("删除本条");
             var batch = new ToolStripMenuItem("批量操作");
             var backup = new ToolStripMenuItem("云备份");
