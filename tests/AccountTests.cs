@@ -351,8 +351,11 @@ public sealed class AccountDriver : MarshalByRefObject
         {
             if (open.Text != "播放记录") return false;
             var list = Descendants(open).OfType<ListBox>().Single();
-            if (!clicked && (clicked = true))
+            if (!clicked)
+            {
+                clicked = true;
                 open.BeginInvoke(new Action(list.ContextMenuStrip!.Items.OfType<ToolStripMenuItem>().Single(item => item.Text == command).PerformClick));
+            }
             rows = [.. list.Items.Cast<object>().Select(row => list.GetItemText(row).Split(["，上次播放"], StringSplitOptions.None)[0])];
             return !seen.Skip(before).Any(line => line.Contains('：'));
         });

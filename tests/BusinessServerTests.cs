@@ -75,11 +75,14 @@ public class BusinessServerTests
         var kg = Assert.Single(await music.SearchAsync("晴天", "kg", "song"));
         Assert.Matches("\\A[0-9a-f]{32}\\z", kg.Id);
         var standard = Assert.Single(await music.GetPlaybackQualitiesAsync(kg));
-        PlaybackAccess.TokenProvider = () => session.Token;
         var kept = PersonalPlaylists.ReadSong(System.Text.Json.JsonSerializer.SerializeToElement(PersonalPlaylists.Song(kg), PersonalPlaylists.Json));
-        Assert.Equal(("标准 4M", "song.mp3", "song.mp3"), (standard.Label, Path.GetFileName(await music.ResolveMusicMediaUrlAsync(standard.Url)),
-            Path.GetFileName(await music.ResolveMusicMediaUrlAsync(MusicClient.MusicPlaybackUrl(kept)))));
-        PlaybackAccess.TokenProvider = null;
+        PlaybackAccess.TokenProvider = () => session.Token;
+        try
+        {
+            Assert.Equal(("标准 4M", "song.mp3", "song.mp3"), (standard.Label, Path.GetFileName(await music.ResolveMusicMediaUrlAsync(standard.Url)),
+                Path.GetFileName(await music.ResolveMusicMediaUrlAsync(MusicClient.MusicPlaybackUrl(kept)))));
+        }
+        finally { PlaybackAccess.TokenProvider = null; }
         Assert.Contains("晴天小调 - 林间", await music.GetLyricsAsync(kept));
         var files = Run.TempDir();
         File.WriteAllBytes(Path.Combine(files, "speech.mp3"), speech.Audio);
