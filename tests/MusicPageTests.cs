@@ -41,6 +41,13 @@ public class MusicPageTests
     }
 
     [Fact]
+    public void APlaylistOpenedBeforeThePageWasEverShownListsItsSongsFromTheTop()
+    {
+        using var server = new BusinessServer();
+        Assert.Equal((0, 0, 2), InFreshDomain(server, driver => driver.OpenAPlaylistBeforeThePageWasShown()));
+    }
+
+    [Fact]
     public async Task AVBusLoginAndAProgramPublishedInTheEditorReachTheStandIn()
     {
         using var server = new BusinessServer();
@@ -131,6 +138,25 @@ public sealed class MusicDriver : MarshalByRefObject
         var settings = new LocalDataStore(folder).LoadSettings();
         using var again = new WinFormsMainForm(new LocalDataStore(folder));
         return [settings.MusicSource, settings.MusicLoopMode, ((ComboBox)Field(again, "_musicSourceCombo")).Text, (string)Field(again, "_selectedMusicLoopMode")];
+    }
+
+    /// <summary>
+    /// Opens a two-song playlist as 我的歌单 hands one on, on a shown window whose 好听 page was
+    /// never shown; returns the list's first drawn row, its selected row and its row count.
+    /// </summary>
+    public (int Top, int Selected, int Rows) OpenAPlaylistBeforeThePageWasShown()
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(folder));
+        form.PrepareForSmokeTest();
+        form.Show();
+        Application.DoEvents();
+        typeof(WinFormsMainForm).GetField("_personalPlaylistCurrent", Member)!.SetValue(form, (Func<bool>)(() => true));
+        MusicSong Song(string id, string name) => new() { Source = "kg", ResultType = "song", Playable = true, Id = id, Name = name, Singer = "林间" };
+        var content = new PersonalPlaylistContent("1", "我的酷狗", [Song("a1", "晴天小调"), Song("b2", "晴川")], ["a1", "b2"]);
+        typeof(WinFormsMainForm).GetMethod("OpenPersonalPlaylistSongs", Member)!.Invoke(form, [content, 0]);
+        for (var i = 0; i < 25; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        var list = (ListBox)Field(form, "_musicList");
+        return (list.TopIndex, list.SelectedIndex, list.Items.Count);
     }
 
     /// <summary>

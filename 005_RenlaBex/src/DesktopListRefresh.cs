@@ -22,8 +22,10 @@ internal static class DesktopListRefresh
             if (page.Parent != host)
             {
                 // A newly added page is hidden first so it does not appear before its siblings are
-                // hidden.
+                // hidden, and takes the host's size, so a list filled before its first show has rows
+                // to show when its handle is made.
                 page.Visible = false;
+                page.Bounds = host.DisplayRectangle;
                 host.Controls.Add(page);
             }
             foreach (Control sibling in host.Controls)

@@ -62,7 +62,7 @@ public sealed partial class WinFormsMainForm
             list.Items.Clear();
             if (displayRows.Count == 0)
             {
-                list.Items.Add(artistScope.Length > 0 ? "这位歌手的记录已删除。" : "还没有" + PlayHistoryCategoryName(category) + "的记录。");
+                list.Items.Add(artistScope.Length > 0 ? "这位歌手的记录已删除。" : "还没有" + PlayHistoryCategoryName(category) + "记录。");
             }
             foreach (var row in displayRows)
             {
