@@ -154,7 +154,7 @@ public sealed class MusicDriver : MarshalByRefObject
         MusicSong Song(string id, string name) => new() { Source = "kg", ResultType = "song", Playable = true, Id = id, Name = name, Singer = "林间" };
         var content = new PersonalPlaylistContent("1", "我的酷狗", [Song("a1", "晴天小调"), Song("b2", "晴川")], ["a1", "b2"]);
         typeof(WinFormsMainForm).GetMethod("OpenPersonalPlaylistSongs", Member)!.Invoke(form, [content, 0]);
-        for (var i = 0; i < 25; i++) { Application.DoEvents(); Thread.Sleep(20); }
+        Run.Pump(Task.Delay(500));
         var list = (ListBox)Field(form, "_musicList");
         return (list.TopIndex, list.SelectedIndex, list.Items.Count);
     }
