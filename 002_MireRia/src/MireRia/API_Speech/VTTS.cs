@@ -193,13 +193,14 @@ namespace MireRia.API_Speech {
         public string Voice {
             get => _Voice;
             set {
-                // Switching voice rebuilds the native instance, so speed and pitch are written
-                // again to the new one; volume is not.
+                // Switching voice rebuilds the native instance, so speed, pitch and volume are
+                // written again to the new one.
                 VTTSDestroyInstance(CurrentI);//销毁原始实例
                 CurrentI = VTTSCreateInstance(value);//创建新实例
                 _Voice = value;//写入新的说话人值
                 Speed = Speed;//写入之前的设置
                 Pitch = Pitch;
+                Volume = Volume;
             }
         }
 
