@@ -107,6 +107,7 @@ namespace MireRia.API_Speech
         {
             if (string.IsNullOrEmpty(text)) { return false; }
             bool flush = false;
+            long generation = 0;
             lock (_sync)
             {
                 if (!CanAcceptRequests()) { return false; }
@@ -114,18 +115,27 @@ namespace MireRia.API_Speech
                 {
                     // Interrupt drops queued texts and bumps the generation, which cancels the
                     // text being spoken. The sink is reset outside the lock so that reset cannot
-                    // block callers waiting on _sync.
+                    // block callers waiting on _sync; the new text is queued after that reset.
                     _pending.Clear();
                     AdvanceGeneration();
+                    generation = _generation;
                     flush = true;
                 }
-                _pending.Enqueue(text);
+                else { _pending.Enqueue(text); }
                 Monitor.PulseAll(_sync);
             }
             if (flush)
             {
                 try { GetSink()?.Reset(); }
                 catch (Exception exception) { Fail(exception); return false; }
+                lock (_sync)
+                {
+                    if (!CanAcceptRequests()) { return false; }
+                    // A Stop or another interrupt during the reset has cancelled this text.
+                    if (_generation != generation) { return true; }
+                    _pending.Enqueue(text);
+                    Monitor.PulseAll(_sync);
+                }
             }
             return true;
         }
