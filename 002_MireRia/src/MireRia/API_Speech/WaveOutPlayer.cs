@@ -200,6 +200,15 @@ namespace MireRia.API_Speech {
                     ReturnFillingBuffer(buffer);
                     return;
                 }
+                if (buffer.Prepared) {
+                    uint unprepareResult = _api.UnprepareHeader(_handle, buffer.Header,
+                        _headerSize);
+                    if (unprepareResult != WaveOk) {
+                        ReturnFillingBuffer(buffer);
+                        CheckResult(unprepareResult, "waveOutUnprepareHeader");
+                    }
+                    buffer.Prepared = false;
+                }
                 WaveHeader header = (WaveHeader)Marshal.PtrToStructure(
                     buffer.Header, typeof(WaveHeader));
                 header.Data = buffer.Data;
@@ -418,15 +427,8 @@ namespace MireRia.API_Speech {
                     // under a newer generation.
                     if (header.User.ToUInt64() != buffer.Generation)
                         return;
-                    uint result = _api.UnprepareHeader(_handle, buffer.Header, _headerSize);
-                    if (result != WaveOk) {
-                        // An unprepare failure is stored and rethrown to the next caller on the
-                        // player, since the driver thread cannot throw.
-                        _callbackFault = CreateError(result, "waveOutUnprepareHeader");
-                        Monitor.PulseAll(_sync);
-                        return;
-                    }
-                    buffer.Prepared = false;
+                    // The header stays prepared here; it is unprepared outside the driver
+                    // callback before the buffer is next submitted or when the player closes.
                     buffer.State = BufferState.Free;
                     _queuedCount--;
                     _freeBuffers.Enqueue(buffer);
