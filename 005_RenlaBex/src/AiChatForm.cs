@@ -355,6 +355,7 @@ internal sealed class AiChatForm : ThemedForm
                 // Incrementing _imageGeneration makes any image load still in progress throw away
                 // its result instead of attaching it to the cleared chat.
                 _cloudItems.Clear(); _cloudRetry = null; _cloudBeforeId = 0; _imageGeneration++;
+                _paidResults.Clear();
                 _image = null; _input.Clear(); RenderCloudMessages(false);
                 SetStatus("当前会话已清空。"); _input.Focus();
             }
