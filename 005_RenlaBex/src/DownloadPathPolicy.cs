@@ -50,6 +50,7 @@ public static class DownloadPathPolicy
     {
         foreach (var raw in new[] { detail, play })
         {
+            if (raw is null) continue;
             var value = raw;
             if (Uri.TryCreate(raw, UriKind.Absolute, out var uri))
             {
