@@ -53,6 +53,23 @@ public class HistoryTests
     }
 
     [Fact]
+    public async Task ReopeningASyncedItemAtTheSamePositionSendsItsNewTime()
+    {
+        var store = new ListenProgressStore(NewDataDir(), "reader", watch: true);
+        var api = new HaoZhuiApiClient(new ProgressServer());
+        var session = new UserSession("reader", "读者", "access", "refresh", 0);
+        async Task Sync() { var request = store.Request(); store.Accept(request, await api.ReportListenProgressAsync(session, request, watch: true)); }
+        store.Upsert(Movie(120_000L), requireExisting: false);
+        await Sync();
+        var synced = Assert.Single(store.List()).UpdatedAt;
+
+        store.Upsert(Movie(120_000L), requireExisting: false);
+        Assert.True(store.HasPending);
+        await Sync();
+        Assert.True(Assert.Single(store.List()).UpdatedAt > synced);
+    }
+
+    [Fact]
     public void CheckpointUpdatesAListedRecordButNeverBringsBackADeletedOne()
     {
         var data = new LocalDataStore(NewDataDir());

@@ -203,10 +203,10 @@ internal sealed class ListenProgressStore
     }
 
     /// <summary>
-    /// Rows that differ only in time or episode progress count as the same and queue no put.
+    /// Rows that are equal in every field, time and episode progress included, count as the same and queue no put.
     /// </summary>
     private static bool Same(PlayHistoryItem a, PlayHistoryItem b) =>
-        a with { UpdatedAt = 0, EpisodeProgressJson = "" } == b with { UpdatedAt = 0, EpisodeProgressJson = "" };
+        a == b;
 
     internal void Replace(IEnumerable<PlayHistoryItem> desired)
     {
