@@ -241,7 +241,8 @@ sealed class PersonalPlaylistForm : ThemedForm
             {
                 // The playlist is fetched again here instead of using the row, so the opened
                 // content holds the server's current songs and revision.
-                var result = await _request("GET", row.Id, null, _lifetime.Token);
+                var playlistId = _id.Length == 0 ? row.Id : _id;
+                var result = await _request("GET", playlistId, null, _lifetime.Token);
                 if (IsDisposed || !_current()) return;
                 var playlist = result.GetProperty("playlist");
                 var songs = new List<MusicSong>();
@@ -252,7 +253,7 @@ sealed class PersonalPlaylistForm : ThemedForm
                     keys.Add(item.GetProperty("key").GetString()!);
                 }
                 // 音乐窗口的播放历史和整页状态属于歌单，必须先置位再关闭选择器。
-                OpenedPlaylist = new(row.Id, playlist.GetProperty("name").GetString()!,
+                OpenedPlaylist = new(playlistId, playlist.GetProperty("name").GetString()!,
                     songs, keys, result.TryGetProperty("revision", out var revision) ? revision.GetInt64() : 0);
                 // The caller reads OpenedPlaylist after close; null means nothing was opened.
                 Close();
