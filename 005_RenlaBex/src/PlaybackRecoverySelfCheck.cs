@@ -547,8 +547,8 @@ internal static class PlaybackRecoverySelfCheck
                         GetField("_userSession")!.SetValue(form, originalUserSession);
                     }
                     SendKey(tools, Keys.Escape);
-                    // Escape from the Tools list must focus navigation button 3.
-                    Check("toolsEscapeReturnsNavigation", buttons[3].Focused);
+                    // Escape from the Tools list must focus navigation button 4.
+                    Check("toolsEscapeReturnsNavigation", buttons[4].Focused);
                     Check(
                         "toolsClockSettingsUntouched",
                         ReferenceEquals(GetField("_settings")!.GetValue(form), settings));
