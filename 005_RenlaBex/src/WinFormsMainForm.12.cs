@@ -90,7 +90,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             {
                 // Pressing Up in the input box moves focus back to the history list, letting the
                 // keyboard reach the records above.
-                dialog.SelectNextControl(history, false, true, true, true);
+                history.Focus();
                 e.Handled = true;
                 e.SuppressKeyPress = true;
             }
@@ -569,7 +569,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         CancelResourceSearch();
         var cleanKeyword = (keyword ?? "").Trim();
         // 首次搜索清空旧视图；翻页失败保留已成功的页面（§6）
-        if (cleanKeyword.Length == 0) return;
+        if (cleanKeyword.Length == 0 && catalogPath.Length == 0) return;
         // The "all" source is always searched from page 1, because it goes through the progressive
         // path rather than the paged one.
         var targetPage = searchSource == "all" ? 1 : Math.Max(1, page);
