@@ -311,6 +311,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             }
             catch (Exception ex)
             {
+                if (dialog.IsDisposed || sendCode.IsDisposed) return;
                 sendCode.Enabled = true;
                 sendCode.Text = "发送验证码";
                 ThemedMessageBox.Show(dialog, ex.Message, "发送验证码失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -382,6 +383,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             }
             catch (Exception ex)
             {
+                if (dialog.IsDisposed || !dialog.Visible) return;
                 ThemedMessageBox.Show(dialog, ex.Message, "找回密码失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 reset.Focus();
             }

@@ -93,6 +93,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             }
             catch (Exception error)
             {
+                if (dialog.IsDisposed || sendCode.IsDisposed) return;
                 sendCode.Enabled = true;
                 sendCode.Text = "获取验证码";
                 ThemedMessageBox.Show(dialog, error.Message, "发送验证码失败");
@@ -169,6 +170,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             }
             catch (Exception error)
             {
+                if (dialog.IsDisposed || !dialog.Visible) return;
                 ThemedMessageBox.Show(dialog, error.Message, "注册失败");
             }
             finally
