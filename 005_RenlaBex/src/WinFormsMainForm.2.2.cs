@@ -94,7 +94,7 @@ public sealed partial class WinFormsMainForm
         void ApplyUpdate(ResourceSearchUpdate update)
         {
             // Updates with a lower or equal sequence number arrive late and are ignored.
-            if (update.Sequence <= acceptedSequence) { return; }
+            if (!IsCurrentResourceSearch(requestId, cancellation) || update.Sequence <= acceptedSequence) { return; }
             acceptedSequence = update.Sequence;
             _results = update.Items.ToList();
             _lastVideoSearchKeyword = keyword;
