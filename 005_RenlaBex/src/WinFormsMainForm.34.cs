@@ -53,6 +53,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
         string videoTitle = _currentVideoTitle;
         string detailUrl = _currentDetailUrl;
+        var capturedSource = _currentSource;
         // The browser download path is used only for non-VIP content, so it skips the VIP and
         // login checks below.
         if (_ipadDownloadMode && !isVipContent)
@@ -81,7 +82,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // The awaits above can let the user switch video or source, so the title, URL and source
         // captured before them must still match the current ones; otherwise the batch would save
         // episodes under the wrong title.
-        if (!ReferenceEquals(_currentSource, _activeDownloadSource) ||
+        if (!ReferenceEquals(_currentSource, capturedSource) ||
             !string.Equals(videoTitle, _currentVideoTitle, StringComparison.Ordinal) ||
             !string.Equals(detailUrl, _currentDetailUrl, StringComparison.Ordinal))
         {
@@ -290,6 +291,10 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // cancels a disposed source.
             ClearActiveDownloadCancellation(batchCancellation);
             batchCancellation.Dispose();
+        }
+        if (retryFailedItems == true && failedItems.Count > 0)
+        {
+            await RetryFailedEpisodeBatchAsync(failedItems).ConfigureAwait(true);
         }
     }
 }
