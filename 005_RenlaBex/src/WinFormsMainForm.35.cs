@@ -298,9 +298,9 @@ public sealed partial class WinFormsMainForm
 
         internal void gcb()
         {
-            // The index is checked against history, but the row is read from displayRows. Artist
+            // The index is checked against displayRows, and the row is read from displayRows. Artist
             // rows are group headers and are never deleted one at a time here.
-            if (historyOwnerGeneration != Volatile.Read(in gbo._accountLoginGeneration) || list.SelectedIndex < 0 || list.SelectedIndex >= history.Count)
+            if (historyOwnerGeneration != Volatile.Read(in gbo._accountLoginGeneration) || list.SelectedIndex < 0 || list.SelectedIndex >= displayRows.Count)
             {
                 return;
             }
@@ -310,7 +310,7 @@ public sealed partial class WinFormsMainForm
                 return;
             }
 
-            var item = history[list.SelectedIndex];
+            var item = displayRows[list.SelectedIndex].Items[0];
             if (ThemedMessageBox.Show(dialog, "确定删除这条播放记录吗？", "删除播放记录", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             {
                 return;
