@@ -289,11 +289,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
         async void SearchAsync()
         {
             var raw = phone.Text.Trim();
-            // The input must be 11 digits, starting with 1 followed by 3, 5, 7 or 8, or starting
+            // The input must be 11 digits, starting with 1 followed by a digit from 3 to 9, or starting
             // with 07. Anything else is rejected before any request is made.
             var validPhone = raw.Length == 11
                 && raw.All(ch => ch >= '0' && ch <= '9')
-                && ((raw[0] == '1' && "3578".IndexOf(raw[1]) >= 0) || (raw[0] == '0' && raw[1] == '7'));
+                && ((raw[0] == '1' && "3456789".IndexOf(raw[1]) >= 0) || (raw[0] == '0' && raw[1] == '7'));
             if (!validPhone)
             {
                 MessageBox.Show(dialog, "请输入 11 位登录手机号。", "账号查询", MessageBoxButtons.OK, MessageBoxIcon.Warning);
