@@ -28,6 +28,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         delete.Enabled = !found.IsManager;
         var devices = new Button { Left = 20, Top = 218, Width = 500, Height = 42, Text = "附属设备" };
         bool busy = false;
+        bool vipPanel = false;
         void RefreshFound() => info.Text = found.ManagerInfo;
         dialog.KeyPreview = true;
         // While a request runs, key presses are swallowed so Enter or Escape cannot start a second
@@ -69,6 +70,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         };
         cancelVip.Click += async (_, _) =>
         {
+            if (vipPanel) return;
+            vipPanel = true;
             async Task Open(string action, int days)
             {
                 // Only cancel is refused for managers. Create actions are still allowed here.
