@@ -24,8 +24,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
         if (_appClosing || IsDisposed || Disposing || _accountWatchCts != null)
             return;
 
-        _accountWatchCts = new CancellationTokenSource();
-        var cancellation = _accountWatchCts.Token;
+        var watchCts = new CancellationTokenSource();
+        _accountWatchCts = watchCts;
+        var cancellation = watchCts.Token;
         _ = Task.Run(async () =>
         {
             while (!cancellation.IsCancellationRequested)
@@ -61,7 +62,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         RunOnUi(() => ApplyAccountRestrictions(result));
                     await Task.Delay(TimeSpan.FromSeconds(20), cancellation);
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
                 {
                     return;
                 }
@@ -77,7 +78,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     catch (OperationCanceledException) { return; }
                 }
             }
-        }, cancellation);
+        }, cancellation).ContinueWith(_ => Interlocked.CompareExchange(ref _accountWatchCts, null, watchCts));
     }
 
     private void StartChatNoticeListener()
