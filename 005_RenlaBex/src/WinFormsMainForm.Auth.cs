@@ -376,18 +376,22 @@ public sealed partial class WinFormsMainForm : ThemedForm {
             if (managementPermission) {
                 var permissionItem = new Button {
                     Text = hasManagementPermission ? "管理播放前音频调试" : "请求管理播放前音频调试",
-                    Left = 18, Top = 266, Width = 432
+                    Left = 18, Top = 346, Width = 432
                 };
                 permissionItem.Click += PermissionItem_Click;
+                logout.Top = 386;
+                dialog.ClientSize = new Size(470, 426);
                 dialog.Controls.AddRange([programsItem, albumsItem, likedItem, collectedItem, permissionItem, profileText, logout]);
             } else {
+                logout.Top = 346;
+                dialog.ClientSize = new Size(470, 386);
                 dialog.Controls.AddRange([programsItem, albumsItem, likedItem, collectedItem, profileText, logout]);
             }
         } else {
             profileText.AccessibleDescription = details;
             dialog.Controls.AddRange([profileText, logout]);
         }
-        var close = new Button { Text = "关闭", Left = 340, Top = 292, Width = 112, DialogResult = DialogResult.Cancel };
+        var close = new Button { Text = "关闭", Left = 340, Top = logout.Top, Width = 112, DialogResult = DialogResult.Cancel };
         close.Click += (_, _) => dialog.Close();
         dialog.CancelButton = close;
         dialog.RegisterCommandKeys(keys => CloseDialogOnEscape(dialog, keys));
