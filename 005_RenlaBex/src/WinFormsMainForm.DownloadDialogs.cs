@@ -506,10 +506,11 @@ namespace RenlaBex
 
             internal void RequestExit()
             {
-                if (!finished && !progressDialog.IsDisposed)
+                if (!finished && !progressDialog.IsDisposed && !exitPromptVisible)
                 {
-                    CancelBatch();
-                    progressDialog.Close();
+                    exitPromptVisible = true;
+                    form.ShowDownloadExitPrompt(progressDialog, continueButton, close, state, detail, progress,
+                        BuildMusicBatchDownloadExitPrompt(currentBatchTitle, success, songs.Count - success));
                 }
             }
 
