@@ -339,7 +339,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
                     if (ReferenceEquals(owner, ClockAccount)) Announce(result switch { ClockPlaybackResult.Completed => "相关报时方案试听已完成。", ClockPlaybackResult.Stopped => "报时试听已停止。", ClockPlaybackResult.Skipped => "报时试听被当前播放或课程忙碌状态跳过。", _ => "报时试听失败，相关素材未通过校验。" });
                 }
             } catch (Exception ex) { if (ReferenceEquals(owner, ClockAccount)) ThemedMessageBox.Show(dialog, ex.Message, "试听失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-            finally { preview.Enabled = !_appClosing && !IsDisposed && !dialog.IsDisposed && ReferenceEquals(dialog.ActiveControl, preview) && ReferenceEquals(owner, ClockAccount); }
+            finally { preview.Enabled = !_appClosing && !IsDisposed && !dialog.IsDisposed && ReferenceEquals(owner, ClockAccount); }
         };
         download.Click += async (_, _) => {
             if (!ClockSettingsStillCurrent()) { dialog.Close(); return; }
@@ -350,7 +350,7 @@ public sealed partial class WinFormsMainForm : ThemedForm {
             // are all unchanged.
             try { download.Enabled = false; await HaozhuiClockMaterialRepository.EnsureReadyAsync(); if (ReferenceEquals(owner, ClockAccount) && generation == Volatile.Read(ref _accountLoginGeneration) && settingsGeneration == this.settingsGeneration) Announce("报时素材下载并校验完成。"); }
             catch (Exception ex) { if (ReferenceEquals(owner, ClockAccount) && generation == Volatile.Read(ref _accountLoginGeneration) && settingsGeneration == this.settingsGeneration) ThemedMessageBox.Show(dialog, ex.Message, "下载失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-            finally { download.Enabled = !_appClosing && !IsDisposed && !dialog.IsDisposed && ReferenceEquals(dialog.ActiveControl, download) && ReferenceEquals(owner, ClockAccount); }
+            finally { download.Enabled = !_appClosing && !IsDisposed && !dialog.IsDisposed && ReferenceEquals(owner, ClockAccount); }
         };
         shortcutButton.Click += (_, _) => {
             ShowShortcutCaptureDialog(dialog, ShortcutDefinitionFor(ShortcutHaozhuiClock)!);
