@@ -272,6 +272,7 @@ public sealed partial class WinFormsMainForm
         _ = Task.Run(async () =>
         {
             var lastProgressAt = DateTimeOffset.UtcNow;
+            var watchStartedAt = DateTimeOffset.UtcNow;
             var lastPositionMs = -1L;
             var lastAdvanceAt = DateTimeOffset.UtcNow;
             var lowRateSince = DateTimeOffset.MinValue;
@@ -384,10 +385,9 @@ public sealed partial class WinFormsMainForm
                 var healthyPlaybackResumedForSlowDropCooldown =
                     _healthyPlaybackStartPositionMs >= 0 &&
                     _healthyPlaybackLastPositionMs > _lastSlowDropPlaybackMs + 10_000L;
-                // inStartupGrace compares against lastProgressAt, so for VOD with readable
-                // positions it stays true on every loop that refreshed it. The stall branches that
-                // depend on it then only run after position reads stop for 22 seconds.
-                var inStartupGrace = (DateTimeOffset.UtcNow - lastProgressAt).TotalSeconds < 22.0;
+                // inStartupGrace compares against the start of this watch, so the stall branches
+                // that depend on it only run once the first 22 seconds of playback have passed.
+                var inStartupGrace = (DateTimeOffset.UtcNow - watchStartedAt).TotalSeconds < 22.0;
                 var diagnosticSettleDelayMs = 0;
                 // The network-note hook runs before any recovery, and when it returns true the
                 // whole iteration is skipped.
