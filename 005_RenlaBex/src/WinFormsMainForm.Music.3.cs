@@ -381,7 +381,8 @@ public sealed partial class WinFormsMainForm
                 return;
             }
             // Before Shown has run nothing is downloading, so the form may close without asking.
-            if (!started)
+            // A move to the background closes the form but leaves the batch running.
+            if (!started || backgrounded)
             {
                 return;
             }
@@ -505,15 +506,13 @@ public sealed partial class WinFormsMainForm
                 {
                     var failure = new BatchDownloadFailure("歌曲", "音乐", report);
                     failures.Add(failure);
-                    var index = failures.Count - 1;
-                    if (index >= 0 && index < songs.Count)
-                    {
-                        // A failure report is matched to a song by its position in the report
-                        // list, so failedSongs only lines up with songs if reports come back in
-                        // song order with one report per failed song. Reports past the end of
-                        // songs are kept in failures but cannot be retried.
-                        failedSongs.Add(songs[index]);
-                    }
+                }
+                if (failureReports.Count > 0)
+                {
+                    // Failure reports do not say which song failed, so every song of the batch is
+                    // offered for retry. The retry pass skips songs whose complete file is already
+                    // recorded as a success.
+                    failedSongs.AddRange(songs);
                 }
                 summaryMessage = BuildBatchDownloadSummaryForSettings("歌曲", success, failed, failures);
             }
@@ -596,7 +595,7 @@ public sealed partial class WinFormsMainForm
             try { await batchTask; } catch { }
         }
         RestoreDownloadOriginFocus(true);
-        // Retry is only offered when at least one failed report could be mapped back to a song.
+        // Retry is only offered when at least one failure report came back.
         if (retryFailedItems && failedSongs.Count > 0)
         {
             await RetryFailedMusicBatchAsync(failedSongs, qualityPreference, collection, wholeAlbum, batchRoot, batchOrganization);
