@@ -33,6 +33,13 @@ public class MusicPageTests
     }
 
     [Fact]
+    public void TheMenuOfAFoundSongOffersItsAlbumForDownload()
+    {
+        using var server = new BusinessServer();
+        Assert.Equal([true, true], InFreshDomain(server, driver => driver.AlbumItemsOfTheMenu("晴天")));
+    }
+
+    [Fact]
     public void TheSourceAndLoopModeChosenOnThePageAreKeptInSettings()
     {
         using var server = new BusinessServer();
@@ -119,6 +126,21 @@ public sealed class MusicDriver : MarshalByRefObject
         var resumed = Player(() => Call(form, "PlayHistoryItemAsync", record, form, null)).StartInfo.ArgumentList.Single(arg => arg.StartsWith("--start=", StringComparison.Ordinal));
         stop.Invoke(form, [true, true]);
         return [record.PositionMs.ToString(), record.DurationMs.ToString(), resumed["--start=".Length..]];
+    }
+
+    /// <summary>
+    /// Searches from the page's search box and opens the list's menu on the first song; returns
+    /// whether 下载整张专辑 and 补齐整张专辑 can be chosen.
+    /// </summary>
+    public bool[] AlbumItemsOfTheMenu(string keyword)
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(folder));
+        ((TextBox)Field(form, "_musicSearchBox")).Text = keyword;
+        Answering(form, () => Call(form, "SearchMusicFromInlineBoxAsync"), _ => (bool?)false);
+        ((ListBox)Field(form, "_musicList")).SelectedIndex = 0;
+        var menu = (ContextMenuStrip)Field(form, "_musicMenu");
+        typeof(ToolStripDropDown).GetMethod("OnOpening", Member)!.Invoke(menu, [new System.ComponentModel.CancelEventArgs()]);
+        return [.. new[] { "下载整张专辑", "补齐整张专辑" }.Select(text => menu.Items.OfType<ToolStripItem>().Single(item => item.Text == text).Enabled)];
     }
 
     /// <summary>

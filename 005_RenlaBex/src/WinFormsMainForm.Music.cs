@@ -222,7 +222,7 @@ public sealed partial class WinFormsMainForm
             downloadAlbum.Visible = completeAlbum.Visible = !officialDirectory && completionCollection != null;
             // The album download and completion items are also disabled while another download
             // runs, and can only be enabled when they are visible.
-            downloadAlbum.Enabled = completeAlbum.Enabled = completeAlbum.Visible && MusicClient.CanOpenMusicAlbum(completionCollection) && !_downloadRunning;
+            downloadAlbum.Enabled = completeAlbum.Enabled = !officialDirectory && completionCollection != null && MusicClient.CanOpenMusicAlbum(completionCollection) && !_downloadRunning;
             // Whether the source supports direct user songs changes both the label and the
             // enabling rule for the artist item.
             collection = song != null && MusicClient.SupportsDirectMusicUserSongs(song.Source) && (personalUser || !string.IsNullOrWhiteSpace(song.SingerId));
