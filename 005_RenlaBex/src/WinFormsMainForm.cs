@@ -729,6 +729,19 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     UiFocus.SafeFocus(() => nickname.Focus());
                 }
             }
+            catch (Exception ex)
+            {
+                if (IsCurrentAccountLoginGeneration(generation) && !dialog.IsDisposed)
+                {
+                    try
+                    {
+                        MessageBox.Show(dialog, ex.Message, "提示");
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
             finally
             {
                 busy = false;
