@@ -60,6 +60,22 @@ public class SetBoyConfigTests
     }
 
     [Fact]
+    public void SaveKeepsTheCommentsOfAFileInGbk()
+    {
+        var gbk = Encoding.GetEncoding(936);
+        ConfigPath = Path.Combine(Run.TempDir(), "byctrl.conf");
+        File.WriteAllBytes(ConfigPath, gbk.GetBytes("# 保益读屏控制\r\nspeak.slaveName=reader"));
+        using var form = new MainForm();
+        form.Show();
+        Field<TextBox>(form, "textBoxSlaveName").Text = "second";
+
+        ClosingMessageBoxes(form, () => typeof(MainForm).GetMethod("buttonSave_Click", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [null, EventArgs.Empty]));
+
+        Assert.StartsWith("# 保益读屏控制\r\nspeak.slaveName=second\r\n", gbk.GetString(File.ReadAllBytes(ConfigPath)));
+        form.Close();
+    }
+
+    [Fact]
     public void MissingFileShowsTheErrorAndClosesTheForm()
     {
         ConfigPath = Path.Combine(Run.TempDir(), "byctrl.conf");

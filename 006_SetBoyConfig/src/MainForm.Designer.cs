@@ -207,6 +207,15 @@ namespace SetBoyConfig
                     return new UnicodeEncoding(bigEndian: true, byteOrderMark: true);
                 }
             }
+            try
+            {
+                new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true).GetString(bytes);
+            }
+            catch (DecoderFallbackException)
+            {
+                // Not UTF-8: GBK (code page 936), the local code page of Chinese Windows.
+                return Encoding.GetEncoding(936);
+            }
             return new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
         }
 
