@@ -14,7 +14,7 @@ public class VideoSourceTests
     [Fact]
     public void SourceEntryKeepsOrderMapsOldKeysAndFallsBackToAll()
     {
-        // The checks of --video-source-entry-self-test (CliRunner.3).
+        // The checks of --video-source-entry-self-test (CliRunner.SourcesAndClock).
         string[] values = ["all", "hhkan", "youku", "mgtv", "bili", "sohu", "pptv", "iqiyi", "txvideo"];
         Assert.Equal(values, HHKanClient.SearchSourceValues);
         Assert.Equal(["三方资源站", "好好看", "优酷", "芒果TV", "哔哩哔哩", "搜狐视频", "PPTV", "爱奇艺", "腾讯视频"], HHKanClient.SearchSourceLabels);
@@ -157,7 +157,7 @@ public class VideoSourceTests
     [Fact]
     public void EpisodeNavigationFindsNumberedTitlesOrPositionsAndMirrorsReversedLists()
     {
-        // The checks of --episode-navigation-self-test (CliRunner.4) that need no form source.
+        // The checks of --episode-navigation-self-test (CliRunner.PlayerAndDownloads) that need no form source.
         List<Episode> numbered = [new("序章", "a"), new("第 02 集 正片", "b"), new("3", "c"), new("完结", "d")];
         List<Episode> unnumbered = [new("序章", "a"), new("中篇", "b"), new("尾声", "c")];
         Assert.Equal((1, 2, -1), (EpisodeNavigationPolicy.FindSourceIndex(numbered, 2), EpisodeNavigationPolicy.FindSourceIndex(numbered, 3), EpisodeNavigationPolicy.FindSourceIndex(numbered, 1)));

@@ -12,10 +12,10 @@ namespace RenlaBex
     public sealed partial class WinFormsMainForm
     {
         // Repeat: the closures of the single song, MV and episode download dialogs, the collection
-        // completion prompt, the batch song selection and the batch quality choice; built: .14
-        // DownloadMusicSongAsync / DownloadSelectedMusicMvAsync, .13 DownloadSelectedEpisodeAsync, .Core
-        // CheckSelectedMusicCollectionCompletionAsync, .Music.3 ShowMusicBatchDownloadDialogAsync and
-        // ShowMusicBatchQualityDialog. Only ol (the music batch run, with its loop in .33) is built here.
+        // completion prompt, the batch song selection and the batch quality choice; built: .MusicLyricsDownload
+        // DownloadMusicSongAsync / DownloadSelectedMusicMvAsync, .EpisodeActions DownloadSelectedEpisodeAsync, .Core
+        // CheckSelectedMusicCollectionCompletionAsync, .MusicBatchDownload ShowMusicBatchDownloadDialogAsync and
+        // ShowMusicBatchQualityDialog. Only ol (the music batch run, with its loop in .BatchDownloadRuns) is built here.
 #if NEVER_DEFINED_REPEAT
         // 单曲下载：执行下载并在结束后整理进度窗口
         private sealed partial class ny

@@ -7,7 +7,7 @@ public sealed partial class WinFormsMainForm
 {
     /// <summary>
     /// The settings dialog's save scope: the dialog, whether a save runs, and whether the dialog is
-    /// still current (open, same login). Its state machine bvn (.39) holds the save.
+    /// still current (open, same login). Its state machine bvn (.DialogStates) holds the save.
     /// </summary>
     private sealed partial class rs
     {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 namespace RenlaBex;
 
 /// <summary>
-/// Helpers of the 声音巴士 login and the program and album editors (WinFormsMainForm.10).
+/// Helpers of the 声音巴士 login and the program and album editors (WinFormsMainForm.VBusEditors).
 /// </summary>
 public sealed partial class WinFormsMainForm
 {

@@ -384,7 +384,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
-    // Repeat: closures of the clock playback and the user centre; built: .40 RequestHaozhuiClockAsync (its volume lease) and .Interactive ShowUserCenterDialogAsync.
+    // Repeat: closures of the clock playback and the user centre; built: .PlaylistClockHistory RequestHaozhuiClockAsync (its volume lease) and .Interactive ShowUserCenterDialogAsync.
 #if NEVER_DEFINED_REPEAT
     private sealed class ClockPlaybackScope
     {

@@ -181,7 +181,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         && ReferenceEquals(_haokanLineLoadCts, a.timeout);
 #endif
 
-    // Repeat: the copy built is MaxChatMessageId in WinFormsMainForm.6.cs.
+    // Repeat: the copy built is MaxChatMessageId in WinFormsMainForm.ChatAnnouncements.cs.
 #if NEVER_DEFINED_REPEAT
     /// <summary>
     /// Returns 0 for an empty sequence instead of throwing, so callers can use it as the starting

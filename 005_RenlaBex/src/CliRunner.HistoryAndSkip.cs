@@ -354,7 +354,7 @@ public static partial class CliRunner
         }
     }
 
-    // Repeat: the copy built is LiveLineVisualSummary in CliRunner.13.cs.
+    // Repeat: the copy built is LiveLineVisualSummary in CliRunner.SmokeRecording.cs.
 #if NEVER_DEFINED_REPEAT
     private sealed partial record LiveLineVisualSummary(
         bool Stuck,

@@ -11,7 +11,7 @@ public static partial class CliRunner
 #if NEVER_DEFINED_LIVE_SMOKE_OTHER_MODEL
     // A repeat written against another live data model (helpers such as PickSmokeCategory exist
     // nowhere) that nothing calls; the live checks that are built are RunLiveSelfTestAsync
-    // (CliRunner.15) and OnlineTvCatalogCacheSelfCheck.
+    // (CliRunner.LiveAndTranscode) and OnlineTvCatalogCacheSelfCheck.
     /// <summary>
     /// Plays each prepared case in one window until testSeconds runs out. Exit codes: 0 ok, 4
     /// nothing playable, 6 failure or exception, 8 window closed before the run finished.

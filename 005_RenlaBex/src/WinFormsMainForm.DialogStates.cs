@@ -157,7 +157,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
-    // Repeat: the download-folder dialog's closure; the dialog built is .20 ShowDownloadDirectoryDialog.
+    // Repeat: the download-folder dialog's closure; the dialog built is .SettingsDialog ShowDownloadDirectoryDialog.
 #if NEVER_DEFINED_REPEAT
     /// <summary>
     /// This holds the state for the download-folder dialog. Every asynchronous step re-checks

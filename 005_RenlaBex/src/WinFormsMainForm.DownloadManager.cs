@@ -368,7 +368,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         if (!IsDisposed) BeginInvoke(new Action(Show));
     }
 
-    // Repeat: a radio-only search presented through tab methods nothing has, called by nothing; built: .16 SearchHaokanFromInlineBoxAsync.
+    // Repeat: a radio-only search presented through tab methods nothing has, called by nothing; built: .LiveCatalog SearchHaokanFromInlineBoxAsync.
 #if NEVER_DEFINED_REPEAT
     private async Task HandleHaokanSearchAsync(string keyword)
     {

@@ -352,7 +352,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             LogDiagnostic("history_save_failed", ex.Message);
         }
     }
-    // Repeat: the copy built is SavePeriodicPlayHistoryAsync in WinFormsMainForm.40.cs (the fuller one, with the overlap guard and measured mpv progress).
+    // Repeat: the copy built is SavePeriodicPlayHistoryAsync in WinFormsMainForm.PlaylistClockHistory.cs (the fuller one, with the overlap guard and measured mpv progress).
 #if NEVER_DEFINED_REPEAT
     private async Task SavePeriodicPlayHistoryAsync()
     {

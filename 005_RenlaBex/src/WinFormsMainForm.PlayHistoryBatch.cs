@@ -435,7 +435,7 @@ public sealed partial class WinFormsMainForm
 #endif
     }
 
-    // Repeat: closures of the history dialog reopen and of the download manager; built: _PlaybackMaintenance ShowPlayHistoryDialog, .36 ShowDownloadManagerAsync.
+    // Repeat: closures of the history dialog reopen and of the download manager; built: _PlaybackMaintenance ShowPlayHistoryDialog, .DownloadManager ShowDownloadManagerAsync.
 #if NEVER_DEFINED_REPEAT
     private sealed class pi
     {

@@ -16,7 +16,7 @@ namespace RenlaBex
 {
     public sealed partial class WinFormsMainForm : ThemedForm
     {
-        // Repeat: closures of the music search dialogs; built: .12 ShowMusicSearchDialogAsync (history), ShowMusicSearchBatchDeleteDialog, ShowMusicCategoryRecommendationsAsync, and the source/type/loop choice as ChangeMusicSourceFromCombo, ChangeMusicSearchTypeFromCombo and SetMusicLoopMode (.12).
+        // Repeat: closures of the music search dialogs; built: .SearchPages ShowMusicSearchDialogAsync (history), ShowMusicSearchBatchDeleteDialog, ShowMusicCategoryRecommendationsAsync, and the source/type/loop choice as ChangeMusicSourceFromCombo, ChangeMusicSearchTypeFromCombo and SetMusicLoopMode (.SearchPages).
 #if NEVER_DEFINED_REPEAT
         private sealed partial class na
         {
@@ -296,7 +296,7 @@ namespace RenlaBex
         }
 #endif
 
-        // Repeat: closures of the single episode download; built: .13 DownloadSelectedEpisodeAsync.
+        // Repeat: closures of the single episode download; built: .EpisodeActions DownloadSelectedEpisodeAsync.
 #if NEVER_DEFINED_REPEAT
         private sealed class nh
         {
@@ -554,7 +554,7 @@ namespace RenlaBex
             }
         }
 
-        // Repeat: closures of the music quality dialog, playback resolve, lyrics and AI analysis submit; built: .Music.2 ShowMusicPlaybackQualityAsync and PlayMusicSongAsync, .14 ShowMusicLyricsAsync and ShowMusicAnalysisSubmitDialog.
+        // Repeat: closures of the music quality dialog, playback resolve, lyrics and AI analysis submit; built: .MusicSongs ShowMusicPlaybackQualityAsync and PlayMusicSongAsync, .MusicLyricsDownload ShowMusicLyricsAsync and ShowMusicAnalysisSubmitDialog.
 #if NEVER_DEFINED_REPEAT
         private sealed class no
         {

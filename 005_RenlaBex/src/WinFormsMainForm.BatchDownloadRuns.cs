@@ -301,7 +301,7 @@ namespace RenlaBex
             };
         }
 
-        // Repeat: closure of the music profile sections dialog; built: .Music.3 ShowMusicProfileContentDialog and OpenMusicProfileSectionAsync (below).
+        // Repeat: closure of the music profile sections dialog; built: .MusicBatchDownload ShowMusicProfileContentDialog and OpenMusicProfileSectionAsync (below).
 #if NEVER_DEFINED_REPEAT
         private sealed class oz
         {
