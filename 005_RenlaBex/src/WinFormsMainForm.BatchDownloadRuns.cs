@@ -24,9 +24,9 @@ namespace RenlaBex
 {
     public sealed partial class WinFormsMainForm : ThemedForm
     {
-        // The music batch download run: its fields and dialog handlers are the other part of ol in
+        // The music batch download run: its fields and dialog handlers are the other part of MusicBatchDownload in
         // WinFormsMainForm.DownloadDialogs.cs; DownloadMusicBatchAsync (WinFormsMainForm.Downloads.cs) creates it.
-        private sealed partial class ol
+        private sealed partial class MusicBatchDownload
         {
             internal async Task RunBatchAsync()
             {
@@ -36,17 +36,17 @@ namespace RenlaBex
                     // run can be found again afterwards.
                     await form.SaveWaitingMusicBatchAsync(songs, qualityPreference, collection, batchId,
                         batchCancellation.Token, wholeAlbum);
-                    om loop = new om();
-                    loop.fzh = this;
+                    MusicBatchLoop loop = new MusicBatchLoop();
+                    loop.batch = this;
                     for (loop.i = 0; loop.i < songs.Count; loop.i++)
                     {
-                        oo entry = new oo();
-                        entry.fzi = loop;
+                        MusicBatchItem entry = new MusicBatchItem();
+                        entry.loop = loop;
                         // Checked before each item so a cancel or close stops the batch at the
                         // next song boundary.
                         if (exitRequested || batchCancellation.IsCancellationRequested)
                             break;
-                        MusicSong song = songs[entry.fzi.i];
+                        MusicSong song = songs[entry.loop.i];
                         entry.title = MusicClient.MusicSongTitle(song);
                         MusicQuality quality = MusicClient.SelectBatchMusicQuality(song, qualityPreference);
                         // A song with no usable address for the chosen quality is recorded as a
@@ -60,18 +60,18 @@ namespace RenlaBex
                             continue;
                         }
                         currentBatchTitle = entry.title;
-                        entry.itemNumber = entry.fzi.i + 1;
+                        entry.itemNumber = entry.loop.i + 1;
                         entry.qualityLabel = string.IsNullOrWhiteSpace(quality.Label) ? "默认品质" : quality.Label.Trim();
                         // Overall percent is taken before this song starts: item 3 of 10 (i = 2)
                         // gives 2 * 100 / 10 = 20. It is capped at 99 so the bar only reaches 100
                         // when the summary is shown.
-                        int eta = songs.Count > 0 ? (int)Math.Max(0, Math.Min(99, (long)entry.fzi.i * 100 / songs.Count)) : 0;
+                        int eta = songs.Count > 0 ? (int)Math.Max(0, Math.Min(99, (long)entry.loop.i * 100 / songs.Count)) : 0;
                         ReportProgress("正在解析第 " + entry.itemNumber + "/" + songs.Count + " 首："
                             + entry.title, eta, 0, 0, 0, 0);
                         form.SetPassiveStatus("正在批量下载第 " + entry.itemNumber + " 首："
                             + entry.title);
-                        var result = await form.DownloadMusicItemAsync(song, quality, entry.fzi.i, songs.Count,
-                            entry.fzj, batchCancellation.Token, collection, wholeAlbum, "", "");
+                        var result = await form.DownloadMusicItemAsync(song, quality, entry.loop.i, songs.Count,
+                            entry.ReportProgress, batchCancellation.Token, collection, wholeAlbum, "", "");
                         if (result.Success) success++;
                         else if (IsCanceledDownloadResult(result) && exitRequested) break;
                         else
@@ -161,40 +161,40 @@ namespace RenlaBex
             }
         }
 
-        private sealed class om
+        private sealed class MusicBatchLoop
         {
             public int i;
-            public WinFormsMainForm.ol fzh;
+            public WinFormsMainForm.MusicBatchDownload batch;
         }
 
-        private sealed class oo
+        private sealed class MusicBatchItem
         {
             public int itemNumber;
             public string title;
             public string qualityLabel;
-            public WinFormsMainForm.om fzi;
+            public WinFormsMainForm.MusicBatchLoop loop;
 
-            internal void fzj(int percent, long downloaded, long total, long speed, long remaining)
+            internal void ReportProgress(int percent, long downloaded, long total, long speed, long remaining)
             {
                 // Progress callbacks can arrive from download threads, so the label and bar
                 // updates are marshalled onto the UI thread.
-                fzi.fzh.form.RunOnUi(() => {
+                loop.batch.form.RunOnUi(() => {
                     int itemProgress = Math.Max(0, Math.Min(100, percent));
                     // Blends the finished songs with the current song's own progress: i = 2, 50%
                     // through, 10 songs gives (200 + 50) / 10 = 25. The long cast keeps the
                     // multiplication from overflowing, and the cap of 99 leaves 100 for
                     // completion.
-                    int eta = fzi.fzh.songs.Count > 0
-                        ? (int)Math.Max(0, Math.Min(99, ((long)fzi.i * 100 + itemProgress) / fzi.fzh.songs.Count))
+                    int eta = loop.batch.songs.Count > 0
+                        ? (int)Math.Max(0, Math.Min(99, ((long)loop.i * 100 + itemProgress) / loop.batch.songs.Count))
                         : itemProgress;
-                    fzi.fzh.ReportProgress(
-                        "正在下载第 " + itemNumber + "/" + fzi.fzh.songs.Count.ToString() + " 首："
+                    loop.batch.ReportProgress(
+                        "正在下载第 " + itemNumber + "/" + loop.batch.songs.Count.ToString() + " 首："
                         + title + "，" + qualityLabel, eta, downloaded, total, speed, remaining);
                 });
             }
         }
 
-        // Repeat: the per-song progress and failure closures; built: oo.fzj and ol.RunBatchAsync.
+        // Repeat: the per-song progress and failure closures; built: MusicBatchItem.ReportProgress and MusicBatchDownload.RunBatchAsync.
 #if NEVER_DEFINED_REPEAT
         private sealed class oq
         {
@@ -203,16 +203,16 @@ namespace RenlaBex
             public long total;
             public long speed;
             public long remaining;
-            public WinFormsMainForm.oo fzk;
+            public WinFormsMainForm.MusicBatchItem fzk;
 
             internal void fzl()
             {
                 int itemProgress = Math.Max(0, Math.Min(100, percent));
-                int eta = fzk.fzi.fzh.songs.Count > 0
+                int eta = fzk.loop.batch.songs.Count > 0
                     ? (int)Math.Max(0, Math.Min(99,
-                        ((long)fzk.fzi.i * 100 + itemProgress) / fzk.fzi.fzh.songs.Count))
+                        ((long)fzk.loop.i * 100 + itemProgress) / fzk.loop.batch.songs.Count))
                     : itemProgress;
-                fzk.fzi.fzh.fyt("正在下载第 " + fzk.itemNumber + "/" + fzk.fzi.fzh.songs.Count + " 首："
+                fzk.loop.batch.fyt("正在下载第 " + fzk.itemNumber + "/" + fzk.loop.batch.songs.Count + " 首："
                     + fzk.title + "，" + fzk.qualityLabel, eta, downloaded, total, speed, remaining);
             }
         }
@@ -226,9 +226,9 @@ namespace RenlaBex
         }
 #endif
 
-        private sealed class ox
+        private sealed class ClockTimerLoadScope
         {
-            public WinFormsMainForm fzr;
+            public WinFormsMainForm form;
             public int generation;
             public string owner;
 
@@ -236,23 +236,23 @@ namespace RenlaBex
             /// The clock load is stale once the app closes, the form is disposed, another login
             /// bumps the generation, or the clock account changes.
             /// </summary>
-            internal bool fzs() =>
-                !fzr._appClosing && !fzr.IsDisposed && generation ==
-                Volatile.Read(ref fzr._accountLoginGeneration) && owner == fzr.ClockAccount;
-            internal void fzt(string text) => fzr.PrepareZheYinSpeech().Speak(text, true);
-            internal void fzu() => fzr.SyncClockAsync();
-            internal void fzv(object a, FormClosedEventArgs b) => fzr._clockTimer?.Dispose();
+            internal bool IsCurrent() =>
+                !form._appClosing && !form.IsDisposed && generation ==
+                Volatile.Read(ref form._accountLoginGeneration) && owner == form.ClockAccount;
+            internal void Speak(string text) => form.PrepareZheYinSpeech().Speak(text, true);
+            internal void SyncClock() => form.SyncClockAsync();
+            internal void OnFormClosed(object a, FormClosedEventArgs b) => form._clockTimer?.Dispose();
         }
 
-        private sealed class oy
+        private sealed class ClockTimerStoreLoad
         {
             public Task retirement;
             public SemaphoreSlim serial;
             public AppSettings settings;
-            public ox fzw;
-            public Action<ClockTimerState> fzx;
+            public ClockTimerLoadScope scope;
+            public Action<ClockTimerState> copyLegacySettings;
 
-            internal async Task<ClockTimerStore> fzy()
+            internal async Task<ClockTimerStore> LoadAsync()
             {
                 // Waits for the previous store to retire before opening the same files, then
                 // serialises loads through the semaphore.
@@ -260,7 +260,7 @@ namespace RenlaBex
                 await serial.WaitAsync().ConfigureAwait(false);
                 try
                 {
-                    return await Task.Run(fzz).ConfigureAwait(false);
+                    return await Task.Run(OpenStore).ConfigureAwait(false);
                 }
                 finally
                 {
@@ -268,31 +268,31 @@ namespace RenlaBex
                 }
             }
 
-            internal ClockTimerStore fzz()
+            internal ClockTimerStore OpenStore()
             {
                 // Validity is rechecked after each slow step, path lookup and recovery, so a load
                 // begun for an old account is abandoned instead of returned.
-                if (!fzw.fzs()) throw new OperationCanceledException();
+                if (!scope.IsCurrent()) throw new OperationCanceledException();
                 bool migrate;
-                string path = fzw.fzr.ClockAccountPath(fzw.owner, out migrate);
-                if (!fzw.fzs()) throw new OperationCanceledException();
+                string path = scope.form.ClockAccountPath(scope.owner, out migrate);
+                if (!scope.IsCurrent()) throw new OperationCanceledException();
                 ClockTimerStore store = new ClockTimerStore(path);
                 // Interrupted timers are settled against the current wall clock before the
                 // snapshot is read.
                 store.RecoverInterrupted(DateTimeOffset.Now.ToUnixTimeMilliseconds());
-                if (!fzw.fzs()) throw new OperationCanceledException();
+                if (!scope.IsCurrent()) throw new OperationCanceledException();
                 // Sync data is created only once; legacy clock settings are copied in first when
                 // the path lookup reports a migration.
                 if (store.Snapshot().Sync == null)
                 {
                     if (migrate)
-                        store.Change(fzx ?? (fzx = gaa));
+                        store.Change(copyLegacySettings ?? (copyLegacySettings = CopyLegacyClockSettings));
                     store.InitializeSync();
                 }
                 return store;
             }
 
-            internal void gaa(ClockTimerState m) => m.Clock = new JsonObject
+            internal void CopyLegacyClockSettings(ClockTimerState m) => m.Clock = new JsonObject
             {
                 ["scheme"] = settings.ClockAutomaticScheme,
                 ["start"] = settings.ClockStartHour,
@@ -349,9 +349,9 @@ namespace RenlaBex
         }
 #endif
 
-        private sealed partial class pa
+        private sealed partial class EpisodeBatchDownload
         {
-            public WinFormsMainForm gai;
+            public WinFormsMainForm form;
             public int account;
             public int page;
             public SourceLine source;
@@ -384,20 +384,20 @@ namespace RenlaBex
             /// detail page are still current, and every queued episode still sits at its recorded
             /// index.
             /// </summary>
-            internal bool gal() =>
-                !gai._appClosing && !gai.IsDisposed && !gai.Disposing &&
-                account == Volatile.Read(ref gai._accountLoginGeneration) && page == gai._videoSearchRequestId &&
-                ReferenceEquals(source, gai._currentSource) && title == gai._currentVideoTitle && detailUrl == gai._currentDetailUrl &&
+            internal bool IsStillCurrent() =>
+                !form._appClosing && !form.IsDisposed && !form.Disposing &&
+                account == Volatile.Read(ref form._accountLoginGeneration) && page == form._videoSearchRequestId &&
+                ReferenceEquals(source, form._currentSource) && title == form._currentVideoTitle && detailUrl == form._currentDetailUrl &&
                 source != null && items.All(item => item.Index >= 0 && item.Index < source.Episodes.Count &&
                     source.Episodes[item.Index] == item.Item);
 
-            internal bool gam((int Index, Episode Item) item) =>
+            internal bool IsEpisodeInPlace((int Index, Episode Item) item) =>
                 item.Index >= 0 && item.Index < source.Episodes.Count && source.Episodes[item.Index] == item.Item;
 
-            internal EpisodeDownloadRequest gan((int Index, Episode Item) item) =>
-                gai.BuildDownloadRequest(item.Item, item.Index);
+            internal EpisodeDownloadRequest BuildRequest((int Index, Episode Item) item) =>
+                form.BuildDownloadRequest(item.Item, item.Index);
 
-            internal void gao(string message, int percent, long downloaded, long total, long speed, long remaining)
+            internal void ReportProgress(string message, int percent, long downloaded, long total, long speed, long remaining)
             {
                 // Percent is clamped to 0..100 because ProgressBar.Value throws outside its range.
                 int visible = Math.Max(0, Math.Min(100, percent));
@@ -424,7 +424,7 @@ namespace RenlaBex
             /// completed and incomplete counts aloud, and marks the pending batch terminated; later
             /// calls do nothing more.
             /// </summary>
-            internal bool gaq()
+            internal bool CancelBatch()
             {
                 if (finished || closeAllowed) return true;
                 exitRequested = true;
@@ -436,15 +436,15 @@ namespace RenlaBex
                 detail.Text = text;
                 close.Text = "关闭";
                 close.Focus();
-                gai.Announce(text);
-                gai.MarkPendingBatchTerminatedAsync(batchId);
+                form.Announce(text);
+                form.MarkPendingBatchTerminatedAsync(batchId);
                 return true;
             }
 
             public Action gaj;
 
             internal void gat(object a, EventArgs b) =>
-                gai.MoveDownloadToBackground(progressDialog, gaj ?? (gaj = gau));
+                form.MoveDownloadToBackground(progressDialog, gaj ?? (gaj = gau));
 
             internal void gau()
             {
@@ -454,7 +454,7 @@ namespace RenlaBex
 
             internal void gav(object a, EventArgs b)
             {
-                if (finished || gaq()) progressDialog.Close();
+                if (finished || CancelBatch()) progressDialog.Close();
             }
 
             internal void gaw(object a, FormClosingEventArgs e)
@@ -463,7 +463,7 @@ namespace RenlaBex
                 {
                     // During application shutdown the batch is cancelled quietly, without the
                     // cancel prompt or announcement.
-                    if (gai.IsApplicationShutdownClose(e.CloseReason))
+                    if (form.IsApplicationShutdownClose(e.CloseReason))
                     {
                         exitRequested = true;
                         closeAllowed = true;
@@ -472,14 +472,14 @@ namespace RenlaBex
                     }
                     // A user close cancels the batch first; the close goes ahead because the
                     // cancel path always returns true.
-                    e.Cancel = !gaq();
+                    e.Cancel = !CancelBatch();
                 }
             }
 
-            internal bool gax(Keys keys)
+            internal bool HandleDialogKey(Keys keys)
             {
                 if (keys != Keys.Escape) return false;
-                if (finished || gaq()) progressDialog.Close();
+                if (finished || CancelBatch()) progressDialog.Close();
                 return true;
             }
 
@@ -494,38 +494,38 @@ namespace RenlaBex
                 progressDialog.Refresh();
                 // Starting through BeginInvoke lets the dialog finish painting and take focus
                 // before the work begins.
-                progressDialog.BeginInvoke(gak ?? (gak = gaz));
+                progressDialog.BeginInvoke(gak ?? (gak = StartAfterDelay));
             }
 
-            internal async void gaz()
+            internal async void StartAfterDelay()
             {
                 // The short delay gives screen readers time to announce the new dialog before
                 // progress updates start.
                 await Task.Delay(100);
-                await gar();
+                await RunBatchAsync();
             }
 #endif
         }
 
-        private sealed partial class pa
+        private sealed partial class EpisodeBatchDownload
         {
             /// <summary>
             /// Downloads the queued episodes one by one into the progress dialog, then reports the
             /// result in it, or in the background queue once the dialog is gone.
             /// </summary>
-            internal async Task gar()
+            internal async Task RunBatchAsync()
             {
                 try
                 {
-                    for (var i = 0; i < items.Count && !exitRequested && !batchCancellation.IsCancellationRequested && gal(); i++)
+                    for (var i = 0; i < items.Count && !exitRequested && !batchCancellation.IsCancellationRequested && IsStillCurrent(); i++)
                     {
                         var (index, episode) = items[i];
                         var number = i + 1;
                         // Item 3 of 4 starts at 2 * 100 / 4 = 50; 100 is left for the summary.
-                        gao("正在解析第 " + number + "/" + items.Count + " 集：" + episode.Name, (int)Math.Min(99, (long)i * 100 / items.Count), 0, 0, 0, 0);
-                        gai.SetPassiveStatus("正在批量下载第 " + number + " 集：" + episode.Name);
-                        var result = await gai.DownloadEpisodeItemForRequestAsync(downloadRequests[i], episode,
-                            (percent, downloaded, total, speed, remaining) => gai.RunOnUi(() => gao(
+                        ReportProgress("正在解析第 " + number + "/" + items.Count + " 集：" + episode.Name, (int)Math.Min(99, (long)i * 100 / items.Count), 0, 0, 0, 0);
+                        form.SetPassiveStatus("正在批量下载第 " + number + " 集：" + episode.Name);
+                        var result = await form.DownloadEpisodeItemForRequestAsync(downloadRequests[i], episode,
+                            (percent, downloaded, total, speed, remaining) => form.RunOnUi(() => ReportProgress(
                                 "正在下载第 " + number + "/" + items.Count + " 集：" + episode.Name,
                                 (int)Math.Min(99, ((number - 1) * 100L + Math.Max(0, Math.Min(100, percent))) / items.Count),
                                 downloaded, total, speed, remaining)),
@@ -543,8 +543,8 @@ namespace RenlaBex
                     if (!exitRequested)
                     {
                         summaryMessage = BuildBatchDownloadSummary("集", success, failed, failures);
-                        gao(summaryMessage, 100, 0, 0, 0, 0);
-                        gai.Announce(summaryMessage);
+                        ReportProgress(summaryMessage, 100, 0, 0, 0, 0);
+                        form.Announce(summaryMessage);
                     }
                 }
                 catch (OperationCanceledException) when (batchCancellation.IsCancellationRequested)
@@ -561,26 +561,26 @@ namespace RenlaBex
                 }
                 finally
                 {
-                    if (batchCancellation.IsCancellationRequested) await gai.MarkPendingBatchTerminatedAsync(batchId);
+                    if (batchCancellation.IsCancellationRequested) await form.MarkPendingBatchTerminatedAsync(batchId);
                     finished = true;
-                    gai._downloadRunning = false;
-                    gai.ClearActiveDownloadCancellation(batchCancellation);
+                    form._downloadRunning = false;
+                    form.ClearActiveDownloadCancellation(batchCancellation);
                     batchCancellation.Dispose();
                     var text = BuildBatchDownloadResultMessage("剧集", success, failed,
                         exitRequested ? Math.Max(0, items.Count - success - failed) : 0,
-                        FormatDownloadDuration(batchStartedAtMs), ResolveDownloadRootDir(gai._settings), failures);
+                        FormatDownloadDuration(batchStartedAtMs), ResolveDownloadRootDir(form._settings), failures);
                     if (!exitRequested && (backgrounded || progressDialog.IsDisposed))
-                        gai.QueueBackgroundDownloadResult("批量下载结果", text, failed > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information,
-                            failedItems.Count > 0 ? () => gai.RetryFailedEpisodeBatchAsync(failedItems) : null);
+                        form.QueueBackgroundDownloadResult("批量下载结果", text, failed > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information,
+                            failedItems.Count > 0 ? () => form.RetryFailedEpisodeBatchAsync(failedItems) : null);
                     else if (!progressDialog.IsDisposed)
                     {
                         close.Text = "关闭";
                         close.Focus();
                         if (!exitRequested)
                         {
-                            retryFailedItems = gai.ShowBatchDownloadResult(progressDialog, text, failedItems.Count > 0);
+                            retryFailedItems = form.ShowBatchDownloadResult(progressDialog, text, failedItems.Count > 0);
                             progressDialog.Close();
-                            if (retryFailedItems) await gai.RetryFailedEpisodeBatchAsync(failedItems);
+                            if (retryFailedItems) await form.RetryFailedEpisodeBatchAsync(failedItems);
                         }
                     }
                 }
@@ -594,15 +594,15 @@ namespace RenlaBex
         private Task RunEpisodeBatchInBackgroundAsync(EpisodeDownloadRequest[] downloadRequests, string batchId,
             CommandKeyForm progressDialog, Label state, ProgressBar progress, Label detail, Button close,
             CancellationTokenSource batchCancellation, int account, int page, SourceLine source, string title, string detailUrl) =>
-            new pa
+            new EpisodeBatchDownload
             {
-                gai = this, account = account, page = page, source = source, title = title, detailUrl = detailUrl,
-                // An index the source no longer has fails gal(), so such a batch does not start.
+                form = this, account = account, page = page, source = source, title = title, detailUrl = detailUrl,
+                // An index the source no longer has fails IsStillCurrent(), so such a batch does not start.
                 items = downloadRequests.Select(request => (request.EpisodeIndex, source.Episodes.ElementAtOrDefault(request.EpisodeIndex)!)).ToList(),
                 downloadRequests = downloadRequests, batchId = batchId, progressDialog = progressDialog, state = state,
                 progress = progress, detail = detail, close = close, batchCancellation = batchCancellation,
                 failures = [], failedItems = [], batchStartedAtMs = Environment.TickCount64
-            }.gar();
+            }.RunBatchAsync();
 
         /// <summary>
         /// Opens (once per account and login) the signed-in account's clock store and starts its
@@ -610,13 +610,13 @@ namespace RenlaBex
         /// </summary>
         private async Task<ClockTimerRuntime> PrepareClockTimerAsync()
         {
-            var scope = new ox { fzr = this, generation = Volatile.Read(ref _accountLoginGeneration), owner = ClockAccount };
+            var scope = new ClockTimerLoadScope { form = this, generation = Volatile.Read(ref _accountLoginGeneration), owner = ClockAccount };
             if (_clockTimer != null && _clockTimerOwner == scope.owner) return _clockTimer;
             if (_clockTimer != null) RetireClockTimer();
             if (_clockPreparing == null || _clockPreparingOwner != scope.owner || _clockPreparingGeneration != scope.generation)
             {
                 _clockPreparationSerial ??= new SemaphoreSlim(1, 1);
-                _clockPreparing = new oy { retirement = _clockRetirement, serial = _clockPreparationSerial, settings = _settings, fzw = scope }.fzy();
+                _clockPreparing = new ClockTimerStoreLoad { retirement = _clockRetirement, serial = _clockPreparationSerial, settings = _settings, scope = scope }.LoadAsync();
                 _clockPreparingOwner = scope.owner;
                 _clockPreparingGeneration = scope.generation;
             }
@@ -624,16 +624,16 @@ namespace RenlaBex
             ClockTimerStore store;
             try { store = await preparing; }
             finally { if (ReferenceEquals(_clockPreparing, preparing)) _clockPreparing = null; }
-            if (!scope.fzs()) throw new OperationCanceledException();
+            if (!scope.IsCurrent()) throw new OperationCanceledException();
             // A caller that awaited the same load may have started the runtime already.
             if (_clockTimer != null && _clockTimerOwner == scope.owner) return _clockTimer;
-            _clockTimer = new ClockTimerRuntime(scope.fzt, StopZheYinSpeech, store, null) { RequestSync = scope.fzu };
+            _clockTimer = new ClockTimerRuntime(scope.Speak, StopZheYinSpeech, store, null) { RequestSync = scope.SyncClock };
             _clockTimerOwner = scope.owner;
             store.Changed += QueueClockSync;
             ApplyClockSettings(store);
             if (!_clockCloseHooked)
             {
-                FormClosed += scope.fzv;
+                FormClosed += scope.OnFormClosed;
                 _clockCloseHooked = true;
             }
             return _clockTimer;

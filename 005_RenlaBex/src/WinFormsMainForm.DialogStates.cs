@@ -17,9 +17,9 @@ namespace RenlaBex;
 
 public sealed partial class WinFormsMainForm : ThemedForm
 {
-    private sealed partial class rs
+    private sealed partial class SettingsSaveScope
     {
-        internal partial struct bvn : IAsyncStateMachine
+        internal partial struct SaveAndApplySettingsStateMachine : IAsyncStateMachine
         {
             void IAsyncStateMachine.MoveNext()
             {
@@ -27,8 +27,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 // other readers already see the new value. The rollback on failure only happens
                 // while _settings is still this same object, so a newer assignment made during the
                 // await is never overwritten.
-                int state = soj;
-                rs scope = sol;
+                int state = machineState;
+                SettingsSaveScope scope = saveScope;
                 bool result = false;
                 try
                 {
@@ -38,26 +38,26 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         // This is a re-entrancy guard. A second save started while one is pending,
                         // or after the dialog stopped being current, returns false without
                         // touching settings or controls.
-                        if (scope.savingSettings || !scope.gob())
+                        if (scope.savingSettings || !scope.IsCurrent())
                         {
                             proceed = false;
                         }
                         else
                         {
                             scope.savingSettings = true;
-                            som = scope.goa._settings;
+                            previousSettings = scope.form._settings;
                             IEnumerable<Control> source = scope.dialog.Controls.Cast<Control>();
                             // Each control's Enabled state is recorded before locking, so the
                             // finally block restores controls that were already disabled to
                             // disabled rather than enabling everything.
-                            son = source.ToDictionary((Control control) => control, (Control control) => control.Enabled);
-                            foreach (Control item in son.Keys)
+                            enabledBeforeSave = source.ToDictionary((Control control) => control, (Control control) => control.Enabled);
+                            foreach (Control item in enabledBeforeSave.Keys)
                             {
                                 item.Enabled = false;
                             }
                             // The assignment happens after the lock so the dialog cannot start
                             // another edit against the new settings while the save runs.
-                            scope.goa._settings = next;
+                            scope.form._settings = next;
                         }
                     }
 
@@ -68,46 +68,46 @@ public sealed partial class WinFormsMainForm : ThemedForm
                             TaskAwaiter awaiter;
                             if (state != 0)
                             {
-                                awaiter = scope.goa._dataStore.SaveSettingsAsync(next).GetAwaiter();
+                                awaiter = scope.form._dataStore.SaveSettingsAsync(next).GetAwaiter();
                                 if (!awaiter.IsCompleted)
                                 {
                                     // The state is set to 0 before suspending, so the finally
                                     // block below skips its unlock while the method is only
                                     // pausing. The unlock runs only once state is negative, after
                                     // resumption or completion.
-                                    state = (soj = 0);
-                                    soo = awaiter;
-                                    sok.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                    state = (machineState = 0);
+                                    saveAwaiter = awaiter;
+                                    builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                     return;
                                 }
                             }
                             else
                             {
-                                awaiter = soo;
-                                soo = default(TaskAwaiter);
-                                state = (soj = -1);
+                                awaiter = saveAwaiter;
+                                saveAwaiter = default(TaskAwaiter);
+                                state = (machineState = -1);
                             }
                             awaiter.GetResult();
                             // The save succeeds only if the dialog is still current and nobody
                             // replaced _settings during the await. A completed write that a later
                             // change superseded reports false.
-                            result = scope.gob() && ReferenceEquals(scope.goa._settings, next);
+                            result = scope.IsCurrent() && ReferenceEquals(scope.form._settings, next);
                         }
                         catch (Exception)
                         {
                             // On failure, the previous settings are put back only when ours are
                             // still the live ones. The failure is announced only when the dialog
                             // is also still current.
-                            bool flag = ReferenceEquals(scope.goa._settings, next);
+                            bool flag = ReferenceEquals(scope.form._settings, next);
                             if (flag)
                             {
-                                scope.goa._settings = som;
+                                scope.form._settings = previousSettings;
                             }
-                            // The non-short-circuit & evaluates gob() even when flag is false. The
+                            // The non-short-circuit & evaluates IsCurrent() even when flag is false. The
                             // result matches && here.
-                            if (scope.gob() & flag)
+                            if (scope.IsCurrent() & flag)
                             {
-                                scope.goa.Announce(failure);
+                                scope.form.Announce(failure);
                             }
                             result = false;
                         }
@@ -119,9 +119,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                                 // Controls are re-enabled only while the dialog is current, and
                                 // disposed controls are skipped because setting Enabled on them
                                 // would throw.
-                                if (scope.gob())
+                                if (scope.IsCurrent())
                                 {
-                                    foreach (KeyValuePair<Control, bool> current in son)
+                                    foreach (KeyValuePair<Control, bool> current in enabledBeforeSave)
                                     {
                                         if (!current.Key.IsDisposed)
                                         {
@@ -135,24 +135,24 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 }
                 catch (Exception exception)
                 {
-                    soj = -2;
-                    som = null;
-                    son = null;
-                    sok.SetException(exception);
+                    machineState = -2;
+                    previousSettings = null;
+                    enabledBeforeSave = null;
+                    builder.SetException(exception);
                     return;
                 }
                 // The captured settings and the control map are cleared on completion so the
                 // finished state machine keeps no references to them.
-                soj = -2;
-                som = null;
-                son = null;
-                sok.SetResult(result);
+                machineState = -2;
+                previousSettings = null;
+                enabledBeforeSave = null;
+                builder.SetResult(result);
             }
 
             [DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                sok.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
     }

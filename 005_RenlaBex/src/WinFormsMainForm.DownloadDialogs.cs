@@ -15,7 +15,7 @@ namespace RenlaBex
         // completion prompt, the batch song selection and the batch quality choice; built: .MusicLyricsDownload
         // DownloadMusicSongAsync / DownloadSelectedMusicMvAsync, .EpisodeActions DownloadSelectedEpisodeAsync, .Core
         // CheckSelectedMusicCollectionCompletionAsync, .MusicBatchDownload ShowMusicBatchDownloadDialogAsync and
-        // ShowMusicBatchQualityDialog. Only ol (the music batch run, with its loop in .BatchDownloadRuns) is built here.
+        // ShowMusicBatchQualityDialog. Only MusicBatchDownload (the music batch run, with its loop in .BatchDownloadRuns) is built here.
 #if NEVER_DEFINED_REPEAT
         // 单曲下载：执行下载并在结束后整理进度窗口
         private sealed partial class ny
@@ -422,7 +422,7 @@ namespace RenlaBex
 #endif
 
         // 批量下载进度窗口
-        private sealed partial class ol
+        private sealed partial class MusicBatchDownload
         {
             public WinFormsMainForm form;
             public int account;

@@ -245,12 +245,12 @@ public sealed partial class WinFormsMainForm
 
     /// <summary>
     /// Downloads songs one by one in a progress dialog that can go to the background or exit; the
-    /// run itself is ol.RunBatchAsync, which reports into the controls made here.
+    /// run itself is MusicBatchDownload.RunBatchAsync, which reports into the controls made here.
     /// </summary>
     private async Task DownloadMusicBatchAsync(IReadOnlyList<MusicSong> songs, string qualityPreference, MusicSong? collection = null,
         bool wholeAlbum = false, string downloadRoot = "", string archiveMode = "")
     {
-        var batch = new ol
+        var batch = new MusicBatchDownload
         {
             form = this, account = Volatile.Read(ref _accountLoginGeneration), downloadRoot = downloadRoot,
             page = _musicSearchRequestId, source = _selectedMusicSource, album = _currentMusicAlbum!, songs = songs,

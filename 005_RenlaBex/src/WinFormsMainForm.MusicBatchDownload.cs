@@ -199,7 +199,7 @@ public sealed partial class WinFormsMainForm
         return dialog.ShowDialog(owner) == DialogResult.OK ? selectedPreference : null;
     }
 
-    // Repeat: the music batch download against a batch downloader nothing holds; built: DownloadMusicBatchAsync in WinFormsMainForm.Downloads.cs with the ol run (.BatchDownloadRuns, .DownloadDialogs), over DownloadMusicItemAsync.
+    // Repeat: the music batch download against a batch downloader nothing holds; built: DownloadMusicBatchAsync in WinFormsMainForm.Downloads.cs with the MusicBatchDownload run (.BatchDownloadRuns, .DownloadDialogs), over DownloadMusicItemAsync.
 #if NEVER_DEFINED_REPEAT
     private async Task DownloadMusicBatchAsync(IReadOnlyList<MusicSong> songs, string qualityPreference, MusicSong? collection = null, bool wholeAlbum = false, string downloadRoot = "", string archiveMode = "")
     {

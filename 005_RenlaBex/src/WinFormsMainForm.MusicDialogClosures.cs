@@ -540,17 +540,17 @@ namespace RenlaBex
         }
 #endif
 
-        private sealed class nn
+        private sealed class MusicPlaybackRequestScope
         {
-            internal WinFormsMainForm fue;
+            internal WinFormsMainForm form;
             internal int owner;
             internal int request;
             internal MusicSong song;
-            internal bool fuf()
+            internal bool IsCurrent()
             {
                 // The quality choice counts only while the same login generation, the same
                 // playback request and the same song object are current and music is playing.
-                return !fue.IsDisposed && !fue._appClosing && owner == Volatile.Read(ref fue._accountLoginGeneration) && request == fue._musicPlaybackRequestId && ReferenceEquals(song, fue._currentMusicSong) && fue._currentPlaybackIsMusic;
+                return !form.IsDisposed && !form._appClosing && owner == Volatile.Read(ref form._accountLoginGeneration) && request == form._musicPlaybackRequestId && ReferenceEquals(song, form._currentMusicSong) && form._currentPlaybackIsMusic;
             }
         }
 
@@ -562,12 +562,12 @@ namespace RenlaBex
             internal int selected;
             internal ThemedForm dialog;
             internal List<MusicQuality> qualities;
-            internal nn fug;
+            internal MusicPlaybackRequestScope fug;
             internal void fuh()
             {
                 // Selection is ignored once the playback is stale, or when nothing is selected.
                 // That keeps selected unset, and fuk indexes qualities with it.
-                if (!fug.fuf() || list.SelectedIndex < 0) return;
+                if (!fug.IsCurrent() || list.SelectedIndex < 0) return;
                 selected = list.SelectedIndex;
                 dialog.DialogResult = DialogResult.OK;
                 dialog.Close();
@@ -584,7 +584,7 @@ namespace RenlaBex
             {
                 // This must run only after fuh has stored a valid index. The preference is saved
                 // per song source.
-                MusicQualityPreference.Save(fug.fue._dataStore.DataDir, fug.song.Source, qualities[selected]);
+                MusicQualityPreference.Save(fug.form._dataStore.DataDir, fug.song.Source, qualities[selected]);
             }
         }
 
@@ -737,6 +737,6 @@ namespace RenlaBex
         /// and music is playing.
         /// </summary>
         private bool IsCurrentPlaybackRequest(int owner, int request) =>
-            new nn { fue = this, owner = owner, request = request, song = _currentMusicSong }.fuf();
+            new MusicPlaybackRequestScope { form = this, owner = owner, request = request, song = _currentMusicSong }.IsCurrent();
     }
 }

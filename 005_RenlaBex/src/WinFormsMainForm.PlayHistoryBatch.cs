@@ -16,9 +16,9 @@ namespace RenlaBex;
 
 public sealed partial class WinFormsMainForm
 {
-    private sealed partial class pg
+    private sealed partial class PlayHistoryBatchOperations
     {
-        internal void gbu()
+        internal void ShowBatchDialog()
         {
             // Flattens every displayed row, so an artist group adds all of its items. With two
             // groups of 3 and 2 items, the dialog lists 5 entries.
@@ -76,7 +76,7 @@ public sealed partial class WinFormsMainForm
             {
                 // Checked before the confirmation so that no prompt appears for a dialog that is
                 // closed or belongs to an account that is no longer signed in.
-                if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(ref gbo._accountLoginGeneration))
+                if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(ref form._accountLoginGeneration))
                 {
                     return;
                 }
@@ -108,7 +108,7 @@ public sealed partial class WinFormsMainForm
                 // Checked again after the confirmation returns. The sign-in generation can change
                 // while the prompt is modal, and the keys must not be removed from a different
                 // account's store.
-                if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(ref gbo._accountLoginGeneration))
+                if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(ref form._accountLoginGeneration))
                 {
                     return;
                 }
@@ -117,7 +117,7 @@ public sealed partial class WinFormsMainForm
                 {
                     // Only an IOException is reported here and the dialog stays open. Any other
                     // exception propagates out of the click handler.
-                    gbo._dataStore.RemoveHistoryItems(keys);
+                    form._dataStore.RemoveHistoryItems(keys);
                 }
                 catch (IOException fileException)
                 {
@@ -129,7 +129,7 @@ public sealed partial class WinFormsMainForm
                 // the history dialog as the active window.
                 batchDialog.Close();
                 PopulateHistory();
-                gbo.Announce($"已删除 {keys.Count} 条播放记录。");
+                form.Announce($"已删除 {keys.Count} 条播放记录。");
             };
             deleteAction.Click += (_, _) => deleteBatch.PerformClick();
             closeBatch.Click += (_, _) => batchDialog.Close();
@@ -192,7 +192,7 @@ public sealed partial class WinFormsMainForm
 
         // Repeat: the play history dialog's own handlers; built: _PlaybackMaintenance ShowPlayHistoryDialog and its local functions.
 #if NEVER_DEFINED_REPEAT
-        internal bool gbv()
+        internal bool ShowContextMenu()
         {
             if (history.Count == 0)
             {
@@ -216,7 +216,7 @@ public sealed partial class WinFormsMainForm
             return true;
         }
 
-        internal void gbw()
+        internal void GoBackOrClose()
         {
             // Inside an artist group, Escape returns to the top level and restores the row and
             // scroll position saved on entry. Only at the top level does it close the dialog.
@@ -242,7 +242,7 @@ public sealed partial class WinFormsMainForm
             dialog.Close();
         }
 
-        internal async Task gby()
+        internal async Task ActivateSelectedAsync()
         {
             if (list.SelectedIndex >= 0 && list.SelectedIndex < displayRows.Count)
             {
@@ -261,46 +261,46 @@ public sealed partial class WinFormsMainForm
 
                 // A non-artist row plays its first item.
                 var item = row.Items[0];
-                await gbo.PlayHistoryItemAsync(item, dialog);
+                await form.PlayHistoryItemAsync(item, dialog);
             }
         }
 
-        internal bool gbz(Keys keys)
+        internal bool HandleDialogKey(Keys keys)
         {
             if (keys == Keys.Apps || keys == (Keys.F10 | Keys.Shift))
             {
-                return gbv();
+                return ShowContextMenu();
             }
 
             if (keys == Keys.Delete && historyPanel.Visible && list.ContainsFocus)
             {
-                gcb();
+                DeleteSelected();
                 return true;
             }
 
             if (keys is Keys.Escape or Keys.Back)
             {
-                gbw();
+                GoBackOrClose();
                 return true;
             }
 
             return false;
         }
 
-        internal void gca(PlayHistoryCategory selectedCategory)
+        internal void SwitchCategory(PlayHistoryCategory selectedCategory)
         {
             category = selectedCategory;
             dialog.Close();
             // Reopens through BeginInvoke so that the new dialog is shown only after the current
             // one has finished closing.
-            _ = gbo.BeginInvoke(() => gbo.ShowPlayHistoryDialog(selectedCategory));
+            _ = form.BeginInvoke(() => form.ShowPlayHistoryDialog(selectedCategory));
         }
 
-        internal void gcb()
+        internal void DeleteSelected()
         {
             // The index is checked against displayRows, and the row is read from displayRows. Artist
             // rows are group headers and are never deleted one at a time here.
-            if (historyOwnerGeneration != Volatile.Read(in gbo._accountLoginGeneration) || list.SelectedIndex < 0 || list.SelectedIndex >= displayRows.Count)
+            if (historyOwnerGeneration != Volatile.Read(in form._accountLoginGeneration) || list.SelectedIndex < 0 || list.SelectedIndex >= displayRows.Count)
             {
                 return;
             }
@@ -318,14 +318,14 @@ public sealed partial class WinFormsMainForm
 
             // Re-checked after the modal prompt for the same reason as the batch delete: the
             // dialog or the sign-in may have changed while it was open.
-            if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(in gbo._accountLoginGeneration))
+            if (dialog.IsDisposed || historyOwnerGeneration != Volatile.Read(in form._accountLoginGeneration))
             {
                 return;
             }
 
             try
             {
-                gbo._dataStore.RemoveHistoryItem(item.Key);
+                form._dataStore.RemoveHistoryItem(item.Key);
             }
             catch (IOException error)
             {
@@ -334,17 +334,17 @@ public sealed partial class WinFormsMainForm
             }
 
             PopulateHistory();
-            gbo.Announce("已删除这条播放记录。");
+            form.Announce("已删除这条播放记录。");
         }
 
-        internal void gcc(object? _, EventArgs __) => gcb();
+        internal void gcc(object? _, EventArgs __) => DeleteSelected();
 
         internal async void gcd(object? _, EventArgs __)
         {
             // Ignores activation when the selection is outside the history range.
             if (list.SelectedIndex >= 0 && list.SelectedIndex < history.Count)
             {
-                await gby();
+                await ActivateSelectedAsync();
             }
         }
 
@@ -356,14 +356,14 @@ public sealed partial class WinFormsMainForm
             {
                 e.Handled = true;
                 e.SuppressKeyPress = true;
-                _ = gbv();
+                _ = ShowContextMenu();
                 return;
             }
 
             if (e.KeyCode == Keys.Enter && list.SelectedIndex >= 0 && list.SelectedIndex < history.Count)
             {
                 e.Handled = true;
-                await gby();
+                await ActivateSelectedAsync();
                 return;
             }
 
@@ -371,17 +371,17 @@ public sealed partial class WinFormsMainForm
             {
                 e.Handled = true;
                 e.SuppressKeyPress = true;
-                gbw();
+                GoBackOrClose();
             }
         }
 
-        internal void gcf(object? _, EventArgs __) => gbu();
+        internal void gcf(object? _, EventArgs __) => ShowBatchDialog();
 
-        internal void gcg(object? _, EventArgs __) => gca(PlayHistoryCategory.Video);
+        internal void gcg(object? _, EventArgs __) => SwitchCategory(PlayHistoryCategory.Video);
 
-        internal void gch(object? _, EventArgs __) => gca(PlayHistoryCategory.Music);
+        internal void gch(object? _, EventArgs __) => SwitchCategory(PlayHistoryCategory.Music);
 
-        internal void gci(object? _, EventArgs __) => gbw();
+        internal void gci(object? _, EventArgs __) => GoBackOrClose();
 
         internal void gcj(object? _, EventArgs __)
         {
@@ -399,14 +399,14 @@ public sealed partial class WinFormsMainForm
             _ = chooseMusic.Focus();
         }
 
-        internal void gck(List<PlayHistoryItem> items, bool readFailed)
+        internal void ApplyRefresh(List<PlayHistoryItem> items, bool readFailed)
         {
             // Drops a refresh that arrives after the dialog closed or after the account changed.
             // Both the generation and the username must still match the ones the dialog was opened
             // for.
             if (dialog.IsDisposed || !dialog.Visible
-                || historyOwnerGeneration != Volatile.Read(in gbo._accountLoginGeneration)
-                || historyOwner != (gbo._userSession?.Username ?? ""))
+                || historyOwnerGeneration != Volatile.Read(in form._accountLoginGeneration)
+                || historyOwner != (form._userSession?.Username ?? ""))
             {
                 return;
             }
@@ -440,9 +440,9 @@ public sealed partial class WinFormsMainForm
     private sealed class pi
     {
         public PlayHistoryCategory selectedCategory;
-        public pg gcx = null!;
+        public PlayHistoryBatchOperations gcx = null!;
 
-        internal void gcy() => gcx.gbo.ShowPlayHistoryDialog(selectedCategory);
+        internal void gcy() => gcx.form.ShowPlayHistoryDialog(selectedCategory);
     }
 
     private sealed partial class pt
@@ -529,9 +529,9 @@ public sealed partial class WinFormsMainForm
     }
 #endif
 
-    private sealed partial class pg
+    private sealed partial class PlayHistoryBatchOperations
     {
-        internal WinFormsMainForm gbo = null!;
+        internal WinFormsMainForm form = null!;
         internal CommandKeyForm dialog = null!;
         internal int historyOwnerGeneration;
         internal List<ListenArtistGroup> displayRows = [];
@@ -543,11 +543,11 @@ public sealed partial class WinFormsMainForm
     /// Lets the user check and delete play history records of one category.
     /// </summary>
     private void ShowPlayHistoryBatchOperations(CommandKeyForm dialog, List<PlayHistoryItem> history, PlayHistoryCategory category) =>
-        new pg
+        new PlayHistoryBatchOperations
         {
-            gbo = this,
+            form = this,
             dialog = dialog,
             historyOwnerGeneration = Volatile.Read(ref _accountLoginGeneration),
             displayRows = [new ListenArtistGroup("", "", history.Where(item => PlayHistoryHelper.IsMusicPlayHistoryItem(item) == (category == PlayHistoryCategory.Music)).ToList())]
-        }.gbu();
+        }.ShowBatchDialog();
 }

@@ -299,7 +299,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var settingsClosed = false;
         // Saves go through SaveAndApplySettingsAsync with this scope; while one runs the dialog's
         // controls are locked and savingSettings is set.
-        var settingsSave = new rs { goa = this, dialog = dialog };
+        var settingsSave = new SettingsSaveScope { form = this, dialog = dialog };
         settingsSave.current = () => !settingsClosed && !_appClosing && !dialog.IsDisposed
             && settingsAccount == Volatile.Read(ref _accountLoginGeneration) && settingsUser == (_userSession?.Username ?? "");
         // Async handlers check this flag after each await, so they don't touch a dialog that has
@@ -324,7 +324,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             {
                 ApplyTheme();
             }
-            else if (settingsSave.gob())
+            else if (settingsSave.IsCurrent())
             {
                 resettingDark = true;
                 dark.Checked = _settings.DarkMode;
@@ -520,7 +520,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // A refused or failed save shows the stored choice again.
             if (DownloadPathPolicy.NormalizeOrganization(_settings.MusicDownloadOrganization) != chosen
                 && !await SaveAndApplySettingsAsync(settingsSave, _settings with { MusicDownloadOrganization = chosen }, "歌曲下载归档方式未保存，请重试。")
-                && settingsSave.gob())
+                && settingsSave.IsCurrent())
             {
                 organization.SelectedIndex = DownloadPathPolicy.NormalizeOrganization(_settings.MusicDownloadOrganization) == "artist" ? 1 : 0;
             }

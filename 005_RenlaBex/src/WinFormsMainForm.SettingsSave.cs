@@ -7,28 +7,28 @@ public sealed partial class WinFormsMainForm
 {
     /// <summary>
     /// The settings dialog's save scope: the dialog, whether a save runs, and whether the dialog is
-    /// still current (open, same login). Its state machine bvn (.DialogStates) holds the save.
+    /// still current (open, same login). Its state machine SaveAndApplySettingsStateMachine (.DialogStates) holds the save.
     /// </summary>
-    private sealed partial class rs
+    private sealed partial class SettingsSaveScope
     {
-        public WinFormsMainForm goa = null!;
+        public WinFormsMainForm form = null!;
         public Form dialog = null!;
         public bool savingSettings;
         public Func<bool> current = () => false;
 
-        internal bool gob() => current();
+        internal bool IsCurrent() => current();
 
         [StructLayout(LayoutKind.Auto)]
-        internal partial struct bvn
+        internal partial struct SaveAndApplySettingsStateMachine
         {
-            public int soj;
-            public AsyncTaskMethodBuilder<bool> sok;
-            public rs sol;
+            public int machineState;
+            public AsyncTaskMethodBuilder<bool> builder;
+            public SettingsSaveScope saveScope;
             public AppSettings next;
             public string failure;
-            private AppSettings? som;
-            private Dictionary<Control, bool>? son;
-            private TaskAwaiter soo;
+            private AppSettings? previousSettings;
+            private Dictionary<Control, bool>? enabledBeforeSave;
+            private TaskAwaiter saveAwaiter;
         }
     }
 
@@ -37,17 +37,17 @@ public sealed partial class WinFormsMainForm
     /// True when it was written while the dialog stayed current and nothing replaced it; on a
     /// failed write the previous settings come back and failure is announced.
     /// </summary>
-    [AsyncStateMachine(typeof(rs.bvn))]
-    private Task<bool> SaveAndApplySettingsAsync(rs scope, AppSettings next, string failure)
+    [AsyncStateMachine(typeof(SettingsSaveScope.SaveAndApplySettingsStateMachine))]
+    private Task<bool> SaveAndApplySettingsAsync(SettingsSaveScope scope, AppSettings next, string failure)
     {
-        rs.bvn stateMachine = default;
-        stateMachine.sok = AsyncTaskMethodBuilder<bool>.Create();
-        stateMachine.sol = scope;
+        SettingsSaveScope.SaveAndApplySettingsStateMachine stateMachine = default;
+        stateMachine.builder = AsyncTaskMethodBuilder<bool>.Create();
+        stateMachine.saveScope = scope;
         stateMachine.next = next;
         stateMachine.failure = failure;
-        stateMachine.soj = -1;
-        stateMachine.sok.Start(ref stateMachine);
-        return stateMachine.sok.Task;
+        stateMachine.machineState = -1;
+        stateMachine.builder.Start(ref stateMachine);
+        return stateMachine.builder.Task;
     }
 
     /// <summary>Applies the quiet-mode setting: app sounds stop, and temporary sounds close.</summary>

@@ -47,7 +47,7 @@ public sealed partial class WinFormsMainForm
 
     /// <summary>
     /// Shows the lines a running line load has resolved so far for the current channel, on the UI
-    /// thread and through the load's own checks (ql.ReportAvailableLines).
+    /// thread and through the load's own checks (HaokanLineLoadScope.ReportAvailableLines).
     /// </summary>
     private void UpdateLiveManagementForCurrentChannel(IReadOnlyList<LiveLine> lines, bool resolved)
     {

@@ -2,7 +2,7 @@ namespace RenlaBex;
 
 public sealed partial class WinFormsMainForm : ThemedForm
 {
-    private sealed partial class ql
+    private sealed partial class HaokanLineLoadScope
     {
         /// <summary>
         /// True only while this load is still the form's active line load, not cancelled, the form
@@ -11,13 +11,13 @@ public sealed partial class WinFormsMainForm : ThemedForm
         /// </summary>
         internal bool IsCurrentLineLoad()
         {
-            return ReferenceEquals(ggv._haokanLineLoadCts, request)
+            return ReferenceEquals(form._haokanLineLoadCts, request)
                 && !request.IsCancellationRequested
-                && !ggv._appClosing
-                && !ggv.IsDisposed
-                && ggv._haokanMode == HaokanBrowseMode.Lines
-                && ReferenceEquals(ggv.CurrentMainPage, ggv._haokanTab)
-                && loginGeneration == Volatile.Read(ref ggv._accountLoginGeneration);
+                && !form._appClosing
+                && !form.IsDisposed
+                && form._haokanMode == HaokanBrowseMode.Lines
+                && ReferenceEquals(form.CurrentMainPage, form._haokanTab)
+                && loginGeneration == Volatile.Read(ref form._accountLoginGeneration);
         }
 
         internal void ApplyLines(IReadOnlyList<LiveLine> lines, bool complete)
@@ -25,32 +25,32 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // A partial report with no lines is dropped so the list is not emptied mid-load; a
             // complete result is applied even when it is empty.
             if (!IsCurrentLineLoad() || !complete && lines.Count == 0) return;
-            LiveLine? selectedLine = (ggv._haokanList.SelectedItem as HaokanListItem)?.Line;
+            LiveLine? selectedLine = (form._haokanList.SelectedItem as HaokanListItem)?.Line;
             LiveChannel updated = channel with { Lines = lines };
             // Partial results update the shown lines but keep the original channel as current, so
             // only a complete result replaces the channel object that other scopes compare by
             // reference.
-            ggv._currentLiveChannel = complete ? updated : channel;
-            ggv._currentLiveLines = updated.Lines.ToList();
+            form._currentLiveChannel = complete ? updated : channel;
+            form._currentLiveLines = updated.Lines.ToList();
             // Reset because the line list was rebuilt; the previous index may point at a different
             // line or past the end.
-            ggv._currentLiveLineIndex = -1;
+            form._currentLiveLineIndex = -1;
             List<HaokanListItem> items = CurrentCatalogLineItems(updated).ToList();
-            ggv.SetHaokanItems(items, true);
+            form.SetHaokanItems(items, true);
             // The selection is matched by PlaybackKey, not by reference, because the rebuilt items
             // hold new line objects.
             int index = selectedLine == null
                 ? -1
                 : items.FindIndex(item => item.Line?.PlaybackKey == selectedLine.PlaybackKey);
             if (index >= 0)
-                RestoreListSelectionOnly(ggv._haokanList, index);
+                RestoreListSelectionOnly(form._haokanList, index);
         }
 
         internal void ReportAvailableLines(IReadOnlyList<LiveLine> available)
         {
             // Progress can arrive from a background thread; list and field updates must run on the
             // UI thread.
-            ggv.RunOnUi(() => ApplyLines(available, false));
+            form.RunOnUi(() => ApplyLines(available, false));
         }
     }
 
@@ -450,9 +450,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
     }
 #endif
 
-    private sealed partial class ql
+    private sealed partial class HaokanLineLoadScope
     {
-        internal WinFormsMainForm ggv = null!;
+        internal WinFormsMainForm form = null!;
         internal CancellationTokenSource request = null!;
         internal int loginGeneration;
         internal LiveChannel channel = null!;
@@ -472,6 +472,6 @@ public sealed partial class WinFormsMainForm : ThemedForm
     /// <summary>The login generation the running line load began under (set beside _haokanLineLoadCts).</summary>
     private int _haokanLineLoadLoginGeneration;
 
-    private ql HaokanLineLoad(LiveChannel channel) =>
-        new() { ggv = this, request = _haokanLineLoadCts, loginGeneration = _haokanLineLoadLoginGeneration, channel = channel };
+    private HaokanLineLoadScope HaokanLineLoad(LiveChannel channel) =>
+        new() { form = this, request = _haokanLineLoadCts, loginGeneration = _haokanLineLoadLoginGeneration, channel = channel };
 }
