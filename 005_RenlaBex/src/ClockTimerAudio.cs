@@ -8,9 +8,9 @@ namespace RenlaBex;
 
 sealed class ClockTimerAudio:IDisposable
 {
-    readonly Action<string>dek;
-    readonly Action del;
-    readonly Action<string>dem;
+    readonly Action<string>speak;
+    readonly Action stopSpeech;
+    readonly Action<string>reportError;
     readonly object gate=new();
     readonly SemaphoreSlim serial=new(1);
     string alias="";
@@ -19,11 +19,11 @@ sealed class ClockTimerAudio:IDisposable
     bool pending;
     CancellationTokenSource?cancellation;
     readonly Func<string,(int Code,string Result)>command;
-    [DllImport("winmm.dll",EntryPoint="mciSendStringW",CharSet=CharSet.Unicode)]static extern int MciStatus(string command,StringBuilder result,int length,IntPtr callback);
+    [DllImport("winmm.dll",EntryPoint="mciSendStringW",CharSet=CharSet.Unicode)]static extern int MciSendString(string command,StringBuilder result,int length,IntPtr callback);
     public ClockTimerAudio(Action<string>speak,Action stopSpeech,Action<string>error,Func<string,(int Code,string Result)>?send=null)
-    {dek=speak;del=stopSpeech;dem=error;command=send??NativeCommand;}
+    {this.speak=speak;this.stopSpeech=stopSpeech;reportError=error;command=send??NativeCommand;}
     internal static(int Code,string Result)NativeCommand(string command)
-    {var result=new StringBuilder(64);return(MciStatus(command,result,result.Capacity,IntPtr.Zero),result.ToString());}
+    {var result=new StringBuilder(64);return(MciSendString(command,result,result.Capacity,IntPtr.Zero),result.ToString());}
     string Send(string value,string stage)
     {var response=command(value);if(response.Code!=0)throw new IOException($"计时音效{stage}失败（错误码{response.Code}）。");return response.Result;}
     void CloseSound(string value)
@@ -150,7 +150,7 @@ sealed class ClockTimerAudio:IDisposable
         }
         catch(OperationCanceledException){}
         catch(Exception e)
-        {lock(gate)if(token==generation)dem(e is IOException?e.Message:"计时音效播放失败，请重试或更换音效。");}
+        {lock(gate)if(token==generation)reportError(e is IOException?e.Message:"计时音效播放失败，请重试或更换音效。");}
         finally
         {
             lock(gate)
@@ -168,7 +168,7 @@ sealed class ClockTimerAudio:IDisposable
             serial.Release();
         }
     }
-    void TrySpeak(string text){try{dek(text);}catch{dem("计时语音播报失败，请检查语音设置。");}}
+    void TrySpeak(string text){try{speak(text);}catch{reportError("计时语音播报失败，请检查语音设置。");}}
     internal void Completed(string text="计时结束")
     {
         lock(gate)
@@ -181,7 +181,7 @@ sealed class ClockTimerAudio:IDisposable
     {
         // Everything runs under the lock so a playback cannot open a new alias between cancelling
         // and closing.
-        lock(gate){ generation++; pending=false;after=""; cancellation?.Cancel(); cancellation=null;CloseSound(alias); alias=""; del(); }
+        lock(gate){ generation++; pending=false;after=""; cancellation?.Cancel(); cancellation=null;CloseSound(alias); alias=""; stopSpeech(); }
     }
     public void Dispose(){Stop();}
 }

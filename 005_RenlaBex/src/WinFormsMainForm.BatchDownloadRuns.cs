@@ -65,9 +65,9 @@ namespace RenlaBex
                         // Overall percent is taken before this song starts: item 3 of 10 (i = 2)
                         // gives 2 * 100 / 10 = 20. It is capped at 99 so the bar only reaches 100
                         // when the summary is shown.
-                        int eta = songs.Count > 0 ? (int)Math.Max(0, Math.Min(99, (long)entry.loop.i * 100 / songs.Count)) : 0;
+                        int overallPercent = songs.Count > 0 ? (int)Math.Max(0, Math.Min(99, (long)entry.loop.i * 100 / songs.Count)) : 0;
                         ReportProgress("正在解析第 " + entry.itemNumber + "/" + songs.Count + " 首："
-                            + entry.title, eta, 0, 0, 0, 0);
+                            + entry.title, overallPercent, 0, 0, 0, 0);
                         form.SetPassiveStatus("正在批量下载第 " + entry.itemNumber + " 首："
                             + entry.title);
                         var result = await form.DownloadMusicItemAsync(song, quality, entry.loop.i, songs.Count,
@@ -184,12 +184,12 @@ namespace RenlaBex
                     // through, 10 songs gives (200 + 50) / 10 = 25. The long cast keeps the
                     // multiplication from overflowing, and the cap of 99 leaves 100 for
                     // completion.
-                    int eta = loop.batch.songs.Count > 0
+                    int overallPercent = loop.batch.songs.Count > 0
                         ? (int)Math.Max(0, Math.Min(99, ((long)loop.i * 100 + itemProgress) / loop.batch.songs.Count))
                         : itemProgress;
                     loop.batch.ReportProgress(
                         "正在下载第 " + itemNumber + "/" + loop.batch.songs.Count.ToString() + " 首："
-                        + title + "，" + qualityLabel, eta, downloaded, total, speed, remaining);
+                        + title + "，" + qualityLabel, overallPercent, downloaded, total, speed, remaining);
                 });
             }
         }
@@ -208,12 +208,12 @@ namespace RenlaBex
             internal void fzl()
             {
                 int itemProgress = Math.Max(0, Math.Min(100, percent));
-                int eta = fzk.loop.batch.songs.Count > 0
+                int overallPercent = fzk.loop.batch.songs.Count > 0
                     ? (int)Math.Max(0, Math.Min(99,
                         ((long)fzk.loop.i * 100 + itemProgress) / fzk.loop.batch.songs.Count))
                     : itemProgress;
                 fzk.loop.batch.fyt("正在下载第 " + fzk.itemNumber + "/" + fzk.loop.batch.songs.Count + " 首："
-                    + fzk.title + "，" + fzk.qualityLabel, eta, downloaded, total, speed, remaining);
+                    + fzk.title + "，" + fzk.qualityLabel, overallPercent, downloaded, total, speed, remaining);
             }
         }
 

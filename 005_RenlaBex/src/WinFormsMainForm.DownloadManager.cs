@@ -136,8 +136,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         .ToList();
                     string name = category == "running" ? "正在下载" : category == "success" ? "已下载" : "下载失败";
                     list.AccessibleName = name + "记录";
-                    int selectededIndex = records.FindIndex(record => record.Key == selectedKey);
-                    SetListWithAnnouncement(records.Count > 0 ? records.Select(record => record.DisplayText) : [category == "running" ? "还没有正在下载的任务。" : category == "success" ? "还没有下载成功的任务。" : "还没有下载失败的任务。"], selectededIndex >= 0 ? selectededIndex : 0);
+                    int selectedRecordIndex = records.FindIndex(record => record.Key == selectedKey);
+                    SetListWithAnnouncement(records.Count > 0 ? records.Select(record => record.DisplayText) : [category == "running" ? "还没有正在下载的任务。" : category == "success" ? "还没有下载成功的任务。" : "还没有下载失败的任务。"], selectedRecordIndex >= 0 ? selectedRecordIndex : 0);
                     list.Enabled = records.Count > 0;
                     close.Text = "返回";
                     details.Visible = open.Visible = delete.Visible = clear.Visible = true;

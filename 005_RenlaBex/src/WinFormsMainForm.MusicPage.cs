@@ -240,7 +240,7 @@ public sealed partial class WinFormsMainForm
     /// The next-page answer the search gave for a page loaded during one page advance (recorded in
     /// boundaries by the advance's loader), or null when that page's answer is unknown.
     /// </summary>
-    private static bool? InterlocalSearchMayHaveNextPage(Dictionary<int, bool?> boundaries, MusicPageState page, int loadedPage) =>
+    private static bool? RecordedSearchMayHaveNextPage(Dictionary<int, bool?> boundaries, MusicPageState page, int loadedPage) =>
         page.Album is null && boundaries.TryGetValue(loadedPage, out var hasNext) ? hasNext : null;
 
     /// <summary>

@@ -222,7 +222,7 @@ public sealed partial class WinFormsMainForm
                     return found.Items;
                 },
                 cts.Token,
-                favorites => InterlocalSearchMayHaveNextPage(searchBoundaries, page, favorites));
+                loadedPage => RecordedSearchMayHaveNextPage(searchBoundaries, page, loadedPage));
             if (!PlaybackStillVisitingMusic(request, cts.Token) || !PlaybackAccess.Permits(_userSession)) { return; }
             // In list mode running off either end wraps within the current page: stepping back
             // selects its last item, stepping forward its first.

@@ -34,21 +34,19 @@ public sealed partial class WinFormsMainForm : ThemedForm
           // count for health below.
           if (position.HasValue && position.Value >= 0.0 && duration.HasValue && duration.Value > 0.0)
           {
-            WinFormsMainForm winFormsMainForm = this.monitorState.watch.form;
             // Seconds become whole milliseconds by truncation, e.g. 12.3456 s gives 12345 ms.
-            long position1 = (long) (position.Value * 1000.0);
+            long positionMs = (long) (position.Value * 1000.0);
             long durationMs = (long) (duration.Value * 1000.0);
-            winFormsMainForm.UpdatePlaybackProgressSnapshot(position1, durationMs);
+            this.monitorState.watch.form.UpdatePlaybackProgressSnapshot(positionMs, durationMs);
           }
-          WinFormsMainForm winFormsMainForm1 = this.monitorState.watch.form;
           // -1 marks an unknown position; a negative or missing sample position never reaches the
           // health check as a real millisecond value.
-          long num = position.HasValue && position.Value >= 0.0 ? (long) (position.Value * 1000.0) : -1;
+          long healthPositionMs = position.HasValue && position.Value >= 0.0 ? (long) (position.Value * 1000.0) : -1;
           // Playback counts as progressing only when the monitor is not waiting, the form is not
           // paused, the sample is not paused and the media has not ended; a missing Paused flag
           // counts as not paused.
           bool playing = !this.monitorState.monitor.Waiting && !this.monitorState.watch.form._paused && !sample.Paused.GetValueOrDefault() && !sample.Ended;
-          winFormsMainForm1.NoteHealthyPlaybackProgress(num, playing);
+          this.monitorState.watch.form.NoteHealthyPlaybackProgress(healthPositionMs, playing);
           return Task.FromResult<bool>(true);
         }
 
@@ -297,21 +295,17 @@ public sealed partial class WinFormsMainForm : ThemedForm
           // recorded as 0.
           if (position.GetValueOrDefault() >= 0.0 && position.HasValue)
           {
-            WinFormsMainForm form = this.context.form;
-            position = this.sample.Position;
-            long start = (long) (position.Value * 1000.0);
-            long num;
+            long positionMs = (long) (position.Value * 1000.0);
+            long durationMs;
             if (!(this.sample.Duration.GetValueOrDefault() > 0.0 & this.sample.Duration.HasValue))
             {
-              num = 0;
+              durationMs = 0;
             }
             else
             {
-              position = this.sample.Duration;
-              num = (long) (position.Value * 1000.0);
+              durationMs = (long) (this.sample.Duration.Value * 1000.0);
             }
-            long durationMs = num;
-            form.RecordMeasuredMusicProgress(start, durationMs);
+            this.context.form.RecordMeasuredMusicProgress(positionMs, durationMs);
           }
           // An ended sample while paused is ignored so a paused track is not advanced.
           if (this.sample.Ended && !this.context.form._paused)
