@@ -312,7 +312,7 @@ public static class ClockTimerPolicy
                 value = decimal.Parse(pair[0], CultureInfo.InvariantCulture) * 60 + seconds;
             }
             else value = decimal.Parse(raw.EndsWith("分钟") ? raw[..^2] : raw, CultureInfo.InvariantCulture) * 60;
-            if (value is < 1 or > 599940 || decimal.Truncate(value) != value) throw new FormatException();
+            if (value is < 1 or > MaxSeconds || decimal.Truncate(value) != value) throw new FormatException();
             return (long)value;
         }
         catch { throw new ArgumentException("时长须为1秒至9999分钟；可填分钟、小数分钟或分:秒（例如0:01）。"); }

@@ -801,7 +801,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // These flags are read before base.WndProc runs; the follow-up work runs after the base
         // handler has processed the message.
         var resumeFromSleep = m.Msg == WmPowerBroadcast
-            && (m.WParam.ToInt32() == 7 || m.WParam.ToInt32() == PbtApmResumeAutomatic);
+            && (m.WParam.ToInt32() == PbtApmResumeSuspend || m.WParam.ToInt32() == PbtApmResumeAutomatic);
         var systemTimeChanged = m.Msg == WmTimeChange;
         base.WndProc(ref m);
         if (resumeFromSleep)

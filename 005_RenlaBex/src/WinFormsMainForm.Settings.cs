@@ -231,10 +231,11 @@ public sealed partial class WinFormsMainForm
     private void RegisterAutomaticDiagnosticUploadFailure(string detail)
     {
         _automaticDiagnosticUploadFailures = Math.Min(10, _automaticDiagnosticUploadFailures + 1);
-        // Backoff doubles from 2 minutes: failures 1 to 4 give 2, 4, 8 and 16 minutes, then it
-        // stays at 16, capped by VodResolveCacheTtlMs. The counter stops at 10.
+        // Backoff doubles from 2 minutes: failures 1 to 3 give 2, 4 and 8 minutes; from the fourth
+        // failure the 16 minutes are capped at AutomaticDiagnosticUploadMaxBackoffMs, ten minutes.
+        // The counter stops at 10.
         var delayMs = 60_000L * (1L << Math.Min(_automaticDiagnosticUploadFailures, 4));
-        _automaticDiagnosticUploadNextAttemptAtMs = Environment.TickCount64 + Math.Min(VodResolveCacheTtlMs, delayMs);
+        _automaticDiagnosticUploadNextAttemptAtMs = Environment.TickCount64 + Math.Min(AutomaticDiagnosticUploadMaxBackoffMs, delayMs);
         LogDiagnostic("diagnostic_auto_upload_failed", SanitizeLogText(detail));
     }
 }

@@ -434,14 +434,14 @@ public sealed partial class WinFormsMainForm : ThemedForm
     private static bool TryShortcutToGlobalHotKey(Keys keys, out uint modifiers, out uint virtualKey)
     {
         keys = NormalizeShortcutKeys(keys);
-        // Starts from ModNoRepeat, so holding the keys does not fire the hotkey repeatedly. The
-        // bits 1, 2 and 4 added below are the Win32 Alt, Control and Shift hotkey modifiers.
+        // Starts from ModNoRepeat, so holding the keys does not fire the hotkey repeatedly.
+        // ModAlt, ModControl and ModShift are then added for the modifier keys in the shortcut.
         modifiers = ModNoRepeat;
         virtualKey = 0;
         if (!CanUseShortcut(keys)) return false;
-        if ((keys & Keys.Alt) == Keys.Alt) modifiers |= 1;
-        if ((keys & Keys.Control) == Keys.Control) modifiers |= 2;
-        if ((keys & Keys.Shift) == Keys.Shift) modifiers |= 4;
+        if ((keys & Keys.Alt) == Keys.Alt) modifiers |= ModAlt;
+        if ((keys & Keys.Control) == Keys.Control) modifiers |= ModControl;
+        if ((keys & Keys.Shift) == Keys.Shift) modifiers |= ModShift;
         virtualKey = (uint)(keys & Keys.KeyCode);
         return virtualKey != 0;
     }

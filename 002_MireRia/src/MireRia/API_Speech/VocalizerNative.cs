@@ -118,7 +118,7 @@ namespace MireRia.API_Speech
                 // The buffer gets a trailing zero byte, but TextLength passes only the encoded
                 // bytes; for "ab" that is length 2 inside a 3-byte allocation.
                 Marshal.WriteByte(textBuffer, utf8.Length, 0);
-                VeInputText input = new VeInputText { TextFormat = 0, TextLength = new UIntPtr((uint)utf8.Length), Text = textBuffer };
+                VeInputText input = new VeInputText { TextFormat = VocalizerConstants.NormalText, TextLength = new UIntPtr((uint)utf8.Length), Text = textBuffer };
                 // Reset on every call, so a fault from an earlier call is not reported again.
                 CallbackFault = null;
                 _activeSink = sink;
@@ -161,10 +161,10 @@ namespace MireRia.API_Speech
             Marshal.WriteIntPtr(_pathArray, IntPtr.Size, _dataRootPath);
             // Room for 100 marker records, reused on every buffer request; HandleBufferRequest
             // reports the same byte size.
-            _markerBuffer = Marshal.AllocHGlobal(100 * Marshal.SizeOf(typeof(VeMarkerInfo)));
+            _markerBuffer = Marshal.AllocHGlobal(VocalizerConstants.MarkerCount * Marshal.SizeOf(typeof(VeMarkerInfo)));
 
-            _install = new VeInstall { FormatVersion = 1312, BinaryBrokerInfo = IntPtr.Zero };
-            VPlatformResources resources = new VPlatformResources { FormatVersion = 512, DataInstallCount = 2, DataInstallPaths = _pathArray };
+            _install = new VeInstall { FormatVersion = VocalizerConstants.VeCurrentVersion, BinaryBrokerInfo = IntPtr.Zero };
+            VPlatformResources resources = new VPlatformResources { FormatVersion = VocalizerConstants.VPlatformCurrentVersion, DataInstallCount = 2, DataInstallPaths = _pathArray };
             CheckResult(_functions.GetInterfaces(ref _install, ref resources), "vplatform_GetInterfaces");
             _interfacesAcquired = true;
             CheckResult(_functions.Initialize(ref _install, out _speechClass), "ve_ttsInitialize");
@@ -255,16 +255,16 @@ namespace MireRia.API_Speech
             // pitch are mapped to native ranges.
             VeParameter[] parameters = new[]
             {
-                CreateStringParameter(2, voice),
-                CreateNumberParameter(19, 1),
-                CreateNumberParameter(20, 12),
-                CreateNumberParameter(13, 1),
-                CreateNumberParameter(7, 2),
-                CreateNumberParameter(12, 1),
-                CreateNumberParameter(4, 22),
-                CreateNumberParameter(8, (ushort)VocalizerParameterMap.Clamp(volume)),
-                CreateNumberParameter(9, (ushort)VocalizerParameterMap.ToNativeSpeed(speed)),
-                CreateNumberParameter(10, (ushort)VocalizerParameterMap.ToNativePitch(pitch))
+                CreateStringParameter(VocalizerConstants.ParamVoice, voice),
+                CreateNumberParameter(VocalizerConstants.ParamMarkerMode, VocalizerConstants.MarkerOn),
+                CreateNumberParameter(VocalizerConstants.ParamInitMode, VocalizerConstants.InitLoadOnceOpenAll),
+                CreateNumberParameter(VocalizerConstants.ParamTextMode, VocalizerConstants.TextModeStandard),
+                CreateNumberParameter(VocalizerConstants.ParamCharacterType, VocalizerConstants.CharacterTypeUtf8),
+                CreateNumberParameter(VocalizerConstants.ParamReadMode, VocalizerConstants.ReadModeSentence),
+                CreateNumberParameter(VocalizerConstants.ParamFrequency, 22),
+                CreateNumberParameter(VocalizerConstants.ParamVolume, (ushort)VocalizerParameterMap.Clamp(volume)),
+                CreateNumberParameter(VocalizerConstants.ParamSpeechRate, (ushort)VocalizerParameterMap.ToNativeSpeed(speed)),
+                CreateNumberParameter(VocalizerConstants.ParamPitch, (ushort)VocalizerParameterMap.ToNativePitch(pitch))
             };
             int size = Marshal.SizeOf(typeof(VeParameter));
             IntPtr list = Marshal.AllocHGlobal(size * parameters.Length);
@@ -290,16 +290,16 @@ namespace MireRia.API_Speech
             {
                 switch (message.Message)
                 {
-                    case 8:
+                    case VocalizerConstants.MessageOutputBufferRequest:
                         if (IsCancelled()) { return VeCancellationResult; }
                         return HandleBufferRequest(message.Parameter);
-                    case 16:
+                    case VocalizerConstants.MessageOutputBufferDone:
                         // When cancelled after a buffer is filled, the buffer is still handed back
                         // to the sink with zero bytes, so the sink gets back every buffer it gave
                         // out.
                         if (IsCancelled()) { return CancelCurrentBuffer(); }
                         return HandleBufferDone(message.Parameter);
-                    case 2:
+                    case VocalizerConstants.MessageEndProcess:
                         if (_activeSink != null) { _activeSink.EndSynthesis(); }
                         return 0;
                     default:
@@ -333,7 +333,7 @@ namespace MireRia.API_Speech
             VeOutputData output = (VeOutputData)Marshal.PtrToStructure(outputPointer, typeof(VeOutputData));
             output.PcmBufferLength = new UIntPtr((uint)buffer.Capacity);
             output.OutputPcmBuffer = buffer.Data;
-            output.MarkerListLength = new UIntPtr((uint)(100 * Marshal.SizeOf(typeof(VeMarkerInfo))));
+            output.MarkerListLength = new UIntPtr((uint)(VocalizerConstants.MarkerCount * Marshal.SizeOf(typeof(VeMarkerInfo))));
             output.MarkerList = _markerBuffer;
             Marshal.StructureToPtr(output, outputPointer, false);
             _currentBuffer = buffer;
@@ -417,7 +417,7 @@ namespace MireRia.API_Speech
             VeParameter parameter = new VeParameter { Id = id };
             byte[] utf8 = Encoding.UTF8.GetBytes(value);
             // 127 bytes plus the terminator fill the 128-byte string slot of the parameter.
-            if (utf8.Length >= 128) { throw new InvalidOperationException("Vocalizer voice name exceeds 127 UTF-8 bytes: " + value); }
+            if (utf8.Length >= VocalizerConstants.MaximumStringLength) { throw new InvalidOperationException("Vocalizer voice name exceeds 127 UTF-8 bytes: " + value); }
             byte* destination = parameter.Value.StringValue;
             for (int i = 0; i < utf8.Length; i++) { destination[i] = utf8[i]; }
             destination[utf8.Length] = 0;
@@ -435,12 +435,12 @@ namespace MireRia.API_Speech
 
         private static unsafe string ReadLanguageName(VeLanguage language)
         {
-            return ReadUtf8(language.Language, 128);
+            return ReadUtf8(language.Language, VocalizerConstants.MaximumStringLength);
         }
 
         private static unsafe string ReadVoiceName(VeVoiceInfo voice)
         {
-            return ReadUtf8(voice.VoiceName, 128);
+            return ReadUtf8(voice.VoiceName, VocalizerConstants.MaximumStringLength);
         }
 
         private static unsafe string ReadUtf8(byte* value, int capacity)
