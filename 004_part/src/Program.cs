@@ -209,7 +209,7 @@ internal static class InstallerAudioPlayer
                         byte[] decrypted = decryptor.TransformFinalBlock(envelope, HeaderLength, encryptedLength);
                         // PKCS7 padding has already been removed here, so this compares the exact
                         // plaintext length.
-                        if ((long)decrypted.Length != declaredSize)
+                        if (decrypted.Length != declaredSize)
                         {
                             Array.Clear(decrypted, 0, decrypted.Length);
                             throw new InvalidDataException("Protected asset size check failed.");

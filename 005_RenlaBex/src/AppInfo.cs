@@ -47,8 +47,7 @@ public static class AppInfo
     /// version.properties 候选位置 —— exe 同目录 > 工作目录(开发者直跑)。
     private static IEnumerable<string> CandidateFiles()
     {
-        var baseDir = AppContext.BaseDirectory;
-        yield return Path.Combine(baseDir, "version.properties");
+        yield return Path.Combine(AppContext.BaseDirectory, "version.properties");
         yield return Path.Combine(Directory.GetCurrentDirectory(), "version.properties");
     }
 }

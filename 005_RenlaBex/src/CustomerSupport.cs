@@ -232,8 +232,7 @@ internal sealed class CustomerSupport
             // activates the new list, and the cached file stays at the older copy.
             _json = json;
             _entries = entries;
-            Action changed = Changed;
-            changed?.Invoke();
+            Changed?.Invoke();
         }
         catch
         {

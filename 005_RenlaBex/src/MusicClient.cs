@@ -502,8 +502,7 @@ public sealed class MusicClient
             // Nested music API URLs are resolved once more.
             if (!Uri.TryCreate(next, UriKind.Absolute, out var nextUri) || nextUri.Scheme is not "http" and not "https" || nextUri.UserInfo.Length > 0)
                 throw new InvalidOperationException("未获取到音乐播放地址");
-            var normalized = IsMusicApiUrl(next) ? await ResolveMusicMediaUrlOnceAsync(next, depth + 1, cancellationToken).ConfigureAwait(false) : next;
-            return normalized;
+            return IsMusicApiUrl(next) ? await ResolveMusicMediaUrlOnceAsync(next, depth + 1, cancellationToken).ConfigureAwait(false) : next;
         }
         // URLs that are neither media nor music API URLs are refused; they are never fetched
         // directly.

@@ -61,7 +61,7 @@ internal sealed class NovelReadAloud : IDisposable
                     // Drops progress from a superseded or stopped session. `at` is relative to the
                     // chunk start and must fall inside it; Math.Max keeps Offset from moving
                     // backwards.
-                    if ((object?)request == (object)active && Running && !active.IsCancellationRequested && at >= 0 && at < target - start)
+                    if (request == active && Running && !active.IsCancellationRequested && at >= 0 && at < target - start)
                     { Offset = Math.Max(Offset, Position(start + at)); Checkpoint(); }
                 });
                 string chunk = Text.Substring(start, end - start);
@@ -70,7 +70,7 @@ internal sealed class NovelReadAloud : IDisposable
                 bool finished = await voice.SpeakAsync(chunk, voice.NeedsRemainder ? Text.Substring(start) : chunk, active.Token);
                 // A later Start or Stop has replaced this session, so its result must not move
                 // Offset.
-                if (active.IsCancellationRequested || (object?)request != (object)active || !Running) return;
+                if (active.IsCancellationRequested || request != active || !Running) return;
                 if (!finished)
                 {
                     error("已请求朗读本章。当前语音接口不提供可靠的完成通知，请手动切换下一章；停止后从本次起读位置续读。自动连续朗读可在统一语音设置选择微软系统语音或 VVTTS。");
@@ -81,7 +81,7 @@ internal sealed class NovelReadAloud : IDisposable
             }
         }
         catch (OperationCanceledException) when (active.IsCancellationRequested) { }
-        catch (Exception ex) { if ((object?)request == (object)active) { Stop(); error(ex.Message); } }
+        catch (Exception ex) { if (request == active) { Stop(); error(ex.Message); } }
     }
     internal void Stop() { Running = false; request?.Cancel(); request?.Dispose(); request = null; voice.Stop(); }
     public void Dispose() { Stop(); voice.Dispose(); }

@@ -402,8 +402,7 @@ public static class OnlineTvLiveSourceCatalog
             }
             builder.Append(ch);
         }
-        var withoutQualitySuffix = StripTrailingQualitySuffix(builder.ToString());
-        return withoutQualitySuffix;
+        return StripTrailingQualitySuffix(builder.ToString());
     }
 
     private static string StripTrailingQualitySuffix(string value)

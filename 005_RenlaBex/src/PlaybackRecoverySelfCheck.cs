@@ -509,7 +509,7 @@ internal static class PlaybackRecoverySelfCheck
                         form,
                         new HaoZhuiApiClient(
                             new EmptyConversationHandler(),
-                            (System.Net.Http.HttpMessageHandler?)null));
+                            null));
                     var aiOpened = false;
                     try
                     {
@@ -677,8 +677,7 @@ internal static class PlaybackRecoverySelfCheck
                         "_trayIcon",
                         System.Reflection.BindingFlags.Instance
                         | System.Reflection.BindingFlags.NonPublic);
-                    var trayValue = trayField?.GetValue(form);
-                    NotifyIcon? tray = trayValue as NotifyIcon;
+                    NotifyIcon? tray = trayField?.GetValue(form) as NotifyIcon;
                     Check(
                         "minimizeHidesTaskbarAndKeepsTrayEntry",
                         !form.Visible && tray?.Visible == true);

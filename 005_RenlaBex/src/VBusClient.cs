@@ -1251,8 +1251,7 @@ public sealed class VBusClient
 			var root = document.RootElement;
 			if (!root.TryGetProperty("code", out _))
 				return "";
-			var message = LoginErrorMessage(root);
-			return message;
+			return LoginErrorMessage(root);
 		}
 		catch
 		{

@@ -14,10 +14,9 @@ namespace RenlaBex;
 public sealed partial class WinFormsMainForm : ThemedForm
 {
     /// <summary>
-    /// Parameterless constructor that opens the form on the default data store; the cast picks
-    /// the LocalDataStore overload.
+    /// Parameterless constructor that opens the form on the default data store.
     /// </summary>
-    public WinFormsMainForm() : this((LocalDataStore)null)
+    public WinFormsMainForm() : this(null)
     {
     }
 }

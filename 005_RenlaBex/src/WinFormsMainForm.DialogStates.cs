@@ -356,7 +356,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal void OnEditClick(object sender, EventArgs e)
         {
             ShortcutDefinition selectedShortcut = SelectedDefinition();
-            if (selectedShortcut == (ShortcutDefinition)null)
+            if (selectedShortcut == null)
             {
                 mainForm.Announce("请先选择一个功能。");
                 return;
@@ -373,7 +373,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal void OnResetClick(object sender, EventArgs e)
         {
             ShortcutDefinition selectedShortcut = SelectedDefinition();
-            if (selectedShortcut == (ShortcutDefinition)null)
+            if (selectedShortcut == null)
             {
                 mainForm.Announce("请先选择一个功能。");
                 return;

@@ -312,7 +312,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             _ = GetOrStartVodResolveTask(url);
             // Only the first eligible episode is prewarmed, so opening a long list starts at most
             // one resolve.
-            if (++prewarmed >= 1)
+            if (++prewarmed >= VodResolvePrewarmLimit)
             {
                 return;
             }
@@ -385,8 +385,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // This 35-second limit sits above the 30 passed to GetMediaUrlAsync, so the inner
             // limit normally fires first.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(35));
-            var resolvedUrl = await _client.GetMediaUrlAsync(playUrl, 30, timeout.Token).ConfigureAwait(false);
-            return resolvedUrl;
+            return await _client.GetMediaUrlAsync(playUrl, 30, timeout.Token).ConfigureAwait(false);
         }
         catch
         {
@@ -742,8 +741,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 (_activeDownloadBatchId.Length > 0 ? _activeDownloadBatchId : Guid.NewGuid().ToString())
                 + ":" + recordKey);
             using var _ = MediaUsage.Use(usageId);
-            var resolvedMediaUrl = await _client.GetMediaUrlAsync(resolveEpisode.Url, 30, default);
-            mediaUrl = resolvedMediaUrl;
+            mediaUrl = await _client.GetMediaUrlAsync(resolveEpisode.Url, 30, default);
             cancellationToken.ThrowIfCancellationRequested();
             dir = DownloadPathPolicy.DirectoryFor(string.IsNullOrEmpty(request.DownloadRoot) ? DownloadRootForTask : request.DownloadRoot, string.IsNullOrEmpty(request.SourceFolder) ? DownloadPathPolicy.VideoFolder("", request.PlayUrl) : request.SourceFolder);
             Directory.CreateDirectory(dir.FullName);

@@ -196,8 +196,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         // The generation is read before any await and stamped on both the activity owner and the
         // upload. Later checks compare against this captured value.
-        var owner = Volatile.Read(ref _accountLoginGeneration);
-        _currentActivityOwner = owner;
+        _currentActivityOwner = Volatile.Read(ref _accountLoginGeneration);
         // A "stopped" state clears the current activity instead of storing it, so activity
         // reporting shows nothing playing.
         _currentActivityPlayback = state == "stopped" ? null : (playback.Type, playback.Title, playback.SourceName, state);

@@ -213,8 +213,7 @@ public sealed partial class WinFormsMainForm
     private void ResizeNativeMediaWindow()
     {
         if (_playerForm == null || string.IsNullOrWhiteSpace(_nativeMediaAlias)) return;
-        var video = _playerForm.VideoSize;
-        VideoDisplayPolicy.ResizeNativeVideo(_nativeMediaAlias, video, MciQuery, Mci);
+        VideoDisplayPolicy.ResizeNativeVideo(_nativeMediaAlias, _playerForm.VideoSize, MciQuery, Mci);
     }
     /// <summary>
     /// The field is cleared before cancel, so a watch started later cannot be cancelled or disposed

@@ -445,8 +445,7 @@ public sealed partial class WinFormsMainForm
             {
                 // With no explicit choice, the saved preference picks a quality. If it returns
                 // null, the default playback URL from above is kept.
-                var packageQuality = await MusicQualityPreference.ChooseAsync(_dataStore.DataDir, song, _musicClient, cts.Token);
-                selectedQuality = packageQuality;
+                selectedQuality = await MusicQualityPreference.ChooseAsync(_dataStore.DataDir, song, _musicClient, cts.Token);
             }
             if (!IsCurrentMusicPlaybackRequest(requestId, cts))
             {

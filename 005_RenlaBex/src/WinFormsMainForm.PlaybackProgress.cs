@@ -431,8 +431,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
     private void StartPlaybackProgressTracking(long startPositionMs, long durationMs)
     {
         // A negative start or duration is clamped to 0.
-        var start = Math.Max(0L, startPositionMs);
-        _playbackProgressBasePositionMs = start;
+        _playbackProgressBasePositionMs = Math.Max(0L, startPositionMs);
         _playbackProgressDurationMs = Math.Max(0L, durationMs);
         _playbackProgressStartedAtMs = DateTimeOffset.Now.ToUnixTimeMilliseconds();
     }

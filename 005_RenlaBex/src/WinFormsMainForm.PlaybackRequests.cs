@@ -47,7 +47,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
           // counts as not paused.
           bool playing = !this.monitorState.monitor.Waiting && !this.monitorState.watch.form._paused && !sample.Paused.GetValueOrDefault() && !sample.Ended;
           this.monitorState.watch.form.NoteHealthyPlaybackProgress(healthPositionMs, playing);
-          return Task.FromResult<bool>(true);
+          return Task.FromResult(true);
         }
 
         internal bool IsControlCurrent()
@@ -137,7 +137,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
 
         internal async Task PlayAsync()
         {
-          await this.form.PlayWorkerAsync(this.episode, this.source, this.episodeIndex, this.requestGeneration, this.resumePositionMs, this.resumeDurationMs, false, new Func<bool>(this.IsCurrent));
+          await this.form.PlayWorkerAsync(this.episode, this.source, this.episodeIndex, this.requestGeneration, this.resumePositionMs, this.resumeDurationMs, false, this.IsCurrent);
         }
     }
 
@@ -280,7 +280,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal Task<bool> ReadSample()
         {
           this.sample = PlaybackNetworkPolicy.NativeProgress(WinFormsMainForm.MciStatusInt(this.context.@alias, "position"), WinFormsMainForm.MciStatusInt(this.context.@alias, "length"), WinFormsMainForm.MciStatus(this.context.@alias, "mode"));
-          return Task.FromResult<bool>(true);
+          return Task.FromResult(true);
         }
 
         internal bool IsCurrent()
@@ -310,7 +310,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
           // An ended sample while paused is ignored so a paused track is not advanced.
           if (this.sample.Ended && !this.context.form._paused)
             this.context.form.HandleDecoderPlaybackFinished();
-          return Task.FromResult<bool>(true);
+          return Task.FromResult(true);
         }
     }
 
@@ -420,7 +420,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal ListenProgressStore CurrentProgressStore()
         {
           if (!this.IsCurrent())
-            return (ListenProgressStore) null;
+            return null;
           // Watch progress and listen progress are kept in separate stores for the same user.
           return !this.watch ? this.dataStore.ListenProgress(this.owner.Username, false) : this.dataStore.WatchProgress(this.owner.Username);
         }
@@ -481,7 +481,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         /// <summary>
         /// The reply is applied only if the snapshot is still current when the store accepts it.
         /// </summary>
-        internal bool Accept() => this.plan.store.AcceptIfCurrent(this.request, this.reply, new Func<bool>(this.plan.snapshot.IsCurrent));
+        internal bool Accept() => this.plan.store.AcceptIfCurrent(this.request, this.reply, this.plan.snapshot.IsCurrent);
     }
 
     private sealed class HistoryItemPersistenceAttempt
@@ -498,7 +498,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         {
           // The guard is passed as a callback so the store can re-check currency at write time,
           // not only when the attempt was created.
-          this.guard.dataStore.UpsertHistoryItem(this.snapshot, new long?(this.guard.generation), this.guard.owner, true, new Func<bool>(this.guard.IsCurrent), this.progressVersion);
+          this.guard.dataStore.UpsertHistoryItem(this.snapshot, this.guard.generation, this.guard.owner, true, this.guard.IsCurrent, this.progressVersion);
         }
     }
 
@@ -526,12 +526,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal long? ReadProgressVersion()
         {
           if (!this.IsCurrent())
-            return new long?();
+            return null;
           // Music items and video items track their progress version in different stores.
           ListenProgressStore listenProgressStore = PlayHistoryHelper.IsMusicPlayHistoryItem(this.active) ? this.dataStore.ListenProgress(this.owner, false) : this.dataStore.WatchProgress(this.owner);
           if (listenProgressStore == null)
-            return new long?();
-          return new long?(listenProgressStore.WriteVersion);
+            return null;
+          return listenProgressStore.WriteVersion;
         }
     }
 

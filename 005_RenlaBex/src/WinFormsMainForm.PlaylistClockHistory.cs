@@ -116,8 +116,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             playbackGeneration != _playbackRequestGeneration ||
             accountGeneration != Volatile.Read(ref _accountLoginGeneration) ||
             !IsPlayingActiveInternal()) return;
-        var message = PlaybackProgressText(position, duration, isLive, _paused);
-        SetStatus(message);
+        SetStatus(PlaybackProgressText(position, duration, isLive, _paused));
     }
 
     private async Task<bool> RequestHaozhuiClockAsync(

@@ -400,9 +400,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
                         try { disposable.Dispose(); } catch { }
                     } else {
                         var join = new TaskCompletionSource();
-                        BeginInvoke((Action)(() => {
+                        BeginInvoke(() => {
                             try { disposable.Dispose(); } finally { join.SetResult(); }
-                        }));
+                        });
                         wait = join.Task.WaitAsync(TimeSpan.FromMinutes(2));
                     }
                     localVoice = null;

@@ -221,8 +221,7 @@ public sealed partial class WinFormsMainForm
         {
             _musicSearchHistoryIndex = history.Count - 1;
         }
-        var text = history[_musicSearchHistoryIndex];
-        SetMusicSearchBoxTextFromHistory(text);
+        SetMusicSearchBoxTextFromHistory(history[_musicSearchHistoryIndex]);
         return true;
     }
 

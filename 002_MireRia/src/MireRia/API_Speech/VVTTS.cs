@@ -627,8 +627,7 @@ namespace MireRia.API_Speech
         {
             // The queue calls StopNativeCore itself, so clearing pending items and stopping the
             // engine happen in the order the queue defines.
-            VVTTSResult stopResult = _playbackQueue.Stop(StopNativeCore);
-            return SetLastResult(stopResult);
+            return SetLastResult(_playbackQueue.Stop(StopNativeCore));
         }
 
         private VVTTSResult StopNativeCore()
