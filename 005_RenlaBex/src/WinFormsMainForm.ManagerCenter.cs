@@ -49,7 +49,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         using var dialog = new CommandKeyForm { Text = "附属设备", Width = 620, Height = 430, StartPosition = FormStartPosition.CenterParent };
         var summary = new Label { Left = 16, Top = 16, Width = 570, Height = 65, Text = "正在查询主账号剩余时长。", AccessibleName = "主账号时长" };
         var list = new ListBox { Left = 16, Top = 85, Width = 570, Height = 170, AccessibleName = "附属设备列表" };
-        var refreshButton = new Button { Left = 176, Top = 270, Width = SeekCoalesceDelayMs, Text = "刷新状态", AccessibleName = "刷新状态" };
+        var refreshButton = new Button { Left = 176, Top = 270, Width = 120, Text = "刷新状态", AccessibleName = "刷新状态" };
         var status = new Label { Left = 16, Top = 312, Width = 570, Height = 56, Text = "正在读取附属设备状态。", AccessibleName = "状态" };
         var closeButton = new Button { Left = 476, Top = 366, Width = 110, Text = "关闭", AccessibleName = "关闭" };
         dialog.Controls.AddRange([summary, list, refreshButton, status, closeButton]);
@@ -98,7 +98,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var input = new TextBox { Left = 16, Top = 318, Width = 370, Height = 56, Multiline = true, AccessibleDescription = "请输入消息内容", AccessibleName = "请输入消息内容" };
         var send = new Button { Left = 396, Top = 318, Width = 110, Height = 56, Text = "发送" };
         var status = new Label { Left = 16, Top = 386, Width = 490, Height = 24, Text = "正在读取消息。" };
-        var close = new Button { Left = 396, Top = 414, Width = 110, Height = WmTimeChange, Text = "关闭" };
+        var close = new Button { Left = 396, Top = 414, Width = 110, Height = 30, Text = "关闭" };
         var chatItems = new List<ChatMessage>();
         long lastId = 0;
         long lastSendAtMs = 0;
@@ -543,8 +543,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
     {
         using var dialog = new CommandKeyForm { Text = "手机号查询", Width = 440, Height = 230, StartPosition = FormStartPosition.CenterParent };
         var phone = new TextBox { Left = 110, Top = 16, Width = 270, AccessibleName = "完整手机号", TabIndex = 0 };
-        var query = new Button { Left = 110, Top = 60, Width = SeekCoalesceDelayMs, Text = "查询", AccessibleName = "查询", TabIndex = 1 };
-        var close = new Button { Left = 250, Top = 60, Width = SeekCoalesceDelayMs, Text = "关闭", AccessibleName = "关闭", TabIndex = 2 };
+        var query = new Button { Left = 110, Top = 60, Width = 120, Text = "查询", AccessibleName = "查询", TabIndex = 1 };
+        var close = new Button { Left = 250, Top = 60, Width = 120, Text = "关闭", AccessibleName = "关闭", TabIndex = 2 };
         var status = new TextBox { Left = 16, Top = 110, Width = 380, ReadOnly = true, Text = "请输入完整手机号后查询。", AccessibleName = "查询结果", TabIndex = 3 };
         dialog.Controls.AddRange([new Label { Left = 16, Top = 20, Width = 90, Text = "手机号", TabStop = false }, phone, query, close, status]);
         var busy = false;

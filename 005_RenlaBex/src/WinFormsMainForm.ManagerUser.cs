@@ -40,16 +40,16 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var durations = new ComboBox { Left = 110, Top = 184, Width = 200, DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "开通时长", TabIndex = 1 };
         foreach (var (label, _, _) in VipDurationChoices()) durations.Items.Add(label);
         durations.SelectedIndex = 0;
-        var customDays = new TextBox { Left = 410, Top = 184, Width = SeekCoalesceDelayMs, AccessibleName = "自定义天数", AccessibleDescription = "1至3650", TabIndex = 2 };
-        var vip = new Button { Left = 16, Top = 236, Width = SeekCoalesceDelayMs, Text = "开通VIP", AccessibleName = "开通VIP", TabIndex = 3 };
-        var reset = new Button { Left = 146, Top = 236, Width = SeekCoalesceDelayMs, Text = "重置密码", AccessibleName = "重置密码", TabIndex = 4, Enabled = !found.IsManager };
-        var cancelVip = new Button { Left = 276, Top = 236, Width = SeekCoalesceDelayMs, Text = "取消VIP", AccessibleName = "取消VIP", TabIndex = 5, Enabled = !found.IsManager };
-        var delete = new Button { Left = 406, Top = 236, Width = SeekCoalesceDelayMs, Text = "删除用户", AccessibleName = "删除用户", TabIndex = 6, Enabled = !found.IsManager };
+        var customDays = new TextBox { Left = 410, Top = 184, Width = 120, AccessibleName = "自定义天数", AccessibleDescription = "1至3650", TabIndex = 2 };
+        var vip = new Button { Left = 16, Top = 236, Width = 120, Text = "开通VIP", AccessibleName = "开通VIP", TabIndex = 3 };
+        var reset = new Button { Left = 146, Top = 236, Width = 120, Text = "重置密码", AccessibleName = "重置密码", TabIndex = 4, Enabled = !found.IsManager };
+        var cancelVip = new Button { Left = 276, Top = 236, Width = 120, Text = "取消VIP", AccessibleName = "取消VIP", TabIndex = 5, Enabled = !found.IsManager };
+        var delete = new Button { Left = 406, Top = 236, Width = 120, Text = "删除用户", AccessibleName = "删除用户", TabIndex = 6, Enabled = !found.IsManager };
         var secondaryDevices = new Button { Left = 16, Top = 290, Width = 150, Text = "附属设备", AccessibleName = "附属设备", TabIndex = 7 };
         var transferVip = new Button { Left = 180, Top = 290, Width = 150, Text = "VIP转移", AccessibleName = "VIP转移", TabIndex = 8 };
         dialog.Controls.Add(transferVip);
         transferVip.Click += (_, _) => ShowManagerVipTransfer(dialog, found);
-        var close = new Button { Left = 406, Top = 344, Width = SeekCoalesceDelayMs, Text = "关闭", AccessibleName = "关闭", TabIndex = 6 };
+        var close = new Button { Left = 406, Top = 344, Width = 120, Text = "关闭", AccessibleName = "关闭", TabIndex = 6 };
         dialog.Controls.AddRange([
             info,
             new Label { Left = 16, Top = 188, Width = 90, Text = "开通时长", TabStop = false },
@@ -229,11 +229,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var summary = new Label { Left = 16, Top = 16, Width = 610, Height = 65, Text = "正在查询主账号剩余时长。", AccessibleName = "主账号时长", TabIndex = 0 };
         var list = new ListBox { Left = 16, Top = 85, Width = 610, Height = 220, AccessibleName = "附属设备列表", TabIndex = 1 };
         var open = new Button { Left = 16, Top = 315, Width = 150, Text = "开通负数设备", AccessibleName = "开通负数设备", Enabled = false, TabIndex = 2 };
-        var refresh = new Button { Left = 176, Top = 315, Width = SeekCoalesceDelayMs, Text = "刷新状态", AccessibleName = "刷新状态", TabIndex = 3 };
-        var edit = new Button { Left = 306, Top = 315, Width = SeekCoalesceDelayMs, Text = "更换平台", AccessibleName = "更换平台", Enabled = false, TabIndex = 4 };
-        var cancel = new Button { Left = 436, Top = 315, Width = SeekCoalesceDelayMs, Text = "取消设备", AccessibleName = "取消设备", Enabled = false, TabIndex = 5 };
+        var refresh = new Button { Left = 176, Top = 315, Width = 120, Text = "刷新状态", AccessibleName = "刷新状态", TabIndex = 3 };
+        var edit = new Button { Left = 306, Top = 315, Width = 120, Text = "更换平台", AccessibleName = "更换平台", Enabled = false, TabIndex = 4 };
+        var cancel = new Button { Left = 436, Top = 315, Width = 120, Text = "取消设备", AccessibleName = "取消设备", Enabled = false, TabIndex = 5 };
         var status = new Label { Left = 16, Top = 355, Width = 610, Height = 36, AccessibleName = "状态" };
-        var close = new Button { Left = 506, Top = 395, Width = SeekCoalesceDelayMs, Text = "关闭", AccessibleName = "关闭", TabIndex = 6 };
+        var close = new Button { Left = 506, Top = 395, Width = 120, Text = "关闭", AccessibleName = "关闭", TabIndex = 6 };
         dialog.Controls.AddRange([summary, list, open, refresh, edit, cancel, status, close]);
 
         var items = new List<JsonElement>();

@@ -300,7 +300,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             var note = new Label { Left = 20, Top = 125, Width = 480, Height = 45, Text = "所有设备使用主账号和密码登录，附属名额另外增加，时长跟随主VIP。" };
             var confirm = new Button { Left = 360, Top = 185, Width = 140, Text = item == null ? "开通" : "保存更换", DialogResult = DialogResult.OK, TabIndex = 1 };
             var cancelChange = new Button { Left = 210, Top = 185, Width = 140, Text = "取消", DialogResult = DialogResult.Cancel, TabIndex = 2 };
-            choose.Controls.AddRange([hint, new Label { Left = 20, Top = 84, Width = SeekCoalesceDelayMs, Text = "登录平台" }, platform, note, confirm, cancelChange]);
+            choose.Controls.AddRange([hint, new Label { Left = 20, Top = 84, Width = 120, Text = "登录平台" }, platform, note, confirm, cancelChange]);
             choose.AcceptButton = confirm;
             choose.CancelButton = cancelChange;
             choose.Shown += (_, _) => platform.Focus();

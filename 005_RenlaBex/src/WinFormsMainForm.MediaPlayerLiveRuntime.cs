@@ -165,7 +165,7 @@ public sealed partial class WinFormsMainForm
                 else if (!HHKanClient.IsApiUrl(mediaUrl) && HHKanClient.SameBaseHost(mediaUrl))
                     referer = "https://www.hhkan0.com/";
             }
-            var cachingMs = !_currentPlaybackIsLive ? (isLive ? 8000 : 1500) : PlaybackSkipTimerIntervalMs;
+            var cachingMs = !_currentPlaybackIsLive ? (isLive ? 8000 : 1500) : 1000;
             var cachingText = cachingMs.ToString(CultureInfo.InvariantCulture);
             var vlcArgs = new List<string> { "--intf=rc", "--play-and-exit", "--no-video-title-show", "--no-embedded-video", $"--network-caching={cachingText}", $"--live-caching={cachingText}" };
             // --rc-quiet exists only on Windows, and X11 takes the window id as drawable-xid.
@@ -873,7 +873,7 @@ public sealed partial class WinFormsMainForm
             var bounds = _playerForm.VideoScreenBounds;
             var virtualScreen = SystemInformation.VirtualScreen;
             var capture = Rectangle.Intersect(bounds, virtualScreen);
-            if (capture.Width <= VodResolveCacheMaxEntries || capture.Height <= VodResolveCacheMaxEntries)
+            if (capture.Width <= 32 || capture.Height <= 32)
                 return new VodFrameProbe(true, 1.0, 8, "", "视频区域不在屏幕内");
             using var image = new Bitmap(capture.Width, capture.Height);
             using (var graphics = Graphics.FromImage(image))

@@ -84,7 +84,7 @@ public sealed partial class WinFormsMainForm
             // this one. The finally block only clears the field if it still holds this instance,
             // so it never clears a newer request's token.
             _musicSearchCts = searchCts;
-            var pageResult = await _musicClient.SearchPageAsync(kw, _selectedMusicSource, _selectedMusicSearchType, page, WmTimeChange, searchCts.Token);
+            var pageResult = await _musicClient.SearchPageAsync(kw, _selectedMusicSource, _selectedMusicSearchType, page, MusicClient.SearchPageSize, searchCts.Token);
             var found = pageResult.Items;
             // A newer search, or closing the form, makes this result stale. In that case it is
             // dropped without touching the list, focus or announcements.
@@ -804,7 +804,7 @@ public sealed partial class WinFormsMainForm
                     : null;
                 var found = officialCatalogPage?.Items ?? (directUser
                     ? await _musicClient.GetMusicUserSongsAsync(album, targetPage, requestCts.Token)
-                    : await _musicClient.GetAlbumSongsAsync(album, targetPage, radio && !MusicClient.SupportsMusicRadioCollection(album) ? 9999 : playlist ? 0 : WmTimeChange, requestCts.Token));
+                    : await _musicClient.GetAlbumSongsAsync(album, targetPage, radio && !MusicClient.SupportsMusicRadioCollection(album) ? 9999 : playlist ? 0 : MusicClient.SearchPageSize, requestCts.Token));
                 // The result is dropped if it is stale, was cancelled, belongs to a source the
                 // user has since switched from, or the music tab is no longer shown.
                 if (requestId != _musicSearchRequestId || requestCts.IsCancellationRequested || source != _selectedMusicSource || !ReferenceEquals(CurrentMainPage, _haotingTab) || _appClosing || IsDisposed || Disposing)

@@ -340,11 +340,11 @@ public sealed partial class WinFormsMainForm
             Text = "按" + (string.IsNullOrWhiteSpace(song.AlbumId) && string.IsNullOrWhiteSpace(song.AlbumMid) ? "当前音频" : "当前专辑") + "记忆。0为不跳过，最多3600秒；过短的章节不自动跳过。"
         };
         var openingCountdown = new Label { Left = 16, Top = 78, Width = 180, Text = "跳过片头（秒）" };
-        // The stored milliseconds are divided by the timer interval to show the seconds value, and
-        // multiplied by it when saving.
-        var opening = new NumericUpDown { Left = 210, Top = 76, Width = 150, Maximum = 3600, Value = loaded.OpeningMs / PlaybackSkipTimerIntervalMs, AccessibleName = "跳过片头（秒）" };
+        // The stored milliseconds are divided by 1000 to show the seconds value, and multiplied by
+        // 1000 when saving.
+        var opening = new NumericUpDown { Left = 210, Top = 76, Width = 150, Maximum = 3600, Value = loaded.OpeningMs / 1000, AccessibleName = "跳过片头（秒）" };
         var endingCountdown = new Label { Left = 16, Top = 116, Width = 180, Text = "跳过片尾（秒）" };
-        var ending = new NumericUpDown { Left = 210, Top = 114, Width = 150, Maximum = 3600, Value = loaded.EndingMs / PlaybackSkipTimerIntervalMs, AccessibleName = "跳过片尾（秒）" };
+        var ending = new NumericUpDown { Left = 210, Top = 114, Width = 150, Maximum = 3600, Value = loaded.EndingMs / 1000, AccessibleName = "跳过片尾（秒）" };
         var result = new Label { Left = 16, Top = 156, Width = 470, Height = 48, AccessibleName = "设置结果" };
         var save = new Button { Left = 270, Top = 218, Width = 100, Text = "保存" };
         var back = new Button { Left = 380, Top = 218, Width = 100, Text = "返回" };
@@ -365,8 +365,8 @@ public sealed partial class WinFormsMainForm
                 return;
             }
             _settings = MusicPlaybackSkip.Save(_settings, key,
-                (int)opening.Value * PlaybackSkipTimerIntervalMs,
-                (int)ending.Value * PlaybackSkipTimerIntervalMs);
+                (int)opening.Value * 1000,
+                (int)ending.Value * 1000);
             _dataStore.SaveSettings(_settings);
             // Reloads the rule and applies it right away at the last reported position.
             ResetMusicPlaybackSkip();

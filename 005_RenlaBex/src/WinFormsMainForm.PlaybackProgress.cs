@@ -809,9 +809,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // differently.
         var raw = $"{request.VideoTitle}\n{request.EpisodeTitle}\n{request.PlayUrl}\n{request.EpisodeIndex}";
         var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(raw)));
-        // The hex digest is cut to the length given by VodResolveCacheMaxEntries when it is
-        // longer.
-        return "episode_" + (hash.Length <= VodResolveCacheMaxEntries ? hash : hash[..VodResolveCacheMaxEntries]);
+        // The hex digest is cut to 32 characters when it is longer.
+        return "episode_" + (hash.Length <= 32 ? hash : hash[..32]);
     }
     private static EpisodeDownloadRecord CreateDownloadRecord(EpisodeDownloadRequest request, string key, string status, string message)
     {

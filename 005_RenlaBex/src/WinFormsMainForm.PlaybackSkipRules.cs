@@ -504,7 +504,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             // below works in int.
             int durationMs = (int)Math.Min(int.MaxValue, Math.Max(0, mediaDurationMs));
             int originalPositionMs = (int)Math.Min(int.MaxValue, Math.Max(0, currentPositionMs));
-            if (durationMs < AutomaticDiagnosticUploadMaxBackoffMs)
+            if (durationMs < 10 * 60 * 1000)
             {
                 Announce("总时长不足10分钟或尚未取得总时长，不能设置片头片尾。");
                 return;
@@ -603,7 +603,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 Maximum = Math.Max(0, openingMaxMs / minimumSkipMs),
                 SmallChange = 1,
                 LargeChange = 2,
-                TickFrequency = Math.Max(1, openingMaxMs / PlaybackSkipUserSeekGuardMs)
+                TickFrequency = Math.Max(1, openingMaxMs / 5000)
             };
             var openingDown = new Button { Left = 16, Top = 132, Width = 100, Text = "-0.5秒" };
             var openingUp = new Button { Left = 124, Top = 132, Width = 100, Text = "+0.5秒" };
@@ -626,7 +626,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 Maximum = (durationMs - endingMinMs) / minimumSkipMs,
                 SmallChange = 1,
                 LargeChange = 2,
-                TickFrequency = Math.Max(1, (durationMs - endingMinMs) / PlaybackSkipUserSeekGuardMs)
+                TickFrequency = Math.Max(1, (durationMs - endingMinMs) / 5000)
             };
             var endingDown = new Button { Left = 16, Top = 270, Width = 100, Text = "-0.5秒" };
             var endingUp = new Button { Left = 124, Top = 270, Width = 100, Text = "+0.5秒" };

@@ -39,7 +39,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             Text = _lastMusicKeyword,
             ImeMode = ImeMode.OnHalf
         };
-        var searchButton = new Button { Left = 438, Top = 10, Width = 80, Height = WmTimeChange, TabIndex = 1, Text = "搜索", AccessibleName = "搜索" };
+        var searchButton = new Button { Left = 438, Top = 10, Width = 80, Height = 30, TabIndex = 1, Text = "搜索", AccessibleName = "搜索" };
         var clearButton = new Button { Left = 386, Top = 48, Width = 130, Text = "清空搜索记录", AccessibleName = "清空搜索记录" };
         var history = new PresentationListBox { AccessibleName = "搜索记录" };
         var historyMenu = new DialogContextMenu();

@@ -15,11 +15,11 @@ public sealed partial class WinFormsMainForm : ThemedForm
 {
     private static async Task CleanupLateSubtitleFrameAsync(string file)
     {
-        // Retries up to five times, one skip-timer interval apart, because the player may write
+        // Retries up to five times, a second apart, because the player may write
         // the frame after the capture gave up; reparse points are left alone so a link is never
         // followed to delete its target, and every failure is swallowed since this is best-effort
         // cleanup.
-        for (int attempt = 0; attempt < 5; attempt++) { await Task.Delay(PlaybackSkipTimerIntervalMs).ConfigureAwait(false); try { if (File.Exists(file) && (File.GetAttributes(file) & FileAttributes.ReparsePoint) == 0) File.Delete(file); } catch { } }
+        for (int attempt = 0; attempt < 5; attempt++) { await Task.Delay(1000).ConfigureAwait(false); try { if (File.Exists(file) && (File.GetAttributes(file) & FileAttributes.ReparsePoint) == 0) File.Delete(file); } catch { } }
     }
     internal static async Task<bool> CaptureSubtitleFrameAsync(string pipePath, string file, CancellationToken token)
     {
