@@ -40,10 +40,10 @@ public static class AudiobookHistory
         var aid = First(Text(album?["id"]), Text(album?["mid"]));
         // Without an album id, the search results are scanned for the row matching this chapter,
         // by id or mid, or by play URL when the detail URL yields no identity.
-        if (aid.Length == 0 && context["results"] is JsonArray rs)
+        if (aid.Length == 0 && context["results"] is JsonArray results)
         {
             var current = PlayHistoryHelper.MusicIdentity(item.DetailUrl);
-            foreach (var row in rs.OfType<JsonObject>())
+            foreach (var row in results.OfType<JsonObject>())
             {
                 if (Text(row["source"]).Length == 0 || Text(row["source"]) == src)
                     if (current.Length > 0

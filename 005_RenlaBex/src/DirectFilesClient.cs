@@ -76,14 +76,14 @@ namespace RenlaBex
                     using(HttpResponseMessage response=await client.SendAsync(
                             request,HttpCompletionOption.ResponseHeadersRead,source.Token))
                     {
-                        using(Stream source2=await response.Content.ReadAsStreamAsync(source.Token))
+                        using(Stream body=await response.Content.ReadAsStreamAsync(source.Token))
                         using(MemoryStream output=new MemoryStream())
                         {
                             byte[] bytes=new byte[16384];
                             int read;
                             // Reads the body by hand instead of buffering it whole, so a response
                             // past 8 MiB (8388608 bytes) fails before it fills memory.
-                            while((read=await source2.ReadAsync(bytes,source.Token))>0)
+                            while((read=await body.ReadAsync(bytes,source.Token))>0)
                             {
                                 if(output.Length+read>8L*1024*1024)
                                     throw new IOException("直链响应过大。");

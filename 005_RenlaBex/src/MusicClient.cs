@@ -440,11 +440,11 @@ public sealed class MusicClient
         var userInfo = kind == SearchTypeUser && section is "songs" or "albums"; var playlists = section is "created_playlists" or "liked_playlists";
         // Non-user sections ask for every row up to the current page (capped at 100) and are
         // sliced locally. For example, page 3 with size 30 asks for 90 rows and keeps rows 61–90.
-        var text2 = await _apiClient.GetMusicDetailProxyTextAsync(kind, userInfo ? "info" : playlists ? "playlists" : section, source, collection.Id, safePage, userInfo ? size : Math.Min(100, safePage * size), ct).ConfigureAwait(false);
+        var detailText = await _apiClient.GetMusicDetailProxyTextAsync(kind, userInfo ? "info" : playlists ? "playlists" : section, source, collection.Id, safePage, userInfo ? size : Math.Min(100, safePage * size), ct).ConfigureAwait(false);
         IReadOnlyList<MusicSong> songs;
         if (userInfo || playlists)
         {
-            using var doc = JsonDocument.Parse(text2); var root = doc.RootElement;
+            using var doc = JsonDocument.Parse(detailText); var root = doc.RootElement;
             // Some responses wrap the payload in a "data" object, so that object becomes the root.
             if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object) root = data;
             var properties = playlists ? new[] { section == "liked_playlists" ? "like" : "create" } : section == "albums" ? new[] { "albumList", "albums" } : new[] { "songList", "songs", "workList", "works", "list" };
@@ -455,7 +455,7 @@ public sealed class MusicClient
             // The user info endpoint is already paged by the server, so it is not sliced again.
             if (userInfo) return songs;
         }
-        else songs = ParseMusicSongs(text2, source, resultType);
+        else songs = ParseMusicSongs(detailText, source, resultType);
         return songs.Skip((safePage - 1) * size).Take(size).ToList();
     }
 
@@ -597,18 +597,18 @@ public sealed class MusicClient
                 }
                 else value = JsonElementText(q);
                 var label = labels[index] + (value.Length > 0 ? " " + value : "");
-                var params1 = index.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                var qualityKey = index.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // Object entries take their first non-blank property name as the qn key and label
                 // source.
-                if (q.ValueKind == JsonValueKind.Object) foreach (var p in q.EnumerateObject()) { var pn = p.Name.Trim(); if (pn.Length == 0) continue; params1 = pn; label = MusicObjectQualityLabel(pn, labels[index]) + (value.Length > 0 ? " " + value : ""); break; }
+                if (q.ValueKind == JsonValueKind.Object) foreach (var p in q.EnumerateObject()) { var pn = p.Name.Trim(); if (pn.Length == 0) continue; qualityKey = pn; label = MusicObjectQualityLabel(pn, labels[index]) + (value.Length > 0 ? " " + value : ""); break; }
                 // A "null" size marks an unavailable tier. It is skipped, but the index still
                 // advances so later labels stay aligned.
                 if (value.Equals("null", StringComparison.OrdinalIgnoreCase)) { index++; continue; }
-                params1 = WireQuality(params1);
+                qualityKey = WireQuality(qualityKey);
                 // Array-shaped entries beyond the third tier carry no name, so they get a numbered label.
                 if (index >= 3 && q.ValueKind != JsonValueKind.Object) label = "品质 " + (index + 1) + (value.Length > 0 ? " " + value : "");
                 // The returned key, not its array position, defines the API parameter and expected file kind.
-                qualities.Add(new MusicQuality(label, ReplaceQueryParam(url, "qn", params1), "qn" + params1, ExpectedAudioExtensionForQualityKey(params1, label))); index++;
+                qualities.Add(new MusicQuality(label, ReplaceQueryParam(url, "qn", qualityKey), "qn" + qualityKey, ExpectedAudioExtensionForQualityKey(qualityKey, label))); index++;
             }
         }
         if (qualities.Count == 0) qualities.Add(new MusicQuality("默认品质", url));
@@ -1178,20 +1178,20 @@ public sealed class MusicClient
     }
     private static void AppendXimalayaMusicResolveAttempts(List<string> attempts, string playUrl)
     {
-        var originalQn = QueryParamValue(playUrl, "qn"); var base2 = RemoveQueryParam(playUrl, "qn");
+        var originalQn = QueryParamValue(playUrl, "qn"); var urlWithoutQn = RemoveQueryParam(playUrl, "qn");
         if (originalQn.Length > 0)
         {
             var qualityIndex = SafeMusicQualityIndex(originalQn);
             // A tier of 2 or above is not tried at its own level; only qn=1 and then qn=0 are
             // attempted.
-            if (qualityIndex is >= 2) { AddUnique(attempts, ReplaceQueryParam(base2, "qn", "1")); AddUnique(attempts, ReplaceQueryParam(base2, "qn", "0")); }
-            else if (qualityIndex == 1) { AddUnique(attempts, playUrl); AddUnique(attempts, ReplaceQueryParam(base2, "qn", "0")); }
+            if (qualityIndex is >= 2) { AddUnique(attempts, ReplaceQueryParam(urlWithoutQn, "qn", "1")); AddUnique(attempts, ReplaceQueryParam(urlWithoutQn, "qn", "0")); }
+            else if (qualityIndex == 1) { AddUnique(attempts, playUrl); AddUnique(attempts, ReplaceQueryParam(urlWithoutQn, "qn", "0")); }
             else if (qualityIndex == 0) AddUnique(attempts, playUrl);
-            else { AddUnique(attempts, playUrl); AddUnique(attempts, ReplaceQueryParam(base2, "qn", "1")); AddUnique(attempts, ReplaceQueryParam(base2, "qn", "0")); }
+            else { AddUnique(attempts, playUrl); AddUnique(attempts, ReplaceQueryParam(urlWithoutQn, "qn", "1")); AddUnique(attempts, ReplaceQueryParam(urlWithoutQn, "qn", "0")); }
             // Finally try without an explicit qn.
-            AddUnique(attempts, base2);
+            AddUnique(attempts, urlWithoutQn);
         }
-        else { AddUnique(attempts, ReplaceQueryParam(base2, "qn", "1")); AddUnique(attempts, ReplaceQueryParam(base2, "qn", "0")); AddUnique(attempts, base2); }
+        else { AddUnique(attempts, ReplaceQueryParam(urlWithoutQn, "qn", "1")); AddUnique(attempts, ReplaceQueryParam(urlWithoutQn, "qn", "0")); AddUnique(attempts, urlWithoutQn); }
     }
     /// <summary>
     /// Reads the first 1–3 digits, or -1 when there are none, so names such as "flac" take the

@@ -17,7 +17,7 @@ public static class MusicShareLinks
         // "/#/" is folded to "/" so hash-routed pages expose their route in the path; a link with
         // user info or a non-web scheme yields null.
         if (!Uri.TryCreate(FirstUrl(input).Replace("&amp;", "&").Replace("/#/", "/"), UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https") || uri.UserInfo.Length > 0) return null;
-        var host = uri.Host.ToLowerInvariant(); var path = Uri.UnescapeDataString(uri.AbsolutePath); var apath = path.ToLowerInvariant();
+        var host = uri.Host.ToLowerInvariant(); var path = Uri.UnescapeDataString(uri.AbsolutePath); var lowerPath = path.ToLowerInvariant();
         bool Host(string root) => host == root || host.EndsWith("." + root, StringComparison.Ordinal);
         string Value(params string[] names)
         {
@@ -47,21 +47,21 @@ public static class MusicShareLinks
             var songId = Value("id", "songId");
             // User pages are matched first because their "id" means a user, and the loose
             // "Contains" checks below would otherwise misread them.
-            if (Regex.IsMatch(apath, @"\A/(?:m/)?user(?:/home)?/?\z")) return Make("wyy", "user", Value("id", "uid", "userId"));
+            if (Regex.IsMatch(lowerPath, @"\A/(?:m/)?user(?:/home)?/?\z")) return Make("wyy", "user", Value("id", "uid", "userId"));
             // Order matters: "djradio" precedes "radio" and the longer kinds precede "song", since
             // the first substring hit decides the kind.
             foreach (var item in new[] { ("djradio", "radio"), ("radio", "radio"), ("playlist", "playlist"), ("album", "album"), ("artist", "artist"), ("mv", "mv"), ("song", "song") })
-                if (apath.Contains("/" + item.Item1)) return Make("wyy", item.Item2, item.Item2 == "playlist" ? Value("id", "playlistId") : songId);
+                if (lowerPath.Contains("/" + item.Item1)) return Make("wyy", item.Item2, item.Item2 == "playlist" ? Value("id", "playlistId") : songId);
         }
         if (Host("y.qq.com"))
         {
             foreach (var item in new[] { ("songDetail", "song"), ("playlist", "playlist"), ("albumDetail", "album"), ("singer", "artist"), ("profile", "user"), ("mv", "mv") })
                 if (Segment("/" + item.Item1 + "/") is { Length: > 0 } value) return Make("qq", item.Item2, value);
-            if (apath.Contains("/details/taoge") || apath.Contains("/detail/taoge")) return Make("qq", "playlist", Value("id"));
-            if (apath.Contains("/details/album")) return Make("qq", "album", Value("albummid", "id"));
-            if (apath.Contains("/details/song")) return Make("qq", "song", Value("songmid", "mid", "id"));
-            if (apath.Contains("/details/mv")) return Make("qq", "mv", Value("vid", "id"));
-            if (apath.Contains("/portal/profile")) return Make("qq", "user", Value("uin", "id"));
+            if (lowerPath.Contains("/details/taoge") || lowerPath.Contains("/detail/taoge")) return Make("qq", "playlist", Value("id"));
+            if (lowerPath.Contains("/details/album")) return Make("qq", "album", Value("albummid", "id"));
+            if (lowerPath.Contains("/details/song")) return Make("qq", "song", Value("songmid", "mid", "id"));
+            if (lowerPath.Contains("/details/mv")) return Make("qq", "mv", Value("vid", "id"));
+            if (lowerPath.Contains("/portal/profile")) return Make("qq", "user", Value("uin", "id"));
         }
         if (Host("kugou.com"))
         {
@@ -69,12 +69,12 @@ public static class MusicShareLinks
             if (Value("hash") is { Length: > 0 } hash) return Make("kg", "song", hash);
             var album = Segment("/album/info/");
             if (album.Length == 0) album = Value("album_id", "albumid");
-            if (apath.Contains("album") && album.Length > 0) return Make("kg", "album", album);
+            if (lowerPath.Contains("album") && album.Length > 0) return Make("kg", "album", album);
             var playlist = Segment("/songlist/");
             if (playlist.Length == 0) playlist = Value("global_collection_id", "global_specialid", "specialid");
             // A bare "id" counts only on playlist paths, so ids on other pages are not taken as
             // playlists.
-            if (playlist.Length == 0 && apath.Contains("playlist")) playlist = Value("id");
+            if (playlist.Length == 0 && lowerPath.Contains("playlist")) playlist = Value("id");
             if (playlist.Length > 0) return Make("kg", "playlist", playlist);
             var mv = Segment("/mv/"); if (mv.EndsWith(".html", StringComparison.OrdinalIgnoreCase)) mv = mv[..^5]; if (mv.Length > 0) return Make("kg", "mv", mv);
         }
@@ -94,13 +94,13 @@ public static class MusicShareLinks
             foreach (var kind in new[] { "playlist", "album" })
             {
                 var value = Value(kind + "Id", "id"); if (value.Length == 0) value = Segment("/" + kind + "/");
-                if (apath.Contains(kind) && value.Length > 0) return Make("mg", kind, value);
+                if (lowerPath.Contains(kind) && value.Length > 0) return Make("mg", kind, value);
             }
         }
         if (Host("music.douyin.com"))
         {
             foreach (var kind in new[] { "playlist", "album", "track" })
-                if (apath.Contains("/share/" + kind)) return Make("qishui", kind == "track" ? "song" : kind, Value(kind + "_id"));
+                if (lowerPath.Contains("/share/" + kind)) return Make("qishui", kind == "track" ? "song" : kind, Value(kind + "_id"));
         }
         if (Host("qtfm.cn")) return Make("qt", "album", Segment("/channels/"));
         return null;

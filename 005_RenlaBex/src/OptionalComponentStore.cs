@@ -51,24 +51,24 @@ internal sealed class OptionalComponentStore
         assets = m.GetProperty("files").Deserialize<Asset[]>(options)!;
         // Ids must be unique because lookups use Single, which throws on duplicates.
         if (assets.Length > 32 || assets.Select(a => a.Id).Distinct().Count() != assets.Length) throw new IOException("组件清单无效。");
-        foreach (var a in assets) { Name(a.Id); Name(a.Name); Hash(a.Sha256); Packed(a.Download, a.DownloadSize, a.DownloadSha256, ".gz"); if (a.Size < 1 || a.Size > 128_000_000) throw new IOException("组件大小无效。"); }
-        RadioIndexSha256 = m.GetProperty("radioIndexSha256").GetString()!; Hash(RadioIndexSha256); RadioIndexSize = m.GetProperty("radioIndexSize").GetInt64(); if (RadioIndexSize is < 1 or > 8_000_000) throw new IOException("广播索引无效。");
+        foreach (var a in assets) { ValidateName(a.Id); ValidateName(a.Name); ValidateHash(a.Sha256); ValidatePackedDownload(a.Download, a.DownloadSize, a.DownloadSha256, ".gz"); if (a.Size < 1 || a.Size > 128_000_000) throw new IOException("组件大小无效。"); }
+        RadioIndexSha256 = m.GetProperty("radioIndexSha256").GetString()!; ValidateHash(RadioIndexSha256); RadioIndexSize = m.GetProperty("radioIndexSize").GetInt64(); if (RadioIndexSize is < 1 or > 8_000_000) throw new IOException("广播索引无效。");
         game = ReadArchive(m, "game", "HaozhuiDoudizhu.exe", options);
         xiangqi = ReadArchive(m, "xiangqi", "pikafish.exe", options);
     }
     static Game? ReadArchive(JsonElement m, string key, string executable, JsonSerializerOptions options)
     {
         if (!m.TryGetProperty(key, out var e)) return null;
-        var g = e.Deserialize<Game>(options)!; Packed(g.Download, g.DownloadSize, g.DownloadSha256, ".zip");
+        var g = e.Deserialize<Game>(options)!; ValidatePackedDownload(g.Download, g.DownloadSize, g.DownloadSha256, ".zip");
         // At most 512 files, 256 MB in total and case-insensitively unique names; the named
         // executable must be listed.
         if (g.Files.Length is < 1 or > 512 || g.Files.Sum(f => f.Size) > 256_000_000 || g.Files.Select(f => f.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count() != g.Files.Length) throw new IOException("游戏组件清单无效。");
-        foreach (var f in g.Files) { Relative(f.Name); Hash(f.Sha256); if (f.Size < 0 || f.Size > 128_000_000) throw new IOException("游戏组件大小无效。"); }
+        foreach (var f in g.Files) { ValidateRelativePath(f.Name); ValidateHash(f.Sha256); if (f.Size < 0 || f.Size > 128_000_000) throw new IOException("游戏组件大小无效。"); }
         if (!g.Files.Any(f => f.Name == executable)) throw new IOException("游戏组件不完整。");
         return g;
     }
-    static void Name(string value) { if (string.IsNullOrEmpty(value) || !Regex.IsMatch(value, @"^[A-Za-z0-9_-][A-Za-z0-9_.-]*$") || value.Contains("..", StringComparison.Ordinal)) throw new IOException("组件名称无效。"); }
-    static void Relative(string value)
+    static void ValidateName(string value) { if (string.IsNullOrEmpty(value) || !Regex.IsMatch(value, @"^[A-Za-z0-9_-][A-Za-z0-9_.-]*$") || value.Contains("..", StringComparison.Ordinal)) throw new IOException("组件名称无效。"); }
+    static void ValidateRelativePath(string value)
     {
         if (string.IsNullOrEmpty(value) || value.Contains('\\') || value.Contains(':')) throw new IOException("组件路径无效。");
         // Each segment must start with a letter, digit or underscore, may not end in a space or
@@ -76,12 +76,12 @@ internal sealed class OptionalComponentStore
         // extension.
         foreach (var segment in value.Split('/')) if (!Regex.IsMatch(segment, @"^[A-Za-z0-9_][A-Za-z0-9_ .-]*$") || segment.EndsWith(' ') || segment.EndsWith('.') || Regex.IsMatch(segment, @"^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])(\.|$)", RegexOptions.IgnoreCase)) throw new IOException("组件路径无效。");
     }
-    static void Hash(string value) { if (value is null || !Regex.IsMatch(value, "^[a-f0-9]{64}$")) throw new IOException("组件摘要无效。"); }
-    static void Packed(string name, long size, string hash, string extension)
+    static void ValidateHash(string value) { if (value is null || !Regex.IsMatch(value, "^[a-f0-9]{64}$")) throw new IOException("组件摘要无效。"); }
+    static void ValidatePackedDownload(string name, long size, string hash, string extension)
     {
         // The download name must embed its own digest, e.g. component-x-<64 hex>.gz, so the cached
         // .download.part named by digest always matches one archive.
-        Name(name); Hash(hash); if (!name.StartsWith("component-", StringComparison.Ordinal) || !name.EndsWith("-" + hash + extension, StringComparison.Ordinal) || size is < 1 or > 128_000_000) throw new IOException("组件下载信息无效。");
+        ValidateName(name); ValidateHash(hash); if (!name.StartsWith("component-", StringComparison.Ordinal) || !name.EndsWith("-" + hash + extension, StringComparison.Ordinal) || size is < 1 or > 128_000_000) throw new IOException("组件下载信息无效。");
     }
     internal static void Plain(string path)
     {
@@ -137,7 +137,7 @@ internal sealed class OptionalComponentStore
                 {
                     // Free space covers the unpacked file, the archive and a 16 MB margin, since
                     // both exist at once during unpacking.
-                    Space(dir, a.Size + a.DownloadSize + 16_000_000L);
+                    EnsureFreeSpace(dir, a.Size + a.DownloadSize + 16_000_000L);
                     var archive = await Download(a.Download, a.DownloadSize, a.DownloadSha256, dir, token, cancelled);
                     using var gz = new GZipStream(File.OpenRead(archive), CompressionMode.Decompress);
                     await Copy(gz, part, a.Size, token, cancelled);
@@ -162,7 +162,7 @@ internal sealed class OptionalComponentStore
             // Every listed file must already verify for the folder to count as complete; one bad
             // file re-extracts, but unchanged files are skipped below.
             if (g.Files.All(f => Valid(Path.Combine(dir, f.Name), f.Size, f.Sha256, token))) return;
-            Space(dir, g.Files.Sum(f => f.Size) + g.DownloadSize + 16_000_000L);
+            EnsureFreeSpace(dir, g.Files.Sum(f => f.Size) + g.DownloadSize + 16_000_000L);
             var archive = await Download(g.Download, g.DownloadSize, g.DownloadSha256, dir, token, null, progress);
             using var zip = ZipFile.OpenRead(archive);
             var expected = g.Files.ToDictionary(f => f.Name, StringComparer.Ordinal);
@@ -171,7 +171,7 @@ internal sealed class OptionalComponentStore
             if (zip.Entries.Count != expected.Count || zip.Entries.Select(e => e.FullName).Distinct(StringComparer.OrdinalIgnoreCase).Count() != expected.Count) throw new IOException("游戏组件内容不完整。");
             foreach (var entry in zip.Entries)
             {
-                token.ThrowIfCancellationRequested(); Relative(entry.FullName);
+                token.ThrowIfCancellationRequested(); ValidateRelativePath(entry.FullName);
                 // Mode bits 0xA000 in the upper half of the external attributes mark a Unix
                 // symbolic link; such entries are refused rather than extracted.
                 if (!expected.TryGetValue(entry.FullName, out var f) || entry.Length != f.Size || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) throw new IOException("游戏组件文件无效。");
@@ -207,7 +207,7 @@ internal sealed class OptionalComponentStore
         }
         finally { gate.Release(); }
     }
-    static void Space(string dir, long bytes) { if (new DriveInfo(Path.GetPathRoot(dir)!).AvailableFreeSpace < bytes) throw new IOException("存储空间不足，请释放空间后重试。"); }
+    static void EnsureFreeSpace(string dir, long bytes) { if (new DriveInfo(Path.GetPathRoot(dir)!).AvailableFreeSpace < bytes) throw new IOException("存储空间不足，请释放空间后重试。"); }
     static async Task Copy(Stream input, string path, long size, CancellationToken token, Func<bool>? cancelled)
     {
         Plain(path); using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true); var buffer = new byte[65536]; long total = 0; int count;

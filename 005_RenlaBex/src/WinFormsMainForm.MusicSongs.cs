@@ -731,9 +731,9 @@ public sealed partial class WinFormsMainForm
         var playlist = MusicClient.IsMusicPlaylistResult(album);
         var radio = MusicClient.IsMusicRadioResult(album);
         var directUser = MusicClient.IsMusicUserResult(album) && MusicClient.SupportsDirectMusicUserSongs(album.Source);
-        var vbsource = MusicClient.NormalizeMusicSource(album.Source) == "vbus";
-        var vbsection = vbsource ? VBusClient.IsProgramListEntry(album.Id) : false;
-        var userSection = vbsource ? VBusClient.UserSectionLabelFromEntry(album.Id) : "";
+        var isVBusSource = MusicClient.NormalizeMusicSource(album.Source) == "vbus";
+        var isVBusProgramList = isVBusSource ? VBusClient.IsProgramListEntry(album.Id) : false;
+        var userSection = isVBusSource ? VBusClient.UserSectionLabelFromEntry(album.Id) : "";
         var tuuRecommend = MusicClient.IsTuuRecommendation(album);
         // Tuu recommendations, non-wyy playlists and radios without collection support load as one
         // list, so no page number is shown for them.
@@ -744,7 +744,7 @@ public sealed partial class WinFormsMainForm
                 ? "播客"
                 : directUser
                     ? "用户作品"
-                    : vbsection
+                    : isVBusProgramList
                         ? "节目列表"
                         : userSection.Length > 0
                             ? userSection
