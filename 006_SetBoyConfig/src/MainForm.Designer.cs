@@ -254,13 +254,13 @@ namespace SetBoyConfig
         {
             foreach (string line in originalLines)
             {
-                string text = line.Trim();
-                if (!text.StartsWith("#") && text.Length != 0)
+                string trimmed = line.Trim();
+                if (!trimmed.StartsWith("#") && trimmed.Length != 0)
                 {
-                    int num = text.IndexOf('=');
-                    if (num > 0 && string.Equals(text.Substring(0, num).Trim(), key, StringComparison.OrdinalIgnoreCase))
+                    int equalsIndex = trimmed.IndexOf('=');
+                    if (equalsIndex > 0 && string.Equals(trimmed.Substring(0, equalsIndex).Trim(), key, StringComparison.OrdinalIgnoreCase))
                     {
-                        return text.Substring(num + 1).Trim();
+                        return trimmed.Substring(equalsIndex + 1).Trim();
                     }
                 }
             }
@@ -330,14 +330,14 @@ namespace SetBoyConfig
         {
             for (int i = 0; i < lines.Count; i++)
             {
-                string text = lines[i];
-                string text2 = text.Trim();
-                if (!text2.StartsWith("#") && text2.Length != 0)
+                string line = lines[i];
+                string trimmed = line.Trim();
+                if (!trimmed.StartsWith("#") && trimmed.Length != 0)
                 {
-                    int num = text2.IndexOf('=');
-                    if (num > 0 && string.Equals(text2.Substring(0, num).Trim(), key, StringComparison.OrdinalIgnoreCase))
+                    int equalsIndex = trimmed.IndexOf('=');
+                    if (equalsIndex > 0 && string.Equals(trimmed.Substring(0, equalsIndex).Trim(), key, StringComparison.OrdinalIgnoreCase))
                     {
-                        lines[i] = BuildUpdatedLine(text, text.IndexOf('='), value);
+                        lines[i] = BuildUpdatedLine(line, line.IndexOf('='), value);
                         return;
                     }
                 }
@@ -347,12 +347,12 @@ namespace SetBoyConfig
 
         private string BuildUpdatedLine(string rawLine, int equalsIndex, string value)
         {
-            int num = equalsIndex + 1;
-            while (num < rawLine.Length && char.IsWhiteSpace(rawLine[num]))
+            int valueStart = equalsIndex + 1;
+            while (valueStart < rawLine.Length && char.IsWhiteSpace(rawLine[valueStart]))
             {
-                num++;
+                valueStart++;
             }
-            return rawLine.Substring(0, num) + value;
+            return rawLine.Substring(0, valueStart) + value;
         }
 
         private bool HasUnsavedChanges()
