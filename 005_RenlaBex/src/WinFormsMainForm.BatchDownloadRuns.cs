@@ -196,32 +196,32 @@ namespace RenlaBex
 
         // Repeat: the per-song progress and failure closures; built: MusicBatchItem.ReportProgress and MusicBatchDownload.RunBatchAsync.
 #if NEVER_DEFINED_REPEAT
-        private sealed class oq
+        private sealed class MusicBatchItemProgressUpdate
         {
             public int percent;
             public long downloaded;
             public long total;
             public long speed;
             public long remaining;
-            public WinFormsMainForm.MusicBatchItem fzk;
+            public WinFormsMainForm.MusicBatchItem item;
 
-            internal void fzl()
+            internal void Apply()
             {
                 int itemProgress = Math.Max(0, Math.Min(100, percent));
-                int overallPercent = fzk.loop.batch.songs.Count > 0
+                int overallPercent = item.loop.batch.songs.Count > 0
                     ? (int)Math.Max(0, Math.Min(99,
-                        ((long)fzk.loop.i * 100 + itemProgress) / fzk.loop.batch.songs.Count))
+                        ((long)item.loop.i * 100 + itemProgress) / item.loop.batch.songs.Count))
                     : itemProgress;
-                fzk.loop.batch.fyt("正在下载第 " + fzk.itemNumber + "/" + fzk.loop.batch.songs.Count + " 首："
-                    + fzk.title + "，" + fzk.qualityLabel, overallPercent, downloaded, total, speed, remaining);
+                item.loop.batch.ReportProgress("正在下载第 " + item.itemNumber + "/" + item.loop.batch.songs.Count + " 首："
+                    + item.title + "，" + item.qualityLabel, overallPercent, downloaded, total, speed, remaining);
             }
         }
 
-        private sealed class os
+        private sealed class BatchFailureFactory
         {
             public Exception error;
 
-            internal BatchDownloadFailure fzm(MusicSong song) =>
+            internal BatchDownloadFailure ToFailure(MusicSong song) =>
                 new BatchDownloadFailure(song.Name, error.Message);
         }
 #endif
@@ -303,49 +303,49 @@ namespace RenlaBex
 
         // Repeat: closure of the music profile sections dialog; built: .MusicBatchDownload ShowMusicProfileContentDialog and OpenMusicProfileSectionAsync (below).
 #if NEVER_DEFINED_REPEAT
-        private sealed class oz
+        private sealed class MusicProfileSectionsDialog
         {
             public ListBox list;
             public List<string> sections;
             public CommandKeyForm dialog;
             public MusicSong item;
-            public WinFormsMainForm gab;
+            public WinFormsMainForm form;
             public string kind;
 
-            internal void gac(string label, string section)
+            internal void AddSection(string label, string section)
             {
                 list.Items.Add(label);
                 sections.Add(section);
             }
 
-            internal async Task gad()
+            internal async Task OpenSelectedAsync()
             {
                 // Enter or a click with nothing selected is ignored; sections is indexed in step
-                // with the list items added by gac.
+                // with the list items added by AddSection.
                 if (list.SelectedIndex < 0) return;
                 string section = sections[list.SelectedIndex];
                 dialog.Close();
                 // For this source the item opens its own album page directly instead of a section
                 // collection.
                 if (item.Source == "vbus")
-                    await gab.OpenMusicAlbumPageAsync(item, 1, true);
+                    await form.OpenMusicAlbumPageAsync(item, 1, true);
                 else
-                    await gab.OpenMusicAlbumPageAsync(MusicClient.CreateDetailCollection(item, kind, section), 1, true);
+                    await form.OpenMusicAlbumPageAsync(MusicClient.CreateDetailCollection(item, kind, section), 1, true);
             }
 
-            internal async void gae(object a, EventArgs b) => await gad();
+            internal async void OnListDoubleClick(object a, EventArgs b) => await OpenSelectedAsync();
 
-            internal async void gaf(object a, KeyEventArgs e)
+            internal async void OnListKeyDown(object a, KeyEventArgs e)
             {
                 if (e.KeyCode != Keys.Enter)
                     return;
                 e.Handled = true;
-                await gad();
+                await OpenSelectedAsync();
             }
 
-            internal bool gag(Keys keys) =>
+            internal bool HandleDialogKey(Keys keys) =>
                 CloseMusicProfileOnBack(dialog, keys);
-            internal void gah(object a, EventArgs b) => list.Focus();
+            internal void OnShown(object a, EventArgs b) => list.Focus();
         }
 #endif
 
@@ -441,23 +441,23 @@ namespace RenlaBex
                 return true;
             }
 
-            public Action gaj;
+            public Action markBackgroundedAction;
 
-            internal void gat(object a, EventArgs b) =>
-                form.MoveDownloadToBackground(progressDialog, gaj ?? (gaj = gau));
+            internal void BackgroundClicked(object a, EventArgs b) =>
+                form.MoveDownloadToBackground(progressDialog, markBackgroundedAction ?? (markBackgroundedAction = MarkBackgrounded));
 
-            internal void gau()
+            internal void MarkBackgrounded()
             {
                 closeAllowed = true;
                 backgrounded = true;
             }
 
-            internal void gav(object a, EventArgs b)
+            internal void CloseClicked(object a, EventArgs b)
             {
                 if (finished || CancelBatch()) progressDialog.Close();
             }
 
-            internal void gaw(object a, FormClosingEventArgs e)
+            internal void DialogClosing(object a, FormClosingEventArgs e)
             {
                 if (!finished && !closeAllowed)
                 {
@@ -483,9 +483,9 @@ namespace RenlaBex
                 return true;
             }
 
-            public Action gak;
+            public Action startAction;
 
-            internal void gay(object a, EventArgs b)
+            internal void DialogShown(object a, EventArgs b)
             {
                 // Shown can fire more than once, and this guard starts the batch only once.
                 if (started) return;
@@ -494,7 +494,7 @@ namespace RenlaBex
                 progressDialog.Refresh();
                 // Starting through BeginInvoke lets the dialog finish painting and take focus
                 // before the work begins.
-                progressDialog.BeginInvoke(gak ?? (gak = StartAfterDelay));
+                progressDialog.BeginInvoke(startAction ?? (startAction = StartAfterDelay));
             }
 
             internal async void StartAfterDelay()

@@ -466,8 +466,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
     }
 
     // Not built yet: the download-root request check has no caller among the built members (it enters
-    // with its area's callers). DiagnosticOwnerState and so repeat the automatic diagnostic upload built
-    // as .Settings UploadAutomaticDiagnosticLogAsync (so.bvu has no body).
+    // with its area's callers). DiagnosticOwnerState and DiagnosticUpload repeat the automatic diagnostic upload built
+    // as .Settings UploadAutomaticDiagnosticLogAsync (DiagnosticUpload.UploadStateMachine has no body).
 #if NEVER_DEFINED_REPEAT
 
     private sealed class DownloadRootRequestState
@@ -514,24 +514,24 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal bool IsMarkerUnchanged() => IsOwnerCurrent() && (marker.Length == 0 || mainForm._dataStore.LoadAutomaticDiagnosticMarker(owner.Username).Equals(marker, StringComparison.Ordinal));
     }
 
-    private sealed partial class so
+    private sealed partial class DiagnosticUpload
     {
         public UserSession receiptSession;
         public LocalDataStore.DiagnosticBatch batch;
         public DiagnosticOwnerState ownerState;
         public Func<bool>? receiptCheck;
 
-        [AsyncStateMachine(typeof(bvu))]
+        [AsyncStateMachine(typeof(UploadStateMachine))]
         internal Task<DiagnosticUploadResult> UploadAsync(UserSession current, CancellationToken cancellation)
         {
-            bvu stateMachine = default;
-            stateMachine.spp = AsyncTaskMethodBuilder<DiagnosticUploadResult>.Create();
-            stateMachine.spq = this;
+            UploadStateMachine stateMachine = default;
+            stateMachine.builder = AsyncTaskMethodBuilder<DiagnosticUploadResult>.Create();
+            stateMachine.upload = this;
             stateMachine.current = current;
             stateMachine.cancellation = cancellation;
-            stateMachine.spo = -1;
-            stateMachine.spp.Start(ref stateMachine);
-            return stateMachine.spp.Task;
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task;
         }
         /// <summary>
         /// The receipt check delegate is created once and cached, then passed so the store can
@@ -541,15 +541,15 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal bool IsReceiptCurrent() => ownerState.IsOwnerCurrent() && ownerState.mainForm.IsCurrentUserSession(receiptSession);
 
         [StructLayout(LayoutKind.Auto)]
-        internal partial struct bvu : IAsyncStateMachine
+        internal partial struct UploadStateMachine : IAsyncStateMachine
         {
-            public int spo;
-            public AsyncTaskMethodBuilder<DiagnosticUploadResult> spp;
-            public so spq;
+            public int state;
+            public AsyncTaskMethodBuilder<DiagnosticUploadResult> builder;
+            public DiagnosticUpload upload;
             public UserSession current;
             public CancellationToken cancellation;
-            private TaskAwaiter<bool> spr;
-            private TaskAwaiter<DiagnosticUploadResult> sps;
+            private TaskAwaiter<bool> markerCheckAwaiter;
+            private TaskAwaiter<DiagnosticUploadResult> uploadAwaiter;
         }
     }
 #endif

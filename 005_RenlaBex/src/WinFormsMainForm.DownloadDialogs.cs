@@ -18,17 +18,17 @@ namespace RenlaBex
         // ShowMusicBatchQualityDialog. Only MusicBatchDownload (the music batch run, with its loop in .BatchDownloadRuns) is built here.
 #if NEVER_DEFINED_REPEAT
         // 单曲下载：执行下载并在结束后整理进度窗口
-        private sealed partial class ny
+        private sealed partial class MusicSongDownload
         {
             internal async Task RunDownloadAsync()
             {
-                fwo("正在解析下载地址：" + title + "，" + qualityLabel, 0, 0L, 0L, 0L, 0L);
+                ReportProgress("正在解析下载地址：" + title + "，" + qualityLabel, 0, 0L, 0L, 0L, 0L);
                 try
                 {
-                    DownloadItemResult result = await fwk.DownloadMusicItemAsync(song, quality, 0, 1, fwu, musicDownloadCancellation.Token, collection, false, "", "");
+                    DownloadItemResult result = await form.DownloadMusicItemAsync(song, quality, 0, 1, OnDownloadProgress, musicDownloadCancellation.Token, collection, false, "", "");
                     // Once the app is closing or exit was requested, no result is reported, but
                     // the finally block still runs.
-                    if (fwk._appClosing || exitRequested)
+                    if (form._appClosing || exitRequested)
                         return;
                     // With no visible dialog the result is queued as a background notice.
                     // Cancelled results are never reported.
@@ -36,7 +36,7 @@ namespace RenlaBex
                     {
                         if (!IsCanceledDownloadResult(result))
                         {
-                            fwk.QueueBackgroundDownloadResult(
+                            form.QueueBackgroundDownloadResult(
                                 result.Success ? "下载成功" : "下载失败",
                                 BuildSingleDownloadResultMessage("歌曲", title, result),
                                 result.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning,
@@ -47,14 +47,14 @@ namespace RenlaBex
                     {
                         var file = new FileInfo(result.FilePath);
                         // Without a file on disk, zero bytes are shown in place of a size.
-                        fwo("下载完成：" + title, 100, file.Exists ? file.Length : 0L, file.Exists ? file.Length : 0L, 0L, 0L);
-                        fwk.Announce("下载完成：" + result.FilePath);
+                        ReportProgress("下载完成：" + title, 100, file.Exists ? file.Length : 0L, file.Exists ? file.Length : 0L, 0L, 0L);
+                        form.Announce("下载完成：" + result.FilePath);
                         ShowSingleDownloadResult(progressDialog, "歌曲", title, result);
                     }
                     else if (!IsCanceledDownloadResult(result))
                     {
-                        fwo("下载失败：" + title, progress.Value, 0L, 0L, 0L, 0L);
-                        fwk.Announce("音乐下载失败：" + SanitizeDownloadFailureReason(result.ErrorMessage));
+                        ReportProgress("下载失败：" + title, progress.Value, 0L, 0L, 0L, 0L);
+                        form.Announce("音乐下载失败：" + SanitizeDownloadFailureReason(result.ErrorMessage));
                         ShowSingleDownloadResult(progressDialog, "歌曲", title, result);
                     }
                 }
@@ -63,8 +63,8 @@ namespace RenlaBex
                     finished = true;
                     // The finally block always clears the running flag and releases the
                     // cancellation source, whether the download succeeded, failed or threw.
-                    fwk._downloadRunning = false;
-                    fwk.ClearActiveDownloadCancellation(musicDownloadCancellation);
+                    form._downloadRunning = false;
+                    form.ClearActiveDownloadCancellation(musicDownloadCancellation);
                     musicDownloadCancellation.Dispose();
                     if (!progressDialog.IsDisposed)
                     {
@@ -90,7 +90,7 @@ namespace RenlaBex
             public long total;
             public long speed;
             public long remaining;
-            public ny parent;
+            public MusicSongDownload parent;
 
             internal void Apply()
             {
@@ -98,13 +98,13 @@ namespace RenlaBex
                 string message = parent.convertToMp3 && percent >= 95
                     ? "正在转换 MP3：" + parent.title + "，" + parent.qualityLabel
                     : "正在下载：" + parent.title + "，" + parent.qualityLabel;
-                parent.fwo(message, percent, downloaded, total, speed, remaining);
+                parent.ReportProgress(message, percent, downloaded, total, speed, remaining);
                 // The passive status only changes when the whole percent changes, which avoids
                 // repeating the same announcement.
                 if (percent != parent.lastAnnouncedPercent)
                 {
                     parent.lastAnnouncedPercent = percent;
-                    parent.fwk.SetPassiveStatus((parent.convertToMp3 && percent >= 95 ? "正在转换 MP3 " : "正在下载 ") + parent.title + " " + percent.ToString() + "%");
+                    parent.form.SetPassiveStatus((parent.convertToMp3 && percent >= 95 ? "正在转换 MP3 " : "正在下载 ") + parent.title + " " + percent.ToString() + "%");
                 }
             }
         }

@@ -6,18 +6,18 @@ namespace RenlaBex;
 
 public sealed partial class WinFormsMainForm : ThemedForm
 {
-    private sealed partial class kh
+    private sealed partial class DirectFilesPermitRequest
     {
         internal async Task<string> RequestPermitAsync(CancellationToken ct, string action, string id)
         {
-            // Each await can outlast the owner's state, so fff() is checked before the session
+            // Each await can outlast the owner's state, so IsCurrent() is checked before the session
             // fetch, after it and after the permit call; a false result at any point surfaces as
             // cancellation and no permit is returned.
-            if (!fff()) throw new OperationCanceledException();
-            var session = await ffe.GetFreshUserSessionForBackgroundAsync(ct);
-            if (session is null || !fff()) throw new OperationCanceledException();
-            var permit = await ffe._apiClient.DirectFilesPermitAsync(session, action, id, ct);
-            if (!fff()) throw new OperationCanceledException();
+            if (!IsCurrent()) throw new OperationCanceledException();
+            var session = await form.GetFreshUserSessionForBackgroundAsync(ct);
+            if (session is null || !IsCurrent()) throw new OperationCanceledException();
+            var permit = await form._apiClient.DirectFilesPermitAsync(session, action, id, ct);
+            if (!IsCurrent()) throw new OperationCanceledException();
             return permit;
         }
     }

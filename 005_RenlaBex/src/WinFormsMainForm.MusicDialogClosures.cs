@@ -18,69 +18,69 @@ namespace RenlaBex
     {
         // Repeat: closures of the music search dialogs; built: .SearchPages ShowMusicSearchDialogAsync (history), ShowMusicSearchBatchDeleteDialog, ShowMusicCategoryRecommendationsAsync, and the source/type/loop choice as ChangeMusicSourceFromCombo, ChangeMusicSearchTypeFromCombo and SetMusicLoopMode (.SearchPages).
 #if NEVER_DEFINED_REPEAT
-        private sealed partial class na
+        private sealed partial class MusicSearchHistoryDialog
         {
-            internal void frv(object a, EventArgs b)
+            internal void OnDeleteClick(object a, EventArgs b)
             {
-                if (!frm()) return;
+                if (!IsCurrent()) return;
                 // SelectedIndex is -1 when nothing is selected. It can also point past records if
                 // the list and records fall out of step, so both bounds are checked before
                 // indexing.
                 if (history.SelectedIndex < 0 || history.SelectedIndex >= records.Count) return;
                 var keyword = records[history.SelectedIndex];
-                frj._dataStore.DeleteMusicSearchKeyword(keyword);
-                // frn runs after the delete so the list shows the store's new contents. Removing
+                form._dataStore.DeleteMusicSearchKeyword(keyword);
+                // RefreshHistory runs after the delete so the list shows the store's new contents. Removing
                 // the item locally would not do that.
-                frn();
-                frj.Announce("已删除搜索记录：" + keyword);
+                RefreshHistory();
+                form.Announce("已删除搜索记录：" + keyword);
             }
-            internal void frw(object a, EventArgs b)
+            internal void OnBatchDeleteClick(object a, EventArgs b)
             {
-                if (!frm()) return;
-                frj.ShowMusicSearchBatchDeleteDialog(dialog);
-                frn();
+                if (!IsCurrent()) return;
+                form.ShowMusicSearchBatchDeleteDialog(dialog);
+                RefreshHistory();
             }
-            internal void frx(object a, EventArgs b)
+            internal void OnClearWithConfirmationClick(object a, EventArgs b)
             {
-                if (!frm()) return;
+                if (!IsCurrent()) return;
                 // The confirmation box is modal, so the history owner or the dialog can change
-                // while it is open. frm() is checked again after Yes before the history is
+                // while it is open. IsCurrent() is checked again after Yes before the history is
                 // cleared.
-                if (ThemedMessageBox.Show(dialog, "确定要清空搜索记录吗？", "清空搜索记录", MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button1) == DialogResult.Yes && frm())
+                if (ThemedMessageBox.Show(dialog, "确定要清空搜索记录吗？", "清空搜索记录", MessageBoxButtons.YesNo, MessageBoxIcon.None, MessageBoxDefaultButton.Button1) == DialogResult.Yes && IsCurrent())
                 {
-                    frj._dataStore.ClearMusicSearchHistory();
-                    frn();
-                    frj.Announce("搜索记录已清空。");
+                    form._dataStore.ClearMusicSearchHistory();
+                    RefreshHistory();
+                    form.Announce("搜索记录已清空。");
                 }
             }
-            internal void fry(object a, EventArgs b)
+            internal void OnClearWithoutConfirmationClick(object a, EventArgs b)
             {
-                if (!frm()) return;
-                // This clears without asking. The guarded variant with a Yes/No prompt is frx.
-                frj._dataStore.ClearMusicSearchHistory();
-                frn();
-                frj.Announce("搜索记录已清空。");
+                if (!IsCurrent()) return;
+                // This clears without asking. The guarded variant with a Yes/No prompt is OnClearWithConfirmationClick.
+                form._dataStore.ClearMusicSearchHistory();
+                RefreshHistory();
+                form.Announce("搜索记录已清空。");
             }
-            internal void frz(object a, EventArgs b)
+            internal void OnShown(object a, EventArgs b)
             {
                 input.Focus();
                 input.SelectAll();
             }
         }
 
-        private sealed class nb
+        private sealed class MusicSearchHistoryBatchDelete
         {
             public bool historyClosed;
-            public WinFormsMainForm fsa;
+            public WinFormsMainForm form;
             public string historyOwner;
             public int historyGeneration;
             public Form owner;
             public ThemedForm dialog;
             public AccessibleCheckList list;
             public List<string> records;
-            public Func<int, bool> fsb;
-            public Func<int, string> fsc;
-            internal void fsd(object a, FormClosedEventArgs b)
+            public Func<int, bool> recordIndexFilter;
+            public Func<int, string> recordSelector;
+            internal void OnFormClosed(object a, FormClosedEventArgs b)
             {
                 historyClosed = true;
             }
@@ -89,31 +89,31 @@ namespace RenlaBex
             /// current history owner and generation, and neither it nor its owner form is disposed
             /// or being disposed. Every action that writes to the store checks it first.
             /// </summary>
-            internal bool fse()
+            internal bool IsCurrent()
             {
                 return !historyClosed
-                && fsa.IsSearchHistoryOwnerCurrent(historyOwner, historyGeneration)
+                && form.IsSearchHistoryOwnerCurrent(historyOwner, historyGeneration)
                 && !owner.IsDisposed
                 && !owner.Disposing
                 && !dialog.IsDisposed
                 && !dialog.Disposing;
             }
-            internal void fsf(object a, EventArgs b)
+            internal void OnCancelClick(object a, EventArgs b)
             {
                 dialog.Close();
             }
-            internal void fsg(object a, EventArgs b)
+            internal void OnSelectAllClick(object a, EventArgs b)
             {
                 for (var index = 0; index < list.Items.Count; index++)
                     list.SetItemChecked(index, true);
             }
-            internal void fsh(object a, EventArgs b)
+            internal void OnDeleteClick(object a, EventArgs b)
             {
-                if (!fse()) return;
+                if (!IsCurrent()) return;
                 // Only checked indices that fall inside records are kept. The ordinal hash set
                 // merges duplicate keywords, so two equal checked rows count and delete as one.
                 // For example, checking "a", "a" and "b" gives Count 2.
-                var selected = list.CheckedIndices.Cast<int>().Where(fsb ?? (fsb = fsi)).Select(fsc ?? (fsc = fsj)).ToHashSet(StringComparer.Ordinal);
+                var selected = list.CheckedIndices.Cast<int>().Where(recordIndexFilter ?? (recordIndexFilter = IsRecordIndex)).Select(recordSelector ?? (recordSelector = RecordAt)).ToHashSet(StringComparer.Ordinal);
                 // When nothing valid is checked, the dialog stays open and the store is not
                 // touched.
                 if (selected.Count == 0)
@@ -123,173 +123,173 @@ namespace RenlaBex
                 }
                 // The dialog closes only after a successful delete. An empty selection returns
                 // early and leaves the dialog open.
-                fsa._dataStore.DeleteSearchRecords("music", selected);
-                fsa.Announce("已删除 " + selected.Count + " 条搜索记录。");
+                form._dataStore.DeleteSearchRecords("music", selected);
+                form.Announce("已删除 " + selected.Count + " 条搜索记录。");
                 dialog.Close();
             }
-            internal bool fsi(int i)
+            internal bool IsRecordIndex(int i)
             {
                 return i >= 0 && i < records.Count;
             }
-            internal string fsj(int i)
+            internal string RecordAt(int i)
             {
                 return records[i];
             }
         }
 
-        private sealed class nc
+        private sealed class MusicSourceChooser
         {
             public ListBox list;
             public string[] values;
-            public WinFormsMainForm fsk;
+            public WinFormsMainForm form;
             public ThemedForm dialog;
-            internal void fsl()
+            internal void ApplySelection()
             {
                 if (list.SelectedIndex < 0 || list.SelectedIndex >= values.Length) return;
                 // The source is normalized first, and then the search type is normalized against
                 // the new source. Reversing these two lines would check the type against the old
                 // source.
-                fsk._selectedMusicSource = MusicClient.NormalizeSelectableMusicSource(values[list.SelectedIndex]);
-                fsk._selectedMusicSearchType = MusicClient.NormalizeSelectableMusicSearchType(fsk._selectedMusicSource, fsk._selectedMusicSearchType);
+                form._selectedMusicSource = MusicClient.NormalizeSelectableMusicSource(values[list.SelectedIndex]);
+                form._selectedMusicSearchType = MusicClient.NormalizeSelectableMusicSearchType(form._selectedMusicSource, form._selectedMusicSearchType);
                 // The page is reset before saving and refreshing, so the refreshed list starts
                 // from the reset page instead of the old page number.
-                fsk.ResetMusicPageAfterSelectorChange();
-                fsk.SaveMusicSettings(false);
-                fsk.RefreshMusicControls();
-                fsk.RefreshMusicList(false, false);
+                form.ResetMusicPageAfterSelectorChange();
+                form.SaveMusicSettings(false);
+                form.RefreshMusicControls();
+                form.RefreshMusicList(false, false);
                 dialog.Close();
             }
-            internal void fsm(object a, EventArgs b)
+            internal void OnListDoubleClick(object a, EventArgs b)
             {
-                fsl();
+                ApplySelection();
             }
-            internal void fsn(object a, KeyEventArgs e)
+            internal void OnListKeyDown(object a, KeyEventArgs e)
             {
                 if (e.KeyCode == Keys.Enter)
                 {
                     e.Handled = true;
-                    fsl();
+                    ApplySelection();
                 }
             }
-            internal void fso(object a, EventArgs b)
+            internal void OnShown(object a, EventArgs b)
             {
                 list.Focus();
             }
         }
 
-        private sealed class nd
+        private sealed class MusicSearchTypeChooser
         {
-            public WinFormsMainForm fsp;
+            public WinFormsMainForm form;
             public ListBox list;
             public string[] values;
             public ThemedForm dialog;
-            internal bool fsq(string item)
+            internal bool IsCurrentType(string item)
             {
                 // The list marks as current whichever item equals the normalized search type. A
                 // raw stored value that normalizes to something else still matches the right row.
-                return item == MusicClient.NormalizeSelectableMusicSearchType(fsp._selectedMusicSource, fsp._selectedMusicSearchType);
+                return item == MusicClient.NormalizeSelectableMusicSearchType(form._selectedMusicSource, form._selectedMusicSearchType);
             }
-            internal void fsr()
+            internal void ApplySelection()
             {
                 if (list.SelectedIndex < 0 || list.SelectedIndex >= values.Length) return;
-                fsp._selectedMusicSearchType = MusicClient.NormalizeSelectableMusicSearchType(fsp._selectedMusicSource, values[list.SelectedIndex]);
-                fsp.ResetMusicPageAfterSelectorChange();
-                fsp.SaveMusicSettings(false);
-                fsp.RefreshMusicControls();
-                fsp.RefreshMusicList(false, false);
+                form._selectedMusicSearchType = MusicClient.NormalizeSelectableMusicSearchType(form._selectedMusicSource, values[list.SelectedIndex]);
+                form.ResetMusicPageAfterSelectorChange();
+                form.SaveMusicSettings(false);
+                form.RefreshMusicControls();
+                form.RefreshMusicList(false, false);
                 dialog.Close();
             }
-            internal void fss(object a, EventArgs b)
+            internal void OnListDoubleClick(object a, EventArgs b)
             {
-                fsr();
+                ApplySelection();
             }
-            internal void fst(object a, KeyEventArgs e)
+            internal void OnListKeyDown(object a, KeyEventArgs e)
             {
                 if (e.KeyCode == Keys.Enter)
                 {
                     e.Handled = true;
-                    fsr();
+                    ApplySelection();
                 }
             }
-            internal void fsu(object a, EventArgs b)
+            internal void OnShown(object a, EventArgs b)
             {
                 list.Focus();
             }
         }
 
-        private sealed class ne
+        private sealed class MusicLoopModeChooser
         {
-            public WinFormsMainForm fsv;
+            public WinFormsMainForm form;
             public ListBox list;
             public string[] values;
             public CommandKeyForm dialog;
-            internal bool fsw(string item)
+            internal bool IsCurrentMode(string item)
             {
-                return item == MusicClient.NormalizeMusicLoopMode(fsv._selectedMusicLoopMode);
+                return item == MusicClient.NormalizeMusicLoopMode(form._selectedMusicLoopMode);
             }
-            internal void fsx()
+            internal void ApplySelection()
             {
                 if (list.SelectedIndex < 0 || list.SelectedIndex >= values.Length) return;
-                fsv.SetMusicLoopMode(values[list.SelectedIndex], "播放模式已保存：");
+                form.SetMusicLoopMode(values[list.SelectedIndex], "播放模式已保存：");
                 dialog.Close();
             }
-            internal void fsy(object a, EventArgs b)
+            internal void OnListDoubleClick(object a, EventArgs b)
             {
-                fsx();
+                ApplySelection();
             }
-            internal void fsz(object a, KeyEventArgs e)
+            internal void OnListKeyDown(object a, KeyEventArgs e)
             {
                 if (e.KeyCode == Keys.Enter)
                 {
                     e.Handled = true;
-                    fsx();
+                    ApplySelection();
                 }
             }
-            internal bool fta(Keys keys)
+            internal bool HandleDialogKey(Keys keys)
             {
                 return CloseDialogOnEscape(dialog, keys);
             }
-            internal void ftb(object a, EventArgs b)
+            internal void OnShown(object a, EventArgs b)
             {
                 list.Focus();
             }
         }
 
-        private sealed class nf
+        private sealed class MusicCategoryChooser
         {
             public ListBox list;
             public string[] labels;
             public CommandKeyForm dialog;
-            public WinFormsMainForm ftc;
-            internal void ftd()
+            public WinFormsMainForm form;
+            internal void OpenSelected()
             {
                 if (list.SelectedIndex < 0 || list.SelectedIndex >= labels.Length) return;
                 var label = labels[list.SelectedIndex];
                 // The chooser closes before the results are shown, so the results view does not
                 // open underneath this modal dialog.
                 dialog.Close();
-                ftc.ShowMusicPresetPlaylistResults(
+                form.ShowMusicPresetPlaylistResults(
                     "分类推荐：" + label,
-                    MusicClient.MusicPlatformCategoryEntries(ftc._selectedMusicSource, label),
+                    MusicClient.MusicPlatformCategoryEntries(form._selectedMusicSource, label),
                     "当前分类暂无可用的平台歌单。");
             }
-            internal void fte(object a, EventArgs b)
+            internal void OnListDoubleClick(object a, EventArgs b)
             {
-                ftd();
+                OpenSelected();
             }
-            internal void ftf(object a, KeyEventArgs e)
+            internal void OnListKeyDown(object a, KeyEventArgs e)
             {
                 if (e.KeyCode == Keys.Enter)
                 {
                     e.Handled = true;
-                    ftd();
+                    OpenSelected();
                 }
             }
-            internal bool ftg(Keys keys)
+            internal bool HandleDialogKey(Keys keys)
             {
                 return CloseDialogOnEscape(dialog, keys);
             }
-            internal void fth(object a, EventArgs b)
+            internal void OnShown(object a, EventArgs b)
             {
                 list.Focus();
             }
@@ -298,9 +298,9 @@ namespace RenlaBex
 
         // Repeat: closures of the single episode download; built: .EpisodeActions DownloadSelectedEpisodeAsync.
 #if NEVER_DEFINED_REPEAT
-        private sealed class nh
+        private sealed class EpisodeDownload
         {
-            internal WinFormsMainForm ftj;
+            internal WinFormsMainForm form;
             internal UserSession owner;
             internal int accountGeneration;
             internal int searchGeneration;
@@ -321,29 +321,29 @@ namespace RenlaBex
             internal bool finished;
             internal Button close;
             internal bool started;
-            internal Action ftk;
-            internal Action ftl;
-            internal bool ftm()
+            internal Action markBackgroundedAction;
+            internal Action startAction;
+            internal bool IsAccountCurrent()
             {
                 // This is false once the app is closing or the form is gone. When a user started
                 // the download, it is also false after any re-login, seen through a changed login
                 // generation, or a change of user name, compared case-insensitively. A null owner
                 // skips the account check.
-                return !ftj._appClosing && !ftj.IsDisposed && !ftj.Disposing && (owner is null || accountGeneration == Volatile.Read(in ftj._accountLoginGeneration) && string.Equals(owner.Username, ftj._userSession?.Username, StringComparison.OrdinalIgnoreCase));
+                return !form._appClosing && !form.IsDisposed && !form.Disposing && (owner is null || accountGeneration == Volatile.Read(in form._accountLoginGeneration) && string.Equals(owner.Username, form._userSession?.Username, StringComparison.OrdinalIgnoreCase));
             }
-            internal bool ftn()
+            internal bool IsEpisodeCurrent()
             {
                 // Beyond the account check, the episode must still be the one on screen: the same
                 // search request, the same source object, the same detail URL and title, and the
                 // same episode at the same in-range index.
-                return ftm()
-                    && searchGeneration == ftj._videoSearchRequestId
-                    && ReferenceEquals(source, ftj._currentSource)
-                    && string.Equals(detailUrl, ftj._currentDetailUrl, StringComparison.Ordinal)
-                    && string.Equals(videoTitle, ftj._currentVideoTitle, StringComparison.Ordinal)
+                return IsAccountCurrent()
+                    && searchGeneration == form._videoSearchRequestId
+                    && ReferenceEquals(source, form._currentSource)
+                    && string.Equals(detailUrl, form._currentDetailUrl, StringComparison.Ordinal)
+                    && string.Equals(videoTitle, form._currentVideoTitle, StringComparison.Ordinal)
                     && episodeIndex >= 0 && episodeIndex < source.Episodes.Count && source.Episodes[episodeIndex] == episode;
             }
-            internal void fto(string message, int percent, long downloaded, long total, long speed, long remaining)
+            internal void ReportProgress(string message, int percent, long downloaded, long total, long speed, long remaining)
             {
                 // The percent is clamped to 0..100 before it reaches the ProgressBar, whose Value
                 // setter throws outside its range. For example, 130 shows as 100 and -5 shows as
@@ -366,32 +366,32 @@ namespace RenlaBex
                 progress.AccessibleName = "下载进度 " + value + "%";
             }
 
-            internal async Task ftp()
+            internal async Task RunDownloadAsync()
             {
                 var keepOpen = false;
                 try
                 {
-                    if (ftm() && !downloadCancellation.IsCancellationRequested)
+                    if (IsAccountCurrent() && !downloadCancellation.IsCancellationRequested)
                     {
-                        fto("正在解析下载地址：" + episode.Name, 0, 0, 0, 0, 0);
+                        ReportProgress("正在解析下载地址：" + episode.Name, 0, 0, 0, 0, 0);
                         // The VIP prompt is owned by the main form when the dialog was sent to the
                         // background or already disposed. Otherwise the progress dialog owns it.
-                        var vip = await ftj.EnsureVipForPlaybackOrDownloadAsync(backgrounded || progressDialog.IsDisposed ? ftj : progressDialog);
-                        if (ftm() && !downloadCancellation.IsCancellationRequested)
+                        var vip = await form.EnsureVipForPlaybackOrDownloadAsync(backgrounded || progressDialog.IsDisposed ? form : progressDialog);
+                        if (IsAccountCurrent() && !downloadCancellation.IsCancellationRequested)
                         {
                             if (!vip)
                             {
                                 // keepOpen stops the finally block from closing the dialog, so the
                                 // VIP message stays readable.
                                 keepOpen = true;
-                                fto("下载失败：" + episode.Name, 0, 0, 0, 0, 0);
+                                ReportProgress("下载失败：" + episode.Name, 0, 0, 0, 0, 0);
                                 detail.Text = "您还未开通 VIP，请联系开发者。";
-                                ftj.Announce(detail.Text);
+                                form.Announce(detail.Text);
                             }
                             else
                             {
-                                var result = await ftj.DownloadEpisodeItemWithFallbackAsync(episode, episodeIndex, ftq, downloadCancellation.Token, downloadRequest, downloadCandidates);
-                                if (ftm())
+                                var result = await form.DownloadEpisodeItemWithFallbackAsync(episode, episodeIndex, OnDownloadProgress, downloadCancellation.Token, downloadRequest, downloadCandidates);
+                                if (IsAccountCurrent())
                                 {
                                     if (backgrounded || progressDialog.IsDisposed)
                                     {
@@ -399,22 +399,22 @@ namespace RenlaBex
                                         // results are queued for later display instead of shown as
                                         // a dialog.
                                         if (!WinFormsMainForm.IsCanceledDownloadResult(result))
-                                            ftj.QueueBackgroundDownloadResult(result.Success ? "下载成功" : "下载失败", WinFormsMainForm.BuildSingleDownloadResultMessage("剧集", episode.Name, result), result.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning, null);
+                                            form.QueueBackgroundDownloadResult(result.Success ? "下载成功" : "下载失败", WinFormsMainForm.BuildSingleDownloadResultMessage("剧集", episode.Name, result), result.Success ? MessageBoxIcon.Information : MessageBoxIcon.Warning, null);
                                     }
                                     else if (result.Success)
                                     {
                                         var info = new FileInfo(result.FilePath);
-                                        fto("下载完成：" + episode.Name, 100, info.Exists ? info.Length : 0, info.Exists ? info.Length : 0, 0, 0);
-                                        ftj.Announce("下载完成：" + result.FilePath);
+                                        ReportProgress("下载完成：" + episode.Name, 100, info.Exists ? info.Length : 0, info.Exists ? info.Length : 0, 0, 0);
+                                        form.Announce("下载完成：" + result.FilePath);
                                         WinFormsMainForm.ShowSingleDownloadResult(progressDialog, "剧集", episode.Name, result);
                                     }
                                     else if (!WinFormsMainForm.IsCanceledDownloadResult(result))
                                     {
                                         // On failure the bar keeps its last value rather than
                                         // dropping to zero.
-                                        fto("下载失败：" + episode.Name, progress.Value, 0, 0, 0, 0);
+                                        ReportProgress("下载失败：" + episode.Name, progress.Value, 0, 0, 0, 0);
                                         detail.Text = WinFormsMainForm.SanitizeDownloadFailureReason(result.ErrorMessage);
-                                        ftj.Announce("下载失败：" + detail.Text);
+                                        form.Announce("下载失败：" + detail.Text);
                                         WinFormsMainForm.ShowSingleDownloadResult(progressDialog, "剧集", episode.Name, result);
                                     }
                                 }
@@ -422,67 +422,67 @@ namespace RenlaBex
                         }
                     }
                 }
-                catch (OperationCanceledException) when (downloadCancellation.IsCancellationRequested || !ftm())
+                catch (OperationCanceledException) when (downloadCancellation.IsCancellationRequested || !IsAccountCurrent())
                 {
                 }
                 finally
                 {
-                    // finished is set before the dialog is closed, so the FormClosing handler ftu
+                    // finished is set before the dialog is closed, so the FormClosing handler OnFormClosing
                     // lets this close through instead of cancelling it.
                     finished = true;
-                    ftj._downloadRunning = false;
+                    form._downloadRunning = false;
                     // The shared cancellation slot is cleared before this source is disposed, so
                     // no other code reaches a disposed source through the form.
-                    ftj.ClearActiveDownloadCancellation(downloadCancellation);
+                    form.ClearActiveDownloadCancellation(downloadCancellation);
                     downloadCancellation.Dispose();
                     if (!progressDialog.IsDisposed)
                     {
                         close.Enabled = true;
-                        if (ftm())
+                        if (IsAccountCurrent())
                             close.Focus();
                         // The dialog closes itself unless it was backgrounded, or unless a message
                         // must stay visible and the download is still current.
-                        if (!backgrounded && (!keepOpen || !ftm()))
+                        if (!backgrounded && (!keepOpen || !IsAccountCurrent()))
                             progressDialog.Close();
                     }
                 }
             }
-            internal void ftq(int percent, long downloaded, long total, long speed, long remaining)
+            internal void OnDownloadProgress(int percent, long downloaded, long total, long speed, long remaining)
             {
                 // Progress callbacks can arrive off the UI thread, so the controls are updated
                 // through RunOnUi.
-                ftj.RunOnUi(() =>
+                form.RunOnUi(() =>
                 {
-                    if (!ftm() || downloadCancellation.IsCancellationRequested) return;
-                    fto("正在下载：" + episode.Name, percent, downloaded, total, speed, remaining);
+                    if (!IsAccountCurrent() || downloadCancellation.IsCancellationRequested) return;
+                    ReportProgress("正在下载：" + episode.Name, percent, downloaded, total, speed, remaining);
                     // The passive status is set only when the percent changes. Many callbacks at
                     // the same percent then produce one announcement.
                     if (percent != lastAnnouncedPercent)
                     {
                         lastAnnouncedPercent = percent;
-                        ftj.SetPassiveStatus("正在下载 " + episode.Name + " " + percent + "%");
+                        form.SetPassiveStatus("正在下载 " + episode.Name + " " + percent + "%");
                     }
                 });
             }
-            internal void ftr(object a, EventArgs b)
+            internal void OnCloseClick(object a, EventArgs b)
             {
                 progressDialog.Close();
             }
-            internal void fts(object a, EventArgs b)
+            internal void OnBackgroundClick(object a, EventArgs b)
             {
-                ftj.MoveDownloadToBackground(progressDialog, ftk ?? (ftk = ftt));
+                form.MoveDownloadToBackground(progressDialog, markBackgroundedAction ?? (markBackgroundedAction = MarkBackgrounded));
             }
-            internal void ftt()
+            internal void MarkBackgrounded()
             {
                 backgrounded = true;
             }
-            internal void ftu(object a, FormClosingEventArgs e)
+            internal void OnFormClosing(object a, FormClosingEventArgs e)
             {
                 // While running in the foreground, a user close is refused. Only an application
                 // shutdown cancels the download, and it lets the close proceed.
                 if (!finished && !backgrounded)
                 {
-                    if (ftj.IsApplicationShutdownClose(e.CloseReason))
+                    if (form.IsApplicationShutdownClose(e.CloseReason))
                     {
                         // Cancel can throw if the source has already been disposed. That is
                         // ignored here because the form is closing anyway.
@@ -492,11 +492,11 @@ namespace RenlaBex
                     else
                     {
                         e.Cancel = true;
-                        ftj.Announce("正在下载，请等待完成。");
+                        form.Announce("正在下载，请等待完成。");
                     }
                 }
             }
-            internal void ftv(object a, EventArgs b)
+            internal void OnShown(object a, EventArgs b)
             {
                 // The Shown handler can run again, so started makes sure the download begins only
                 // once.
@@ -506,35 +506,35 @@ namespace RenlaBex
                 progressDialog.Refresh();
                 // The start is deferred with BeginInvoke so the dialog can finish painting before
                 // work begins.
-                progressDialog.BeginInvoke(ftl ?? (ftl = ftw));
+                progressDialog.BeginInvoke(startAction ?? (startAction = StartAfterDelay));
             }
-            internal async void ftw()
+            internal async void StartAfterDelay()
             {
                 // The short delay gives the screen reader time to read the new dialog before the
                 // first progress update.
                 await Task.Delay(100);
-                await ftp();
+                await RunDownloadAsync();
             }
         }
 
-        private sealed class ni
+        private sealed class EpisodeDownloadProgressUpdate
         {
             internal int percent;
             internal long downloaded;
             internal long total;
             internal long speed;
             internal long remaining;
-            internal nh ftx;
-            internal void fty()
+            internal EpisodeDownload download;
+            internal void Apply()
             {
-                // This repeats the guard and announcement logic of the lambda in ftq, for the same
+                // This repeats the guard and announcement logic of the lambda in OnDownloadProgress, for the same
                 // progress values held in fields.
-                if (!ftx.ftm() || ftx.downloadCancellation.IsCancellationRequested) return;
-                ftx.fto("正在下载：" + ftx.episode.Name, percent, downloaded, total, speed, remaining);
-                if (percent != ftx.lastAnnouncedPercent)
+                if (!download.IsAccountCurrent() || download.downloadCancellation.IsCancellationRequested) return;
+                download.ReportProgress("正在下载：" + download.episode.Name, percent, downloaded, total, speed, remaining);
+                if (percent != download.lastAnnouncedPercent)
                 {
-                    ftx.lastAnnouncedPercent = percent;
-                    ftx.ftj.SetPassiveStatus("正在下载 " + ftx.episode.Name + " " + percent + "%");
+                    download.lastAnnouncedPercent = percent;
+                    download.form.SetPassiveStatus("正在下载 " + download.episode.Name + " " + percent + "%");
                 }
             }
         }
@@ -556,41 +556,41 @@ namespace RenlaBex
 
         // Repeat: closures of the music quality dialog, playback resolve, lyrics and AI analysis submit; built: .MusicSongs ShowMusicPlaybackQualityAsync and PlayMusicSongAsync, .MusicLyricsDownload ShowMusicLyricsAsync and ShowMusicAnalysisSubmitDialog.
 #if NEVER_DEFINED_REPEAT
-        private sealed class no
+        private sealed class MusicQualityDialog
         {
             internal ListBox list;
             internal int selected;
             internal ThemedForm dialog;
             internal List<MusicQuality> qualities;
-            internal MusicPlaybackRequestScope fug;
-            internal void fuh()
+            internal MusicPlaybackRequestScope request;
+            internal void AcceptSelection()
             {
                 // Selection is ignored once the playback is stale, or when nothing is selected.
-                // That keeps selected unset, and fuk indexes qualities with it.
-                if (!fug.IsCurrent() || list.SelectedIndex < 0) return;
+                // That keeps selected unset, and SavePreference indexes qualities with it.
+                if (!request.IsCurrent() || list.SelectedIndex < 0) return;
                 selected = list.SelectedIndex;
                 dialog.DialogResult = DialogResult.OK;
                 dialog.Close();
             }
-            internal void fui(object a, EventArgs b)
+            internal void OnPlayClick(object a, EventArgs b)
             {
-                fuh();
+                AcceptSelection();
             }
-            internal void fuj(object a, EventArgs b)
+            internal void OnListDoubleClick(object a, EventArgs b)
             {
-                fuh();
+                AcceptSelection();
             }
-            internal void fuk()
+            internal void SavePreference()
             {
-                // This must run only after fuh has stored a valid index. The preference is saved
+                // This must run only after AcceptSelection has stored a valid index. The preference is saved
                 // per song source.
-                MusicQualityPreference.Save(fug.form._dataStore.DataDir, fug.song.Source, qualities[selected]);
+                MusicQualityPreference.Save(request.form._dataStore.DataDir, request.song.Source, qualities[selected]);
             }
         }
 
-        private sealed class np
+        private sealed class MusicPlaybackResolve
         {
-            internal WinFormsMainForm ful;
+            internal WinFormsMainForm form;
             internal int playbackGeneration;
             internal int requestId;
             internal long playlistRevision;
@@ -601,34 +601,34 @@ namespace RenlaBex
             internal string playUrl;
             internal CancellationTokenSource cts;
             internal MusicQuality selectedQuality;
-            internal bool fum()
+            internal bool IsCurrent()
             {
                 // The request is stale if the playback generation or request id has moved on, or
                 // the personal playlist has been edited since the request started.
-                if (!ful.IsCurrentPlaybackRequest(playbackGeneration) || ful.IsDisposed || ful.Disposing || requestId != ful._musicPlaybackRequestId || playlistRevision != ful.PersonalPlaylistRevision(page.PersonalPlaylistId))
+                if (!form.IsCurrentPlaybackRequest(playbackGeneration) || form.IsDisposed || form.Disposing || requestId != form._musicPlaybackRequestId || playlistRevision != form.PersonalPlaylistRevision(page.PersonalPlaylistId))
                     return false;
-                if (owner is not null && (accountGeneration != Volatile.Read(in ful._accountLoginGeneration) || !string.Equals(owner.Username, ful._userSession?.Username, StringComparison.OrdinalIgnoreCase)))
+                if (owner is not null && (accountGeneration != Volatile.Read(in form._accountLoginGeneration) || !string.Equals(owner.Username, form._userSession?.Username, StringComparison.OrdinalIgnoreCase)))
                     return false;
                 // When a resolve token exists, it must still be the form's active one and not
                 // canceled. A newer resolve replaces it.
-                return resolving is null || (!resolving.IsCancellationRequested && ReferenceEquals(ful._musicPlaybackResolveCts, resolving));
+                return resolving is null || (!resolving.IsCancellationRequested && ReferenceEquals(form._musicPlaybackResolveCts, resolving));
             }
-            internal Task<string> fun()
+            internal Task<string> ResolveMediaUrlAsync()
             {
                 // The last argument tells the resolver whether an explicit quality was chosen.
-                return ful._musicClient.ResolveMusicMediaUrlAsync(playUrl, cts.Token, selectedQuality is not null);
+                return form._musicClient.ResolveMusicMediaUrlAsync(playUrl, cts.Token, selectedQuality is not null);
             }
         }
 
-        private sealed class nr
+        private sealed class MusicLyricsDialog
         {
             internal bool lyricsRequestActive;
             internal CancellationTokenSource lyricsCts;
             internal CommandKeyForm dialog;
             internal TextBox text;
-            internal WinFormsMainForm fup;
+            internal WinFormsMainForm form;
             internal MusicSong song;
-            internal void fuq()
+            internal void CancelRequest()
             {
                 // The flag is cleared before cancelling, so a result that arrives late is dropped
                 // even if cancellation does not stop the request.
@@ -636,35 +636,35 @@ namespace RenlaBex
                 try { lyricsCts.Cancel(); }
                 catch { }
             }
-            internal void fur(object a, EventArgs b)
+            internal void OnCloseClick(object a, EventArgs b)
             {
                 dialog.Close();
             }
-            internal void fus(object a, EventArgs b)
+            internal void OnCopyClick(object a, EventArgs b)
             {
                 // The placeholder text is not copied. Copying is refused until real lyrics or an
                 // error message are present.
                 if (string.IsNullOrWhiteSpace(text.Text) || text.Text == "正在读取歌词")
                 {
-                    fup.Announce("歌词还在读取，请稍后再复制。");
+                    form.Announce("歌词还在读取，请稍后再复制。");
                     return;
                 }
-                fup.CopyTextToClipboard(text.Text, "歌词已复制。", dialog);
+                form.CopyTextToClipboard(text.Text, "歌词已复制。", dialog);
             }
-            internal bool fut(Keys keys)
+            internal bool HandleDialogKey(Keys keys)
             {
                 return CloseDialogOnEscape(dialog, keys);
             }
-            internal void fuu(object a, FormClosedEventArgs b)
+            internal void OnFormClosed(object a, FormClosedEventArgs b)
             {
-                fuq();
+                CancelRequest();
             }
-            internal async void fuv(object a, EventArgs b)
+            internal async void OnShown(object a, EventArgs b)
             {
                 text.Focus();
                 try
                 {
-                    var lyrics = await fup._musicClient.GetLyricsAsync(song, lyricsCts.Token);
+                    var lyrics = await form._musicClient.GetLyricsAsync(song, lyricsCts.Token);
                     // The dialog may have closed while the request was awaited, so state is
                     // checked again before the text box is touched.
                     if (!lyricsRequestActive || lyricsCts.IsCancellationRequested || dialog.IsDisposed || dialog.Disposing) return;
@@ -685,18 +685,18 @@ namespace RenlaBex
             }
         }
 
-        private sealed partial class ns
+        private sealed partial class MusicAnalysisSubmitDialog
         {
             internal System.Windows.Forms.Timer autoCloseTimer;
             internal CommandKeyForm dialog;
             internal Label state;
             internal Button ok;
-            internal WinFormsMainForm fuw;
+            internal WinFormsMainForm form;
             internal MusicSong song;
             internal TaskCompletionSource<bool> submitDialogClosed;
             internal bool submitStarted;
-            internal Action fux;
-            internal void fuy(object a, EventArgs b)
+            internal Action startSubmitAction;
+            internal void OnAutoCloseTick(object a, EventArgs b)
             {
                 // The timer is stopped first so it cannot tick again and call Close on a dialog
                 // that is closing.
@@ -704,7 +704,7 @@ namespace RenlaBex
                 if (!dialog.IsDisposed)
                     dialog.Close();
             }
-            internal void fuz(string message, bool allowClose)
+            internal void SetState(string message, bool allowClose)
             {
                 if (dialog.IsDisposed) return;
                 state.Text = message;
@@ -715,20 +715,20 @@ namespace RenlaBex
                 if (allowClose)
                     ok.Focus();
             }
-            internal void fvb(object a, EventArgs b)
+            internal void OnOkClick(object a, EventArgs b)
             {
                 dialog.Close();
             }
-            internal void fvc(object a, EventArgs b)
+            internal void OnShown(object a, EventArgs b)
             {
                 // This guard makes the submission start once even if the handler fires again. The
                 // start is deferred with BeginInvoke until the dialog is shown.
                 if (submitStarted) return;
                 submitStarted = true;
-                dialog.BeginInvoke(fux ?? (fux = fvd));
+                dialog.BeginInvoke(startSubmitAction ?? (startSubmitAction = StartSubmit));
             }
 
-            internal async void fvd() => await fva();
+            internal async void StartSubmit() => await RunSubmitAsync();
         }
 #endif
 

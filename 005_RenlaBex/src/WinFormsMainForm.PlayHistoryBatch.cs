@@ -337,9 +337,9 @@ public sealed partial class WinFormsMainForm
             form.Announce("已删除这条播放记录。");
         }
 
-        internal void gcc(object? _, EventArgs __) => DeleteSelected();
+        internal void OnDeleteClick(object? _, EventArgs __) => DeleteSelected();
 
-        internal async void gcd(object? _, EventArgs __)
+        internal async void OnListDoubleClick(object? _, EventArgs __)
         {
             // Ignores activation when the selection is outside the history range.
             if (list.SelectedIndex >= 0 && list.SelectedIndex < history.Count)
@@ -348,7 +348,7 @@ public sealed partial class WinFormsMainForm
             }
         }
 
-        internal async void gce(object? _, KeyEventArgs e)
+        internal async void OnListKeyDown(object? _, KeyEventArgs e)
         {
             var openContextMenu = e.KeyCode == Keys.Apps
                 || (e.KeyCode == Keys.F10 && e.Shift);
@@ -375,15 +375,15 @@ public sealed partial class WinFormsMainForm
             }
         }
 
-        internal void gcf(object? _, EventArgs __) => ShowBatchDialog();
+        internal void OnBatchClick(object? _, EventArgs __) => ShowBatchDialog();
 
-        internal void gcg(object? _, EventArgs __) => SwitchCategory(PlayHistoryCategory.Video);
+        internal void OnChooseVideoClick(object? _, EventArgs __) => SwitchCategory(PlayHistoryCategory.Video);
 
-        internal void gch(object? _, EventArgs __) => SwitchCategory(PlayHistoryCategory.Music);
+        internal void OnChooseMusicClick(object? _, EventArgs __) => SwitchCategory(PlayHistoryCategory.Music);
 
-        internal void gci(object? _, EventArgs __) => GoBackOrClose();
+        internal void OnBackClick(object? _, EventArgs __) => GoBackOrClose();
 
-        internal void gcj(object? _, EventArgs __)
+        internal void OnShown(object? _, EventArgs __)
         {
             // When a category was supplied at opening, the category chooser is hidden and the list
             // is shown directly. Otherwise focus starts on the music choice.
@@ -437,19 +437,19 @@ public sealed partial class WinFormsMainForm
 
     // Repeat: closures of the history dialog reopen and of the download manager; built: _PlaybackMaintenance ShowPlayHistoryDialog, .DownloadManager ShowDownloadManagerAsync.
 #if NEVER_DEFINED_REPEAT
-    private sealed class pi
+    private sealed class PlayHistoryReopen
     {
         public PlayHistoryCategory selectedCategory;
-        public PlayHistoryBatchOperations gcx = null!;
+        public PlayHistoryBatchOperations operations = null!;
 
-        internal void gcy() => gcx.form.ShowPlayHistoryDialog(selectedCategory);
+        internal void Reopen() => operations.form.ShowPlayHistoryDialog(selectedCategory);
     }
 
-    private sealed partial class pt
+    private sealed partial class DownloadManagerDialog
     {
         public bool dialogClosed;
         public CommandKeyForm dialog = null!;
-        public WinFormsMainForm gdm = null!;
+        public WinFormsMainForm form = null!;
         public ListBox list = null!;
         public bool refreshing;
         public bool refreshAgain;
@@ -470,17 +470,17 @@ public sealed partial class WinFormsMainForm
         public ToolStripMenuItem menuClear = null!;
         public System.Windows.Forms.Timer refreshTimer = null!;
 
-        internal bool gdn()
+        internal bool IsOpen()
         {
             // The dialog is usable only while it is open, not being disposed, and the app itself
             // is not shutting down.
             return !dialogClosed
                 && !dialog.IsDisposed
                 && !dialog.Disposing
-                && !gdm._appClosing;
+                && !form._appClosing;
         }
 
-        internal void gdo(IEnumerable<string> values, int selected)
+        internal void SetListItems(IEnumerable<string> values, int selected)
         {
             var itemValues = values.ToArray();
             list.BeginUpdate();

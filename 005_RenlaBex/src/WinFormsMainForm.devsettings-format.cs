@@ -414,7 +414,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         }
     }
 
-    private sealed partial class qw
+    private sealed partial class UserCenterDialogScope
     {
         public int accountGeneration;
         public WinFormsMainForm form;

@@ -12,22 +12,22 @@ public sealed partial class WinFormsMainForm : ThemedForm
 {
 #if NEVER_DEFINED_PROFILE_LOAD_REPEAT
     // Repeats the profile load of the account profile dialog in WinFormsMainForm.cs (its Shown
-    // handler), which is the copy built; nothing creates hd.
-    private sealed partial class hd
+    // handler), which is the copy built; nothing creates AccountProfileLoad.
+    private sealed partial class AccountProfileLoad
     {
         internal async Task LoadCurrentAsync()
         {
             busy = true;
             try
             {
-                var json = await evn.ExecuteAuthenticatedRequestAsync(async (session, token) =>
+                var json = await form.ExecuteAuthenticatedRequestAsync(async (session, token) =>
                 {
-                    var body = await evn._apiClient.AccountProfileAsync(session, null, token);
+                    var body = await form._apiClient.AccountProfileAsync(session, null, token);
                     return body.GetRawText();
                 });
                 // The page or login may have gone away during the await, so nothing is written to
                 // disposed controls.
-                if (!evo() || page.IsDisposed)
+                if (!IsCurrent() || page.IsDisposed)
                 {
                     return;
                 }
@@ -48,7 +48,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             {
                 // Errors are shown only if the page is still current. Stale failures are silently
                 // dropped.
-                if (evo() && !page.IsDisposed)
+                if (IsCurrent() && !page.IsDisposed)
                 {
                     MessageBox.Show(page, exception.Message, "读取资料失败", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
@@ -62,9 +62,9 @@ public sealed partial class WinFormsMainForm : ThemedForm
     private sealed class ProfileRequest
     {
         public JsonElement body;
-        public hd owner;
+        public AccountProfileLoad owner;
         internal async Task<string> ReadProfileAsync(UserSession session, CancellationToken token) =>
-            (await owner.evn._apiClient.AccountProfileAsync(session, body, token)).GetRawText();
+            (await owner.form._apiClient.AccountProfileAsync(session, body, token)).GetRawText();
     }
 #endif
     private sealed class AccountTargetState
