@@ -98,14 +98,14 @@ public sealed partial class WinFormsMainForm : ThemedForm
                             // On failure, the previous settings are put back only when ours are
                             // still the live ones. The failure is announced only when the dialog
                             // is also still current.
-                            bool flag = ReferenceEquals(scope.form._settings, next);
-                            if (flag)
+                            bool ours = ReferenceEquals(scope.form._settings, next);
+                            if (ours)
                             {
                                 scope.form._settings = previousSettings;
                             }
-                            // The non-short-circuit & evaluates IsCurrent() even when flag is false. The
+                            // The non-short-circuit & evaluates IsCurrent() even when ours is false. The
                             // result matches && here.
-                            if (scope.IsCurrent() & flag)
+                            if (scope.IsCurrent() & ours)
                             {
                                 scope.form.Announce(failure);
                             }
