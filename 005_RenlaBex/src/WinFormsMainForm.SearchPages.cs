@@ -568,7 +568,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         var catalogPath = HHKanClient.IsVideoCatalogPath(searchSource, _videoCatalogPath) ? _videoCatalogPath : "";
         CancelResourceSearch();
         var cleanKeyword = (keyword ?? "").Trim();
-        // 首次搜索清空旧视图；翻页失败保留已成功的页面（§6）
+        // 首次搜索清空旧视图；翻页失败保留已成功的页面
         if (cleanKeyword.Length == 0 && catalogPath.Length == 0) return;
         // The "all" source is always searched from page 1, because it goes through the progressive
         // path rather than the paged one.
