@@ -203,7 +203,8 @@ internal sealed class ListenProgressStore
     }
 
     /// <summary>
-    /// Rows that are equal in every field, time and episode progress included, count as the same and queue no put.
+    /// Only rows equal in every field, time and episode progress included, count as the same and
+    /// queue no put.
     /// </summary>
     private static bool Same(PlayHistoryItem a, PlayHistoryItem b) =>
         a == b;

@@ -219,10 +219,12 @@ public sealed partial class WinFormsMainForm
             if (officialDirectory)
                 album.Text = "打开目录";
             var completionCollection = SelectedMusicDownloadCollection();
-            downloadAlbum.Visible = completeAlbum.Visible = !officialDirectory && completionCollection != null;
+            var albumItems = !officialDirectory && completionCollection != null;
+            downloadAlbum.Visible = completeAlbum.Visible = albumItems;
             // The album download and completion items are also disabled while another download
-            // runs, and can only be enabled when they are visible.
-            downloadAlbum.Enabled = completeAlbum.Enabled = !officialDirectory && completionCollection != null && MusicClient.CanOpenMusicAlbum(completionCollection) && !_downloadRunning;
+            // runs, and can only be enabled when they are shown. Visible itself reads false until
+            // the menu is on screen, so the condition is used rather than the property.
+            downloadAlbum.Enabled = completeAlbum.Enabled = albumItems && MusicClient.CanOpenMusicAlbum(completionCollection) && !_downloadRunning;
             // Whether the source supports direct user songs changes both the label and the
             // enabling rule for the artist item.
             collection = song != null && MusicClient.SupportsDirectMusicUserSongs(song.Source) && (personalUser || !string.IsNullOrWhiteSpace(song.SingerId));
