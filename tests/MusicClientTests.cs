@@ -94,4 +94,18 @@ public class MusicClientTests
         Assert.Equal("POST " + Api + "upstream {\"query\":\"type=kg_playlist\\u0026id=8850911\\u0026limit=9999\"}", server.Requests.Single());
         Assert.Equal((2, 1, -1), (page.Items.Count, page.Page, page.Total));
     }
+
+    // The proxy's upstream text is read as the song parser reads it: a search page with a control
+    // character in a name still parses, and a quality lookup answered in plain text falls back to
+    // the song's stored qualities.
+    [Fact]
+    public async Task UpstreamTextThatIsNotCleanJsonKeepsItsFallbacks()
+    {
+        var search = new Server((_, _) => new { success = true, source = "qq", data = "{\"page\":1,\"pages\":1,\"data\":[{\"id\":\"1\",\"mid\":\"m1\",\"name\":\"晴天\u0001\",\"url\":\"/v2/music/api/?type=qq_url&mid=m1\"}]}" });
+        Assert.Equal("晴天", Assert.Single((await new MusicClient(new HaoZhuiApiClient(search)).SearchPageAsync("晴天", "qq", "song", 1)).Items).Name);
+        var stored = new MusicQuality("高品质", "/v2/music/api/?type=wyy_url&id=1&qn=320", "qn320");
+        var song = new MusicSong { Source = "wyy", Id = "1", Name = "晴天", Url = "/v2/music/api/?type=wyy_url&id=1", Qualities = [stored] };
+        var plain = new Server((_, _) => new { success = true, data = "请求过于频繁" });
+        Assert.Equal(stored, Assert.Single(await new MusicClient(new HaoZhuiApiClient(plain)).GetPlaybackQualitiesAsync(song)));
+    }
 }

@@ -89,7 +89,10 @@ public sealed class MusicClient
         if (query.Length > 0 && id.Length > 0)
         {
             var text = await _apiClient.GetMusicUpstreamProxyTextAsync(query + Utils.UrlEncode(id), ct).ConfigureAwait(false);
-            using var doc = JsonDocument.Parse(text);
+            // A plain-text error or other non-JSON answer reads as an empty object, so the
+            // fallbacks below are reached.
+            JsonDocument doc; try { doc = JsonDocument.Parse(CleanMusicJsonText(text)); } catch (JsonException) { doc = JsonDocument.Parse("{}"); }
+            using var parsed = doc;
             var root = doc.RootElement;
             // qq_song_info returns song rows rather than a quality array; the matching row carries the qualities.
             if (root.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Array)
@@ -208,7 +211,7 @@ public sealed class MusicClient
         // Without a page envelope, an empty page or an ID lookup ends paging, and otherwise
         // HasNext stays unknown.
         var hasNext = songs.Count == 0 || musicType == SearchTypeId ? false : (bool?)null;
-        using var resultDoc = JsonDocument.Parse(apiText);
+        using var resultDoc = JsonDocument.Parse(CleanMusicJsonText(apiText));
         if (resultDoc.RootElement is { ValueKind: JsonValueKind.Object } envelope && envelope.TryGetProperty("pages", out var pages))
         {
             // Reject a response whose page does not match the request, so two search pages are never mixed.
