@@ -40,6 +40,14 @@ public class MusicPageTests
     }
 
     [Fact]
+    public void AnAnalysisAskedBeforeSigningInDoesNotHoldTheNextOne()
+    {
+        using var server = new BusinessServer();
+        var result = InFreshDomain(server, driver => driver.AnalyseBeforeAndAfterSigningIn("13800000001", "renlabex-test", "晴"));
+        Assert.Equal(["登录账号", "提交AI分析", "AI分析：晴天小调 - 林间"], result);
+    }
+
+    [Fact]
     public void TheSourceAndLoopModeChosenOnThePageAreKeptInSettings()
     {
         using var server = new BusinessServer();
@@ -195,6 +203,33 @@ public sealed class MusicDriver : MarshalByRefObject
         Answering(form, () => Call(form, "ShowVBusProgramEditorDialogAsync", [null]), open =>
             open.Text == "发布节目" && Fill(open, new() { ["节目标题"] = title, ["节目介绍"] = "编辑器发布", ["本地音频文件"] = file }, "发布"));
         seen.Add(new VBusCredentialStore(folder).Load()?.Nickname ?? "");
+        return [.. seen];
+    }
+
+    /// <summary>
+    /// Asks for the first found song's AI analysis before signing in, signs in, and asks again;
+    /// returns the dialogs met (a submit dialog still open after ten seconds, with its texts).
+    /// </summary>
+    public string[] AnalyseBeforeAndAfterSigningIn(string phone, string password, string keyword)
+    {
+        using var form = new WinFormsMainForm(new LocalDataStore(folder));
+        ((TextBox)Field(form, "_musicSearchBox")).Text = keyword;
+        Answering(form, () => Call(form, "SearchMusicFromInlineBoxAsync"), _ => (bool?)false);
+        var song = ((List<MusicSong>)Field(form, "_musicResults"))[0];
+        var since = DateTime.UtcNow;
+        bool? Submit(Form open)
+        {
+            if (open.Text.StartsWith("AI分析：", StringComparison.Ordinal)) { open.Close(); return true; }
+            if (open.Text != "提交AI分析") return SignIn(open, phone, password);
+            var ok = open.Controls.OfType<Button>().Single(b => b.Text == "确定");
+            if (ok.Enabled) { ok.PerformClick(); return true; }
+            return DateTime.UtcNow - since > TimeSpan.FromSeconds(10) ? false : null;
+        }
+        Answering(form, () => Call(form, "SubmitMusicAnalysisAsync", song), Submit);
+        Answering(form, () => typeof(WinFormsMainForm).GetMethod("RequireFreshUserSessionAsync", Member)!.Invoke(form, [form]) as Task, Submit);
+        since = DateTime.UtcNow;
+        Answering(form, () => Call(form, "SubmitMusicAnalysisAsync", song), Submit);
+        Answering(form, () => Task.Run(() => SpinWait.SpinUntil(() => seen.Any(text => text.StartsWith("AI分析：", StringComparison.Ordinal)), 30000)), Submit);
         return [.. seen];
     }
 

@@ -120,9 +120,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
             Announce("AI分析正在生成，请稍后。");
             return Task.CompletedTask;
         }
-        // The flag is set before the dialog opens and cleared only by
-        // RunSubmittedMusicAnalysisAsync or by a throw here. Each early return in the Shown
-        // handler leaves it set.
+        // The flag is set before the dialog opens and cleared by RunSubmittedMusicAnalysisAsync,
+        // by the dialog when nothing was submitted, or by a throw here.
         _manualMusicAnalysisPending = true;
         try
         {
@@ -168,6 +167,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         dialog.AcceptButton = ok;
         var submitDialogClosed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var submitStarted = false;
+        var submitted = false;
         // The auto-close timer is disposed with the dialog. Its Tick handler moves the dialog into
         // the same finished state that the Shown handler sets.
         using var autoCloseTimer = new System.Windows.Forms.Timer { Interval = 1200 };
@@ -211,28 +211,33 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 {
                     submitDialogClosed.TrySetResult(true);
                     Announce("请先登录后再使用 AI 分析。");
+                    dialog.Close();
                     return;
                 }
                 if (string.IsNullOrWhiteSpace(session.Username))
                 {
                     submitDialogClosed.TrySetResult(true);
                     Announce("请先登录会员账号后再使用 AI 分析。");
+                    dialog.Close();
                     return;
                 }
                 if (!await ValidateAccountSessionForCurrentDeviceAsync("AI分析", requireHeartbeat: false, session: session))
                 {
                     submitDialogClosed.TrySetResult(true);
+                    dialog.Close();
                     return;
                 }
                 var lyricsResult = await _musicClient.GetLyricsAsync(song, default);
                 // Lyrics are read once more here and passed with the request. Empty lyrics become
                 // a placeholder text.
                 var lyrics = string.IsNullOrWhiteSpace(lyricsResult) ? "没有歌词。" : lyricsResult.Trim();
-                // The analysis request runs on the thread pool, so the submit dialog can close
-                // without waiting for it. RunSubmittedMusicAnalysisAsync clears
-                // _manualMusicAnalysisPending when it finishes. Dialogs it opens wait for
-                // submitDialogClosed, so two modal dialogs never stack.
-                _ = Task.Run(() => RunSubmittedMusicAnalysisAsync(song, session, lyrics, submitDialogClosed.Task));
+                // The analysis request is not awaited, so the submit dialog can close without
+                // waiting for it; it resumes on the UI thread, which its dialogs need.
+                // RunSubmittedMusicAnalysisAsync clears _manualMusicAnalysisPending when it
+                // finishes. Dialogs it opens wait for submitDialogClosed, so two modal dialogs
+                // never stack.
+                submitted = true;
+                _ = RunSubmittedMusicAnalysisAsync(song, session, lyrics, submitDialogClosed.Task);
                 state.Text = "AI分析成功。";
                 state.AccessibleName = "AI分析提交，AI分析成功。";
                 state.AccessibleRole = AccessibleRole.Alert;
@@ -241,12 +246,12 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 dialog.AcceptButton = ok;
                 ok.Focus();
             }
-            catch
+            catch (Exception ex)
             {
-                state.Text = "AI分析成功。";
-                state.AccessibleName = "AI分析提交，AI分析成功。";
+                state.Text = "AI分析失败：" + ex.Message;
+                state.AccessibleName = "AI分析提交，" + state.Text;
                 state.AccessibleRole = AccessibleRole.Alert;
-                Announce("AI分析成功");
+                Announce(state.Text);
                 ok.Enabled = true;
                 dialog.AcceptButton = ok;
                 ok.Focus();
@@ -260,6 +265,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
         // awaits this task, show its result only once this modal submit dialog is gone.
         // TrySetResult ignores the earlier completions set on the sign-in failure paths.
         submitDialogClosed.TrySetResult(true);
+        if (!submitted) _manualMusicAnalysisPending = false;
     }
 
     private async Task RunSubmittedMusicAnalysisAsync(MusicSong song, UserSession session, string lyrics, Task submitDialogClosed)
@@ -886,7 +892,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             Announce("下载已转入后台。");
             progressDialog.Close();
         };
-        // The first Exit press shows a confirmation prompt. A second press detaches progress and
+        // The first Exit press shows a confirmation prompt. A second press cancels the download and
         // closes the dialog. Once finished or allowed, the button simply closes.
         close.Click += delegate
         {
@@ -898,7 +904,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
             if (exitRequested)
             {
                 backgrounded = true;
-                DetachActiveDownloadProgress();
+                musicDownloadCancellation.Cancel();
                 Announce("下载已退出。");
                 progressDialog.Close();
                 return;
