@@ -329,7 +329,8 @@ public sealed partial class WinFormsMainForm : ThemedForm
         internal async void OnPreviewClick(object? sender, EventArgs e)
         {
             // The preview borrows the dialog's unsaved choices for one playback, and the finally
-            // block puts the stored values back, even on failure.
+            // block puts the stored values back, even on failure. Save waits for the preview, and
+            // an account that changed meanwhile keeps its own values.
             int previousScheme = form._settings.ClockAutomaticScheme;
             bool previousTwelveHour = form._settings.ClockTwelveHour;
             form._settings = form._settings with
@@ -337,17 +338,20 @@ public sealed partial class WinFormsMainForm : ThemedForm
                 ClockAutomaticScheme = Math.Clamp(scheme.SelectedIndex, 0, 2),
                 ClockTwelveHour = twelveHour.Checked
             };
+            SetButtonsEnabled(false);
             try
             {
                 await form.RequestHaozhuiClockAsync(ClockTrigger.Preview, DateTimeOffset.Now);
             }
             finally
             {
-                form._settings = form._settings with
-                {
-                    ClockAutomaticScheme = previousScheme,
-                    ClockTwelveHour = previousTwelveHour
-                };
+                if (settingsOwner == form.ClockAccount && settingsGeneration == Volatile.Read(ref form._accountLoginGeneration))
+                    form._settings = form._settings with
+                    {
+                        ClockAutomaticScheme = previousScheme,
+                        ClockTwelveHour = previousTwelveHour
+                    };
+                SetButtonsEnabled(true);
             }
         }
 
