@@ -266,7 +266,7 @@ public sealed partial class WinFormsMainForm : ThemedForm
                     // restarted.
                     if (Volatile.Read(ref _accountLoginGeneration) != generation || _userSession?.Username != session.Username)
                         throw new IOException("当前账号已变化或重新登录，请关闭导航窗口后重新启动。");
-                    session = await GetFreshUserSessionForBackgroundAsync(cancellationToken);
+                    session = await GetFreshUserSessionForBackgroundAsync(cancellationToken) ?? throw new InvalidOperationException("请先登录账号。");
                     return await _apiClient.GetValidatedTextAsync(session, url, cancellationToken);
                 }
             }
