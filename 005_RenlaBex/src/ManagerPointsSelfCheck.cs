@@ -8,11 +8,11 @@ namespace RenlaBex;
 
 internal static class ManagerPointsSelfCheck
 {
-    static readonly JsonElement User = Json(new { userId = 7, nickname = "本地测试", phoneSuffix = "0007", banTimeoutAt = 4102444800L });
+    static readonly JsonElement User = Json(new { userId = 7, nickname = "本地测试", phoneTail = "0007", banTimeoutAt = 4102444800L });
     static readonly JsonElement Lookup = Json(new { ok = true, user = User, wallet = new { balanceText = "100.01积分（1.0001元人民币）", chargedAmountText = "100.00积分（1.00元人民币）", refundedAmountText = "0.01积分（0.0001元人民币）", isVip = false } });
     static readonly PendingTopup Pending = new("topup-7-1234567890abcdef1234567890abcdef", 10, "local-read-only-recovery");
-    static readonly JsonElement Preview = Json(new { ok = true, summary = new { action = "topup", user = User, units = 10, amountYuan = 100000, amountText = "1000.00积分（10.00元人民币）" }, operationId = Pending.OperationId, recovery = Pending.Recovery, message = "local-confirm-only" });
-    static readonly JsonElement Receipt = Json(new { id = "topup", operationId = Pending.OperationId, units = 10, amountYuan = 100000, amountText = "1000.00积分（10.00元人民币）", completedAt = 1800000000L, balanceUnits = 30 });
+    static readonly JsonElement Preview = Json(new { ok = true, summary = new { action = "topup", user = User, amountYuan = 10, units = 100000, amountText = "1000.00积分（10.00元人民币）" }, operationId = Pending.OperationId, recovery = Pending.Recovery, confirmation = "local-confirm-only" });
+    static readonly JsonElement Receipt = Json(new { kind = "topup", id = Pending.OperationId, amountYuan = 10, units = 100000, unitsText = "1000.00积分（10.00元人民币）", completedAt = 1800000000L, balanceUnits = 30 });
     static int _checks;
 
     /// <summary>
@@ -82,7 +82,7 @@ internal static class ManagerPointsSelfCheck
         foreach (Action<JsonNode> mutate in new Action<JsonNode>[] { n => n["id"] = "another", n => n["units"] = 1, n => n["amountYuan"] = 30, n => n.AsObject().Remove("unitsText") }) Check(Reject(() => ManagerPoints.Receipt(Changed(Receipt, mutate), Pending)), "rejectIncompleteReceipt");
         Check(ManagerPoints.RecoveryState(Recovery("completed", Receipt), Pending) == "completed" && ManagerPoints.RecoveryState(Recovery("pending"), Pending) == "pending" && ManagerPoints.RecoveryState(Recovery("not_committed"), Pending) == "not_committed", "threeRecoveryStates");
         Check(Reject(() => ManagerPoints.RecoveryState(Recovery("not_committed", Receipt), Pending)) && Reject(() => ManagerPoints.RecoveryState(Recovery("unknown"), Pending)), "rejectAmbiguousRecovery");
-        var refund = ManagerPoints.LedgerRow(Json(new { type = "refund_below_cent", operationId = "refund-7-local", completedAt = 1800000000L, units = "0.01积分（0.0001元人民币）", refundedUnits = "0.00积分（0.00元人民币）", refundedYuan = "0.00元人民币" }));
+        var refund = ManagerPoints.LedgerRow(Json(new { kind = "refund_below_cent", id = "refund-7-local", at = 1800000000L, requestedUnitsText = "0.01积分（0.0001元人民币）", unitsText = "0.00积分（0.00元人民币）", cashText = "0.00元人民币" }));
         Check(refund.Contains("申请：0.01积分（0.0001元人民币）") && refund.Contains("退款现金：0.00元人民币"), "refundLedgerPreservesRequestedTailAndCash");
         var journal = new PointsJournal(path); journal.Save(Pending);
         Check(new PointsJournal(path).Read() == Pending, "journalReopen");
