@@ -174,15 +174,24 @@ public sealed partial class WinFormsMainForm
                 }
             }
         };
-        dialog.Shown += (_, _) =>
+        dialog.Shown += async (_, _) =>
         {
             text.SelectionStart = 0;
             text.Focus();
+            // The buttons and the reading wait for the media task; the media reports its own
+            // failure.
+            try { await videoReference; } catch { }
+            if (dialog.IsDisposed) return;
+            copy.Text = "复制";
+            copy.Enabled = true;
+            speak.Text = "在线朗读";
+            speak.Enabled = AppInfo.SupportsOnlineFunctions && session is not null;
+            // A click only fires once the dialog is shown.
+            if (analysisReadyForPlayback)
+            {
+                speak.PerformClick();
+            }
         };
-        if (analysisReadyForPlayback)
-        {
-            speak.PerformClick();
-        }
         dialog.ShowDialog(this);
         if (!dialog.IsDisposed)
         {

@@ -10,7 +10,7 @@ public sealed partial class WinFormsMainForm
         bool settingsClosed = false;
         // 设置保存必须落到发起时的会话和账户。
         int settingsAccount = Volatile.Read(ref _accountLoginGeneration);
-        string? settingsUser = _userSession?.Username;
+        string settingsUser = _userSession?.Username ?? "";
         bool savingSettings = false;
         bool resettingAdvertising = false;
         bool resettingQuiet = false;
