@@ -226,7 +226,7 @@ public sealed class MusicDriver : MarshalByRefObject
             return DateTime.UtcNow - since > TimeSpan.FromSeconds(10) ? false : null;
         }
         Answering(form, () => Call(form, "SubmitMusicAnalysisAsync", song), Submit);
-        Answering(form, () => typeof(WinFormsMainForm).GetMethod("RequireFreshUserSessionAsync", Member)!.Invoke(form, [form]) as Task, Submit);
+        Answering(form, () => Call(form, "RequireFreshUserSessionAsync", form), Submit);
         since = DateTime.UtcNow;
         Answering(form, () => Call(form, "SubmitMusicAnalysisAsync", song), Submit);
         Answering(form, () => Task.Run(() => SpinWait.SpinUntil(() => seen.Any(text => text.StartsWith("AI分析：", StringComparison.Ordinal)), 30000)), Submit);
